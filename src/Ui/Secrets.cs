@@ -25,7 +25,7 @@ public static class Secrets
         return "dpapi:" + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(plain.Trim()), Entropy, DataProtectionScope.CurrentUser));
     }
 
-    public static string? Read(string? stored)
+    public static string? Read(this string? stored)
     {
         // A value without the prefix is passed through unchanged.
         if (string.IsNullOrEmpty(stored) || !stored.StartsWith("dpapi:")) return stored;
