@@ -1,15 +1,3 @@
-using Forms = System.Windows.Forms;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using Clip.Editing;
-using Clip.Ui;
-
 namespace Clip.Recording;
 
 /// <summary>
