@@ -57,6 +57,7 @@ namespace Clip
         public LibraryWindow(CaptureService service)
         {
             InitializeComponent();
+            CaptureBtn.Content = L.T("New capture");
             BrandMark.Source = AppIcons.Mark(Theme.IsDark);
             Theme.Dress(this);
             _svc = service;
@@ -437,6 +438,7 @@ namespace Clip
 
         private async void Ask_Click(object sender, RoutedEventArgs e) {
             var question = SearchBox.Text.Trim();
+            LastSemantic = null;
             if (question.Length == 0) { Status.Text = "Type what you're looking for, e.g. “the error dialog from the billing page”, then ✦ Ask."; return; }
             if (!_svc.Ai.Configured) { Dialogs.Settings(this, _svc); return; }
             AskBtn.IsEnabled = false;
@@ -640,7 +642,8 @@ namespace Clip
             foreach (var doc in docs)
             {
                 var safe = string.Concat(doc.DisplayTitle.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-                var file = Path.Combine(folder, (safe.Length == 0 ? "Capture" : safe) + ".snagx");
+                if (safe.Length == 0) safe = "Capture";
+                var file = Path.Combine(folder, safe + ".snagx");
                 int n = 2;
                 while (File.Exists(file)) file = Path.Combine(folder, $"{safe} ({n++}).snagx");
                 SnagxFormat.Export(doc, file);
@@ -682,7 +685,8 @@ namespace Clip
                     img = s;
                 }
                 var safe = string.Concat(doc.DisplayTitle.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-                var file = Path.Combine(o.Folder, (safe.Length == 0 ? "Capture" : safe) + "." + o.Format);
+                if (safe.Length == 0) safe = "Capture";
+                var file = Path.Combine(o.Folder, safe + "." + o.Format);
                 int n = 2;
                 while (File.Exists(file)) file = Path.Combine(o.Folder, $"{safe} ({n++}).{o.Format}");
                 Share.ShareService.Export(img, file, doc.DisplayTitle);
@@ -710,7 +714,7 @@ namespace Clip
         {
             var docs = SelectedDocs();
             if (docs.Count == 0) return;
-            var file = Prompt.SaveFile(this, "PDF document|*.pdf", docs.Count == 1 ? docs[0].DisplayTitle : "Solvivan captures");
+            var file = Prompt.SaveFile(this, "PDF document|*.pdf", (docs.Count == 1 ? docs[0].DisplayTitle : "Solvivan captures") + ".pdf");
             if (file is null) return;
             File.WriteAllBytes(file, Share.PdfWriter.Images(docs.Select(Renderer.Flatten).ToList()));
             Status.Text = $"Saved {docs.Count} page(s) to {file}";

@@ -186,7 +186,7 @@ internal sealed class MockSupabase : IDisposable
         string? who = _access.TryGetValue(bearer, out var w) ? w : null;
         if (who is null)
         {
-            Reply(ctx, 401, new { message = "Sign in to Solvivan to share links." });
+            Reply(ctx, 401, new { error = "Sign in to Solvivan to share links." });
             return;
         }
         var seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -205,7 +205,7 @@ internal sealed class MockSupabase : IDisposable
                 body.RootElement.GetProperty("size").GetInt64(),
                 body.RootElement.GetProperty("keep").GetBoolean(),
                 new());
-            Reply(ctx, 200, new { token, uploadId = "up-" + token, partBytes = PartBytes });
+            Reply(ctx, 200, new { id = token, uploadId = "up-" + token, partBytes = PartBytes });
         }
         else if (ctx.Request.HttpMethod == "PUT" && seg.Length == 5 && seg[3] == "part")
         {
@@ -216,14 +216,14 @@ internal sealed class MockSupabase : IDisposable
                 // The uploadId query value must equal "up-" plus the token, as handed out by
                 // /api/share/start.
                 if (!_uploads.TryGetValue(seg[2], out var up) || ctx.Request.QueryString["uploadId"] != "up-" + seg[2])
-                { Reply(ctx, 403, new { message = "Not your upload." }); return; }
+                { Reply(ctx, 403, new { error = "Not your upload." }); return; }
                 // Parts are keyed by part number in a SortedDictionary, so finish joins them in
                 // number order whatever order they arrive in. Re-sending a part number replaces
                 // the earlier bytes.
                 up.Parts[int.Parse(seg[4])] = ms.ToArray();
                 PartsReceived++;
             }
-            Reply(ctx, 200, new { partNumber = int.Parse(seg[4]), eTag = "e" + seg[4] });
+            Reply(ctx, 200, new { partNumber = int.Parse(seg[4]), etag = "e" + seg[4] });
         }
         else if (ctx.Request.HttpMethod == "POST" && seg.Length == 4 && seg[3] == "finish")
         {
@@ -235,10 +235,10 @@ internal sealed class MockSupabase : IDisposable
             // 100-byte part give 1,048,676 bytes, which must equal the size announced at start.
             var bytes = up.Parts.Values.SelectMany(b => b).ToArray();
             // A part reported done but not received is a bug the real server would hit: refuse it.
-            if (bytes.Length != up.Size) { Reply(ctx, 400, new { message = "The upload was incomplete, try again." }); return; }
+            if (bytes.Length != up.Size) { Reply(ctx, 400, new { error = "The upload was incomplete, try again." }); return; }
             lock (Shares) Shares[seg[2]] = (up.Type, up.Title, bytes, who);
             if (up.Keep) lock (Kept) Kept.Add(seg[2]);
-            Reply(ctx, 200, new { token = seg[2], url = "https://solvivan.app/s/" + seg[2],
+            Reply(ctx, 200, new { id = seg[2], url = "https://solvivan.app/s/" + seg[2],
                 expires = up.Keep ? null : DateTime.UtcNow.AddDays(30).ToString("o"), kept = up.Keep });
         }
         else if (ctx.Request.HttpMethod == "POST" && seg.Length == 4 && seg[3] == "keep")
@@ -248,7 +248,7 @@ internal sealed class MockSupabase : IDisposable
             // gives it a 30-day expiry.
             var keep = body.ReadToEnd().Contains("true");
             lock (Kept) { if (keep) Kept.Add(seg[2]); else Kept.Remove(seg[2]); }
-            Reply(ctx, 200, new { token = seg[2], url = "https://solvivan.app/s/" + seg[2],
+            Reply(ctx, 200, new { id = seg[2], url = "https://solvivan.app/s/" + seg[2],
                 expires = keep ? null : DateTime.UtcNow.AddDays(30).ToString("o"), kept = keep });
         }
         else if (ctx.Request.HttpMethod == "POST" && seg.Length == 4 && seg[3] == "settings")
@@ -258,7 +258,7 @@ internal sealed class MockSupabase : IDisposable
             // Only this exact spelling of cta_url with an http: value is refused; any other body
             // is stored as raw text.
             if (body.Contains("\"cta_url\":\"http:"))
-            { Reply(ctx, 422, new { message = "links must start with https://" }); return; }
+            { Reply(ctx, 422, new { error = "links must start with https://" }); return; }
             lock (LinkSettings) LinkSettings[seg[2]] = body;
             Reply(ctx, 200, new { ok = true, nudge_available = new { } });
         }
@@ -266,7 +266,7 @@ internal sealed class MockSupabase : IDisposable
         {
             var type = ctx.Request.ContentType ?? "";
             if (type is not ("image/png" or "image/jpeg" or "image/gif" or "image/webp" or "video/mp4"))
-            { Reply(ctx, 415, new { message = "Solvivan links take pictures (PNG, JPG, GIF, WebP) and MP4 videos." }); return; }
+            { Reply(ctx, 415, new { error = "Solvivan links take pictures (PNG, JPG, GIF, WebP) and MP4 videos." }); return; }
             using var ms = new MemoryStream();
             ctx.Request.InputStream.CopyTo(ms);
             var token = Guid.NewGuid().ToString("N")[..10];
@@ -274,7 +274,7 @@ internal sealed class MockSupabase : IDisposable
             lock (Shares) Shares[token] = (type, Uri.UnescapeDataString(ctx.Request.Headers["X-Title"] ?? ""), ms.ToArray(), who);
             var keep = ctx.Request.Headers["X-Keep"] == "1";
             if (keep) lock (Kept) Kept.Add(token);
-            Reply(ctx, 200, new { token, url = "https://solvivan.app/s/" + token,
+            Reply(ctx, 200, new { id = token, url = "https://solvivan.app/s/" + token,
                 expires = keep ? null : DateTime.UtcNow.AddDays(30).ToString("o"), kept = keep });
         }
         else if (ctx.Request.HttpMethod == "DELETE" && path.StartsWith("/api/share/"))
@@ -284,7 +284,7 @@ internal sealed class MockSupabase : IDisposable
             {
                 // Only the uploader may remove a share.
                 if (Shares.TryGetValue(t, out var owner) && owner.Who != who)
-                { Reply(ctx, 403, new { message = "Only the person who shared it can remove it." }); return; }
+                { Reply(ctx, 403, new { error = "Only the person who shared it can remove it." }); return; }
                 Shares.Remove(t);
             }
             Reply(ctx, 200, new { ok = true });

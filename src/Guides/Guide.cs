@@ -8,7 +8,7 @@ using Rect = System.Windows.Rect;
 namespace Clip.Guides;
 
 /// <summary>"How to X." guide generation from recorded clips: local hints first, optional AI polish.</summary>
-public sealed record GuideStep(string Instruction, string Note);
+public sealed record GuideStep(string Instruction, string? Note = null);
 
 public sealed record Guide(string Title, string Intro, List<GuideStep> Steps);
 
@@ -117,7 +117,7 @@ public static class GuideBuilder
 
         string app = steps.Select(s => s.Meta.App).FirstOrDefault(a => a.Length > 0) ?? "the app";
         return new Guide(
-            Title: title ?? $"How to: {steps.FirstOrDefault()?.Meta.WindowTitle ?? app}",
+            Title: title ?? $"How to: {(string.IsNullOrWhiteSpace(steps.FirstOrDefault()?.Meta.WindowTitle) ? app : steps[0].Meta.WindowTitle)}",
             Intro: $"{steps.Count} steps recorded with Solvivan on {DateTime.Now:D}.",
             Steps: hints.Select(h => new GuideStep(h, null)).ToList());
     }

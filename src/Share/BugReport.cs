@@ -37,7 +37,7 @@ public sealed class BugReport
     public DateTimeOffset At { get; init; } = DateTimeOffset.Now;
 
     /// <summary>(seconds into the replay, x, y, right-click) — for "steps to reproduce".</summary>
-    public List<(double, int, int, bool)> Clicks { get; init; } = new();
+    public List<(double T, int X, int Y, bool Right)> Clicks { get; init; } = new();
 
     /// <summary>The machine details included when the person allows it.</summary>
     public List<string> Details { get; init; } = new();
@@ -108,7 +108,7 @@ public sealed class BugReport
     /// <summary>
     /// The heads and bodies of the report, in order.
     /// </summary>
-    public List<(string head, string body)> Sections()
+    public List<(string heading, string text)> Sections()
     {
         var s = new List<(string, string)>
         {
@@ -173,7 +173,7 @@ public sealed class BugReport
             .ToList();
         string? replayPath = null;
         double seconds = 0;
-        var clickList = new List<(double, int, int, bool)>();
+        var clickList = new List<(double T, int X, int Y, bool Right)>();
         // With no frames, there is no replay, no steps and 0 seconds. The report still has its
         // screenshot.
         if (frames.Count >= 1)
@@ -260,17 +260,19 @@ public sealed class BugReport
         // w and h then shrink to whatever of the area the frame really holds.
         int x = Math.Clamp(area.X - screen.X, 0, full.PixelWidth - 1);
         int y = Math.Clamp(area.Y - screen.Y, 0, full.PixelHeight - 1);
-        int w = Math.Min(area.Width, full.PixelWidth - x), h = Math.Min(area.Height, full.PixelHeight - y);
+        // Where the area starts left of or above the frame, the crop sits that far in on the canvas.
+        int ox = Math.Max(0, screen.X - area.X), oy = Math.Max(0, screen.Y - area.Y);
+        int w = Math.Min(area.Width - ox, full.PixelWidth - x), h = Math.Min(area.Height - oy, full.PixelHeight - y);
         var cut = new CroppedBitmap(full, new Int32Rect(x, y, w, h));
-        // When the crop is already full size it is used as is. Otherwise it is pasted at the
-        // top-left onto a black canvas of the area's size, so every GIF frame has the same
+        // When the crop is already full size it is used as is. Otherwise it is pasted at its
+        // offset onto a black canvas of the area's size, so every GIF frame has the same
         // dimensions.
         if (w == area.Width && h == area.Height) { cut.Freeze(); return cut; }
         var dv = new DrawingVisual();
         using (var dc = dv.RenderOpen())
         {
             dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, area.Width, area.Height));
-            dc.DrawImage(cut, new Rect(0, 0, w, h));
+            dc.DrawImage(cut, new Rect(ox, oy, w, h));
         }
         var rt = new RenderTargetBitmap(area.Width, area.Height, 96, 96, PixelFormats.Pbgra32);
         rt.Render(dv);

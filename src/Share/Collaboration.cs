@@ -58,12 +58,12 @@ public static class Collaboration
     // the video go with it, and it lands in the chosen collection if one is
     // given. With no server configured and no collection, the share falls
     // back to a public link upload.
-    public static async Task<string> ShareVideoAsync(string path, string title, string? collectionId = null, IProgress<string>? status = null)
+    public static async Task<string> ShareVideoAsync(string path, string title, string? collectionId = null, IProgress<string>? progress = null)
     {
         // Only this check routes to a public link; with a collection given but no server, Server
         // throws instead.
         if (collectionId == null && string.IsNullOrWhiteSpace(AiSettings.Load().ServerUrl))
-            return (await SolvivanLinks.UploadAsync(path, title, default, status)).Url;       // no server → public link
+            return (await SolvivanLinks.UploadAsync(path, title, default, progress)).Url;       // no server → public link
         using var form = new MultipartFormDataContent();
         var file = new StreamContent(File.OpenRead(path));
         file.Headers.ContentType = new MediaTypeHeaderValue(path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase) ? "image/gif" : "video/mp4");

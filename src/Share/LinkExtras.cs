@@ -67,7 +67,7 @@ public static class LinkExtras
         var sum = VideoSummaries.Load(video);
         if (sum is not null)
             await Put("summary.json", JsonSerializer.SerializeToUtf8Bytes(
-                new { title = sum.Title, overview = sum.Summary, points = sum.Points }),
+                new { title = sum.Title, summary = sum.Summary, points = sum.Points }),
                 "application/json");
 
         var chapters = Collaboration.LoadChapters(video);
@@ -131,12 +131,12 @@ public static class LinkExtras
         int h = Math.Max(2, (int)Math.Round(w * (double)props.Height / props.Width) & ~1);
 
         // The poster frame is taken at half a second, or at the midpoint when the clip is shorter
-        // than a second. Its size is capped at 1280x720, but the cap is applied to each side on
-        // its own, so a tall source isn't scaled in proportion.
+        // than a second. Its size is scaled in proportion to fit within 1280x720.
+        double fit = Math.Min(1, Math.Min(1280.0 / props.Width, 720.0 / props.Height));
         var poster = await VideoWindow.Frame(comp,
             TimeSpan.FromMilliseconds(Math.Min(500,
                 comp.Duration.TotalMilliseconds / 2)),
-            (int)Math.Min(1280u, props.Width), (int)Math.Min(720u, props.Height));
+            (int)(props.Width * fit), (int)(props.Height * fit));
         var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 85 };
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(poster));
         using var ms = new MemoryStream();

@@ -37,7 +37,7 @@ public sealed class LinkOptionsWindow : Window
         _link = link;
         Owner = owner;
         // A blank title falls back to the URL.
-        Title = L.T("Link options") + (string.IsNullOrWhiteSpace(link.Title) ? link.Url : link.Title);
+        Title = L.T("Link options") + " · " + (string.IsNullOrWhiteSpace(link.Title) ? link.Url : link.Title);
         Width = 560;
         Height = 720;
         MinWidth = 460;

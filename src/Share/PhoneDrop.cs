@@ -45,9 +45,10 @@ public sealed class PhoneDrop : IDisposable
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))
             .Select(a => a.Address.ToString())
             .ToList();
-        // Private ranges are tried first. The "172." test matches the whole prefix, not only
-        // 172.16–31. With no usable adapter the fallback is loopback, which a phone cannot reach.
-        return candidates.FirstOrDefault(a => a.StartsWith("192.168.") || a.StartsWith("10.") || a.StartsWith("172."))
+        // Private ranges (192.168.x, 10.x, 172.16–31.x) are tried first. With no usable adapter
+        // the fallback is loopback, which a phone cannot reach.
+        return candidates.FirstOrDefault(a => a.StartsWith("192.168.") || a.StartsWith("10.")
+                || a.StartsWith("172.") && int.Parse(a.Split('.')[1]) is >= 16 and <= 31)
             ?? candidates.FirstOrDefault() ?? "127.0.0.1";
     }
 

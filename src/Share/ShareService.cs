@@ -203,9 +203,7 @@ public static class ShareService
     public static void OpenWith(ClipDocument doc)
     {
         string path = TempPng(doc);
-        // The path isn't quoted, so a title containing spaces may split the argument that
-        // OpenAs_RunDLL receives.
-        Process.Start(new ProcessStartInfo("rundll32.exe", $"shell32.dll,OpenAs_RunDLL {path}") { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo("rundll32.exe", $"shell32.dll,OpenAs_RunDLL \"{path}\"") { UseShellExecute = false });
     }
 
     /// <summary>Send the capture to the system print dialog (scaled to the printable area).</summary>
@@ -268,12 +266,12 @@ public static class ShareService
 
     /// <summary>Publish <b>any file</b> (a video recording, an image…) through the same upload plumbing.</summary>
     public static async Task<UploadResult> UploadFileAsync(string path, string title, string? caption,
-        CancellationToken ct = default, string? serverUrl = null, string? token = null)
+        CancellationToken ct = default, string? server = null, string? token = null)
     {
         var settings = AiSettings.Load();
         // An explicit server overrides the saved one for this call only. The loaded settings
         // object is just modified in memory here.
-        if (serverUrl is not null) { settings.ServerUrl = serverUrl; settings.ServerToken = token; }
+        if (server is not null) { settings.ServerUrl = server; settings.ServerToken = token; }
         if (string.IsNullOrWhiteSpace(settings.ServerUrl))
         {
             // No team server - publish to the built-in Solvivan Links host.
@@ -285,13 +283,9 @@ public static class ShareService
 
         using var form = new MultipartFormDataContent();
         using var content = new ByteArrayContent(await File.ReadAllBytesAsync(path, ct));
-        // Only .mp4, .gif, .jpg and .pdf are recognised, and everything else is labelled
-        // image/png.
+        // PDFs and the types a link takes are labelled as what they are; anything else as image/png.
         content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(
-            Path.GetExtension(path).ToLowerInvariant() == ".mp4" ? "video/mp4" :
-            Path.GetExtension(path).ToLowerInvariant() == ".gif" ? "image/gif" :
-            Path.GetExtension(path).ToLowerInvariant() == ".jpg" ? "image/jpeg" :
-            Path.GetExtension(path).ToLowerInvariant() == ".pdf" ? "application/pdf" : "image/png");
+            Path.GetExtension(path).ToLowerInvariant() == ".pdf" ? "application/pdf" : SolvivanLinks.TypeOf(path) ?? "image/png");
         form.Add(content, "file", Path.GetFileName(path));
         form.Add(new StringContent(title), "title");
         if (!string.IsNullOrWhiteSpace(caption)) form.Add(new StringContent(caption!), "caption");

@@ -54,7 +54,7 @@ public static class SolvivanLinks
     /// Upload and get the link. Progress is reported as a percentage so the caller never wonders whether a
     /// 900 MB upload is doing anything. An unsupported file type, a file over the cap or a missing sign-in throws.
     /// </summary>
-    public static async Task<Link> UploadAsync(string path, string title, CancellationToken ct = default, IProgress<string> status = null, bool? keep = null)
+    public static async Task<Link> UploadAsync(string path, string title, CancellationToken ct = default, IProgress<string> progress = null, bool? keep = null)
     {
         // When the caller gives no choice, the saved setting decides whether the link is kept.
         keep ??= AiSettings.Load().KeepLinks;
@@ -78,15 +78,15 @@ public static class SolvivanLinks
                     "Check this video for private details (emails, card numbers, keys, passwords) and cover them before sharing?\n\nIt's done on this PC.",
                     System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes))
             {
-                status?.Report("Checking the video for private details…");
-                Video.VideoPrivacy.Result cover = await Video.VideoPrivacy.CoverAsync(path, new Progress<double>(p => status?.Report($"Checking the video for private details… {p:P0}")), ct);
+                progress?.Report("Checking the video for private details…");
+                Video.VideoPrivacy.Result cover = await Video.VideoPrivacy.CoverAsync(path, new Progress<double>(p => progress?.Report($"Checking the video for private details… {p:P0}")), ct);
                 // From here on path may be the covered copy, so the size check and the upload both
                 // measure what actually goes up.
                 path = cover.Path;       // the covered copy is what gets uploaded
                 // When something was covered but no finds are listed, a generic phrase still tells
                 // the sharer something changed.
                 if (cover.Changed) LastHidden = cover.Finds.Count > 0 ? Video.VideoPrivacy.Describe(cover.Finds) : "private details";
-                status?.Report("Uploading…");
+                progress?.Report("Uploading…");
             }
         }
         // The size is read after covering because the covered copy can differ in size from the
@@ -100,7 +100,7 @@ public static class SolvivanLinks
         // short form.
         if (title.Length > 200) title = title[..200];
         string json = size > OneGoBytes
-            ? await UploadInPartsAsync(path, type, size, title, keep.Value, bearer, status, ct)
+            ? await UploadInPartsAsync(path, type, size, title, keep.Value, bearer, progress, ct)
             : await UploadInOneGoAsync(path, type, size, title, keep.Value, bearer, ct);
         using JsonDocument doc = JsonDocument.Parse(json);
         JsonElement r = doc.RootElement;
@@ -206,7 +206,7 @@ public static class SolvivanLinks
         string title = WebUtility.HtmlEncode(link.Title);
         // Invariant culture keeps a decimal point in the CSS, whatever the PC's number format.
         return $"<div style=\"position:relative;padding-bottom:{ratio.ToString(CultureInfo.InvariantCulture)}%;height:0;overflow:hidden;border-radius:12px\">" +
-               $"<iframe src=\"https://solvivan.example/e/{link.Id}\" title=\"{title}\" allow=\"fullscreen; picture-in-picture\" allowfullscreen " +
+               $"<iframe src=\"{new Uri(link.Url).GetLeftPart(UriPartial.Authority)}/e/{link.Id}\" title=\"{title}\" allow=\"fullscreen; picture-in-picture\" allowfullscreen " +
                "style=\"position:absolute;inset:0;width:100%;height:100%;border:0\"></iframe></div>";
     }
 
@@ -241,7 +241,7 @@ public static class SolvivanLinks
     /// <summary>Takes it down before the month's out.</summary>
     public static async Task StopAsync(string id, CancellationToken ct = default)
     {
-        string token = await Account.AccessTokenAsync() ?? throw new InvalidOperationException("Sign in to Solvivan first.");
+        string token = TokenOverride ?? await Account.AccessTokenAsync() ?? throw new InvalidOperationException("Sign in to Solvivan first.");
         using var req = new HttpRequestMessage(HttpMethod.Delete, Base + "/api/share/" + Uri.EscapeDataString(id));
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using HttpResponseMessage resp = await Http.SendAsync(req, ct);
@@ -273,7 +273,6 @@ public static class SolvivanLinks
     /// <summary>Asks the server to keep a link for good, or to let it expire again, and records the expiry it answers with.</summary>
     public static async Task<Link> KeepAsync(Link link, bool keep, CancellationToken ct = default)
     {
-        // KeepAsync honours the test token, while StopAsync always asks the account.
         string token = TokenOverride ?? await Account.AccessTokenAsync() ?? throw new InvalidOperationException("Sign in to Solvivan first.");
         using var req = new HttpRequestMessage(HttpMethod.Post, Base + "/api/share/" + Uri.EscapeDataString(link.Id) + "/keep") { Content = new StringContent(JsonSerializer.Serialize(new { keep }), Encoding.UTF8, "application/json") };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
