@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 
 namespace Clip.Capture;
@@ -83,7 +84,7 @@ public sealed partial class RegionSelectWindow : Window
         _vs = virtualScreen;
         _windows = windows;
         _opt = options ?? new SelectOptions();
-        _fixed = _opt.FixedSize;
+        _fixed = _opt.FixedSize is { } asked ? new Size(Math.Min(asked.Width, _vs.Width), Math.Min(asked.Height, _vs.Height)) : null;
 
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;
@@ -600,7 +601,7 @@ public sealed partial class RegionSelectWindow : Window
     }
 
     /// <summary>
-    /// Keeps titles to 58 characters: the first 57 plus an ellipsis.
+    /// Keeps titles of up to 60 characters; a longer one becomes its first 57 plus an ellipsis.
     /// </summary>
     private static string Trim(string s) => s.Length > 60 ? s[..57] + "…" : s;
 

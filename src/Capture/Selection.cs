@@ -15,6 +15,6 @@ public sealed class SelectOptions
     public bool Multiple { get; set; }
     /// <summary>A press (screen pixels) still held down that continues as the drag.</summary>
     public System.Drawing.Point? StartDrag { get; set; }
-    /// <summary>Rectangles of UI parts (virtual-screen pixels), gathered before the overlay covers the screen.</summary>
-    public IReadOnlyList<Int32Rect>? Elements { get; set; }
+    /// <summary>UI parts of the windows (screen pixels), gathered before the overlay covers the screen.</summary>
+    public IReadOnlyList<(IntPtr Window, Int32Rect Rect)>? Elements { get; set; }
 }
