@@ -132,10 +132,10 @@ internal sealed class MockSupabase : IDisposable
 
     private void HandleAccount(HttpListenerContext ctx, string path)
     {
-        // This local Profile hides the static one and has a different shape: first, last, plan and
-        // until.
+        // This local Profile hides the static one and has a different shape: the names, kind and
+        // expiry that Account reads.
         object Profile(User p, DateTime until) =>
-            new { email = p.Email, first = p.First, last = p.Last, plan = "personal", until = until.ToString("o") };
+            new { email = p.Email, firstName = p.First, lastName = p.Last, kind = "personal", expires = until.ToString("o") };
         LastVersion = ctx.Request.Headers["X-Solvivan-Version"] ?? LastVersion;
         // Every "Bearer " in the header is stripped, not just a leading one; a missing header
         // gives an empty token that matches no session.
@@ -157,7 +157,7 @@ internal sealed class MockSupabase : IDisposable
             // Tokens from this route carry an expiry SessionDays ahead; _access and _expires are
             // changed together under the _access lock.
             lock (_access) { _access[tok] = u.Email; _expires[tok] = exp; }
-            Reply(ctx, 200, new { access_token = tok, expires_at = exp.ToString("o"), profile = Profile(u, exp) });
+            Reply(ctx, 200, new { token = tok, expires_at = exp.ToString("o"), user = Profile(u, exp) });
             return;
         }
         // Who is this: a session we issued? Anything else ends "signed out" rather than 500ing.
@@ -420,7 +420,7 @@ internal sealed class MockSupabase : IDisposable
 
             case "/rest/v1/rpc/submit_crash":
                 if (Me() is null) { Reply(ctx, 401, new { }); break; }
-                lock (Crashes) Crashes.Add(body.GetRawText());
+                lock (Crashes) Crashes.Add(body.ValueKind == JsonValueKind.Undefined ? "" : body.GetRawText());
                 // PostgREST returns no content for a void function.
                 Reply(ctx, 204, null);
                 break;

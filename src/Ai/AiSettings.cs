@@ -168,4 +168,7 @@ public sealed class AiSettings
         File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
         File.Move(temp, path, overwrite: true);
     }
+
+    // Setup: points the update and news feed at another server (Cloud.UpdatesUrl), as CloudUrl does for accounts.
+    public string? UpdatesUrl { get; set; }
 }

@@ -24,7 +24,7 @@ public static class Account
         get
         {
             var s = Ai.AiSettings.Load();
-            if (s.FirstRunAt is null) { s.FirstRunAt = DateTime.Now; s.Save(); }
+            if (s.FirstRunAt is null) { s.FirstRunAt = DateTime.UtcNow; s.Save(); }
             return s.FirstRunAt.Value;
         }
     }
@@ -106,7 +106,7 @@ public static class Account
     {
         try
         {
-            using var resp = await Http.SendAsync(Request(HttpMethod.Post, "/api/auth/microsoft", new { idToken, version = Setup.Installer.CurrentVersion.ToString(3) }));
+            using var resp = await Http.SendAsync(Request(HttpMethod.Post, "/api/auth/microsoft", new { id_token = idToken, version = Setup.Installer.CurrentVersion.ToString(3) }));
             if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests) return "Too many sign-ins just now. Please wait a minute and try again.";
             if (!resp.IsSuccessStatusCode) return "Solvivan couldn't sign you in with that account. Please try again.";
 

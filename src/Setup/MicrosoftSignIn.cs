@@ -1,6 +1,5 @@
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Broker;
-using Microsoft.Identity.Client.Desktop;
 using PI = Microsoft.Identity.Client.PublicClientApplication;
 
 namespace Clip.Setup;
@@ -19,11 +18,12 @@ public static class MicrosoftSignIn
     public const string BuiltInClientId = "YOUR-AZURE-APP-CLIENT-ID";
 
     /// <summary>
-    /// An empty environment variable is ignored and the built-in ID is used.
+    /// An empty environment variable is ignored and the built-in ID is used; the built-in
+    /// placeholder reads as none configured.
     /// </summary>
     public static string ClientId =>
         (Environment.GetEnvironmentVariable("SOLVIVAN_MS_CLIENT_ID") is { Length: > 0 } v
-            ? v : BuiltInClientId);
+            ? v : BuiltInClientId.StartsWith("YOUR-") ? "" : BuiltInClientId);
 
     public static bool Available => ClientId.Length > 0 || TokenHook is not null;
 
@@ -78,7 +78,6 @@ public static class MicrosoftSignIn
         _inApp ??= PublicClientApplicationBuilder.Create(ClientId)
             .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
             .WithRedirectUri("https://login.microsoftonline.com/common/oauth2/nativeclient")
-            .WithWindowsEmbeddedBrowserSupport()
             .Build();
 
     static async Task<string?> IdTokenAsync(IntPtr window)
@@ -280,7 +279,7 @@ public static class MicrosoftSignIn
 
     /// Interactive sign-in for the account button. Empty when the person
     /// cancelled; otherwise the result of exchanging the token for an account.
-    public static async Task<string> SignInAsync(IntPtr window)
+    public static async Task<string?> SignInAsync(IntPtr window)
     {
         string? id;
         try
