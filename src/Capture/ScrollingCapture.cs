@@ -91,7 +91,7 @@ public static class ScrollingCapture
     /// can't exhaust memory. All of the waiting is cancellable.
     /// </summary>
     public static async Task<BitmapSource> RunAsync(
-        Int32Rect region, IProgress<string>? progress, CancellationToken ct,
+        Int32Rect region, IProgress<string>? progress, CancellationToken ct = default,
         int maxSteps = 80, int maxHeight = 30_000)
     {
         // The pixel offset of the region inside the captured (monitor-sized) frame.
@@ -354,8 +354,9 @@ public static class ScrollingCapture
         GetMonitorInfo(monitor, ref mi);
         // The offset is relative to the monitor's top-left corner, because WGC frames start at the
         // monitor origin and not at the virtual-screen origin.
-        ox = r.X - mi.rcMonitor.Left;
-        oy = r.Y - mi.rcMonitor.Top;
+        // A region reaching onto another monitor is cut at this monitor's edge.
+        ox = Math.Max(0, r.X - mi.rcMonitor.Left);
+        oy = Math.Max(0, r.Y - mi.rcMonitor.Top);
         return WgcSession.ForMonitor(monitor);
     }
 

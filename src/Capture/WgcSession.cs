@@ -14,6 +14,7 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
 using Windows.Graphics.DirectX.Direct3D11;
 using WgcPixelFormat = Windows.Graphics.DirectX.DirectXPixelFormat;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Clip.Capture;
 
