@@ -41,14 +41,16 @@ public static class CaptureInfo
 
     public static Annotation Make(ClipDocument doc)
     {
-        var size = Renderer.OutputSize(doc);
+        // Annotations live in the full image, so the stamp sits inside the drawn (cropped) content.
+        var size = Renderer.ContentSize(doc);
+        var crop = doc.Page.Crop ?? new Int32Rect();
         // For a 1800-wide output: 1800 / 90 = 20, clamped to 18.
         double fs = Math.Clamp(size.Width / 90.0, 11, 18);
         var text = Text(doc);
         var ft = Renderer.Text(text, fs, Brushes.White, false);
-        double x = 12;
+        double x = 12 + crop.X;
         // Sits 24 above the bottom edge, but never above y = 12 for tall text.
-        double y = Math.Max(12, size.Height - ft.Height - 12 - 12);
+        double y = Math.Max(12, size.Height - ft.Height - 12 - 12) + crop.Y;
         return new Annotation
         {
             Kind = ShapeKind.Text,

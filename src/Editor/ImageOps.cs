@@ -112,7 +112,7 @@ public static class ImageOps
         double sx, sy;
         // Percent must lie in (1, 800]. "50%" halves both axes, and "50" without % is read as a
         // target width.
-        if (spec.EndsWith('%') && double.TryParse(spec[..^1], out var pct) && pct > 1 && pct <= 800)
+        if (spec.EndsWith('%') && double.TryParse(spec[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pct) && pct > 1 && pct <= 800)
         { sx = sy = pct / 100.0; }
         else if (spec.Contains('x') &&
                  spec.Split('x') is { Length: 2 } p &&

@@ -143,7 +143,7 @@ namespace Clip.Library
         }
 
         /// <summary>What a capture taken at that moment is called.</summary>
-        public static string FriendlyName(DateTime at, bool video)
+        public static string FriendlyName(DateTime at, bool video = false)
             => SafeFileName(string.Format(
                     Clip.Ui.L.T(video ? "Screen Recording {0} at {1}"
                                       : "Screenshot {0} at {1}"),

@@ -239,7 +239,7 @@ public sealed class ClipLibrary : IDisposable
     /// usable words falls back to a plain table scan. The predicate clauses are
     /// shared so both paths always filter identically.
     /// </summary>
-    public List<LibraryItem> Search(string? query, int limit = 500, string? kind = null, string? app = null, DateTime? since = null,
+    public List<LibraryItem> Search(string? query = null, int limit = 500, string? kind = null, string? app = null, DateTime? since = null,
         string? site = null, string? tag = null, string sort = "newest")
     {
         // FTS queries keep relevance order unless the user explicitly picks a sort.
@@ -285,12 +285,12 @@ public sealed class ClipLibrary : IDisposable
         if (kind is not null) cmd.Parameters.AddWithValue("$kind", kind);
         if (app is not null) cmd.Parameters.AddWithValue("$app", app);
         if (since is not null) cmd.Parameters.AddWithValue("$since", since.Value.ToString("o"));
-        // Match the host with or without a leading www.
-        if (site is not null) cmd.Parameters.AddWithValue("$site", $"%://{site}%");
-        if (site is not null) cmd.Parameters.AddWithValue("$site2", $"%://www.{site}%");
+        // Match the whole host with or without a leading www.; the url gets a closing "/" so a bare host ends there too.
+        if (site is not null) cmd.Parameters.AddWithValue("$site", $"%://{Like(site)}/%");
+        if (site is not null) cmd.Parameters.AddWithValue("$site2", $"%://www.{Like(site)}/%");
         // The tag must match a whole tag, case-insensitively. Stored "Bug, UAT" is compared as
         // ",bug,uat," against "%,uat,%", so "ua" does not match.
-        if (tag is not null) cmd.Parameters.AddWithValue("$tag", $"%,{tag.ToLowerInvariant()},%");
+        if (tag is not null) cmd.Parameters.AddWithValue("$tag", $"%,{Like(tag.ToLowerInvariant())},%");
         var list = new List<LibraryItem>();
         using var r = cmd.ExecuteReader();
         while (r.Read())
@@ -305,8 +305,11 @@ public sealed class ClipLibrary : IDisposable
             (kind is null ? "" : " AND c.kind=$kind")
             + (app is null ? "" : " AND c.app=$app")
             + (since is null ? "" : " AND c.captured_at>=$since")
-            + (site is null ? "" : " AND (c.url LIKE $site OR c.url LIKE $site2)")
-            + (tag is null ? "" : " AND (',' || replace(lower(c.tags), ', ', ',') || ',') LIKE $tag");
+            + (site is null ? "" : " AND ((c.url || '/') LIKE $site ESCAPE '\\' OR (c.url || '/') LIKE $site2 ESCAPE '\\')")
+            + (tag is null ? "" : " AND (',' || replace(lower(c.tags), ', ', ',') || ',') LIKE $tag ESCAPE '\\'");
+
+        // The user's text matches itself only: LIKE's wildcards and the escape character are escaped.
+        static string Like(string s) => s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
     }
 
     /// <summary>

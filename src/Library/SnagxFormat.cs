@@ -28,8 +28,8 @@ public static class SnagxFormat
         var index = Read("index.json");
         var pageName = (string)index["Pages"]![0]!;
         var page = Read(pageName);
-        // metadata.json is optional, and without it the capture date and extra tags are left
-        // unset.
+        // metadata.json is optional; without it the capture date is the file's and there are no
+        // extra tags.
         var meta = zip.GetEntry("metadata.json") is not null ? Read("metadata.json") : null;
         // Prefer the recorded background image, then the page's .png, then the thumbnail.
         var bgName = page["CaptureBackgroundImage"] is JsonValue bnv && bnv.TryGetValue<string>(out var bg)
@@ -79,6 +79,7 @@ public static class SnagxFormat
         doc.Meta.App = "Snagit";
         doc.Meta.WindowTitle = Path.GetFileNameWithoutExtension(path);
         doc.Meta.Ai.Title = Path.GetFileNameWithoutExtension(path);
+        doc.Meta.CapturedAt = File.GetCreationTime(path);
         if (meta?["CaptureDate"] is JsonValue cd &&
             DateTime.TryParse((string?)cd, Inv, DateTimeStyles.AssumeLocal, out var d))
             doc.Meta.CapturedAt = d;
@@ -124,7 +125,7 @@ public static class SnagxFormat
         var a = new Annotation
         {
             X1 = sp.X * k, Y1 = sp.Y * k, X2 = ep.X * k, Y2 = ep.Y * k,
-            Stroke = Math.Max(1, Num(o["StrokeWidth"], 4) * k / Math.Max(1, k) * Math.Min(k, 2)),
+            Stroke = Math.Max(1, Num(o["StrokeWidth"], 4) * Math.Min(k, 2)),
             Color = Hex(fg.A > 0 ? fg : bg),
             Opacity = Math.Clamp(op, 0.05, 1),
             Shadow = (bool?)o["DropShadowEnabled"] ?? false,
@@ -227,13 +228,18 @@ public static class SnagxFormat
         };
         // Flatten only the non‑vector parts by rendering the document with vector objects removed.
         var baked = new ClipDocument { Original = doc.Original };
-        baked.Page = new PageState { Effects = new Effects() };
+        baked.Page = new PageState { Effects = new Effects(), Crop = doc.Page.Crop };
         baked.Page.Objects.AddRange(doc.Page.Objects.Where(o => !vectorKinds.Contains(o.Kind)));
         var bgImage = Renderer.Flatten(baked);
 
         var objectsArr = new JsonArray();
         foreach (var a in doc.Page.Objects.Where(o => vectorKinds.Contains(o.Kind)))
-            objectsArr.Add(ToSnagit(a));
+        {
+            // The background is cropped, so the objects move with its corner.
+            var v = a.DeepClone();
+            if (doc.Page.Crop is Int32Rect cr) v.Offset(-cr.X, -cr.Y);
+            objectsArr.Add(ToSnagit(v));
+        }
 
         var page = new JsonObject
         {

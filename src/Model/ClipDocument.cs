@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Clip.Library;
 
 namespace Clip.Model;
 
@@ -23,7 +24,7 @@ public sealed class ClipDocument
 	/// <summary>The AI or user title, else the window title, else the app, else the capture's friendly name.</summary>
 	public string DisplayTitle
 		=> new[] { Meta.Ai.Title, Meta.WindowTitle, Meta.App }.FirstOrDefault(s => !string.IsNullOrWhiteSpace(s))
-		   ?? Meta.CapturedAt.ToString("yyyy-MM-dd HH.mm.ss");
+		   ?? AppPaths.FriendlyName(Meta.CapturedAt, false);
 }
 
 /// <summary>What is known about a capture; saved as meta.json.</summary>

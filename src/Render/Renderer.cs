@@ -67,10 +67,11 @@ public static class Renderer
 
     public static void DrawAnnotation(DrawingContext dc, Annotation a, BitmapSource img)
     {
-        // Area and masking kinds never get a drop shadow; the shadow is the same annotation
-        // redrawn in black, offset by (3, 4) at 32% opacity.
+        // Area and masking kinds never get a drop shadow, and images and cursor stamps draw their
+        // own; the shadow is the same annotation redrawn in black, offset by (3, 4) at 32% opacity.
         if (a.Shadow && a.Kind is not (ShapeKind.Highlight or ShapeKind.Redact or ShapeKind.Spotlight
-            or ShapeKind.Fill or ShapeKind.Simplify))
+            or ShapeKind.Fill or ShapeKind.Simplify or ShapeKind.Image)
+            && a.Glyph?.StartsWith("cursor:") != true)
         {
             var shadow = a.Clone();
             // Clearing Shadow on the copy stops the recursive call from drawing a shadow of the

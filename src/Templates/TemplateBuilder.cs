@@ -224,7 +224,7 @@ public static class TemplateBuilder
     {
         marks.Add(Label("BUG REPORT", 64, 64, 18, "#E5484D", bold: true));
         marks.Add(Label(title, 64, 100, 40, Ink, bold: true, width: 1272));
-        marks.Add(Label($"{doc.Meta.App}  ·  {doc.Meta.CapturedAt:MMM d, yyyy HH:mm}  ·  {System.Environment.OSVersion.VersionString}",
+        marks.Add(Label($"{doc.Meta.App}  ·  {doc.Meta.CapturedAt:MMM d, yyyy HH:mm}  ·  {doc.Meta.Os}",
             64, 164, 18, Muted));
         var r = FitIn(img, 64, 224, 1272, 760);
 
