@@ -250,3 +250,56 @@ public class AudioMixerTests
         Assert.InRange(rises, 198, 202);                     // 1 kHz at 48 kHz: 200 cycles in 9600 frames
     }
 }
+
+public class QuietModeTests
+{
+    public QuietModeTests() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("clip-quiet").FullName);
+
+    [Fact]
+    public void OnlyFromOffAndRestoresOnlyIfStillOn()
+    {
+        int? state = null;
+        var writes = new List<int>();
+        QuietMode.ReadHook = () => state;
+        QuietMode.WriteHook = v => { writes.Add(v); state = v; };
+        try
+        {
+            Assert.False(QuietMode.Begin());                     // unknown
+            state = 1;
+            Assert.False(QuietMode.Begin());                     // already on: not ours
+            QuietMode.End();
+            Assert.Empty(writes);
+
+            state = 0;
+            Assert.True(QuietMode.Begin());
+            Assert.Equal(0, Ai.AiSettings.Load().QuietRestore);
+            QuietMode.End();
+            Assert.Equal([1, 0], writes);
+            Assert.Null(Ai.AiSettings.Load().QuietRestore);
+
+            Assert.True(QuietMode.Begin());
+            state = 2;                                           // the user changed it meanwhile
+            QuietMode.End();
+            Assert.Equal([1, 0, 1], writes);
+            Assert.Equal(2, state);
+        }
+        finally { QuietMode.ReadHook = null!; QuietMode.WriteHook = null!; }
+    }
+
+    [Fact]
+    public void RestoresAfterCrash()
+    {
+        var s = Ai.AiSettings.Load(); s.QuietRestore = 0; s.Save();
+        int state = 1;
+        QuietMode.ReadHook = () => state;
+        QuietMode.WriteHook = v => state = v;
+        try
+        {
+            QuietMode.RestoreAfterCrash();
+            Assert.Equal(0, state);
+            Assert.Null(Ai.AiSettings.Load().QuietRestore);
+        }
+        finally { QuietMode.ReadHook = null!; QuietMode.WriteHook = null!; }
+    }
+}
