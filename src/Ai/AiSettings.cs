@@ -171,4 +171,7 @@ public sealed class AiSettings
 
     // Setup: points the update and news feed at another server (Cloud.UpdatesUrl), as CloudUrl does for accounts.
     public string? UpdatesUrl { get; set; }
+
+    // Sharing (library area): the links made on this PC.
+    public List<Clip.Share.SolvivanLinks.Link> SharedLinks { get; set; } = new();
 }

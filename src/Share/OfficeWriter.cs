@@ -173,7 +173,7 @@ public static class OfficeWriter
         var sheet = book.AddNewPart<WorksheetPart>();
         // A sheet name holds at most 31 characters and none of []:*?/\
         string name = new string(title.Where(c => !"[]:*?/\\".Contains(c)).ToArray()).Trim();
-        if (name.Length > 31) name = name[..31];
+        if (name.Length > 31) name = name[..31].Trim();
         if (name.Length == 0) name = "Captures";
 
         var rows = new StringBuilder();

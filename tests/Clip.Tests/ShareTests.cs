@@ -1,0 +1,424 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Clip.Ai;
+using Clip.Share;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
+using Xunit;
+
+namespace Clip.Tests;
+
+/// <summary>Settings live in a temporary data folder (XDG_DATA_HOME); these run one at a time.</summary>
+public abstract class SettingsInTemp : IDisposable
+{
+    protected readonly string Dir = Directory.CreateTempSubdirectory("clip-share-").FullName;
+    readonly string? _data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    protected SettingsInTemp() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+
+    protected static void Set(Action<AiSettings> change) { var s = AiSettings.Load(); change(s); s.Save(); }
+
+    public virtual void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
+
+[Collection("AppPaths")]
+public class BugTrackerTests : SettingsInTemp
+{
+    readonly MockTrackers _mock = new();
+    readonly List<string> _shell = [];
+
+    BugReport Report()
+    {
+        File.WriteAllBytes(Path.Combine(Dir, "replay.gif"), [71, 73, 70, 56, 57, 97]);
+        File.WriteAllBytes(Path.Combine(Dir, "screenshot.png"), [137, 80, 78, 71]);
+        return new BugReport
+        {
+            Title = "Problem in Shop: Checkout", WhatHappened = "Pay now does nothing.", App = "Shop", Folder = Dir,
+            ReplayPath = Path.Combine(Dir, "replay.gif"), ScreenshotPath = Path.Combine(Dir, "screenshot.png"), ReplaySeconds = 4,
+        };
+    }
+
+    public BugTrackerTests()
+    {
+        Ui.Prompt.ShellHook = _shell.Add;
+        Set(s =>
+        {
+            s.JiraUrl = _mock.Url + "/jira"; s.JiraEmail = "dev@example.com"; s.JiraToken = "jira-token"; s.JiraProject = "APP";
+            s.LinearKey = "lin_api_test"; s.LinearTeam = "eng";
+            s.GitHubToken = "github_pat_test"; s.GitHubRepo = "owner/app";
+            s.SlackBotToken = "xoxb-test"; s.SlackChannel = "C0123";
+        });
+        BugTrackers.LinearApi = _mock.Url + "/linear/graphql";
+        BugTrackers.GitHubApi = _mock.Url + "/github";
+        BugTrackers.SlackApi = _mock.Url + "/slack";
+    }
+
+    public override void Dispose()
+    {
+        Ui.Prompt.ShellHook = null;
+        _mock.Dispose();
+        base.Dispose();
+    }
+
+    [Fact]
+    public async Task JiraCreatesTheIssueThenAttachesEachFile()
+    {
+        var sent = await BugTrackers.SendAsync(Report(), "Jira");
+        var jira = _mock.To("/jira");
+        Assert.EndsWith("/jira/browse/APP-42", sent.Link);
+        Assert.Equal(3, jira.Count);
+        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("dev@example.com:jira-token")), jira[0].Auth);
+        Assert.Contains("\"key\":\"APP\"", jira[0].Body);
+        Assert.Contains("Pay now does nothing.", jira[0].Body);
+        Assert.Contains("\"name\":\"Bug\"", jira[0].Body);
+        Assert.All(jira.Skip(1), h =>
+        {
+            Assert.Equal("/jira/rest/api/3/issue/APP-42/attachments", h.Path);
+            Assert.Equal("no-check", h.Headers["x-atlassian-token"]);
+            Assert.StartsWith("multipart/form-data", h.ContentType);
+        });
+    }
+
+    [Fact]
+    public async Task LinearUploadsToStorageWithTheBareKeyAndLinksTheAssets()
+    {
+        var sent = await BugTrackers.SendAsync(Report(), "Linear");
+        var lin = _mock.To("/linear");
+        Assert.Equal("Sent to Linear as ENG-7", sent.Message);
+        Assert.All(lin.Where(h => h.Path == "/linear/graphql"), h => Assert.Equal("lin_api_test", h.Auth));
+        Assert.Contains("\"key\":\"ENG\"", lin[0].Body);                  // the team key, upper-cased
+        var puts = lin.Where(h => h.Method == "PUT").ToList();
+        Assert.Equal(new[] { "/linear-upload/replay.gif", "/linear-upload/screenshot.png" }, puts.Select(p => p.Path));
+        Assert.All(puts, p => Assert.Equal("0,100000000", p.Headers["x-goog-content-length-range"]));
+        Assert.Contains("https://uploads.linear.app/screenshot.png", lin[^1].Body);
+    }
+
+    [Fact]
+    public async Task GitHubFilesABugLabelledIssueAndOpensTheFolder()
+    {
+        var sent = await BugTrackers.SendAsync(Report(), "GitHub");
+        var gh = Assert.Single(_mock.To("/github"));
+        Assert.Equal("https://github.com/owner/app/issues/12", sent.Link);
+        Assert.Equal("Bearer github_pat_test", gh.Auth);
+        Assert.Contains("\"labels\":[\"bug\"]", gh.Body);
+        Assert.Contains(Dir, gh.Body.Replace("\\\\", "\\"));
+        Assert.Equal(new[] { Dir }, _shell);
+    }
+
+    [Fact]
+    public async Task SlackUploadsEachFileThenCompletesInTheChannel()
+    {
+        await BugTrackers.SendAsync(Report(), "Slack");
+        var slack = _mock.To("/slack");
+        Assert.Equal(2, slack.Count(h => h.Path == "/slack/files.getUploadURLExternal"));
+        Assert.Equal(2, slack.Count(h => h.Path.StartsWith("/slack-upload/")));
+        Assert.Equal("/slack/files.completeUploadExternal", slack[^1].Path);
+        Assert.Contains("\"channel_id\":\"C0123\"", slack[^1].Body);
+        Assert.Equal("Bearer xoxb-test", slack[0].Auth);
+    }
+
+    [Fact]
+    public void ReadyNeedsEachTrackersOwnSettings()
+    {
+        var s = new AiSettings { JiraUrl = "x", JiraEmail = "e", JiraToken = "t" };
+        Assert.False(BugTrackers.Ready("Jira", s));
+        s.JiraProject = "APP";
+        Assert.True(BugTrackers.Ready("Jira", s));
+        Assert.False(BugTrackers.Ready("Linear", new AiSettings { LinearKey = "k" }));
+        Assert.False(BugTrackers.Ready("GitHub", new AiSettings { GitHubToken = "t", GitHubRepo = "app" }));
+        Assert.True(BugTrackers.Ready("GitHub", new AiSettings { GitHubToken = "t", GitHubRepo = "owner/app" }));
+        Assert.False(BugTrackers.Ready("Slack", new AiSettings { SlackBotToken = "t" }));
+        Assert.True(BugTrackers.Ready("Slack", new AiSettings { SlackWebhook = "https://hooks" }));
+        Assert.True(BugTrackers.Ready("Copy", new AiSettings()));
+        Assert.True(BugTrackers.Ready("Folder", new AiSettings()));
+    }
+
+    [Theory]
+    [InlineData(401, "GitHub said no (401): the sign-in or token in Settings → Bug reports wasn't accepted.")]
+    [InlineData(403, "GitHub said no (403): the sign-in or token in Settings → Bug reports wasn't accepted.")]
+    [InlineData(404, "GitHub said no (404): the project, team or repository in Settings → Bug reports wasn't found.")]
+    [InlineData(422, "GitHub said no (422): Validation Failed.")]
+    public async Task RefusalsSayWhatToFix(int status, string message)
+    {
+        using var server = new LocalServer(c => LocalServer.Reply(c, "Validation Failed", status, "text/plain"));
+        BugTrackers.GitHubApi = server.Url;
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => BugTrackers.SendAsync(Report(), "GitHub"));
+        Assert.Equal(message, x.Message);
+    }
+
+    [Fact]
+    public async Task RefusalsInsideASuccessAndNoServerAreErrorsToo()
+    {
+        using var server = new LocalServer(c => c.Request.Url!.AbsolutePath.StartsWith("/slack")
+            ? LocalServer.Reply(c, "{\"ok\":false,\"error\":\"channel_not_found\"}")
+            : LocalServer.Reply(c, "{\"errors\":[{\"message\":\"Authentication required\"}]}"));
+        BugTrackers.SlackApi = server.Url + "/slack";
+        BugTrackers.LinearApi = server.Url + "/linear";
+        Assert.Equal("Slack said no: channel_not_found",
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => BugTrackers.SendAsync(Report(), "Slack"))).Message);
+        Assert.Equal("Linear said no: Authentication required",
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => BugTrackers.SendAsync(Report(), "Linear"))).Message);
+
+        BugTrackers.GitHubApi = "http://127.0.0.1:1";
+        Assert.StartsWith("GitHub couldn't be reached:",
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => BugTrackers.SendAsync(Report(), "GitHub"))).Message);
+    }
+
+    [Fact]
+    public void SectionsHonourTheSwitches()
+    {
+        var r = Report();
+        r.Clicks.Add((1.5, 10, 20, true));
+        Assert.Contains("1. 1.5 s: right-click at 10, 20", r.Markdown());
+        r.IncludeClicks = false;
+        r.IncludeReplay = false;
+        Assert.DoesNotContain(r.Sections(), s => s.heading.StartsWith("Steps"));
+        Assert.Equal(new[] { r.ScreenshotPath }, r.Files());
+        Assert.Equal("Solvivan checked for private details before sending; none were found.", r.Sections()[^1].text);
+    }
+}
+
+[Collection("AppPaths")]
+public class LinkTests : SettingsInTemp
+{
+    readonly MockSupabase _sb = new();
+
+    public LinkTests()
+    {
+        Set(s => { s.KeepLinks = false; s.PrivateMode = "Off"; });
+        SolvivanLinks.BaseOverride = _sb.Url;
+        // A session from the stand-in's own sign-in by emailed code.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("apikey", "test");
+        http.PostAsync(_sb.Url + "/auth/v1/otp?redirect_to=x", new StringContent("{\"email\":\"me@example.com\"}")).Result.EnsureSuccessStatusCode();
+        var verify = http.PostAsync(_sb.Url + "/auth/v1/verify",
+            new StringContent($"{{\"email\":\"me@example.com\",\"token\":\"{_sb.LastEmail!.Value.Code}\"}}")).Result;
+        SolvivanLinks.TokenOverride = JsonDocument.Parse(verify.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString();
+    }
+
+    public override void Dispose()
+    {
+        SolvivanLinks.BaseOverride = null;
+        SolvivanLinks.TokenOverride = null;
+        SolvivanLinks.OneGoBytes = 95L * 1024 * 1024;
+        _sb.Dispose();
+        base.Dispose();
+    }
+
+    string File(string name, int bytes)
+    {
+        var path = Path.Combine(Dir, name);
+        var data = new byte[bytes];
+        new Random(7).NextBytes(data);
+        System.IO.File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    [Fact]
+    public async Task UploadKeepStopAndList()
+    {
+        var png = File("shot.png", 2000);
+        var link = await SolvivanLinks.UploadAsync(png, "My shot");
+        Assert.Equal("https://solvivan.app/s/" + link.Id, link.Url);
+        Assert.Equal(("image/png", "My shot"), (_sb.Shares[link.Id].Type, _sb.Shares[link.Id].Title));
+        Assert.False(link.Kept);
+        Assert.InRange(link.Expires, DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
+        Assert.Equal(link, SolvivanLinks.For(png));
+
+        var kept = await SolvivanLinks.KeepAsync(link, true);
+        Assert.True(kept.Kept);
+        Assert.Contains(link.Id, _sb.Kept);
+        Assert.Equal(kept, Assert.Single(SolvivanLinks.Active()));
+
+        await SolvivanLinks.StopAsync(link.Id);
+        Assert.False(_sb.Shares.ContainsKey(link.Id));
+        Assert.Empty(SolvivanLinks.Active());
+
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(File("notes.txt", 10), "Notes"));
+        Assert.StartsWith("Solvivan links take pictures", x.Message);
+    }
+
+    [Fact]
+    public async Task BigFilesGoUpInPartsWhole()
+    {
+        SolvivanLinks.OneGoBytes = 1000;
+        _sb.PartBytes = 4096;
+        var gif = File("big.gif", 3 * 4096 + 123);
+        var steps = new List<string>();
+        var link = await SolvivanLinks.UploadAsync(gif, "Big", progress: new SyncProgress(steps.Add), keep: true);
+        Assert.Equal(4, _sb.PartsReceived);
+        Assert.Equal(System.IO.File.ReadAllBytes(gif), _sb.Shares[link.Id].Bytes);
+        Assert.True(link.Kept);
+        Assert.Equal(new[] { "Uploading… 0%", "Uploading… 25%", "Uploading… 50%", "Uploading… 75%", "Uploading… 100%" }, steps);
+    }
+
+    [Fact]
+    public async Task RefusalsCarryTheServersOwnWordsAndTheSizeCapComesFirst()
+    {
+        SolvivanLinks.TokenOverride = "not-a-session";
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(File("a.png", 10), "A"));
+        Assert.Equal("Sign in to Solvivan to share links.", x.Message);
+
+        var big = Path.Combine(Dir, "huge.png");
+        using (var f = System.IO.File.Create(big)) f.SetLength(SolvivanLinks.MaxBytes + 1);
+        x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(big, "Huge"));
+        Assert.StartsWith("That's 1024 MB: Solvivan links take up to 1 GB.", x.Message);
+        Assert.Empty(_sb.Shares);
+    }
+
+    [Fact]
+    public async Task TheListDropsExpiredLinksAndKeepsTheNewest500()
+    {
+        var old = Enumerable.Range(0, 500).Select(i => new SolvivanLinks.Link("old" + i, "u", DateTime.UtcNow.AddDays(1 + i), "f" + i, "t")).ToList();
+        Set(s => s.SharedLinks = [.. old, new SolvivanLinks.Link("gone", "u", DateTime.UtcNow.AddDays(-1), "g", "t")]);
+        var link = await SolvivanLinks.UploadAsync(File("new.png", 100), "New");
+        var all = AiSettings.Load().SharedLinks;
+        Assert.Equal(500, all.Count);
+        Assert.DoesNotContain(all, l => l.Id is "gone" or "old0");
+        Assert.Equal(link.Id, all[^1].Id);
+    }
+
+    [Fact]
+    public void EmbedCodePlaysOnTheLinksOwnHostAtTheFilesShape()
+    {
+        var link = new SolvivanLinks.Link("abc", "https://solvivan.app/s/abc", SolvivanLinks.Forever, "f.mp4", "Tom & Jerry");
+        var code = SolvivanLinks.EmbedCode(link, 1000, 1000);
+        Assert.Contains("src=\"https://solvivan.app/e/abc\"", code);
+        Assert.Contains("padding-bottom:100%", code);
+        Assert.Contains("title=\"Tom &amp; Jerry\"", code);
+        Assert.Contains("padding-bottom:56.25%", SolvivanLinks.EmbedCode(link));
+    }
+
+    /// <summary>Reports on the caller's thread, so the steps are complete when the upload returns.</summary>
+    sealed class SyncProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
+    }
+}
+
+[Collection("AppPaths")]
+public class CollaborationTests : SettingsInTemp
+{
+    static TranscriptSegment Seg(double from, double to, string text) => new(TimeSpan.FromSeconds(from), TimeSpan.FromSeconds(to), text);
+
+    [Fact]
+    public async Task WithoutAProviderPausesBecomeChaptersAtMostOneAMinute()
+    {
+        var video = Path.Combine(Dir, "talk.mp4");
+        var chapters = await Collaboration.MakeChaptersAsync(video,
+        [
+            Seg(2, 9, "Welcome to the billing tour, everyone, today we start."), Seg(9.5, 20, "no pause before this"),
+            Seg(30, 40, "Too soon after the first"), Seg(70, 80, "Invoices and refunds."), Seg(80.2, 90, "close on"),
+            Seg(100, 110, "again too soon"),
+        ], null);
+        Assert.Equal(new Collaboration.Chapter[] { new(0, "Welcome to the billing tour, everyone"), new(70, "Invoices and refunds") }, chapters);
+        Assert.Equal(chapters, Collaboration.LoadChapters(video));
+        Assert.Null(Collaboration.LoadChapters(Path.Combine(Dir, "other.mp4")));
+    }
+
+    [Fact]
+    public async Task NewCommentsAreCountedOnce()
+    {
+        var counts = new Queue<int>([3, 3, 5]);
+        using var server = new LocalServer(c => LocalServer.Reply(c, c.Request.Headers["Authorization"] != "Bearer team-token" ? "[]" :
+            $$"""[{"id":"a","title":"A","url":"u","createdAt":"2024-01-01T00:00:00Z","size":1,"comments":{{counts.Dequeue()}},"reactions":0},
+                {"id":"b","title":"B","url":"u","createdAt":"2024-01-01T00:00:00Z","size":1,"comments":0,"reactions":2}]"""));
+        Set(s => { s.ServerUrl = server.Url + "/"; s.ServerToken = "team-token"; s.SeenComments = new() { ["a"] = 1 }; });
+
+        var first = Assert.Single(await Collaboration.NewFeedbackAsync());
+        Assert.Equal(("a", 2), (first.share.Id, first.fresh));
+        Assert.Empty(await Collaboration.NewFeedbackAsync());
+        Assert.Equal(2, Assert.Single(await Collaboration.NewFeedbackAsync()).fresh);
+
+        Set(s => s.ServerUrl = null);
+        Assert.Empty(await Collaboration.NewFeedbackAsync());
+    }
+}
+
+public class PhoneDropTests
+{
+    static async Task<string> Send(PhoneDrop drop, string request, byte[]? body = null)
+    {
+        var uri = new Uri(drop.Url);
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync("127.0.0.1", uri.Port);
+        var s = tcp.GetStream();
+        await s.WriteAsync(Encoding.ASCII.GetBytes(request.Replace("{token}", uri.AbsolutePath.Trim('/'))));
+        if (body is not null) await s.WriteAsync(body);
+        return await new StreamReader(s).ReadToEndAsync();
+    }
+
+    [Fact]
+    public async Task OnlyTheTokenReachesThePageAndTheUpload()
+    {
+        using var drop = new PhoneDrop();
+        var got = new List<(byte[] Bytes, string Name)>();
+        drop.FileReceived += (b, n) => got.Add((b, n));
+
+        Assert.StartsWith("HTTP/1.1 200", await Send(drop, "GET /{token} HTTP/1.1\r\nHost: x\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 404", await Send(drop, "GET /wrong HTTP/1.1\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 404", await Send(drop, "POST /wrong/upload HTTP/1.1\r\nContent-Length: 3\r\n\r\n", [1, 2, 3]));
+        Assert.Empty(got);
+
+        var photo = Enumerable.Range(0, 100_000).Select(i => (byte)i).ToArray();
+        var ok = await Send(drop, $"POST /{{token}}/upload HTTP/1.1\r\nX-File-Name: caf%C3%A9.jpg\r\nContent-Length: {photo.Length}\r\n\r\n", photo);
+        Assert.StartsWith("HTTP/1.1 200", ok);
+        Assert.Equal("café.jpg", Assert.Single(got).Name);
+        Assert.Equal(photo, got[0].Bytes);
+        Assert.Equal(1, drop.Received);
+
+        Assert.StartsWith("HTTP/1.1 400", await Send(drop, "POST /{token}/upload HTTP/1.1\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 400", await Send(drop, "POST /{token}/upload HTTP/1.1\r\ncontent-length: 60000001\r\n\r\n"));
+        Assert.Equal(1, drop.Received);
+    }
+}
+
+public class OfficeWriterTests
+{
+    static readonly DocBlock[] Blocks = [new("Open Settings", "Click the gear.\nThen Billing.", null), new(null, null, null), new("Sign in", null, null)];
+
+    static void Valid(OpenXmlPackage package) =>
+        Assert.Empty(new OpenXmlValidator().Validate(package).Select(e => e.Description));
+
+    [Fact]
+    public void WordPowerPointAndExcelPackagesAreValid()
+    {
+        var dir = Directory.CreateTempSubdirectory("clip-office-").FullName;
+        try
+        {
+            var docx = Path.Combine(dir, "guide.docx");
+            OfficeWriter.Docx(docx, "How to: pay", "3 capture(s)", Blocks);
+            using (var d = WordprocessingDocument.Open(docx, false))
+            {
+                Valid(d);
+                Assert.Equal(new[] { "How to: pay", "3 capture(s)", "Open Settings", "Click the gear.", "Then Billing.", "Sign in" },
+                    d.MainDocumentPart!.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+            }
+
+            var pptx = Path.Combine(dir, "deck.pptx");
+            OfficeWriter.Pptx(pptx, "Deck", Blocks);
+            using (var p = PresentationDocument.Open(pptx, false))
+            {
+                Valid(p);
+                var pres = p.PresentationPart!;
+                Assert.Equal(new[] { "Open Settings", "Deck", "Sign in" }, pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                    .Select(id => ((SlidePart)pres.GetPartById(id.RelationshipId!)).Slide.InnerText));
+            }
+
+            var xlsx = Path.Combine(dir, "book.xlsx");
+            OfficeWriter.Xlsx(xlsx, "Q1: [draft] results for the whole team", Blocks);
+            using (var x = SpreadsheetDocument.Open(xlsx, false))
+            {
+                Valid(x);
+                var sheet = x.WorkbookPart!.Workbook.Sheets!.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single();
+                Assert.Equal("Q1 draft results for the whole", sheet.Name!.Value);
+            }
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}
