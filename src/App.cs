@@ -1,8 +1,145 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+using Clip.Ai;
+using Clip.Setup;
+using Clip.Ui;
+
 namespace Clip;
 
 /// <summary>The program's start: argument dispatch, then the tray program.</summary>
 public partial class App : System.Windows.Application
 {
+    /// <summary>Restarts accepted through <see cref="OfferRestart"/> in this process.</summary>
+    public static int Restarts { get; private set; }
+
+    static AiSettings? _settings;
+    /// <summary>The live settings the running program reads; a change shows without Save().</summary>
+    public static AiSettings Settings { get => _settings ??= AiSettings.Load(); set => _settings = value; }
+
+    // One tray program per signed-in user: the mutex says one runs, the pipe takes a later start's arguments.
+    static readonly string InstanceName = "Solvivan-" + Environment.UserName;
+    static Mutex? _single;
+
     [STAThread]
-    public static int Main(string[] args) => 0;
+    public static int Main(string[] args)
+    {
+        var start = StartArgs.Parse(args);
+
+        // 1. Modes without UI.
+
+        // 2. The application, its look and language, narration names and the crash hooks.
+        var app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        Theme.Apply();
+        L.Lang = L.Resolve(AiSettings.Load().Language);
+        A11y.Install();
+        app.DispatcherUnhandledException += (_, e) => Crashed(e.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => Crashed(e.ExceptionObject as Exception);
+        TaskScheduler.UnobservedTaskException += (_, e) => Crashed(e.Exception);
+
+        // 3. Modes that need the application and nothing below.
+        switch (start.Mode)
+        {
+            case StartMode.SelfTest:
+                AttachConsole(-1);
+                break;
+            case StartMode.TestStage:
+                var stage = new Window { Title = "Solvivan test stage", Width = 640, Height = 420 };
+                Theme.Dress(stage);
+                app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                return app.Run(stage);
+        }
+
+        // 4. One tray program: a later start hands its arguments to the running one.
+        _single = new Mutex(true, @"Local\" + InstanceName, out var first);
+        if (!first) return Forward(args);
+        Listen(app);
+
+        app.Startup += (_, _) => app.Begin(start);
+        app.Exit += (_, _) => app.End();
+        return app.Run();
+    }
+
+    /// <summary>Steps 5-12 of the start, once the dispatcher runs.</summary>
+    void Begin(StartArgs start)
+    {
+        // 5. A start loop stops here.
+        // 6. Data folder, first-run stamp.
+        // 7. Registrations (this copy is the installed one, or nothing is installed).
+        // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        // 11. Health signal for the update helper, then the first windows.
+        // 12. The links and files of this launch.
+        Opened(start);
+    }
+
+    /// <summary>The links and files of a launch: this one, or a later one handed on through the pipe.</summary>
+    void Opened(StartArgs start)
+    {
+        foreach (var arg in start.Opens) { }
+    }
+
+    void End()
+    {
+    }
+
+    static int Forward(string[] args)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
+            pipe.Connect(5000);
+            using var w = new StreamWriter(pipe);
+            w.Write(string.Join('\n', args));
+            return 0;
+        }
+        catch (Exception) { return 1; }
+    }
+
+    static void Listen(App app)
+    {
+        var t = new Thread(() =>
+        {
+            while (true)
+            {
+                try
+                {
+                    using var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1);
+                    pipe.WaitForConnection();
+                    var text = new StreamReader(pipe).ReadToEnd();
+                    var args = text.Length == 0 ? [] : text.Split('\n');
+                    app.Dispatcher.InvokeAsync(() => app.Opened(StartArgs.Parse(args)));
+                }
+                catch (IOException) { }
+            }
+        }) { IsBackground = true, Name = "Solvivan start pipe" };
+        t.Start();
+    }
+
+    /// <summary>Sends the crash report (and, unless turned off, a picture of the screen) when the settings allow.</summary>
+    static void Crashed(Exception? ex)
+    {
+        try
+        {
+            var s = AiSettings.Load();
+            if (ex is null || s.CrashReports == "Never") return;
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            var report = $"Solvivan {typeof(App).Assembly.GetName().Version?.ToString(3)} on {Environment.OSVersion}\n{ex}";
+            var reply = http.PostAsync(Cloud.AccountsUrl + "/api/crash", new StringContent(report)).Result;
+            var id = System.Text.Json.JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("id").GetString();
+            if (s.CrashScreen == "Never") return;
+            var area = System.Windows.Forms.SystemInformation.VirtualScreen;
+            using var bmp = new System.Drawing.Bitmap(area.Width, area.Height);
+            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(area.Location, System.Drawing.Point.Empty, area.Size);
+            var png = new MemoryStream();
+            bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            http.PutAsync($"{Cloud.AccountsUrl}/api/crash/{id}/clip/screen.png", new ByteArrayContent(png.ToArray())).Wait();
+        }
+        catch { }
+    }
+
+    [DllImport("kernel32.dll")]
+    static extern bool AttachConsole(int pid);
 }
