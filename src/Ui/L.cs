@@ -18,6 +18,7 @@ public static class L
     static readonly Dictionary<string, string[]> Table = new()
     {
         ["Share"] = new[] { "Teilen", "Partager", "Compartir", "Condividi", "分享" },
+        ["Share ▾"] = new[] { "Teilen ▾", "Partager ▾", "Compartir ▾", "Condividi ▾", "分享 ▾" },
         ["New capture"] = new[] { "Neue Aufnahme", "Nouvelle capture", "Nueva captura", "Nuova acquisizione", "新截图" },
         ["Screenshot"] = new[] { "Screenshot", "Capture d'écran", "Captura", "Screenshot", "截图" },
         ["Restart Solvivan now to use {0}?"] = new[]
