@@ -171,4 +171,7 @@ public sealed class AiSettings
 
     // Setup: points the update and news feed at another server (Cloud.UpdatesUrl), as CloudUrl does for accounts.
     public string? UpdatesUrl { get; set; }
+
+    // Capture: the capture bar's last setup (CaptureWindow, AllInOneChooser, RecorderBar).
+    public CaptureSetup Capture { get; set; } = new();
 }
