@@ -11,7 +11,7 @@ namespace Clip.Editor;
 public sealed class AnnotationSurface : FrameworkElement
 {
     /// <summary>The text retype started by the most recent click, if any.</summary>
-    internal Task<Annotation>? LastReplace { get; private set; }
+    internal Task<Annotation?>? LastReplace { get; private set; }
 
     private ClipDocument? _doc;
     private Point _down, _last;
@@ -42,7 +42,7 @@ public sealed class AnnotationSurface : FrameworkElement
         }
     }
     public Tool Tool { get; set; } = Tool.Arrow;
-    public ToolStyle Style { get; } = new();
+    public new ToolStyle Style { get; } = new();
 
     /// <summary>Host supplies a text prompt (shown by the Text and Step tools).</summary>
     public Func<string?>? PromptText { get; set; }
@@ -57,6 +57,8 @@ public sealed class AnnotationSurface : FrameworkElement
     public event EventHandler? Changed;
     public event EventHandler? SelectionChanged;
     public event EventHandler? Cropped;
+    /// <summary>Raised when the user starts an edit with any tool but a plain Select.</summary>
+    public event EventHandler? EditStarting;
 
     public Annotation? Selected => _selected is { } id && _doc is not null
         ? _doc.Page.Objects.FirstOrDefault(o => o.Id == id) : null;
@@ -321,6 +323,8 @@ public sealed class AnnotationSurface : FrameworkElement
             e.Handled = true;
             return;
         }
+        // Before the capture: the sign-in nudge may disable the window.
+        if (Tool != Tool.Select) EditStarting?.Invoke(this, EventArgs.Empty);
         CaptureMouse();
         PointerDown(e.GetPosition(this));
         // Tools that act on the click alone clear _dragging. Capture is released at once so later
@@ -359,11 +363,12 @@ public sealed class AnnotationSurface : FrameworkElement
         {
             case Tool.Select:
             case Tool.Move:
-            case Tool.ReplaceText:
+            case Tool.Replace:
                 // LastOrDefault takes the topmost object, since later objects are drawn over
-                // earlier ones. Move and ReplaceText hit only Text and Label objects.
+                // earlier ones. Replace hits only Text and Label objects, Move also a lifted image.
                 var hitObj = _doc.Page.Objects.LastOrDefault(o =>
-                    (Tool == Tool.Select || o.Kind is ShapeKind.Text or ShapeKind.Label)
+                    (Tool == Tool.Select || o.Kind is ShapeKind.Text or ShapeKind.Label
+                     || (Tool == Tool.Move && o.Kind == ShapeKind.Image))
                     && Inflated(HitBounds(o), 6).Contains(_down));
                 Select(hitObj?.Id);
                 _handle = hitObj is null ? Handle.None : Handle.Move;

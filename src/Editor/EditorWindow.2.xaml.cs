@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Text.Json;
 using System.Windows;
@@ -8,16 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Clip.Ai;
-using Clip.Annotations;
 using Clip.Library;
 using Clip.Model;
-using Clip.Ocr;
-using Clip.Redaction;
 using Clip.Render;
 using Clip.Setup;
 using Clip.Share;
 using Clip.Ui;
-using Clip.Watch;
 
 namespace Clip.Editor;
 

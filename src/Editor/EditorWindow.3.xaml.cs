@@ -2,14 +2,11 @@ using Clip.Capture;
 using Clip.Model;
 using Clip.Render;
 using Clip.Share;
-using Clip.Share.Collaboration;
 using Clip.Ui;
 using Microsoft.Win32;
-using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
 using Clip.Library;
-using Clip.Windows;
 namespace Clip.Editor;
 
 /// Builds an editable simplify annotation that covers the given region, padded slightly on each side.
@@ -19,7 +16,7 @@ public partial class EditorWindow : System.Windows.Window
     /// Returns a new Annotation each call; the caller's rect is passed by value, so Inflate never
     /// changes it.
     /// </summary>
-    internal static Clip.Model.Annotation cfe(System.Windows.Rect r)
+    internal static Clip.Model.Annotation bar(System.Windows.Rect r)
     {
         // Grows width by 4 and height by 6: a 100x20 rect at (10,10) becomes 104x26 at (8,7).
         r.Inflate(2, 3);

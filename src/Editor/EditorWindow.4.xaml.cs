@@ -7,14 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using FontFamily = System.Windows.Media.FontFamily;
 using System.Windows.Shapes;
-using Clip.Agent;
 using Clip.Capture;
 using Clip.Model;
 using Clip.Render;
 using Clip.Share;
-using Clip.Share.CloudFolders;
-using Clip.Share.Collaboration;
-using Clip.Storage;
+using static Clip.Share.CloudFolders;
+using static Clip.Share.Collaboration;
 using Clip.Ui;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
@@ -159,7 +157,13 @@ public partial class EditorWindow : Window
 	/// <summary>Add what is known about the capture as annotations.</summary>
 	private void AddCaptureInfo()
 	{
-		Surface.AddAnnotations([CaptureInfo.Make(_doc)], true);
+		// The details go on once; a second request only says so.
+		bool added = !_doc.Page.Objects.Any(o => o.Reason == "capture-info");
+		if (added)
+		{
+			Surface.AddAnnotations([CaptureInfo.Make(_doc)], true);
+		}
+		SetStatus(added ? "Added the capture details at the bottom." : "The details are already on this image.");
 	}
 
 	// ---- Drag the elements apart: each one becomes its own piece you can move, resize and delete
@@ -236,7 +240,7 @@ public partial class EditorWindow : Window
 		}
 		if (x.Kind == ShapeKind.Spotlight)
 		{
-			x.Redact = spotBlur ? RedactStyle.Blur : RedactStyle.Block;
+			x.Redact = spotBlur ? RedactStyle.Blur : RedactStyle.Blackout;
 		}
 	}
 }

@@ -10,7 +10,6 @@ using Clip.Model;
 using Clip.Render;
 using Clip.Share;
 using Clip.Ui;
-using Clip.Util;
 using Clip.Vision;
 
 namespace Clip.Editor;
@@ -174,7 +173,7 @@ public partial class EditorWindow
             OcrBox.Text = text;
             _dirty = true;
             // The word count is taken from the words returned by this OCR run.
-            Status.Text = $"Found {words.Count} words on-device.";
+            SetStatus($"Found {words.Count} words on-device.");
         }
         catch (Exception ex) { SetStatus("OCR unavailable: " + ex.Message); }
     }
@@ -428,7 +427,7 @@ public partial class EditorWindow
     }
 
     void CopyImage() =>
-        SetStatus(Clip.Ui.SafeClipboard.SetImage(Renderer.Flatten(_doc))
+        SetStatus(global::Clip.Ui.SafeClipboard.SetImage(Renderer.Flatten(_doc))
             ? "Image copied to clipboard (redactions and effects applied)."
             : "Couldn't reach the clipboard (another app is using it). Try again in a moment.");
 
@@ -447,8 +446,8 @@ public partial class EditorWindow
         AddShare("Print…", SharePrint);
         AddShare("Open with another app…", ShareOpenWith);
         menu.Items.Add(new Separator());
-        foreach (var cloud in Clip.Share.CloudFolders.Detect())
-            AddShare("Save to " + cloud.Name, () => ShareToCloud(cloud.Path));
+        foreach (var cloud in global::Clip.Share.CloudFolders.Detect())
+            AddShare("Save to " + cloud.Name, () => SaveToCloudFolderAsync(cloud));
         AddShare("Email (Outlook / Mail draft with the picture)", ShareEmail);
         AddShare("Send to OneNote (copied. Paste with Ctrl+V)", ShareOneNote);
         AddShare("Pin to screen (float on top)", SharePin);
@@ -462,14 +461,14 @@ public partial class EditorWindow
         void AddShare(string label, Func<Task> run)
         {
             // The task is discarded so the menu can close without waiting for the share to finish.
-            menu.Items.Add(Clip.Ui.MenuIcons.Item(label, Clip.Ui.MenuIcons.For(label), _ => _ = run()));
+            menu.Items.Add(global::Clip.Ui.MenuIcons.Item(label, global::Clip.Ui.MenuIcons.For(label), _ => _ = run()));
         }
     }
 
     void CopyText_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(_doc.Meta.OcrText))
-            SetStatus(Clip.Ui.SafeClipboard.SetText(_doc.Meta.OcrText)
+            SetStatus(global::Clip.Ui.SafeClipboard.SetText(_doc.Meta.OcrText)
                 ? "Text copied."
                 : "Couldn't reach the clipboard (another app is using it). Try again in a moment.");
     }

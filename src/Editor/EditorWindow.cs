@@ -5,6 +5,8 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Clip.Model;
 using Clip.Render;
+using Clip.Ui;
+using CaptureMode = Clip.Capture.CaptureMode;
 
 namespace Clip.Editor;
 
@@ -442,28 +444,18 @@ public partial class EditorWindow : Window
             mi.Click += (_, _) => { act(); if (ZoomLevel > 0) { SetZoom(ZoomLevel); } };
             menu.Items.Add(mi);
         }
-        Add("Rotate right 90°", () => Surface.ImageEdit(d => ImageOps.Rotate(d, 90)));
-        Add("Rotate left 90°", () => Surface.ImageEdit(d => ImageOps.Rotate(d, 270)));
-        Add("Rotate 180°", () => Surface.ImageEdit(d => ImageOps.Rotate(d, 180)));
-        Add("Flip horizontally", () => Surface.ImageEdit(d => ImageOps.Flip(d, true)));
-        Add("Flip vertically", () => Surface.ImageEdit(d => ImageOps.Flip(d, false)));
+        Add("Rotate right 90°", RotateClockwise);
+        Add("Rotate left 90°", RotateCounterClockwise);
+        Add("Rotate 180°", RotateHalfTurn);
+        Add("Flip horizontally", FlipHorizontal);
+        Add("Flip vertically", FlipVertical);
         menu.Items.Add(new Separator());
         Add("Resize image…", () => ResizeImage());
-        Add("Cut out a strip…", () => Surface.StartCutOut());
-        Add("Remove background (transparent)", () => Surface.ImageEdit(d =>
-        {
-            if (ImageOps.RemoveBackground(d) == 0)
-            {
-                SetStatus("That picture already has a clear background.");
-            }
-        }));
+        Add("Cut out a strip…", () => StartCutOut());
+        Add("Remove background (transparent)", () => RemoveBackground());
         menu.Items.Add(new Separator());
-        Add("Make everything movable (Smart Move)", () => Surface.StartExplode());
-        Add("Add capture info (date, app, web address)", () => Surface.ImageEdit(d =>
-        {
-            bool added = d.Source.AddInfo(d.Captured);
-            SetStatus(added ? "Added the capture details at the bottom." : "The details are already on this image.");
-        }));
+        Add("Make everything movable (Smart Move)", () => SeparateElements());
+        Add("Add capture info (date, app, web address)", () => AddCaptureInfo());
         ImageMenu = menu;
         menu.IsOpen = true;
     }

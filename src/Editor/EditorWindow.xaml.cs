@@ -8,10 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Clip.Ai;
-using Clip.App;
 using Clip.Library;
 using Clip.Model;
-using Clip.Services;
 using Brushes = System.Windows.Media.Brushes;
 using Clip.Render;
 using Clip.Ui;
@@ -379,8 +377,8 @@ public partial class EditorWindow : Window
         ToolName.Text = ToolLabel(ToolRadio(tool)).Name.Split(" ·")[0];
 
         var t = Surface.Tool;
-        SizeGroup.Visibility = t == Tool.Pen || t == Tool.Arrow || t == Tool.Line || t == Tool.Rect
-                               || t == Tool.Ellipse || t == Tool.Callout ? Visibility.Visible : Visibility.Collapsed;
+        SizeGroup.Visibility = t == Tool.Text || t == Tool.Step || t == Tool.Stamp
+                               || t == Tool.Callout ? Visibility.Visible : Visibility.Collapsed;
         WidthGroup.Visibility = (t == Tool.Text || t == Tool.Step || t == Tool.Stamp || t == Tool.Redact
                                  || t == Tool.Fill || t == Tool.Simplify || t == Tool.Crop || t == Tool.Move
                                  || t == Tool.Replace || t == Tool.CutOut) ? Visibility.Collapsed : Visibility.Visible;
