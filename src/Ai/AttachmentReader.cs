@@ -14,7 +14,7 @@ using Clip.Vision;
 
 namespace Clip.Ai
 {
-    public sealed record Attachment(string Path, AttachmentKind Kind, string Text, string Note);
+    public sealed record Attachment(string Path, AttachmentKind Kind, string Text, string Name);
 
     public static class DocReader
     {
@@ -83,7 +83,7 @@ namespace Clip.Ai
                 var segs = await Transcriber.TranscribeAsync(path, null, ct, false, null, null);
                 var dur = Transcriber.Duration(path);
                 return new Attachment(path, AttachmentKind.Audio, Transcriber.ToTimestamped(segs),
-                    $"{name}: {dur:mm\\:ss} audio, {segs.Count} segments transcribed");
+                    $"{name}: {(int)dur.TotalMinutes:00}:{dur.Seconds:00} audio, {segs.Count} segments transcribed");
             }
 
             throw new NotSupportedException("Can't read " + ext + " files.");

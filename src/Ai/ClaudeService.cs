@@ -100,7 +100,7 @@ public sealed class ClaudeService : IAiService
             })]);
     }
 
-    public async Task<string> AskAsync(string system, string user, IReadOnlyList<string> imagePaths, Action<string>? onToken, CancellationToken ct = default)
+    public async Task<string> AskAsync(string system, string user, IReadOnlyList<string>? imagePaths = null, Action<string>? onDelta = null, CancellationToken ct = default)
     {
         if (!Configured) throw new InvalidOperationException("Add an Anthropic API key in Settings.");
         var content = new List<ContentBlockParam>();
@@ -129,7 +129,7 @@ public sealed class ClaudeService : IAiService
         var text = string.Concat(msg.Content.Select(b => b.Value).OfType<TextBlock>().Select(t => t.Text));
         // The callback fires once with the full answer after the request finishes, not once per
         // token.
-        onToken?.Invoke(text);
+        onDelta?.Invoke(text);
         return text;
     }
 
@@ -145,22 +145,22 @@ public sealed class ClaudeService : IAiService
     /// This uses only the key and base URL passed in, not the saved settings, so Settings can test
     /// a key before it is stored.
     /// </summary>
-    public static async Task<List<string>> LatestModelsAsync(string apiKey, int count = 4, string baseUrl = "https://api.anthropic.com", CancellationToken ct = default)
+    public static async Task<List<string>> LatestModelsAsync(string apiKey, int limit = 4, string baseUrl = "https://api.anthropic.com", CancellationToken cancellationToken = default)
     {
-        // Twenty ids are requested and the first count are kept in the order the API returns them.
+        // Twenty ids are requested and the first limit are kept in the order the API returns them.
         // A count of zero gives an empty list.
         using var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, baseUrl.TrimEnd('/') + "/v1/models?limit=20");
         req.Headers.Add("x-api-key", apiKey);
         req.Headers.Add("anthropic-version", "2023-06-01");
-        using var resp = await ModelsHttp.SendAsync(req, ct);
+        using var resp = await ModelsHttp.SendAsync(req, cancellationToken);
         // The body is read before the status check. On failure the message reports only the
         // status, with 401 and 403 treated as a rejected key.
-        var body = await resp.Content.ReadAsStringAsync(ct);
+        var body = await resp.Content.ReadAsStringAsync(cancellationToken);
         if (!resp.IsSuccessStatusCode)
             throw new InvalidOperationException(resp.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden
                 ? "The API key was rejected." : $"Anthropic returned {(int)resp.StatusCode}.");
         using var doc = JsonDocument.Parse(body);
-        return [.. doc.RootElement.GetProperty("data").EnumerateArray().Select(m => m.GetProperty("id").GetString()!).Take(count)];
+        return [.. doc.RootElement.GetProperty("data").EnumerateArray().Select(m => m.GetProperty("id").GetString()!).Take(limit)];
     }
 
     public async Task<string> SearchKeywordsAsync(string question, CancellationToken ct = default)

@@ -74,7 +74,7 @@ public static class LocalModels
     }
 
     // The model with this Id, or Base when the id is unknown (a
-    // hand-edited config.json can hold anything).
+    // hand-edited settings.json can hold anything).
     public static SpeechModel Model(string id)
         => SpeechModels.FirstOrDefault(m => m.Id == id) ?? SpeechModels[1];
 
@@ -98,7 +98,7 @@ public static class LocalModels
     public static SpeechModel Usable =>
         Installed(Selected)
             ? Selected
-            : SpeechModels.Reverse().FirstOrDefault(Installed);
+            : Enumerable.Reverse(SpeechModels).FirstOrDefault(Installed);
 
     /// <summary>
     /// With nothing installed this is the selected model's path, which is where its download will

@@ -67,7 +67,11 @@ public sealed class OpenAiCompatService : IAiService
         var parts = new JsonArray { new JsonObject { ["type"] = "text", ["text"] = text } };
         foreach (var p in images)
         {
-            var mime = Path.GetExtension(p).ToLowerInvariant() is ".jpg" or ".jpeg" ? "image/jpeg" : "image/png";
+            var mime = Path.GetExtension(p).ToLowerInvariant() switch
+            {
+                ".jpg" or ".jpeg" => "image/jpeg", ".webp" => "image/webp", ".gif" => "image/gif",
+                ".bmp" => "image/bmp", ".tif" or ".tiff" => "image/tiff", _ => "image/png"
+            };
             parts.Add(new JsonObject
             {
                 ["type"] = "image_url",
@@ -196,12 +200,12 @@ public sealed class OpenAiCompatService : IAiService
         return $"{who} returned {status}: {msg}";
     }
 
-    public async Task<List<string>> LatestModelsAsync(int count = 4, System.Threading.CancellationToken ct = default)
+    public async Task<List<string>> LatestModelsAsync(int limit = 4, System.Threading.CancellationToken cancellationToken = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, _s.CustomBaseUrl.TrimEnd('/') + "/models");
         if (!string.IsNullOrWhiteSpace(_s.CustomApiKey)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _s.CustomApiKey);
-        using var resp = await Http.SendAsync(req, ct);
-        var body = await resp.Content.ReadAsStringAsync(ct);
+        using var resp = await Http.SendAsync(req, cancellationToken);
+        var body = await resp.Content.ReadAsStringAsync(cancellationToken);
         if (!resp.IsSuccessStatusCode) throw new InvalidOperationException(Friendly((int)resp.StatusCode, body));
         using var doc = JsonDocument.Parse(body);
         // This list is wider than ListModelsAsync's; it also drops instruct and codex ids.
@@ -351,11 +355,11 @@ public sealed class OpenAiCompatService : IAiService
             "Lines of text from a screenshot:\n" + Ocr(doc, 6000) +
             "\n\nList every sensitive value: people's names, emails, phone numbers, postal addresses, account/customer/order IDs, API keys, tokens, " +
             "passwords, internal hostnames, IP addresses, bank or card numbers, private message content. Copy each value exactly. " +
-            "Ignore UI labels and public company/product names.\nReturn {\"items\": [{\"category\": \"...\", \"text\": \"...\"}]}", null, 800, ct);
+            "Ignore UI labels and public company/product names.\nReturn {\"items\": [{\"category\": \"...\", \"text\": \"...\", \"reason\": \"...\"}]}", null, 800, ct);
         if (!j.RootElement.TryGetProperty("items", out var arr) || arr.ValueKind != JsonValueKind.Array) return new();
         var hay = cic(doc.Meta.OcrText);
         return arr.EnumerateArray()
-            .Select(e => new SensitiveItem(Str(e, "category"), Str(e, "text"), Name))
+            .Select(e => new SensitiveItem(Str(e, "category"), Str(e, "text"), Str(e, "reason")))
             .Where(i => i.Text.Length >= 3 && hay.Contains(cic(i.Text)))   // ignore anything the screenshot doesn't literally contain
             .GroupBy(i => i.Text).Select(g => g.First()).ToList();
     }
@@ -419,8 +423,8 @@ public sealed class OpenAiCompatService : IAiService
         return string.Join(" ", r.Replace("\n", " ").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim(',', '.', '"', '*')).Where(w => w.Length > 1).Take(4));
     }
 
-    public Task<string> AskAsync(string system, string user, IReadOnlyList<string> imagePaths, Action<string> onToken, System.Threading.CancellationToken ct = default)
-        => CompleteAsync(system, user, imagePaths, 1500, false, onToken, ct);
+    public Task<string> AskAsync(string system, string user, IReadOnlyList<string>? imagePaths = null, Action<string>? onDelta = null, System.Threading.CancellationToken ct = default)
+        => CompleteAsync(system, user, imagePaths, 1500, false, onDelta, ct);
 
     public const string OpenAiUrl = "https://api.openai.com/v1";
 
@@ -429,23 +433,23 @@ public sealed class OpenAiCompatService : IAiService
     public static readonly ProviderPreset[] Presets =
     {
         new("OpenAI", "https://api.openai.com/v1",
-            "e.g. a current GPT model with vision", vision: true),
+            "e.g. a current GPT model with vision", NeedsKey: true),
         new("OpenRouter (hundreds of models)", "https://openrouter.ai/api/v1",
-            "e.g. vendor/model-name", vision: true),
+            "e.g. vendor/model-name", NeedsKey: true),
         new("Groq", "https://api.groq.com/openai/v1",
-            "a Groq-hosted model", vision: true),
+            "a Groq-hosted model", NeedsKey: true),
         new("Together AI", "https://api.together.xyz/v1",
-            "a Together-hosted model", vision: true),
+            "a Together-hosted model", NeedsKey: true),
         new("Mistral", "https://api.mistral.ai/v1",
-            "a Mistral model", vision: true),
+            "a Mistral model", NeedsKey: true),
         new("DeepSeek", "https://api.deepseek.com/v1",
-            "a DeepSeek model (text only)", vision: true),
+            "a DeepSeek model (text only)", NeedsKey: true),
         new("Google Gemini (OpenAI endpoint)", "https://generativelanguage.googleapis.com/v1beta/openai",
-            "a Gemini model", vision: true),
+            "a Gemini model", NeedsKey: true),
         new("Ollama (local)", "http://localhost:11434/v1",
-            "a pulled model, e.g. a vision model", vision: false),
+            "a pulled model, e.g. a vision model", NeedsKey: false),
         new("LM Studio (local)", "http://localhost:1234/v1",
-            "the loaded model's id", vision: false),
-        new("Custom", "", "", vision: true),
+            "the loaded model's id", NeedsKey: false),
+        new("Custom", "", "", NeedsKey: true),
     };
 }
