@@ -87,7 +87,7 @@ public sealed class SettingsWindow : Window
     internal readonly StackPanel AccountPanel = null!, SharedLinksPanel = null!;
     internal readonly CheckBox AutoDescribe = null!, AutoTranscribe = null!, UseProxy = null!, StartWithWindows = null!,
         GrabTextWindow = null!, Semantic = null!, CheckSharing = null!, AutoSummary = null!, RecordQuiet = null!;
-    internal readonly Dictionary<string, (Button Header, FrameworkElement Body)> Groups = null!;
+    internal readonly Dictionary<string, (Button Header, FrameworkElement Panel)> Groups = null!;
     internal readonly Button SaveButton = null!, CancelButton = null!, TestButton = null!, WhisperButton = null!;
     internal readonly TextBlock TestResult = null!, WhisperStatus = null!, LibraryFolderText = null!;
     internal readonly Button ChangeFolderButton = null!;
@@ -198,11 +198,12 @@ public sealed class SettingsWindow : Window
         // Index 1 saves as "cloud"; anything else, including no pick, saves as "custom".
         s.Provider = AiProvider.SelectedIndex == 1 ? "cloud" : "custom";
         s.AutoDescribe = AutoDescribe.IsChecked == true;
-        s.CustomName = "OpenAI";
-        s.CustomBaseUrl = TestBaseUrl ?? "https://api.openai.com/v1";
+        // A connection set elsewhere (a local server, another provider) is kept; OpenAI otherwise.
+        s.CustomName = _s.CustomName ?? "OpenAI";
+        s.CustomBaseUrl = TestBaseUrl ?? _s.CustomBaseUrl ?? OpenAiCompatService.OpenAiUrl;
         s.CustomApiKey = N(_openAiKey);
         s.CustomModel = N(_openAiModel);
-        s.CustomVision = true;
+        s.CustomVision = _s.CustomVision;
         s.ApiKey = N(_claudeKey);
         // An empty Claude model falls back to the first known model, so the saved value is never
         // null.
@@ -234,7 +235,7 @@ public sealed class SettingsWindow : Window
         s.IncludeCursor = IncludeCursor.IsChecked == true;
         s.PictureFormat = (PictureFormatCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "png";
         s.HoldToCapture = HoldCheck.IsChecked == true;
-        s.HoldSeconds = (HoldSecondsCombo.SelectedItem as ComboBoxItem)?.Tag is int hs ? hs : 1;
+        s.HoldSeconds = (HoldSecondsCombo.SelectedItem as ComboBoxItem)?.Tag is int hs ? hs : 3;
         s.HoldQuick = HoldQuickCheck.IsChecked == true;
         // Acts only when the tick matches what Snipping currently holds; when they differ the key
         // stays as it is.
@@ -254,7 +255,7 @@ public sealed class SettingsWindow : Window
         // Both an empty tag and "?" mean no copy folder, saved as null.
         s.PictureCopyFolder = string.IsNullOrEmpty(copy) || copy == "?" ? null : copy;
         s.HoldExcludedApps = HoldExclude.Text.Trim();
-        s.ScreenMemorySeconds = (MemoryCombo.SelectedItem as ComboBoxItem)?.Tag is int ms ? ms : 30;
+        s.ScreenMemorySeconds = (MemoryCombo.SelectedItem as ComboBoxItem)?.Tag is int ms ? ms : 5;
         s.AnnotationTheme = ThemeCombo.SelectedItem as string ?? "Solvivan";
         // With nothing picked the index is -1, and Math.Max makes that the first language.
         s.Language = L.Languages[Math.Max(0, LanguageCombo.SelectedIndex)].Code;
@@ -328,7 +329,7 @@ public sealed class SettingsWindow : Window
     {
         // The header's click is raised only when the section's state differs from the one asked
         // for, since a click toggles it; an unknown title does nothing.
-        if (Groups.TryGetValue(title, out var g) && (g.Body.Visibility == System.Windows.Visibility.Visible) != open)
+        if (Groups.TryGetValue(title, out var g) && (g.Panel.Visibility == System.Windows.Visibility.Visible) != open)
             g.Header.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
     }
 
@@ -339,7 +340,7 @@ public sealed class SettingsWindow : Window
         // opened, and a control in no section opens nothing.
         foreach (var (title, g) in Groups)
             for (System.Windows.DependencyObject? o = control; o != null; o = System.Windows.LogicalTreeHelper.GetParent(o))
-                if (ReferenceEquals(o, g.Body))
+                if (ReferenceEquals(o, g.Panel))
                 { OpenGroup(title); return; }
     }
 
@@ -397,7 +398,7 @@ public sealed class SettingsWindow : Window
                     throw new InvalidOperationException("Paste your Anthropic API key first.");
                 // Works even without the chat model: /v1/models only needs the key and any valid version
                 // header. A valid key that can't run the chat model is still worth knowing before saving.
-                var models = await ClaudeService.LatestModelsAsync(form.ApiKey);
+                var models = await ClaudeService.LatestModelsAsync(form.ApiKey, 20);
                 // An empty model list counts as success, since it says nothing against the chosen
                 // model.
                 TestResult.Text = models.Contains(form.Model) || models.Count == 0
@@ -532,6 +533,249 @@ public sealed class SettingsWindow : Window
     internal readonly ComboBox SpeechLanguageCombo = null!;
 
     internal Func<string, MessageBoxResult>? AskOverride;
+
+    public SettingsWindow(Window? owner, CaptureService? service)
+    {
+        Theme.Dress(this);
+        Title = L.T("Solvivan settings");
+        Width = 620; MinWidth = 480; MinHeight = 420;
+        Height = Math.Min(760, Theme.WorkArea().Height - 40);
+        if (owner is not null && owner.IsVisible) { Owner = owner; WindowStartupLocation = WindowStartupLocation.CenterOwner; }
+        else WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        _s = AiSettings.Load();
+        _service = service;
+        _loading = true;
+        _presets = new(_s.Presets);
+        _openAiKey = _s.CustomApiKey; _openAiModel = _s.CustomModel; _claudeKey = _s.ApiKey; _claudeModel = _s.Model;
+        _shownProvider = _s.Provider == "cloud" ? 1 : 0;
+
+        ComboBox Pick<T>(IEnumerable<(string Text, T Tag)> items, Func<ComboBoxItem, bool> isIt, SelectionChangedEventHandler changed)
+        {
+            var c = new ComboBox();
+            foreach (var (text, tag) in items) c.Items.Add(new ComboBoxItem { Content = L.T(text), Tag = tag });
+            c.SelectedItem = c.Items.Cast<ComboBoxItem>().FirstOrDefault(isIt);
+            c.SelectionChanged += changed;
+            return c;
+        }
+        Button Action(string text, RoutedEventHandler click) { var b = Btn(L.T(text)); b.Click += click; return b; }
+
+        // AI
+        AiProvider = new ComboBox { ItemsSource = new[] { "OpenAI", "Claude" }, SelectedIndex = _shownProvider };
+        AiProvider.SelectionChanged += OnProvider;
+        AiKey = Secret(_shownProvider == 0 ? _openAiKey : _claudeKey);
+        AiModel = new ComboBox { IsEditable = true, Text = (_shownProvider == 0 ? _openAiModel : _claudeModel) ?? "" };
+        AiModel.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Dirty()));
+        RefreshModelsButton = Action("Refresh the list", OnRefresh);
+        ModelNote = Note("");
+        TestButton = Action("Test the connection", OnTest);
+        TestResult = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
+        AutoDescribe = Switch(L.T("Describe each new capture with AI (title, tags)"), _s.AutoDescribe);
+        Semantic = Switch(L.T("Search the library in plain words (sends text to your AI provider)"), _s.SemanticSearch);
+        ServerUrl = Field(_s.ServerUrl);
+        ServerToken = Secret(_s.ServerToken);
+        UseProxy = Switch(L.T("Send AI requests through this server"), _s.BaseUrl != null && _s.BaseUrl == _s.ServerUrl + "/ai");
+
+        // Capture
+        TimedDelay = Field(_s.TimedDelay.ToString());
+        TimedDelay.Width = 80;
+        IncludeCursor = Switch(L.T("Include the mouse pointer in pictures"), _s.IncludeCursor);
+        GrabTextWindow = Switch(L.T("Grab text opens the text in a window"), _s.GrabTextOpensWindow);
+        PrintScreenCheck = Switch(L.T("Print Screen opens Solvivan"), !Presence.SnippingHasPrintScreen);
+        HoldCheck = Switch(L.T("Hold Print Screen to capture at once"), _s.HoldToCapture);
+        HoldQuickCheck = Switch(L.T("Quick capture: copy the picture without opening the editor"), _s.HoldQuick);
+        PictureFormatCombo = Pick([("PNG (sharp)", "png"), ("JPG (smaller)", "jpg")], i => (string)i.Tag == _s.PictureFormat, PictureFormatChanged);
+        var copies = new List<(string, string)> { ("Nowhere else", ""), ("Desktop", "Desktop"), ("Choose a folder…", "?") };
+        if (_s.PictureCopyFolder is { } own && own != "Desktop") copies.Insert(2, (own, own));
+        PictureCopyCombo = Pick(copies, OnIsPictureCopy, (_, _) => { Dirty(); OnPictureCopy(); });
+        PictureCopyNote = Note(L.T("A copy of each picture is also saved there."));
+        HoldSecondsCombo = Pick(new[] { 1, 2, 3, 4, 5 }.Select(n => ($"{n} s", n)), OnIsHoldSeconds, HoldSecondsChanged);
+        HoldExclude = Field(_s.HoldExcludedApps);
+        MemoryCombo = Pick(new[] { 5, 10, 15, 30, 60 }.Select(n => ($"{n} s", n)), OnIsRemember, MemoryChanged);
+        MemoryInfo = new TextBlock
+        {
+            Text = "ⓘ", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
+            ToolTip = new ToolTip { Content = new TextBlock { Text = L.T("Solvivan keeps the last seconds of your screen in memory, so a capture can go back in time. Nothing is saved unless you capture."), TextWrapping = TextWrapping.Wrap, MaxWidth = 320 } },
+        };
+        var memory = new StackPanel { Orientation = Orientation.Horizontal, Children = { MemoryCombo, MemoryInfo } };
+
+        // Shortcuts and presets
+        HotkeyBoxes = CaptureService.Hotkeys.Select(h =>
+        {
+            var b = new HotkeyBox(CaptureService.EffectiveHotkey(h.Mode, _s)) { Tag = h.Mode };
+            b.Changed += Changed;
+            return b;
+        }).ToList();
+        PresetList = new StackPanel();
+        AddPresetButton = Action("Add a preset…", OnAddPreset);
+
+        // Recording and speech
+        SpeechModelCombo = Pick(LocalModels.SpeechModels.Select(m => ($"{m.Name} ({m.SizeMb} MB, {m.Note})", m.Id)), IsSpeechModel, OnSpeechModel);
+        SpeechLanguageCombo = Pick(SpeechLanguages.Select(l => (l.Name, l.Code)), IsSpeechLanguage, SpeechLanguageChanged);
+        WhisperButton = Action("Download", OnWhisper);
+        WhisperStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
+        AutoTranscribe = Switch(L.T("Transcribe recordings when they stop"), _s.AutoTranscribe);
+        AutoSummary = Switch(L.T("Write a title and summary for each recording"), _s.AutoSummary);
+        RecordQuiet = Switch(L.T("Turn on Do Not Disturb while recording"), _s.RecordQuiet);
+
+        // Privacy and shared links
+        PrivateCombo = Pick([("Hide them", "Hide"), ("Ask each time", "Ask"), ("Leave them", "Off")], IsPrivateMode, PrivateChanged);
+        CrashCheck = Switch(L.T("Send crash reports"), _s.CrashReports != "Never");
+        CrashCheck.Click += OnCrashCheck;
+        CrashCombo = Pick([("With a screenshot", "Always"), ("Without a screenshot", "Never")], IsCrashScreen, CrashScreenChanged);
+        CrashCombo.IsEnabled = CrashCheck.IsChecked == true;
+        KeepLinksCombo = new ComboBox { Items = { L.T("Expire after 30 days"), L.T("Keep until I stop them") }, SelectedIndex = _s.KeepLinks ? 1 : 0 };
+        KeepLinksCombo.SelectionChanged += KeepLinksChanged;
+        SharedLinksPanel = new StackPanel();
+
+        // Sharing and bug trackers
+        Slack = Field(_s.SlackWebhook);
+        JiraUrl = Field(_s.JiraUrl); JiraEmail = Field(_s.JiraEmail); JiraProject = Field(_s.JiraProject);
+        JiraToken = Secret(_s.JiraToken.Read());
+        LinearKey = Secret(_s.LinearKey.Read()); LinearTeam = Field(_s.LinearTeam);
+        GitHubToken = Secret(_s.GitHubToken.Read()); GitHubRepo = Field(_s.GitHubRepo);
+        SlackBotToken = Secret(_s.SlackBotToken.Read()); SlackChannel = Field(_s.SlackChannel);
+
+        // Account
+        AccountText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        AccountSignIn = Action("Sign in with Microsoft", OnSignIn);
+        AccountSignOut = Action("Sign out", OnSignOut);
+        AccountPanel = new StackPanel { Children = { AccountText, AccountSignIn, AccountSignOut } };
+
+        // Library and system
+        LibraryFolderText = new TextBlock { Text = AppPaths.CapturesDir, TextWrapping = TextWrapping.Wrap };
+        ChangeFolderButton = Action("Change…", OnChangeFolder);
+        CloudButtons = new WrapPanel();
+        foreach (var cloud in CloudFolders.Detect())
+            CloudButtons.Children.Add(Action("Use " + cloud.Name, (_, _) => SetFolder(Path.Combine(cloud.Path, "Solvivan"))));
+        StartWithWindows = Switch(L.T("Start Solvivan when I sign in to Windows"), _s.StartWithWindows);
+        AutoUpdate = Switch(L.T("Install updates automatically"), _s.AutoUpdate);
+        NewsTips = Switch(L.T("Show news and tips"), _s.NewsTips);
+        SoundsCheck = Switch(L.T("Play sounds"), _s.Sounds);
+        PrinterButton = Action("Add the Solvivan printer…", OnPrinterButton);
+        SearchButton = Action("Let Windows Search read your captures…", OnSearchButton);
+
+        // Look and language
+        ThemeCombo = new ComboBox { ItemsSource = Editor.EditorWindow.Themes.Keys.Append("Brand").ToList(), SelectedItem = _s.AnnotationTheme };
+        ThemeCombo.SelectionChanged += ThemeChanged;
+        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, OnIsLanguage) };
+        LanguageCombo.SelectionChanged += LanguageChanged;
+        AppearanceCombo = Pick([("Like Windows", "System"), ("Light", "Light"), ("Dark", "Dark")], OnIsAppearance, OnAppearance);
+        BrandColors = Field(_s.BrandColors);
+        BrandFont = Field(_s.BrandFont);
+
+        var groups = new (string Title, UIElement[] Rows)[]
+        {
+            ("AI", [Field_(L.T("Provider")), AiProvider, Field_(L.T("API key")), AiKey, Field_(L.T("Model")), AiModel, ModelNote,
+                RefreshModelsButton, TestButton, TestResult, AutoDescribe, Semantic,
+                SubHeading("Solvivan server"), Field_(L.T("Server address")), ServerUrl, Field_(L.T("Server token")), ServerToken, UseProxy]),
+            ("Capture", [Field_(L.T("Timed capture delay (seconds)")), TimedDelay, IncludeCursor, GrabTextWindow, PrintScreenCheck,
+                Field_(L.T("Save pictures as")), PictureFormatCombo, Field_(L.T("Also save a copy to")), PictureCopyCombo, PictureCopyNote,
+                SubHeading("Hold to capture"), HoldCheck, HoldQuickCheck, Field_(L.T("Hold for")), HoldSecondsCombo,
+                Field_(L.T("Not in these apps (comma-separated)")), HoldExclude, Field_(L.T("Screen memory")), memory]),
+            ("Shortcuts and presets", [.. HotkeyBoxes.SelectMany(b => new UIElement[] { Field_(L.T(CaptureService.Hotkeys.First(h => h.Mode == (CaptureMode)b.Tag).Label)), b }),
+                SubHeading("Presets"), PresetList, AddPresetButton]),
+            ("Recording and speech", [Field_(L.T("Speech model")), SpeechModelCombo, WhisperButton, WhisperStatus,
+                Field_(L.T("Spoken language")), SpeechLanguageCombo, AutoTranscribe, AutoSummary, RecordQuiet]),
+            ("Privacy and shared links", [Field_(L.T("Private details in what you share")), PrivateCombo, CrashCheck, CrashCombo,
+                Field_(L.T("Shared links")), KeepLinksCombo, .. SolvivanLinks.CanShare ? new UIElement[] { SharedLinksPanel } : []]),
+            ("Account and sharing", [AccountPanel, Field_(L.T("Slack webhook")), Slack, Field_(L.T("Slack bot token")), SlackBotToken, Field_(L.T("Slack channel")), SlackChannel,
+                SubHeading("Jira"), Field_(L.T("Site")), JiraUrl, Field_(L.T("Email")), JiraEmail, Field_(L.T("API token")), JiraToken, Field_(L.T("Project key")), JiraProject,
+                SubHeading("Linear"), Field_(L.T("API key")), LinearKey, Field_(L.T("Team")), LinearTeam,
+                SubHeading("GitHub"), Field_(L.T("Token")), GitHubToken, Field_(L.T("Repository (owner/repo)")), GitHubRepo]),
+            ("Library and system", [Field_(L.T("Captures folder")), LibraryFolderText, ChangeFolderButton, CloudButtons,
+                StartWithWindows, AutoUpdate, NewsTips, SoundsCheck, PrinterButton, SearchButton]),
+            ("Look and language", [Field_(L.T("Appearance")), AppearanceCombo, Field_(L.T("Language")), LanguageCombo,
+                Field_(L.T("Annotation theme")), ThemeCombo, Field_(L.T("Brand colours")), BrandColors, Field_(L.T("Brand font")), BrandFont]),
+        };
+        Groups = new();
+        var list = new StackPanel { Margin = new Thickness(16, 8, 16, 16) };
+        foreach (var (title, rows) in groups)
+        {
+            var body = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(14, 0, 14, 8) };
+            foreach (var row in Layout(rows)) body.Children.Add(row);
+            var header = new Button
+            {
+                Content = L.T(title), Style = (Style)Application.Current.FindResource("Btn"), FontSize = 14, FontWeight = FontWeights.SemiBold,
+                HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 10, 14, 10),
+            };
+            // One group open at a time: opening one closes the rest.
+            header.Click += (_, _) =>
+            {
+                var open = body.Visibility != Visibility.Visible;
+                foreach (var g in Groups.Values) g.Panel.Visibility = Visibility.Collapsed;
+                body.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            };
+            Groups[title] = (header, body);
+            var card = new Border { CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 8, 0, 0), Child = new StackPanel { Children = { header, body } } };
+            card.SetResourceReference(Border.BackgroundProperty, "Panel");
+            list.Children.Add(card);
+        }
+
+        // The search box shows only the groups whose words match, opened.
+        var search = new TextBox { Margin = new Thickness(16, 8, 16, 0), ToolTip = L.T("Search settings") };
+        search.TextChanged += (_, _) =>
+        {
+            var q = search.Text.Trim();
+            foreach (var (title, g) in Groups)
+            {
+                var hit = q.Length == 0 || Words(g.Header).Concat(Words(g.Panel)).Any(w => w.Contains(q, StringComparison.CurrentCultureIgnoreCase));
+                ((FrameworkElement)((FrameworkElement)g.Header.Parent).Parent).Visibility = hit ? Visibility.Visible : Visibility.Collapsed;
+                g.Panel.Visibility = hit && q.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+        };
+
+        SaveButton = new Button { Content = L.T("Save"), IsDefault = true, Style = (Style)Application.Current.FindResource("Primary"), Margin = new Thickness(8, 0, 0, 0) };
+        SaveButton.Click += OnSave;
+        CancelButton = new Button { Content = L.T("Cancel"), IsCancel = true };
+        CancelButton.Click += OnCancel;
+        var bar = new Border
+        {
+            Padding = new Thickness(16, 10, 16, 10), BorderThickness = new Thickness(0, 1, 0, 0),
+            Child = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { CancelButton, SaveButton } },
+        };
+        bar.SetResourceReference(Border.BackgroundProperty, "Panel");
+        bar.SetResourceReference(Border.BorderBrushProperty, "Line");
+        var version = VersionPanel();
+        version.Margin = new Thickness(16, 12, 16, 0);
+        DockPanel.SetDock(bar, Dock.Bottom);
+        DockPanel.SetDock(search, Dock.Top);
+        var root = new DockPanel();
+        root.Children.Add(bar);
+        root.Children.Add(version);
+        root.Children.Add(search);
+        root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list });
+        Content = root;
+
+        Loaded += OnLoaded;
+        Closing += OnClosing;
+        Closed += OnWindowClosed;
+        LocalModels.InstallProgress += OnInstallProgress;
+        RefreshPresets();
+        RefreshWhisper();
+        RefreshAccount();
+        RefreshSharedLinks();
+        ModelsLoaded = LoadModelsAsync();
+    }
+
+    /// <summary>The words shown inside an element, for the search box.</summary>
+    static IEnumerable<string> Words(DependencyObject o)
+    {
+        if (o is TextBlock t) yield return t.Text;
+        if (o is ContentControl { Content: string s }) yield return s;
+        foreach (var child in LogicalTreeHelper.GetChildren(o).OfType<DependencyObject>())
+            foreach (var w in Words(child)) yield return w;
+    }
+
+    /// <summary>"Choose a folder…" asks for the folder and selects it; cancelling goes back to the saved choice.</summary>
+    void OnPictureCopy()
+    {
+        if ((PictureCopyCombo.SelectedItem as ComboBoxItem)?.Tag as string != "?" || _loading) return;
+        var chosen = Prompt.Folder(this, "Save a copy of each picture to");
+        if (chosen == null) { PictureCopyCombo.SelectedItem = PictureCopyCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(OnIsPictureCopy); return; }
+        var item = new ComboBoxItem { Content = chosen, Tag = chosen };
+        PictureCopyCombo.Items.Insert(PictureCopyCombo.Items.Count - 1, item);
+        PictureCopyCombo.SelectedItem = item;
+    }
 
     /// <summary>Runs the page as a window of its own; true when Save was pressed.</summary>
     public bool ShowModal()

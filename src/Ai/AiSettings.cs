@@ -12,8 +12,6 @@ public sealed class AiSettings
 {
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    static string SettingsPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Solvivan", "settings.json");
-
     // AI providers
     public string Provider { get; set; } = "auto";
     public string? CustomName { get; set; }
@@ -151,7 +149,7 @@ public sealed class AiSettings
     {
         try
         {
-            var path = SettingsPath;
+            var path = Library.AppPaths.SettingsPath;
             if (File.Exists(path))
                 return JsonSerializer.Deserialize<AiSettings>(File.ReadAllText(path), Json) ?? new AiSettings();
         }
@@ -162,7 +160,7 @@ public sealed class AiSettings
     /// <summary>Writes the whole object; through a temp file, since many windows load and save on their own.</summary>
     public void Save()
     {
-        var path = SettingsPath;
+        var path = Library.AppPaths.SettingsPath;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));

@@ -18,3 +18,172 @@ public class AiJsonTests
         Assert.Null(AiJson.Extract("{\"title\":\"half"));
     }
 }
+
+public class TranscriptTests
+{
+    [Fact]
+    public void SrtRoundTripsAndWordsFallBackToIt()
+    {
+        var segs = new List<TranscriptSegment>
+        {
+            new(TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(3), "Hello there."),
+            new(TimeSpan.FromHours(1) + TimeSpan.FromMilliseconds(7), TimeSpan.FromHours(1) + TimeSpan.FromSeconds(2), "An hour in."),
+        };
+        var srt = Transcriber.ToSrt(segs);
+        Assert.Contains("01:00:00,007 --> 01:00:02,000", srt);
+        var back = Transcriber.ParseSrt(srt.Replace("\n", "\r\n"));
+        Assert.Equal(segs.Select(s => (s.Start, s.End, s.Text)), back.Select(s => (s.Start, s.End, s.Text)));
+
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var media = Path.Combine(dir, "talk.mp4");
+        File.WriteAllText(Path.ChangeExtension(media, ".srt"), srt);
+        Assert.Equal(["Hello there.", "An hour in."], Transcriber.LoadWords(media).Select(w => w.Text));
+        Transcriber.SaveWords(media, segs);
+        Assert.Equal(segs[1].End, Transcriber.LoadWords(media)[1].End);
+    }
+
+    [Fact]
+    public void KeepDropsNonSpeechPhantomsAndRepeats()
+    {
+        var said = new List<string>();
+        Assert.False(Transcriber.Keep("[Music]", .9f, .1f, said));
+        Assert.False(Transcriber.Keep("♪ la la ♪", .9f, .1f, said));
+        Assert.False(Transcriber.Keep("Thank you.", .5f, .1f, said));
+        Assert.True(Transcriber.Keep("Thank you.", .9f, .1f, said));
+        Assert.False(Transcriber.Keep("Anything", .2f, .1f, said));
+        Assert.False(Transcriber.Keep("Quiet", .5f, .7f, said));
+        said.Add("next slide");
+        Assert.False(Transcriber.Keep("Next slide", .9f, .1f, said));
+        said.Add("other");
+        Assert.True(Transcriber.Keep("Next slide", .9f, .1f, said));
+        said.Add("next slide"); said.Add("other");
+        Assert.False(Transcriber.Keep("Next slide", .9f, .1f, said));
+    }
+}
+
+[Collection("LocalModels")]
+public class LocalModelsTests
+{
+    /// <summary>A model mirror on 127.0.0.1 serving the VAD and the tiny model; ranges honoured unless told not to.</summary>
+    sealed class Mirror : IDisposable
+    {
+        public readonly byte[] Vad = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+        public readonly byte[] Tiny = Enumerable.Range(0, 50000).Select(i => (byte)(i * 7)).ToArray();
+        public bool IgnoreRanges;
+        public string? WrongSha;
+        public readonly List<string?> Ranges = new();
+        readonly LocalServer _server;
+
+        public Mirror()
+        {
+            _server = new LocalServer(async ctx =>
+            {
+                var path = ctx.Request.Url!.AbsolutePath;
+                byte[] Sha(byte[] b) => System.Security.Cryptography.SHA256.HashData(b);
+                string Entry(string file, byte[] b) => $$"""{"type":"file","path":"{{file}}","size":{{b.Length}},"lfs":{"oid":"{{WrongSha ?? Convert.ToHexString(Sha(b)).ToLowerInvariant()}}","size":{{b.Length}}""" + "}}";
+                if (path == "/api/models/ggml-org/whisper-vad/tree/main")
+                    await LocalServer.Reply(ctx, $"[{Entry("ggml-silero-v5.1.2.bin", Vad)}]");
+                else if (path == "/api/models/ggerganov/whisper.cpp/tree/main")
+                    await LocalServer.Reply(ctx, $"[{Entry("ggml-tiny.bin", Tiny)}]");
+                else
+                {
+                    var body = path.EndsWith("ggml-tiny.bin") ? Tiny : Vad;
+                    var range = ctx.Request.Headers["Range"];
+                    lock (Ranges) Ranges.Add(range);
+                    if (range != null && !IgnoreRanges)
+                    {
+                        var from = int.Parse(range["bytes=".Length..].TrimEnd('-'));
+                        ctx.Response.StatusCode = 206;
+                        await ctx.Response.OutputStream.WriteAsync(body.AsMemory(from));
+                    }
+                    else await ctx.Response.OutputStream.WriteAsync(body);
+                }
+            });
+            LocalModels.HubBase = _server.Url;
+            LocalModels.RootOverride = Directory.CreateTempSubdirectory().FullName;
+        }
+
+        public void Dispose() { _server.Dispose(); LocalModels.RootOverride = null; }
+    }
+
+    static LocalModels.SpeechModel Tiny => LocalModels.Model("tiny");
+
+    [Fact]
+    public async Task DownloadsTheChosenModelAndTheVadWithMarkers()
+    {
+        using var m = new Mirror();
+        var seen = new List<LocalModels.Progress>();
+        await LocalModels.InstallAsync(Tiny, new SyncProgress(seen.Add), default);
+        Assert.True(LocalModels.Installed(Tiny) && LocalModels.VadInstalled);
+        Assert.Equal(m.Tiny, File.ReadAllBytes(LocalModels.PathOf(Tiny)));
+        Assert.Equal(m.Vad, File.ReadAllBytes(LocalModels.VadPath));
+        Assert.Equal(m.Tiny.Length, seen[^1].Done);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ResumesAPartialDownloadEvenWhenTheServerIgnoresRanges(bool ignore)
+    {
+        using var m = new Mirror { IgnoreRanges = ignore };
+        var dest = LocalModels.PathOf(Tiny);
+        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+        File.WriteAllBytes(dest + ".part", m.Tiny[..20000]);
+        await LocalModels.InstallAsync(Tiny, null, default);
+        Assert.Contains("bytes=20000-", m.Ranges);
+        Assert.Equal(m.Tiny, File.ReadAllBytes(dest));
+        Assert.True(LocalModels.Installed(Tiny));
+    }
+
+    [Fact]
+    public async Task ShaMismatchLeavesNothingInstalled()
+    {
+        using var m = new Mirror { WrongSha = new string('0', 64) };
+        await Assert.ThrowsAsync<InvalidDataException>(() => LocalModels.InstallAsync(Tiny, null, default));
+        Assert.False(LocalModels.VadInstalled);
+        Assert.False(File.Exists(LocalModels.VadPath + ".part"));
+    }
+
+    sealed class SyncProgress(Action<LocalModels.Progress> report) : IProgress<LocalModels.Progress>
+    {
+        public void Report(LocalModels.Progress value) => report(value);
+    }
+}
+
+[Collection("AppPaths")]
+public class AiSettingsTests
+{
+    [Fact]
+    public void SavesAndLoadsWithoutTheEnvironmentKeyOrComputedMembers()
+    {
+        var was = Library.AppPaths.DataDir;
+        Library.AppPaths.DataDir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "sk-ant-from-env");
+        try
+        {
+            Assert.Equal("Hide", AiSettings.Load().PrivateMode);
+            var s = AiSettings.Load();
+            s.Provider = "custom"; s.CustomApiKey = "sk-typed"; s.PrivateDetails = "Ask"; s.Presets.Add(new CapturePreset { Name = "P", Folder = "D:\\x" });
+            Assert.Equal("sk-ant-from-env", s.EffectiveKey);
+            s.Save();
+            var text = File.ReadAllText(Library.AppPaths.SettingsPath);
+            Assert.DoesNotContain("sk-ant-from-env", text);
+            Assert.DoesNotContain("EffectiveKey", text);
+            Assert.Contains("\"CustomApiKey\": \"sk-typed\"", text);
+
+            var back = AiSettings.Load();
+            Assert.NotSame(back, AiSettings.Load());
+            Assert.Equal(("custom", "Ask", "Ask", "D:\\x"), (back.Provider, back.PrivateMode, back.PrivateDetails, back.Presets[0].SaveToFolder));
+            back.Save();
+            Assert.Equal(text, File.ReadAllText(Library.AppPaths.SettingsPath));
+
+            File.WriteAllText(Library.AppPaths.SettingsPath, "{ not json");
+            Assert.Equal("auto", AiSettings.Load().Provider);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
+            Library.AppPaths.DataDir = was;
+        }
+    }
+}
