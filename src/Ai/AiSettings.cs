@@ -12,8 +12,6 @@ public sealed class AiSettings
 {
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    static string SettingsPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Solvivan", "settings.json");
-
     // AI providers
     public string Provider { get; set; } = "auto";
     public string? CustomName { get; set; }
@@ -151,7 +149,7 @@ public sealed class AiSettings
     {
         try
         {
-            var path = SettingsPath;
+            var path = Library.AppPaths.SettingsPath;
             if (File.Exists(path))
                 return JsonSerializer.Deserialize<AiSettings>(File.ReadAllText(path), Json) ?? new AiSettings();
         }
@@ -162,7 +160,7 @@ public sealed class AiSettings
     /// <summary>Writes the whole object; through a temp file, since many windows load and save on their own.</summary>
     public void Save()
     {
-        var path = SettingsPath;
+        var path = Library.AppPaths.SettingsPath;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
@@ -171,4 +169,7 @@ public sealed class AiSettings
 
     // Setup: points the update and news feed at another server (Cloud.UpdatesUrl), as CloudUrl does for accounts.
     public string? UpdatesUrl { get; set; }
+
+    // Capture: the capture bar's last setup (CaptureWindow, AllInOneChooser, RecorderBar).
+    public CaptureSetup Capture { get; set; } = new();
 }
