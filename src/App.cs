@@ -68,6 +68,8 @@ public partial class App : System.Windows.Application
     {
         // 5. A start loop stops here.
         // 6. Data folder, first-run stamp.
+        Library.AppPaths.MoveFromOldName();
+        if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
         // 7. Registrations (this copy is the installed one, or nothing is installed).
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
         // 11. Health signal for the update helper, then the first windows.
