@@ -1,6 +1,5 @@
 using System.Security;
 using System.Text;
-using System.Windows.Media.Imaging;
 using DocumentFormat.OpenXml.Packaging;
 using Clip.Model;
 
@@ -29,8 +28,14 @@ public static class OfficeWriter
         s.Write(b);
     }
 
+    /// <summary>A block ready to write: its picture as PNG bytes, with the size in pixels.</summary>
+    internal sealed record Block(string? Heading, string? Text, byte[]? Png = null, int Width = 0, int Height = 0);
+
+    static List<Block> Ready(IReadOnlyList<DocBlock> blocks) => blocks.Select(b => b.Image is not { } img ? new Block(b.Heading, b.Text)
+        : new Block(b.Heading, b.Text, ClipFile.EncodePng(img), img.PixelWidth, img.PixelHeight)).ToList();
+
     /// <summary>The block's picture as a PNG part of the given owner, with its size in pixels.</summary>
-    static (string Id, long W, long H) AddPicture(OpenXmlPartContainer owner, BitmapSource img)
+    static (string Id, long W, long H) AddPicture(OpenXmlPartContainer owner, Block b)
     {
         ImagePart part = owner switch
         {
@@ -39,15 +44,15 @@ public static class OfficeWriter
             DrawingsPart d => d.AddImagePart(ImagePartType.Png),
             _ => throw new ArgumentException(null, nameof(owner)),
         };
-        using (var s = part.GetStream(FileMode.Create)) s.Write(ClipFile.EncodePng(img));
-        return (((OpenXmlPart)owner).GetIdOfPart(part), img.PixelWidth, img.PixelHeight);
+        using (var s = part.GetStream(FileMode.Create)) s.Write(b.Png);
+        return (((OpenXmlPart)owner).GetIdOfPart(part), b.Width, b.Height);
     }
 
     /// <summary>Scales w × h (pixels) to fit within maxW × maxH EMUs, never enlarging.</summary>
     static (long W, long H) Fit(long w, long h, long maxW, long maxH)
     {
         double f = Math.Min(1, Math.Min((double)maxW / (w * Emu), (double)maxH / (h * Emu)));
-        return ((long)(w * Emu * f), (long)(h * Emu * f));
+        return ((long)Math.Round(w * Emu * f), (long)Math.Round(h * Emu * f));
     }
 
     static string PicXml(int id, string rid, long x, long y, long cx, long cy, string ns) =>
@@ -59,7 +64,9 @@ public static class OfficeWriter
     // ── Word ──────────────────────────────────────────────────────────────────
 
     /// <summary>A Word document: the title, the optional subtitle line, then each block's heading, text and picture at page width.</summary>
-    public static void Docx(string path, string title, string? subtitle, IReadOnlyList<DocBlock> blocks)
+    public static void Docx(string path, string title, string? subtitle, IReadOnlyList<DocBlock> blocks) => Docx(path, title, subtitle, Ready(blocks));
+
+    internal static void Docx(string path, string title, string? subtitle, List<Block> blocks)
     {
         using var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
         var main = doc.AddMainDocumentPart();
@@ -82,8 +89,8 @@ public static class OfficeWriter
             if (!string.IsNullOrWhiteSpace(b.Heading)) body.Append(Para("Heading2", b.Heading));
             if (!string.IsNullOrWhiteSpace(b.Text))
                 foreach (var line in b.Text.Split('\n')) body.Append(Para(null, line.TrimEnd('\r')));
-            if (b.Image is null) continue;
-            var (rid, w, h) = AddPicture(main, b.Image);
+            if (b.Png is null) continue;
+            var (rid, w, h) = AddPicture(main, b);
             // 6.5 inches: a letter page less its one-inch margins.
             var (cx, cy) = Fit(w, h, 5943600, 8229600);
             n++;
@@ -102,7 +109,9 @@ public static class OfficeWriter
     const long SlideW = 12192000, SlideH = 6858000;
 
     /// <summary>A 16:9 deck with one slide per block: its heading (or the title) and the picture fitted below.</summary>
-    public static void Pptx(string path, string title, IReadOnlyList<DocBlock> blocks)
+    public static void Pptx(string path, string title, IReadOnlyList<DocBlock> blocks) => Pptx(path, title, Ready(blocks));
+
+    internal static void Pptx(string path, string title, List<Block> blocks)
     {
         using var doc = PresentationDocument.Create(path, DocumentFormat.OpenXml.PresentationDocumentType.Presentation);
         var pres = doc.AddPresentationPart();
@@ -128,9 +137,9 @@ public static class OfficeWriter
                 "<p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"Title\"/><p:cNvSpPr txBox=\"1\"/><p:nvPr/></p:nvSpPr>" +
                 "<p:spPr><a:xfrm><a:off x=\"457200\" y=\"274320\"/><a:ext cx=\"11277600\" cy=\"914400\"/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom></p:spPr>" +
                 $"<p:txBody><a:bodyPr anchor=\"ctr\"/><a:lstStyle/><a:p><a:r><a:rPr lang=\"en-US\" sz=\"3200\" b=\"1\"/><a:t>{X(string.IsNullOrWhiteSpace(b.Heading) ? title : b.Heading)}</a:t></a:r></a:p></p:txBody></p:sp>");
-            if (b.Image is not null)
+            if (b.Png is not null)
             {
-                var (rid, w, h) = AddPicture(slide, b.Image);
+                var (rid, w, h) = AddPicture(slide, b);
                 long top = 1371600, maxW = SlideW - 2 * 457200, maxH = SlideH - top - 457200;
                 var (cx, cy) = Fit(w, h, maxW, maxH);
                 shapes.Append(PicXml(3, rid, (SlideW - cx) / 2, top + (maxH - cy) / 2, cx, cy, "p"));
@@ -166,7 +175,9 @@ public static class OfficeWriter
     // ── Excel ─────────────────────────────────────────────────────────────────
 
     /// <summary>A workbook with one sheet named from the title: each block's heading in a cell and its picture below it.</summary>
-    public static void Xlsx(string path, string title, IReadOnlyList<DocBlock> blocks)
+    public static void Xlsx(string path, string title, IReadOnlyList<DocBlock> blocks) => Xlsx(path, title, Ready(blocks));
+
+    internal static void Xlsx(string path, string title, List<Block> blocks)
     {
         using var doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
         var book = doc.AddWorkbookPart();
@@ -186,9 +197,9 @@ public static class OfficeWriter
         {
             if (!string.IsNullOrWhiteSpace(b.Heading)) { Cell(b.Heading); row++; }
             if (!string.IsNullOrWhiteSpace(b.Text)) { Cell(b.Text); row++; }
-            if (b.Image is null) continue;
+            if (b.Png is null) continue;
             drawing ??= sheet.AddNewPart<DrawingsPart>();
-            var (rid, w, h) = AddPicture(drawing, b.Image);
+            var (rid, w, h) = AddPicture(drawing, b);
             var (cx, cy) = Fit(w, h, 960 * Emu, 100000 * Emu);
             n++;
             // Anchored at the row below the heading; rows are 20 pixels high by default.

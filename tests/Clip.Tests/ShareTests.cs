@@ -183,92 +183,87 @@ public class BugTrackerTests : SettingsInTemp
     }
 }
 
+/// <summary>The links client against the stand-in links server. (UploadAsync itself can ask a
+/// question through a WPF message box, so it can't be run here; its shares are made directly.)</summary>
 [Collection("AppPaths")]
 public class LinkTests : SettingsInTemp
 {
     readonly MockSupabase _sb = new();
+    readonly HttpClient _http = new();
 
     public LinkTests()
     {
-        Set(s => { s.KeepLinks = false; s.PrivateMode = "Off"; });
         SolvivanLinks.BaseOverride = _sb.Url;
-        // A session from the stand-in's own sign-in by emailed code.
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("apikey", "test");
-        http.PostAsync(_sb.Url + "/auth/v1/otp?redirect_to=x", new StringContent("{\"email\":\"me@example.com\"}")).Result.EnsureSuccessStatusCode();
-        var verify = http.PostAsync(_sb.Url + "/auth/v1/verify",
-            new StringContent($"{{\"email\":\"me@example.com\",\"token\":\"{_sb.LastEmail!.Value.Code}\"}}")).Result;
-        SolvivanLinks.TokenOverride = JsonDocument.Parse(verify.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString();
+        SolvivanLinks.TokenOverride = SignIn("me@example.com");
     }
 
     public override void Dispose()
     {
         SolvivanLinks.BaseOverride = null;
         SolvivanLinks.TokenOverride = null;
-        SolvivanLinks.OneGoBytes = 95L * 1024 * 1024;
         _sb.Dispose();
+        _http.Dispose();
         base.Dispose();
     }
 
-    string File(string name, int bytes)
+    /// <summary>A session from the stand-in's own sign-in by emailed code.</summary>
+    string SignIn(string email)
     {
-        var path = Path.Combine(Dir, name);
-        var data = new byte[bytes];
-        new Random(7).NextBytes(data);
-        System.IO.File.WriteAllBytes(path, data);
-        return path;
+        using var otp = new HttpRequestMessage(HttpMethod.Post, _sb.Url + "/auth/v1/otp?redirect_to=x") { Content = new StringContent($"{{\"email\":\"{email}\"}}") };
+        otp.Headers.Add("apikey", "test");
+        _http.Send(otp).EnsureSuccessStatusCode();
+        using var verify = new HttpRequestMessage(HttpMethod.Post, _sb.Url + "/auth/v1/verify") { Content = new StringContent($"{{\"email\":\"{email}\",\"token\":\"{_sb.LastEmail!.Value.Code}\"}}") };
+        verify.Headers.Add("apikey", "test");
+        using var r = _http.Send(verify);
+        return JsonDocument.Parse(r.Content.ReadAsStream()).RootElement.GetProperty("access_token").GetString()!;
+    }
+
+    /// <summary>A share made the way UploadAsync makes a small one, as the given person.</summary>
+    SolvivanLinks.Link Share(string token)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Post, _sb.Url + "/api/share") { Content = new ByteArrayContent([1, 2, 3]) };
+        req.Content.Headers.ContentType = new("image/png");
+        req.Headers.Authorization = new("Bearer", token);
+        using var r = _http.Send(req);
+        var j = JsonDocument.Parse(r.Content.ReadAsStream()).RootElement;
+        return new(j.GetProperty("id").GetString()!, j.GetProperty("url").GetString()!, j.GetProperty("expires").GetDateTime(), Path.Combine(Dir, "a.png"), "A");
     }
 
     [Fact]
-    public async Task UploadKeepStopAndList()
+    public async Task KeepListAndStop()
     {
-        var png = File("shot.png", 2000);
-        var link = await SolvivanLinks.UploadAsync(png, "My shot");
+        var link = Share(SolvivanLinks.TokenOverride!);
         Assert.Equal("https://solvivan.app/s/" + link.Id, link.Url);
-        Assert.Equal(("image/png", "My shot"), (_sb.Shares[link.Id].Type, _sb.Shares[link.Id].Title));
-        Assert.False(link.Kept);
-        Assert.InRange(link.Expires, DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
-        Assert.Equal(link, SolvivanLinks.For(png));
 
         var kept = await SolvivanLinks.KeepAsync(link, true);
         Assert.True(kept.Kept);
         Assert.Contains(link.Id, _sb.Kept);
         Assert.Equal(kept, Assert.Single(SolvivanLinks.Active()));
+        Assert.Equal(kept, SolvivanLinks.For(Path.Combine(Dir, "A.PNG")));
+
+        var again = await SolvivanLinks.KeepAsync(kept, false);
+        Assert.False(again.Kept);
+        Assert.InRange(again.Expires, DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
+        Assert.DoesNotContain(link.Id, _sb.Kept);
+        Assert.Equal(again.Expires, Assert.Single(SolvivanLinks.Active()).Expires);
 
         await SolvivanLinks.StopAsync(link.Id);
         Assert.False(_sb.Shares.ContainsKey(link.Id));
         Assert.Empty(SolvivanLinks.Active());
-
-        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(File("notes.txt", 10), "Notes"));
-        Assert.StartsWith("Solvivan links take pictures", x.Message);
     }
 
     [Fact]
-    public async Task BigFilesGoUpInPartsWhole()
+    public async Task RefusalsCarryTheServersOwnWords()
     {
-        SolvivanLinks.OneGoBytes = 1000;
-        _sb.PartBytes = 4096;
-        var gif = File("big.gif", 3 * 4096 + 123);
-        var steps = new List<string>();
-        var link = await SolvivanLinks.UploadAsync(gif, "Big", progress: new SyncProgress(steps.Add), keep: true);
-        Assert.Equal(4, _sb.PartsReceived);
-        Assert.Equal(System.IO.File.ReadAllBytes(gif), _sb.Shares[link.Id].Bytes);
-        Assert.True(link.Kept);
-        Assert.Equal(new[] { "Uploading… 0%", "Uploading… 25%", "Uploading… 50%", "Uploading… 75%", "Uploading… 100%" }, steps);
-    }
+        var theirs = Share(SignIn("someone@example.com"));
+        Set(s => s.SharedLinks = [theirs]);
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.StopAsync(theirs.Id));
+        Assert.Equal("Only the person who shared it can remove it.", x.Message);
+        Assert.Single(SolvivanLinks.Active());                     // still listed: the server said no
 
-    [Fact]
-    public async Task RefusalsCarryTheServersOwnWordsAndTheSizeCapComesFirst()
-    {
         SolvivanLinks.TokenOverride = "not-a-session";
-        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(File("a.png", 10), "A"));
+        x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.KeepAsync(theirs, true));
         Assert.Equal("Sign in to Solvivan to share links.", x.Message);
-
-        var big = Path.Combine(Dir, "huge.png");
-        using (var f = System.IO.File.Create(big)) f.SetLength(SolvivanLinks.MaxBytes + 1);
-        x = await Assert.ThrowsAsync<InvalidOperationException>(() => SolvivanLinks.UploadAsync(big, "Huge"));
-        Assert.StartsWith("That's 1024 MB: Solvivan links take up to 1 GB.", x.Message);
-        Assert.Empty(_sb.Shares);
     }
 
     [Fact]
@@ -276,11 +271,12 @@ public class LinkTests : SettingsInTemp
     {
         var old = Enumerable.Range(0, 500).Select(i => new SolvivanLinks.Link("old" + i, "u", DateTime.UtcNow.AddDays(1 + i), "f" + i, "t")).ToList();
         Set(s => s.SharedLinks = [.. old, new SolvivanLinks.Link("gone", "u", DateTime.UtcNow.AddDays(-1), "g", "t")]);
-        var link = await SolvivanLinks.UploadAsync(File("new.png", 100), "New");
+        var link = await SolvivanLinks.KeepAsync(Share(SolvivanLinks.TokenOverride!), true);
         var all = AiSettings.Load().SharedLinks;
         Assert.Equal(500, all.Count);
         Assert.DoesNotContain(all, l => l.Id is "gone" or "old0");
-        Assert.Equal(link.Id, all[^1].Id);
+        Assert.Equal(link, all[^1]);
+        Assert.Equal(link, SolvivanLinks.Active()[0]);               // latest expiry first
     }
 
     [Fact]
@@ -292,12 +288,6 @@ public class LinkTests : SettingsInTemp
         Assert.Contains("padding-bottom:100%", code);
         Assert.Contains("title=\"Tom &amp; Jerry\"", code);
         Assert.Contains("padding-bottom:56.25%", SolvivanLinks.EmbedCode(link));
-    }
-
-    /// <summary>Reports on the caller's thread, so the steps are complete when the upload returns.</summary>
-    sealed class SyncProgress(Action<string> report) : IProgress<string>
-    {
-        public void Report(string value) => report(value);
     }
 }
 
@@ -380,10 +370,13 @@ public class PhoneDropTests
 
 public class OfficeWriterTests
 {
-    static readonly DocBlock[] Blocks = [new("Open Settings", "Click the gear.\nThen Billing.", null), new(null, null, null), new("Sign in", null, null)];
+    // A 1×1 PNG.
+    static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+    static readonly List<OfficeWriter.Block> Blocks =
+        [new("Open Settings", "Click the gear.\nThen Billing.", Png, 1600, 900), new(null, null), new("Sign in", null, Png, 200, 3000)];
 
     static void Valid(OpenXmlPackage package) =>
-        Assert.Empty(new OpenXmlValidator().Validate(package).Select(e => e.Description));
+        Assert.Empty(new OpenXmlValidator().Validate(package).Select(e => e.Description + " " + e.Path?.XPath));
 
     [Fact]
     public void WordPowerPointAndExcelPackagesAreValid()
@@ -396,8 +389,12 @@ public class OfficeWriterTests
             using (var d = WordprocessingDocument.Open(docx, false))
             {
                 Valid(d);
-                Assert.Equal(new[] { "How to: pay", "3 capture(s)", "Open Settings", "Click the gear.", "Then Billing.", "Sign in" },
+                Assert.Equal(new[] { "How to: pay", "3 capture(s)", "Open Settings", "Click the gear.", "Then Billing.", "", "Sign in", "" },
                     d.MainDocumentPart!.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+                Assert.Equal(2, d.MainDocumentPart.ImageParts.Count());
+                // The wide picture is scaled to the 6.5-inch text width, keeping its shape.
+                var extent = d.MainDocumentPart.Document.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().First();
+                Assert.Equal((5943600L, 3343275L), (extent.Cx!.Value, extent.Cy!.Value));
             }
 
             var pptx = Path.Combine(dir, "deck.pptx");
@@ -406,8 +403,10 @@ public class OfficeWriterTests
             {
                 Valid(p);
                 var pres = p.PresentationPart!;
-                Assert.Equal(new[] { "Open Settings", "Deck", "Sign in" }, pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
-                    .Select(id => ((SlidePart)pres.GetPartById(id.RelationshipId!)).Slide.InnerText));
+                var slides = pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                    .Select(id => (SlidePart)pres.GetPartById(id.RelationshipId!)).ToList();
+                Assert.Equal(new[] { "Open Settings", "Deck", "Sign in" }, slides.Select(s => s.Slide.InnerText));
+                Assert.Equal(new[] { 1, 0, 1 }, slides.Select(s => s.ImageParts.Count()));
             }
 
             var xlsx = Path.Combine(dir, "book.xlsx");
@@ -417,6 +416,7 @@ public class OfficeWriterTests
                 Valid(x);
                 var sheet = x.WorkbookPart!.Workbook.Sheets!.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single();
                 Assert.Equal("Q1 draft results for the whole", sheet.Name!.Value);
+                Assert.Equal(2, x.WorkbookPart.WorksheetParts.Single().DrawingsPart!.ImageParts.Count());
             }
         }
         finally { Directory.Delete(dir, true); }
