@@ -1,0 +1,98 @@
+using System.Windows.Media.Imaging;
+using Clip.Ai;
+using Clip.Capture;
+using Clip.Editor;
+using Clip.Library;
+using Clip.Model;
+using Clip.Setup;
+using Clip.Vision;
+
+namespace Clip;
+
+/// <summary>Opening captures, and bringing pictures in from PDFs and the virtual printer.</summary>
+public sealed partial class CaptureService
+{
+    public EditorWindow OpenEditor(ClipDocument doc)
+    {
+        var editor = new EditorWindow(doc, Library, Ai, this);
+        editor.Show();
+        editor.Activate();
+        return editor;
+    }
+
+    /// <summary>A new capture from elsewhere (a template, an import): saved, listed, opened.</summary>
+    public EditorWindow SaveNewAndOpen(ClipDocument doc)
+    {
+        SaveNew(doc);
+        return OpenEditor(doc);
+    }
+
+    /// <summary>Each page of a PDF as a capture of its own, its text searchable; returns the pages added.</summary>
+    public async Task<int> ImportPdfAsync(string path, string app)
+    {
+        var pages = await PrinterCapture.RenderPdfAsync(path, 192, 200, 4000);
+        var title = Path.GetFileNameWithoutExtension(path);
+        foreach (var page in pages)
+        {
+            var doc = new ClipDocument { Original = page };
+            doc.Meta.App = app;
+            doc.Meta.WindowTitle = title;
+            if (LocalVision.OcrAvailable)
+                try { (doc.Meta.OcrText, doc.Meta.OcrWords) = await LocalVision.OcrAsync(page); }
+                catch (InvalidOperationException) { }
+            SaveNewAndOpen(doc);
+        }
+        return pages.Count;
+    }
+
+    private FileSystemWatcher? _printer;
+
+    /// <summary>Print jobs taken from the watched folder.</summary>
+    public int PrintedJobs { get; private set; }
+
+    /// <summary>Watches the folder the "Solvivan" printer writes its PDF jobs to; each job becomes
+    /// captures marked "Printed".</summary>
+    public void WatchPrinter(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        _printer?.Dispose();
+        _printer = new FileSystemWatcher(folder, "*.pdf") { EnableRaisingEvents = true };
+        var dispatcher = System.Windows.Application.Current.Dispatcher;
+        _printer.Created += (_, e) => dispatcher.InvokeAsync(async () =>
+        {
+            // The printer may still be writing: wait until the file can be read whole.
+            for (var i = 0; i < 50; i++)
+            {
+                try { using (File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
+                catch (IOException) { await Task.Delay(200); }
+            }
+            try
+            {
+                await ImportPdfAsync(e.FullPath, "Printed");
+                PrintedJobs++;
+            }
+            catch (Exception ex) { Toast.Show("The printed page could not be read: " + ex.Message, 4000); }
+        });
+    }
+
+    /// <summary>Moves the captures folder; with <paramref name="moveFiles"/> the captures go along.</summary>
+    public void MoveLibrary(string folder, bool moveFiles)
+    {
+        var old = AppPaths.CapturesDir;
+        Directory.CreateDirectory(folder);
+        if (moveFiles && Directory.Exists(old)
+            && !string.Equals(Path.GetFullPath(old).TrimEnd('\\'), Path.GetFullPath(folder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            foreach (var file in Directory.EnumerateFiles(old, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(folder, Path.GetRelativePath(old, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                if (!File.Exists(to)) File.Move(file, to);
+            }
+        AppPaths.CapturesDir = folder;
+        var s = AiSettings.Load();
+        s.CapturesFolder = folder;
+        s.Save();
+        Library.Reindex();
+        NotifyLibraryChanged();
+    }
+}
