@@ -16,6 +16,7 @@ using System.Windows.Shapes;
 using Clip.Ai;
 using Clip.Recording;
 using Clip.Ui;
+using Path = System.Windows.Shapes.Path;
 using WpfControls = System.Windows.Controls;
 using WindowM = System.Windows.Window;
 

@@ -21,6 +21,7 @@ using Clip.Ai;
 using Clip.Recording;
 using Clip.Share;
 using Clip.Ui;
+using CaptureMode = Clip.Capture.CaptureMode;
 using MsBox = System.Windows.MessageBox;
 using WpfControls = System.Windows.Controls;
 

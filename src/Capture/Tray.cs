@@ -68,6 +68,7 @@ public sealed partial class CaptureService
         capture("Capture exact size…", CaptureMode.FixedSize);
         capture($"Timed ({TimedDelaySeconds} s)", CaptureMode.Timed);
         capture("Time-lapse…", CaptureMode.TimeLapse);
+        leaf("Step capture", () => _ = RunSetupAsync(new CaptureSetup { ImageSelection = "Steps" }));
         menu.Items.Add(new Forms.ToolStripSeparator());
         capture("Record video", CaptureMode.Video);
         capture("Record camera", CaptureMode.Camera);

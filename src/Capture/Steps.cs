@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Windows;
+using Clip.Capture;
+using Clip.Model;
+using Clip.Recording;
+using static Clip.Capture.Native;
+
+namespace Clip;
+
+/// <summary>Step capture: every click becomes a numbered step, and Finish makes a guide of them.</summary>
+public sealed partial class CaptureService
+{
+    /// <summary>The bar of the step capture that runs now.</summary>
+    public StepBar? CurrentStepBar { get; private set; }
+
+    private delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MSLLHOOKSTRUCT { public POINT pt; public uint mouseData, flags, time; public IntPtr extra; }
+
+    [DllImport("user32.dll")] private static extern IntPtr SetWindowsHookEx(int id, HookProc proc, IntPtr module, uint thread);
+    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(IntPtr hook);
+    [DllImport("user32.dll")] private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
+    [DllImport("kernel32.dll")] private static extern IntPtr GetModuleHandle(string? name);
+
+    private async Task StepsAsync()
+    {
+        if (CurrentStepBar != null) { CurrentStepBar.Activate(); return; }
+        var bar = new StepBar();
+        CurrentStepBar = bar;
+        var shots = new List<StepShot>();
+        HookProc proc = (code, wParam, lParam) =>
+        {
+            if (code >= 0 && wParam == 0x0201 /* WM_LBUTTONDOWN */)
+                try { Step(Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam).pt); } catch { }
+            return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
+        };
+        var hook = SetWindowsHookEx(14 /* WH_MOUSE_LL */, proc, GetModuleHandle(null), 0);
+        bool finish;
+        try
+        {
+            bar.Show();
+            finish = await bar.Done.Task;
+        }
+        finally
+        {
+            UnhookWindowsHookEx(hook);
+            GC.KeepAlive(proc);
+            CurrentStepBar = null;
+            if (bar.IsVisible) bar.Close();
+        }
+        if (!finish || shots.Count == 0) return;
+        var tag = "steps-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+        var docs = new List<ClipDocument>();
+        foreach (var shot in shots)
+        {
+            var doc = StepRecorder.ToDocument(shot, tag);
+            SaveNew(doc);
+            docs.Add(doc);
+        }
+        await WriteGuideAsync(docs);
+
+        // The window under a click, taken as the click goes down (so before it takes effect).
+        void Step(POINT at)
+        {
+            var window = GetAncestor(WindowFromPoint(at), GA_ROOT);
+            GetWindowThreadProcessId(window, out var pid);
+            if (window == IntPtr.Zero || pid == Environment.ProcessId) return;   // our own bar
+            var b = FrameBounds(window);
+            var bounds = new Int32Rect(b.Left, b.Top, b.Width, b.Height);
+            var shot = ScreenCapture.CaptureRect(bounds);
+            var px = new byte[bounds.Width * bounds.Height * 4];
+            shot.CopyPixels(px, bounds.Width * 4, 0);
+            var frame = new FrameData { Width = bounds.Width, Height = bounds.Height, Pixels = px };
+            shots.Add(new StepShot(shots.Count + 1, frame, bounds.X, bounds.Y, new Point(at.X, at.Y),
+                ScreenCapture.AppName(window), WindowTitle(window), bounds));
+            bar.Count = shots.Count;
+        }
+    }
+}
