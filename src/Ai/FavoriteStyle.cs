@@ -1,3 +1,5 @@
+using Clip.Model;
+
 namespace Clip.Ai;
 
 /// <summary>A saved editor tool style (mirrors Editor/ToolStyle).</summary>
@@ -10,6 +12,7 @@ public sealed class FavoriteStyle
     public double Opacity { get; set; } = 1;
     public bool Bold { get; set; }
     public bool Shadow { get; set; }
+    public RedactStyle Redact { get; set; }
     public string Glyph { get; set; } = "";
     public string StepFormat { get; set; } = "1";
 }
