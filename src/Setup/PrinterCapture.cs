@@ -9,18 +9,26 @@ namespace Clip.Setup;
 /// <summary>PDF pages as pictures, and the "Solvivan" printer whose print jobs land as PDFs in <see cref="Folder"/>.</summary>
 public static class PrinterCapture
 {
-    /// <summary>Pages beyond maxPages in the last RenderPdfAsync call.</summary>
-    public static int PagesSkipped { get; private set; }
+    /// <summary>Pages beyond maxPages in the last RenderPdfAsync call of this flow (so parallel reads each see their own).</summary>
+    public static int PagesSkipped => _skipped.Value?.Value ?? 0;
+    static readonly AsyncLocal<System.Runtime.CompilerServices.StrongBox<int>?> _skipped = new();
 
     /// <summary>Where the printer writes its jobs (watched by CaptureService.WatchPrinter).</summary>
     public static string Folder => Path.Combine(Library.AppPaths.DataDir, "printer");
 
     /// <summary>The first maxPages pages at dpi, the longer side at most maxSide pixels.</summary>
-    public static async Task<IReadOnlyList<BitmapSource>> RenderPdfAsync(string path, int dpi, int maxPages, int maxSide)
+    public static Task<IReadOnlyList<BitmapSource>> RenderPdfAsync(string path, int dpi, int maxPages, int maxSide)
+    {
+        // Set here, outside the async part, so the caller's flow holds the box it reads after the await.
+        var skipped = _skipped.Value = new();
+        return RenderAsync(path, dpi, maxPages, maxSide, skipped);
+    }
+
+    static async Task<IReadOnlyList<BitmapSource>> RenderAsync(string path, int dpi, int maxPages, int maxSide, System.Runtime.CompilerServices.StrongBox<int> skipped)
     {
         var pdf = await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path)));
         var count = (int)Math.Min(pdf.PageCount, (uint)Math.Max(0, maxPages));
-        PagesSkipped = (int)pdf.PageCount - count;
+        skipped.Value = (int)pdf.PageCount - count;
         var pages = new List<BitmapSource>();
         for (uint i = 0; i < count; i++)
         {
