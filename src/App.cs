@@ -44,8 +44,21 @@ public partial class App : System.Windows.Application
         switch (start.Mode)
         {
             case StartMode.SelfTest:
+                // The runners print their lines to the console that started them.
                 AttachConsole(-1);
-                break;
+                Func<Task<int>>? test = start.Test switch
+                {
+                    _ => null,
+                };
+                if (test is null) return 2;
+                app.Startup += async (_, _) =>
+                {
+                    int code;
+                    try { code = await test(); }
+                    catch (Exception ex) { Console.WriteLine("FAIL " + ex); code = 1; }
+                    app.Shutdown(code);
+                };
+                return app.Run();
             case StartMode.TestStage:
                 var stage = new Window { Title = "Solvivan test stage", Width = 640, Height = 420 };
                 Theme.Dress(stage);
@@ -77,7 +90,8 @@ public partial class App : System.Windows.Application
         Opened(start);
     }
 
-    /// <summary>The links and files of a launch: this one, or a later one handed on through the pipe.</summary>
+    /// <summary>The links and files of a launch: this one, or a later one handed on through the pipe
+    /// (a later plain start, with nothing to open, brings the capture bar forward).</summary>
     void Opened(StartArgs start)
     {
         foreach (var arg in start.Opens) { }
@@ -85,6 +99,13 @@ public partial class App : System.Windows.Application
 
     void End()
     {
+    }
+
+    /// <summary>A self-test log's exit code: 0 when no line failed.</summary>
+    static int Verdict(string log)
+    {
+        Console.WriteLine(log);
+        return log.Contains("FAIL") ? 1 : 0;
     }
 
     static int Forward(string[] args)
