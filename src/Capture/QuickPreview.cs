@@ -306,7 +306,7 @@ public sealed class QuickPreview : Window {
         var path = _doc.FilePath;
         if (path is null) return false;
         // The project, its picture and the library's copy of it all go to the recycle bin.
-        foreach (var f in new[] { path, _picture, AppPaths.PictureCopyDir is { } d ? Path.Combine(d, Path.GetFileName(_picture)) : null })
+        foreach (var f in new[] { path, _picture, AppPaths.PictureCopyDir is { } d && _picture is not null ? Path.Combine(d, Path.GetFileName(_picture)) : null })
             if (f is not null && File.Exists(f))
                 try { Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(f,
                     Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin); } catch { }
