@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Forms = System.Windows.Forms;
+using Path = System.Windows.Shapes.Path;
 
 namespace Clip.Recording;
 

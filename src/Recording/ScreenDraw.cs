@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Clip.Ui;
+using Path = System.Windows.Shapes.Path;
 
 namespace Clip.Recording;
 
@@ -54,6 +55,14 @@ public sealed class ScreenDraw : Window
         };
         MouseMove += (_, e) => { if (e.LeftButton == MouseButtonState.Pressed) Move(e.GetPosition(_canvas)); };
         MouseLeftButtonUp += (_, _) => { ReleaseMouseCapture(); End(); };
+    }
+
+    /// <summary>Covers only the recorded area (DIPs): marks are placed relative to its corner.</summary>
+    public ScreenDraw(Rect areaDip) : this()
+    {
+        Left = areaDip.X; Top = areaDip.Y; Width = areaDip.Width; Height = areaDip.Height;
+        // The first colour of the draw row, so marks drawn before picking one are visible.
+        Color = Color.FromRgb(0xFF, 0x3B, 0x30);
     }
 
     /// <summary>
@@ -225,3 +234,6 @@ public sealed class ScreenDraw : Window
 
     internal int MarkCount => _marks.Count;
 }
+
+/// <summary>What a press on the drawing surface makes; Arrow first, as the draw row lists them.</summary>
+public enum DrawTool { Arrow, Box, Pen, Highlight, Step }
