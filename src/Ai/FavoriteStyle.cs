@@ -12,4 +12,6 @@ public sealed class FavoriteStyle
     public bool Shadow { get; set; }
     public string Glyph { get; set; } = "";
     public string StepFormat { get; set; } = "1";
+    // The redaction style (the editor's favourites and quick styles).
+    public Model.RedactStyle Redact { get; set; }
 }

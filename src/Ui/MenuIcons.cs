@@ -15,7 +15,7 @@ public static class MenuIcons
     public static string? For(string label) =>
         Words.FirstOrDefault(w => label.Contains(w.Word, StringComparison.OrdinalIgnoreCase)).Icon;
 
-    public static MenuItem Item(string label, string? icon, Action<RoutedEventArgs> click)
+    public static MenuItem Item(string label, string? icon, Action<object?> click)
     {
         var tab = label.IndexOf('\t');
         var item = new MenuItem
