@@ -15,6 +15,4 @@ public sealed class FavoriteStyle
     public RedactStyle Redact { get; set; }
     public string Glyph { get; set; } = "";
     public string StepFormat { get; set; } = "1";
-    // The redaction style (the editor's favourites and quick styles).
-    public Model.RedactStyle Redact { get; set; }
 }
