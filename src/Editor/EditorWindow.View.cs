@@ -63,7 +63,7 @@ public partial class EditorWindow : Window
         foreach (var glyph in StampGlyphs)
         {
             // A glyph with a colon (a badge or a cursor) shows its name; the rest show the symbol.
-            var b = new Button { Style = (Style)FindResource("IconBtn"), MinWidth = 30, Height = 30, Padding = new Thickness(4, 0, 4, 0), Tag = glyph,
+            var b = new Button { Style = (Style)FindResource("Btn"), MinWidth = 30, Height = 30, Padding = new Thickness(4, 0, 4, 0), Tag = glyph,
                                  Content = glyph.Contains(':') ? glyph[(glyph.IndexOf(':') + 1)..] : glyph, ToolTip = glyph };
             b.Click += (_, _) => StampGlyph((string)b.Tag);
             AutomationProperties.SetName(b, "Stamp " + glyph);

@@ -265,8 +265,8 @@ public partial class EditorWindow : Window
     private RadioButton ToolRadio(string tag) =>
         Tools.Children.OfType<RadioButton>().First(r => (string?)r.Tag == tag);
 
-    // The display name and the shortcut out of a tool button: "Redact   ·   R"
-    // becomes ("Redact", "R"). One source of truth - the button's own label -
+    // The display name and the shortcut out of a tool button: "Redact   B"
+    // becomes ("Redact", "B"). One source of truth - the button's own label -
     // so a menu or face that names a tool can't drift from its shortcut, and a
     // shortcut that changes in the tooltip changes in the menu too.
     internal static (string Name, string Gesture) ToolLabel(RadioButton r)
