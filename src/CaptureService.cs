@@ -34,30 +34,6 @@ public sealed partial class CaptureService : IDisposable
 
     public void NotifyLibraryChanged() => LibraryChanged?.Invoke(this, EventArgs.Empty);
 
-    /// <summary>Re-reads the settings: the AI service and the hotkeys (modes and presets).</summary>
-    public void ReloadSettings()
-    {
-        var s = AiSettings.Load();
-        Ai = AiRouter.Create(s);
-        TimedDelaySeconds = s.TimedDelay;
-        RegisterHotkeys(s);
-        if (_tray != null) _tray.ContextMenuStrip = BuildTrayMenu();
-    }
-
-    /// <summary>Hotkeys and the rest of quick capture, from the settings.</summary>
-    public void StartQuickCapture()
-    {
-        var s = AiSettings.Load();
-        // A hold time of 1 s chosen before the default became 3 s is moved up once.
-        if (s.HoldSeconds == 1 && !s.HoldThreeSeconds)
-        {
-            s.HoldSeconds = 3;
-            s.HoldThreeSeconds = true;
-            s.Save();
-        }
-        ReloadSettings();
-    }
-
     // ---------------------------------------------------------------- hotkeys
 
     public sealed record HotkeySpec(CaptureMode Mode, string Label, string Default);
@@ -114,39 +90,6 @@ public sealed partial class CaptureService : IDisposable
             _ = run();
         }
         return IntPtr.Zero;
-    }
-
-    private void RegisterHotkeys(AiSettings s)
-    {
-        var window = MessageWindow;
-        foreach (var id in _hotkeyActions.Keys) UnregisterHotKey(window, id);
-        _hotkeyActions.Clear();
-        _hotkeyFailures.Clear();
-        void add(int id, string? text, Func<Task> run)
-        {
-            if (string.IsNullOrWhiteSpace(text) || !HotkeyText.TryParse(text, out var mods, out var vk)) return;
-            // MOD_NOREPEAT: holding the keys down starts one capture, not many.
-            if (RegisterHotKey(window, id, mods | 0x4000, vk)) _hotkeyActions[id] = run;
-            else _hotkeyFailures.Add(text);
-        }
-        for (var i = 0; i < Hotkeys.Count; i++)
-        {
-            var mode = Hotkeys[i].Mode;
-            add(i + 1, EffectiveHotkey(mode, s), () => RunHotkey(mode));
-        }
-        for (var i = 0; i < s.Presets.Count; i++)
-        {
-            var preset = s.Presets[i];
-            add(PresetHotkeyBase + i, preset.Hotkey, () => RunPreset(preset));
-        }
-    }
-
-    /// <summary>Print Screen again, once the Snipping Tool has let go of it.</summary>
-    public void ClaimPrintScreenSoon()
-    {
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
-        timer.Tick += (_, _) => { timer.Stop(); RegisterHotkeys(AiSettings.Load()); };
-        timer.Start();
     }
 
     // ---------------------------------------------------------------- tray and notices

@@ -41,7 +41,7 @@ public sealed partial class CaptureService
                 source = new CaptureSource("", "", area);
                 break;
             case "LastArea" when _lastArea is { } last:
-                area = last;
+                area = new Int32Rect(last.X, last.Y, last.Width, last.Height);
                 source = new CaptureSource("", "", area);
                 break;
             default:
@@ -62,7 +62,7 @@ public sealed partial class CaptureService
                 }
                 if (sel == null) return;
                 area = new Int32Rect(sel.Rect.X + vs.X, sel.Rect.Y + vs.Y, sel.Rect.Width, sel.Rect.Height);
-                _lastArea = area;
+                _lastArea = new System.Drawing.Rectangle(area.X, area.Y, area.Width, area.Height);
                 source = SourceOf(sel, frozen.Windows, area);
                 break;
         }

@@ -27,8 +27,6 @@ public sealed partial class CaptureService
         _tray.ContextMenuStrip = BuildTrayMenu();
         _tray.DoubleClick += (_, _) => TrayDoubleClick();
         _tray.BalloonTipClicked += (_, _) => _balloonClick?.Invoke();
-        // The presets and the rewind length come from the settings of the moment.
-        _tray.ContextMenuStrip.Opening += (_, _) => _tray.ContextMenuStrip = BuildTrayMenu();
     }
 
     /// <summary>Shows the capture bar, or puts it away when it shows.</summary>
