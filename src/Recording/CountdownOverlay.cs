@@ -55,6 +55,16 @@ internal sealed class CountdownOverlay : System.Windows.Window
         };
     }
 
+    /// <summary>The window's bounds in physical pixels; null before it has a handle.</summary>
+    internal global::Clip.Capture.Native.RECT? Rect
+    {
+        get
+        {
+            var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            return h != 0 && global::Clip.Capture.Native.GetWindowRect(h, out var r) ? r : null;
+        }
+    }
+
     /// <summary>Plays 3, 2, 1 (returns true if it completed, false if cancelled).</summary>
     public static async Task<bool> RunAsync(System.Windows.Rect areaDip, Func<bool> cancelled, int seconds = 3)
     {
