@@ -1,0 +1,160 @@
+using System.Windows;
+using System.Windows.Media;
+using Clip.Ai;
+using Clip.Capture;
+using Clip.Library;
+using Clip.Model;
+using Clip.Recording;
+using Clip.Render;
+using Clip.Video;
+
+namespace Clip;
+
+/// <summary>Recording: the recorder bar for an area, the camera alone, presenting slides, and meetings.</summary>
+public sealed partial class CaptureService
+{
+    /// <summary>The recorder bar of the recording that runs now.</summary>
+    public RecorderBar? CurrentRecorder { get; private set; }
+
+    /// <summary>Receives the meeting bar instead of it being shown.</summary>
+    public Action<MeetingBar>? MeetingBarHook { get; set; }
+
+    public bool MeetingRunning { get; private set; }
+
+    /// <summary>The video of the last meeting kept.</summary>
+    public string? LastMeeting { get; private set; }
+
+    /// <summary>Shows the recorder bar on the area and waits until it closes; a kept recording goes
+    /// into the library and opens in the player.</summary>
+    public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null)
+    {
+        if (CurrentRecorder != null) { CurrentRecorder.Activate(); return; }
+        if (!Gate()) return;
+        var cameraOnly = setup.VideoSelection == "CameraOnly";
+        var at = DateTime.Now;
+        var bar = new RecorderBar(area, AppPaths.NewCapturePath(at, format == RecordFormat.Gif ? ".gif" : ".mp4"), format, cameraOnly, setup)
+        {
+            AutoStart = autoStart,
+            Anchor = anchor,
+            Reselect = cameraOnly ? null : ReselectAsync,
+        };
+        var closed = new TaskCompletionSource();
+        bar.Closed += (_, _) => closed.TrySetResult();
+        CurrentRecorder = bar;
+        IsRecording = true;
+        CameraBubble? camera = null;
+        try
+        {
+            bar.Show();
+            if (cameraOnly)
+            {
+                // Only the camera is recorded: it fills the area, and stays put.
+                var dpi = VisualTreeHelper.GetDpi(bar);
+                camera = new CameraBubble(220, "wide") { Locked = true, BlurBackground = AiSettings.Load().RecordCameraBlur };
+                camera.SetRect(area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
+                camera.Left = area.X / dpi.DpiScaleX - 10;
+                camera.Top = area.Y / dpi.DpiScaleY - 10;
+                camera.Show();
+                bar.Topmost = false; bar.Topmost = true;
+            }
+            await closed.Task;
+        }
+        finally
+        {
+            camera?.Close();
+            CurrentRecorder = null;
+            IsRecording = false;
+            QuietMode.End();
+        }
+        if (bar.Result is not { } result) return;
+
+        var kind = format == RecordFormat.Gif ? "gif" : "video";
+        if (format == RecordFormat.Mp4) AutoZoom.SaveClicks(result, bar.Clicks);
+        var id = Guid.NewGuid().ToString("N");
+        try { await VideoWindow.SaveThumb(id, result); } catch { }
+        Library.UpsertMedia(new MediaEntry(id, result, at,
+            string.IsNullOrWhiteSpace(title) ? AppPaths.FriendlyName(at, false) : title, app, kind, cameraOnly ? "camera" : ""));
+        NotifyLibraryChanged();
+        OpenMedia(result);
+    }
+
+    /// <summary>The recorder bar's Area and Window: a new area from the overlay, or null to keep the old one.</summary>
+    private async Task<Int32Rect?> ReselectAsync(string mode)
+    {
+        var vs = ScreenCapture.VirtualScreen;
+        await Task.Delay(200);
+        var frozen = Freeze(vs, false);
+        var sel = Select(frozen, vs, mode == "window"
+            ? "Click the window to record  ·  Esc = cancel"
+            : "Drag the area to record  ·  Click a window  ·  Esc = cancel", new SelectOptions());
+        return sel == null ? null : new Int32Rect(sel.Rect.X + vs.X, sel.Rect.Y + vs.Y, sel.Rect.Width, sel.Rect.Height);
+    }
+
+    /// <summary>The pictures as slides in a window of their own, recorded while you talk over them.</summary>
+    public async Task PresentAsync(IReadOnlyList<ClipDocument> docs)
+    {
+        var slides = docs.Select(Renderer.Flatten).ToList();
+        var show = new PresentWindow(slides);
+        show.Show();
+        try
+        {
+            await RecordRegionAsync(RecordFormat.Mp4, show.Region(), docs.Count == 1 ? docs[0].DisplayTitle : "Presentation",
+                "Solvivan", AiSettings.Load().Capture, false);
+        }
+        finally { show.Close(); }
+    }
+
+    /// <summary>Records a meeting until its bar says stop, then writes the transcript (who said what),
+    /// the notes, and opens the notes.</summary>
+    public async Task RecordMeetingAsync()
+    {
+        if (MeetingRunning || !Gate()) return;
+        var at = DateTime.Now;
+        var path = AppPaths.NewCapturePath(at, ".mp4");
+        var bar = new MeetingBar();
+        MeetingRecorder? rec = null;
+        bool keep;
+        MeetingRunning = IsRecording = true;
+        try
+        {
+            rec = new MeetingRecorder(path);
+            rec.Start();
+            if (MeetingBarHook is { } hook) hook(bar); else bar.Show();
+            keep = await bar.Done.Task;
+        }
+        catch (Exception ex)
+        {
+            Ui.Prompt.Error(null, "Couldn't record the meeting: " + ex.Message);
+            keep = false;
+        }
+        finally
+        {
+            rec?.Stop();
+            if (bar.IsVisible) bar.Close();
+            MeetingRunning = IsRecording = false;
+        }
+        if (rec == null) return;
+        if (!keep)
+        {
+            foreach (var f in new[] { path, rec.YouPath, rec.ThemPath })
+                try { File.Delete(f); } catch { }
+            return;
+        }
+
+        var you = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.YouPath) : [];
+        var them = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.ThemPath) : [];
+        var merged = MeetingNotesMaker.Merge(you, them);
+        File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(merged));
+        var notes = await MeetingNotesMaker.MakeAsync(path, merged, Ai);
+        foreach (var f in new[] { rec.YouPath, rec.ThemPath })
+            try { File.Delete(f); } catch { }
+
+        var id = Guid.NewGuid().ToString("N");
+        try { await VideoWindow.SaveThumb(id, path); } catch { }
+        Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
+        NotifyLibraryChanged();
+        LastMeeting = path;
+        var md = MeetingNotesMaker.MarkdownPath(path);
+        OpenText(File.ReadAllText(md), notes.Title, md);
+    }
+}
