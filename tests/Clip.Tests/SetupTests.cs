@@ -23,6 +23,179 @@ public sealed class SetupCollection
 }
 
 [Collection("setup")]
+public class UpdaterTests
+{
+    static readonly (string Private, string Public) Key = UpdateSigning.NewKey();
+    public UpdaterTests() { SetupCollection.Use(); UpdateSigning.TestKey = Key.Public; }
+
+    static string Manifest(string version, string extra = "", string sha = "00") =>
+        $"{{\"version\":\"{version}\",\"file\":\"Solvivan {version}.zip\",\"sha256\":\"{sha}\",\"notes\":\"n\"{extra}}}";
+
+    [Fact]
+    public void FixApplyArgsSplitsATargetWhoseBackslashAteItsQuote()
+    {
+        // `"C:\App\" 1234 --no-restart` reaches Main as two items
+        var args = Updater.FixApplyArgs(["--apply-update", "C:\\App\" 1234 --no-restart"]);
+        Assert.Equal(["--apply-update", "C:\\App", "1234", "--no-restart"], args);
+        Assert.Equal("C:\\App", Updater.FixApplyArgs(["--apply-update", "C:\\App\\", "1234"])[1]);
+    }
+
+    [Fact]
+    public void ParseTakesOnlyManifestsSignedWithAnUpdateKey()
+    {
+        var signed = UpdateSigning.Sign(Manifest("99.0.0"), Key.Private);
+        Assert.Equal("99.0.0", Updater.Parse(signed)?.Version);
+
+        Assert.Null(Updater.Parse(Manifest("99.0.0")));
+        Assert.Contains("isn't signed", Updater.LastProblem);
+
+        // the signature of the original over a changed manifest
+        var tampered = signed.Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(Manifest("99.0.0"))),
+                                      Convert.ToBase64String(Encoding.UTF8.GetBytes(Manifest("99.0.0", sha: "ff"))));
+        Assert.Null(Updater.Parse(tampered));
+        Assert.Contains("signature", Updater.LastProblem);
+    }
+
+    [Fact]
+    public async Task CheckAsyncComparesVersionsHonoursTheRolloutAndPassesARemoveNotice()
+    {
+        var feed = "";
+        using var server = new LocalServer(ctx => ctx.Request.Url!.AbsolutePath == "/api/update"
+            ? LocalServer.Reply(ctx, feed) : LocalServer.Reply(ctx, "", 404));
+        string Sign(string m) => UpdateSigning.Sign(m, Key.Private);
+
+        feed = Sign(Manifest("99.0.0"));
+        var found = await Updater.CheckAsync(server.Url);
+        Assert.Equal(server.Url + "/updates/Solvivan%2099.0.0.zip", found?.Url);
+
+        feed = Sign(Manifest("0.9.0"));
+        Assert.Null(await Updater.CheckAsync(server.Url));
+        Assert.Equal("up to date", Updater.LastProblem);
+
+        var bucket = Updater.Bucket;
+        Assert.Equal(bucket, Updater.Bucket);
+        feed = Sign(Manifest("99.0.0", $",\"rollout\":{bucket}"));
+        Assert.Null(await Updater.CheckAsync(server.Url));
+        feed = Sign(Manifest("99.0.0", $",\"rollout\":{bucket + 1}"));
+        Assert.NotNull(await Updater.CheckAsync(server.Url));
+
+        // a remove notice applies to any version, whatever the rollout
+        feed = Sign(Manifest("0.1.0", ",\"action\":\"Remove\",\"message\":\"retired\""));
+        var remove = await Updater.CheckAsync(server.Url);
+        Assert.True(remove?.IsRemove);
+
+        feed = "";
+        using var gone = new LocalServer(ctx => LocalServer.Reply(ctx, "", 404));
+        Assert.Null(await Updater.CheckAsync(gone.Url));
+        Assert.Equal("server said 404", Updater.LastProblem);
+    }
+
+    [Fact]
+    public async Task DownloadAsyncExtractsAVerifiedZipAndRefusesABadChecksum()
+    {
+        var zip = new MemoryStream();
+        using (var a = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(a.CreateEntry("Solvivan.exe").Open())) w.Write("new build");
+        var bytes = zip.ToArray();
+        using var server = new LocalServer(ctx => { ctx.Response.OutputStream.Write(bytes); return Task.CompletedTask; });
+        var version = "99.0." + Environment.ProcessId;
+        var sha = Convert.ToHexString(SHA256.HashData(bytes));
+
+        var staged = await Updater.DownloadAsync(new Updater.UpdateInfo(version, "u.zip", sha, "", server.Url + "/u.zip"));
+        Assert.Equal("new build", File.ReadAllText(Path.Combine(staged, "Solvivan.exe")));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            Updater.DownloadAsync(new Updater.UpdateInfo(version, "u.zip", new string('0', 64), "", server.Url + "/u.zip")));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(staged));
+    }
+
+    [Fact]
+    public void ApplyBacksUpKeepsModelsAndRollsBackAnUnhealthyBuild()
+    {
+        var root = Directory.CreateTempSubdirectory("apply-").FullName;
+        string target = Path.Combine(root, "app"), source = Path.Combine(root, "new"), backup = Path.Combine(root, "old");
+        void Put(string dir, string name, string text) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name))!); File.WriteAllText(Path.Combine(dir, name), text); }
+        Put(target, "Solvivan.exe", "old"); Put(target, "gone.dll", "old"); Put(target, Path.Combine("models", "m.bin"), "model");
+        Put(source, "Solvivan.exe", "new");
+        var marker = Path.Combine(Library.AppPaths.DataDir, "update-rolled-back.txt");
+        File.Delete(marker);
+        try
+        {
+            string? launched = null;
+            Updater.LaunchHook = (exe, args) => { launched = args; return true; };
+            Assert.Equal(0, Updater.Apply(target, 0, "--background --show-bar", restart: true, backup, source));
+            Assert.Equal("--background --show-bar --updated", launched);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(target, "Solvivan.exe")));
+            Assert.False(File.Exists(Path.Combine(target, "gone.dll")));
+            Assert.True(File.Exists(Path.Combine(target, "models", "m.bin")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(backup, "Solvivan.exe")));
+
+            // the next build never says it is healthy: the one before is put back
+            Put(source, "Solvivan.exe", "broken");
+            Updater.LaunchHook = (exe, args) => { launched = args; return false; };
+            Assert.Equal(4, Updater.Apply(target, 0, "", restart: false, backup, source));
+            Assert.Equal("--background --verify-update --updated", launched);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(target, "Solvivan.exe")));
+            Assert.True(File.Exists(marker));
+        }
+        finally { Updater.LaunchHook = null; Directory.Delete(root, true); }
+    }
+}
+
+[Collection("setup")]
+public class AccountTests
+{
+    public AccountTests() => SetupCollection.Use();
+
+    /// <summary>An unsigned ID token with these claims (the stand-in reads claims only).</summary>
+    static string IdToken(object claims)
+    {
+        static string B(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return B("{\"alg\":\"none\"}"u8.ToArray()) + "." + B(JsonSerializer.SerializeToUtf8Bytes(claims)) + ".";
+    }
+
+    [Fact]
+    public async Task SignInSendsTheIdTokenTheAccountServerReads()
+    {
+        using var sb = new MockSupabase();
+        SetupCollection.Edit(s => s.CloudUrl = sb.Url);
+        try
+        {
+            // no e-mail claim: the server refuses, and the person is told
+            var refused = await Account.SignInWithIdTokenAsync(IdToken(new { name = "Nobody" }));
+            Assert.Contains("couldn't sign you in", refused);
+            Assert.False(Account.SignedIn);
+            // the server takes the token and the names in it (the session is then kept with
+            // Windows' data protection, which this test run doesn't have)
+            try { await Account.SignInWithIdTokenAsync(IdToken(new { email = "lena@example.com", name = "Lena Berg" })); } catch (FileNotFoundException) { }
+            Assert.Equal(1, sb.IdTokenSignIns);
+            Assert.Equal(("Lena", "Berg"), (sb.Users["lena@example.com"].First, sb.Users["lena@example.com"].Last));
+            Assert.Equal(Installer.CurrentVersion.ToString(3), sb.LastVersion);
+
+            SetupCollection.Edit(s => s.CloudUrl = "http://127.0.0.1:9");
+            Assert.Contains("couldn't reach", await Account.SignInWithIdTokenAsync(IdToken(new { email = "a@example.com" })));
+        }
+        finally { SetupCollection.Edit(s => s.CloudUrl = null); }
+    }
+
+    [Fact]
+    public async Task SignOutForgetsTheAccountAndTheGateStaysShut()
+    {
+        SetupCollection.Edit(s => { s.AccountToken = "stored"; s.AccountEmail = "lena@example.com"; s.AccountExpires = DateTime.UtcNow.AddDays(30); });
+        Assert.True(Account.SignedIn);
+        await Account.SignOutAsync();
+        var after = AiSettings.Load();
+        Assert.Null(after.AccountToken);
+        Assert.Null(after.AccountEmail);
+        Assert.False(Account.SignedIn);
+        Assert.False(Account.Allowed);
+        // an expired session is no session
+        SetupCollection.Edit(s => { s.AccountToken = "stored"; s.AccountExpires = DateTime.UtcNow.AddDays(-1); });
+        Assert.False(Account.SignedIn);
+    }
+}
+
+[Collection("setup")]
 public class StartGuardTests
 {
     [Fact]
