@@ -468,7 +468,7 @@ public static partial class SelfTestAll
                 {
                     // One that was kept
                     string png = Path.Combine(_dir!, "keep-test.png");
-                    File.WriteAllBytes(png, ClipFile.EncodePng(BitmapSource.Create(320, 180, 96, 96, PixelFormats.Bgra32, null, new byte[320 * 180 * 4], ClipW)));
+                    File.WriteAllBytes(png, ClipFile.EncodePng(BitmapSource.Create(320, 180, 96, 96, PixelFormats.Bgra32, null, new byte[320 * 180 * 4], 320 * 4)));
                     var prefs = AiSettings.Load(); prefs.KeepLinks = true; prefs.Save();
                     var kept = await SolvivanLinks.UploadAsync(png, "Kept picture");
                     bool keptOk = kept.Kept && sb.Kept.Contains(kept.Id);
@@ -559,7 +559,7 @@ public static partial class SelfTestAll
     }
 
     // A real little video (a white frame with some text) - only used where an actual file is needed
-    private static void MakeTextVideo(string path, bool withEmail = true)
+    private static void MakeTextVideo(string path, bool withEmail = true, bool withAudio = false)
     {
         static BitmapSource Frame(string text)
         {
@@ -581,13 +581,15 @@ public static partial class SelfTestAll
         byte[] plain = Px(Frame(withEmail ? "Contact:" : "Contact: our support team"));
         byte[] email = Px(Frame("Contact: tom.larsen@company.example"));
         // 640×200 at 10 frames per second; the 40 frames written below make a 4-second clip.
-        using var mp4 = new Mp4Writer(path, 640, 200, 10, false, 48000, 2);
+        using var mp4 = new Mp4Writer(path, 640, 200, 10, withAudio, 48000, 2);
         for (int i = 0; i < 40; i++)
         {
             double t = i / 10.0;
             // Each frame lasts 0.1 s, so frames 10 to 23 (t = 1.0 to 2.3) carry the email: 14
             // frames, visible from 1 s until 2.4 s.
             mp4.WriteVideo(withEmail && t >= 1.0 && t < 2.4 ? email : plain, 640 * 4, 0, 0, TimeSpan.FromSeconds(t), TimeSpan.FromSeconds(0.1));
+            // A silent sound track, 0.1 s of 48 kHz stereo per frame.
+            if (withAudio) mp4.WriteAudio(new short[9600], 9600, TimeSpan.FromSeconds(t));
         }
         mp4.Finish();
     }

@@ -351,7 +351,7 @@ public static partial class SelfTestAll
                             frame[i + 3] = 255;
                         }
 
-                        m.WriteVideo(frame, ClipW, 0, 0, TimeSpan.FromMilliseconds(f * 100),
+                        m.WriteVideo(frame, w * 4, 0, 0, TimeSpan.FromMilliseconds(f * 100),
                             TimeSpan.FromMilliseconds(100));
                     }
 

@@ -47,7 +47,7 @@ public static partial class SelfTestAll {
   // This fills a 320×200 Bgra32 image with one opaque colour, four bytes per pixel, as editor
   // content; it is frozen so the editors can share it.
   byte[] pix = new byte[320*200*4]; for (int i=0;i<pix.Length;i+=4){pix[i]=230;pix[i+1]=200;pix[i+2]=170;pix[i+3]=255;}
-  var pic = BitmapSource.Create(320,200,96,96,PixelFormats.Bgra32,null,pix,ClipW); pic.Freeze();
+  var pic = BitmapSource.Create(320,200,96,96,PixelFormats.Bgra32,null,pix,320 * 4); pic.Freeze();
   try {
    // Clearing the last nudge time makes the card due on the next editor.
    SaveSettings(st => st.SignInNudgeAt = null);

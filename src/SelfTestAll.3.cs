@@ -35,7 +35,7 @@ public static partial class SelfTestAll
         // A camera that plays a fixed picture, so the bubble has to draw
         // the frame on the selected screen and the frame has to arrive in
         // the recording.
-        var magenta = new byte[320 * 240 * 3];
+        var magenta = new byte[320 * 240 * 4];
         for (var i = 0; i < magenta.Length; i += 4)
         {
             var left = i / 4 % 320 < 160;

@@ -116,6 +116,7 @@ public sealed class RecorderBar : WpfWindow
     private Button _micTile;
     private Button _pauseButton;
     private Button _pillCamera;
+    private Button _pillDraw;
     private CursorEffects _fx;
 
     // The bubble's place and shape before it went full size; null while it's a bubble.
@@ -714,7 +715,7 @@ public sealed class RecorderBar : WpfWindow
             // Starts empty; Tick fills it while the options row shows.
             _micFill.Rect = new WpfRect(0, 24, 24, 0);
             // Listen to the mic only while the options row shows it.
-            if (on && InOptions) _meter.Start(AiSettings.Load().Capture.MicDevice);
+            if (on && InOptions) _meter.Start((_setup ?? AiSettings.Load().Capture).MicDevice);
             else _meter.Stop();
         }
         // Highlight the tile for the current mode.
@@ -879,7 +880,7 @@ public sealed class RecorderBar : WpfWindow
                     _format == RecordFormat.Gif ? 10 : 30)
                 {
                     Denoise = _denoise.IsChecked == true,
-                    MicDevice = AiSettings.Load().Capture.MicDevice,
+                    MicDevice = (_setup ?? AiSettings.Load().Capture).MicDevice,
                 });
             _rec.Start();
             // Options are saved only once recording has started, so a failed start leaves the
@@ -921,7 +922,7 @@ public sealed class RecorderBar : WpfWindow
         _shade?.Recording(true, _dim.IsChecked == true ? 0.22 : 0);
         ShowPill();
         // Set up to draw from the start: same path as the pill's Draw button.
-        if (_setup?.ScreenDraw == true) ToggleDraw();
+        if (_setup?.ScreenDraw == true) _pillDraw.Background = ToggleDraw() ? OnTint : Brushes.Transparent;
     }
 
     private Button Round(object content, string name, string tip, Brush bg, Action click)
@@ -986,6 +987,7 @@ public sealed class RecorderBar : WpfWindow
         drawButton = Round(Icons.Make("draw"), "Draw", "Draw arrows, boxes and steps on screen. They appear in the recording", Brushes.Transparent,
             () => { drawButton.Background = ToggleDraw() ? OnTint : Brushes.Transparent; });
         bar.Children.Add(drawButton);
+        _pillDraw = drawButton;
         if (_format == RecordFormat.Mp4)
         {
             // Notes toggle on/off mid-take without reopening the dialog.
