@@ -30,6 +30,11 @@ public partial class App : System.Windows.Application
         var start = StartArgs.Parse(args);
 
         // 1. Modes without UI.
+        if (start.Mode == StartMode.ApplyUpdate)
+        {
+            var (target, pid, restartArgs, restart) = StartArgs.ApplyUpdate(Updater.FixApplyArgs(args));
+            return Updater.Apply(target, pid, restartArgs, restart);
+        }
 
         // 2. The application, its look and language, narration names and the crash hooks.
         var app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown };
@@ -59,6 +64,11 @@ public partial class App : System.Windows.Application
                     app.Shutdown(code);
                 };
                 return app.Run();
+            case StartMode.Uninstall:
+                if (!start.Quiet && Prompt.Ask(null, "Remove Solvivan from this PC? Your captures stay in Documents\\Solvivan.") != MessageBoxResult.Yes) return 0;
+                Installer.Uninstall();
+                if (!start.Quiet) Prompt.Shell(Installer.GoodbyeUrl);
+                return 0;
             case StartMode.TestStage:
                 var stage = new Window { Title = "Solvivan test stage", Width = 640, Height = 420 };
                 Theme.Dress(stage);
@@ -80,12 +90,26 @@ public partial class App : System.Windows.Application
     void Begin(StartArgs start)
     {
         // 5. A start loop stops here.
+        if (StartGuard.Begin(DateTime.UtcNow)) { Shutdown(0); return; }
         // 6. Data folder, first-run stamp.
         Library.AppPaths.MoveFromOldName();
         if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
+        _ = Account.FirstRun;
         // 7. Registrations (this copy is the installed one, or nothing is installed).
+        if (Installer.ShouldRegisterThisCopy)
+        {
+            LinkProtocol.Register(); ShellIntegration.Register(); Presence.RegisterPictureVerbs();
+            System.Windows.Shell.JumpList.SetJumpList(this, Presence.JumpList());
+            Dialogs.SetStartup(Settings.StartWithWindows);
+            if (Installer.RunningInstalled) Installer.Install(Installer.InstallDir);
+        }
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        _ = Account.RefreshAsync();
+        var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+        refresh.Tick += async (_, _) => await Account.RefreshAsync();
+        refresh.Start();
         // 11. Health signal for the update helper, then the first windows.
+        if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
         // 12. The links and files of this launch.
         Opened(start);
     }
@@ -99,6 +123,7 @@ public partial class App : System.Windows.Application
 
     void End()
     {
+        StartGuard.Finish();
     }
 
     /// <summary>A self-test log's exit code: 0 when no line failed.</summary>
