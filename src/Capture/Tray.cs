@@ -70,6 +70,10 @@ public sealed partial class CaptureService
         menu.Items.Add(new Forms.ToolStripSeparator());
         capture("Record video", CaptureMode.Video);
         capture("Record camera", CaptureMode.Camera);
+        leaf("Record a meeting…", () => _ = RecordMeetingAsync());
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        leaf("Send from phone…", () => OpenPhoneDrop());
+        leaf("Ask Solvivan…", () => new AssistantWindow([]).Show());
 
         if (s.Presets.Count > 0)
         {
@@ -83,6 +87,7 @@ public sealed partial class CaptureService
             menu.Items.Add(presets);
         }
         menu.Items.Add(new Forms.ToolStripSeparator());
+        leaf("Check for updates", () => _ = CheckUpdatesAsync(true));
         leaf("Settings…", () => Dialogs.Settings(null, this));
         if (!Installer.RunningInstalled)
             leaf("Install Solvivan…", () =>
