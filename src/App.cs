@@ -94,11 +94,29 @@ public partial class App : System.Windows.Application
     /// (a later plain start, with nothing to open, brings the capture bar forward).</summary>
     void Opened(StartArgs start)
     {
-        foreach (var arg in start.Opens) { }
+        foreach (var link in start.Links) { }
+        foreach (var file in start.Files) { }
     }
 
     void End()
     {
+    }
+
+    /// <summary>Asks, in the new language, to restart so every window uses it; Yes restarts with the bar showing.</summary>
+    public static void OfferRestart(string lang)
+    {
+        var was = L.Lang;
+        L.Lang = lang;
+        var question = string.Format(L.T("Restart Solvivan now to use {0}?"), L.Languages.FirstOrDefault(l => l.Code == lang).Name ?? lang);
+        L.Lang = was;
+        if (Prompt.Ask(null, question) != MessageBoxResult.Yes) return;
+        Restarts++;
+        if (Prompt.Testing) return;
+        // The new copy must find the instance lock free, or it would only hand its arguments to us.
+        _single?.ReleaseMutex();
+        _single = null;
+        Process.Start(Environment.ProcessPath!, "--show-bar");
+        Current.Shutdown();
     }
 
     /// <summary>A self-test log's exit code: 0 when no line failed.</summary>
@@ -149,7 +167,7 @@ public partial class App : System.Windows.Application
             var s = AiSettings.Load();
             if (ex is null || s.CrashReports == "Never") return;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var report = $"Solvivan {typeof(App).Assembly.GetName().Version?.ToString(3)} on {Environment.OSVersion}\n{ex}";
+            var report = $"Solvivan {Installer.CurrentVersion.ToString(3)} on {Environment.OSVersion}\n{ex}";
             var reply = http.PostAsync(Cloud.AccountsUrl + "/api/crash", new StringContent(report)).Result;
             var id = System.Text.Json.JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("id").GetString();
             if (s.CrashScreen == "Never") return;

@@ -34,8 +34,10 @@ public sealed class StartArgs
     public bool ShowBar { get; private init; }
     /// <summary>Started by the update helper, which waits for the healthy signal.</summary>
     public bool Updated { get; private init; }
-    /// <summary>The solvivan: links and the files (.clip, pictures, .snagx, videos) this launch opens, in order.</summary>
-    public string[] Opens { get; private init; } = [];
+    /// <summary>The solvivan: links of this launch, in order.</summary>
+    public string[] Links { get; private init; } = [];
+    /// <summary>The files this launch opens (.clip, pictures, .snagx, videos), in order.</summary>
+    public string[] Files { get; private init; } = [];
 
     public static StartArgs Parse(string[] args)
     {
@@ -63,12 +65,14 @@ public sealed class StartArgs
             };
         if (Has("--test-stage")) return new StartArgs { Mode = StartMode.TestStage };
 
+        var opens = args.Where(a => !a.StartsWith("--")).ToArray();
         return new StartArgs
         {
             Background = Has("--background") || Has("--verify-update"),
             ShowBar = Has("--show-bar"),
             Updated = Has("--updated"),
-            Opens = args.Where(a => !a.StartsWith("--")).ToArray(),
+            Links = opens.Where(Setup.LinkProtocol.IsLink).ToArray(),
+            Files = opens.Where(a => !Setup.LinkProtocol.IsLink(a)).ToArray(),
         };
     }
 

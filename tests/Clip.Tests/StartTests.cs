@@ -41,7 +41,8 @@ public class StartTests
     {
         var s = StartArgs.Parse(["--background", "--show-bar", "--updated", "solvivan://capture", @"C:\a b\shot.clip"]);
         Assert.True(s.Background && s.ShowBar && s.Updated);
-        Assert.Equal(["solvivan://capture", @"C:\a b\shot.clip"], s.Opens);
+        Assert.Equal(["solvivan://capture"], s.Links);
+        Assert.Equal([@"C:\a b\shot.clip"], s.Files);
         // What the update helper starts to check a new build: to the tray, like a Windows start.
         Assert.True(StartArgs.Parse(["--background", "--verify-update", "--updated"]).Background);
         Assert.True(StartArgs.Parse(["--verify-update"]).Background);
