@@ -51,6 +51,7 @@ public partial class App : System.Windows.Application
             case StartMode.SelfTest:
                 // The runners print their lines to the console that started them.
                 AttachConsole(-1);
+                SignInNudge.Off = true;
                 Func<Task<int>>? test = start.Test switch
                 {
                     _ => null,
