@@ -25,7 +25,7 @@ public sealed partial class CaptureService
     public string? LastMeeting { get; private set; }
 
     /// <summary>Shows the recorder bar on the area and waits until it closes; a kept recording goes
-    /// into the library and opens in the player.</summary>
+    /// into the library (which makes its thumbnail) and opens in the player.</summary>
     public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null)
     {
         if (CurrentRecorder != null) { CurrentRecorder.Activate(); return; }
@@ -71,7 +71,6 @@ public sealed partial class CaptureService
         var kind = format == RecordFormat.Gif ? "gif" : "video";
         if (format == RecordFormat.Mp4) AutoZoom.SaveClicks(result, bar.Clicks);
         var id = Guid.NewGuid().ToString("N");
-        try { await VideoWindow.SaveThumb(id, result); } catch { }
         Library.UpsertMedia(new MediaEntry(id, result, at,
             string.IsNullOrWhiteSpace(title) ? AppPaths.FriendlyName(at, false) : title, app, kind, cameraOnly ? "camera" : ""));
         NotifyLibraryChanged();
@@ -150,7 +149,6 @@ public sealed partial class CaptureService
             try { File.Delete(f); } catch { }
 
         var id = Guid.NewGuid().ToString("N");
-        try { await VideoWindow.SaveThumb(id, path); } catch { }
         Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
         NotifyLibraryChanged();
         LastMeeting = path;
