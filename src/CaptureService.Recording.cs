@@ -64,7 +64,6 @@ public sealed partial class CaptureService
             camera?.Close();
             CurrentRecorder = null;
             IsRecording = false;
-            QuietMode.End();
         }
         if (bar.Result is not { } result) return;
 
