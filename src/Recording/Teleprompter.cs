@@ -17,7 +17,6 @@ public sealed class Teleprompter : Window
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
 
     private readonly DispatcherTimer _roll = new() { Interval = TimeSpan.FromMilliseconds(30) };
-    private double _offset;
 
     /// <summary>The notes; type or paste them here.</summary>
     public TextBox Notes { get; }
@@ -71,11 +70,7 @@ public sealed class Teleprompter : Window
 
         SourceInitialized += (_, _) => Excluded = SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, 0x11);
         // About 33 DIPs a second; the speaker can still scroll by hand.
-        _roll.Tick += (_, _) =>
-        {
-            _offset = Math.Max(_offset, Notes.VerticalOffset) + 1;
-            Notes.ScrollToVerticalOffset(_offset);
-        };
+        _roll.Tick += (_, _) => Notes.ScrollToVerticalOffset(Notes.VerticalOffset + 1);
         Closed += (_, _) => _roll.Stop();
     }
 
