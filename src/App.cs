@@ -35,6 +35,8 @@ public partial class App : System.Windows.Application
             var (target, pid, restartArgs, restart) = StartArgs.ApplyUpdate(Updater.FixApplyArgs(args));
             return Updater.Apply(target, pid, restartArgs, restart);
         }
+        // The Windows Search property handler is machine-wide: this start runs elevated.
+        if (start.Mode == StartMode.RegisterSearch) return ShellIntegration.RegisterSearchHandler() ? 0 : 1;
 
         // 2. The application, its look and language, narration names and the crash hooks.
         var app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown };
