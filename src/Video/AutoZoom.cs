@@ -32,10 +32,10 @@ public static class AutoZoom
             clicks.Select(c => new { t = c.At.TotalSeconds, X = c.X, Y = c.Y, Right = c.Right })));
 
     /// Video-relative (time-sec, x, y), ordered by time.
-    public static List<(double, double, double)> LoadClicks(string video)
+    public static List<(double t, double x, double y)> LoadClicks(string video)
     {
         var p = ClicksPath(video);
-        var result = new List<(double, double, double)>();
+        var result = new List<(double t, double x, double y)>();
         if (!File.Exists(p)) return result;
         using var doc = JsonDocument.Parse(File.ReadAllText(p));
         foreach (var e in doc.RootElement.EnumerateArray())
@@ -131,6 +131,24 @@ public static class AutoZoom
             Transform(src, stride, w, h, dst, z, cx, cy);
         }, progress);
 
+    /// Decode each frame as a frozen picture with its time in seconds; return false to stop.
+    public static unsafe void ReadFrames(string inPath, Func<System.Windows.Media.Imaging.BitmapSource, double, bool> onFrame)
+    {
+        using var stop = new CancellationTokenSource();
+        try
+        {
+            ReadFrames(inPath, (src, stride, w, h, dst, t) =>
+            {
+                // RGB32 leaves the fourth byte undefined, so the picture is read as opaque BGR.
+                var bmp = System.Windows.Media.Imaging.BitmapSource.Create(w, h, 96, 96,
+                    System.Windows.Media.PixelFormats.Bgr32, null, (nint)src, stride * h, stride);
+                bmp.Freeze();
+                if (!onFrame(bmp, t)) stop.Cancel();
+            }, null, stop.Token);
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+    }
+
     /// Decode each frame; the callback fills `dst` (W*H BGRA, tightly packed).
     /// Progress is 0-1 by frame timestamp over the duration. Cancel via `ct`.
     public static unsafe void ReadFrames(string inPath, FrameFn onFrame,
@@ -185,9 +203,10 @@ public static class AutoZoom
 
     /// Decode frame by frame (BGRA), modify every frame through `frame`, and
     /// write it to a new MP4 together with the original's audio (decoded to
-    /// 16-bit PCM and interleaved up to each frame's time).
+    /// 16-bit PCM and interleaved up to each frame's time); `sound` may change
+    /// each block of PCM (samples, time, rate, channels) before it is written.
     public static unsafe void Remux(string inPath, string outPath, FrameFn frame,
-        IProgress<double>? progress = null)
+        IProgress<double>? progress = null, Action<short[], TimeSpan, int, int>? sound = null)
     {
         MediaFactory.MFStartup();
         try
@@ -281,6 +300,7 @@ public static class AutoZoom
                                 // aLen is in bytes; each 16-bit sample takes 2 of them.
                                 var aPcm = new short[aLen / 2];
                                 Marshal.Copy(ap, aPcm, 0, aPcm.Length);
+                                sound?.Invoke(aPcm, TimeSpan.FromTicks(aTicks), aRate, aChan);
                                 sink.WriteAudio(aPcm, aPcm.Length, TimeSpan.FromTicks(aTicks));
                             }
                             finally { aBuf.Unlock(); }
@@ -293,6 +313,7 @@ public static class AutoZoom
                     {
                         var pcm = new short[len / 2];
                         Marshal.Copy(p, pcm, 0, pcm.Length);
+                        sound?.Invoke(pcm, stamp, aRate, aChan);
                         sink.WriteAudio(pcm, pcm.Length, stamp);
                     }
                 }
@@ -349,26 +370,31 @@ public static class AutoZoom
 
     // ——— audio silent-stretch cut: keep the speech segments (+ padding) ———
 
-    /// Removes every pause of at least `minPause` from `video`, keeping each
-    /// speech segment with `pad` seconds of slack. Returns the new file's path
+    /// Removes every pause of at least `minSilence` from `video`, keeping each
+    /// speech segment with `pad` seconds of slack (`tightenTo`, when given, is the
+    /// length a removed pause is cut down to: half of it on each side). Returns the new file's path
     /// (video sibling with " (no pauses)" suffix), rendered via KeepRangesAsync.
     public static async Task<string> CutSilencesAsync(string video, IReadOnlyList<TranscriptSegment> segs,
-                                                      double minPause = 1.2, double pad = 0.25)
+                                                      double minSilence = 1.2, double pad = 0.25, double? tightenTo = null)
     {
+        if (tightenTo is { } to) pad = to / 2;
         var src = await StorageFile.GetFileFromPathAsync(video);
         var clip = await MediaClip.CreateFromFileAsync(src);
         var duration = clip.OriginalDuration;
 
         var keep = new List<(TimeSpan Start, TimeSpan End)>();
+        var spoken = TimeSpan.MinValue;
         foreach (var s in segs.OrderBy(s => s.Start).Where(s => s.Start < duration))
         {
             // Each speech segment is widened by pad on both sides and clamped to [0, duration].
             var start = TimeSpan.FromSeconds(Math.Max(0, s.Start.TotalSeconds - pad));
             var end = TimeSpan.FromSeconds(Math.Min(duration.TotalSeconds, s.End.TotalSeconds + pad));
             // Merge overlapping/adjacent keeps so we don't stutter.
-            if (keep.Count > 0 && start - keep[^1].End < TimeSpan.FromSeconds(minPause))
+            bool merge = keep.Count > 0 && (s.Start - spoken < TimeSpan.FromSeconds(minSilence) || start <= keep[^1].End);
+            if (s.End > spoken) spoken = s.End;
+            if (merge)
             {
-                // When the gap to the previous kept range is shorter than minPause, the two merge;
+                // When the pause after the previous speech is shorter than minSilence, the two merge;
                 // the end takes whichever is later, since segments may overlap.
                 keep[^1] = (keep[^1].Start, end > keep[^1].End ? end : keep[^1].End);
             }
