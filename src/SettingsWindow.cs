@@ -549,7 +549,7 @@ public sealed class SettingsWindow : Window
         _openAiKey = _s.CustomApiKey; _openAiModel = _s.CustomModel; _claudeKey = _s.ApiKey; _claudeModel = _s.Model;
         _shownProvider = _s.Provider == "cloud" ? 1 : 0;
 
-        ComboBox Pick<T>(IEnumerable<(string Text, T Tag)> items, Func<ComboBoxItem, bool> isIt, SelectionChangedEventHandler changed)
+        ComboBox Pick(IEnumerable<(string Text, object Tag)> items, Func<ComboBoxItem, bool> isIt, SelectionChangedEventHandler changed)
         {
             var c = new ComboBox();
             foreach (var (text, tag) in items) c.Items.Add(new ComboBoxItem { Content = L.T(text), Tag = tag });
@@ -557,7 +557,7 @@ public sealed class SettingsWindow : Window
             c.SelectionChanged += changed;
             return c;
         }
-        Button Action(string text, RoutedEventHandler click) { var b = Btn(L.T(text)); b.Click += click; return b; }
+        Button Act(string text, RoutedEventHandler click) { var b = Btn(L.T(text)); b.Click += click; return b; }
 
         // AI
         AiProvider = new ComboBox { ItemsSource = new[] { "OpenAI", "Claude" }, SelectedIndex = _shownProvider };
@@ -565,9 +565,9 @@ public sealed class SettingsWindow : Window
         AiKey = Secret(_shownProvider == 0 ? _openAiKey : _claudeKey);
         AiModel = new ComboBox { IsEditable = true, Text = (_shownProvider == 0 ? _openAiModel : _claudeModel) ?? "" };
         AiModel.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Dirty()));
-        RefreshModelsButton = Action("Refresh the list", OnRefresh);
+        RefreshModelsButton = Act("Refresh the list", OnRefresh);
         ModelNote = Note("");
-        TestButton = Action("Test the connection", OnTest);
+        TestButton = Act("Test the connection", OnTest);
         TestResult = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         AutoDescribe = Switch(L.T("Describe each new capture with AI (title, tags)"), _s.AutoDescribe);
         Semantic = Switch(L.T("Search the library in plain words (sends text to your AI provider)"), _s.SemanticSearch);
@@ -584,13 +584,13 @@ public sealed class SettingsWindow : Window
         HoldCheck = Switch(L.T("Hold Print Screen to capture at once"), _s.HoldToCapture);
         HoldQuickCheck = Switch(L.T("Quick capture: copy the picture without opening the editor"), _s.HoldQuick);
         PictureFormatCombo = Pick([("PNG (sharp)", "png"), ("JPG (smaller)", "jpg")], i => (string)i.Tag == _s.PictureFormat, PictureFormatChanged);
-        var copies = new List<(string, string)> { ("Nowhere else", ""), ("Desktop", "Desktop"), ("Choose a folder…", "?") };
+        var copies = new List<(string, object)> { ("Nowhere else", ""), ("Desktop", "Desktop"), ("Choose a folder…", "?") };
         if (_s.PictureCopyFolder is { } own && own != "Desktop") copies.Insert(2, (own, own));
         PictureCopyCombo = Pick(copies, OnIsPictureCopy, (_, _) => { Dirty(); OnPictureCopy(); });
         PictureCopyNote = Note(L.T("A copy of each picture is also saved there."));
-        HoldSecondsCombo = Pick(new[] { 1, 2, 3, 4, 5 }.Select(n => ($"{n} s", n)), OnIsHoldSeconds, HoldSecondsChanged);
+        HoldSecondsCombo = Pick(new[] { 1, 2, 3, 4, 5 }.Select(n => ($"{n} s", (object)n)), OnIsHoldSeconds, HoldSecondsChanged);
         HoldExclude = Field(_s.HoldExcludedApps);
-        MemoryCombo = Pick(new[] { 5, 10, 15, 30, 60 }.Select(n => ($"{n} s", n)), OnIsRemember, MemoryChanged);
+        MemoryCombo = Pick(new[] { 5, 10, 15, 30, 60 }.Select(n => ($"{n} s", (object)n)), OnIsRemember, MemoryChanged);
         MemoryInfo = new TextBlock
         {
             Text = "ⓘ", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
@@ -606,12 +606,12 @@ public sealed class SettingsWindow : Window
             return b;
         }).ToList();
         PresetList = new StackPanel();
-        AddPresetButton = Action("Add a preset…", OnAddPreset);
+        AddPresetButton = Act("Add a preset…", OnAddPreset);
 
         // Recording and speech
-        SpeechModelCombo = Pick(LocalModels.SpeechModels.Select(m => ($"{m.Name} ({m.SizeMb} MB, {m.Note})", m.Id)), IsSpeechModel, OnSpeechModel);
-        SpeechLanguageCombo = Pick(SpeechLanguages.Select(l => (l.Name, l.Code)), IsSpeechLanguage, SpeechLanguageChanged);
-        WhisperButton = Action("Download", OnWhisper);
+        SpeechModelCombo = Pick(LocalModels.SpeechModels.Select(m => ($"{m.Name} ({m.SizeMb} MB, {m.Note})", (object)m.Id)), IsSpeechModel, OnSpeechModel);
+        SpeechLanguageCombo = Pick(SpeechLanguages.Select(l => (l.Name, (object)l.Code)), IsSpeechLanguage, SpeechLanguageChanged);
+        WhisperButton = Act("Download", OnWhisper);
         WhisperStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         AutoTranscribe = Switch(L.T("Transcribe recordings when they stop"), _s.AutoTranscribe);
         AutoSummary = Switch(L.T("Write a title and summary for each recording"), _s.AutoSummary);
@@ -637,22 +637,22 @@ public sealed class SettingsWindow : Window
 
         // Account
         AccountText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        AccountSignIn = Action("Sign in with Microsoft", OnSignIn);
-        AccountSignOut = Action("Sign out", OnSignOut);
+        AccountSignIn = Act("Sign in with Microsoft", OnSignIn);
+        AccountSignOut = Act("Sign out", OnSignOut);
         AccountPanel = new StackPanel { Children = { AccountText, AccountSignIn, AccountSignOut } };
 
         // Library and system
         LibraryFolderText = new TextBlock { Text = AppPaths.CapturesDir, TextWrapping = TextWrapping.Wrap };
-        ChangeFolderButton = Action("Change…", OnChangeFolder);
+        ChangeFolderButton = Act("Change…", OnChangeFolder);
         CloudButtons = new WrapPanel();
         foreach (var cloud in CloudFolders.Detect())
-            CloudButtons.Children.Add(Action("Use " + cloud.Name, (_, _) => SetFolder(Path.Combine(cloud.Path, "Solvivan"))));
+            CloudButtons.Children.Add(Act("Use " + cloud.Name, (_, _) => SetFolder(Path.Combine(cloud.Path, "Solvivan"))));
         StartWithWindows = Switch(L.T("Start Solvivan when I sign in to Windows"), _s.StartWithWindows);
         AutoUpdate = Switch(L.T("Install updates automatically"), _s.AutoUpdate);
         NewsTips = Switch(L.T("Show news and tips"), _s.NewsTips);
         SoundsCheck = Switch(L.T("Play sounds"), _s.Sounds);
-        PrinterButton = Action("Add the Solvivan printer…", OnPrinterButton);
-        SearchButton = Action("Let Windows Search read your captures…", OnSearchButton);
+        PrinterButton = Act("Add the Solvivan printer…", OnPrinterButton);
+        SearchButton = Act("Let Windows Search read your captures…", OnSearchButton);
 
         // Look and language
         ThemeCombo = new ComboBox { ItemsSource = Editor.EditorWindow.Themes.Keys.Append("Brand").ToList(), SelectedItem = _s.AnnotationTheme };
