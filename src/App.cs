@@ -30,6 +30,11 @@ public partial class App : System.Windows.Application
         var start = StartArgs.Parse(args);
 
         // 1. Modes without UI.
+        if (start.Mode == StartMode.ApplyUpdate)
+        {
+            var (target, pid, restartArgs, restart) = StartArgs.ApplyUpdate(Updater.FixApplyArgs(args));
+            return Updater.Apply(target, pid, restartArgs, restart);
+        }
 
         // 2. The application, its look and language, narration names and the crash hooks.
         var app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown };
@@ -46,6 +51,7 @@ public partial class App : System.Windows.Application
             case StartMode.SelfTest:
                 // The runners print their lines to the console that started them.
                 AttachConsole(-1);
+                SignInNudge.Off = true;
                 Func<Task<int>>? test = start.Test switch
                 {
                     _ => null,
@@ -59,6 +65,11 @@ public partial class App : System.Windows.Application
                     app.Shutdown(code);
                 };
                 return app.Run();
+            case StartMode.Uninstall:
+                if (!start.Quiet && Prompt.Ask(null, "Remove Solvivan from this PC? Your captures stay in Documents\\Solvivan.") != MessageBoxResult.Yes) return 0;
+                Installer.Uninstall();
+                if (!start.Quiet) Prompt.Shell(Installer.GoodbyeUrl);
+                return 0;
             case StartMode.TestStage:
                 var stage = new Window { Title = "Solvivan test stage", Width = 640, Height = 420 };
                 Theme.Dress(stage);
@@ -80,12 +91,26 @@ public partial class App : System.Windows.Application
     void Begin(StartArgs start)
     {
         // 5. A start loop stops here.
+        if (StartGuard.Begin(DateTime.UtcNow)) { Shutdown(0); return; }
         // 6. Data folder, first-run stamp.
         Library.AppPaths.MoveFromOldName();
         if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
+        _ = Account.FirstRun;
         // 7. Registrations (this copy is the installed one, or nothing is installed).
+        if (Installer.ShouldRegisterThisCopy)
+        {
+            LinkProtocol.Register(); ShellIntegration.Register(); Presence.RegisterPictureVerbs();
+            System.Windows.Shell.JumpList.SetJumpList(this, Presence.JumpList());
+            Dialogs.SetStartup(Settings.StartWithWindows);
+            if (Installer.RunningInstalled) Installer.Install(Installer.InstallDir);
+        }
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        _ = Account.RefreshAsync();
+        var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+        refresh.Tick += async (_, _) => await Account.RefreshAsync();
+        refresh.Start();
         // 11. Health signal for the update helper, then the first windows.
+        if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
         // 12. The links and files of this launch.
         Opened(start);
     }
@@ -94,11 +119,30 @@ public partial class App : System.Windows.Application
     /// (a later plain start, with nothing to open, brings the capture bar forward).</summary>
     void Opened(StartArgs start)
     {
-        foreach (var arg in start.Opens) { }
+        foreach (var link in start.Links) { }
+        foreach (var file in start.Files) { }
     }
 
     void End()
     {
+        StartGuard.Finish();
+    }
+
+    /// <summary>Asks, in the new language, to restart so every window uses it; Yes restarts with the bar showing.</summary>
+    public static void OfferRestart(string lang)
+    {
+        var was = L.Lang;
+        L.Lang = lang;
+        var question = string.Format(L.T("Restart Solvivan now to use {0}?"), L.Languages.FirstOrDefault(l => l.Code == lang).Name ?? lang);
+        L.Lang = was;
+        if (Prompt.Ask(null, question) != MessageBoxResult.Yes) return;
+        Restarts++;
+        if (Prompt.Testing) return;
+        // The new copy must find the instance lock free, or it would only hand its arguments to us.
+        _single?.ReleaseMutex();
+        _single = null;
+        Process.Start(Environment.ProcessPath!, "--show-bar");
+        Current.Shutdown();
     }
 
     /// <summary>A self-test log's exit code: 0 when no line failed.</summary>
@@ -149,7 +193,7 @@ public partial class App : System.Windows.Application
             var s = AiSettings.Load();
             if (ex is null || s.CrashReports == "Never") return;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var report = $"Solvivan {typeof(App).Assembly.GetName().Version?.ToString(3)} on {Environment.OSVersion}\n{ex}";
+            var report = $"Solvivan {Installer.CurrentVersion.ToString(3)} on {Environment.OSVersion}\n{ex}";
             var reply = http.PostAsync(Cloud.AccountsUrl + "/api/crash", new StringContent(report)).Result;
             var id = System.Text.Json.JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("id").GetString();
             if (s.CrashScreen == "Never") return;
