@@ -220,7 +220,7 @@ public sealed class OpenAiCompatService : IAiService
         var candidates = all.Where(m => m.Id.StartsWith("gpt-") || m.Id.StartsWith("chatgpt-") || Regex.IsMatch(m.Id, @"^o\d")).ToList();
         return (candidates.Count > 0 ? candidates : all)
             .OrderByDescending(m => m.Created).ThenByDescending(m => m.Id, StringComparer.Ordinal)
-            .Take(count).Select(m => m.Id).ToList();
+            .Take(limit).Select(m => m.Id).ToList();
     }
 
     /// <summary>Every model id the configured key can use (provider must implement GET /models).</summary>
