@@ -677,7 +677,7 @@ public sealed class SettingsWindow : Window
             ("Recording and speech", [Field_(L.T("Speech model")), SpeechModelCombo, WhisperButton, WhisperStatus,
                 Field_(L.T("Spoken language")), SpeechLanguageCombo, AutoTranscribe, AutoSummary, RecordQuiet]),
             ("Privacy and shared links", [Field_(L.T("Private details in what you share")), PrivateCombo, CrashCheck, CrashCombo,
-                Field_(L.T("Shared links")), KeepLinksCombo, .. SolvivanLinks.CanShare ? new UIElement[] { SharedLinksPanel } : []]),
+                .. SolvivanLinks.CanShare ? new UIElement[] { Field_(L.T("Shared links")), KeepLinksCombo, SharedLinksPanel } : []]),
             ("Account and sharing", [AccountPanel, Field_(L.T("Slack webhook")), Slack, Field_(L.T("Slack bot token")), SlackBotToken, Field_(L.T("Slack channel")), SlackChannel,
                 SubHeading("Jira"), Field_(L.T("Site")), JiraUrl, Field_(L.T("Email")), JiraEmail, Field_(L.T("API token")), JiraToken, Field_(L.T("Project key")), JiraProject,
                 SubHeading("Linear"), Field_(L.T("API key")), LinearKey, Field_(L.T("Team")), LinearTeam,
