@@ -198,12 +198,11 @@ public sealed class SettingsWindow : Window
         // Index 1 saves as "cloud"; anything else, including no pick, saves as "custom".
         s.Provider = AiProvider.SelectedIndex == 1 ? "cloud" : "custom";
         s.AutoDescribe = AutoDescribe.IsChecked == true;
-        // A connection set elsewhere (a local server, another provider) is kept; OpenAI otherwise.
-        s.CustomName = _s.CustomName ?? "OpenAI";
-        s.CustomBaseUrl = TestBaseUrl ?? _s.CustomBaseUrl ?? OpenAiCompatService.OpenAiUrl;
+        s.CustomName = "OpenAI";
+        s.CustomBaseUrl = TestBaseUrl ?? "https://api.openai.com/v1";
         s.CustomApiKey = N(_openAiKey);
         s.CustomModel = N(_openAiModel);
-        s.CustomVision = _s.CustomVision;
+        s.CustomVision = true;
         s.ApiKey = N(_claudeKey);
         // An empty Claude model falls back to the first known model, so the saved value is never
         // null.
