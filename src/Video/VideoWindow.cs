@@ -541,6 +541,8 @@ public sealed class VideoWindow : Window
             // Give the copy its words and chapters too, or the editor is blank when it opens.
             foreach (var side in new[] { ".srt", ".words.json", ".chapters.json", ".summary.json", ".clicks.json" })
                 if (File.Exists(Path.ChangeExtension(_path, side))) File.Copy(Path.ChangeExtension(_path, side), Path.ChangeExtension(outPath, side), overwrite: true);
+            foreach (var lang in VideoSummaries.CaptionLanguages(_path))
+                File.Copy(VideoSummaries.CaptionsPath(_path, lang), VideoSummaries.CaptionsPath(outPath, lang), overwrite: true);
             LastHidden = r;
             await AddDerived(outPath, "private details hidden");
             _status.Text = r.Finds.Count > 0 ? $"Covered {VideoPrivacy.Describe(r.Finds)}, made {Path.GetFileName(outPath)}."
