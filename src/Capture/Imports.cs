@@ -5,6 +5,9 @@ using Clip.Editor;
 using Clip.Library;
 using Clip.Model;
 using Clip.Setup;
+using Clip.Text;
+using Clip.Ui;
+using Clip.Video;
 using Clip.Vision;
 
 namespace Clip;
@@ -25,6 +28,68 @@ public sealed partial class CaptureService
     {
         SaveNew(doc);
         return OpenEditor(doc);
+    }
+
+    /// <summary>A video or GIF in the player.</summary>
+    public VideoWindow OpenMedia(string path)
+    {
+        var player = new VideoWindow(path, Library, doc => OpenEditor(doc));
+        player.Show();
+        player.Activate();
+        return player;
+    }
+
+    /// <summary>Text in Solvivan Text.</summary>
+    public TextWindow OpenText(string text, string title, string? path = null)
+    {
+        var window = new TextWindow(text, title, path);
+        window.Show();
+        window.Activate();
+        return window;
+    }
+
+    /// <summary>A text file in Solvivan Text; null when it can't be read.</summary>
+    public TextWindow? LoadText(string path)
+    {
+        try { return OpenText(File.ReadAllText(path), Path.GetFileName(path), path); }
+        catch (IOException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>A file into Solvivan Text: a picture's text is read into it, other files as they are.</summary>
+    public TextWindow LoadEmail(string path)
+    {
+        if (Path.GetExtension(path).ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".bmp" or ".gif" or ".tif" or ".tiff"))
+            return OpenText(File.ReadAllText(path), Path.GetFileName(path));
+        var window = OpenText("", Path.GetFileName(path));
+        window.Status.Text = L.T("Reading text…");
+        _ = ReadInto(window, path);
+        return window;
+
+        static async Task ReadInto(TextWindow window, string path)
+        {
+            try
+            {
+                var picture = new BitmapImage();
+                picture.BeginInit();
+                picture.CacheOption = BitmapCacheOption.OnLoad;
+                picture.UriSource = new Uri(path);
+                picture.EndInit();
+                window.Editor.Text = (await LocalVision.OcrAsync(picture)).Text;
+                window.Status.Text = "";
+            }
+            catch (Exception ex) { window.Status.Text = ex.Message; }
+        }
+    }
+
+    /// <summary>Thumbnails for the videos and GIFs that have none yet.</summary>
+    public async Task EnsureMediaThumbsAsync()
+    {
+        foreach (var kind in new[] { "video", "gif" })
+            foreach (var item in Library.Search("", 5000, kind))
+                if (!File.Exists(AppPaths.ThumbPath(item.Id)) && File.Exists(item.Path))
+                    try { await VideoWindow.SaveThumb(item.Id, item.Path); } catch { }
+        NotifyLibraryChanged();
     }
 
     /// <summary>Each page of a PDF as a capture of its own, its text searchable; returns the pages added.</summary>

@@ -73,6 +73,7 @@ public sealed partial class CaptureService
         leaf("Record a meeting…", () => _ = RecordMeetingAsync());
         menu.Items.Add(new Forms.ToolStripSeparator());
         leaf("Send from phone…", () => OpenPhoneDrop());
+        leaf("Solvivan Text", () => OpenText("", "New text"));
         leaf("Ask Solvivan…", () => new AssistantWindow([]).Show());
 
         if (s.Presets.Count > 0)
