@@ -14,16 +14,6 @@ public sealed partial class CaptureService
     /// <summary>The bar of the step capture that runs now.</summary>
     public StepBar? CurrentStepBar { get; private set; }
 
-    private delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSLLHOOKSTRUCT { public POINT pt; public uint mouseData, flags, time; public IntPtr extra; }
-
-    [DllImport("user32.dll")] private static extern IntPtr SetWindowsHookEx(int id, HookProc proc, IntPtr module, uint thread);
-    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(IntPtr hook);
-    [DllImport("user32.dll")] private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
-    [DllImport("kernel32.dll")] private static extern IntPtr GetModuleHandle(string? name);
-
     private async Task StepsAsync()
     {
         if (CurrentStepBar != null) { CurrentStepBar.Activate(); return; }
@@ -33,7 +23,7 @@ public sealed partial class CaptureService
         HookProc proc = (code, wParam, lParam) =>
         {
             if (code >= 0 && wParam == 0x0201 /* WM_LBUTTONDOWN */)
-                try { Step(Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam).pt); } catch { }
+                try { Step(Marshal.PtrToStructure<POINT>(lParam)); } catch { }
             return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
         };
         var hook = SetWindowsHookEx(14 /* WH_MOUSE_LL */, proc, GetModuleHandle(null), 0);

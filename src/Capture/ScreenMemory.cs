@@ -1,0 +1,125 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using static Clip.Capture.Native;
+
+namespace Clip.Capture;
+
+/// <summary>
+/// Keeps the last seconds of the screen (a few pictures a second, an unchanged screen kept once)
+/// and the clicks made meanwhile, for a bug report's replay. Nothing is written to disk.
+/// </summary>
+public static class ScreenMemory
+{
+    private static readonly object Gate = new();
+    private static readonly List<(DateTime At, byte[] Jpeg, Int32Rect Screen)> Kept = new();
+    private static readonly List<(DateTime At, int X, int Y, bool Right)> KeptClicks = new();
+    private static Timer? _timer;
+    private static IntPtr _hook;
+    private static HookProc? _proc;
+    private static ulong _lastHash;
+
+    /// <summary>How many seconds are kept.</summary>
+    public static int Seconds { get; set; } = 5;
+
+    public static bool Running => _timer != null;
+
+    /// <summary>While true nothing new is kept.</summary>
+    public static bool Paused { get; set; }
+
+    /// <summary>Starts keeping the screen (call on the UI thread: the click hook lives on it).</summary>
+    public static void Start(int seconds)
+    {
+        Seconds = seconds;
+        if (_timer != null) return;
+        _proc = OnMouse;
+        _hook = SetWindowsHookEx(14 /* WH_MOUSE_LL */, _proc, GetModuleHandle(null), 0);
+        _timer = new Timer(_ => Keep(), null, 0, 400);
+    }
+
+    public static void Stop()
+    {
+        _timer?.Dispose();
+        _timer = null;
+        if (_hook != IntPtr.Zero) UnhookWindowsHookEx(_hook);
+        _hook = IntPtr.Zero;
+        lock (Gate) { Kept.Clear(); KeptClicks.Clear(); }
+    }
+
+    /// <summary>The pictures of the window before <paramref name="until"/> (UTC, default now), oldest
+    /// first; an unchanged screen is the same picture. <paramref name="area"/> keeps only the
+    /// pictures that cover it.</summary>
+    public static List<(DateTime At, BitmapSource Img, Int32Rect Screen)> Frames(TimeSpan window, DateTime? until = null, Int32Rect? area = null)
+    {
+        var end = until ?? DateTime.UtcNow;
+        List<(DateTime At, byte[] Jpeg, Int32Rect Screen)> kept;
+        lock (Gate) kept = Kept.Where(f => f.At >= end - window && f.At <= end).ToList();
+        var pictures = new Dictionary<byte[], BitmapSource>(ReferenceEqualityComparer.Instance);
+        var frames = new List<(DateTime, BitmapSource, Int32Rect)>();
+        foreach (var (at, jpeg, screen) in kept)
+        {
+            if (area is { } a && (a.X < screen.X || a.Y < screen.Y || a.X + a.Width > screen.X + screen.Width || a.Y + a.Height > screen.Y + screen.Height))
+                continue;
+            if (!pictures.TryGetValue(jpeg, out var img))
+            {
+                var decoder = new JpegBitmapDecoder(new MemoryStream(jpeg), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                img = decoder.Frames[0];
+                img.Freeze();
+                pictures[jpeg] = img;
+            }
+            frames.Add((at, img, screen));
+        }
+        return frames;
+    }
+
+    /// <summary>The clicks of the window before now (screen pixels).</summary>
+    public static List<(DateTime At, int X, int Y, bool Right)> Clicks(TimeSpan window)
+    {
+        var from = DateTime.UtcNow - window;
+        lock (Gate) return KeptClicks.Where(c => c.At >= from).ToList();
+    }
+
+    private static void Keep()
+    {
+        if (Paused) return;
+        try
+        {
+            var screen = ScreenCapture.VirtualScreen;
+            var shot = ScreenCapture.CaptureRect(screen);
+            var px = new byte[shot.PixelWidth * shot.PixelHeight * 4];
+            shot.CopyPixels(px, shot.PixelWidth * 4, 0);
+            ulong hash = 1469598103934665603;
+            for (var i = 0; i < px.Length; i += 64) { hash ^= px[i]; hash *= 1099511628211; }
+            var now = DateTime.UtcNow;
+            lock (Gate)
+            {
+                byte[] jpeg;
+                if (hash == _lastHash && Kept.Count > 0) jpeg = Kept[^1].Jpeg;
+                else
+                {
+                    var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
+                    encoder.Frames.Add(BitmapFrame.Create(shot));
+                    var stream = new MemoryStream();
+                    encoder.Save(stream);
+                    jpeg = stream.ToArray();
+                    _lastHash = hash;
+                }
+                Kept.Add((now, jpeg, screen));
+                Kept.RemoveAll(f => f.At < now - TimeSpan.FromSeconds(Seconds + 1));
+                KeptClicks.RemoveAll(c => c.At < now - TimeSpan.FromSeconds(Seconds + 1));
+            }
+        }
+        catch (Exception) { /* a locked desktop or a screen change: the next tick tries again */ }
+    }
+
+    private static IntPtr OnMouse(int code, IntPtr wParam, IntPtr lParam)
+    {
+        if (code >= 0 && (wParam == 0x0201 /* WM_LBUTTONDOWN */ || wParam == 0x0204 /* WM_RBUTTONDOWN */) && !Paused)
+        {
+            var pt = Marshal.PtrToStructure<POINT>(lParam);
+            lock (Gate) KeptClicks.Add((DateTime.UtcNow, pt.X, pt.Y, wParam == 0x0204));
+        }
+        return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
+    }
+}
