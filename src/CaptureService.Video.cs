@@ -1,0 +1,50 @@
+using Clip.Ai;
+using Clip.Guides;
+using Clip.Library;
+using Clip.Video;
+
+namespace Clip;
+
+/// <summary>What the video side asks of the service: opening a recording in the video window.</summary>
+public sealed partial class CaptureService
+{
+    /// <summary>Opens a video or GIF in the video window. Its frames go to the editor, its guides
+    /// open for editing, and with "Transcribe recordings when they stop" a video without a
+    /// transcript is transcribed in the background while it shows.</summary>
+    public void OpenMedia(string path)
+    {
+        var vw = new VideoWindow(path, Library, doc => OpenEditor(doc))
+        {
+            AiService = Ai,
+            GuideWriter = (docs, guide) =>
+            {
+                var folder = Path.Combine(AppPaths.CapturesDir, "Guides", AppPaths.SafeFileName($"{guide.Title} {DateTime.Now:yyyy-MM-dd HH.mm.ss}", "Guide"));
+                GuideBuilder.Write(guide, docs, folder);
+                new GuideWindow(guide, docs, folder).Show();
+                return Task.CompletedTask;
+            },
+        };
+        vw.LibraryChanged += (_, _) => NotifyLibraryChanged();
+        vw.Show();
+        vw.Activate();
+        if (path.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase) && !File.Exists(Path.ChangeExtension(path, ".srt"))
+            && Transcriber.Available && AiSettings.Load().AutoTranscribe)
+            _ = TranscribeRecordingAsync(vw, path);
+    }
+
+    async Task TranscribeRecordingAsync(VideoWindow vw, string path)
+    {
+        vw.ShowTranscribing(TimeSpan.Zero);
+        List<TranscriptSegment>? segs = null;
+        try
+        {
+            segs = await Transcriber.TranscribeAsync(path, new Progress<TimeSpan>(vw.ShowTranscribing));
+            File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(segs));
+            Transcriber.SaveWords(path, segs);
+            Library.SetMediaText(path, Transcriber.ToText(segs));
+            NotifyLibraryChanged();
+        }
+        catch { segs = null; }
+        vw.TranscriptDone(segs);
+    }
+}
