@@ -30,15 +30,6 @@ public sealed partial class CaptureService
         return OpenEditor(doc);
     }
 
-    /// <summary>A video or GIF in the player.</summary>
-    public VideoWindow OpenMedia(string path)
-    {
-        var player = new VideoWindow(path, Library, doc => OpenEditor(doc));
-        player.Show();
-        player.Activate();
-        return player;
-    }
-
     /// <summary>Text in Solvivan Text.</summary>
     public TextWindow OpenText(string text, string title, string? path = null)
     {
