@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Clip.Ai;
+using Clip.Capture;
 using Clip.Library;
 using Clip.Setup;
 using Clip.Share;
