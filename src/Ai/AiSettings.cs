@@ -184,4 +184,7 @@ public sealed class AiSettings
 
     // Capture: the capture bar's last setup (CaptureWindow, AllInOneChooser, RecorderBar).
     public CaptureSetup Capture { get; set; } = new();
+
+    // Share: the links made and not yet expired (SolvivanLinks.Active, the links list in Settings).
+    public List<Share.SolvivanLinks.Link> SharedLinks { get; set; } = new();
 }
