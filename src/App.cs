@@ -107,6 +107,7 @@ public partial class App : System.Windows.Application
             if (Installer.RunningInstalled) Installer.Install(Installer.InstallDir);
         }
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        Share.SolvivanLinks.Available = true;
         _ = Account.RefreshAsync();
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         refresh.Tick += async (_, _) => await Account.RefreshAsync();
