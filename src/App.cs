@@ -107,26 +107,81 @@ public partial class App : System.Windows.Application
             if (Installer.RunningInstalled) Installer.Install(Installer.InstallDir);
         }
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        var library = new Library.ClipLibrary();
+        library.QuickSync();
+        _service = new CaptureService(library) { Gate = AccountWindow.EnsureAllowed };
+        LibraryWindow? libraryWindow = null;
+        CaptureWindow? bar = null;
+        // One library window and one bar, shown again when asked for (a closed library window is made anew).
+        _service.ShowLibrary = () => Bring(libraryWindow = libraryWindow is { IsLoaded: true } ? libraryWindow : new LibraryWindow(_service));
+        _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
+        _service.CreateTray();
+        _service.StartQuickCapture();
         _ = Account.RefreshAsync();
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         refresh.Tick += async (_, _) => await Account.RefreshAsync();
         refresh.Start();
         // 11. Health signal for the update helper, then the first windows.
         if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
+        if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
         // 12. The links and files of this launch.
         Opened(start);
+    }
+
+    CaptureService? _service;
+
+    static T Bring<T>(T window) where T : Window
+    {
+        window.Show();
+        window.Activate();
+        return window;
     }
 
     /// <summary>The links and files of a launch: this one, or a later one handed on through the pipe
     /// (a later plain start, with nothing to open, brings the capture bar forward).</summary>
     void Opened(StartArgs start)
     {
-        foreach (var link in start.Links) { }
-        foreach (var file in start.Files) { }
+        if (_service is not { } svc) return;
+        foreach (var link in start.Links) svc.HandleAppLink(link);
+        foreach (var file in start.Files)
+            try { Open(svc, file); }
+            catch (Exception ex) { Prompt.Error(null, "Couldn't open " + Path.GetFileName(file) + ": " + ex.Message); }
+        if (start.Links.Length + start.Files.Length == 0 && !start.Background) svc.ShowCapture?.Invoke();
+    }
+
+    /// <summary>A file from Explorer: a capture opens in the editor, a picture or a .snagx becomes a
+    /// new capture, a video opens in the player.</summary>
+    static void Open(CaptureService svc, string path)
+    {
+        switch (Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".clip":
+                svc.OpenEditor(Model.ClipFile.Load(path));
+                break;
+            case ".snagx":
+                svc.SaveNewAndOpen(Library.SnagxFormat.Import(path));
+                break;
+            case ".mp4" or ".gif" or ".webm" or ".mov":
+                svc.OpenMedia(path);
+                break;
+            default:
+                var picture = new System.Windows.Media.Imaging.FormatConvertedBitmap(
+                    new System.Windows.Media.Imaging.BitmapImage(new Uri(path)), System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                picture.Freeze();
+                var doc = new Model.ClipDocument { Original = picture };
+                doc.Meta.WindowTitle = Path.GetFileNameWithoutExtension(path);
+                svc.SaveNewAndOpen(doc);
+                break;
+        }
     }
 
     void End()
     {
+        if (_service != null)
+        {
+            _service.Dispose();
+            _service.Library.Dispose();
+        }
         StartGuard.Finish();
     }
 

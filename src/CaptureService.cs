@@ -27,8 +27,8 @@ public sealed partial class CaptureService : IDisposable
     public IAiService Ai { get; private set; }
 
     /// <summary>Asked before any capture starts; false = nothing happens. The start hands in the
-    /// sign-in gate.</summary>
-    public Func<bool> Gate { get; init; } = () => false;
+    /// sign-in gate that also asks to sign in.</summary>
+    public Func<bool> Gate { get; init; } = () => Setup.Account.Allowed;
 
     public event EventHandler? LibraryChanged;
 
