@@ -122,9 +122,14 @@ public partial class App : System.Windows.Application
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         refresh.Tick += async (_, _) => await Account.RefreshAsync();
         refresh.Start();
+        // New comments on shared clips, looked for now and then (the team server may be away).
+        var feedback = new DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };
+        feedback.Tick += async (_, _) => { try { await _service.CheckFeedbackAsync(); } catch (Exception) { } };
+        feedback.Start();
         // 11. Health signal for the update helper, then the first windows.
         if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
         if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
+        Tour.Begin();
         // 12. The links and files of this launch.
         Opened(start);
     }
