@@ -170,6 +170,15 @@ public class BugTrackerTests : SettingsInTemp
     }
 
     [Fact]
+    public async Task FolderAndUnknownNamesSaveTheReportBesideItsFiles()
+    {
+        var sent = await BugTrackers.SendAsync(Report(), "Somewhere");
+        Assert.Equal(("folder", Dir), (sent.Where, sent.Link));
+        Assert.StartsWith("# Problem in Shop: Checkout\n\n### What happened\nPay now does nothing.", File.ReadAllText(Path.Combine(Dir, "report.md")));
+        Assert.Equal(new[] { Dir }, _shell);
+    }
+
+    [Fact]
     public void SectionsHonourTheSwitches()
     {
         var r = Report();
@@ -288,6 +297,32 @@ public class LinkTests : SettingsInTemp
         Assert.Contains("padding-bottom:100%", code);
         Assert.Contains("title=\"Tom &amp; Jerry\"", code);
         Assert.Contains("padding-bottom:56.25%", SolvivanLinks.EmbedCode(link));
+    }
+}
+
+[Collection("AppPaths")]
+public class CloudFolderTests : SettingsInTemp
+{
+    [Fact]
+    public void DropboxFoldersComeFromItsInfoFileOnceEachAndOnlyWhenThere()
+    {
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var box = Directory.CreateDirectory(Path.Combine(Dir, "Dropbox (Personal)")).FullName;
+        Directory.CreateDirectory(Path.Combine(Dir, "Dropbox"));
+        File.WriteAllText(Path.Combine(Dir, "Dropbox", "info.json"),
+            JsonSerializer.Serialize(new { personal = new { path = box }, business = new { path = box + "/" }, team = new { path = Path.Combine(Dir, "gone") } }));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+        try
+        {
+            Assert.Equal(new CloudFolders.Folder("Dropbox", box), Assert.Single(CloudFolders.Detect(), f => f.Name == "Dropbox"));
+            CloudFolders.Override = [new("TestCloud", Dir)];
+            Assert.Equal(CloudFolders.Override, CloudFolders.Detect());
+        }
+        finally
+        {
+            CloudFolders.Override = null;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
     }
 }
 
