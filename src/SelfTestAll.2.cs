@@ -33,41 +33,6 @@ public static partial class SelfTestAll
         => bly(blx(new System.Drawing.Point(s.Region.X + s.Region.Width / 2,
                                             s.Region.Y + s.Region.Height / 2)), 2 /* GA_ROOT */);
 
-    /// <summary>
-    /// Line breaks become spaces so the report stays on one line; longer text is cut to n
-    /// characters and an ellipsis is added.
-    /// </summary>
-    private static string Short(string s, int n = 120)
-    {
-        s = s.Replace("\r", " ").Replace("\n", " ");
-        return s.Length <= n ? s : s[..n] + "…";
-    }
-
-    /// <summary>
-    /// The window background is drawn first, then the content on top, so see-through areas don't
-    /// come out blank. Any failure is swallowed, since the picture is only a side result.
-    /// </summary>
-    private static void Snap(Window w, string file)
-    {
-        try
-        {
-            var fe = (FrameworkElement)w.Content;
-            // The size comes from ActualWidth and ActualHeight, so the window must be laid out
-            // first; a size of zero would make the constructor throw, and the catch would swallow
-            // it.
-            var bmp = new RenderTargetBitmap((int)fe.ActualWidth, (int)fe.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-            var dv = new DrawingVisual();
-            using (var dc = dv.RenderOpen())
-            {
-                dc.DrawRectangle(w.Background, null, new Rect(0, 0, fe.ActualWidth, fe.ActualHeight));
-                dc.DrawRectangle(new VisualBrush(fe), null, new Rect(0, 0, fe.ActualWidth, fe.ActualHeight));
-            }
-            bmp.Render(dv);
-            File.WriteAllBytes(Path.Combine(_dir!, file), ClipFile.EncodePng(bmp));
-        }
-        catch { }
-    }
-
     private static async Task PhaseLoomAsync(CaptureService svc, ClipLibrary library)
     {
         await Section("AFTER RECORDING (AI)");

@@ -737,40 +737,6 @@ public static partial class SelfTestAll
         return "";
     }
 
-    private static void MouseTo(int x, int y)
-    {
-        // The absolute coordinates cover the whole virtual desktop and run from 0 to 65535. On a
-        // screen 1920 px wide starting at X = 0, x = 1919 maps to 65535.
-        const uint moveAbsoluteVirtualDesk = 0xC001;
-        var vs = ScreenCapture.VirtualScreen;
-        var input = new MInput
-        {
-            type = 0,
-            mi = new MouseIn
-            {
-                dx = (int)((x - vs.X) * 65535.0 / (vs.Width - 1)),
-                dy = (int)((y - vs.Y) * 65535.0 / (vs.Height - 1)),
-                flags = moveAbsoluteVirtualDesk,
-            },
-        };
-        SendInput(1, new[] { input }, Marshal.SizeOf<MInput>());
-    }
-
-    private static void RightClick()
-    {
-        const uint rightDown = 0x08, rightUp = 0x10;
-        // Press and release are sent as two separate inputs at the current pointer position.
-        SendInput(1, new[] { new MInput { type = 0, mi = new MouseIn { flags = rightDown } } }, Marshal.SizeOf<MInput>());
-        SendInput(1, new[] { new MInput { type = 0, mi = new MouseIn { flags = rightUp } } }, Marshal.SizeOf<MInput>());
-    }
-
-    private static void LeftButton(bool down)
-    {
-        const uint leftDown = 0x02, leftUp = 0x04;
-        var input = new MInput { type = 0, mi = new MouseIn { flags = down ? leftDown : leftUp } };
-        SendInput(1, new[] { input }, Marshal.SizeOf<MInput>());
-    }
-
     private static Dictionary<string, string?> SnapshotShell()
     {
         return ShellKeys.ToDictionary(k => k, k =>
@@ -799,47 +765,4 @@ public static partial class SelfTestAll
         }
     }
 
-    private static void Poster(Int32Rect region, string file)
-    {
-        var frame = ScreenCapture.CaptureRect(region);
-        var jpeg = new JpegBitmapEncoder { QualityLevel = 86 };
-        jpeg.Frames.Add(BitmapFrame.Create(frame));
-        using var fs = File.Create(file);
-        jpeg.Save(fs);
-    }
-
-    private static async Task Glide(int x, int y, int ms = 600)
-    {
-        var from = System.Windows.Forms.Cursor.Position;
-        // One step per 16 ms, at least one: 600 ms gives 37 steps, so a very short glide still
-        // lands on the target.
-        for (int steps = Math.Max(1, ms / 16), i = 1; i <= steps; i++)
-        {
-            var t = (double)i / steps;
-            // Cubic ease-in-out: slow at both ends and halfway along at t = 0.5.
-            var eased = t < 0.5 ? 4 * t * t * t : 1 - Math.Pow(-2 * t + 2, 3) / 2;
-            MouseTo((int)(from.X + (x - from.X) * eased), (int)(from.Y + (y - from.Y) * eased));
-            await Task.Delay(16);
-        }
-    }
-
-    private static async Task ClickAt(FrameworkElement el, int glideMs = 550)
-    {
-        var at = Centre(el);
-        await Glide(at.X, at.Y, glideMs);
-        // The pauses before and between press and release give the target time to see the pointer
-        // arrive and the button go down.
-        await Task.Delay(180);
-        LeftButton(true);
-        await Task.Delay(90);
-        LeftButton(false);
-    }
-
-    private static System.Drawing.Point Centre(FrameworkElement el)
-    {
-        // The centre is converted to screen coordinates, truncated to whole pixels, and used
-        // directly by MouseTo.
-        var p = el.PointToScreen(new System.Windows.Point(el.ActualWidth / 2, el.ActualHeight / 2));
-        return new System.Drawing.Point((int)p.X, (int)p.Y);
-    }
 }

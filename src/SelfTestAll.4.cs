@@ -20,7 +20,7 @@ using Clip.Recording;
 using Clip.Share;
 using Clip.Ui;
 using Clip.Video;
-using Dialogs;
+using static Clip.Dialogs;
 using WpfButton = System.Windows.Controls.Button;
 using WpfPoint = System.Windows.Point;
 
@@ -30,31 +30,6 @@ namespace Clip;
 /// cursor-driven flows.</summary>
 public static partial class SelfTestAll
 {
-    private static readonly StringBuilder Log = new();
-    private static string _dir = "";
-
-    private static readonly List<string> Asked = new();
-    private static readonly List<string> Errors = new();
-    private static readonly List<string> Shell = new();
-    private static readonly List<string> Texts = new();
-    private static readonly List<string> Chosen = new();
-    private static MessageBoxResult _answer = MessageBoxResult.OK;
-    private static GifOpts _gifOpts = new(800, 10, true);
-    private static readonly Queue<string> _textAnswers = new();
-
-    private static readonly string[] ShellKeys =
-    [
-        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C11}\InprocServer32",
-        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C12}\InprocServer32",
-        @"Software\Classes\.clip",
-        @"Software\Classes\.clip\ShellEx\{e357fccd-a995-4576-b01f-234630154e96}",
-        @"Software\Classes\Clip.Capture\shell\open\command",
-        @"Software\Classes\Clip.Capture\DefaultIcon",
-    ];
-
-    private static int _filmBitrate        = 1_800_000;
-    private static double _filmPage        = 860;
-
     private static System.Drawing.Point Corner(FrameworkElement el, double fx, double fy, double dx = 0, double dy = 0)
     {
         var p = el.PointToScreen(new WpfPoint(el.ActualWidth * fx, el.ActualHeight * fy));
@@ -506,11 +481,4 @@ public static partial class SelfTestAll
         using FileStream fs = File.Create(file);
         enc.Save(fs);
     }
-
-    // A mixer over one silent fake input device.
-    internal static AudioMixer Mixer() => new(new[] { ((NAudio.Wave.IWaveIn)new SelfTestIntegration.FakeDevice(
-            NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(48000, 1), 0, _ => 0f), true) },
-        false);
-
-    private static void Check(string what, bool pass, ref mc a) { a.notes.Add($"{what}={pass}"); a.ok &= pass; }
 }

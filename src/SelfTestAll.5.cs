@@ -26,11 +26,6 @@ using System.Threading.Tasks;
 /// <summary>Drives the app's windows through their own menus/buttons, screenshotting each.</summary>
 public static partial class SelfTestAll
 {
-    static Task<string> Info(string text, string file)
-    {
-        return AskAi.PresentAsync("Clip — AI answer", text, File.ReadAllText(file));
-    }
-
     static TranscriptSegment Seg(double a, double b, string t) => new(TimeSpan.FromSeconds(a), TimeSpan.FromSeconds(b), t);
 
     /// <summary>
@@ -140,13 +135,6 @@ public static partial class SelfTestAll
         s.Save();
     }
 
-    /// <summary>Offers any pending crash reports straight away, then lets the UI settle.</summary>
-    static async Task Report()
-    {
-        await CrashReports.OfferAsync(TimeSpan.Zero);
-        await Settle();
-    }
-
     /// <summary>True when the bytes carry an 'ftyp' box type at offset 4, as an MP4 or MOV does.</summary>
     static bool Fourcc(byte[] b) => b.Length > 12 && Encoding.ASCII.GetString(b, 4, 4) == "ftyp";
 
@@ -250,8 +238,6 @@ public static partial class SelfTestAll
     static Button FindButton(Window w, string name) =>
         Descendants<Button>(w).FirstOrDefault(b => AutomationProperties.GetName(b).StartsWith(name));
 
-    static void Click(Button b) => b?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-
     /// <summary>Waits for the quick preview to be visible and laid out, skipping <paramref name="not"/>.</summary>
     static async Task<QuickPreview> WaitPreview(QuickPreview @not = null) =>
         await Until(() =>
@@ -324,7 +310,7 @@ public static partial class SelfTestAll
     /// <summary>Asks the transcriber whether to keep <paramref name="t"/>, remembering it when kept.</summary>
     static bool Keeps(string t, HashSet<string> said, float p = 0.9f, float ns = 0.1f)
     {
-        bool keep = Transcriber.Keep(t, p, ns, said);
+        bool keep = Transcriber.Keep(t, p, ns, said.ToList());
         // Remembers the text trimmed and lower-cased, so later repeats match regardless of case
         // and surrounding spaces.
         if (keep) said.Add(t.Trim().ToLowerInvariant());
@@ -374,12 +360,6 @@ public static partial class SelfTestAll
         await Task.Delay(80);
         LeftButton(false);
         await Settle();
-    }
-
-    static void Confirm(string what, bool pass, List<string> notes, ref bool ok)
-    {
-        notes.Add($"{what}={pass}");
-        ok &= pass;
     }
 
     /// <summary>

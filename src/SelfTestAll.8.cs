@@ -181,7 +181,7 @@ public static partial class SelfTestAll
 		}
 	}
 
-	private sealed partial class Session
+	private sealed partial class RunState
 	{
 		public LibraryWindow libWin;
 		public CaptureService svc;

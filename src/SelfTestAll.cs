@@ -306,7 +306,7 @@ public static partial class SelfTestAll
 
     /// <summary>Polls <paramref name="probe"/> every 100 ms until it returns something or the
     /// time runs out; then asks once more.</summary>
-    static async Task<T?> Until<T>(Func<T?> probe, int ms) where T : class
+    static async Task<T?> Until<T>(Func<T?> probe, int ms = 5000) where T : class
     {
         var sw = Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < ms)
@@ -384,7 +384,7 @@ public static partial class SelfTestAll
     {
         // Virtual key 17 is VK_CONTROL; flag 0 presses the key and flag 2 (KEYEVENTF_KEYUP)
         // releases it.
-        if (mods.HasFlag(ModifierKeys.Control)) blv(17, 0, 0, 0);
+        if (mods.HasFlag(ModifierKeys.Control)) keybd_event(17, 0, 0, 0);
         try
         {
             if (mods != ModifierKeys.None)
@@ -398,7 +398,7 @@ public static partial class SelfTestAll
         {
             // The key is released in finally, so a throwing handler cannot leave Ctrl held down
             // for later checks.
-            if (mods.HasFlag(ModifierKeys.Control)) blv(17, 0, 2, 0);   // key up
+            if (mods.HasFlag(ModifierKeys.Control)) keybd_event(17, 0, 2, 0);   // key up
         }
         Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.Background);
     }

@@ -1,0 +1,174 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Clip.Ai;
+using Clip.Capture;
+using Clip.Recording;
+using Clip.Video;
+
+namespace Clip;
+
+/// <summary>The harness the self-test pieces share: counters, dialog answers, Check2/Case/Assert and small
+/// helpers that have no other copy in the pieces.</summary>
+public static partial class SelfTestAll
+{
+    static int _pass, _total;
+    /// <summary>The last meeting bar <see cref="ArmMeetingStandIns"/> saw.</summary>
+    static MeetingBar? _seenMeetingBar;
+    /// <summary>Answers of the next save / open / pick-list / font dialog (see InstallHooks).</summary>
+    static string? _nextSave;
+    static string[]? _nextOpen;
+    static string? _nextChoice;
+    static Dialogs.FontChoice _font = new("Segoe UI", 14, false, false);
+    /// <summary>How often the settings dialog was asked for.</summary>
+    static int _settingsOpened;
+    /// <summary>A check's own answer to the next question / open dialog; null falls back to _answer / _nextOpen.</summary>
+    static Func<MessageBoxResult>? Confirm;
+    static Func<string, string[]?>? Open;
+
+    /// <summary>Row stride of a 320-px BGRA frame.</summary>
+    const int ClipW = 320 * 4;
+
+    /// <summary>The async twin of Check: same filter, count, log line and rewrite of the log.</summary>
+    static async Task Check2(string name, Func<Task<(bool ok, string detail)>> test)
+    {
+        string filter = Environment.GetEnvironmentVariable("CLIP_TEST_FILTER") ?? "";
+        if (filter.Length > 0 && !filter.Split('|').Any(o => name.Contains(o, StringComparison.OrdinalIgnoreCase)))
+            return;
+        _total++;
+        try
+        {
+            var (ok, detail) = await test();
+            if (ok) _pass++;
+            Log.AppendLine($"{(ok ? "PASS" : "FAIL")} {name}: {detail}");
+        }
+        catch (Exception e) { Log.AppendLine($"FAIL {name}: {e.GetType().Name}: {e.Message}"); }
+        File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
+    }
+
+    /// <summary>Throws when false, so the Check around it logs FAIL with the reason.</summary>
+    static void Assert(bool ok, string why)
+    {
+        if (!ok) throw new InvalidOperationException(why);
+    }
+
+    /// <summary>Runs one case of <see cref="Run"/> now; an exception is a failure.</summary>
+    static (string name, bool ok, string detail) Case(string name, Func<(bool, string)> t)
+    {
+        try { var (ok, detail) = t(); return (name, ok, detail); }
+        catch (Exception e) { return (name, false, $"{e.GetType().Name}: {e.Message}"); }
+    }
+
+    /// <summary>Runs one async case to its end: Run() is synchronous, so the dispatcher is pumped meanwhile.</summary>
+    static (string name, bool ok, string detail) Case(string name, Func<Task<(bool, string)>> t)
+    {
+        try
+        {
+            var task = t();
+            var frame = new DispatcherFrame();
+            task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            if (!task.IsCompleted) Dispatcher.PushFrame(frame);
+            var (ok, detail) = task.GetAwaiter().GetResult();
+            return (name, ok, detail);
+        }
+        catch (Exception e) { return (name, false, $"{e.GetType().Name}: {e.Message}"); }
+    }
+
+    static void Println(string s) => Console.WriteLine(s);
+
+    /// <summary>Polls a condition every 100 ms until it holds or the time runs out; then asks once more.</summary>
+    static async Task<bool> Until(Func<bool> probe, int ms = 5000) =>
+        await Until<object>(() => probe() ? true : null, ms) != null;
+
+    /// <summary>Lets the dispatcher drain, then waits <paramref name="ms"/> more.</summary>
+    static async Task Settle(int ms)
+    {
+        await Settle();
+        await Task.Delay(ms);
+    }
+
+    /// <summary>Filler words that differ from row to row of a long test page.</summary>
+    static string Words(int i)
+    {
+        string[] w = ["amber", "birch", "cobalt", "delta", "ember", "fjord", "garnet", "harbor", "indigo", "juniper"];
+        return $"{w[i % w.Length]} {w[i * 3 % w.Length]} {w[i * 7 % w.Length]} line {i}";
+    }
+
+    /// <summary>One decoded frame of a video at the given time (the last one when the video is shorter).</summary>
+    static Task<BitmapSource> VideoFrame(string path, TimeSpan at) => Task.Run(() => FrameAt(path, at.TotalSeconds));
+
+    static BitmapSource FrameAt(string video, double sec)
+    {
+        BitmapSource? found = null;
+        AutoZoom.ReadFrames(video, (f, t) =>
+        {
+            found = f;
+            return t < sec;
+        });
+        return found ?? throw new InvalidOperationException("no frame in " + video);
+    }
+
+    /// <summary>Variance of the grey levels in a box of a frame.</summary>
+    static double GreyVariance(BitmapSource f, int x, int y, int w, int h)
+    {
+        var px = new byte[w * h * 4];
+        new FormatConvertedBitmap(f, PixelFormats.Bgra32, null, 0).CopyPixels(new Int32Rect(x, y, w, h), px, w * 4, 0);
+        var grey = Enumerable.Range(0, w * h).Select(i => (px[i * 4] + px[i * 4 + 1] + px[i * 4 + 2]) / 3.0).ToList();
+        var mean = grey.Average();
+        return grey.Sum(g => (g - mean) * (g - mean)) / grey.Count;
+    }
+
+    /// <summary>The transcript filter's memory of what was already said.</summary>
+    struct TranscriptLog { public List<string> said; }
+
+    /// <summary>Asks the transcriber whether to keep a line, remembering it when kept.</summary>
+    static bool KeepLine(string t, float p, float noSpeech, ref TranscriptLog log)
+    {
+        log.said ??= [];
+        bool keep = Transcriber.Keep(t, p, noSpeech, log.said);
+        if (keep) log.said.Add(t.Trim().ToLowerInvariant());
+        return keep;
+    }
+
+    /// <summary>A news manifest of these items, as NewsService.Parse reads it.</summary>
+    static string NewsJson(object[] items) => JsonSerializer.Serialize(new { items });
+
+    /// <summary>Selects the first <paramref name="n"/> cards of the visible library window.</summary>
+    static void SelectItems(int n)
+    {
+        var lib = Application.Current.Windows.OfType<LibraryWindow>().Last(w => w.IsVisible);
+        lib.Items.SelectedItems.Clear();
+        foreach (var c in lib.Items.Items.Cast<object>().Take(n)) lib.Items.SelectedItems.Add(c);
+    }
+
+    /// <summary>The accumulator of Check(what, pass, ref mc): notes and the running verdict.</summary>
+    struct mc { public List<string> notes; public bool ok; }
+
+    /// <summary>The picture handed to om.NudgeWindow.</summary>
+    struct pi { public BitmapSource pic; }
+
+    /// <summary>Asks the all-in-one chooser on the dispatcher and keeps its answer ("not yet" until it comes).</summary>
+    class ChooserAnswer
+    {
+        public string? answer;
+        public string Ask() => answer = AllInOneChooser.Ask(new Int32Rect(200, 200, 300, 200), 30, new System.Drawing.Point(400, 400), true);
+        public string? Answered() => answer != "not yet" ? "done" : null;
+    }
+
+    /// <summary>A chooser answer with the notes and verdict of the checks made while it waits.</summary>
+    sealed class HoldBarProbe : ChooserAnswer
+    {
+        public List<string> notes = [];
+        public bool ok = true;
+        public void Check(string what, bool pass)
+        {
+            var a = new mc { notes = notes, ok = ok };
+            SelfTestAll.Check(what, pass, ref a);
+            ok = a.ok;
+        }
+    }
+}
