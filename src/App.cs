@@ -98,6 +98,8 @@ public partial class App : System.Windows.Application
         Library.AppPaths.MoveFromOldName();
         if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
         _ = Account.FirstRun;
+        // Do Not Disturb that a recording cut short by a hard exit left on.
+        Recording.QuietMode.RestoreAfterCrash();
         // 7. Registrations (this copy is the installed one, or nothing is installed).
         if (Installer.ShouldRegisterThisCopy)
         {
@@ -183,6 +185,8 @@ public partial class App : System.Windows.Application
 
     void End()
     {
+        // Every camera bubble lets go of the camera.
+        Recording.CameraBubble.ReleaseAll();
         if (_service != null)
         {
             _service.Dispose();
