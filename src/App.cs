@@ -120,6 +120,9 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        _service.Updates = new AutoUpdater(_service);
+        _service.Updates.Start(TimeSpan.FromMinutes(2));
+        new NewsService(_service).Start(TimeSpan.FromMinutes(3));
         _ = Account.RefreshAsync();
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         refresh.Tick += async (_, _) => await Account.RefreshAsync();
@@ -130,6 +133,15 @@ public partial class App : System.Windows.Application
         feedback.Start();
         // 11. Health signal for the update helper, then the first windows.
         if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
+        var rolledBack = Path.Combine(Library.AppPaths.DataDir, "update-rolled-back.txt");
+        if (File.Exists(rolledBack))
+        {
+            File.Delete(rolledBack);
+            _service.Balloon("Solvivan was put back", "The update didn't start properly, so the version you had before is back.", null);
+        }
+        // Sign-in is required: a start without it shows the sign-in window, and the bar after it.
+        AccountWindow.Completed += () => _service.ShowCapture?.Invoke();
+        if (!Account.Allowed && !start.Background) AccountWindow.Present(AccountWindow.Step.SignIn);
         if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
         Tour.Begin();
         // 12. The links and files of this launch.
@@ -189,6 +201,7 @@ public partial class App : System.Windows.Application
         Recording.CameraBubble.ReleaseAll();
         if (_service != null)
         {
+            _service.Updates?.ApplyOnExit();
             _service.Dispose();
             _service.Library.Dispose();
         }

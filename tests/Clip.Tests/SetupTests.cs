@@ -143,6 +143,76 @@ public class UpdaterTests
 }
 
 [Collection("setup")]
+public class NewsTests
+{
+    static readonly (string Private, string Public) Key = UpdateSigning.NewKey();
+    public NewsTests() => SetupCollection.Use();
+
+    static string Feed(params string[] items) => "{\"items\":[" + string.Join(",", items) + "]}";
+    const string Promo = "{\"id\":\"pro\",\"title\":\"Meet Pro\",\"url\":\"https://vendor.example/pro\"}";
+    const string Renew = "{\"id\":\"renew\",\"kind\":\"important\",\"title\":\"Renew\"}";
+
+    [Fact]
+    public void ParseReadsOnlyNewsSignedWithATrustedKey()
+    {
+        NewsSigning.TestKey = Key.Public;
+        try
+        {
+            var signed = UpdateSigning.Sign(Feed(Promo), Key.Private);
+            Assert.Equal("Meet Pro", Assert.Single(NewsService.Parse(signed)).Title);
+            Assert.Empty(NewsService.Parse(UpdateSigning.Sign(Feed(Promo), UpdateSigning.NewKey().Private)));
+            Assert.Empty(NewsService.Parse(Feed(Promo)));
+            var changed = signed.Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(Feed(Promo))),
+                                         Convert.ToBase64String(Encoding.UTF8.GetBytes(Feed(Promo.Replace("vendor", "evil")))));
+            Assert.Empty(NewsService.Parse(changed));
+            Assert.Contains("signature", NewsService.LastProblem);
+        }
+        finally { NewsSigning.TestKey = null; }
+        // news signed with an update key is still read; a news key signs no update
+        UpdateSigning.TestKey = Key.Public;
+        try { Assert.Single(NewsService.Parse(UpdateSigning.Sign(Feed(Promo), Key.Private))); }
+        finally { UpdateSigning.TestKey = null; }
+        NewsSigning.TestKey = Key.Public;
+        try { Assert.Null(Updater.Parse(UpdateSigning.Sign("{\"version\":\"99.0.0\",\"file\":\"a.zip\",\"sha256\":\"00\"}", Key.Private))); }
+        finally { NewsSigning.TestKey = null; }
+    }
+
+    [Fact]
+    public void ChooseShowsImportantFirstThenOneAnnouncementAWeek()
+    {
+        var now = DateTime.UtcNow;
+        NewsSigning.TestKey = Key.Public;
+        List<NewsItem> items;
+        try { items = NewsService.Parse(UpdateSigning.Sign(Feed(Promo, Renew), Key.Private)); }
+        finally { NewsSigning.TestKey = null; }
+        var s = new AiSettings { FirstRunAt = now.AddDays(-40) };
+        Assert.Equal("renew", NewsService.Choose(items, s, now)?.Id);
+        s.NewsSeen = ["renew"];
+        Assert.Equal("pro", NewsService.Choose(items, s, now)?.Id);
+        s.NewsLastShownAt = now.AddDays(-2);
+        Assert.Null(NewsService.Choose(items, s, now));
+        s.NewsLastShownAt = now.AddDays(-8);
+        s.NewsTips = false;
+        Assert.Null(NewsService.Choose(items, s, now));
+        s.NewsSeen = [];
+        Assert.Equal("renew", NewsService.Choose(items, s, now)?.Id);
+
+        NewsItem[] never =
+        [
+            new() { Id = "old", Title = "Old", Until = now.AddDays(-1) },
+            new() { Id = "soon", Title = "Soon", From = now.AddDays(1) },
+            new() { Id = "v99", Title = "For 99", MinVersion = "99.0.0" },
+            new() { Id = "welcome", Title = "Welcome", NewWithinDays = 7 },
+            new() { Id = "http", Title = "Plain", Url = "http://vendor.example" },
+            new() { Id = "none", Title = "Nobody", Rollout = 0 },
+        ];
+        var veteran = new AiSettings { FirstRunAt = now.AddDays(-40) };
+        Assert.Null(NewsService.Choose(never, veteran, now));
+        Assert.Equal("welcome", NewsService.Choose(never, new AiSettings { FirstRunAt = now.AddDays(-2) }, now)?.Id);
+    }
+}
+
+[Collection("setup")]
 public class AccountTests
 {
     public AccountTests() => SetupCollection.Use();
