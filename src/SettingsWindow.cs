@@ -199,11 +199,14 @@ public sealed class SettingsWindow : Window
         // Index 1 saves as "cloud"; anything else, including no pick, saves as "custom".
         s.Provider = AiProvider.SelectedIndex == 1 ? "cloud" : "custom";
         s.AutoDescribe = AutoDescribe.IsChecked == true;
-        s.CustomName = "OpenAI";
-        s.CustomBaseUrl = TestBaseUrl ?? "https://api.openai.com/v1";
+        // The form sets up OpenAI; a connection set elsewhere (a local server, another provider) is
+        // kept until its key or model is changed here.
+        var openAi = TestBaseUrl != null || _s.CustomBaseUrl == null || N(_openAiKey) != _s.CustomApiKey || N(_openAiModel) != _s.CustomModel;
+        s.CustomName = openAi ? "OpenAI" : _s.CustomName;
+        s.CustomBaseUrl = openAi ? TestBaseUrl ?? OpenAiCompatService.OpenAiUrl : _s.CustomBaseUrl;
         s.CustomApiKey = N(_openAiKey);
         s.CustomModel = N(_openAiModel);
-        s.CustomVision = true;
+        s.CustomVision = openAi || _s.CustomVision;
         s.ApiKey = N(_claudeKey);
         // An empty Claude model falls back to the first known model, so the saved value is never
         // null.
