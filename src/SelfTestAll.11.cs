@@ -105,7 +105,7 @@ public static partial class SelfTestAll
     /// <summary>The settings window's AI key test: a working endpoint saves,
     /// an unreachable one explains that saving is still possible.</summary>
     public async static System.Threading.Tasks.Task<(bool ok, string what)> RunSettings(
-        AppServices svc, MockAi mockAi)
+        CaptureService svc, SelfTestIntegration.MockAi mockAi)
     {
         var window = new SettingsWindow(null, svc) { ShowActivated = false,
             TestBaseUrl = mockAi.BaseUrl };

@@ -234,7 +234,7 @@ public static partial class SelfTestAll
         var restarts0 = App.Restarts;
         try
         {
-            var names = L.Languages.Select(l => l.native).ToList();
+            var names = L.Languages.Select(l => l.Name).ToList();
             var offered = names.Contains("Italiano") && names.Contains("中文（简体）");
 
             var s = AiSettings.Load();
@@ -249,7 +249,7 @@ public static partial class SelfTestAll
             await Settle();
             // The index is looked up by code instead of being fixed, so the check does not depend
             // on the order of the language list.
-            w.LanguageCombo.SelectedIndex = Array.FindIndex(L.Languages, l => l.code == "it");
+            w.LanguageCombo.SelectedIndex = Array.FindIndex(L.Languages, l => l.Code == "it");
             w.Save();
             await Settle();
             // Exactly one restart is expected, and the question must already be in Italian.

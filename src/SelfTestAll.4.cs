@@ -20,7 +20,7 @@ using Clip.Recording;
 using Clip.Share;
 using Clip.Ui;
 using Clip.Video;
-using Dialogs;
+using static Clip.Dialogs;
 using WpfButton = System.Windows.Controls.Button;
 using WpfPoint = System.Windows.Point;
 
