@@ -56,6 +56,8 @@ public partial class App : System.Windows.Application
                 SignInNudge.Off = true;
                 Func<Task<int>>? test = start.Test switch
                 {
+                    "all" => () => SelfTestAll.RunAllAsync(start.Dir),
+                    "integration" => () => SelfTestAll.ExitCode(SelfTestIntegration.RunAsync(start.Dir)),
                     _ => null,
                 };
                 if (test is null) return 2;

@@ -343,19 +343,20 @@ public static partial class SelfTestAll
         await camera("start");
         await Task.Delay(700);
         var surface = ed.Surface;
+        var tour = new AnnotationTour { surface = surface, shot = shot };
 
         // Annotation coordinates are in the rendered 1400×860 image; the last two numbers are
         // where the pointer glides before each is added.
-        await Add(new Annotation { Kind = ShapeKind.Arrow, X1 = 1060, Y1 = 250, X2 = 860, Y2 = 160, Color = "#E5484D", Stroke = 8 },
-            surface, 1060, 250);
-        await Add(new Annotation { Kind = ShapeKind.Step, X1 = 92, Y1 = 118, X2 = 92, Y2 = 118, Step = 1 },
-            surface, 92, 118);
-        await Add(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 400, X2 = 560, Y2 = 428, Reason = "card" },
-            surface, 330, 414);
-        await Add(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 496, X2 = 640, Y2 = 522, Reason = "key" },
-            surface, 380, 509);
-        await Add(new Annotation { Kind = ShapeKind.Text, X1 = 1080, Y1 = 262, X2 = 1340, Y2 = 320, Text = "Card declined", FontSize = 30, Color = "#E5484D" },
-            surface, 1150, 290);
+        await tour.Place(new Annotation { Kind = ShapeKind.Arrow, X1 = 1060, Y1 = 250, X2 = 860, Y2 = 160, Color = "#E5484D", Stroke = 8 },
+            1060, 250);
+        await tour.Place(new Annotation { Kind = ShapeKind.Step, X1 = 92, Y1 = 118, X2 = 92, Y2 = 118, Step = 1 },
+            92, 118);
+        await tour.Place(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 400, X2 = 560, Y2 = 428, Reason = "card" },
+            330, 414);
+        await tour.Place(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 496, X2 = 640, Y2 = 522, Reason = "key" },
+            380, 509);
+        await tour.Place(new Annotation { Kind = ShapeKind.Text, X1 = 1080, Y1 = 262, X2 = 1340, Y2 = 320, Text = "Card declined", FontSize = 30, Color = "#E5484D" },
+            1150, 290);
         await Task.Delay(900);
         await camera("markup-done");
         await Task.Delay(900);

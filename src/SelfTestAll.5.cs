@@ -310,7 +310,7 @@ public static partial class SelfTestAll
     /// <summary>Asks the transcriber whether to keep <paramref name="t"/>, remembering it when kept.</summary>
     static bool Keeps(string t, List<string> said, float p = 0.9f, float ns = 0.1f)
     {
-        bool keep = Transcriber.Keep(t, p, ns, said.ToList());
+        bool keep = Transcriber.Keep(t, p, ns, said);
         // Remembers the text trimmed and lower-cased, so later repeats match regardless of case
         // and surrounding spaces.
         if (keep) said.Add(t.Trim().ToLowerInvariant());

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
@@ -9,6 +10,7 @@ using Clip.Ai;
 using Clip.Capture;
 using Clip.Recording;
 using Clip.Video;
+using static Clip.Dialogs;
 
 namespace Clip;
 
@@ -16,6 +18,31 @@ namespace Clip;
 /// helpers that have no other copy in the pieces.</summary>
 public static partial class SelfTestAll
 {
+    private static readonly StringBuilder Log = new();
+    private static string _dir = "";
+
+    private static readonly List<string> Asked = new();
+    private static readonly List<string> Errors = new();
+    private static readonly List<string> Shell = new();
+    private static readonly List<string> Texts = new();
+    private static readonly List<string> Chosen = new();
+    private static MessageBoxResult _answer = MessageBoxResult.OK;
+    private static GifOpts _gifOpts = new(800, 10, true);
+    private static readonly Queue<string> _textAnswers = new();
+
+    private static readonly string[] ShellKeys =
+    [
+        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C11}\InprocServer32",
+        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C12}\InprocServer32",
+        @"Software\Classes\.clip",
+        @"Software\Classes\.clip\ShellEx\{e357fccd-a995-4576-b01f-234630154e96}",
+        @"Software\Classes\Clip.Capture\shell\open\command",
+        @"Software\Classes\Clip.Capture\DefaultIcon",
+    ];
+
+    private static int _filmBitrate        = 1_800_000;
+    private static double _filmPage        = 860;
+
     static int _pass, _total;
     /// <summary>The last meeting bar <see cref="ArmMeetingStandIns"/> saw.</summary>
     static MeetingBar? _seenMeetingBar;

@@ -475,7 +475,7 @@ public static partial class SelfTestAll
     /// remembering which bar was shown.</summary>
     static void ArmMeetingStandIns(CaptureService svc)
     {
-        MeetingRecorder.MixersHook = () => (blw(), blw(), blw());
+        MeetingRecorder.MixersHook = () => (Mixer(), Mixer(), Mixer());
         _seenMeetingBar = null;
         svc.MeetingBarHook = b =>
         {

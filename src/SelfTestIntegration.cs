@@ -518,7 +518,7 @@ public static class SelfTestIntegration
                 diag.Add(d + $" offset={stage.Scroller.Dispatcher.Invoke(() => stage.Scroller.VerticalOffset)}");
             };
             try { File.WriteAllLines(Path.Combine(_dir, "scroll-diag.txt"), diag); } catch { }
-            var img = await ScrollingCapture.RunAsync(stage.Region, null, CancellationToken.None, maxFrames: 40, maxHeight: 30000);
+            var img = await ScrollingCapture.RunAsync(stage.Region, null, CancellationToken.None, maxSteps: 40, maxHeight: 30000);
             File.WriteAllLines(Path.Combine(_dir, "scroll-diag.txt"), diag);
             if (img == null) return (false, "no image");
             File.WriteAllBytes(Path.Combine(dir, "scrolling.png"), ClipFile.EncodePng(img));

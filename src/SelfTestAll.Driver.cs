@@ -1,0 +1,111 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Clip.Ai;
+using Clip.Library;
+using Clip.Model;
+using Clip.Recording;
+using Clip.Ui;
+using Clip.Video;
+using Microsoft.Win32;
+
+namespace Clip;
+
+/// <summary>--selftest-all dir: builds the shared state, answers every dialog through the prompt hooks and
+/// runs the sections in order, writing all-selftest.txt after every check.</summary>
+public static partial class SelfTestAll
+{
+    /// <summary>Runs every section into <paramref name="dir"/>; 0 when every check passed.</summary>
+    public static async Task<int> RunAllAsync(string dir)
+    {
+        _dir = dir;
+        Directory.CreateDirectory(dir);
+        // Captures, settings and the library live in the test folder, never in the user's own.
+        AppPaths.CapturesDir = Path.Combine(dir, "captures");
+        AppPaths.DataDir = Path.Combine(dir, "data");
+        Directory.CreateDirectory(AppPaths.DataDir);
+        InstallHooks();
+
+        using var mockAi = new SelfTestIntegration.MockAi();
+        new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
+        using var library = new ClipLibrary();
+        using var svc = new CaptureService(library);
+
+        // The billing screenshot, saved as a capture with its source page.
+        var shot = new FormatConvertedBitmap(Demo.RenderElement(Demo.MockBilling(), 1400, 860), PixelFormats.Bgra32, null, 0);
+        shot.Freeze();
+        var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud", Url = "https://console.acme.example/billing" } };
+        ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt));
+        library.Upsert(doc);
+
+        using var runKey = Registry.CurrentUser.CreateSubKey(Dialogs.RunKeyPath, true);
+        var run = new RunState { svc = svc, library = library, mockAi = mockAi, shot = shot, doc = doc, dir = dir, hints = [], runKey = runKey };
+        svc.ShowLibrary = run.ShowLibrary;
+        svc.ShowCapture = run.ShowCapture;
+        svc.SelectHook = run.PickSelection;
+
+        await Section("CAPTURE");
+        await Check2("a cancelled capture adds nothing and brings the library back", run.CancelledCapture);
+        await Check2("scrolling capture stitches a long page", run.ScrollingShot);
+        await Check2("text capture puts the words on the clipboard", run.TextShot);
+        await Check2("the hold bar offers screenshot and video kinds", HoldBarKinds);
+
+        await Section("VIDEO");
+        run.videoPath = await RecordStage(library);
+        svc.OpenMedia(run.videoPath);
+        run.video = await Until(() => Application.Current.Windows.OfType<VideoWindow>().LastOrDefault(w => w.IsVisible), 8000);
+        if (run.video == null) Fail("the video window opens", "no video window");
+        else
+        {
+            Check("the video window opens and knows the length", () => (run.VideoHasDuration() != null, $"{run.video.Duration}"));
+            await Check2("the transcript status is shown", run.TranscriptStatus);
+            await Check2("Play toggles", run.PlayToggles);
+            await Check2("a frame opens in the editor", run.FrameOpensEditor);
+        }
+        await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
+
+        Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
+        File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
+        Println(Log.ToString());
+        return _pass == _total ? 0 : 1;
+    }
+
+    /// <summary>Prints a runner's log and makes its exit code: 1 when any line is a FAIL.</summary>
+    internal static async Task<int> ExitCode(Task<string> runner)
+    {
+        var log = await runner;
+        Println(log);
+        return log.Split('\n').Any(l => l.StartsWith("FAIL")) ? 1 : 0;
+    }
+
+    /// <summary>Routes every question the app asks into the harness: answers come from _answer, _nextSave,
+    /// _nextOpen, _nextChoice, _textAnswers, _gifOpts and _font; what was asked or shown is kept.</summary>
+    static void InstallHooks()
+    {
+        Prompt.AskHook = (text, _) => { Asked.Add(text); return Confirm?.Invoke() ?? _answer; };
+        Prompt.SaveFileHook = (_, _) => _nextSave;
+        Prompt.OpenFilesHook = filter => Open != null ? Open(filter) : _nextOpen;
+        Prompt.ChooseHook = (title, _) => { Chosen.Add(title); return _nextChoice; };
+        Prompt.TextHook = _ => _textAnswers.Count > 0 ? _textAnswers.Dequeue() : null;
+        Prompt.ShellHook = s => Shell.Add(s);
+        Prompt.ErrorHook = m => Errors.Add(m);
+        Prompt.ShowTextHook = (_, content) => Texts.Add(content);
+        Prompt.SettingsHook = () => { _settingsOpened++; return false; };
+        Prompt.GifHook = () => _gifOpts;
+        Prompt.FontHook = () => _font;
+    }
+
+    /// <summary>Records three seconds of a test stage into the captures and the library.</summary>
+    static async Task<string> RecordStage(ClipLibrary library)
+    {
+        using var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);
+        var mp4 = Path.Combine(AppPaths.CapturesDir, "selftest-recording.mp4");
+        var rec = new ScreenRecorder(stage.Region, mp4, new RecordOptions(RecordFormat.Mp4, false, false, false, 30));
+        rec.Start();
+        await Task.Delay(3000);
+        rec.Stop();
+        library.UpsertMedia(new MediaEntry(Guid.NewGuid().ToString("N"), mp4, DateTime.Now, "Screen recording", "Solvivan test", "video", "", ""));
+        return mp4;
+    }
+}
