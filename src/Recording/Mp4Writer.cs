@@ -56,6 +56,8 @@ public sealed class Mp4Writer : IDisposable
     /// <summary>Writes the width×height block at (x, y) of a larger BGRA buffer, stamped at <paramref name="at"/>.</summary>
     public void WriteVideo(byte[] bgra, int stride, int x, int y, TimeSpan at, TimeSpan duration)
     {
+        // The encoder has failed: Finish reports it; nothing more is queued meanwhile.
+        if (_done.IsFaulted) return;
         var frame = new byte[_w * _h * 4];
         for (int row = 0; row < _h; row++)
             Buffer.BlockCopy(bgra, (y + row) * stride + x * 4, frame, row * _w * 4, _w * 4);
@@ -68,6 +70,7 @@ public sealed class Mp4Writer : IDisposable
     /// <summary><paramref name="count"/> is the number of interleaved 16-bit samples.</summary>
     public void WriteAudio(short[] pcm, int count, TimeSpan at)
     {
+        if (_done.IsFaulted) return;
         var bytes = new byte[count * 2];
         Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
         var s = MediaStreamSample.CreateFromBuffer(CryptographicBuffer.CreateFromByteArray(bytes), at);

@@ -96,23 +96,23 @@ public sealed class ScreenRecorder : IDisposable
         _mixer?.Pause(Paused);
     }
 
-    // Writes every frame slot up to the recorded time; a slot with no new picture repeats the last one.
+    // Fills every frame slot up to the recorded time with the newest picture (the last one again
+    // when none came); slots missed while the writer was busy are covered by a longer frame.
     private void Pace()
     {
         var step = TimeSpan.FromSeconds(1.0 / _options.Fps);
         while (_running)
         {
-            var now = Elapsed;
-            var due = (int)(now.TotalSeconds * _options.Fps);
+            var due = (int)(Elapsed.TotalSeconds * _options.Fps);
             if (Paused || FramesWritten > due) { Thread.Sleep(2); continue; }
             _capture!.TakeLatest(Crop);
+            int slots = due + 1 - FramesWritten;
             lock (_write)
-                while (FramesWritten <= due)
-                {
-                    if (_gif is not null) _gif.AddFrame(_frame, _w * 4, 0, 0, (int)step.TotalMilliseconds);
-                    else _mp4!.WriteVideo(_frame, _w * 4, 0, 0, step * FramesWritten, step);
-                    FramesWritten++;
-                }
+            {
+                if (_gif is not null) _gif.AddFrame(_frame, _w * 4, 0, 0, (int)(step.TotalMilliseconds * slots));
+                else _mp4!.WriteVideo(_frame, _w * 4, 0, 0, step * FramesWritten, step * slots);
+            }
+            FramesWritten += slots;
         }
     }
 
