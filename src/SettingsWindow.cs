@@ -660,7 +660,7 @@ public sealed class SettingsWindow : Window
         // Look and language
         ThemeCombo = new ComboBox { ItemsSource = Editor.EditorWindow.Themes.Keys.Append("Brand").ToList(), SelectedItem = _s.AnnotationTheme };
         ThemeCombo.SelectionChanged += ThemeChanged;
-        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, OnIsLanguage) };
+        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, l => OnIsLanguage(l) || l.Code == L.Resolve(_s.Language)) };
         LanguageCombo.SelectionChanged += LanguageChanged;
         AppearanceCombo = Pick([("Like Windows", "System"), ("Light", "Light"), ("Dark", "Dark")], OnIsAppearance, OnAppearance);
         BrandColors = Field(_s.BrandColors);
