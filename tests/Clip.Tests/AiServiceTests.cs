@@ -28,13 +28,21 @@ public class OpenAiCompatTests
                 await LocalServer.Reply(ctx, """{"choices":[{"message":{"content":" OK "}}]}""");
         });
         var ai = new OpenAiCompatService(Settings(server));
-        Assert.Same(typeof(OpenAiCompatService), AiRouter.Create(new AiSettings { CustomBaseUrl = server.Url, CustomModel = "m" }).GetType());
         Assert.EndsWith("Model replied “OK”.", await ai.TestAsync());
         Assert.Equal(3, bodies.Count);
         Assert.Equal("Reply with exactly: OK", (string?)bodies[2]["messages"]![0]!["content"]);
         // the next call goes straight out in the accepted shape
         await ai.SearchKeywordsAsync("where was the K2-068 invoice?");
         Assert.Equal(4, bodies.Count);
+    }
+
+    [Fact]
+    public void TheRouterPicksTheProviderFromTheSettings()
+    {
+        Assert.IsType<OpenAiCompatService>(AiRouter.Create(new AiSettings { CustomBaseUrl = "http://127.0.0.1:9/v1", CustomModel = "m" }));
+        Assert.IsType<ClaudeService>(AiRouter.Create(new AiSettings { CustomBaseUrl = "http://127.0.0.1:9/v1" }));
+        Assert.IsType<ClaudeService>(AiRouter.Create(new AiSettings { Provider = "cloud", CustomBaseUrl = "http://127.0.0.1:9/v1", CustomModel = "m" }));
+        Assert.IsType<OpenAiCompatService>(AiRouter.Create(new AiSettings { Provider = "custom" }));
     }
 
     [Fact]
