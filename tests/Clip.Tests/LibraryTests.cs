@@ -1,0 +1,110 @@
+using System.Text.Json;
+using Clip.Ai;
+using Clip.Library;
+using Clip.Model;
+using Xunit;
+
+namespace Clip.Tests;
+
+public class ClipLibraryTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("clip-lib-").FullName;
+    readonly ClipLibrary _lib;
+
+    public ClipLibraryTests() => _lib = new ClipLibrary(Path.Combine(_dir, "library.db"));
+    public void Dispose() { _lib.Dispose(); Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); Directory.Delete(_dir, true); }
+
+    // ClipDocument holds a WPF bitmap, so rows come in as media entries; url and ocr are set in the table.
+    string Add(string name, DateTime at, string app, string? url, string tags, string ocr, string kind = "image")
+    {
+        var path = Path.Combine(_dir, name + ".clip");
+        _lib.UpsertMedia(new MediaEntry(name, path, at, name == "a" ? "Everything test" : name, app, kind, tags));
+        _lib.SetMediaText(path, ocr);
+        using var cmd = _lib.Command("UPDATE captures SET url=$u WHERE id=$id");
+        cmd.Parameters.AddWithValue("$u", (object?)url ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$id", name);
+        cmd.ExecuteNonQuery();
+        return path;
+    }
+
+    static string[] Names(List<LibraryItem> items) => items.Select(i => i.Id).ToArray();
+
+    [Fact]
+    public void SearchesWithPrefixTermsFiltersAndSorts()
+    {
+        var jan = new DateTime(2024, 1, 5);
+        Add("a", jan, "Chrome", "https://www.acme.com/billing", "Bug, UAT", "error on signup page");
+        Add("b", jan.AddDays(1), "Chrome", "https://acme.com.other.net/x", "a_b", "signup form");
+        Add("c", jan.AddDays(2), "Excel", "https://acme.com", "uat", "totals");
+        Assert.Equal(["c", "b", "a"], Names(_lib.Search()));
+        Assert.Equal(["a"], Names(_lib.Search("err sign")));
+        Assert.Equal(["a"], Names(_lib.Search("Everything")));
+        Assert.Equal(["a", "b"], Names(_lib.Search("signup", app: "Chrome", sort: "oldest")));
+        Assert.Equal(["c", "a"], Names(_lib.Search(site: "acme.com")));
+        Assert.Equal(["c", "a"], Names(_lib.Search(tag: "UAT")));
+        Assert.Empty(_lib.Search(tag: "ua"));
+        Assert.Empty(_lib.Search(tag: "a%"));
+        Assert.Equal(["c", "b"], Names(_lib.Search(since: jan.AddDays(1))));
+        Assert.Equal(["b", "a", "c"], Names(_lib.Search(sort: "app")));
+        Assert.Equal(["b", "c", "a"], Names(_lib.Search(sort: "title")));
+        Assert.Empty(_lib.Search(kind: "video"));
+        Assert.Equal(["acme.com", "acme.com.other.net"], _lib.Sites());
+        Assert.Equal("uat", _lib.Tags()[0]);
+        Assert.Equal("Chrome", _lib.Apps()[0]);
+    }
+
+    [Fact]
+    public void KeepsMediaTextTitlesAndShareHistory()
+    {
+        var talk = Add("v1", DateTime.Now, "Solvivan recorder", null, "", "we discussed the quarterly roadmap " + new string('x', 200), "video");
+        _lib.SetMediaTitle(talk, "Roadmap review");
+        var v = Assert.Single(_lib.Search("roadmap", kind: "video"));
+        Assert.Equal(("Roadmap review", 161), (v.Title, v.Caption.Length));
+        Assert.False(v.IsImage);
+
+        _lib.LogShare("v1", "clipboard", "");
+        Assert.Equal("Roadmap review", _lib.ShareHistory()[0].Title);
+        _lib.Remove("v1");
+        Assert.Equal("(deleted)", _lib.ShareHistory()[0].Title);
+    }
+
+    [Fact]
+    public async Task SemanticSearchRanksByMeaningAndCutsOff()
+    {
+        Add("invoice", DateTime.Now, "Mail", null, "", "invoice total due");
+        Add("cat", DateTime.Now, "Photos", null, "", "a cat on the sofa");
+        Add("mixed", DateTime.Now, "Mail", null, "", "invoice invoice invoice with a cat");
+        string[] words = ["invoice", "cat", "sofa"];
+        using var server = new LocalServer(async ctx =>
+        {
+            using var body = await JsonDocument.ParseAsync(ctx.Request.InputStream);
+            var data = body.RootElement.GetProperty("input").EnumerateArray().Select((t, i) => new
+            {
+                index = i,
+                embedding = words.Select(w => t.GetString()!.Split(w).Length - 1 + 0.01f).ToArray(),
+            });
+            await LocalServer.Reply(ctx, JsonSerializer.Serialize(new { data }));
+        });
+        var search = new SemanticSearch(_lib, new AiSettings { SemanticSearch = true, CustomBaseUrl = server.Url });
+        Assert.True(search.Available);
+        var found = await search.SearchAsync("invoice");
+        Assert.Equal(["invoice", "mixed"], found.Select(f => f.Item.Id).ToArray());
+        Assert.True(found[0].Score > found[1].Score);
+    }
+}
+
+public class ClipFileJsonTests
+{
+    [Fact]
+    public void EffectsRoundTripWithDefaultsForOlderFiles()
+    {
+        var json = JsonSerializer.Serialize(new Effects { Shadow = true, Caption = "Payment failed" }, ClipFile.Json);
+        Assert.Contains("\"shadow\": true", json);
+        Assert.DoesNotContain("\"any\"", json);
+        var back = JsonSerializer.Deserialize<Effects>(json, ClipFile.Json)!;
+        Assert.True(back.Any && back.Shadow && back.Caption == "Payment failed");
+        var old = JsonSerializer.Deserialize<Effects>("{\"border\":true}", ClipFile.Json)!;
+        Assert.Equal(("#FFFFFF", 12.0, false), (old.Background, old.Radius, old.Shadow));
+        Assert.False(new Effects { Caption = " " }.Any);
+    }
+}
