@@ -183,7 +183,8 @@ internal sealed class MockSupabase : IDisposable
     {
         // Requires sign-in, so every share has a name on it.
         var bearer = ctx.Request.Headers["Authorization"]?.Replace("Bearer ", "") ?? "";
-        string? who = _access.TryGetValue(bearer, out var w) ? w : null;
+        string? who;
+        lock (_access) who = _access.TryGetValue(bearer, out var w) ? w : null;
         if (who is null)
         {
             Reply(ctx, 401, new { error = "Sign in to Solvivan to share links." });
