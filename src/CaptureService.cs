@@ -127,6 +127,7 @@ public sealed partial class CaptureService : IDisposable
 
     public void Dispose()
     {
+        StopHold();
         if (_messages != null)
         {
             foreach (var id in _hotkeyActions.Keys) UnregisterHotKey(_messages.Handle, id);

@@ -9,7 +9,8 @@ namespace Clip;
 /// <summary>Videos from the bar, the hotkeys and the All-in-One bar.</summary>
 public sealed partial class CaptureService
 {
-    /// <summary>Answers the All-in-One bar instead of a person: "Image", "Video", "Gif"; null = cancel.</summary>
+    /// <summary>Answers the All-in-One bar instead of a person: "Image", "Video", "Gif", "Last"
+    /// (Rewind), "Bug"; null = cancel.</summary>
     public Func<string?>? AllInOneHook { get; set; }
 
     /// <summary>A video of what the setup says: an area, a window, the screen, the last area or
@@ -70,35 +71,7 @@ public sealed partial class CaptureService
             source.WindowTitle, source.App, setup, setup.StartAtOnce);
     }
 
-    /// <summary>All-in-One: the area first, then picture, video or GIF.</summary>
-    private async Task AllInOneAsync(CaptureSetup setup, Frozen frozen, Selection sel, Int32Rect area, CaptureSource source)
-    {
-        string? choice;
-        AllInOneChooser? chooser = null;
-        if (AllInOneHook is { } hook) choice = hook();
-        else
-        {
-            chooser = AllInOneChooser.Begin(area, 0, System.Windows.Forms.Cursor.Position);
-            choice = chooser.Choice;
-        }
-        try
-        {
-            switch (choice)
-            {
-                case "Image":
-                    await DeliverAsync(Document(Cut(frozen.Shot, sel), setup, source, frozen, area), setup);
-                    break;
-                case "Video" or "Gif":
-                    var video = setup.Copy();
-                    video.Gif = choice == "Gif";
-                    await RecordRegionAsync(video.Gif ? RecordFormat.Gif : RecordFormat.Mp4, area,
-                        source.WindowTitle, source.App, video, false);
-                    break;
-            }
-        }
-        finally
-        {
-            if (chooser is { IsVisible: true }) chooser.Close();
-        }
-    }
+    /// <summary>All-in-One: the area first, then the picture, a video, a GIF, Rewind or a bug report.</summary>
+    private Task AllInOneAsync(CaptureSetup setup, Frozen frozen, Selection sel, Int32Rect area, CaptureSource source) =>
+        ChooseAsync(frozen, sel, area, source, setup, System.Windows.Forms.Cursor.Position, DateTime.UtcNow);
 }

@@ -28,6 +28,12 @@ public static class ScreenMemory
     /// <summary>While true nothing new is kept.</summary>
     public static bool Paused { get; set; }
 
+    /// <summary>What is kept can be written as a video (<see cref="ScreenTape"/>) now.</summary>
+    public static bool OnTape => Running && !Paused;
+
+    /// <summary>What the last <see cref="Frames"/> found, for a report.</summary>
+    public static string LastFramesInfo { get; private set; } = "";
+
     /// <summary>Starts keeping the screen (call on the UI thread: the click hook lives on it).</summary>
     public static void Start(int seconds)
     {
@@ -70,6 +76,7 @@ public static class ScreenMemory
             }
             frames.Add((at, img, screen));
         }
+        LastFramesInfo = $"{frames.Count} pictures ({pictures.Count} different) of {kept.Count} kept in {window.TotalSeconds:0.#} s";
         return frames;
     }
 

@@ -71,6 +71,7 @@ public sealed partial class CaptureService
         capture("Record video", CaptureMode.Video);
         capture("Record camera", CaptureMode.Camera);
         leaf("Record a meeting…", () => _ = RecordMeetingAsync());
+        leaf($"Rewind the last {ScreenMemory.Seconds} seconds…", () => _ = RewindFromTrayAsync(DateTime.UtcNow));
         menu.Items.Add(new Forms.ToolStripSeparator());
         leaf("Send from phone…", () => OpenPhoneDrop());
         leaf("Solvivan Text", () => OpenText("", "New text"));
@@ -109,6 +110,7 @@ public sealed partial class CaptureService
         {
             case "capture": _ = Run(CaptureMode.Image); return true;
             case "record": _ = Run(CaptureMode.Video); return true;
+            case "rewind": _ = RewindFromTrayAsync(DateTime.UtcNow); return true;
             case "library": ShowLibrary?.Invoke(); return true;
             default: return false;
         }
