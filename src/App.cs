@@ -98,6 +98,8 @@ public partial class App : System.Windows.Application
         Library.AppPaths.MoveFromOldName();
         if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
         _ = Account.FirstRun;
+        // Do Not Disturb that a recording cut short by a hard exit left on.
+        Recording.QuietMode.RestoreAfterCrash();
         // 7. Registrations (this copy is the installed one, or nothing is installed).
         if (Installer.ShouldRegisterThisCopy)
         {
@@ -107,6 +109,7 @@ public partial class App : System.Windows.Application
             if (Installer.RunningInstalled) Installer.Install(Installer.InstallDir);
         }
         // 8-10. Library, capture service, tray, hotkeys, updates, news, account.
+        Share.SolvivanLinks.Available = true;
         var library = new Library.ClipLibrary();
         library.QuickSync();
         _service = new CaptureService(library) { Gate = AccountWindow.EnsureAllowed };
@@ -117,13 +120,30 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        _service.Updates = new AutoUpdater(_service);
+        _service.Updates.Start(TimeSpan.FromMinutes(2));
+        new NewsService(_service).Start(TimeSpan.FromMinutes(3));
         _ = Account.RefreshAsync();
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         refresh.Tick += async (_, _) => await Account.RefreshAsync();
         refresh.Start();
+        // New comments on shared clips, looked for now and then (the team server may be away).
+        var feedback = new DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };
+        feedback.Tick += async (_, _) => { try { await _service.CheckFeedbackAsync(); } catch (Exception) { } };
+        feedback.Start();
         // 11. Health signal for the update helper, then the first windows.
         if (start.Updated && EventWaitHandle.TryOpenExisting(Updater.HealthyEvent, out var healthy)) using (healthy) healthy.Set();
+        var rolledBack = Path.Combine(Library.AppPaths.DataDir, "update-rolled-back.txt");
+        if (File.Exists(rolledBack))
+        {
+            File.Delete(rolledBack);
+            _service.Balloon("Solvivan was put back", "The update didn't start properly, so the version you had before is back.", null);
+        }
+        // Sign-in is required: a start without it shows the sign-in window, and the bar after it.
+        AccountWindow.Completed += () => _service.ShowCapture?.Invoke();
+        if (!Account.Allowed && !start.Background) AccountWindow.Present(AccountWindow.Step.SignIn);
         if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
+        Tour.Begin();
         // 12. The links and files of this launch.
         Opened(start);
     }
@@ -177,8 +197,11 @@ public partial class App : System.Windows.Application
 
     void End()
     {
+        // Every camera bubble lets go of the camera.
+        Recording.CameraBubble.ReleaseAll();
         if (_service != null)
         {
+            _service.Updates?.ApplyOnExit();
             _service.Dispose();
             _service.Library.Dispose();
         }

@@ -146,28 +146,28 @@ public sealed partial class CaptureService
         {
             if (chooser.IsVideo && card == null && preview != null && !chooser.IsWorking)
             {
-                var place = new Rect(preview.Left, preview.Top, preview.ActualWidth, preview.ActualHeight);
                 DropPicture();
-                card = LastRecordCard = new RecordCard(frozen.Shot, vs, area, place);
-                card.Record += () => _ = RecordCardAsync();
-                card.Clear += chooser.Clear;
-                card.Show();
+                var shown = card = LastRecordCard = new RecordCard(this, chooser, area, options, source.WindowTitle, source.App);
+                // Record hands the area to the recorder bar: the bar says so until the recording ends.
+                shown.RecordButton.Click += (_, _) =>
+                {
+                    chooser.Working("Recording…");
+                    if (CurrentRecorder is { } recorder) recorder.Closed += (_, _) => _ = chooser.FinishAsync();
+                    else _ = chooser.FinishAsync();
+                };
+                // The card's own ✕: nothing is recorded, and the bar goes with it.
+                shown.Closed += (_, _) => { if (card == shown && !chooser.IsWorking) _ = chooser.FinishAsync(); };
+                shown.Show();
                 chooser.Attached = true;
                 chooser.SetVideoWay("Area");
             }
             else if (!chooser.IsVideo && card != null)
             {
-                card.Close();
+                var shown = card;
                 card = null;
+                shown.Close();
                 ShowPicture(image);
             }
-        }
-        async Task RecordCardAsync()
-        {
-            card!.Hide();
-            chooser.Working("Recording…");
-            await RecordChoiceAsync(chooser.IsGif, card.Area, source, options, true);
-            await chooser.FinishAsync();
         }
         void PutAway()
         {
@@ -198,7 +198,7 @@ public sealed partial class CaptureService
                     case "Area" or "Window" or "Screen" when card != null:
                         var r = VideoArea(choice, Rectangle(area), (sel.Window ?? SourceWindow(frozen.Windows, area)) is { } w ? Rectangle(w.Bounds) : null,
                             System.Windows.Forms.Screen.FromRectangle(Rectangle(area)).Bounds);
-                        card.Area = new Int32Rect(r.X, r.Y, r.Width, r.Height);
+                        card.SetArea(new Int32Rect(r.X, r.Y, r.Width, r.Height));
                         chooser.SetVideoWay(choice);
                         break;
                     case "Retake":
@@ -229,7 +229,7 @@ public sealed partial class CaptureService
         finally
         {
             Hold.RightClick = null;
-            if (card is { IsVisible: true } && chooser.WorkingText == null) card.Close();
+            if (card is { IsVisible: true } && !chooser.IsWorking) card.Close();
         }
     }
 

@@ -2,93 +2,75 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using Clip.Ai;
+using Clip.Recording;
 using Clip.Ui;
 
 namespace Clip.Capture;
 
-/// <summary>
-/// The All-in-One bar's video face: a card in the picture card's place and size that shows what
-/// will be recorded. Its Record button starts the recording; the bar's Area, Window and Screen
-/// change the area in place.
-/// </summary>
+/// <summary>The All-in-One bar's video face: in the picture card's place and size, it shows the
+/// area that will be recorded, and its Record button starts the recording at once.</summary>
 public sealed class RecordCard : Window
 {
-    private readonly BitmapSource _screen;
-    private readonly Int32Rect _vs;
-    private readonly Image _picture = new() { Stretch = Stretch.Uniform };
-    private readonly TextBlock _size = BarKit.Muted("", 11);
-
-    /// <param name="screen">The frozen virtual screen, to show the area from.</param>
-    /// <param name="vs">Where that picture sits (screen pixels).</param>
-    /// <param name="area">What will be recorded (screen pixels).</param>
-    /// <param name="place">The picture card's window (DIPs): this card takes its place and size.</param>
-    public RecordCard(BitmapSource screen, Int32Rect vs, Int32Rect area, Rect place)
-    {
-        _screen = screen;
-        _vs = vs;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        ResizeMode = ResizeMode.NoResize;
-        Title = "Solvivan video";
-        (Left, Top, Width, Height) = (place.Left, place.Top, place.Width, place.Height);
-
-        RecordButton = BarKit.Tile("record", "Record", "Record this area");
-        RecordButton.Focusable = false;
-        RecordButton.Foreground = new SolidColorBrush(Color.FromRgb(229, 72, 77));
-        BarKit.TileLabel(RecordButton).FontWeight = FontWeights.SemiBold;
-        RecordButton.Click += (_, _) => Record?.Invoke();
-
-        var name = new TextBlock { Text = L.T("Video"), FontSize = 12, FontWeight = FontWeights.SemiBold };
-        var pane = new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Child = _picture, BorderThickness = new Thickness(1) };
-        pane.SetResourceReference(Border.BorderBrushProperty, "Line");
-        pane.SetResourceReference(Border.BackgroundProperty, "Canvas");
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { RecordButton } };
-        DockPanel.SetDock(buttons, Dock.Right);
-        var caption = new DockPanel
-        {
-            Margin = new Thickness(0, 8, 0, 0),
-            Children = { buttons, new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0), Children = { name, _size } } }
-        };
-        DockPanel.SetDock(caption, Dock.Bottom);
-        // The same card as the picture's, with the same margin, so the two read as one place.
-        var card = BarKit.Card(new DockPanel { Children = { caption, pane } }, 12, new Thickness(8));
-        card.Margin = new Thickness(18);
-        Content = card;
-        MouseRightButtonUp += (_, e) => { e.Handled = true; Clear?.Invoke(); };
-        SourceInitialized += (_, _) => Exclusion.Apply(new WindowInteropHelper(this).Handle);
-        Area = area;
-    }
+    private readonly Image _thumb;
+    private readonly TextBlock _size;
 
     public Button RecordButton { get; }
 
-    /// <summary>Record was pressed.</summary>
-    public event Action? Record;
+    /// <summary>The area that will be recorded, in screen pixels.</summary>
+    public Int32Rect Area { get; private set; }
 
-    /// <summary>A right-click on the card: put it all away.</summary>
-    public event Action? Clear;
-
-    /// <summary>What will be recorded (screen pixels); shown as the part of the frozen screen.</summary>
-    public Int32Rect Area
+    public RecordCard(CaptureService svc, AllInOneChooser under, Int32Rect area, CaptureSetup setup, string title, string app)
     {
-        get => _area;
-        set
+        WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent;
+        Topmost = true; ShowInTaskbar = false; ShowActivated = false; ResizeMode = ResizeMode.NoResize;
+        SizeToContent = SizeToContent.WidthAndHeight;
+        Title = "Solvivan record";
+
+        // The same sheet as the picture card: the picture pane as tall as the overlay's preview,
+        // and a caption row of tiles.
+        _thumb = new Image { Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var pic = new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Child = _thumb, BorderThickness = new Thickness(1),
+            Width = Math.Max(200, under.CardWidth - 18), Height = under.PictureHeight };
+        pic.SetResourceReference(Border.BorderBrushProperty, "Line");
+        pic.SetResourceReference(Border.BackgroundProperty, "Canvas");
+        _thumb.MaxWidth = pic.Width; _thumb.MaxHeight = pic.Height;
+
+        RecordButton = BarKit.Tile("record", "Record", "Start recording this area");
+        RecordButton.Focusable = false;
+        RecordButton.Foreground = new SolidColorBrush(Color.FromRgb(229, 72, 77));
+        BarKit.TileLabel(RecordButton).FontWeight = FontWeights.SemiBold;
+        RecordButton.Click += (_, _) =>
         {
-            _area = value;
-            var r = new Int32Rect(value.X - _vs.X, value.Y - _vs.Y, value.Width, value.Height);
-            r = new Int32Rect(Math.Max(0, r.X), Math.Max(0, r.Y), 0, 0) with
-            {
-                Width = Math.Max(1, Math.Min(_screen.PixelWidth, r.X + r.Width) - Math.Max(0, r.X)),
-                Height = Math.Max(1, Math.Min(_screen.PixelHeight, r.Y + r.Height) - Math.Max(0, r.Y))
-            };
-            _picture.Source = ScreenCapture.Crop(_screen, r);
-            _size.Text = $"{value.Width} × {value.Height}";
-        }
+            Hide();
+            _ = svc.RecordRegionAsync(under.IsGif ? RecordFormat.Gif : RecordFormat.Mp4, Area, title, app, setup, true);
+        };
+        var close = BarKit.Icon("close", "Close", "Close: nothing is recorded", 28);
+        close.Focusable = false;
+        close.Click += (_, _) => Close();
+
+        var name = new TextBlock { Text = L.T(under.IsGif ? "GIF of this area" : "Video of this area"), FontSize = 12, FontWeight = FontWeights.SemiBold };
+        _size = BarKit.Muted("", 11);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { RecordButton, BarKit.Divider(22), close } };
+        DockPanel.SetDock(buttons, Dock.Right);
+        var caption = new DockPanel { Margin = new Thickness(0, 8, 0, 0), Children = { buttons, new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0), Children = { name, _size } } } };
+        var card = BarKit.Card(new StackPanel { Children = { pic, caption } }, 12, new Thickness(8));
+        card.Margin = new Thickness(18);
+        card.Width = under.CardWidth;
+        Content = card;
+
+        SetArea(area);
+        // Right-click puts the card and the bar away, as on the picture card.
+        MouseRightButtonUp += (_, e) => { e.Handled = true; under.Clear(); };
+        SourceInitialized += (_, _) => Exclusion.Apply(new WindowInteropHelper(this).Handle);
+        Loaded += (_, _) => QuickPreview.DropUnder(this, under.Bounds, Theme.WorkArea());
     }
 
-    private Int32Rect _area;
+    /// <summary>Another area (the bar's Screen or Area): the card changes in place.</summary>
+    public void SetArea(Int32Rect area)
+    {
+        Area = area;
+        _thumb.Source = ScreenCapture.CaptureRect(area);
+        _size.Text = $"{area.Width} × {area.Height}";
+    }
 }
