@@ -237,7 +237,7 @@ public class AccountTests
             Assert.False(Account.SignedIn);
             // the server takes the token and the names in it (the session is then kept with
             // Windows' data protection, which this test run doesn't have)
-            try { await Account.SignInWithIdTokenAsync(IdToken(new { email = "lena@example.com", name = "Lena Berg" })); } catch (Exception e) when (e is FileNotFoundException or PlatformNotSupportedException) { }
+            try { await Account.SignInWithIdTokenAsync(IdToken(new { email = "lena@example.com", name = "Lena Berg" })); } catch (PlatformNotSupportedException) { }
             Assert.Equal(1, sb.IdTokenSignIns);
             Assert.Equal(("Lena", "Berg"), (sb.Users["lena@example.com"].First, sb.Users["lena@example.com"].Last));
             Assert.Equal(Installer.CurrentVersion.ToString(3), sb.LastVersion);
