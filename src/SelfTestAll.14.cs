@@ -16,8 +16,14 @@ using Clip.Model;
 
 public static partial class SelfTestAll
 {
+// The rewind and privacy checks read the run's service, library and test video.
+private sealed partial class RunState
+{
+    /// <summary>A video that shows an email address for a while (MakeTextVideo).</summary>
+    public string privVideo;
+
     /// <summary>The screen tape against a real recording: save the last seconds, read the file back, prove the screen really moved and small text on it stays readable.</summary>
-    public static async Task<(bool ok, string msg)> RewindMovie()
+    public async Task<(bool ok, string msg)> RewindMovie()
     {
         if (!Capture.ScreenMemory.Running) Capture.ScreenMemory.Start(5);
         var counter = new System.Windows.Controls.TextBlock { FontSize = 40, FontWeight = System.Windows.FontWeights.Bold, Foreground = System.Windows.Media.Brushes.Black };
@@ -30,7 +36,7 @@ public static partial class SelfTestAll
         // check requires, so a lower count points at the capture rather than the source.
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
         timer.Tick += (_, _) => counter.Text = "MARK " + tick++;
-        win.Loaded += (_, _) => System.Runtime.InteropServices.Marshal.StructureToPtr(new AppWindow.MARGINS(-1, -1, -1, -1), new System.Windows.Interop.WindowInteropHelper(win).Handle, true);
+        win.Loaded += (_, _) => { var glass = new MARGINS(-1, -1, -1, -1); DwmExtendFrameIntoClientArea(new System.Windows.Interop.WindowInteropHelper(win).Handle, ref glass); };
         win.Show();
         win.Activate();
         timer.Start();
@@ -89,7 +95,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>Covering private details in a video: the email is found and hidden only while it is shown, a second run reuses the result, and a video without private details stays untouched.</summary>
-    public static async Task<(bool ok, string msg)> PrivacyCover()
+    public async Task<(bool ok, string msg)> PrivacyCover()
     {
         // A missing recognizer counts as a pass, not a failure.
         if (!Clip.Vision.LocalVision.OcrAvailable) return (true, "Windows text recognition not installed, skipped");
@@ -123,7 +129,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>The video window's own hide-private-details action writes the covered copy and reports the email it found.</summary>
-    public static async Task<(bool ok, string msg)> PrivacyWindow()
+    public async Task<(bool ok, string msg)> PrivacyWindow()
     {
         if (!Clip.Vision.LocalVision.OcrAvailable) return (true, "skipped (no text recognition)");
         var window = new Video.VideoWindow(privVideo, library, _ => { });
@@ -137,4 +143,5 @@ public static partial class SelfTestAll
         window.Close();
         return (ok, window.StatusText);
     }
+}
 }

@@ -20,10 +20,10 @@ public static partial class SelfTestAll
     {
         if (!Ai.Transcriber.Available) return (true, "speech-to-text not installed: skipped");
 
-        string youWav = await MakeSpeechAsync(
-            "Thanks everyone. I'll send the quarterly report by Friday.", "meeting-you.wav");
-        string themWav = await MakeSpeechAsync(
-            "Great. Can you also update the budget sheet? We agreed to launch on Monday.", "meeting-them.wav");
+        string youWav = await Tts("meeting-you.wav",
+            "Thanks everyone. I'll send the quarterly report by Friday.");
+        string themWav = await Tts("meeting-them.wav",
+            "Great. Can you also update the budget sheet? We agreed to launch on Monday.");
 
         // Each fake device starts its file after the given delay, so "you" speaks first and "them"
         // about five seconds later, giving the transcript two separate turns to label. The first
@@ -240,9 +240,9 @@ Share.SolvivanLinks.BaseOverride = sb.Url;
         // position is shifted by its top-left corner.
         var next = new Capture.Selection(new Int32Rect(stage.Region.X - vs.X, stage.Region.Y - vs.Y,
                                                        stage.Region.Width, stage.Region.Height), null);
-        svc.RegionHook = (a, b, c) => next;
+        svc.SelectHook = (a, b, c) => next;
 
-        await svc.Run(CaptureMode.Text, false);
+        await svc.Run(Capture.CaptureMode.Text, false);
         var text = await Until(() => Application.Current.Windows.OfType<Text.TextWindow>()
                                                       .LastOrDefault(w => w.IsVisible), 3000);
         bool shown = text != null && text.Editor.Text.Contains("Solvivan", StringComparison.OrdinalIgnoreCase);
@@ -253,7 +253,7 @@ Share.SolvivanLinks.BaseOverride = sb.Url;
         // Window off: only the clipboard, and no window waiting behind the capture bar.
         var off = Ai.AiSettings.Load(); off.GrabTextOpensWindow = false; off.Save();
         int before = Application.Current.Windows.OfType<Text.TextWindow>().Count(w => w.IsVisible);
-        await svc.Run(CaptureMode.Text, false);
+        await svc.Run(Capture.CaptureMode.Text, false);
         await Settle();
         // Comparing against the count taken before the second grab ignores any visible windows
         // already open, so only a newly opened window fails the check.

@@ -17,6 +17,7 @@ using Clip.Render;
 using Clip.Ui;
 using Clip.Video;
 using Clip.Vision;
+using CaptureMode = Clip.Capture.CaptureMode;
 
 namespace Clip;
 

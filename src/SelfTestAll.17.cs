@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using Clip.Capture;
 using Clip.Editor;
 using Clip.Model;
+using Clip.Text;
 using Clip.Video;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
@@ -21,11 +22,9 @@ namespace Clip;
 /// video player's trim, save and GIF export, and templates.</summary>
 public static partial class SelfTestAll {
     const int WM_MOUSEHWHEEL = 0x020E;
-    const byte VK_ESCAPE = 27;
-    const uint KEYEVENTF_KEYUP = 2;
 
     /// <summary>Every menu button opens a menu that has items in it.</summary>
-    internal static async Task<(bool ok, string detail)> Menus(SelfTestContext text) {
+    internal static async Task<(bool ok, string detail)> Menus(TextWindow text) {
         var counts = new List<string>();
         foreach (var (_, menu) in text.Menus) {
             Click(menu);
@@ -41,7 +40,7 @@ public static partial class SelfTestAll {
 
     /// <summary>The AI menu's Summarize replaces the transcript with the model's answer when
     /// nothing is selected, and Undo brings the transcript back.</summary>
-    internal static async Task<(bool ok, string detail)> Ai(SelfTestContext text) {
+    internal static async Task<(bool ok, string detail)> TranscriptAi(TextWindow text) {
         string before = text.Editor.Text;
         text.Editor.Select(0, 0);                            // no selection → whole transcript
         OpenAndClick(text, "✦ AI", "Summarize");
@@ -177,7 +176,7 @@ public static partial class SelfTestAll {
     /// <summary>The video player: its tools sit centred over the video, the frame button opens
     /// the same editor a screenshot does with the same Copy, Share and Save, Copy puts the file
     /// on the clipboard and Save writes an MP4.</summary>
-    internal static async Task<(bool ok, string detail)> Video(VideoWindow vw) {
+    internal static async Task<(bool ok, string detail)> PlayerLayout(VideoWindow vw) {
         await Settle();
 
         // Centred over the video.

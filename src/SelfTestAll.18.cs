@@ -29,6 +29,11 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+    /// <summary>The run's service, library and saved billing capture (om's svc, library and d3) that the checks below use.</summary>
+    static CaptureService _svc;
+    static ClipLibrary _lib;
+    static ClipDocument _d;
+
     /// <summary>Sharing a link asks about private details first: Cancel stops the upload, Yes redacts them and uploads.</summary>
     private static async Task<(bool ok, string detail)> ShareAppliesTheOwnersRedactions()
     {
@@ -106,7 +111,7 @@ public static partial class SelfTestAll
             var hr = -1;
             // Run off the UI thread, so the thumbnail request does not hold the dispatcher while
             // the thumbnail is made.
-            await Task.Run(() => Thumb(file, 160, out hbmp, out hr));
+            await Task.Run(() => hr = ShellThumbnail(file, out hbmp));
             // Only an HRESULT of 0 together with a non-zero bitmap handle counts as a thumbnail; a
             // failure leaves size at 0.
             var thumb = hr == 0 && hbmp != IntPtr.Zero;
@@ -381,9 +386,9 @@ public static partial class SelfTestAll
         using var lightTrayRec = AppIcons.Tray(true, true);
         // The icon for a dark taskbar needs more than 180 bright pixels and the one for a light
         // taskbar fewer than 80.
-        var brights = BrightPixels(darkTray) > 180 && BrightPixels(lightTray) < 80;
-        var dots = ReddestPixels(darkTrayRec) > 0 && ReddestPixels(lightTrayRec) > 0
-            && ReddestPixels(darkTray) == 0 && ReddestPixels(lightTray) == 0;
+        var brights = GlyphBrightness(darkTray) > 180 && GlyphBrightness(lightTray) < 80;
+        var dots = RedPixels(darkTrayRec) > 0 && RedPixels(lightTrayRec) > 0
+            && RedPixels(darkTray) == 0 && RedPixels(lightTray) == 0;
 
         // The sample picture is only for people to look at; if drawing it fails, that is swallowed
         // and does not change the result.
@@ -495,7 +500,7 @@ public static partial class SelfTestAll
                 k.SetValue("PrintScreenKeyForSnippingEnabled", 1, RegistryValueKind.DWord);
             // Resets the count and flags so the capture count starts from zero with no tips used.
             void Settle9(AiSettings st) { st.TourDone = true; st.CapturesMade = 0; st.PrintScreenAsked = false; st.PrintScreenTaken = false; st.TrayTipShown = false; }
-            EditSettings(Settle9);
+            Edit(Settle9);
             // The hooks route the Print screen choice through Presence and report that the tray
             // icon is not shown, so the tray tip applies.
             Tour.PrintScreenHook = on => Presence.PrintScreenForSolvivan(on);
@@ -511,7 +516,7 @@ public static partial class SelfTestAll
                 && d.Headline.Text == "Use Print Screen for Solvivan?";
             // MainButton accepts, so Windows' snipping should lose the key and PrintScreenTaken
             // should be saved.
-            if (d != null) { PicTip(d, "tip-print-screen.png"); Click(d.MainButton); }
+            if (d != null) { Snap(d, "tip-print-screen.png"); Click(d.MainButton); }
             await Settle();
             var flipped = !Presence.SnippingHasPrintScreen && AiSettings.Load().PrintScreenTaken;
             var sw = new SettingsWindow(null, _svc);
@@ -530,7 +535,7 @@ public static partial class SelfTestAll
                 && (string)e.MainButton.Content! == "Open taskbar settings";
             // Later is clicked here; the next capture must still show nothing and the tip must
             // count as shown.
-            if (e != null) { PicTip(e, "tip-tray.png"); Click(e.LaterButton); }
+            if (e != null) { Snap(e, "tip-tray.png"); Click(e.LaterButton); }
             await Settle();
             Tour.Delivered();
             var trayTipShown = Tour.Current == null && AiSettings.Load().TrayTipShown;
@@ -547,10 +552,10 @@ public static partial class SelfTestAll
             Presence.TrayHook = null;
             Tour.Current?.Close();
             foreach (var w in WpfApp.Current.Windows.OfType<LibraryWindow>().ToList()) w.Hide();
-            // Only the five fields saved at the start are restored, through EditSettings, so other
+            // Only the five fields saved at the start are restored, through Edit, so other
             // settings changed meanwhile are left as they are.
             void Back(AiSettings st) { st.CapturesMade = before.CapturesMade; st.TourDone = before.TourDone; st.PrintScreenAsked = before.PrintScreenAsked; st.PrintScreenTaken = before.PrintScreenTaken; st.TrayTipShown = before.TrayTipShown; }
-            EditSettings(Back);
+            Edit(Back);
         }
     }
 }

@@ -19,12 +19,15 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+// The settings, bug report and library checks read the run's service and library.
+private sealed partial class RunState
+{
     /// <summary>
     /// Opens the real settings window against the shared service, changes screen memory and
     /// excluded apps, saves, then checks the new values took effect in the running service and on
     /// disk before restoring them.
     /// </summary>
-    static async Task<(bool ok, string info)> MemorySettings()
+    async Task<(bool ok, string info)> MemorySettings()
     {
         var w = new SettingsWindow(null, svc);
         w.Show();
@@ -63,7 +66,7 @@ public static partial class SelfTestAll
     /// memory records them, then runs the hold capture and checks the report hides the private
     /// text, marks the clicks and carries a replay.
     /// </summary>
-    static async Task<(bool ok, string info)> BugReport()
+    async Task<(bool ok, string info)> BugReport()
     {
         var page = new StackPanel { Background = Brushes.White };
         page.Children.Add(new TextBlock { Text = "Checkout", FontSize = 30, FontWeight = FontWeights.Bold,
@@ -167,7 +170,7 @@ public static partial class SelfTestAll
     /// Sends the last bug report to each destination through a local mock, then checks the requests
     /// each one made. The finally block puts back the real endpoints and the user's own settings.
     /// </summary>
-    static async Task<(bool ok, string info)> SendToTrackers()
+    async Task<(bool ok, string info)> SendToTrackers()
     {
         var r = svc.LastBugReport;
         using var mock = new MockTrackers();
@@ -259,11 +262,12 @@ public static partial class SelfTestAll
     /// <summary>
     /// Matches by exact path among the first 500 results of an empty search.
     /// </summary>
-    static bool Remembered(string? path) => path != null && library.Search("", 500)
+    bool Remembered(string? path) => path != null && library.Search("", 500)
         .Any(g => g.Path == path);
 
     /// <summary>
     /// A record card only counts once it is showing and laid out with a width above zero.
     /// </summary>
-    static RecordCard? NewRecord() => svc.LastRecordCard is { } c && c.IsVisible && c.ActualWidth > 0 ? c : null;
+    RecordCard? NewRecord() => svc.LastRecordCard is { } c && c.IsVisible && c.ActualWidth > 0 ? c : null;
+}
 }

@@ -149,7 +149,7 @@ public static partial class SelfTestAll
                 // not grow past the earlier count, so an older clip with the same title cannot
                 // pass.
                 var got = last == null || library.Search("", 500, "video", null, null, null, null, "newest").Count <= videos
-                    ? TimeSpan.Zero : ReadDuration(last.Path);
+                    ? TimeSpan.Zero : Mp4Duration(last.Path);
                 // The redo cuts the last 5 seconds, so 12.0 s recorded should save about 7.0 s.
                 // The check allows 0.9 s either way.
                 var expected = recorded.TotalSeconds - 5;
@@ -213,7 +213,7 @@ public static partial class SelfTestAll
             var keepSt = AiSettings.Load();
             try
             {
-                var doc = new ClipDocument { Original = SolidImage(120, 80, System.Windows.Media.Colors.SteelBlue) };
+                var doc = new ClipDocument { Original = Solid(120, 80, System.Windows.Media.Colors.SteelBlue) };
                 var path = AppPaths.NewCapturePath(doc.Meta.CapturedAt, ".clip");
                 ClipFile.Save(doc, path);
                 var copy = System.IO.Path.Combine(dir, System.IO.Path.GetFileName(AppPaths.PictureOf(path)));
@@ -229,7 +229,7 @@ public static partial class SelfTestAll
                 bool updated = System.IO.File.GetLastWriteTimeUtc(copy) > t0;
 
                 // A picture from another day has no copy.
-                var older = new ClipDocument { Original = SolidImage(60, 40, System.Windows.Media.Colors.OrangeRed) };
+                var older = new ClipDocument { Original = Solid(60, 40, System.Windows.Media.Colors.OrangeRed) };
                 // Three days back, to show that captures outside today get no copy.
                 older.Meta.CapturedAt = DateTime.Now.AddDays(-3);
                 var other = AppPaths.NewCapturePath(older.Meta.CapturedAt, ".clip");
@@ -355,7 +355,7 @@ public static partial class SelfTestAll
         internal void ToggleBox(string tag, string? under = null)
         {
             cw.ShowOptions();
-            if (FindOption(cw.OptionsMenu, tag, under) is not { } hit)
+            if (FindItem(cw.OptionsMenu, tag, under) is not { } hit)
                 throw new InvalidOperationException($"no option \"{tag}\"" +
                     (under != null ? $" under \"{under}\"" : ""));
             // Raises Click instead of setting IsChecked, so the menu's own handler runs.
@@ -367,7 +367,7 @@ public static partial class SelfTestAll
         internal bool Ticked(string tag, string? under = null)
         {
             cw.ShowOptions();
-            var it = FindOption(cw.OptionsMenu, tag, under);
+            var it = FindItem(cw.OptionsMenu, tag, under);
             // A missing option reads as unticked.
             bool? ch = it?.IsChecked;
             cw.OptionsMenu.IsOpen = false;

@@ -99,7 +99,7 @@ public static partial class SelfTestAll
         Check("no gap: Area starts at the same place on both sides", true);
 
         var fits = Fits(cw);
-        Check("fits", fits.ok);
+        Check("fits", fits.Item1);
 
         cw.SelectMode("Area");
 
@@ -333,8 +333,8 @@ public static partial class SelfTestAll
         // is built off the UI thread.
         await cw.CamerasReady;          // the camera list comes from enumerating cameras — off the UI thread
         var video = cw.OptionsMenu.Items.OfType<MenuItem>().Select(m => m.Header as string ?? "").ToList();
-        var mic = FindIn(cw.OptionsMenu, "Microphone")!.Items.OfType<MenuItem>().Select(m => m.Tag as string).ToList();
-        var cam = FindIn(cw.OptionsMenu, "Camera")!.Items.OfType<MenuItem>().Select(m => m.Tag as string).ToList();
+        var mic = FindItem(cw.OptionsMenu, "Microphone")!.Items.OfType<MenuItem>().Select(m => m.Tag as string).ToList();
+        var cam = FindItem(cw.OptionsMenu, "Camera")!.Items.OfType<MenuItem>().Select(m => m.Tag as string).ToList();
         cw.OptionsMenu.IsOpen = false;
         cw.SelectMode("Area");
 
@@ -361,7 +361,7 @@ public static partial class SelfTestAll
             && preset.Output == "Clipboard";
 
         cw.ShowOptions();
-        var listed = FindIn(cw.OptionsMenu, "Presets")!.Items.OfType<MenuItem>()
+        var listed = FindItem(cw.OptionsMenu, "Presets")!.Items.OfType<MenuItem>()
             .Any(m => m.Header as string == "CW full screen");
         cw.OptionsMenu.IsOpen = false;
         // The test preset is removed and the service reloads settings, so later runs do not find a
@@ -379,7 +379,7 @@ public static partial class SelfTestAll
             preset == null ? "not saved" : "preset " + preset.Mode + "/" + preset.Area + " → " + preset.Output
             + ", in menu=" + listed);
 
-        void Checked(string header) => ((RoutedRadioItem)FindIn(cw.OptionsMenu, header)!).IsChecked = true;
+        void Checked(string header) => FindItem(cw.OptionsMenu, header)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     }
 
     /// <summary>The bar first opens centred at the bottom of the work area, reopens where it was left,
@@ -416,7 +416,7 @@ public static partial class SelfTestAll
         cfg.Save();
 
         cw.ShowOptions();                         // [keep on top] on, then off again
-        var onTop = FindIn(cw.OptionsMenu, "OnTop")!;
+        var onTop = FindItem(cw.OptionsMenu, "OnTop")!;
         onTop.IsChecked = true;
         // IsChecked is set by hand and then the Click event is raised, so the handler sees the new
         // state just as a real click would leave it.
@@ -427,7 +427,7 @@ public static partial class SelfTestAll
         var topmostOff = !cw.Topmost && !AiSettings.Load().CaptureOnTop;
         cw.OptionsMenu.IsOpen = false;
 
-        var shortcut = CaptureService.EffectiveHotkey(CaptureMode.Capture, AiSettings.Load());
+        var shortcut = CaptureService.EffectiveHotkey(Capture.CaptureMode.Capture, AiSettings.Load());
         // Print Screen must also be free of a registration failure, not just set as the shortcut.
         var noWarning = !svc.HotkeyFailures.Contains("PrintScreen");
 

@@ -11,23 +11,23 @@ using Clip.Video;
 using Windows.Media.Editing;
 using Windows.Storage;
 using Button = System.Windows.Controls.Button;
-namespace Clip;public static partial class SelfTestAll{static async Task<(bool ok, string detail)> RunTextEdit(AppState s){
+namespace Clip;public static partial class SelfTestAll{static async Task<(bool ok, string detail)> RunTextEdit(CaptureService s){
 // Seven timed words with a long pause between 2.4 s and 5.0 s; the fillers sit at index 1 ("um,",
 // 1.0–1.3) and index 5 ("Uh", 5.7–6.1).
 var cut=new List<TranscriptWord>{
-R(0.5,0.9,"So"),R(1.0,1.3,"um,"),R(1.4,1.9,"this"),R(2.0,2.4,"is"),R(5.0,5.6,"great."),R(5.7,6.1,"Uh"),R(6.2,6.8,"really.")};
+W(0.5,0.9,"So"),W(1.0,1.3,"um,"),W(1.4,1.9,"this"),W(2.0,2.4,"is"),W(5.0,5.6,"great."),W(5.7,6.1,"Uh"),W(6.2,6.8,"really.")};
 // With nothing removed and pause shortening off, the kept ranges must add up to the full 8 s.
 var paths=Video.TextCut.KeepRanges(cut,new HashSet<int>(),TimeSpan.FromSeconds(8),false,0.8);
 var umHits=Enumerable.Range(0,cut.Count).Where(i=>Video.TextCut.IsFiller(cut[i])).ToHashSet();
 var clean=Video.TextCut.KeepRanges(cut,umHits,TimeSpan.FromSeconds(8),true,0.8);
 var findsOnlyAndEvery=umHits.SetEquals(new[]{1,5});
-var nothingRemoved=Math.Abs(Total(paths)-8)<0.01;
+var nothingRemoved=Math.Abs(Sum(paths)-8)<0.01;
 // 1.15 and 5.9 are the midpoints of the two fillers, so no kept range may span either one.
 var noneLeft=!clean.Any(r=>r.Start.TotalSeconds<1.15&&r.End.TotalSeconds>1.15)&&
     !clean.Any(r=>r.Start.TotalSeconds<5.9&&r.End.TotalSeconds>5.9);
 // With shortening on, no range may cover the whole 3–4.5 s stretch of the pause, and the total
 // must fall under 5 s.
-var gapsShortened=!clean.Any(r=>r.Start.TotalSeconds<=3&&r.End.TotalSeconds>=4.5)&&Total(clean)<5;
+var gapsShortened=!clean.Any(r=>r.Start.TotalSeconds<=3&&r.End.TotalSeconds>=4.5)&&Sum(clean)<5;
 // Takes the largest .mp4 in the library and works on a copy beside it, so the export has real
 // media to cut.
 var src=s.Library.Search("",500,"video").Select(v=>v.Path).Where(v=>File.Exists(v)&&v.EndsWith(".mp4")).OrderByDescending(v=>new FileInfo(v).Length).FirstOrDefault();
@@ -43,7 +43,7 @@ var words=new[]{"Hello","um","and","welcome","to","the","uh","demo."};
 // "uh" land at 1 and 6.
 for(int i=0;i<words.Length;i++){var w0=.2+i*(made-.4)/words.Length;var w1=w0+(made-.4)/words.Length*.8;
     segs.Add(new(TimeSpan.FromSeconds(w0),TimeSpan.FromSeconds(w1),words[i])
-        {Words=new(){R(w0,w1,words[i])}});}
+        {Words=new(){W(w0,w1,words[i])}});}
 File.WriteAllText(Path.ChangeExtension(small,".srt"),Transcriber.ToSrt(segs));
 Transcriber.SaveWords(small,segs);
 var made1=new List<string>();
@@ -53,7 +53,7 @@ var win=new TextEditWindow(small,async p=>made1.Add(p));
 win.Show();
 await Settle();await Task.Delay(500);
 // Its one-click removal of filler words.
-Click(win.Descendants<Button>().First(b=>b.Content as string=="Remove ums"));
+Click(Descendants<Button>(win).First(b=>b.Content as string=="Remove ums"));
 // The Delete key removes the word at the caret.
 win.Select(3,3);
 // The key event is raised directly so the window's PreviewKeyDown handler runs without real input.
@@ -61,7 +61,7 @@ win.Text.Focus();win.Text.RaiseEvent(new System.Windows.Input.KeyEventArgs(Syste
     PresentationSource.FromVisual(win.Text),0,System.Windows.Input.Key.Delete){RoutedEvent=System.Windows.Input.Keyboard.PreviewKeyDownEvent});
 // Remove ums marks 1 and 6, and Delete at caret 3 adds "welcome".
 var buttonsWork=win.Removed.OrderBy(i=>i).SequenceEqual(new[]{1,3,6});
-var played=Total(win.Ranges());var count=win.Ranges().Count;
+var played=Sum(win.Ranges());var count=win.Ranges().Count;
 var h=(FrameworkElement)win.Content;
 var rtb=new RenderTargetBitmap((int)h.ActualWidth,(int)h.ActualHeight,96,96,PixelFormats.Pbgra32);
 var vis=new DrawingVisual();using(var ctx=vis.RenderOpen()){ctx.DrawRectangle(Ui.Theme.Brush("Bg"),null,new System.Windows.Rect(0,0,h.ActualWidth,h.ActualHeight));

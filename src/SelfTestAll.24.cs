@@ -13,7 +13,7 @@ public static partial class SelfTestAll
 {
     /// <summary>Name -> (ok, detail), in the order things run.</summary>
     public static async Task<(string name, bool ok, string detail)[]> RunAsync(
-        Services svc, IProgress<string> status)
+        CaptureService svc, IProgress<string> status)
     {
         var results = new List<(string, bool, string)>();
         var library = svc.Library;
@@ -39,7 +39,8 @@ public static partial class SelfTestAll
             // A random port in 19500..19899 lowers the chance of colliding with a leftover server
             // from an earlier run.
             var port = 19500 + Random.Shared.Next(400);
-            var data = Path.Combine(_dir, "server-data");
+            // Called on its own, before the self-test has set its folder, the server data goes to the app's data folder.
+            var data = Path.Combine(_dir.Length > 0 ? _dir : AppPaths.DataDir, "server-data");
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
             {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
