@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Clip.Tests;
 
+[Collection("AppPaths")]
 public class ClipLibraryTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("clip-lib-").FullName;
@@ -66,6 +67,31 @@ public class ClipLibraryTests : IDisposable
         Assert.Equal("Roadmap review", _lib.ShareHistory()[0].Title);
         _lib.Remove("v1");
         Assert.Equal("(deleted)", _lib.ShareHistory()[0].Title);
+    }
+
+    [Fact]
+    public void UpkeepIndexesNewRecordingsAndDropsVanishedOnes()
+    {
+        var captures = AppPaths.CapturesDir;
+        AppPaths.CapturesDir = Path.Combine(_dir, "captures");
+        try
+        {
+            var month = Directory.CreateDirectory(Path.Combine(AppPaths.CapturesDir, "2024-03")).FullName;
+            Directory.CreateDirectory(Path.Combine(month, "Exports"));
+            File.WriteAllText(Path.Combine(month, "talk.mp4"), "");
+            File.WriteAllText(Path.Combine(month, "loop.gif"), "");
+            File.WriteAllText(Path.Combine(month, "Exports", "out.mp4"), "");
+            Add("gone", DateTime.Now, "Chrome", null, "", "");
+            Assert.Equal(3, _lib.QuickSync());
+            Assert.Equal(["loop", "talk"], _lib.Search().Select(i => i.Title).Order().ToArray());
+            Assert.Equal("gif", _lib.Search(kind: "gif")[0].Kind);
+            var id = _lib.Search(kind: "video")[0].Id;
+
+            File.Delete(Path.Combine(month, "loop.gif"));
+            Assert.Equal(1, _lib.Reindex());
+            Assert.Equal(id, Assert.Single(_lib.Search()).Id);
+        }
+        finally { AppPaths.CapturesDir = captures; }
     }
 
     [Fact]
