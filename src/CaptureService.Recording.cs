@@ -25,11 +25,11 @@ public sealed partial class CaptureService
     public string? LastMeeting { get; private set; }
 
     /// <summary>Shows the recorder bar on the area and waits until it closes; a kept recording goes
-    /// into the library (which makes its thumbnail) and opens in the player.</summary>
+    /// into the library (which makes its thumbnail) and opens in the player. The runs that lead
+    /// here have asked the gate.</summary>
     public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null)
     {
         if (CurrentRecorder != null) { CurrentRecorder.Activate(); return; }
-        if (!Gate()) return;
         var cameraOnly = setup.VideoSelection == "CameraOnly";
         var at = DateTime.Now;
         var bar = new RecorderBar(area, AppPaths.NewCapturePath(at, format == RecordFormat.Gif ? ".gif" : ".mp4"), format, cameraOnly, setup)
@@ -91,6 +91,7 @@ public sealed partial class CaptureService
     /// <summary>The pictures as slides in a window of their own, recorded while you talk over them.</summary>
     public async Task PresentAsync(IReadOnlyList<ClipDocument> docs)
     {
+        if (!Gate()) return;
         var slides = docs.Select(Renderer.Flatten).ToList();
         var show = new PresentWindow(slides);
         show.Show();
