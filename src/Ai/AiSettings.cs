@@ -187,4 +187,7 @@ public sealed class AiSettings
 
     // Share: the links made and not yet expired (SolvivanLinks.Active, the links list in Settings).
     public List<Share.SolvivanLinks.Link> SharedLinks { get; set; } = new();
+
+    // Text: Solvivan Text shows its status bar (View › Status bar).
+    public bool TextStatusBar { get; set; } = true;
 }

@@ -53,24 +53,8 @@ public sealed partial class CaptureService
         if (Path.GetExtension(path).ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".bmp" or ".gif" or ".tif" or ".tiff"))
             return OpenText(File.ReadAllText(path), Path.GetFileName(path));
         var window = OpenText("", Path.GetFileName(path));
-        window.Status.Text = L.T("Reading text…");
-        _ = ReadInto(window, path);
+        _ = window.GrabAsync([path]);
         return window;
-
-        static async Task ReadInto(TextWindow window, string path)
-        {
-            try
-            {
-                var picture = new BitmapImage();
-                picture.BeginInit();
-                picture.CacheOption = BitmapCacheOption.OnLoad;
-                picture.UriSource = new Uri(path);
-                picture.EndInit();
-                window.Editor.Text = (await LocalVision.OcrAsync(picture)).Text;
-                window.Status.Text = "";
-            }
-            catch (Exception ex) { window.Status.Text = ex.Message; }
-        }
     }
 
     /// <summary>Thumbnails for the videos and GIFs that have none yet.</summary>
