@@ -199,11 +199,14 @@ public sealed class SettingsWindow : Window
         // Index 1 saves as "cloud"; anything else, including no pick, saves as "custom".
         s.Provider = AiProvider.SelectedIndex == 1 ? "cloud" : "custom";
         s.AutoDescribe = AutoDescribe.IsChecked == true;
-        s.CustomName = "OpenAI";
-        s.CustomBaseUrl = TestBaseUrl ?? "https://api.openai.com/v1";
+        // The form sets up OpenAI; a connection set elsewhere (a local server, another provider) is
+        // kept until its key or model is changed here.
+        var openAi = TestBaseUrl != null || _s.CustomBaseUrl == null || N(_openAiKey) != _s.CustomApiKey || N(_openAiModel) != _s.CustomModel;
+        s.CustomName = openAi ? "OpenAI" : _s.CustomName;
+        s.CustomBaseUrl = openAi ? TestBaseUrl ?? OpenAiCompatService.OpenAiUrl : _s.CustomBaseUrl;
         s.CustomApiKey = N(_openAiKey);
         s.CustomModel = N(_openAiModel);
-        s.CustomVision = true;
+        s.CustomVision = openAi || _s.CustomVision;
         s.ApiKey = N(_claudeKey);
         // An empty Claude model falls back to the first known model, so the saved value is never
         // null.
@@ -657,7 +660,7 @@ public sealed class SettingsWindow : Window
         // Look and language
         ThemeCombo = new ComboBox { ItemsSource = Editor.EditorWindow.Themes.Keys.Append("Brand").ToList(), SelectedItem = _s.AnnotationTheme };
         ThemeCombo.SelectionChanged += ThemeChanged;
-        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, OnIsLanguage) };
+        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, l => OnIsLanguage(l) || l.Code == L.Resolve(_s.Language)) };
         LanguageCombo.SelectionChanged += LanguageChanged;
         AppearanceCombo = Pick([("Like Windows", "System"), ("Light", "Light"), ("Dark", "Dark")], OnIsAppearance, OnAppearance);
         BrandColors = Field(_s.BrandColors);
