@@ -101,9 +101,7 @@ public sealed partial class CaptureService
                 case "Image":
                     var doc = Document(image, options, source, frozen, area);
                     if (setup != null) { await DeliverAsync(doc, setup); break; }
-                    SaveNew(doc);
-                    LastQuickCapture = doc;
-                    Tour.Delivered();
+                    Keep(doc, options);
                     if (AiSettings.Load().HoldPreview) LastPreview = QuickPreview.Show(this, doc, doc.FilePath!);
                     else OpenEditor(doc);
                     break;
@@ -131,9 +129,7 @@ public sealed partial class CaptureService
         void ShowPicture(BitmapSource picture)
         {
             var doc = Document(picture, options, source, frozen, area);
-            SaveNew(doc);
-            LastQuickCapture = doc;
-            Tour.Delivered();
+            Keep(doc, options);
             preview = LastPreview = QuickPreview.Show(this, doc, doc.FilePath!, chooser);
         }
         void DropPicture()
@@ -229,8 +225,18 @@ public sealed partial class CaptureService
         finally
         {
             Hold.RightClick = null;
-            if (card is { IsVisible: true } && !chooser.IsWorking) card.Close();
+            card?.Close();
         }
+    }
+
+    /// <summary>A held capture's picture: saved into the library, and onto the clipboard too when
+    /// the bar's options say so.</summary>
+    private void Keep(ClipDocument doc, CaptureSetup options)
+    {
+        SaveNew(doc);
+        LastQuickCapture = doc;
+        Tour.Delivered();
+        if (options.CopyToClipboard) SafeClipboard.SetImage(Render.Renderer.Flatten(doc));
     }
 
     /// <summary>The area a video way of the bar records: the whole screen, the window, or the area.</summary>

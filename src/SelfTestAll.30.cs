@@ -91,7 +91,7 @@ public static partial class SelfTestAll
             // Filming stays on only while the layout is measured and the screen is saved, and is
             // switched off on every early return so later checks do not inherit it.
             Exclusion.Filming = true;
-            var ch = await ChooserAt(_cx - 120, _cy - 70);
+            var ch = await DraggedChooser();
             if (ch == null) { Exclusion.Filming = false; return (false, "no chooser"); }
             var pv = await Until(() =>
             {
@@ -135,7 +135,7 @@ public static partial class SelfTestAll
 
             // The second time, Rewind: the chooser says it's making the video,
             // and closes when the video is made.
-            var ch2 = await ChooserAt(_cx - 120, _cy - 70);
+            var ch2 = await DraggedChooser();
             if (ch2 == null) return (false, "no chooser the second time");
             // The video count is taken before Rewind is pressed, so a new item in the library is
             // what shows the video was made.

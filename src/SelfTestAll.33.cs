@@ -45,7 +45,7 @@ public static partial class SelfTestAll
         try
         {
             //1. Image, then the BIG BUTTON under the picture = Save: one location dialog, both cards closed
-            var ch = await HoldChooser();
+            var ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (1)");
             var pv = await PictureShown(null);
             if (pv == null) return (false, "no picture (1)");
@@ -82,7 +82,7 @@ public static partial class SelfTestAll
             Prompt.SaveFileHook = oldHook;
 
             //2. Save → cancel: the real dialog stays past 7 s with both cards open, closing it cancels cleanly
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (1b)");
             pv = await PictureShown(null);
             if (pv == null) return (false, "no picture (1b)");
@@ -114,7 +114,7 @@ public static partial class SelfTestAll
             Prompt.SaveFileHook = oldHook;
 
             //3. Video under the PICTURE → it becomes a Video card on the same anchor, no size change
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (2) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             if (pv == null) return (false, "no picture (2)");
@@ -194,7 +194,7 @@ public static partial class SelfTestAll
             await Settle();
 
             //6. Image → Timer 3 s: the picture comes back ALIVE after ~3 s and nothing is left behind
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (3) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             if (pv == null) return (false, "no picture (3)");
@@ -237,7 +237,7 @@ public static partial class SelfTestAll
             await Settle();
 
             //8. Copy → everything closes, the picture is kept
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (5) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             if (pv == null) return (false, "no picture (5)");
@@ -247,7 +247,7 @@ public static partial class SelfTestAll
             Check("Copy → all closed, picture kept", !ch.IsVisible && InLibrary(before));
 
             //9. Esc on the bar cancels: both close and the picture is removed
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (6) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             before = svc.LastQuickCapture?.FilePath;
@@ -260,7 +260,7 @@ public static partial class SelfTestAll
             Check("Esc → cancelled, picture removed", pv != null && !pv.IsVisible && !ch.IsVisible && !InLibrary(before));
 
             //10. the card's own ✕ closes both, the picture is kept
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (7) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             before = svc.LastQuickCapture?.FilePath;
@@ -272,7 +272,7 @@ public static partial class SelfTestAll
             Check("card ✕ → all closed, picture kept", !pv.IsVisible && !ch.IsVisible && InLibrary(before));
 
             //11. right-click → both into the tray at once, the picture kept
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (8) | " + string.Join(", ", notes));
             pv = await PictureShown(null);
             before = svc.LastQuickCapture?.FilePath;
@@ -288,7 +288,7 @@ public static partial class SelfTestAll
             Check("picture kept", InLibrary(before));
 
             //12. right-click with the video card up → both gone
-            ch = await HoldChooser();
+            ch = await DraggedChooser();
             if (ch == null) return (false, "no bar (9) | " + string.Join(", ", notes));
             await PictureShown(null);
             Press(ch.VideoKind);
@@ -319,7 +319,7 @@ public static partial class SelfTestAll
                 && !Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible));
             // A fresh hold after the cancel proves the cancel left nothing behind that blocks the
             // next capture.
-            var next = await HoldChooser();
+            var next = await DraggedChooser();
             Check("next hold works", next != null);
             if (next != null)
             {
