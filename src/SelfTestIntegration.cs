@@ -124,7 +124,7 @@ public static class SelfTestIntegration
 
     /// <summary>A real window, made to have real pixels: an animated gradient with a clock. One label,
     /// one border — enough for capture, redaction and OCR to have something to find and miss.</summary>
-    internal sealed class Stage : IDisposable
+    public sealed class Stage : IDisposable
     {
         readonly Window _w;
         readonly DispatcherTimer _anim;
@@ -211,10 +211,12 @@ public static class SelfTestIntegration
     /// /embeddings with bag-of-words vectors and anything else as a chat completion from canned
     /// content. The app's real HTTP path — request building, JSON extraction, error handling — runs
     /// against it unchanged.</summary>
-    internal sealed class MockAi : IDisposable
+    public sealed class MockAi : IDisposable
     {
         readonly HttpListener _l = new();
         public string BaseUrl { get; }
+        /// <summary>When set, every chat completion answers this text.</summary>
+        public string? Reply { get; set; }
         public MockAi()
         {
             // The port is picked at random in 18500–18899, so two runs are less likely to collide
@@ -259,7 +261,8 @@ public static class SelfTestIntegration
                     // The number of strings the prompt asks for is echoed back, so the reply
                     // always matches the request's count.
                     var translated = Regex.Match(body, @"exactly (\d+) strings");
-                    if (body.Contains("translate video subtitles into") && translated.Success)
+                    if (Reply != null) content = Reply;
+                    else if (body.Contains("translate video subtitles into") && translated.Success)
                     {
                         // Echo a distinguishable line per input line — same count, in order.
                         int n = int.Parse(translated.Groups[1].Value);
@@ -518,7 +521,7 @@ public static class SelfTestIntegration
                 diag.Add(d + $" offset={stage.Scroller.Dispatcher.Invoke(() => stage.Scroller.VerticalOffset)}");
             };
             try { File.WriteAllLines(Path.Combine(_dir, "scroll-diag.txt"), diag); } catch { }
-            var img = await ScrollingCapture.RunAsync(stage.Region, null, CancellationToken.None, maxFrames: 40, maxHeight: 30000);
+            var img = await ScrollingCapture.RunAsync(stage.Region, null, CancellationToken.None, maxSteps: 40, maxHeight: 30000);
             File.WriteAllLines(Path.Combine(_dir, "scroll-diag.txt"), diag);
             if (img == null) return (false, "no image");
             File.WriteAllBytes(Path.Combine(dir, "scrolling.png"), ClipFile.EncodePng(img));
