@@ -40,7 +40,7 @@ public static partial class SelfTestAll
             // from an earlier run.
             var port = 19500 + Random.Shared.Next(400);
             // Called on its own, before the self-test has set its folder, the server data goes to the app's data folder.
-            var data = Path.Combine(_dir.Length > 0 ? _dir : AppPaths.DataDir, "server-data");
+            var data = Path.Combine(_dir.Length > 0 ? _dir : Library.AppPaths.DataDir, "server-data");
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
             {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
