@@ -57,7 +57,11 @@ public partial class App : System.Windows.Application
                 Func<Task<int>>? test = start.Test switch
                 {
                     "all" => () => SelfTestAll.RunAllAsync(start.Dir),
+                    "" => () => SelfTestAll.ExitCode(SelfTest.RunAsync(start.Dir)),
+                    "ui" => () => SelfTestAll.ExitCode(SelfTestUi.RunAsync(start.Dir)),
                     "integration" => () => SelfTestAll.ExitCode(SelfTestIntegration.RunAsync(start.Dir)),
+                    "provider" => () => SelfTestAll.ExitCode(SelfTestProvider.RunAsync(start.Dir)),
+                    "live" => () => SelfTestAll.ExitCode(SelfTestLive.RunAsync(start.Dir)),
                     _ => null,
                 };
                 if (test is null) return 2;
