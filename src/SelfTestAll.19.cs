@@ -27,7 +27,7 @@ private sealed partial class RunState
     /// excluded apps, saves, then checks the new values took effect in the running service and on
     /// disk before restoring them.
     /// </summary>
-    async Task<(bool ok, string info)> MemorySettings()
+    internal async Task<(bool ok, string info)> MemorySettings()
     {
         var w = new SettingsWindow(null, svc);
         w.Show();
@@ -66,7 +66,7 @@ private sealed partial class RunState
     /// memory records them, then runs the hold capture and checks the report hides the private
     /// text, marks the clicks and carries a replay.
     /// </summary>
-    async Task<(bool ok, string info)> BugReport()
+    internal async Task<(bool ok, string info)> BugReport()
     {
         var page = new StackPanel { Background = Brushes.White };
         page.Children.Add(new TextBlock { Text = "Checkout", FontSize = 30, FontWeight = FontWeights.Bold,
@@ -170,7 +170,7 @@ private sealed partial class RunState
     /// Sends the last bug report to each destination through a local mock, then checks the requests
     /// each one made. The finally block puts back the real endpoints and the user's own settings.
     /// </summary>
-    async Task<(bool ok, string info)> SendToTrackers()
+    internal async Task<(bool ok, string info)> SendToTrackers()
     {
         var r = svc.LastBugReport;
         using var mock = new MockTrackers();
@@ -262,12 +262,12 @@ private sealed partial class RunState
     /// <summary>
     /// Matches by exact path among the first 500 results of an empty search.
     /// </summary>
-    bool Remembered(string? path) => path != null && library.Search("", 500)
+    internal bool Remembered(string? path) => path != null && library.Search("", 500)
         .Any(g => g.Path == path);
 
     /// <summary>
     /// A record card only counts once it is showing and laid out with a width above zero.
     /// </summary>
-    RecordCard? NewRecord() => svc.LastRecordCard is { } c && c.IsVisible && c.ActualWidth > 0 ? c : null;
+    internal RecordCard? NewRecord() => svc.LastRecordCard is { } c && c.IsVisible && c.ActualWidth > 0 ? c : null;
 }
 }

@@ -65,6 +65,8 @@ public static partial class SelfTestAll
         }
         await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
 
+        await Sections14(run);
+
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
         Println(Log.ToString());
