@@ -48,6 +48,7 @@ public static partial class SelfTestAll
         await Section("SETTINGS, BUG REPORTS");
         await Check2("screen memory settings apply at once", run.MemorySettings);
         await Check2("a bug report hides private details and marks the clicks", run.BugReport);
+        svc.SelectHook = run.PickSelection;  // the bug report check clears the hook it set
         await Check2("a bug report goes to Jira, Linear, GitHub, Slack and the clipboard", run.SendToTrackers);
 
         await Section("EDIT A VIDEO BY ITS TEXT");
