@@ -120,6 +120,8 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        // Print jobs of the "Solvivan" printer, once Settings has added it (that made its folder).
+        if (Directory.Exists(PrinterCapture.Folder)) _service.WatchPrinter(PrinterCapture.Folder);
         _service.Updates = new AutoUpdater(_service);
         _service.Updates.Start(TimeSpan.FromMinutes(2));
         new NewsService(_service).Start(TimeSpan.FromMinutes(3));
@@ -143,7 +145,7 @@ public partial class App : System.Windows.Application
         AccountWindow.Completed += () => _service.ShowCapture?.Invoke();
         if (!Account.Allowed && !start.Background) AccountWindow.Present(AccountWindow.Step.SignIn);
         if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
-        Tour.Begin();
+        Tour.Begin(_service);
         // 12. The links and files of this launch.
         Opened(start);
     }

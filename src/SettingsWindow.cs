@@ -985,7 +985,9 @@ public sealed class SettingsWindow : Window
 
     private void OnPrinterButton(object a, RoutedEventArgs b)
     {
-        PrinterButton.Content = PrinterCapture.InstallElevated()
+        var added = PrinterCapture.InstallElevated();
+        if (added) _service?.WatchPrinter(PrinterCapture.Folder);
+        PrinterButton.Content = added
             ? "✓ The “Solvivan” printer is installed"
             : "The printer wasn't added (administrator approval needed)";
     }
