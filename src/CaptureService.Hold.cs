@@ -281,6 +281,9 @@ public sealed partial class CaptureService
 
     private async Task<string?> SaveSecondsAsync(Int32Rect area, string title, string app, DateTime until)
     {
+        // Only what was on the screen is kept.
+        var onScreen = System.Drawing.Rectangle.Intersect(Rectangle(area), Rectangle(ScreenCapture.VirtualScreen));
+        area = new Int32Rect(onScreen.X, onScreen.Y, onScreen.Width, onScreen.Height);
         var paused = ScreenMemory.Paused;
         ScreenMemory.Paused = true;
         try
