@@ -184,7 +184,7 @@ public static partial class SelfTestAll
             if (vids.Count < 2) return (false, "need two recordings");
             string outPath = Path.Combine(_dir, "combined.mp4");
             await Clip.Video.VideoWindow.CombineAsync(vids.Select(v => v.Path).ToList(), outPath);
-            double d1 = MediaDuration(vids[0].Path), d2 = MediaDuration(vids[1].Path), dOut = MediaDuration(outPath);
+            double d1 = VideoDur(vids[0].Path), d2 = VideoDur(vids[1].Path), dOut = VideoDur(outPath);
             // The joined length may differ from the sum by less than 0.8 s, e.g. 4.0 s + 6.0 s
             // must give between 9.2 s and 10.8 s.
             return (Math.Abs(dOut - (d1 + d2)) < 0.8, $"{d1:0.0}s + {d2:0.0}s → {dOut:0.0}s");
@@ -203,11 +203,11 @@ public static partial class SelfTestAll
             bool siteFilter = bySite.Any(i => i.Path == d3.FilePath);
             bool tagFilter = library.Search("", limit: 500, tag: "zz-sorttest").Count == 1;
 
-            var titles = library.Search("", limit: 500, sortBy: "title").Select(i => i.AppTitle).ToList();
+            var titles = library.Search("", limit: 500, sort: "title").Select(i => i.Title).ToList();
             // Title order is compared case-insensitively, so the library's title sort must ignore
             // case as well.
             bool titleSorted = titles.SequenceEqual(titles.OrderBy(t => t, StringComparer.OrdinalIgnoreCase));
-            var oldestFirst = library.Search("", limit: 500, sortBy: "oldest");
+            var oldestFirst = library.Search("", limit: 500, sort: "oldest");
             // With fewer than two results there is nothing to order, so the check passes.
             bool oldest = oldestFirst.Count < 2 || oldestFirst[0].CapturedAt <= oldestFirst[^1].CapturedAt;
 

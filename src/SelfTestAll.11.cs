@@ -14,7 +14,7 @@ namespace Clip;
 public static partial class SelfTestAll
 {
     public async static System.Threading.Tasks.Task<(bool ok, string what)> Run(
-        Clip.Library.LibraryWindow lib)
+        LibraryWindow lib)
     {
         var notes = new List<string>();
         var ok = true;
@@ -104,7 +104,7 @@ public static partial class SelfTestAll
 
     /// <summary>The settings window's AI key test: a working endpoint saves,
     /// an unreachable one explains that saving is still possible.</summary>
-    public async static System.Threading.Tasks.Task<(bool ok, string what)> RunSettings(
+    internal async static System.Threading.Tasks.Task<(bool ok, string what)> RunSettings(
         CaptureService svc, SelfTestIntegration.MockAi mockAi)
     {
         var window = new SettingsWindow(null, svc) { ShowActivated = false,
@@ -136,4 +136,13 @@ public static partial class SelfTestAll
         var pass = saved & stored & explained && asked is not null;
         return (pass, $"success: \"{Short(saved ? "saved" : window.TestResult.Text, 120)}\", failure explained={explained}");
     }
+}
+
+/// <summary>Where an element's edges lie in its window, so the checks can line controls up.</summary>
+static class ElementEdges
+{
+    static Point InWindow(FrameworkElement e, double x) => e.TranslatePoint(new Point(x, 0), Window.GetWindow(e) ?? (UIElement)e);
+    public static double Top(this FrameworkElement e) => InWindow(e, 0).Y;
+    public static double Left(this FrameworkElement e) => InWindow(e, 0).X;
+    public static double Right(this FrameworkElement e) => InWindow(e, e.ActualWidth).X;
 }

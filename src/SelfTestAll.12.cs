@@ -18,13 +18,15 @@ namespace Clip
 	// selection stage, countdown timed-shot, recorder controls and pause.
 	public static partial class SelfTestAll
 	{
+		private sealed partial class RunState
+		{
 		/// <summary>
 		/// Converts a screen rectangle to one relative to the virtual screen origin; e.g. with vs.X
 		/// = -1920, r.X = 100 becomes 2020.
 		/// </summary>
 		static Int32Rect At(Int32Rect r, Int32Rect vs) => new(r.X - vs.X, r.Y - vs.Y, r.Width, r.Height);
 
-		public static async Task<(bool, string)> Picker()
+		internal async Task<(bool, string)> Picker()
 		{
 			var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);
 			try
@@ -43,9 +45,8 @@ namespace Clip
 				if (stop == null) return (false, "recording never started");
 
 				await Task.Delay(1200);
-				Click(stop);
-				// The check expects the first click on the Stop-labelled button to pause, so the
-				// bar shows Resume and the recorder reports Paused.
+				Click(FindButton(bar, "❚❚ Pause"));
+				// Pausing shows Resume on the bar and the recorder reports Paused.
 				var pausedShown = FindButton(bar, "▶ Resume") != null && bar.Recorder?.Paused == true;
 				await Task.Delay(600);
 				Click(FindButton(bar, "▶ Resume"));
@@ -70,7 +71,7 @@ namespace Clip
 			finally { stage?.Dispose(); }
 		}
 
-		public static async Task<(bool, string)> OtherAppWindow(Int32Rect vs)
+		internal async Task<(bool, string)> OtherAppWindow(Int32Rect vs)
 		{
 			using var app = await OtherApp.StartAsync();
 			var info = ScreenCapture.EnumerateWindows().FirstOrDefault(w => w.Handle == app.Handle);
@@ -87,7 +88,7 @@ namespace Clip
 				$"window {info.Bounds.Width}x{info.Bounds.Height} → image {shot?.PixelWidth}x{shot?.PixelHeight}");
 		}
 
-		public static async Task<(bool, string)> SelectionMode(SelfTestIntegration.Stage stage, Int32Rect vs)
+		internal async Task<(bool, string)> SelectionMode(SelfTestIntegration.Stage stage, Int32Rect vs)
 		{
 			next = new Selection(new Int32Rect(At(stage.Region, vs).X + 20, At(stage.Region, vs).Y + 20, 300, 180), null);
 			await svc.Run(CaptureMode.Image);
@@ -104,7 +105,7 @@ namespace Clip
 			return (sizeOk && fits && saved, $"image {size}, in library={saved}, window {fact}");
 		}
 
-		public static async Task<(bool, string)> FullScreen(Int32Rect vs)
+		internal async Task<(bool, string)> FullScreen(Int32Rect vs)
 		{
 			// Origin 0,0 is the virtual screen's own corner, so this covers every monitor.
 			next = new Selection(new Int32Rect(0, 0, vs.Width, vs.Height), null);
@@ -116,7 +117,7 @@ namespace Clip
 			return (ok, $"{shot?.PixelWidth}x{shot?.PixelHeight} (screen {vs.Width}x{vs.Height})");
 		}
 
-		public static async Task<(bool, string)> Timed(SelfTestIntegration.Stage stage, Int32Rect vs)
+		internal async Task<(bool, string)> Timed(SelfTestIntegration.Stage stage, Int32Rect vs)
 		{
 			svc.TimedDelaySeconds = 2;
 			bool sawCountdown = false, whole = false;
@@ -129,7 +130,7 @@ namespace Clip
 					sawCountdown = true;
 					// Using |= means a single tick where every visible overlay overlaps the
 					// virtual screen is enough.
-					whole |= cs.All(t => t.Rect is Win32.RECT r && r.Left < vs.X + vs.Width && r.Right > vs.X
+					whole |= cs.All(t => t.Rect is Native.RECT r && r.Left < vs.X + vs.Width && r.Right > vs.X
 						&& r.Top < vs.Y + vs.Height && r.Bottom > vs.Y);
 				}
 			};
@@ -151,6 +152,7 @@ namespace Clip
 			bool ok = imageOk && sawCountdown && whole && selectOk && sw.Elapsed.TotalSeconds >= 2;
 			return (ok, $"waited {sw.Elapsed.TotalSeconds:0.0}s, countdown shown={sawCountdown} "
 				+ $"(all on screen={whole}), screen clean when shot={selectOk}, image ok={imageOk}");
+		}
 		}
 	}
 }

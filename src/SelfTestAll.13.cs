@@ -21,10 +21,16 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+    /// <summary>The library window the library checks work in.</summary>
+    static LibraryWindow? _library;
+
+    /// <summary>The cards the library window shows, in order.</summary>
+    static IEnumerable<CardVm> Cards() => _library!.Items.Items.Cast<CardVm>();
+
     static async Task<(bool Ok, string Detail)> TestMergeStack(string layout)
     {
         _library!.Refresh();
-        Zoom(3);
+        SelectItems(3);
         // Output sizes are read from the saved files before combining, so the expected totals
         // don't depend on the editor.
         var thrice = Cards().Take(3).Select(c => ClipFile.Load(c.Item.Path)).ToList();

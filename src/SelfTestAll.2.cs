@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using KStyle.UI;
 using Clip;
 using Clip.Ai;
 using Clip.Library;
@@ -497,65 +496,5 @@ public static partial class SelfTestAll
                     var s = AiSettings.Load(); s.ServerUrl = keepServer; s.KeepLinks = false; s.PrivateDetails = "Hide"; s.SharedLinks = new List<SolvivanLinks.Link>(); s.Save();
                 }
             });
-    }
-
-    /// <summary>
-    /// Unlike Short, this removes carriage returns instead of turning them into spaces and cuts
-    /// without an ellipsis.
-    /// </summary>
-    private static string Flat(string s, int max)
-    {
-        s = s.Replace("\r", "").Replace("\n", " ").Trim();
-        return s.Length <= max ? s : s[..max];
-    }
-    private static bool Regex(string s, string pattern)
-        => System.Text.RegularExpressions.Regex.IsMatch(s, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-
-    /// <summary>
-    /// The search walks logical parents only, so elements that exist only in the visual tree are
-    /// not found.
-    /// </summary>
-    private static bool IsInside(DependencyObject d, DependencyObject container)
-    {
-        // An element counts as inside itself.
-        for (DependencyObject? cur = d; cur != null; cur = LogicalTreeHelper.GetParent(cur))
-            if (ReferenceEquals(cur, container)) return true;
-        return false;
-    }
-
-    // A real little video (a white frame with some text) - only used where an actual file is needed
-    private static void MakeTextVideo(string path, bool withEmail = true, bool withAudio = false)
-    {
-        static BitmapSource Frame(string text)
-        {
-            var dv = new DrawingVisual();
-            using (var dc = dv.RenderOpen())
-            {
-                dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, 640, 200));
-                dc.DrawText(new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
-                        FlowDirection.LeftToRight, new Typeface("Segoe UI"), 28, Brushes.Black, 1.0),
-                    new Point(24, 70));
-            }
-            var bmp = new RenderTargetBitmap(640, 200, 96, 96, PixelFormats.Pbgra32);
-            bmp.Render(dv);
-            return bmp;
-        }
-        byte[] Px(BitmapSource i) { var b = new byte[640 * 200 * 4]; i.CopyPixels(b, 640 * 4, 0); return b; }
-        // With the email, the plain frame shows only "Contact:", so the covered box differs from
-        // the other frames only while the email shows.
-        byte[] plain = Px(Frame(withEmail ? "Contact:" : "Contact: our support team"));
-        byte[] email = Px(Frame("Contact: tom.larsen@company.example"));
-        // 640×200 at 10 frames per second; the 40 frames written below make a 4-second clip.
-        using var mp4 = new Mp4Writer(path, 640, 200, 10, withAudio, 48000, 2);
-        for (int i = 0; i < 40; i++)
-        {
-            double t = i / 10.0;
-            // Each frame lasts 0.1 s, so frames 10 to 23 (t = 1.0 to 2.3) carry the email: 14
-            // frames, visible from 1 s until 2.4 s.
-            mp4.WriteVideo(withEmail && t >= 1.0 && t < 2.4 ? email : plain, 640 * 4, 0, 0, TimeSpan.FromSeconds(t), TimeSpan.FromSeconds(0.1));
-            // A silent sound track, 0.1 s of 48 kHz stereo per frame.
-            if (withAudio) mp4.WriteAudio(new short[9600], 9600, TimeSpan.FromSeconds(t));
-        }
-        mp4.Finish();
     }
 }
