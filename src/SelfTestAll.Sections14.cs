@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Media;
 using Clip.Capture;
 using Clip.Model;
@@ -44,6 +45,28 @@ public static partial class SelfTestAll
         await Check2("library, capture, copy all, recent and size from the editor", es.NavAsync);
         es.le.MarkClean();
         es.le.Close();
+
+        await Section("SOLVIVAN TEXT: FIND, REPLACE, MENUS, AI");
+        // "beta" three times and a line broken in two, as the find and join checks expect.
+        var text = svc.OpenText("alpha beta\r\nbeta gamma\r\nthe end of a\r\nbroken line.\r\nzeta\r\nbeta gamma", "Test");
+        await Settle();
+        Check("find, wrap round, match case, replace one and all, undo", () => TextEditorOperations(text));
+        Check("join lines and uppercase", () => TextEditorCaseAndJoin(text));
+        await Check2("every menu button opens a menu with items", () => Menus(text));
+        await Check2("AI › Summarize replaces the text and Undo brings it back", () => TranscriptAi(text));
+        text.Close();
+        await Check2("grabbed text opens in Solvivan Text and goes on the clipboard", () => FitsInTheText(svc, ScreenCapture.VirtualScreen));
+        svc.SelectHook = run.PickSelection;  // the check above answers the selection itself
+
+        await Section("REWIND QUALITY, PRIVATE DETAILS IN VIDEOS, MEETINGS");
+        await Check2("the screen tape saves the last seconds smoothly and readably", run.RewindMovie);
+        run.privVideo = Path.Combine(_dir, "private-test.mp4");
+        MakeTextVideo(run.privVideo);
+        await Check2("an email in a video is covered only while it shows", run.PrivacyCover);
+        await Check2("the video window hides private details", run.PrivacyWindow);
+        await Check2("meeting notes: who said what, action items, in the library", () => MeetingNotes(svc, run.library));
+        using (var sb = new MockSupabase())
+            await Check2("a shared video takes its summary and captions and hides private details", () => VideoSummaryWithSharing(sb));
 
         await Section("SETTINGS, BUG REPORTS");
         await Check2("screen memory settings apply at once", run.MemorySettings);
