@@ -8,7 +8,6 @@ using Clip.Ai;
 using Clip.Editor;
 using Clip.Library;
 using Clip.Model;
-using Clip.Overlay;
 using Clip.Ui;
 using Clip.Video;
 
@@ -19,9 +18,15 @@ namespace Clip;
 /// <summary>Drives the app's windows and keyboard/mouse paths end-to-end.</summary>
 public static partial class SelfTestAll
 {
+    sealed partial class EditorSession
+    {
+    /// <summary>The saved billing capture and the library it is in.</summary>
+    public ClipDocument d3;
+    public ClipLibrary library;
+
     /// <summary>Every visible icon-only button with a tooltip in the editor exposes an accessible name, and the shared
     /// button style carries a focus ring.</summary>
-    static async Task<(bool, string)> CheckNames()
+    async Task<(bool, string)> CheckNames()
     {
         EditorWindow editor = svc.OpenEditor(ClipFile.Load(d3.FilePath));
         await Settle();
@@ -41,7 +46,7 @@ public static partial class SelfTestAll
     /// Settings are saved, the preset hotkey is fired, and the library and tray are checked. The
     /// settings are then cleared so that later tests start with no presets or hotkeys.
     /// </summary>
-    static async Task<(bool, string)> PresetRoundTrip()
+    async Task<(bool, string)> PresetRoundTrip()
     {
         string folder = Path.Combine(_dir, "preset-out");
         SettingsWindow s = new(null, svc) { ShowActivated = false };
@@ -65,7 +70,7 @@ public static partial class SelfTestAll
         PostMessageW(svc.MessageWindow, 0x0312, 0xC140, IntPtr.Zero);
         // Waits up to 6000 ms for the hotkey to produce a quick capture. A null result means no
         // capture arrived in time.
-        string? source = await Until(() => svc.LastQuickCapture?.Document.Source, 6000);
+        string? source = await Until(() => svc.LastQuickCapture?.FilePath, 6000);
         bool border = svc.LastQuickCapture?.Page.Effects.Border is true;
 
         // the library sidebar lists the preset after a refresh
@@ -89,7 +94,7 @@ public static partial class SelfTestAll
 
     /// <summary>Save as: the chosen file is written, the editor closes, folder and file type are remembered and the type is
     /// suggested next time, the clip stays in the library; cancelling keeps the editor open.</summary>
-    static async Task<(bool, string)> SaveAsRoundTrip()
+    async Task<(bool, string)> SaveAsRoundTrip()
     {
         string folder = Path.Combine(_dir, "saved-as");
         Directory.CreateDirectory(folder);
@@ -98,7 +103,7 @@ public static partial class SelfTestAll
         // The previous hook is restored in finally, so a throwing save never leaves the test hook
         // installed.
         var previous = Prompt.SaveFileHook;
-        Prompt.SaveFileHook = (name, _) => { suggested = name; return target; };
+        Prompt.SaveFileHook = (_, name) => { suggested = name; return target; };
         try
         {
             le.SaveCmdExecute();
@@ -118,7 +123,7 @@ public static partial class SelfTestAll
         var reopened = svc.OpenEditor(ClipFile.Load(le.Document.FilePath));
         string? suggested2 = null;
         // Returning null plays the part of the user cancelling the dialog.
-        Prompt.SaveFileHook = (name, dir) => { suggested2 = name; return null; };   // cancel
+        Prompt.SaveFileHook = (_, name) => { suggested2 = name; return null; };   // cancel
         try
         {
             reopened.SaveCmdExecute();
@@ -135,7 +140,7 @@ public static partial class SelfTestAll
 
     /// <summary>Zoom effect: the camera starts unzoomed and zooms in at the first click, the exported frames differ from
     /// the source, and the output's size and duration read back.</summary>
-    static async Task<(bool, string)> ZoomEffect()
+    async Task<(bool, string)> ZoomEffect()
     {
         // Uses the newest video recording that has a clicks file beside it, from the first 500
         // search results.
@@ -174,5 +179,6 @@ public static partial class SelfTestAll
         double outSec = outClip.OriginalDuration.TotalSeconds, inSec = inClip.OriginalDuration.TotalSeconds;
         return (z0 < 1.01 && zIn > 1.5 && diff > 300 && Math.Abs(outSec - inSec) < 0.6 && props.Width != 0,
             $"zoom 0 s={z0:0.00}, at click={zIn:0.00} centred near ({cx:0},{cy:0}); output {props.Width}x{props.Height} {outSec:0.0}s (source {inSec:0.0}s); frames differ={diff > 300}");
+    }
     }
 }

@@ -23,11 +23,13 @@ namespace Clip;
 /// </summary>
 public static partial class SelfTestAll
 {
+    sealed partial class Ctx
+    {
     /// <summary>
     /// AI cut tightening: with one spoken segment near the start and one near the end of the newest
     /// recording, tightening the silences to 0.5s must bring it down to about 1.35s.
     /// </summary>
-    public static async Task<(bool ok, string info)> TighteningAsync()
+    public async Task<(bool ok, string info)> TighteningAsync()
     {
         // Only the newest video whose path has no "(" is used; First throws if the library holds
         // no such video.
@@ -55,14 +57,14 @@ public static partial class SelfTestAll
     }
 
     /// <summary>A rectangle inside the stage, in virtual-screen coordinates.</summary>
-    static Int32Rect StageRect(SelfTestIntegration.Stage stage, int dx, int dy, int w, int h) =>
+    Int32Rect StageRect(SelfTestIntegration.Stage stage, int dx, int dy, int w, int h) =>
         new(stage.Region.X - vs.X + dx, stage.Region.Y - vs.Y + dy, w, h);
 
     /// <summary>
     /// A multi-area capture must be one image spanning all the chosen areas, with the space between them
     /// transparent, and the overlay must be told it is a multiple selection.
     /// </summary>
-    public static async Task<(bool ok, string info)> MultiAreaAsync(SelfTestIntegration.Stage stage)
+    public async Task<(bool ok, string info)> MultiAreaAsync(SelfTestIntegration.Stage stage)
     {
         var a = StageRect(stage, 0, 0, 120, 80);
         var b = StageRect(stage, 300, 200, 150, 100);
@@ -101,7 +103,7 @@ public static partial class SelfTestAll
     /// A fixed-size capture must show the overlay with that size in its hint, and the image has to be
     /// exactly 400×300.
     /// </summary>
-    public static async Task<(bool ok, string info)> FixedSizeStillWorksAsync(SelfTestIntegration.Stage stage)
+    public async Task<(bool ok, string info)> FixedSizeStillWorksAsync(SelfTestIntegration.Stage stage)
     {
         // The hook answers the size prompt, so the run needs no user input.
         svc.FixedSizeHook = () => "400x300";
@@ -118,7 +120,7 @@ public static partial class SelfTestAll
     /// "Include my mouse cursor" puts the pointer in the image, as the cursor's own picture in the
     /// cursor's own place, and as an ordinary object the user can delete.
     /// </summary>
-    public static async Task<(bool ok, string info)> CursorOverlayAsync(SelfTestIntegration.Stage stage)
+    public async Task<(bool ok, string info)> CursorOverlayAsync(SelfTestIntegration.Stage stage)
     {
         var settings = AiSettings.Load();
         settings.IncludeCursor = true;
@@ -152,7 +154,7 @@ public static partial class SelfTestAll
     /// A time-lapse adds its frames to the library as images and, once stopped, a GIF whose title starts
     /// with "Time-lapse".
     /// </summary>
-    public static async Task<(bool ok, string info)> TimeLapseToGifAsync(SelfTestIntegration.Stage stage)
+    public async Task<(bool ok, string info)> TimeLapseToGifAsync(SelfTestIntegration.Stage stage)
     {
         svc.TimeLapseHook = () => "1";
         next = new Selection(StageRect(stage, 0, 0, 300, 200), null, null);
@@ -187,9 +189,9 @@ public static partial class SelfTestAll
     {
         var good = NewsService.Parse(UpdateSigning.Sign(NewsJson(new object[] { promo }), newsKey));
         var stranger = NewsService.Parse(UpdateSigning.Sign(NewsJson(new object[] { promo }), strangerKey));
-        // A payload with no signature property at all.
+        // A manifest with no signature property at all.
         var unsigned = NewsService.Parse(JsonSerializer.Serialize(
-            new { payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(NewsJson(new object[] { promo }))) }));
+            new { manifest = Convert.ToBase64String(Encoding.UTF8.GetBytes(NewsJson(new object[] { promo }))) }));
         string signedJson = UpdateSigning.Sign(NewsJson(new object[] { promo }), newsKey);
         using var signed = JsonDocument.Parse(signedJson);
         // The message is changed after signing but keeps the signature of the original, so it must
@@ -197,7 +199,7 @@ public static partial class SelfTestAll
         string tampered = Convert.ToBase64String(Encoding.UTF8.GetBytes(
             NewsJson(new object[] { promo }).Replace("vendor.example/pro", "evil.example/pro")));
         var changed = NewsService.Parse(JsonSerializer.Serialize(
-            new { payload = tampered, signature = signed.RootElement.GetProperty("signature").GetString() }));
+            new { manifest = tampered, signature = signed.RootElement.GetProperty("signature").GetString() }));
         await Task.CompletedTask;
         return (good.Count == 1 && good[0].Title == "Meet Solvivan Pro" && stranger.Count == 0 && unsigned.Count == 0 && changed.Count == 0,
             $"signed={good.Count}, stranger's key={stranger.Count}, unsigned={unsigned.Count}, changed after signing={changed.Count}");
@@ -228,5 +230,6 @@ public static partial class SelfTestAll
             NewsSigning.TestKey = null;
             UpdateSigning.TestKey = keepTest;
         }
+    }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -27,7 +28,7 @@ public static partial class SelfTestAll
         internal async Task<(bool Ok, string Detail)> NewsChoice()
         {
             var now = DateTime.UtcNow;
-            var items = NewsService.Parse(UpdateSigning.Sign(bmm(new object[] { promo, renew }), nPriv));
+            var items = NewsService.Parse(UpdateSigning.Sign(NewsJson(new object[] { promo, renew }), nPriv));
             var st = new AiSettings { FirstRunAt = now.AddDays(-40) };
             bool importantFirst = NewsService.Choose(items, st, now)?.Id == "renew-3d";
             // Marking the important item as seen must let the offer through, since the feed holds
@@ -70,7 +71,7 @@ public static partial class SelfTestAll
 
         internal Task<string> SignedPromo()
         {
-            return Task.FromResult(UpdateSigning.Sign(bmm(new object[] { promo }), nPriv));
+            return Task.FromResult(UpdateSigning.Sign(NewsJson(new object[] { promo }), nPriv));
         }
     }
 
@@ -301,7 +302,7 @@ public static partial class SelfTestAll
             // Ending the sessions on the server must sign the user out locally and clear the
             // stored token on the next refresh.
             bool endedHere = Account.SignedIn == false && AiSettings.Load().AccountToken == null;
-            string? again = await Account.SignInWithIdTokenAsync(bmo(new { email = "lena.berg@example.com", name = "Lena Berg" }));
+            string? again = await Account.SignInWithIdTokenAsync(Jwt(new { email = "lena.berg@example.com", name = "Lena Berg" }));
             int logouts = sb.Logouts;
             await Account.SignOutAsync();
             // Signing out must also make exactly one logout call to the server.
@@ -326,7 +327,7 @@ public static partial class SelfTestAll
             // The user's server URL is kept and cleared during the test, then restored in finally
             // through b.gaz.
             b.keepServer = AiSettings.Load().ServerUrl;
-            bmr(st => st.ServerUrl = null);
+            Edit(st => st.ServerUrl = null);
             try
             {
                 var a = new po();
@@ -382,7 +383,7 @@ public static partial class SelfTestAll
 
                 await Until<string>(a.gbg, 5000);
                 await Settle();
-                bmq(a.w, "link-options.png");
+                Shot(a.w, "link-options.png");
                 bool numbers = a.w.Summary.Text.Contains("3 views") && a.w.Summary.Text.Contains("2 people")
                                && a.w.Summary.Text.Contains("75% watched") && a.w.Summary.Text.Contains("1 comment");
                 bool viewers = Descendants<TextBlock>(a.w.Viewers).Any(t => t.Text == "ana@example.com")
@@ -418,7 +419,7 @@ public static partial class SelfTestAll
             {
                 SolvivanLinks.BaseOverride = null;
                 LinkExtras.CallHook = null;
-                bmr(b.gaz);
+                Edit(b.gaz);
             }
         }
 
@@ -427,10 +428,10 @@ public static partial class SelfTestAll
         {
             // Nothing is expected to answer on port 9 locally, so the refresh fails. A failed
             // refresh must not sign the user out.
-            bmr(st => st.CloudUrl = "http://127.0.0.1:9");
+            Edit(st => st.CloudUrl = "http://127.0.0.1:9");
             bool reached = await Account.RefreshAsync();
             bool kept = Account.Allowed && Account.SignedIn;
-            bmr(st => st.CloudUrl = sb.Url);
+            Edit(st => st.CloudUrl = sb.Url);
             return (!reached && kept,
                 $"server unreachable={!reached}, still signed in={kept}");
         }
@@ -452,5 +453,31 @@ public static partial class SelfTestAll
             st.AccountExpires = null;
             st.SignInNudgeAt = null;
         }
+    }
+
+    /// <summary>The run whose library a <see cref="LibraryWait"/> counts in.</summary>
+    private sealed class oo
+    {
+        public Ctx fyo;
+    }
+
+    /// <summary>What <see cref="AccountRun.WatchPage"/> keeps to put back: the user's server.</summary>
+    private sealed class pn
+    {
+        public AccountRun gay;
+        public string? keepServer;
+        internal void gaz(AiSettings st) => st.ServerUrl = keepServer;
+    }
+
+    /// <summary>The link under test in <see cref="AccountRun.WatchPage"/> and its options window.</summary>
+    private sealed class po
+    {
+        public pn gba;
+        public SolvivanLinks.Link link;
+        public LinkOptionsWindow w;
+        internal string? gbc() => AssetsUp(gba.gay.sb, link);
+        internal byte[]? gbe(string name) => AssetOf(gba.gay.sb, link, name);
+        internal Task<JsonElement?> gbf(string fn, object? args) => OwnerCall(link, fn, args);
+        internal string? gbg() => ViewersLoaded(w);
     }
 }

@@ -1,7 +1,7 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.Linq; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Media; using System.Windows.Media.Imaging; using Clip.Ai; using Clip.Editor; using Clip.Setup;
 namespace Clip {
 public static partial class SelfTestAll {
- private sealed partial class TestRun {
+ private sealed partial class AccountRun {
  /// <summary>The sign-in picker offers Microsoft and "Not now" only. A Microsoft sign-in without an answer changes nothing; with one it signs in for about half a year, sends the version and closes the picker. Settings then show the signed-in row with Sign out.</summary>
  async Task<(bool ok, string detail)> AccountSignInAsync() {
   // A card left open by an earlier test would be reused by Present, so it is closed first and
@@ -20,7 +20,7 @@ public static partial class SelfTestAll {
   pickerAnswer = null; await card.MicrosoftAsync();
   bool closedNotNow = Account.SignedIn==false && card.IsVisible && card.Status.Visibility!=Visibility.Visible;
   // a Microsoft answer signs in and closes the card
-  pickerAnswer = FakeSignIn(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg", Name = "Lena Berg" });
+  pickerAnswer = Jwt(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg", Name = "Lena Berg" });
   await card.MicrosoftAsync();
   await Settle();
   var account = Account.Current; var expires = AiSettings.Load().AccountExpires;
@@ -30,10 +30,10 @@ public static partial class SelfTestAll {
   // The window from 178 to 181 days covers a session of about half a year, for example 180 days,
   // while allowing for clock drift and rounding between storing the expiry and reading it back.
   bool session = sessionDays>178 && sessionDays<181;
-  bool versionSent = backend.LastVersion == Installer.CurrentVersion.ToString(3);
+  bool versionSent = sb.LastVersion == Installer.CurrentVersion.ToString(3);
   // the settings page shows the one signed-in row, with Sign out under it
   Dialogs.WakeTaskHook = _ => {};
-  var sett = new SettingsWindow(null, host.svc); sett.Show(); await Settle();
+  var sett = new SettingsWindow(null, app.svc); sett.Show(); await Settle();
   bool settings = sett.AccountPanel.Visibility==Visibility.Visible && sett.AccountText.Text.Contains("lena.berg@example.com") && sett.AccountSignOut.IsVisible;
   sett.Close();
   return (picker && closedNotNow && signedIn && session && versionSent && settings,
@@ -50,8 +50,8 @@ public static partial class SelfTestAll {
   var pic = BitmapSource.Create(320,200,96,96,PixelFormats.Bgra32,null,pix,320 * 4); pic.Freeze();
   try {
    // Clearing the last nudge time makes the card due on the next editor.
-   SaveSettings(st => st.SignInNudgeAt = null);
-   var ed = host.MakeEditor(pic);
+   Edit(st => st.SignInNudgeAt = null);
+   var ed = MakeEditor(pic);
    await Settle(); await Task.Delay(300);
    var card = AccountWindow.Open;
    bool held = card!=null && card.Shown==AccountWindow.Step.BeforeEdit && card.Owner==ed
@@ -66,22 +66,22 @@ public static partial class SelfTestAll {
    bool hidden = AccountWindow.Open==null && ed.IsEnabled;
    ed.Close(); await Settle();
    // the same week the editor opens at once
-   var ed2 = host.MakeEditor(pic); await Settle(); await Task.Delay(300);
+   var ed2 = MakeEditor(pic); await Settle(); await Task.Delay(300);
    bool endsAtOnce = AccountWindow.Open==null && ed2.IsEnabled;
    ed2.Close(); await Settle();
    // eight days later the card is back, and its Microsoft button signs in
-   SaveSettings(st => st.SignInNudgeAt = DateTime.Now.AddDays(-8));
-   var ed3 = host.MakeEditor(pic);
+   Edit(st => st.SignInNudgeAt = DateTime.Now.AddDays(-8));
+   var ed3 = MakeEditor(pic);
    await Settle(); await Task.Delay(300);
    var heldAgain = AccountWindow.Open;
-   pickerAnswer = FakeSignIn(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg" });
+   pickerAnswer = Jwt(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg" });
    if(heldAgain!=null) await heldAgain.MicrosoftAsync();
    await Settle();
    bool signedInAnswer = heldAgain!=null && Account.SignedIn && AccountWindow.Open==null && ed3.IsEnabled;
    ed3.Close(); await Settle();
    // signed in, no card even after a month
-   SaveSettings(st => st.SignInNudgeAt = DateTime.Now.AddDays(-30));
-   var ed4 = host.MakeEditor(pic);
+   Edit(st => st.SignInNudgeAt = DateTime.Now.AddDays(-30));
+   var ed4 = MakeEditor(pic);
    await Settle(); await Task.Delay(300);
    bool givesWay = AccountWindow.Open==null;
    ed4.Close(); await Settle();
@@ -89,6 +89,8 @@ public static partial class SelfTestAll {
            $"card over the editor, wait counting down={held}, unlocked={greyed}, then editing={hidden}, not again the same week={endsAtOnce}, a week later + one click signs in={signedInAnswer}, signed in → no card={givesWay}, wait {pause} s");
   } finally { SignInNudge.Off=true; AccountWindow.WaitSeconds=pause; AccountWindow.Open?.Close(); }
  }
+ /// <summary>An editor over the picture, opened the way the nudge test opens one.</summary>
+ EditorWindow MakeEditor(BitmapSource pic) { var p = new pi { pic = pic }; return app.NudgeWindow(ref p); }
  }
 }
 }

@@ -24,7 +24,7 @@ public static partial class SelfTestAll
     // A screenshot is shared from the quick preview. The link comes back, the picture went up as a PNG
     // without the email on it, and the link is on the clipboard. Settings lists the link and can stop
     // it. While signed out, nothing is uploaded.
-    static async Task<(bool ok, string detail)> LinkSharing(ShareBoard sb, CaptureService svc, BitmapSource shot)
+    static async Task<(bool ok, string detail)> LinkSharing(MockSupabase sb, CaptureService svc, BitmapSource shot)
     {
         // Points link uploads at the local fake share server; the outer finally clears it so later
         // tests reach the normal base again.
@@ -32,7 +32,7 @@ public static partial class SelfTestAll
         // Kept before EditSettings clears ServerUrl, so the finally can put the user's server
         // back.
         var keepServer = AiSettings.Load().ServerUrl;
-        EditSettings(st =>
+        Edit(st =>
         {
             st.ServerUrl = null;
             st.PrivateDetails = "Hide";
@@ -53,7 +53,7 @@ public static partial class SelfTestAll
 
             var pv = QuickPreview.Show(svc, doc, predoc);
             await Settle();
-            SaveWindowPicture(pv, "preview-with-link.png");
+            Shot(pv, "preview-with-link.png");
             pv.LinkButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Waits up to 20 seconds for a link; a null LastLink makes the upload check fail
             // rather than throw.
@@ -108,10 +108,10 @@ public static partial class SelfTestAll
             // Counted before the call so an upload that goes through without an exception still
             // fails the test.
             int before = sb.Shares.Count;
-            EditSettings(s => s.AccountToken = null);
+            Edit(s => s.AccountToken = null);
             try { await SolvivanLinks.UploadAsync(png, "x"); }
             catch (InvalidOperationException e) { signedOut = e.Message; }
-            finally { EditSettings(s => s.AccountToken = keepToken); }
+            finally { Edit(s => s.AccountToken = keepToken); }
             // Overrides any message: an upload that went up counts as failure whatever was thrown.
             if (sb.Shares.Count != before) signedOut = "uploaded anyway";
 
@@ -125,7 +125,7 @@ public static partial class SelfTestAll
         {
             SolvivanLinks.BaseOverride = null;
             // Also empties SharedLinks, so links made here do not stay in the user's settings.
-            EditSettings(st => RestoreServer(st, keepServer));
+            Edit(st => RestoreServer(st, keepServer));
         }
     }
 
@@ -142,10 +142,10 @@ public static partial class SelfTestAll
     /// <summary>
     /// Null until at least three assets for this link are on the server; used as a wait condition.
     /// </summary>
-    static string AssetsUp(ShareBoard sb, SolvivanLinks.Link link) =>
+    static string AssetsUp(MockSupabase sb, SolvivanLinks.Link link) =>
         sb.Assets.Keys.Count(k => k.Item1 == link.Id) < 3 ? null : "up";
 
-    static byte[] AssetOf(ShareBoard sb, SolvivanLinks.Link link, string name)
+    static byte[] AssetOf(MockSupabase sb, SolvivanLinks.Link link, string name)
     {
         // Locked because the fake server may write Assets from another thread while this reads.
         lock (sb.Assets)
@@ -203,7 +203,7 @@ public static partial class SelfTestAll
         (string)handler.GetType().GetMethod("Get").Invoke(handler, new object[] { keyType.GetField(field).GetValue(null) });
 
     // The press-and-hold gesture over a test window with a button on it.
-    sealed class HoldScene
+    sealed partial class HoldScene
     {
         public int clicks;
         public int cx;
@@ -261,7 +261,7 @@ public static partial class SelfTestAll
         {
             svc.AllInOneHook = () => "Image";
             var before = System.Windows.Application.Current.Windows.OfType<EditorWindow>().ToList();
-            var first = await OpenEditorAt(before, cx, cy);
+            var first = await DragToEditor(before, cx, cy);
             await Task.Delay(400);
             EditorWindow second = null;
             if (first != null)
@@ -270,10 +270,10 @@ public static partial class SelfTestAll
                 // The first editor is added to before so later lookups find only new windows and
                 // the cleanup closes it too.
                 before.Add(first);
-                second = await OpenEditorAt(before, (int)e.X, (int)e.Y);
+                second = await DragToEditor(before, (int)e.X, (int)e.Y);
             }
             // Tried even when the first failed, so the detail reports each opening.
-            var third = await OpenEditorAt(before, cx - 120, cy - 80);
+            var third = await DragToEditor(before, cx - 120, cy - 80);
             foreach (var w in System.Windows.Application.Current.Windows.OfType<EditorWindow>().Where(x => !before.Contains(x)).ToList())
                 Close(w);
             return (first != null && second != null && third != null,
@@ -341,8 +341,8 @@ public static partial class SelfTestAll
             int c0 = clicks;
             try
             {
-                var (emptySecs, emptyQuick) = await TimeHold(hold, empty.X, empty.Y);
-                var (buttonSecs, buttonQuick) = await TimeHold(hold, cx, cy);
+                var (emptySecs, emptyQuick) = await Hold(hold, empty.X, empty.Y);
+                var (buttonSecs, buttonQuick) = await Hold(hold, cx, cy);
                 bool notClicked = clicks == c0;
                 bool timed = onButton && !onEmpty && onBar
                     && emptyQuick && emptySecs > 1.3 && emptySecs < 2.1

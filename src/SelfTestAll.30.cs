@@ -19,14 +19,18 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+    sealed partial class HoldScene
+    {
+    public Clip.Library.ClipLibrary library;
+
     /// <summary>The real chooser, open on screen (waits for it).</summary>
-    internal static async Task<AllInOneChooser?> DraggedChooser()
+    internal async Task<AllInOneChooser?> ChooserAt(int x, int y)
     {
         // Wait until no chooser is left on screen.
         await Until(() => Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible) ? null : "clear", 3000);
         // The chooser shown before the drag, so the one returned below is known to be new.
-        var before = _svc!.LastChooser;
-        MouseTo(_cx - 120, _cy - 70);
+        var before = svc!.LastChooser;
+        MouseTo(x, y);
         await Task.Delay(150);
         LeftButton(true);
         // Drag out a small area once the selection window is up.
@@ -34,7 +38,7 @@ public static partial class SelfTestAll
         // Ten 20×12 steps drag out a 200×120 area starting from the press point.
         for (var i = 1; i <= 10; i++)
         {
-            MouseTo(_cx - 120 + 20 * i, _cy - 70 + 12 * i);
+            MouseTo(x + 20 * i, y + 12 * i);
             await Task.Delay(30);
         }
         await Task.Delay(150);
@@ -42,24 +46,24 @@ public static partial class SelfTestAll
         // A new chooser, not the one that was there before.
         return await Until(() =>
         {
-            var ch = _svc!.LastChooser;
+            var ch = svc!.LastChooser;
             return ch != null && ch.IsVisible && ch != before ? ch : null;
         }, 4000);
     }
 
     /// <summary>The chooser, open on screen and not busy (waits for it).</summary>
-    internal static async Task<AllInOneChooser?> ReadyChooser()
+    internal async Task<AllInOneChooser?> ReadyChooser()
     {
-        // Same drag as DraggedChooser, but it waits for a chooser that is no longer busy, so its
+        // Same drag as ChooserAt, but it waits for a chooser that is no longer busy, so its
         // buttons answer.
         await Until(() => Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible) ? null : "clear", 3000);
-        MouseTo(_cx - 120, _cy - 70);
+        MouseTo(cx - 120, cy - 70);
         await Task.Delay(150);
         LeftButton(true);
         await Until(() => Application.Current.Windows.OfType<RegionSelectWindow>().FirstOrDefault(w => w.IsVisible), 5000);
         for (var i = 1; i <= 10; i++)
         {
-            MouseTo(_cx - 120 + 20 * i, _cy - 70 + 12 * i);
+            MouseTo(cx - 120 + 20 * i, cy - 70 + 12 * i);
             await Task.Delay(30);
         }
         await Task.Delay(150);
@@ -74,7 +78,7 @@ public static partial class SelfTestAll
     /// was a video, the chooser stays on screen showing what it's saying and
     /// closes when the recording does.
     /// </summary>
-    public static async Task<(bool ok, string detail)> Smooth(Window win)
+    public async Task<(bool ok, string detail)> Smooth(Window win)
     {
         // Two separate loads: keep is the untouched copy written back in finally, set is the one
         // changed for this check.
@@ -84,14 +88,14 @@ public static partial class SelfTestAll
         set.Save();
         // Clearing the hook lets the chooser stay open for a real choice instead of being answered
         // at once; finally puts back the automatic "Image" answer the other checks rely on.
-        _svc!.AllInOneHook = null;
+        svc!.AllInOneHook = null;
         QuickPreview.Current?.Dismiss();
         try
         {
             // Filming stays on only while the layout is measured and the screen is saved, and is
             // switched off on every early return so later checks do not inherit it.
             Exclusion.Filming = true;
-            var ch = await ChooserAt(_cx - 120, _cy - 70);
+            var ch = await ChooserAt(cx - 120, cy - 70);
             if (ch == null) { Exclusion.Filming = false; return (false, "no chooser"); }
             var pv = await Until(() =>
             {
@@ -135,21 +139,21 @@ public static partial class SelfTestAll
 
             // The second time, Rewind: the chooser says it's making the video,
             // and closes when the video is made.
-            var ch2 = await ChooserAt(_cx - 120, _cy - 70);
+            var ch2 = await ChooserAt(cx - 120, cy - 70);
             if (ch2 == null) return (false, "no chooser the second time");
             // The video count is taken before Rewind is pressed, so a new item in the library is
             // what shows the video was made.
-            int videos = _library!.Search("", 500, "video", null, null, null, null, "newest").Count;
+            int videos = library!.Search("", 500, "video", null, null, null, null, "newest").Count;
             // Video windows already open are remembered so that only the ones this check opened
             // get closed.
             var opened = Application.Current.Windows.OfType<VideoWindow>().ToList();
-            Press(ch2, "Rewind");
+            ClickTile(ch2, "Rewind");
             // A short wait lets the bar switch to its working text; reading it after the video is
             // done would find the bar already closed.
             await Task.Delay(120);
             string? working = ch2.IsVisible ? ch2.WorkingText : null;
             if (ch2.IsVisible) Snap(ch2, "smooth-working.png");
-            await Until(() => _library.Search("", 500, "video", null, null, null, null, "newest").Count > videos ? "yes" : null, 15000);
+            await Until(() => library.Search("", 500, "video", null, null, null, null, "newest").Count > videos ? "yes" : null, 15000);
             await Until(() => ch2.IsVisible ? null : "closed", 3000);
             bool closed = !ch2.IsVisible;
             // Close the video windows it opened.
@@ -165,7 +169,7 @@ public static partial class SelfTestAll
         finally
         {
             keep.Save();
-            _svc!.AllInOneHook = () => "Image";
+            svc!.AllInOneHook = () => "Image";
         }
     }
 
@@ -173,13 +177,13 @@ public static partial class SelfTestAll
     /// A right-click clears the chooser without reaching the program underneath,
     /// the chooser's ✕ cancels, and a right-click cancels the Record bar too.
     /// </summary>
-    public static async Task<(bool ok, string detail)> RightClickCancels(Window win)
+    public async Task<(bool ok, string detail)> RightClickCancels(Window win)
     {
         var keep = AiSettings.Load();
         var set = AiSettings.Load();
         set.HoldPreview = true;
         set.Save();
-        _svc!.AllInOneHook = null;
+        svc!.AllInOneHook = null;
         var notes = new List<string>();
         bool ok = true;
         int rights = 0;
@@ -199,7 +203,7 @@ public static partial class SelfTestAll
             await Task.Delay(300);
             // The click lands away from the chooser, so clearing it does not depend on hitting the
             // chooser itself.
-            MouseTo(_cx + 180, _cy + 120);
+            MouseTo(cx + 180, cy + 120);
             await Task.Delay(100);
             RightClick();
             await Until(() => ch.IsVisible ? null : "gone", 2000);
@@ -215,7 +219,7 @@ public static partial class SelfTestAll
 
             ch = await ReadyChooser();
             if (ch == null) return (false, "no choices (2) | " + string.Join(", ", notes));
-            ClickButton(FindButton(ch, "Cancel"));
+            Click(FindButton(ch, "Cancel"));
             // The long wait gives any preview time to appear, so "no picture left" is not passing
             // only because it has not shown up yet.
             await Task.Delay(1200);
@@ -227,7 +231,7 @@ public static partial class SelfTestAll
             // The area is almost as wide as the work area, which makes the Record bar as wide as
             // it gets; the height is capped at 500 and always leaves 200 px free.
             var area = new Int32Rect(scr.X + 2, scr.Y + 60, scr.Width - 4, Math.Min(500, scr.Height - 200));
-            Task rec = _svc.RecordRegionAsync(RecordFormat.Mp4, area, "wide", "test", AiSettings.Load().Capture, false, null);
+            Task rec = svc.RecordRegionAsync(RecordFormat.Mp4, area, "wide", "test", AiSettings.Load().Capture, false, null);
             var bar = await Until(() =>
                 Application.Current.Windows.OfType<RecorderBar>().FirstOrDefault(b => b.IsVisible), 6000);
             if (bar == null) return (false, "no Record bar | " + string.Join(", ", notes));
@@ -243,7 +247,7 @@ public static partial class SelfTestAll
             Check("Record and Cancel on screen", FindButton(bar, "● Record") != null && FindButton(bar, "Cancel") != null);
             await Task.Delay(300);
             int r0 = rights;
-            MouseTo(_cx + 180, _cy + 120);
+            MouseTo(cx + 180, cy + 120);
             await Task.Delay(100);
             RightClick();
             await Until(() => bar.IsVisible ? null : "gone", 2000);
@@ -260,18 +264,18 @@ public static partial class SelfTestAll
         {
             win.MouseRightButtonUp -= count;
             keep.Save();
-            _svc!.AllInOneHook = () => "Image";
+            svc!.AllInOneHook = () => "Image";
         }
     }
 
     /// <summary>A held press opens the selection, and the drag becomes a picture taken under the pressed button.</summary>
-    public static async Task<(bool ok, string detail)> HoldPreview(Window win)
+    public async Task<(bool ok, string detail)> HoldPreview(Window win)
     {
-        _svc!.AllInOneHook = () => "Image";
+        svc!.AllInOneHook = () => "Image";
         var editorsBefore = Application.Current.Windows.OfType<EditorWindow>().ToList();
-        int hotkeyBefore = _svc.Hold.Triggers;
+        int hotkeyBefore = svc.Hold.Triggers;
         int errorsBefore = Errors.Count;
-        MouseTo(_cx, _cy);
+        MouseTo(cx, cy);
         await Task.Delay(120);
 
         LeftButton(true);
@@ -281,9 +285,9 @@ public static partial class SelfTestAll
         await Task.Delay(450);
 
         // Paint the pressed colour while the button is still down.
-        _bg.Background = new SolidColorBrush(Color.FromRgb(30, 170, 80));
-        await Until(() => _svc.Hold.RingVisible ? "ring" : null, 3000);
-        bool ring = _svc.Hold.RingVisible;
+        bg.Background = new SolidColorBrush(Color.FromRgb(30, 170, 80));
+        await Until(() => svc.Hold.RingVisible ? "ring" : null, 3000);
+        bool ring = svc.Hold.RingVisible;
         var rect = await Until(() =>
             Application.Current.Windows.OfType<RegionSelectWindow>().FirstOrDefault(w => w.IsVisible), 3000);
         // Time from the press until the selection appeared, in seconds, given in the report only.
@@ -297,7 +301,7 @@ public static partial class SelfTestAll
         // after a separate click.
         bool heldStart = rect.HeldStart;
 
-        for (int i = 1; i <= 10; i++) { MouseTo(_cx + 20 * i, _cy + 12 * i); await Task.Delay(30); }
+        for (int i = 1; i <= 10; i++) { MouseTo(cx + 20 * i, cy + 12 * i); await Task.Delay(30); }
         await Task.Delay(150);
         LeftButton(false);
 
@@ -310,7 +314,7 @@ public static partial class SelfTestAll
         {
             extra = $" | no editor: overlay still open={pickPlease}, " +
                     $"errors={string.Join(";", Errors.Skip(errorsBefore))}, " +
-                    $"last={_svc.LastQuickCapture?.Original.PixelWidth}";
+                    $"last={svc.LastQuickCapture?.Original.PixelWidth}";
         }
         if (pickPlease)
         {
@@ -323,19 +327,19 @@ public static partial class SelfTestAll
         if (src != null)
         {
             var bgra = new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
-            var dpi = VisualTreeHelper.GetDpi(_btn);
+            var dpi = VisualTreeHelper.GetDpi(btn);
             // A pixel at about 45% across and 42% down the button, scaled to device pixels and
             // clamped inside the image, is sampled; for a 100×40 button at 150% DPI that is (67,
             // 25).
-            bgra.CopyPixels(new(Math.Min(src.PixelWidth - 1, (int)(_btn.ActualWidth * 0.45 * dpi.DpiScaleX)),
-                Math.Min(src.PixelHeight - 1, (int)(_btn.ActualHeight * 0.42 * dpi.DpiScaleY)), 1, 1), px, 4, 0);
+            bgra.CopyPixels(new(Math.Min(src.PixelWidth - 1, (int)(btn.ActualWidth * 0.45 * dpi.DpiScaleX)),
+                Math.Min(src.PixelHeight - 1, (int)(btn.ActualHeight * 0.42 * dpi.DpiScaleY)), 1, 1), px, 4, 0);
         }
         // Bgra32 stores blue, green, red, so px[2] is red and px[1] is green.
         bool red = px[2] > 150 && px[1] < 100;
         // And the file it was sent through.
         if (src != null) File.WriteAllBytes(Path.Combine(_dir, "hold-picture.png"), ClipFile.EncodePng(src));
-        string under = _svc.Hold.LastTarget;
-        var heldFrame = _svc.Hold.LastFrame;
+        string under = svc.Hold.LastTarget;
+        var heldFrame = svc.Hold.LastFrame;
         if (heldFrame != null) File.WriteAllBytes(Path.Combine(_dir, "hold-frame.png"), ClipFile.EncodePng(heldFrame));
         Close(ed);
         await Settle();
@@ -345,16 +349,16 @@ public static partial class SelfTestAll
         // must have fired.
         bool ok = ring && heldStart && src != null &&
                   Math.Abs(src.PixelWidth - 200) <= 6 && Math.Abs(src.PixelHeight - 120) <= 6 &&
-                  red && clicked && _svc.Hold.Triggers == hotkeyBefore + 1;
+                  red && clicked && svc.Hold.Triggers == hotkeyBefore + 1;
         return (ok, $"ring visible at 0.75 s={ring}, selection after {selectAt:0.0} s, " +
                     $"button still held into the selection={heldStart}, " +
                     $"picture {src?.PixelWidth}x{src?.PixelHeight} (dragged 200x120), " +
                     $"colour then=rgb({px[2]},{px[1]},{px[0]}) (red = when pressed), " +
                     $"pressed button clicked={!clicked}{extra}, under the press: {under}, " +
                     $"test window {win.ActualWidth:0}x{win.ActualHeight:0} at {win.Left:0},{win.Top:0} " +
-                    $"topmost={win.Topmost}, press at {_cx},{_cy}" +
+                    $"topmost={win.Topmost}, press at {cx},{cy}" +
                     (strays.Length > 0 ? $" (hid on-top windows left by earlier checks: {strays})" : "") +
                     $" | visible at start: {allVisible}");
     }
-
+    }
 }

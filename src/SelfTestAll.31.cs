@@ -19,7 +19,7 @@ public static partial class SelfTestAll
     /// .mp4 of about 5 seconds titled "Rewind 5 s" appears and that screen memory resumes. Returns
     /// a pass flag and a summary.
     /// </summary>
-    public static async Task<(bool ok, string why)> SaveAndKeepRecordingAsync(GalleryWindow gbr, System.Windows.Controls.Border bg, int cx, int cy)
+    static async Task<(bool ok, string why)> SaveAndKeepRecordingAsync(RunState gbr, System.Windows.Controls.Border bg, int cx, int cy)
     {
         // Waits 5 seconds so screen memory holds at least the 5 seconds the rewind clip should
         // cover.
@@ -42,9 +42,9 @@ public static partial class SelfTestAll
         await Task.Delay(150);
         LeftButton(false);
         LibraryItem? video = await Until(() => videos == 0
-            ? gbr.library.SearchAll("").OfType<ClipItem>().Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.Recorded).FirstOrDefault()
-            : Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"), gbr.library.SearchAll("")
-                .OfType<ClipItem>().Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.Recorded).FirstOrDefault()), 15000);
+            ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
+            : Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"), gbr.library.Search("", 500)
+               .Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()), 15000);
         TimeSpan length = video == null ? TimeSpan.Zero
             : (await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(video.Path))).OriginalDuration;
         // Accepts 3.5 to 6.5 seconds around the expected 5, to allow for capture and encoding
@@ -57,7 +57,7 @@ public static partial class SelfTestAll
         return (ok, $"video \"{video?.Title}\" {length.TotalSeconds:0.0} s (expected about 5), memory running again={running}");
     }
 
-    public static async Task<(bool ok, string why)> TrayOptionTest(GalleryWindow gbr, int cx, int cy)
+    static async Task<(bool ok, string why)> TrayOptionTest(RunState gbr, int cx, int cy)
     {
         gbr.svc.ReloadSettings();
         // Waits 5.5 seconds so the 10-second memory window holds at least 5 seconds of frames.
@@ -87,7 +87,7 @@ public static partial class SelfTestAll
         }
         LibraryItem? video = await Until(() => Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"),
             gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
-                ? gbr.library.SearchAll("").OfType<ClipItem>().Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.Recorded).FirstOrDefault()
+                ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
                 : null), 15000);
         TimeSpan length = video == null ? TimeSpan.Zero
             : (await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(video.Path))).OriginalDuration;
@@ -95,4 +95,8 @@ public static partial class SelfTestAll
         bool ok = item?.Text.Contains("5 seconds") == true && video != null && length.TotalSeconds is > 3.5 and < 6.5 && !ScreenMemory.Paused;
         return (ok, $"menu item \"{item?.Text}\", video \"{video?.Title}\" {length.TotalSeconds:0.0} s; memory: {memNote}");
     }
+
+    /// <summary>The newest item when the list holds it, else null.</summary>
+    static LibraryItem? Compare(List<LibraryItem> list, LibraryItem? newest) =>
+        newest != null && list.Any(i => i.Path == newest.Path) ? newest : null;
 }

@@ -29,17 +29,19 @@ namespace Clip;
 /// </summary>
 public static partial class SelfTestAll
 {
+    sealed partial class HoldScene
+    {
     /// <summary>
     /// A brand-new user: start the tour and its Try card is on screen. Then hold
     /// out a region — the tour moves on to its Got it card, which has to mention
     /// Rewind. Finishing it is saved, and starting the tour again shows nothing.
     /// </summary>
-    static async Task<(bool, string)> OverlayTour()
+    async Task<(bool, string)> OverlayTour()
     {
         AiSettings ai = AiSettings.Load();
         ai.TourDone = false; // a fresh install is exactly this: first run, zero taps
         ai.Save();
-        host.svc.AllInOneHook = () => "Image"; // hold on the Image row, like a tap on it
+        svc.AllInOneHook = () => "Image"; // hold on the Image row, like a tap on it
 
         Tour.Begin();
         // Waits up to 3 seconds for a tour window that is actually visible. Tour.Current may be
@@ -91,7 +93,7 @@ public static partial class SelfTestAll
     /// rather than over it, and flips to stay on screen at the bottom edge. Then
     /// the real window is asked for and has to land at the pointer.
     /// </summary>
-    static async Task<(bool, string)> ChooserPlacement()
+    async Task<(bool, string)> ChooserPlacement()
     {
         Rect screen = new Rect(0, 0, 1920, 1040);
         Size size = new Size(420, 44);
@@ -154,22 +156,22 @@ public static partial class SelfTestAll
     /// area instead of opening the editor. Its Copy button puts the picture on the
     /// clipboard and closes it; a second hold's Edit button opens the editor.
     /// </summary>
-    static async Task<(bool, string)> HoldPreviewCorner()
+    async Task<(bool, string)> HoldPreviewCorner()
     {
         AiSettings ai = AiSettings.Load();
         ai.HoldPreview = true;
         ai.Save();
         var frame = Native.FrameBounds(new WindowInteropHelper(win).Handle);
         var vs = ScreenCapture.VirtualScreen;
-        host.svc.SelectHook = (shot, at, mode) =>
-            new Selection(new Int32Rect((int)(frame.X - vs.X), (int)(frame.Y - vs.Y), (int)frame.Width, (int)frame.Height), mode);
-        host.svc.AllInOneHook = () => "Image";
+        svc.SelectHook = (shot, at, mode) =>
+            new Selection(new Int32Rect((int)(frame.X - vs.X), (int)(frame.Y - vs.Y), (int)frame.Width, (int)frame.Height), null, null);
+        svc.AllInOneHook = () => "Image";
         List<EditorWindow> editors = Application.Current.Windows.OfType<EditorWindow>().ToList();
 
-        await host.svc.HoldCaptureAsync(new System.Drawing.Point(cx, cy), null);
+        await svc.HoldCaptureAsync(new System.Drawing.Point(cx, cy), null);
         await Settle();
         await Task.Delay(300);
-        QuickPreview? preview = host.svc.LastPreview;
+        QuickPreview? preview = svc.LastPreview;
         Rect wa = Theme.WorkArea();
         // The bottom-right corner of the preview must lie within 2 DIPs of the work area's corner,
         // which leaves room for rounding.
@@ -196,10 +198,10 @@ public static partial class SelfTestAll
         await Settle();
         bool copied = Clipboard.ContainsImage() && preview != null && !preview.IsVisible;
 
-        await host.svc.HoldCaptureAsync(new System.Drawing.Point(cx, cy), null);
+        await svc.HoldCaptureAsync(new System.Drawing.Point(cx, cy), null);
         await Settle();
         await Task.Delay(300);
-        QuickPreview second = host.svc.LastPreview;
+        QuickPreview second = svc.LastPreview;
         Click(second.EditButton);
         EditorWindow? ed = await Until(() => Application.Current.Windows.OfType<EditorWindow>().FirstOrDefault(e => !editors.Contains(e)), 5000);
         bool edited = ed != null && !second.IsVisible;
@@ -207,11 +209,12 @@ public static partial class SelfTestAll
 
         // Clears the hook and turns the hold preview off again, so later tests get the normal hold
         // that opens the editor.
-        host.svc.SelectHook = null;
+        svc.SelectHook = null;
         AiSettings after = AiSettings.Load();
         after.HoldPreview = false;
         after.Save();
         bool ok = corner && noEditor && copied && edited;
         return (ok, $"corner preview={corner}, editor not forced open={noEditor}, Copy → clipboard={copied}, Edit → editor={edited}");
+    }
     }
 }

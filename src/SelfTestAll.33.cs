@@ -17,10 +17,12 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+    sealed partial class HoldScene
+    {
     /// <summary>The hold bar and its cards driven like a user: Save from the picture card with ONE location dialog,
     /// a real Save dialog that outlives the 7 s hide, a video under a picture becoming a Video card of the same size,
     /// Screen/Area, Esc back, recording, the timer, rewind, Copy, Esc, the card's ✕ and right-click cancelling.</summary>
-    public static async Task<(bool ok, string details)> RunCore()
+    public async Task<(bool ok, string details)> RunCore()
     {
         // oldPref is a separate load of the settings so the finally block can write back the
         // user's values after HoldPreview is forced on for the run.
@@ -45,9 +47,9 @@ public static partial class SelfTestAll
         try
         {
             //1. Image, then the BIG BUTTON under the picture = Save: one location dialog, both cards closed
-            var ch = await HoldChooser();
+            var ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (1)");
-            var pv = await PictureShown(null);
+            var pv = await WaitPreview(null);
             if (pv == null) return (false, "no picture (1)");
             Check("no big button on the bar", !Descendants<Button>(ch).Any(b =>
             {
@@ -63,14 +65,14 @@ public static partial class SelfTestAll
             string offeredName = null;
             // The hook stands in for the location dialog and always answers with target, so step 1
             // writes a known file without a real dialog.
-            Prompt.SaveFileHook = (def, filter) =>
+            Prompt.SaveFileHook = (filter, def) =>
             {
                 offeredName = def;
                 // This runs inside the save hook, so it sees the card as it is while the location
                 // is being asked for; more than 5000 counted card pixels means the picture is
                 // still drawn, not just loaded.
                 try { previewDuringDialog = pv.IsLoaded && pv.IsVisible && new PreviewOracle(pv.Thumb.Source as BitmapSource).CountCard() > 5000; }
-                catch (Exception ex) { Errors.Note(ex, "selftest pv seen"); }
+                catch (Exception ex) { Errors.Add("selftest pv seen: " + ex.Message); }
                 return target;
             };
             Press(pv.SaveButton);
@@ -82,9 +84,9 @@ public static partial class SelfTestAll
             Prompt.SaveFileHook = oldHook;
 
             //2. Save → cancel: the real dialog stays past 7 s with both cards open, closing it cancels cleanly
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (1b)");
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             if (pv == null) return (false, "no picture (1b)");
             Prompt.SaveFileHook = null;
             IntPtr dlg = IntPtr.Zero;
@@ -114,9 +116,9 @@ public static partial class SelfTestAll
             Prompt.SaveFileHook = oldHook;
 
             //3. Video under the PICTURE → it becomes a Video card on the same anchor, no size change
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (2) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             if (pv == null) return (false, "no picture (2)");
             await Task.Delay(300);
             var before = svc.LastQuickCapture?.FilePath;
@@ -159,7 +161,7 @@ public static partial class SelfTestAll
 
             //4. Esc → back to the picture
             ch.Activate(); await Task.Delay(100); PressEscape(ch);
-            var pv2 = await PictureShown(pv);
+            var pv2 = await WaitPreview(pv);
             Check("Esc → back to the picture", pv2 != null && !rc.IsVisible
                 && ch.IsVisible && !ch.IsVideo);
             // The video count is taken before recording so the step can tell a new video from ones
@@ -194,9 +196,9 @@ public static partial class SelfTestAll
             await Settle();
 
             //6. Image → Timer 3 s: the picture comes back ALIVE after ~3 s and nothing is left behind
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (3) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             if (pv == null) return (false, "no picture (3)");
             before = svc.LastQuickCapture?.FilePath;
             Press(ch.Way("Timer"));
@@ -237,9 +239,9 @@ public static partial class SelfTestAll
             await Settle();
 
             //8. Copy → everything closes, the picture is kept
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (5) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             if (pv == null) return (false, "no picture (5)");
             before = svc.LastQuickCapture?.FilePath;
             Press(pv.CopyButton);
@@ -247,9 +249,9 @@ public static partial class SelfTestAll
             Check("Copy → all closed, picture kept", !ch.IsVisible && InLibrary(before));
 
             //9. Esc on the bar cancels: both close and the picture is removed
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (6) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             before = svc.LastQuickCapture?.FilePath;
             ch.Activate();
             await Task.Delay(100);
@@ -260,9 +262,9 @@ public static partial class SelfTestAll
             Check("Esc → cancelled, picture removed", pv != null && !pv.IsVisible && !ch.IsVisible && !InLibrary(before));
 
             //10. the card's own ✕ closes both, the picture is kept
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (7) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             before = svc.LastQuickCapture?.FilePath;
             // Last is used because the card can hold more than one button named Close, and the
             // card's own ✕ is taken to be the last.
@@ -272,9 +274,9 @@ public static partial class SelfTestAll
             Check("card ✕ → all closed, picture kept", !pv.IsVisible && !ch.IsVisible && InLibrary(before));
 
             //11. right-click → both into the tray at once, the picture kept
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (8) | " + string.Join(", ", notes));
-            pv = await PictureShown(null);
+            pv = await WaitPreview(null);
             before = svc.LastQuickCapture?.FilePath;
             MouseTo(cx + 150, cy + 120);
             await Task.Delay(100);
@@ -288,9 +290,9 @@ public static partial class SelfTestAll
             Check("picture kept", InLibrary(before));
 
             //12. right-click with the video card up → both gone
-            ch = await HoldChooser();
+            ch = await ReadyChooser();
             if (ch == null) return (false, "no bar (9) | " + string.Join(", ", notes));
-            await PictureShown(null);
+            await WaitPreview(null);
             Press(ch.VideoKind);
             rc = await Until(() =>
             {
@@ -319,11 +321,11 @@ public static partial class SelfTestAll
                 && !Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible));
             // A fresh hold after the cancel proves the cancel left nothing behind that blocks the
             // next capture.
-            var next = await HoldChooser();
+            var next = await ReadyChooser();
             Check("next hold works", next != null);
             if (next != null)
             {
-                await PictureShown(null);
+                await WaitPreview(null);
                 QuickPreview.Current?.Dismiss();
             }
         }
@@ -335,5 +337,24 @@ public static partial class SelfTestAll
             svc.AllInOneHook = () => "Image";
         }
         return (ok, string.Join(", ", notes));
+    }
+
+    /// <summary>Whether the library holds a capture at this path (as <c>RunState.Remembered</c>).</summary>
+    bool InLibrary(string? path) => path != null && library.Search("", 500).Any(g => g.Path == path);
+    }
+
+    /// <summary>Reads a preview's picture: how many of its pixels are drawn (opaque).</summary>
+    sealed class PreviewOracle(BitmapSource pic)
+    {
+        /// <summary>Opaque pixels of the picture; a picture that is not drawn has none.</summary>
+        public int CountCard()
+        {
+            var bgra = new FormatConvertedBitmap(pic, PixelFormats.Bgra32, null, 0);
+            var px = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
+            bgra.CopyPixels(px, bgra.PixelWidth * 4, 0);
+            int n = 0;
+            for (int i = 3; i < px.Length; i += 4) if (px[i] == 255) n++;
+            return n;
+        }
     }
 }

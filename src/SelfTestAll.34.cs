@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 using D3 = Vortice.Direct3D11;
 using Clip.Ai;
 using Clip.Capture;
-using Clip.Capture.Native;
+using static Clip.Capture.Native;
 using Clip.Editor;
 using Clip.Library;
 using Clip.Recording;
@@ -79,7 +79,7 @@ public static partial class SelfTestAll
     private static EditorWindow? NewEditor(List<EditorWindow> before)
         => Application.Current.Windows.OfType<EditorWindow>().FirstOrDefault(e => e.IsVisible && !before.Contains(e));
 
-    private static LibraryItem? NewestVideo(ModeRun all, int videos)
+    private static LibraryItem? NewestVideo(Ctx all, int videos)
         => all.library.Search("", 500, "video", null, null, null, null, "newest").Count <= videos
             ? null
             : all.library.Search("", 500, "video", null, null, null, null, "newest").OrderByDescending(g => g.CapturedAt).First();
@@ -161,17 +161,17 @@ public static partial class SelfTestAll
         return c.X >= scr.Left && c.X <= scr.Right && c.Y >= scr.Top && c.Y <= scr.Bottom;
     }
 
-    private static Int32Rect OnStage(ModeRun all, SelfTestIntegration.Stage stage, int dx, int dy, int w, int h)
+    private static Int32Rect OnStage(Ctx all, SelfTestIntegration.Stage stage, int dx, int dy, int w, int h)
         => new(stage.Region.X - all.vs.X + dx, stage.Region.Y - all.vs.Y + dy, w, h);
 
     /// <summary>A capture with the shadow effect on, then Reset: setup back to defaults, mode kept.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> ShadowThenReset(ModeRun all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> ShadowThenReset(Ctx all, SelfTestIntegration.Stage stage)
     {
-        all.Choose("Shadow", "Effect");
+        all.ToggleBox("Shadow", "Effect");
         all.next = new Selection(OnStage(all, stage, 0, 0, 200, 120), null, null);
         await all.cw.CaptureAsync();
         bool shadow = all.svc.LastQuickCapture?.Page.Effects.Shadow ?? false;
-        all.Choose("Reset", null);
+        all.ToggleBox("Reset", null);
         CaptureSetup setup = AiSettings.Load().Capture;
         // Passes only when the shadow reached the capture and Reset restored effect, open-in and
         // share while leaving the Area mode selected.
@@ -180,7 +180,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>All-in-One answered with Image opens the area in the editor.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneImage(ModeRun all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneImage(Ctx all, SelfTestIntegration.Stage stage)
     {
         all.cw.SelectMode("AllInOne");
         all.svc.AllInOneHook = () => "Image";
@@ -194,7 +194,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>All-in-One answered with GIF records one GIF into the library.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneGif(ModeRun all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneGif(Ctx all, SelfTestIntegration.Stage stage)
     {
         all.svc.AllInOneHook = () => "Gif";
         all.next = new Selection(OnStage(all, stage, 0, 0, 320, 200), null, null);
@@ -224,15 +224,15 @@ public static partial class SelfTestAll
     }
 
     /// <summary>Record Area straight to the library with audio and pointer off and Screen Draw on.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> RecordArea(ModeRun all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> RecordArea(Ctx all, SelfTestIntegration.Stage stage)
     {
         all.cw.SelectMode("RecordArea");
-        all.Choose("Library only", null);
-        all.Choose("Off", "Microphone");
-        all.Tick("System audio", false, null);
-        all.Tick("Show mouse pointer ", false, null);
-        all.Tick("Start with Screen Draw on", true, null);
-        all.Tick("Record as GIF (no sound)", false, null);
+        all.ToggleBox("Library only", null);
+        all.ToggleBox("Off", "Microphone");
+        all.SetBox("System audio", false, null);
+        all.SetBox("Show mouse pointer ", false, null);
+        all.SetBox("Start with Screen Draw on", true, null);
+        all.SetBox("Record as GIF (no sound)", false, null);
         all.next = new Selection(OnStage(all, stage, 0, 0, 400, 240), null, null);
         int videos = all.library.Search("", 500, "video", null, null, null, null, "newest").Count;
         System.Threading.Tasks.Task run = all.cw.CaptureAsync();
@@ -264,11 +264,11 @@ public static partial class SelfTestAll
         int after = all.library.Search("", 500, "video", null, null, null, null, "newest").Count;
         // Puts the shared settings back, so later tests start from the usual microphone, audio,
         // pointer, save target and mode.
-        all.Choose("Windows default", "Microphone");
-        all.Tick("System audio", true, null);
-        all.Tick("Show mouse pointer ", true, null);
-        all.Tick("Start with Screen Draw on", false, null);
-        all.Choose("Solvivan Editor", null);
+        all.ToggleBox("Windows default", "Microphone");
+        all.SetBox("System audio", true, null);
+        all.SetBox("Show mouse pointer ", true, null);
+        all.SetBox("Start with Screen Draw on", false, null);
+        all.ToggleBox("Solvivan Editor", null);
         all.cw.SelectMode("Area");
         // The clip must go to the library only, so an opened player counts as a fail.
         return (aside && notModal && back && opts && drawing && !player && after == videos + 1 && trayRed && idle,
