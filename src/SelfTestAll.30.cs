@@ -24,13 +24,13 @@ public static partial class SelfTestAll
     public Clip.Library.ClipLibrary library;
 
     /// <summary>The real chooser, open on screen (waits for it).</summary>
-    internal async Task<AllInOneChooser?> ChooserAt(int x, int y)
+    internal async Task<AllInOneChooser?> DraggedChooser()
     {
         // Wait until no chooser is left on screen.
         await Until(() => Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible) ? null : "clear", 3000);
         // The chooser shown before the drag, so the one returned below is known to be new.
         var before = svc!.LastChooser;
-        MouseTo(x, y);
+        MouseTo(cx - 120, cy - 70);
         await Task.Delay(150);
         LeftButton(true);
         // Drag out a small area once the selection window is up.
@@ -38,7 +38,7 @@ public static partial class SelfTestAll
         // Ten 20×12 steps drag out a 200×120 area starting from the press point.
         for (var i = 1; i <= 10; i++)
         {
-            MouseTo(x + 20 * i, y + 12 * i);
+            MouseTo(cx - 120 + 20 * i, cy - 70 + 12 * i);
             await Task.Delay(30);
         }
         await Task.Delay(150);
@@ -54,7 +54,7 @@ public static partial class SelfTestAll
     /// <summary>The chooser, open on screen and not busy (waits for it).</summary>
     internal async Task<AllInOneChooser?> ReadyChooser()
     {
-        // Same drag as ChooserAt, but it waits for a chooser that is no longer busy, so its
+        // Same drag as DraggedChooser, but it waits for a chooser that is no longer busy, so its
         // buttons answer.
         await Until(() => Application.Current.Windows.OfType<AllInOneChooser>().Any(w => w.IsVisible) ? null : "clear", 3000);
         MouseTo(cx - 120, cy - 70);
@@ -95,7 +95,7 @@ public static partial class SelfTestAll
             // Filming stays on only while the layout is measured and the screen is saved, and is
             // switched off on every early return so later checks do not inherit it.
             Exclusion.Filming = true;
-            var ch = await ChooserAt(cx - 120, cy - 70);
+            var ch = await DraggedChooser();
             if (ch == null) { Exclusion.Filming = false; return (false, "no chooser"); }
             var pv = await Until(() =>
             {
@@ -139,7 +139,7 @@ public static partial class SelfTestAll
 
             // The second time, Rewind: the chooser says it's making the video,
             // and closes when the video is made.
-            var ch2 = await ChooserAt(cx - 120, cy - 70);
+            var ch2 = await DraggedChooser();
             if (ch2 == null) return (false, "no chooser the second time");
             // The video count is taken before Rewind is pressed, so a new item in the library is
             // what shows the video was made.
