@@ -120,6 +120,7 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        _ = library.ConvertOlderCapturesAsync(async () => await Dispatcher.Yield(DispatcherPriority.Background));
         _service.Updates = new AutoUpdater(_service);
         _service.Updates.Start(TimeSpan.FromMinutes(2));
         new NewsService(_service).Start(TimeSpan.FromMinutes(3));
