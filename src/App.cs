@@ -126,6 +126,7 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        _ = library.ConvertOlderCapturesAsync(async () => await Dispatcher.Yield(DispatcherPriority.Background));
         // Print jobs of the "Solvivan" printer, once Settings has added it (that made its folder).
         if (Directory.Exists(PrinterCapture.Folder)) _service.WatchPrinter(PrinterCapture.Folder);
         _service.Updates = new AutoUpdater(_service);
