@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Clip.Ai;
+using Clip.Capture;
 using Clip.Editor;
 using Clip.Library;
 using Clip.Model;
@@ -16,6 +17,72 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
+    /// <summary>The capture modes, the library and its files, the video tasks, the settings and the naming
+    /// checks, run over the driver's shared state.</summary>
+    static async Task LibraryAndFilesAsync(RunState run)
+    {
+        var (svc, library) = (run.svc, run.library);
+        var vs = ScreenCapture.VirtualScreen;
+        await Section("CAPTURE MODES");
+        await Check2("video: record, pause, resume and stop make a video with its thumbnail", run.Picker);
+        await Check2("another app's window is captured at its own size", () => run.OtherAppWindow(vs));
+        using (var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300))
+        {
+            await Check2("a dragged area becomes an image of that size", () => run.SelectionMode(stage, vs));
+            await Check2("a timed capture counts down on every screen, then shoots a clean screen", () => run.Timed(stage, vs));
+        }
+        await Check2("full screen covers every monitor", () => run.FullScreen(vs));
+
+        await Section("LIBRARY AND FILES");
+        var app = new om { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)) };
+        await Settle();
+        await Check2("annotation themes recolour the palette; a brand font reaches the renderer", app.Colors);
+        await Check2("recent captures switch the editor", app.Recent);
+        Check("Snagit samples import", app.Samples);
+        Check("a .snagx export reads back", app.RoundTrip);
+        await Check2("WebP, HEIF, Excel, email draft and OneNote", app.OtherFormats);
+        await Check2("a two-page PDF imports as two searchable captures", app.PdfImportTest);
+        await Check2("a printed job becomes a capture", app.PrintTest);
+        await Check2("send from phone", app.PhoneDrop);
+        Check("batch resize and watermark", app.BatchTest);
+        await Check2("two recordings combine into one", app.MergeVideos);
+        Check("sort, website and tag filters, sidebar lists", app.Sortings);
+        await Check2("sharing hides private details first, without asking", app.NudgeTest);
+        await Check2("automatic updates: on by default, saved off and on", app.UpdateCheck);
+        _library = run.ShowLibrary();
+        await Check2("library window: search, view menu, sorting, info panel, new capture", () => Run(_library));
+        foreach (var layout in new[] { "Horizontal", "Vertical", "Grid" })
+            await Check2($"combine three pictures: {layout}", () => TestMergeStack(layout));
+        Close(app.ed);
+
+        await Section("VIDEO: SUMMARY, CAPTIONS, GUIDE");
+        var segs = Enumerable.Range(0, 45).Select(i => new TranscriptSegment(
+            TimeSpan.FromSeconds(i * 2.0), TimeSpan.FromSeconds(i * 2.0 + 1.5),
+            i == 0 ? "Today I'm showing how to replace a declined card in billing. It only takes a minute."
+                  : $"Then step {i} of the billing change happens here.")).ToList();
+        await Check2("title, summary and message: by the AI, offline from the first words, saved", () => TestSummary(segs, svc));
+        await Check2("captions translated line by line, timings kept, WebVTT", () => TestTranslate(segs, svc));
+        var privVideo = Path.Combine(_dir, "guide-test.mp4");
+        MakeTextVideo(privVideo);
+        await Check2("video → step guide: a step per click, with what was said", () => TestVideoGuide(privVideo, svc, library));
+        if (run.video != null)
+        {
+            await Check2("Keep only this saves a trimmed video", () => TestVideoTask(run.video, library, "Keep only this", "(trimmed)"));
+            await Check2("Cut this part out saves a cut video", () => TestVideoTask(run.video, library, "Cut this part out", "(cut)"));
+        }
+
+        await Section("SETTINGS");
+        await Check2("the AI key test saves a working endpoint and explains a failing one", () => RunSettings(svc, run.mockAi));
+        await Check2("settings in eight groups, one open at a time, themes apply at once", () => TestSettingsGroups(svc));
+
+        await Section("NAMES, HOLD RING, TRANSCRIPT FILTER");
+        Check("the old Clip folders move to the new name once", RenameOld);
+        Check("dated names and safe file names", ProvesTheDatedNameShape);
+        Check("the transcript filter drops tags, repeats and phantom lines", ProvesTheTranscriptFilter);
+        await Check2("the hold ring fills and shows the app icon", ProvesTheRingFills);
+        await Check2("the chooser closes when another window is clicked", ChooserClosesWhenClickingElsewhere);
+    }
+
     private sealed partial class om
     {
         internal async Task<(bool, string)> Colors()

@@ -64,6 +64,7 @@ public static partial class SelfTestAll
             await Check2("a frame opens in the editor", run.FrameOpensEditor);
         }
         await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
+        await LibraryAndFilesAsync(run);
 
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
