@@ -64,6 +64,7 @@ public static partial class SelfTestAll
             await Check2("a frame opens in the editor", run.FrameOpensEditor);
         }
         await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
+        await LibraryAndFilesAsync(run);
 
         await Sections14(run);
 
