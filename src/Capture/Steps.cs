@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Automation;
 using Clip.Capture;
 using Clip.Model;
 using Clip.Recording;
@@ -63,9 +64,30 @@ public sealed partial class CaptureService
             var px = new byte[bounds.Width * bounds.Height * 4];
             shot.CopyPixels(px, bounds.Width * 4, 0);
             var frame = new FrameData { Width = bounds.Width, Height = bounds.Height, Pixels = px };
+            // The clicked control's name and kind, for the guide's wording ("Tick “X” in …").
+            string label = "", role = "";
+            try
+            {
+                var el = AutomationElement.FromPoint(new Point(at.X, at.Y)).Current;
+                label = el.Name ?? "";
+                role = RoleOf(el.ControlType);
+            }
+            catch (Exception) { }
             shots.Add(new StepShot(shots.Count + 1, frame, bounds.X, bounds.Y, new Point(at.X, at.Y),
-                ScreenCapture.AppName(window), WindowTitle(window), bounds));
+                ScreenCapture.AppName(window), WindowTitle(window), bounds, label, role));
             bar.Count = shots.Count;
         }
     }
+
+    /// <summary>The guide's word for a kind of control (Guide.Phrase); "" when it has none.</summary>
+    static string RoleOf(ControlType t) =>
+        t == ControlType.MenuItem ? "menu item"
+        : t == ControlType.Edit || t == ControlType.ComboBox ? "box"
+        : t == ControlType.CheckBox ? "checkbox"
+        : t == ControlType.RadioButton ? "option"
+        : t == ControlType.TabItem ? "tab"
+        : t == ControlType.Hyperlink ? "link"
+        : t == ControlType.ListItem || t == ControlType.TreeItem ? "item"
+        : t == ControlType.Button || t == ControlType.SplitButton ? "button"
+        : "";
 }

@@ -8,7 +8,8 @@ namespace Clip.Recording;
 
 /// <summary>One step of a step capture: the frame and where it sits on the screen, the click, and
 /// the window that was clicked.</summary>
-public sealed record StepShot(int Number, FrameData Frame, int OffsetX, int OffsetY, Point Click, string App, string WindowTitle, Int32Rect Bounds);
+public sealed record StepShot(int Number, FrameData Frame, int OffsetX, int OffsetY, Point Click, string App, string WindowTitle, Int32Rect Bounds,
+    string Label = "", string Role = "");
 
 public static class StepRecorder
 {
@@ -26,6 +27,8 @@ public static class StepRecorder
         var doc = new ClipDocument { Original = crop };
         doc.Meta.App = shot.App;
         doc.Meta.WindowTitle = shot.WindowTitle;
+        doc.Meta.ClickLabel = shot.Label;
+        doc.Meta.ClickRole = shot.Role;
         doc.Meta.CapturedAt = DateTime.Now;
         doc.Meta.Tags = [tag];
         // The click in the picture's own pixels, marked as the video guide marks its clicks.
