@@ -71,8 +71,15 @@ public static class NewsSigning
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEodqLT/1SYeazV4WITlUg6AC26bEXj+DNMcs0ij6mtllyxCTgL2gMUgUis+JbbPZemJM0+nkarZocyMvnPxD8mA==",
     ];
     public static bool Verify(byte[] payload, byte[] signature)
+        => Verify(TrustedKeys.Append(TestKey!), payload, signature)
+        // Falls back to the update signing keys, so a file signed for updates is also accepted as
+        // news.
+        || UpdateSigning.Verify(payload, signature);
+
+    /// <summary>Whether one of <paramref name="keys"/> signed the payload (the update keys are checked the same way).</summary>
+    internal static bool Verify(IEnumerable<string?> keys, byte[] payload, byte[] signature)
     {
-        foreach (var trusted in TrustedKeys.Append(TestKey!))
+        foreach (var trusted in keys)
         {
             // Skips blank entries, which includes the test key when none is set.
             if (string.IsNullOrWhiteSpace(trusted)) continue;
@@ -86,9 +93,7 @@ public static class NewsSigning
             }
             catch (CryptographicException) { /* try the next key */ }
         }
-        // Falls back to the update signing keys, so a file signed for updates is also accepted as
-        // news.
-        return UpdateSigning.Verify(payload, signature);
+        return false;
     }
 }
 

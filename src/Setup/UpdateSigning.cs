@@ -17,21 +17,7 @@ public static class UpdateSigning
     /// <summary>One extra trusted key, for tests.</summary>
     internal static string? TestKey;
 
-    public static bool Verify(byte[] payload, byte[] signature)
-    {
-        foreach (var trusted in TrustedKeys.Append(TestKey))
-        {
-            if (string.IsNullOrWhiteSpace(trusted)) continue;
-            try
-            {
-                using var key = ECDsa.Create();
-                key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(trusted), out _);
-                if (key.VerifyData(payload, signature, HashAlgorithmName.SHA256)) return true;
-            }
-            catch (CryptographicException) { /* try the next key */ }
-        }
-        return false;
-    }
+    public static bool Verify(byte[] payload, byte[] signature) => NewsSigning.Verify(TrustedKeys.Append(TestKey), payload, signature);
 
     /// <summary>A new key pair: (base64 PKCS#8 private, base64 SubjectPublicKeyInfo public).</summary>
     public static (string Private, string Public) NewKey()
