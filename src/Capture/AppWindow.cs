@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Clip;
 
-/// <summary>Window frame calls: glass over the whole client area.</summary>
+/// <summary>Window frame margins.</summary>
 public static class AppWindow
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -11,6 +11,4 @@ public static class AppWindow
         public int Left, Right, Top, Bottom;
         public MARGINS(int left, int right, int top, int bottom) => (Left, Right, Top, Bottom) = (left, right, top, bottom);
     }
-
-    [DllImport("dwmapi.dll")] public static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS margins);
 }
