@@ -56,6 +56,12 @@ public partial class App : System.Windows.Application
                 SignInNudge.Off = true;
                 Func<Task<int>>? test = start.Test switch
                 {
+                    "all" => () => SelfTestAll.RunAllAsync(start.Dir),
+                    "" => () => SelfTestAll.ExitCode(SelfTest.RunAsync(start.Dir)),
+                    "ui" => () => SelfTestAll.ExitCode(SelfTestUi.RunAsync(start.Dir)),
+                    "integration" => () => SelfTestAll.ExitCode(SelfTestIntegration.RunAsync(start.Dir)),
+                    "provider" => () => SelfTestAll.ExitCode(SelfTestProvider.RunAsync(start.Dir)),
+                    "live" => () => SelfTestAll.ExitCode(SelfTestLive.RunAsync(start.Dir)),
                     _ => null,
                 };
                 if (test is null) return 2;
@@ -120,6 +126,7 @@ public partial class App : System.Windows.Application
         _service.ShowCapture = () => Bring(bar ??= new CaptureWindow(_service));
         _service.CreateTray();
         _service.StartQuickCapture();
+        _ = library.ConvertOlderCapturesAsync(async () => await Dispatcher.Yield(DispatcherPriority.Background));
         // Print jobs of the "Solvivan" printer, once Settings has added it (that made its folder).
         if (Directory.Exists(PrinterCapture.Folder)) _service.WatchPrinter(PrinterCapture.Folder);
         _service.Updates = new AutoUpdater(_service);

@@ -26,11 +26,6 @@ using System.Threading.Tasks;
 /// <summary>Drives the app's windows through their own menus/buttons, screenshotting each.</summary>
 public static partial class SelfTestAll
 {
-    static Task<string> Info(string text, string file)
-    {
-        return AskAi.PresentAsync("Clip — AI answer", text, File.ReadAllText(file));
-    }
-
     static TranscriptSegment Seg(double a, double b, string t) => new(TimeSpan.FromSeconds(a), TimeSpan.FromSeconds(b), t);
 
     /// <summary>
@@ -140,13 +135,6 @@ public static partial class SelfTestAll
         s.Save();
     }
 
-    /// <summary>Offers any pending crash reports straight away, then lets the UI settle.</summary>
-    static async Task Report()
-    {
-        await CrashReports.OfferAsync(TimeSpan.Zero);
-        await Settle();
-    }
-
     /// <summary>True when the bytes carry an 'ftyp' box type at offset 4, as an MP4 or MOV does.</summary>
     static bool Fourcc(byte[] b) => b.Length > 12 && Encoding.ASCII.GetString(b, 4, 4) == "ftyp";
 
@@ -249,8 +237,6 @@ public static partial class SelfTestAll
 
     static Button FindButton(Window w, string name) =>
         Descendants<Button>(w).FirstOrDefault(b => AutomationProperties.GetName(b).StartsWith(name));
-
-    static void Click(Button b) => b?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
     /// <summary>Waits for the quick preview to be visible and laid out, skipping <paramref name="not"/>.</summary>
     static async Task<QuickPreview> WaitPreview(QuickPreview @not = null) =>
@@ -374,12 +360,6 @@ public static partial class SelfTestAll
         await Task.Delay(80);
         LeftButton(false);
         await Settle();
-    }
-
-    static void Confirm(string what, bool pass, List<string> notes, ref bool ok)
-    {
-        notes.Add($"{what}={pass}");
-        ok &= pass;
     }
 
     /// <summary>
