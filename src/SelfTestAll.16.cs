@@ -83,9 +83,9 @@ public static partial class SelfTestAll
             OpenAndClick(text, "File", "Grab text from an image");
             // Reading finishes asynchronously. The wait ends on a success or a no-text status,
             // with a 15 second limit.
-            await Until<object>(() => text.StatusText.StartsWith("Read ") || text.StatusText.StartsWith("No text")
+            await Until<object>(() => text.Status.Text.StartsWith("Read ") || text.Status.Text.StartsWith("No text")
                 ? (object)true : null, 15000);
-            return (text.Editor.Text.Contains("Billing settings"), text.StatusText);
+            return (text.Editor.Text.Contains("Billing settings"), text.Status.Text);
         }
 
         internal (bool, string) NewSaveOpen()

@@ -12,6 +12,7 @@ public static partial class SelfTestAll
     {
         var svc = run.svc;
         var cw = run.ShowCapture();
+        var ctx = new Ctx { svc = svc, library = run.library, cw = cw, vs = ScreenCapture.VirtualScreen, shot = run.shot };
         await Settle();
 
         await Section("CAPTURE BAR");
@@ -25,7 +26,6 @@ public static partial class SelfTestAll
         await Check2("the bar's place, keep on top and the shortcut", () => CaptureOnScreen(svc, cw));
 
         await Section("RECORD BAR, PICTURE COPIES, MEETING SETTINGS, TRAY");
-        var ctx = new Ctx { svc = svc, library = run.library, cw = cw, vs = ScreenCapture.VirtualScreen, shot = run.shot };
         await Check2("the record bar: buttons, options, redo, stop and throw away", ctx.RecordScreenOptions);
         await Check2("a copy of each picture goes to the copies folder", ctx.PictureCopies);
         await Check2("settings offer the offline speech model and language", ctx.MeetingSettings);
@@ -54,6 +54,10 @@ public static partial class SelfTestAll
         Check("join lines and uppercase", () => TextEditorCaseAndJoin(text));
         await Check2("every menu button opens a menu with items", () => Menus(text));
         await Check2("AI › Summarize replaces the text and Undo brings it back", () => TranscriptAi(text));
+        ctx.text = text;
+        Check("go to line, date, zoom, word wrap, font and status bar", ctx.Texts);
+        await Check2("text read from a picture is added", ctx.GrabText);
+        Check("save, new, open, copy all and print", ctx.NewSaveOpen);
         text.Close();
         await Check2("grabbed text opens in Solvivan Text and goes on the clipboard", () => FitsInTheText(svc, ScreenCapture.VirtualScreen));
         svc.SelectHook = run.PickSelection;  // the check above answers the selection itself
