@@ -62,6 +62,7 @@ public partial class App : System.Windows.Application
                     "integration" => () => SelfTestAll.ExitCode(SelfTestIntegration.RunAsync(start.Dir)),
                     "provider" => () => SelfTestAll.ExitCode(SelfTestProvider.RunAsync(start.Dir)),
                     "live" => () => SelfTestAll.ExitCode(SelfTestLive.RunAsync(start.Dir)),
+                    "scroll" => () => SelfTestAll.ExitCode(SelfTestAll.ScrollTestAsync(start.Dir, start.Browser, start.Real)),
                     _ => null,
                 };
                 if (test is null) return 2;
