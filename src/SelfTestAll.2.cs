@@ -29,7 +29,7 @@ public static partial class SelfTestAll
                                         .Select(_ => new TextBlock()).FirstOrDefault();
 
     private static IntPtr WindowAt(SelfTestIntegration.Stage s)
-        => bly(blx(new System.Drawing.Point(s.Region.X + s.Region.Width / 2,
+        => GetAncestor(WindowFromPoint(new System.Drawing.Point(s.Region.X + s.Region.Width / 2,
                                             s.Region.Y + s.Region.Height / 2)), 2 /* GA_ROOT */);
 
     private static async Task PhaseLoomAsync(CaptureService svc, ClipLibrary library)

@@ -15,6 +15,7 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Clip;
+using Clip.Ai;
 using Clip.Capture;
 using Clip.Library;
 using Clip.Model;
@@ -66,7 +67,7 @@ public static partial class SelfTestAll
             var recognized = (await LocalVision.OcrAsync(img)).text;
 
             // Off: the old behaviour holds, the window stays shut.
-            App.Settings.OcrOpenText = false;
+            App.Settings.GrabTextOpensWindow = false;
             Assert(svc.GrabSingle(new Int32Rect(100, 100, 280, 140)),
                 "the grab after the selection did nothing");
             Assert(await Clip.Screen.LocalScreenDetect.Waiting(2500), "capture never finished");
@@ -74,7 +75,7 @@ public static partial class SelfTestAll
             Assert(!Application.Current.Windows.OfType<TextWindow>().Any(w => w.IsVisible), "Solvivan Text opened with the setting off");
 
             // On: the same grab fills the text window with what was read.
-            App.Settings.OcrOpenText = true;
+            App.Settings.GrabTextOpensWindow = true;
             Assert(svc.GrabSingle(new Int32Rect(100, 100, 280, 140)), "the grab after the selection did nothing, second time round");
             Assert(await Clip.Screen.LocalScreenDetect.Waiting(4000), "capture never finished, second time round");
             TextWindow? a = await Until<TextWindow?>(() => Application.Current.Windows.OfType<TextWindow>().LastOrDefault(w => w.IsVisible), 8000);
@@ -87,7 +88,7 @@ public static partial class SelfTestAll
             a.Close();
 
             // Leaves the setting on for the checks that follow, whichever branch ran last.
-            App.Settings.OcrOpenText = true;
+            App.Settings.GrabTextOpensWindow = true;
             return (true, $"setting on: {recognized.Length} characters copied AND in the window ({a.Result.Words.Count} words with their places); setting off: only copied");
         });
         // Six lines with "beta" three times and "beta gamma" twice, so find, replace, sort and
@@ -102,12 +103,12 @@ public static partial class SelfTestAll
         {
             foreach (var (name, count) in new[] { ("File", 12), ("Edit", 16), ("Tools", 9) })
             {
-                ((MenuItem)text.Menus[name]).IsSubmenuOpen = true;
+                Click(text.Menus[name]);
                 await Settle();
                 // Only real entries and separators are counted, so the minimum per menu is a floor
                 // on what the menu carries.
                 var n = text.LastMenu.Items.OfType<object>().Count(o => o is MenuItem or Separator);
-                ((MenuItem)text.Menus[name]).IsSubmenuOpen = false;
+                text.LastMenu!.IsOpen = false;
                 Assert(n >= count, $"{name}: {n} entries");
                 if (name == "File")
                     Assert(FindMenu("File")[0].Items.OfType<MenuItem>()
@@ -119,33 +120,33 @@ public static partial class SelfTestAll
         {
             text.Editor.Text = five;
             text.Editor.SelectAll();
-            text.FindBar.Text = "beta";
-            text.HitCase.IsChecked = false;
+            text.FindBox.Text = "beta";
+            text.MatchCase.IsChecked = false;
             text.CountHits();
             Assert(text.HitCount.Text == "3", text.HitCount.Text);
             // Forward from the start lands on the second "beta", where the
             // first ends; the next goes around to the top again.
-            text.FindNext(false);
+            text.FindNext(!false);
             Assert(text.Editor.SelectionStart == 11 && text.Editor.SelectionLength == 4, $"{text.Editor.SelectionStart}");
-            text.FindNext(false);
+            text.FindNext(!false);
             Assert(text.Editor.SelectionStart == 22, $"{text.Editor.SelectionStart}");
-            text.FindNext(false);
+            text.FindNext(!false);
             Assert(text.Editor.SelectionStart == 0, $"{text.Editor.SelectionStart}");
-            text.HitCase.IsChecked = true;
+            text.MatchCase.IsChecked = true;
             text.CountHits();
             Assert(text.HitCount.Text == "1", text.HitCount.Text);
             // Back goes down bottom to top, from where the caret is.
             text.Editor.CaretIndex = text.Editor.Text.Length;
-            text.FindNext(true);
+            text.FindNext(!true);
             Assert(text.Editor.SelectionStart == 22, $"{text.Editor.SelectionStart}");
-            text.HitCase.IsChecked = false;
-            text.ReplaceBar.Text = "BEAM";
+            text.MatchCase.IsChecked = false;
+            text.ReplaceBox.Text = "BEAM";
             text.ReplaceOne();
             Assert(text.Editor.Text.Contains("BEAM gamma\r\nthe end"), "replace one");
             text.ReplaceAll();
             // Splitting on "BEAM" gives four pieces only when all three matches were replaced.
             Assert(text.Editor.Text.Split("BEAM").Length == 4, "replace all did not change all three");
-            text.Edit("undo");
+            text.Editor.Undo();
             // A single undo has to bring back the text from before Replace All, so Replace All
             // must count as one edit.
             Assert(text.Editor.Text.Contains("beta gamma\r\nthe end"), "undo did not run as one step");
@@ -153,28 +154,28 @@ public static partial class SelfTestAll
         });
         Check("Solvivan Text: tools (join lines, case, sort, de-duplicate, remove empty)", () =>
         {
-            text.SelectAll();
-            text.Email("unwrap");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "Join lines");
             Assert(!text.Editor.Text.Contains("of a\r\nbroken"), "a broken line was not joined");
-            text.SelectAll();
-            text.Email("upper");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "UPPER CASE");
             Assert(text.Editor.Text.Contains("BETA GAMMA") && !text.Editor.Text.Any(char.IsLower), "upper case failed");
-            text.SelectAll();
-            text.Email("lower");
-            text.SelectAll();
-            text.Email("sort");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "lower case");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "Sort lines");
             var sorted = text.Editor.Text.Replace("\r", "").Split('\n');
             Assert(sorted.SequenceEqual(sorted.Order()), "lines did not sort");
-            text.SelectAll();
-            text.Email("dedupe");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "Remove duplicate lines");
             // Two pieces means exactly one "beta gamma" is left after de-duplication.
             Assert(text.Editor.Text.Split("beta gamma").Length == 2, "duplicates remained");
-            text.Edit("undo");
+            text.Editor.Undo();
             text.Editor.Text = "a\r\n\r\nb\r\n\r\n";
-            text.SelectAll();
-            text.Email("noblank");
+            text.Editor.SelectAll();
+            OpenAndClick(text, "Tools", "Remove empty lines");
             Assert(text.Editor.Text == "a\r\nb", text.Editor.Text);
-            text.Edit("undo");
+            text.Editor.Undo();
             return (true, "");
         });
         Check("Solvivan Text: go to line, time/date, zoom, word wrap + font + status bar persist", () =>
@@ -184,32 +185,32 @@ public static partial class SelfTestAll
             text.GoTo(6);
             Assert(text.Editor.CaretIndex == 22, $"{text.Editor.CaretIndex}");
             var before = text.Editor.Text;
-            text.Edit("pasteday");
+            Press(text, Key.F5, ModifierKeys.None);
             Assert(text.Editor.Text.Length > before.Length && text.Editor.Text.EndsWith(DateTime.Now.ToString("MMMM d, yyyy")), "date");
-            text.Edit("undo");
+            text.Editor.Undo();
             Assert(text.Editor.Text == before, "pasting the date ran in more than one step");
-            text.Zoom(4);
+            Press(text, Key.OemPlus, ModifierKeys.Control); Press(text, Key.OemPlus, ModifierKeys.Control);
             // Zoom step 4 must come to 1.2 times the default TextBox font size; step 0 returns
             // exactly to that default.
             Assert(Math.Abs(text.Editor.FontSize - new TextBox().FontSize * 1.2) < 0.01, "zoom in");
-            text.Zoom(0);
+            Press(text, Key.D0, ModifierKeys.Control);
             Assert(text.Editor.FontSize == new TextBox().FontSize, "zoom reset");
             text.Editor.HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto;
-            text.Wrap(2);
+            OpenAndClick(text, "Format", "Word wrap");
             Assert(text.Editor.TextWrapping == System.Windows.TextWrapping.NoWrap, "wrap off");
             Assert(text.Editor.HorizontalScrollBarVisibility == System.Windows.Controls.ScrollBarVisibility.Auto,
                 "stopping the wrap hid the sideways scroll");
             // These settings are read back to show that font size, wrap and status bar are kept
             // beyond this window.
-            Assert(App.Settings.TextFontSize != 0 && App.Settings.TextWrap != 0 && !App.Settings.TextStatusBar, "setting");
+            Assert(AiSettings.Load().TextSize != 0 && !AiSettings.Load().TextWrap && !AiSettings.Load().TextStatusBar, "setting");
             return (true, "");
         });
         await Check2("Solvivan Text: AI actions (mock) replace the text and Ctrl+Z restores it", async () =>
         {
             mockAi.Reply = "pasted by AI";
             text.Editor.Text = five;
-            text.AiRun("prompt");
-            var ran = await Until<bool>(() => text.Editor.Text == "pasted by AI", 8000);
+            _ = text.AiRun("prompt");
+            var ran = await Until(() => text.Editor.Text == "pasted by AI", 8000);
             Assert(ran, $"the reply did not replace the text: {text.Status.Text}");
             Press(text, Key.Z, ModifierKeys.Control);
             if (text.Editor.Text != five)
@@ -228,7 +229,7 @@ public static partial class SelfTestAll
         {
             var file = Path.Combine(_dir, "note.txt");
             text.Editor.Text = five;
-            text.File("save");
+            text.Save();
             Assert(svc.LoadText(file) != null && File.ReadAllText(file) == five, "save");
             text.Editor.AppendText("!");
             Confirm = null;
@@ -237,25 +238,25 @@ public static partial class SelfTestAll
             text.Closing += (_, e) => e.Cancel = true;  // stop the test window closing itself
             try
             {
-                text.File("new");
+                OpenAndClick(text, "File", "New");
                 Assert(text.Editor.Text == five + "!", "a yes to keeping the changes still changed the text");
                 Confirm = () => MessageBoxResult.No;
-                text.File("new");
+                OpenAndClick(text, "File", "New");
                 Assert(text.Editor.Text == "", "Don't-save did not empty the window");
                 Confirm = () => MessageBoxResult.Cancel;
                 text.Editor.AppendText("x");
-                text.File("close");
+                text.Close();
                 Assert(text.Editor.Text.EndsWith("x"), "Cancel did not hold the close");
-                text.File("new");  // an empty window needs no question
+                OpenAndClick(text, "File", "New");  // an empty window needs no question
                 Confirm = () => MessageBoxResult.Yes;
                 // Ctrl+O with unsaved changes asks first, then puts up the
                 // picker; the picker is cancelled here, so what is asserted is
                 // that the window was NOT emptied.
                 text.Editor.Text = five;
-                text.File("save");
+                text.Save();
                 text.Editor.AppendText("~");
                 Open = _ => null;
-                text.File("open");
+                OpenAndClick(text, "File", "Open…");
                 Assert(text.Editor.Text == five + "~", "Open emptied a window it should have asked about");
             }
             finally { Confirm = null; Open = null; text.ForceClose(); }
@@ -266,8 +267,8 @@ public static partial class SelfTestAll
             // operation.
             string copied(string op)
             {
-                ClipboardCopy.Clear();
-                text.Edit(op);
+                Clipboard.Clear();
+                if (op == "copyall") Click(text.CopyAllButton);
                 return ClipText();
             }
             Assert(copied("copyall") == five, "copy all");
@@ -402,14 +403,14 @@ public static partial class SelfTestAll
             }
             // The first view has no header; every later one has it, so the stitcher sees a top
             // band that changes between views.
-            var stitcher = new ScrollingCapture.Stitcher(Stage(0, false));
+            var stitcher = new ScrollingCapture.Stitcher(ScrollingCapture.FromBitmap(Stage(0, false)));
             int steps = 0, scrolled = 0;
             // Scrolls 150 rows at a time, stopping at 2000, since h - 400 = 2000; that is 14 views
             // after the first.
             while (scrolled + 400 < h)
             {
                 scrolled = Math.Min(h - 400, scrolled + 150);
-                if (stitcher.Add(Stage(scrolled, true))) steps++;
+                if (stitcher.Add(ScrollingCapture.FromBitmap(Stage(scrolled, true)))) steps++;
             }
             var got = ScrollingCapture.FromBitmap(stitcher.Result());
             var wrong = 0;
@@ -507,11 +508,11 @@ public static partial class SelfTestAll
                 Assert(Directory.EnumerateFiles(AppSettings.ThumbsDir, "*.cthumb").Any(), "the thumbnail cache stopped advancing after the move");
 
                 var carry = Path.GetTempFileName();
-                File.Copy(mdoc.Path!, carry, true);
+                File.Copy(mdoc.FilePath!, carry, true);
                 File.WriteAllText(Path.ChangeExtension(carry, ".status.txt"), "In Progress" + Environment.NewLine);
 
                 Func<string, int> countPaths = p => library.Search(marker, 15).Count(i => i.Path.Contains(p));
-                Assert(!File.Exists(mdoc.Path) && File.Exists(Path.Combine(cloudRoot, Path.GetFileName(mdoc.Path))),
+                Assert(!File.Exists(mdoc.FilePath) && File.Exists(Path.Combine(cloudRoot, Path.GetFileName(mdoc.FilePath))),
                     "the capture is not in the new folder");
                 Assert(countPaths("captures") == 0 && countPaths(Path.Combine("TestCloud", "captures")) == 1,
                     "after the move the search still counts the capture's old library folder");
