@@ -35,16 +35,6 @@ public sealed partial class CaptureService
     async Task TranscribeRecordingAsync(VideoWindow vw, string path)
     {
         vw.ShowTranscribing(TimeSpan.Zero);
-        List<TranscriptSegment>? segs = null;
-        try
-        {
-            segs = await Transcriber.TranscribeAsync(path, new Progress<TimeSpan>(vw.ShowTranscribing));
-            File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(segs));
-            Transcriber.SaveWords(path, segs);
-            Library.SetMediaText(path, Transcriber.ToText(segs));
-            NotifyLibraryChanged();
-        }
-        catch { segs = null; }
-        vw.TranscriptDone(segs);
+        vw.TranscriptDone(await TranscribeInBackgroundAsync(path, wait: true, progress: new Progress<TimeSpan>(vw.ShowTranscribing)));
     }
 }
