@@ -40,15 +40,7 @@ public sealed partial class CaptureWindow
 
         ScreenshotButton = KindButton("photo", "Screenshot", false);
         VideoButton = KindButton("video", "Video", true);
-        var kinds = new Border
-        {
-            CornerRadius = new CornerRadius(9),
-            Padding = new Thickness(2),
-            VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(2, 0, 4, 0),
-            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { ScreenshotButton, VideoButton } }
-        };
-        kinds.SetResourceReference(Border.BackgroundProperty, "Canvas");
+        var kinds = BarKit.KindTrack(ScreenshotButton, VideoButton);
 
         // Pictures and videos share one cell; the hidden row keeps its space, so the bar keeps its width.
         _pics = new StackPanel { Orientation = Orientation.Horizontal };
