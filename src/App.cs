@@ -57,6 +57,7 @@ public partial class App : System.Windows.Application
                 Func<Task<int>>? test = start.Test switch
                 {
                     "all" => () => SelfTestAll.RunAllAsync(start.Dir),
+                    "film" => () => SelfTestAll.FilmAsync(start.Dir),
                     "" => () => SelfTestAll.ExitCode(SelfTest.RunAsync(start.Dir)),
                     "ui" => () => SelfTestAll.ExitCode(SelfTestUi.RunAsync(start.Dir)),
                     "integration" => () => SelfTestAll.ExitCode(SelfTestIntegration.RunAsync(start.Dir)),

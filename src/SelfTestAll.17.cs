@@ -25,7 +25,7 @@ public static partial class SelfTestAll {
     const uint KEYEVENTF_KEYUP = 2;
 
     /// <summary>Every menu button opens a menu that has items in it.</summary>
-    internal static async Task<(bool ok, string detail)> Menus(SelfTestContext text) {
+    internal static async Task<(bool ok, string detail)> Menus(TextWindow text) {
         var counts = new List<string>();
         foreach (var (_, menu) in text.Menus) {
             Click(menu);
@@ -41,7 +41,7 @@ public static partial class SelfTestAll {
 
     /// <summary>The AI menu's Summarize replaces the transcript with the model's answer when
     /// nothing is selected, and Undo brings the transcript back.</summary>
-    internal static async Task<(bool ok, string detail)> Ai(SelfTestContext text) {
+    internal static async Task<(bool ok, string detail)> Ai(TextWindow text) {
         string before = text.Editor.Text;
         text.Editor.Select(0, 0);                            // no selection → whole transcript
         OpenAndClick(text, "✦ AI", "Summarize");

@@ -11,7 +11,7 @@ using Clip.Video;
 using Windows.Media.Editing;
 using Windows.Storage;
 using Button = System.Windows.Controls.Button;
-namespace Clip;public static partial class SelfTestAll{static async Task<(bool ok, string detail)> RunTextEdit(AppState s){
+namespace Clip;public static partial class SelfTestAll{static async Task<(bool ok, string detail)> RunTextEdit(CaptureService s){
 // Seven timed words with a long pause between 2.4 s and 5.0 s; the fillers sit at index 1 ("um,",
 // 1.0–1.3) and index 5 ("Uh", 5.7–6.1).
 var cut=new List<TranscriptWord>{

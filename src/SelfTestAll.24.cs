@@ -13,7 +13,7 @@ public static partial class SelfTestAll
 {
     /// <summary>Name -> (ok, detail), in the order things run.</summary>
     public static async Task<(string name, bool ok, string detail)[]> RunAsync(
-        Services svc, IProgress<string> status)
+        CaptureService svc, IProgress<string> status)
     {
         var results = new List<(string, bool, string)>();
         var library = svc.Library;

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Clip.Ai;
+using Clip.Editor;
 using Clip.Library;
 using Clip.Model;
 using Clip.Recording;
@@ -64,11 +65,79 @@ public static partial class SelfTestAll
             await Check2("a frame opens in the editor", run.FrameOpensEditor);
         }
         await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
+        if (run.video != null) await Check2("Transcribe runs, or asks for the speech model", run.CheckTranscribe);
+
+        await Section("TRAY, START-UP, SETTINGS");
+        await Check2("every tray menu entry does what it says", run.CheckTrayMenu);
+        await Check2("start-up entries are written once and put right", run.VerifyStartGuard);
+        await Check2("a start loop stops at the third start", run.VerifyStartGuardCounting);
+        await Check2("Cancel in Settings keeps the saved settings", run.VerifySettingsCancel);
+
+        await Section("WINDOWS: FIT, KEYBOARD, CONTRAST");
+        foreach (var (name, open) in new (string, Func<Window?>)[]
+                 { ("library", run.OpenLibrary), ("editor", run.OpenEditor), ("settings", run.OpenSettings),
+                   ("capture bar", run.OpenCaptureBar), ("Solvivan Text", run.OpenText), ("guide", run.OpenGuide),
+                   ("bug report", run.OpenReport), ("video", run.OpenVideo) })
+        {
+            // No bug report or video yet: nothing to look at.
+            if (open() is not { } w) continue;
+            await Settle();
+            CheckFit(w, name);
+            Check(name + ": every control has a name and can be reached with Tab", () => Listed(Accessibility(w)));
+            Check(name + ": text is readable against its background", () => Listed(Contrast(w)));
+            // The library window is the service's own and is shown again later.
+            if (w == run.libWin) w.Hide();
+            else if (w is EditorWindow ed) Close(ed);
+            else w.Close();
+        }
+        run.lib = run.ShowLibrary();
+        await Settle();
+        await Check2("a recording opens from the library in an editor that fits", run.CheckEditorFromLibrary);
 
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
         Println(Log.ToString());
         return _pass == _total ? 0 : 1;
+    }
+
+    static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
+
+    /// <summary>--selftest-film dir: films the flows (a video and posters per take) and the stills.</summary>
+    public static async Task<int> FilmAsync(string dir)
+    {
+        _dir = dir;
+        Directory.CreateDirectory(dir);
+        AppPaths.CapturesDir = Path.Combine(dir, "captures");
+        AppPaths.DataDir = Path.Combine(dir, "data");
+        Directory.CreateDirectory(AppPaths.DataDir);
+        InstallHooks();
+        using var mockAi = new SelfTestIntegration.MockAi();
+        new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
+        using var library = new ClipLibrary();
+        using var svc = new CaptureService(library);
+
+        // A 1600×1000 region in the middle of the primary screen, or the whole screen when smaller.
+        var b = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
+        int w = Math.Min(1600, b.Width), h = Math.Min(1000, b.Height);
+        var region = new Int32Rect(b.X + (b.Width - w) / 2, b.Y + (b.Height - h) / 2, w, h);
+
+        var log = new List<string> { await Stills(dir, region, svc) };
+        bool ok = true;
+        foreach (var (name, film) in new (string, Func<Int32Rect, CaptureService, Func<string, Task>, Task<Set>>)[]
+                 { ("capture-and-save", FilmCaptureAndSave), ("capture-and-link", FilmCaptureAndLink), ("take-picture", FilmTakePicture),
+                   ("take-video", FilmTakeVideo), ("rewind", FilmRewind), ("markup", FilmMarkup) })
+        {
+            var take = new FilmTake { region = region, path = Path.Combine(dir, name + ".mp4"), outDir = dir };
+            try { using var set = await film(region, svc, take.Shoot); }
+            catch (Exception e) { log.Add($"FAIL {name}: {e.GetType().Name}: {e.Message}"); }
+            finally { take.rec?.Stop(); }
+            bool filmed = File.Exists(take.path);
+            ok &= filmed;
+            log.Add($"{(filmed ? "PASS" : "FAIL")} {name}: {take.path}");
+        }
+        File.WriteAllLines(Path.Combine(dir, "film-log.txt"), log);
+        log.ForEach(Println);
+        return ok ? 0 : 1;
     }
 
     /// <summary>Prints a runner's log and makes its exit code: 1 when any line is a FAIL.</summary>
