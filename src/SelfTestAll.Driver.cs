@@ -94,6 +94,8 @@ public static partial class SelfTestAll
         await Settle();
         await Check2("a recording opens from the library in an editor that fits", run.CheckEditorFromLibrary);
 
+        await LibraryAndFilesAsync(run);
+
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
         Println(Log.ToString());
