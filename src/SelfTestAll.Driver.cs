@@ -96,6 +96,8 @@ public static partial class SelfTestAll
 
         await LibraryAndFilesAsync(run);
 
+        await Sections14(run);
+
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
         Println(Log.ToString());
