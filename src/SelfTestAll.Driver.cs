@@ -67,6 +67,7 @@ public static partial class SelfTestAll
         await LibraryAndFilesAsync(run);
 
         await Sections14(run);
+        await LaterSections(run);
 
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
