@@ -7,8 +7,9 @@ using static Clip.Capture.Native;
 namespace Clip.Capture;
 
 /// <summary>
-/// Keeps the last seconds of the screen (a few pictures a second, an unchanged screen kept once)
-/// and the clicks made meanwhile, for a bug report's replay. Nothing is written to disk.
+/// Keeps the last seconds of the screen (<see cref="ScreenTape.Fps"/> pictures a second from the
+/// tape, or 2.5 where it can't run; an unchanged screen kept once) and the clicks made meanwhile,
+/// for a bug report's replay. Nothing is written to disk.
 /// </summary>
 public static class ScreenMemory
 {
@@ -28,8 +29,8 @@ public static class ScreenMemory
     /// <summary>While true nothing new is kept.</summary>
     public static bool Paused { get; set; }
 
-    /// <summary>What is kept can be written as a video (<see cref="ScreenTape"/>) now.</summary>
-    public static bool OnTape => Running && !Paused;
+    /// <summary>The pictures come from <see cref="ScreenTape"/>'s grabbing.</summary>
+    public static bool OnTape { get; private set; }
 
     /// <summary>What the last <see cref="Frames"/> found, for a report.</summary>
     public static string LastFramesInfo { get; private set; } = "";
@@ -41,13 +42,17 @@ public static class ScreenMemory
         if (_timer != null) return;
         _proc = OnMouse;
         _hook = SetWindowsHookEx(14 /* WH_MOUSE_LL */, _proc, GetModuleHandle(null), 0);
-        _timer = new Timer(_ => Keep(), null, 0, 400);
+        OnTape = ScreenTape.Open();
+        _timer = OnTape ? new Timer(_ => ScreenTape.Grab(), null, 0, (int)(1000 / ScreenTape.Fps))
+            : new Timer(_ => Keep(), null, 0, 400);
     }
 
     public static void Stop()
     {
         _timer?.Dispose();
         _timer = null;
+        ScreenTape.Close();
+        OnTape = false;
         if (_hook != IntPtr.Zero) UnhookWindowsHookEx(_hook);
         _hook = IntPtr.Zero;
         lock (Gate) { Kept.Clear(); KeptClicks.Clear(); }
@@ -98,26 +103,33 @@ public static class ScreenMemory
             shot.CopyPixels(px, shot.PixelWidth * 4, 0);
             ulong hash = 1469598103934665603;
             for (var i = 0; i < px.Length; i += 64) { hash ^= px[i]; hash *= 1099511628211; }
-            var now = DateTime.UtcNow;
-            lock (Gate)
-            {
-                byte[] jpeg;
-                if (hash == _lastHash && Kept.Count > 0) jpeg = Kept[^1].Jpeg;
-                else
-                {
-                    var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
-                    encoder.Frames.Add(BitmapFrame.Create(shot));
-                    var stream = new MemoryStream();
-                    encoder.Save(stream);
-                    jpeg = stream.ToArray();
-                    _lastHash = hash;
-                }
-                Kept.Add((now, jpeg, screen));
-                Kept.RemoveAll(f => f.At < now - TimeSpan.FromSeconds(Seconds + 1));
-                KeptClicks.RemoveAll(c => c.At < now - TimeSpan.FromSeconds(Seconds + 1));
-            }
+            Keep(hash == _lastHash && Kept.Count > 0 ? null : shot, screen);
+            _lastHash = hash;
         }
         catch (Exception) { /* a locked desktop or a screen change: the next tick tries again */ }
+    }
+
+    /// <summary>Keeps a picture of <paramref name="screen"/>; null when the screen is unchanged.</summary>
+    internal static void Keep(BitmapSource? shot, Int32Rect screen)
+    {
+        var now = DateTime.UtcNow;
+        byte[]? jpeg = null;
+        if (shot != null)
+        {
+            var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
+            encoder.Frames.Add(BitmapFrame.Create(shot));
+            var stream = new MemoryStream();
+            encoder.Save(stream);
+            jpeg = stream.ToArray();
+        }
+        lock (Gate)
+        {
+            jpeg ??= Kept.Count > 0 ? Kept[^1].Jpeg : null;
+            if (jpeg == null) return;
+            Kept.Add((now, jpeg, screen));
+            Kept.RemoveAll(f => f.At < now - TimeSpan.FromSeconds(Seconds + 1));
+            KeptClicks.RemoveAll(c => c.At < now - TimeSpan.FromSeconds(Seconds + 1));
+        }
     }
 
     private static IntPtr OnMouse(int code, IntPtr wParam, IntPtr lParam)

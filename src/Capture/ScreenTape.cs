@@ -1,20 +1,123 @@
+using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Clip.Recording;
+using Vortice.Direct3D;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Clip.Capture;
 
 /// <summary>
-/// Turns the seconds that <see cref="ScreenMemory"/> kept into an MP4: each picture of the area is
-/// shown from its time until the next one, as a steady <see cref="Fps"/> frames a second.
+/// Grabs the whole desktop for <see cref="ScreenMemory"/> at a steady <see cref="Fps"/>: one capture
+/// session per monitor on a shared D3D11 device, the newest frame of each copied on the GPU into one
+/// desktop picture, read back only when a monitor showed something new. Turns the seconds kept into
+/// an MP4: each picture of the area is shown from its time until the next one, at <see cref="Fps"/>.
 /// </summary>
 public static class ScreenTape
 {
-    /// <summary>Frames a second in the videos it writes.</summary>
-    public static double Fps { get; private set; } = 10;
+    /// <summary>Frames a second it grabs and writes.</summary>
+    public static double Fps { get; private set; } = 15;
 
-    /// <summary>What the last write did, or why it failed.</summary>
+    /// <summary>What the grabbing or the last write did, or why it failed.</summary>
     public static string Status { get; private set; } = "nothing written yet";
+
+    private static readonly object Gate = new();
+    private static readonly List<(WgcSession Session, int X, int Y)> Sessions = new();
+    private static ID3D11Device? _device;
+    private static ID3D11DeviceContext? _context;
+    private static ID3D11Texture2D? _desktop, _staging;
+    private static (int X, int Y, int Width, int Height) _area; // the desktop, as ints: no WPF type is loaded with the class
+
+    /// <summary>Starts grabbing every monitor. False (and why in <see cref="Status"/>) when it can't.</summary>
+    internal static bool Open()
+    {
+        lock (Gate)
+        {
+            if (!WgcSession.IsSupported)
+            {
+                Status = "no graphics capture on this Windows: 2.5 pictures a second instead";
+                return false;
+            }
+            try
+            {
+                var vs = ScreenCapture.VirtualScreen;
+                _area = (vs.X, vs.Y, vs.Width, vs.Height);
+                _device = D3D11.D3D11CreateDevice(DriverType.Hardware, DeviceCreationFlags.BgraSupport, new[] { FeatureLevel.Level_11_0 });
+                using (var mt = _device.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
+                _context = _device.ImmediateContext;
+                var desc = new Texture2DDescription
+                {
+                    Width = (uint)_area.Width, Height = (uint)_area.Height, MipLevels = 1, ArraySize = 1,
+                    Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default,
+                };
+                _desktop = _device.CreateTexture2D(desc);
+                _staging = _device.CreateTexture2D(desc with { Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read });
+                foreach (var screen in System.Windows.Forms.Screen.AllScreens)
+                {
+                    var b = screen.Bounds;
+                    var session = WgcSession.ForMonitor(MonitorFromPoint(new Native.POINT { X = b.X + b.Width / 2, Y = b.Y + b.Height / 2 }, 2 /*MONITOR_DEFAULTTONEAREST*/), _device);
+                    Sessions.Add((session, b.X - _area.X, b.Y - _area.Y));
+                    session.KeepLatest = true;
+                    session.Start();
+                }
+                Status = $"grabbing {Sessions.Count} screen(s), {_area.Width}x{_area.Height}, at {Fps} fps";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Close();
+                Status = $"could not grab the screens ({ex.Message}): 2.5 pictures a second instead";
+                return false;
+            }
+        }
+    }
+
+    /// <summary>One tick: the newest frame of each monitor that changed goes into the desktop picture,
+    /// which the memory keeps (the last picture again when nothing changed).</summary>
+    internal static void Grab()
+    {
+        if (!Monitor.TryEnter(Gate)) return; // the last tick is still at work
+        try
+        {
+            if (_device == null || ScreenMemory.Paused) return;
+            var area = ScreenCapture.VirtualScreen;
+            if ((area.X, area.Y, area.Width, area.Height) != _area) { Close(); if (!Open()) return; } // screens were added, moved or resized
+            var fresh = false;
+            foreach (var (session, x, y) in Sessions)
+                using (var frame = session.TakeLatestFrame())
+                    if (frame != null) { session.CopyFrameTo(frame, _desktop!, x, y, _area.Width, _area.Height); fresh = true; }
+            if (!fresh) { ScreenMemory.Keep(null, area); return; }
+            _context!.CopyResource(_staging!, _desktop!);
+            var map = _context.Map(_staging!, 0, MapMode.Read, MapFlags.None);
+            BitmapSource shot;
+            try { shot = BitmapSource.Create(_area.Width, _area.Height, 96, 96, PixelFormats.Bgr32, null, map.DataPointer, (int)map.RowPitch * _area.Height, (int)map.RowPitch); }
+            finally { _context.Unmap(_staging!, 0); }
+            ScreenMemory.Keep(shot, area);
+        }
+        catch (Exception ex) { Status = "grabbing failed: " + ex.Message; }
+        finally { Monitor.Exit(Gate); }
+    }
+
+    /// <summary>Ends the grabbing and frees the device.</summary>
+    internal static void Close()
+    {
+        lock (Gate)
+        {
+            foreach (var (session, _, _) in Sessions) session.Dispose();
+            Sessions.Clear();
+            _staging?.Dispose();
+            _desktop?.Dispose();
+            _context?.Dispose();
+            _device?.Dispose();
+            (_staging, _desktop, _context, _device) = (null, null, null, null);
+        }
+    }
+
+    [DllImport("user32.dll")]
+    private static extern nint MonitorFromPoint(Native.POINT pt, uint flags);
 
     /// <summary>Frame numbers of a tape: for each frame (1 / fps apart, from the first picture up to
     /// <paramref name="end"/>), the index of the picture shown then.</summary>
