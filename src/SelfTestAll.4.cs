@@ -30,31 +30,6 @@ namespace Clip;
 /// cursor-driven flows.</summary>
 public static partial class SelfTestAll
 {
-    private static readonly StringBuilder Log = new();
-    private static string _dir = "";
-
-    private static readonly List<string> Asked = new();
-    private static readonly List<string> Errors = new();
-    private static readonly List<string> Shell = new();
-    private static readonly List<string> Texts = new();
-    private static readonly List<string> Chosen = new();
-    private static MessageBoxResult _answer = MessageBoxResult.OK;
-    private static GifOpts _gifOpts = new(800, 10, true);
-    private static readonly Queue<string> _textAnswers = new();
-
-    private static readonly string[] ShellKeys =
-    [
-        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C11}\InprocServer32",
-        @"Software\Classes\CLSID\{6D3A3F6E-2C1B-4C55-9B2E-6E3F2B7C1C12}\InprocServer32",
-        @"Software\Classes\.clip",
-        @"Software\Classes\.clip\ShellEx\{e357fccd-a995-4576-b01f-234630154e96}",
-        @"Software\Classes\Clip.Capture\shell\open\command",
-        @"Software\Classes\Clip.Capture\DefaultIcon",
-    ];
-
-    private static int _filmBitrate        = 1_800_000;
-    private static double _filmPage        = 860;
-
     private static System.Drawing.Point Corner(FrameworkElement el, double fx, double fy, double dx = 0, double dy = 0)
     {
         var p = el.PointToScreen(new WpfPoint(el.ActualWidth * fx, el.ActualHeight * fy));
@@ -368,19 +343,20 @@ public static partial class SelfTestAll
         await camera("start");
         await Task.Delay(700);
         var surface = ed.Surface;
+        var tour = new AnnotationTour { surface = surface, shot = shot };
 
         // Annotation coordinates are in the rendered 1400×860 image; the last two numbers are
         // where the pointer glides before each is added.
-        await Add(new Annotation { Kind = ShapeKind.Arrow, X1 = 1060, Y1 = 250, X2 = 860, Y2 = 160, Color = "#E5484D", Stroke = 8 },
-            surface, 1060, 250);
-        await Add(new Annotation { Kind = ShapeKind.Step, X1 = 92, Y1 = 118, X2 = 92, Y2 = 118, Step = 1 },
-            surface, 92, 118);
-        await Add(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 400, X2 = 560, Y2 = 428, Reason = "card" },
-            surface, 330, 414);
-        await Add(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 496, X2 = 640, Y2 = 522, Reason = "key" },
-            surface, 380, 509);
-        await Add(new Annotation { Kind = ShapeKind.Text, X1 = 1080, Y1 = 262, X2 = 1340, Y2 = 320, Text = "Card declined", FontSize = 30, Color = "#E5484D" },
-            surface, 1150, 290);
+        await tour.Place(new Annotation { Kind = ShapeKind.Arrow, X1 = 1060, Y1 = 250, X2 = 860, Y2 = 160, Color = "#E5484D", Stroke = 8 },
+            1060, 250);
+        await tour.Place(new Annotation { Kind = ShapeKind.Step, X1 = 92, Y1 = 118, X2 = 92, Y2 = 118, Step = 1 },
+            92, 118);
+        await tour.Place(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 400, X2 = 560, Y2 = 428, Reason = "card" },
+            330, 414);
+        await tour.Place(new Annotation { Kind = ShapeKind.Redact, Redact = RedactStyle.Blackout, X1 = 112, Y1 = 496, X2 = 640, Y2 = 522, Reason = "key" },
+            380, 509);
+        await tour.Place(new Annotation { Kind = ShapeKind.Text, X1 = 1080, Y1 = 262, X2 = 1340, Y2 = 320, Text = "Card declined", FontSize = 30, Color = "#E5484D" },
+            1150, 290);
         await Task.Delay(900);
         await camera("markup-done");
         await Task.Delay(900);
@@ -506,11 +482,4 @@ public static partial class SelfTestAll
         using FileStream fs = File.Create(file);
         enc.Save(fs);
     }
-
-    // A mixer over one silent fake input device.
-    internal static AudioMixer Mixer() => new(new[] { ((NAudio.Wave.IWaveIn)new SelfTestIntegration.FakeDevice(
-            NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(48000, 1), 0, _ => 0f), true) },
-        false);
-
-    private static void Check(string what, bool pass, ref mc a) { a.notes.Add($"{what}={pass}"); a.ok &= pass; }
 }
