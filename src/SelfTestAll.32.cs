@@ -100,16 +100,7 @@ public static partial class SelfTestAll
         Rect sel = new Rect(300, 200, 600, 400);
 
         // How far the pointer is from a chooser of this size placed at the given corner.
-        double Gap(Point at, Point pointer)
-        {
-            Rect box = new Rect(at, size);
-            // Distance from the pointer to the nearest point of the box on each axis. It is zero
-            // when the pointer lies inside the box's span, so a pointer inside the box gives a gap
-            // of 0.
-            double dx = Math.Max(Math.Max(box.Left - pointer.X, 0), pointer.X - box.Right);
-            double dy = Math.Max(Math.Max(box.Top - pointer.Y, 0), pointer.Y - box.Bottom);
-            return Math.Sqrt(dx * dx + dy * dy);
-        }
+        double Gap(Point at, Point pointer) => DistanceTo(at, size, pointer);
 
         Point atEnd = AllInOneChooser.Place(sel, size, new Point(900, 600), screen);
         Point atStart = AllInOneChooser.Place(sel, size, new Point(300, 200), screen);
@@ -131,11 +122,7 @@ public static partial class SelfTestAll
         // This timer closes every open chooser half a second later so the test can read where it
         // landed.
         var closer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        closer.Tick += (_, _) =>
-        {
-            closer.Stop();
-            foreach (var w in Application.Current.Windows.OfType<AllInOneChooser>().ToList()) w.Close();
-        };
+        closer.Tick += (_, _) => CloseChoosers(closer);
         closer.Start();
         AllInOneChooser.Ask(region, 3, System.Windows.Forms.Cursor.Position, true);
         DpiScale dpi = VisualTreeHelper.GetDpi(win);
