@@ -18,6 +18,7 @@ public sealed partial class CaptureService
     public EditorWindow OpenEditor(ClipDocument doc)
     {
         var editor = new EditorWindow(doc, Library, Ai, this);
+        editor.Saved += (_, _) => NotifyLibraryChanged();
         editor.Show();
         editor.Activate();
         return editor;
