@@ -236,7 +236,7 @@ public static partial class SelfTestAll
         // The hook records the question and answers Yes, so no real dialog shows and the restart
         // path is taken.
         Prompt.AskHook = (text, _) => { asked = text; return WpfMessageBoxResult.Yes; };
-        var restarts0 = App.Restarts;
+        var restarts0 = Clip.App.Restarts;
         try
         {
             var names = L.Languages.Select(l => l.Name).ToList();
@@ -258,7 +258,7 @@ public static partial class SelfTestAll
             w.Save();
             await Settle();
             // Exactly one restart is expected, and the question must already be in Italian.
-            var restartAsked = App.Restarts == restarts0 + 1 && asked != null && asked.StartsWith("Riavviare Solvivan");
+            var restartAsked = Clip.App.Restarts == restarts0 + 1 && asked != null && asked.StartsWith("Riavviare Solvivan");
             var savedIt = AiSettings.Load().Language == "it";
 
             // saving again in the same language asks nothing
@@ -267,7 +267,7 @@ public static partial class SelfTestAll
             await Settle();
             // The restart count must still be one more than at the start: a second save in the
             // same language must neither ask nor restart.
-            var quiet = asked == null && App.Restarts == restarts0 + 1;
+            var quiet = asked == null && Clip.App.Restarts == restarts0 + 1;
             w.Close();
 
             return (offered && restartAsked && savedIt && quiet,
