@@ -191,10 +191,12 @@ public static partial class SelfTestAll
             Edit(s => s.HoldToCapture = true);
             run.svc.ReloadSettings();
             var h = new HoldScene { svc = run.svc, library = run.library };
-            h.btn = new Button { Content = "Press and hold", Width = 240, Height = 100 };
+            // The button's face is red: a picture held over it shows red, whatever colour it turns to later.
+            h.bg = new Border { Background = new SolidColorBrush(Color.FromRgb(220, 40, 50)) };
+            h.btn = new Button { Content = h.bg, Width = 240, Height = 100, Padding = new Thickness(0),
+                HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
             h.btn.Click += h.OnButtonClick;
-            h.bg = new Border { Background = new SolidColorBrush(Color.FromRgb(40, 90, 220)), Child = h.btn };
-            h.win = new Window { Title = "Solvivan hold test", Width = 640, Height = 420, Left = 240, Top = 200, Topmost = true, ShowInTaskbar = false, Content = h.bg };
+            h.win = new Window { Title = "Solvivan hold test", Width = 640, Height = 420, Left = 240, Top = 200, Topmost = true, ShowInTaskbar = false, Content = h.btn };
             // On-top windows left by earlier checks would catch the presses.
             var strays = Application.Current.Windows.OfType<Window>().Where(w => w.IsVisible && w.Topmost).ToList();
             foreach (var w in strays) w.Hide();
