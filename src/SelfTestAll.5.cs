@@ -235,9 +235,6 @@ public static partial class SelfTestAll
         ok &= pass;
     }
 
-    static Button FindButton(Window w, string name) =>
-        Descendants<Button>(w).FirstOrDefault(b => AutomationProperties.GetName(b).StartsWith(name));
-
     /// <summary>Waits for the quick preview to be visible and laid out, skipping <paramref name="not"/>.</summary>
     static async Task<QuickPreview> WaitPreview(QuickPreview @not = null) =>
         await Until(() =>

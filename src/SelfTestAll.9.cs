@@ -243,21 +243,21 @@ namespace Clip
                     var it = (System.Windows.Controls.MenuItem)menu.Items.Cast<System.Windows.FrameworkElement>()
                         .First(i => i is System.Windows.Controls.MenuItem m && (string)m.Header == header);
                     if (!it.IsEnabled) return false;
-                    WS.Input.Mouse.Synchronize(it); await Settle();
-                    WS.Input.Mouse.RaiseEvent(it, new WS.Input.MouseButtonEventArgs(
+                    WS.Input.Mouse.Synchronize(); await Settle();
+                    it.RaiseEvent(new WS.Input.MouseButtonEventArgs(
                         WS.Input.Mouse.PrimaryDevice, 0, WS.Input.MouseButton.Left) { RoutedEvent = System.Windows.Controls.Control.MouseUpEvent });
                     res.Add(header);
                     // If the check is still false when the timeout runs out, the item counts as
                     // failed and the menu is left as it is.
-                    if (!await Until<bool?>(() => check() ? true : null, ms)) return false;
+                    if (!await Until(check, ms)) return false;
                     if (menu.IsOpen)
                     {
                         await Settle();
                         // Cycling IsOpen runs the menu's own close path, and IsSubmenuOpen is
                         // cleared on both sides of it, so the next Item call reopens the menu
                         // fresh.
-                        menu.IsSubmenuOpen = false; menu.IsOpen = true; menu.IsOpen = false;
-                        menu.IsSubmenuOpen = false;
+                        it.IsSubmenuOpen = false; menu.IsOpen = true; menu.IsOpen = false;
+                        it.IsSubmenuOpen = false;
                     }
                     return true;
                 }

@@ -169,16 +169,58 @@ public static partial class SelfTestAll
         Prompt.FontHook = () => _font;
     }
 
-    /// <summary>Records three seconds of a test stage into the captures and the library.</summary>
-    static async Task<string> RecordStage(ClipLibrary library)
+    /// <summary>Records three seconds of a test stage (an MP4, or a GIF) into the captures and the library.</summary>
+    static async Task<string> RecordStage(ClipLibrary library, bool gif = false)
     {
         using var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);
-        var mp4 = Path.Combine(AppPaths.CapturesDir, "selftest-recording.mp4");
-        var rec = new ScreenRecorder(stage.Region, mp4, new RecordOptions(RecordFormat.Mp4, false, false, false, 30));
+        var path = Path.Combine(AppPaths.CapturesDir, gif ? "selftest-recording.gif" : "selftest-recording.mp4");
+        var rec = new ScreenRecorder(stage.Region, path, new RecordOptions(gif ? RecordFormat.Gif : RecordFormat.Mp4, false, false, false, gif ? 10 : 30));
         rec.Start();
         await Task.Delay(3000);
         rec.Stop();
-        library.UpsertMedia(new MediaEntry(Guid.NewGuid().ToString("N"), mp4, DateTime.Now, "Screen recording", "Solvivan test", "video", "", ""));
-        return mp4;
+        library.UpsertMedia(new MediaEntry(Guid.NewGuid().ToString("N"), path, DateTime.Now, gif ? "GIF" : "Screen recording", "Solvivan test", gif ? "gif" : "video", "", ""));
+        return path;
+    }
+
+    /// <summary>Runs a task to its end on the UI thread, pumping the dispatcher meanwhile.</summary>
+    static T Pumped<T>(Task<T> task)
+    {
+        var frame = new System.Windows.Threading.DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        if (!task.IsCompleted) System.Windows.Threading.Dispatcher.PushFrame(frame);
+        return task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>The quick set-up of Run(): a library holding the billing capture, a video and a GIF, the
+    /// video open, the library window, and an editor over the billing shot; AI answers from the mock.</summary>
+    static (ClipLibrary library, VideoWindow video, LibraryWindow lib, EditorWindow ed1, ClipDocument doc, AnnotationSurface s) Fast()
+    {
+        if (_dir.Length == 0) _dir = Path.Combine(Path.GetTempPath(), "solvivan-selftest-all");
+        Directory.CreateDirectory(_dir);
+        AppPaths.CapturesDir = Path.Combine(_dir, "captures");
+        AppPaths.DataDir = Path.Combine(_dir, "data");
+        Directory.CreateDirectory(AppPaths.DataDir);
+        InstallHooks();
+        // The mock and the service serve the whole run, so they are not disposed here.
+        var mockAi = new SelfTestIntegration.MockAi();
+        new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
+        var library = new ClipLibrary();
+        var svc = new CaptureService(library);
+
+        var shot = new FormatConvertedBitmap(Demo.RenderElement(Demo.MockBilling(), 1400, 860), PixelFormats.Bgra32, null, 0);
+        shot.Freeze();
+        var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud", Url = "https://console.acme.example/billing" } };
+        ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt));
+        library.Upsert(doc);
+        var videoPath = Pumped(RecordStage(library));
+        Pumped(RecordStage(library, gif: true));
+
+        svc.OpenMedia(videoPath);
+        var video = Pumped(Until(() => Application.Current.Windows.OfType<VideoWindow>().LastOrDefault(w => w.IsVisible), 8000))!;
+        var lib = new LibraryWindow(svc);
+        lib.Show();
+        var ed1 = svc.OpenEditor(doc);
+        Pumped(Settle().ContinueWith(_ => true));
+        return (library, video, lib, ed1, doc, ed1.Surface);
     }
 }

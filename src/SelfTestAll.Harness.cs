@@ -93,15 +93,7 @@ public static partial class SelfTestAll
     /// <summary>Runs one async case to its end: Run() is synchronous, so the dispatcher is pumped meanwhile.</summary>
     static (string name, bool ok, string detail) Case(string name, Func<Task<(bool, string)>> t)
     {
-        try
-        {
-            var task = t();
-            var frame = new DispatcherFrame();
-            task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
-            if (!task.IsCompleted) Dispatcher.PushFrame(frame);
-            var (ok, detail) = task.GetAwaiter().GetResult();
-            return (name, ok, detail);
-        }
+        try { var (ok, detail) = Pumped(t()); return (name, ok, detail); }
         catch (Exception e) { return (name, false, $"{e.GetType().Name}: {e.Message}"); }
     }
 
