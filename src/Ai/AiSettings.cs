@@ -145,16 +145,7 @@ public sealed class AiSettings
     public bool TextBold { get; set; }
 
     /// <summary>The summary saved beside a recording (its .summary.json), or "" when there is none.</summary>
-    public string GetDescription(string mediaPath)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(File.ReadAllText(Path.ChangeExtension(mediaPath, ".summary.json")));
-            return doc.RootElement.EnumerateObject().FirstOrDefault(p => p.Name.Equals("Summary", StringComparison.OrdinalIgnoreCase)).Value
-                is { ValueKind: JsonValueKind.String } v ? v.GetString()! : "";
-        }
-        catch { return ""; }
-    }
+    public string GetDescription(string mediaPath) => Video.VideoSummaries.Load(mediaPath)?.Summary ?? "";
 
     /// <summary>A new copy of the saved settings; defaults when the file is missing or unreadable.</summary>
     public static AiSettings Load()
