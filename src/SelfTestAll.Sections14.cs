@@ -153,7 +153,9 @@ public static partial class SelfTestAll
         await Section("SETTINGS, BUG REPORTS");
         await Check2("screen memory settings apply at once", run.MemorySettings);
         await Check2("a bug report hides private details and marks the clicks", run.BugReport);
-        svc.SelectHook = run.PickSelection;  // the bug report check clears the hook it set
+        // The bug report check clears the selection hook it set and leaves its answer to the all-in-one menu.
+        svc.SelectHook = run.PickSelection;
+        svc.AllInOneHook = null;
         await Check2("a bug report goes to Jira, Linear, GitHub, Slack and the clipboard", run.SendToTrackers);
 
         await Section("EDIT A VIDEO BY ITS TEXT");
