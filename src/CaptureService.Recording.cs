@@ -25,7 +25,7 @@ public sealed partial class CaptureService
     public string? LastMeeting { get; private set; }
 
     /// <summary>Shows the recorder bar on the area and waits until it closes; a kept recording goes
-    /// into the library (which makes its thumbnail) and opens in the player. The runs that lead
+    /// into the library with its thumbnail and opens in the player. The runs that lead
     /// here have asked the gate.</summary>
     public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null)
     {
@@ -72,6 +72,7 @@ public sealed partial class CaptureService
         var id = Guid.NewGuid().ToString("N");
         Library.UpsertMedia(new MediaEntry(id, result, at,
             string.IsNullOrWhiteSpace(title) ? AppPaths.FriendlyName(at, false) : title, app, kind, cameraOnly ? "camera" : ""));
+        try { await VideoWindow.SaveThumb(id, result); } catch { }
         NotifyLibraryChanged();
         OpenMedia(result);
     }
@@ -150,6 +151,7 @@ public sealed partial class CaptureService
 
         var id = Guid.NewGuid().ToString("N");
         Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
+        try { await VideoWindow.SaveThumb(id, path); } catch { }
         NotifyLibraryChanged();
         LastMeeting = path;
         var md = MeetingNotesMaker.MarkdownPath(path);
