@@ -52,6 +52,9 @@ public static class Demo
         body.Children.Add(Box(Color.FromRgb(253, 236, 236),
             T("Payment failed: your card was declined", 22, true, new SolidColorBrush(Color.FromRgb(180, 35, 24))),
             T("Invoice INV-20931 for $1,240.00 could not be charged. Update the payment method to keep your workspace.", 16, false, Muted)));
+        // The plan and the heading put the card number and the key where the filmed markup's redactions go.
+        body.Children.Add(Box(Color.FromRgb(246, 248, 250), T("Plan: Team · 24 seats · renews on 1 March")));
+        body.Children.Add(T("Payment method", 16, true));
         body.Children.Add(Box(Color.FromRgb(246, 248, 250),
             T("Account owner: Maria Kovacs · maria.kovacs@northwind.example · +1 555 0142"),
             T("Card: Visa 4242 4242 4242 4242 · expires 08/27 · declined"),
