@@ -292,7 +292,9 @@ public sealed partial class CaptureService
             var at = DateTime.Now;
             var path = AppPaths.NewCapturePath(at, ".mp4");
             if (!await ScreenTape.WriteAsync(frames, area, until, path)) return null;
-            Library.UpsertMedia(new MediaEntry(Guid.NewGuid().ToString("N"), path, at, title, app, "video", "rewind"));
+            var id = Guid.NewGuid().ToString("N");
+            Library.UpsertMedia(new MediaEntry(id, path, at, title, app, "video", "rewind"));
+            try { await Video.VideoWindow.SaveThumb(id, path); } catch { }
             NotifyLibraryChanged();
             return path;
         }
