@@ -236,13 +236,6 @@ public partial class App : System.Windows.Application
         Current.Shutdown();
     }
 
-    /// <summary>A self-test log's exit code: 0 when no line failed.</summary>
-    static int Verdict(string log)
-    {
-        Console.WriteLine(log);
-        return log.Contains("FAIL") ? 1 : 0;
-    }
-
     static int Forward(string[] args)
     {
         try

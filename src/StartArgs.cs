@@ -9,7 +9,7 @@ public enum StartMode
     RegisterSearch,
     /// <summary>--uninstall [--quiet]</summary>
     Uninstall,
-    /// <summary>--selftest dir, --selftest-all [dir], --selftest-ui/-integration/-live/-provider dir, --selftest-scroll dir browser [--real]</summary>
+    /// <summary>--selftest dir, --selftest-all [dir], --selftest-film/-ui/-integration/-live/-provider dir, --selftest-scroll dir browser [--real]</summary>
     SelfTest,
     /// <summary>--test-stage: one plain window another self-test process puts in front.</summary>
     TestStage,
@@ -21,7 +21,7 @@ public enum StartMode
 public sealed class StartArgs
 {
     public StartMode Mode { get; private init; } = StartMode.Tray;
-    /// <summary>Which self-test: "" (--selftest), "all", "ui", "integration", "live", "provider", "scroll".</summary>
+    /// <summary>Which self-test: "" (--selftest), "all", "film", "ui", "integration", "live", "provider", "scroll".</summary>
     public string Test { get; private init; } = "";
     /// <summary>The self-test's output folder (empty when none was given).</summary>
     public string Dir { get; private init; } = "";
