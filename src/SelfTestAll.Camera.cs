@@ -1,3 +1,4 @@
+// STAND-IN (self-test only): a camera for the tray sweep, a flat grey picture in place of a device.
 namespace Clip;
 
 public static partial class SelfTestAll
