@@ -20,16 +20,8 @@ public static partial class SelfTestAll
     /// <summary>Runs every section into <paramref name="dir"/>; 0 when every check passed.</summary>
     public static async Task<int> RunAllAsync(string dir)
     {
-        _dir = dir;
-        Directory.CreateDirectory(dir);
-        // Captures, settings and the library live in the test folder, never in the user's own.
-        AppPaths.CapturesDir = Path.Combine(dir, "captures");
-        AppPaths.DataDir = Path.Combine(dir, "data");
-        Directory.CreateDirectory(AppPaths.DataDir);
-        InstallHooks();
+        using var mockAi = Prepare(dir);
 
-        using var mockAi = new SelfTestIntegration.MockAi();
-        new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
         using var library = new ClipLibrary();
         using var svc = new CaptureService(library);
 
@@ -105,10 +97,9 @@ public static partial class SelfTestAll
         return _pass == _total ? 0 : 1;
     }
 
-    static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
-
-    /// <summary>--selftest-film dir: films the flows (a video and posters per take) and the stills.</summary>
-    public static async Task<int> FilmAsync(string dir)
+    /// <summary>Points captures, settings and the library into the test folder (never the user's own),
+    /// answers the dialogs through the hooks and sets the mock AI provider up; the caller disposes it.</summary>
+    static SelfTestIntegration.MockAi Prepare(string dir)
     {
         _dir = dir;
         Directory.CreateDirectory(dir);
@@ -116,8 +107,17 @@ public static partial class SelfTestAll
         AppPaths.DataDir = Path.Combine(dir, "data");
         Directory.CreateDirectory(AppPaths.DataDir);
         InstallHooks();
-        using var mockAi = new SelfTestIntegration.MockAi();
+        var mockAi = new SelfTestIntegration.MockAi();
         new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
+        return mockAi;
+    }
+
+    static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
+
+    /// <summary>--selftest-film dir: films the flows (a video and posters per take) and the stills.</summary>
+    public static async Task<int> FilmAsync(string dir)
+    {
+        using var mockAi = Prepare(dir);
         using var library = new ClipLibrary();
         using var svc = new CaptureService(library);
 
