@@ -187,6 +187,8 @@ namespace Clip
             foreach (var s in sites) Nav(SiteFilters, s, "cloud", "site", _site == s, () => _site = s);
             Nav(TagFilters, "All tags", "stamp", "tag", _tag == null, () => _tag = null);
             foreach (var t in tags) Nav(TagFilters, t, "stamp", "tag", _tag == t, () => _tag = t);
+            Fold(SiteFilters, "sites");
+            Fold(TagFilters, "tags");
             // Hide a category with nothing filed under it rather than offer dead choices.
             SitesLabel.Visibility = SiteFilters.Visibility = sites.Count == 0 ? WpfVisibility.Collapsed : WpfVisibility.Visible;
             TagsLabel.Visibility = TagFilters.Visibility = tags.Count == 0 ? WpfVisibility.Collapsed : WpfVisibility.Visible;
@@ -229,6 +231,7 @@ namespace Clip
             Nav(AppFilters, "All apps", "app", "app", _app == null, () => _app = null);
             foreach (var name in Library.Apps())
                 Nav(AppFilters, name, "app", "app", _app == name, () => _app = name);
+            Fold(AppFilters, "apps");
         }
 
         public void Refresh()
