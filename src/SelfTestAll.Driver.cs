@@ -98,6 +98,7 @@ public static partial class SelfTestAll
 
         await Sections14(run);
         await LaterSections(run);
+        await PhaseLoomAsync(run.svc, run.library);
 
         Log.AppendLine($"SUMMARY {_pass}/{_total} passed");
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());

@@ -125,6 +125,7 @@ public static partial class SelfTestAll
                 await Check2("sign in with Microsoft: the picker, the session and Settings", acct.AccountSignInAsync);
                 await Check2("an uploaded clip's watch page: captions, preview, poster and link options", acct.WatchPage);
                 await Check2("a picture shared as a link: uploaded without the email, listed and stopped in Settings", () => LinkSharing(sb, run.svc, run.shot));
+                await LinksLastCheckAsync(sb);
                 await Check2("an unreachable account server leaves the user signed in", acct.ServerDown);
                 await Check2("a rename reaches the app, and ending the sessions signs out here", acct.RenameAndSignOut);
                 await Check2("once a week the sign-in card holds a new editor", acct.AccountWaitAndNudgeAsync);
