@@ -9,8 +9,8 @@ namespace Clip;
 public sealed partial class CaptureService
 {
     /// <summary>Opens a video or GIF in the video window. Its frames go to the editor, its guides
-    /// open for editing, and with "Transcribe recordings when they stop" a video without a
-    /// transcript is transcribed in the background while it shows.</summary>
+    /// open for editing, and with "Transcribe recordings when they stop" (or "Write a title and summary")
+    /// a video without a transcript is transcribed in the background while it shows (then summed up).</summary>
     public void OpenMedia(string path)
     {
         var vw = new VideoWindow(path, Library, doc => OpenEditor(doc))
@@ -28,13 +28,15 @@ public sealed partial class CaptureService
         vw.Show();
         vw.Activate();
         if (path.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase) && !File.Exists(Path.ChangeExtension(path, ".srt"))
-            && Transcriber.Available && AiSettings.Load().AutoTranscribe)
+            && Transcriber.Available && (AiSettings.Load().AutoTranscribe || AiSettings.Load().AutoSummary))
             _ = TranscribeRecordingAsync(vw, path);
     }
 
     async Task TranscribeRecordingAsync(VideoWindow vw, string path)
     {
         vw.ShowTranscribing(TimeSpan.Zero);
-        vw.TranscriptDone(await TranscribeInBackgroundAsync(path, wait: true, progress: new Progress<TimeSpan>(vw.ShowTranscribing)));
+        var segs = await TranscribeInBackgroundAsync(path, wait: true, progress: new Progress<TimeSpan>(vw.ShowTranscribing));
+        vw.TranscriptDone(segs);
+        if (segs is { Count: > 0 } && AiSettings.Load().AutoSummary) vw.ShowSummary(await VideoSummaries.MakeAsync(path, segs, Ai));
     }
 }
