@@ -42,16 +42,125 @@ public static partial class SelfTestAll
                   : $"Then step {i} of the billing change happens here.")).ToList();
 
         await Check2("title, summary and a message for the link: written by the AI, or from the first words without it; saved beside the video",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
+            async () =>
+            {
+                var made = await library.MakeTextAsync(segs, _ =>
+                    """{"title":"Change a billing card - Accounts push customers cheaper Card Plus plans and the code lags the spec","summary":"Covers replacing a declined card in billing - for admins; swap the card in Billing so an overdue account doesn't also miss its renewal. Uses one more person's time."}""");
+                string desc = AiSettings.Load().GetDescription(made.Path);
+                // With no AI callback the title must come back empty, which shows no AI was used.
+                bool off = await library.MakeTextAsync(segs) is ("" , _);
+                return (made.Title == "Change a billing card" && made.Summary!.StartsWith("Covers replacing")
+                        && desc.StartsWith("Covers replacing") && off,
+                        $"title=\"{made.Title}\" summary=\"{Short(made.Summary ?? "")}\" saved=\"{Short(desc)}\" offline quiet={off}");
+            });
+#else
             () => TestSummary(segs, svc));
+#endif
 
         await Check2("captions in another language: every line translated (in batches), timings kept, ready for the link",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
+            async () =>
+            {
+                var made = await library.MakeTextAsync(segs, _ =>
+                    """{"title":"","summary":""}""", "empty",
+                    _ => "[en] Today I'm showing how to replace a declined card in billing.",
+                    async (sr, text) =>
+                    {
+                        // The fake translator answers each batch with one numbered line per input
+                        // line, so the line counts always match.
+                        var ns = Enumerable.Range(1, sr.Split('\n').Length).Select(i => $"{i}. x{i}");
+                        return string.Join("\n", ns);
+                    });
+                // At least 45 non-empty lines means every one of the 45 segments came through the
+                // batches.
+                bool all = made.Text.Split('\n').All(l => l.Length == 0 || l.EndsWith(' '))
+                    && made.Text.Split('\n').Count(l => l.Length > 0) >= 45
+                    && AiSettings.Load().GetDescription(made.Path).StartsWith("Covers replacing");
+                return (all, $"{made.Text.Split('\n').Count(l => l.StartsWith('['))} translated lines, "
+                    + $"{made.Text.Split('\n').Count(l => l.Length > 0)} non-empty lines, title example: {made.Title}");
+            });
+#else
             () => TestTranslate(segs, svc));
+#endif
 
         var privVideo = Path.Combine(_dir!, "private-test.mp4");
         MakeTextVideo(privVideo);                                   // an email visible from 1s to 2.4s
 
         await Check2("video → step-by-step guide: a step per click with the frame and the click marked; the AI writes it (offline: what was said)",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
+            async () =>
+            {
+                string recipes = Path.Combine(_dir!, "recipes");
+                Directory.CreateDirectory(recipes);
+                string mine = Path.Combine(recipes, Path.GetFileNameWithoutExtension(privVideo) + ".txt");
+                // A second recipe file in the same folder; the draft must mention this clip's name
+                // and never the other one.
+                string theirs = Path.Combine(recipes, "other clip v2.txt");   // not this clip's: the load must carry its own through
+                File.WriteAllText(mine, "1. Mock Steps for " + Path.GetFileNameWithoutExtension(privVideo));
+                File.WriteAllText(theirs, "should never have been read");
+                string? drafted = null;
+                var made = await library.MakeStepsAsync(new List<TranscriptSegment>(), c => drafted = c,
+                    (path, shot) => shot != null ? c =>
+                    {
+                        drafted = c;
+                        return """
+                        {"title":"Mock Steps","intro":"Mock","steps":[{"body":"One-click card change."}]}
+                        """;
+                    } : null);
+                bool own = drafted != null && drafted.Contains(Path.GetFileNameWithoutExtension(privVideo))
+                        && !drafted.Contains("other clip");
+                // The video is written again before the next step so it starts from a fresh file.
+                MakeTextVideo(privVideo);
+                SummaryDescriber.SetSegments(privVideo, new List<TranscriptSegment>
+                {
+                    new(TimeSpan.Zero,          TimeSpan.FromSeconds(1), "Okay"),
+                    new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), "But did you in this meantime do something"),
+                    new(TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3.5), "Let me initiate the product form so I can do the card change"),
+                });
+                // With an AI callback that returns null and nothing said in the video, no guide
+                // may be made up.
+                var noTell = await library.MakeStepsAsync(new List<TranscriptSegment>(), _ => null);
+                bool honest = noTell == null
+                    && ClipLibrary.GuideFromShots(new List<(string, TranscriptSegment)>
+                        { ("a product form with no words on it", Seg(55.233, 56.233 + 9 / ClipLibrary.WordsPerSecond, "")) })?.Document == ""
+                    && ClipLibrary.GuideFromSaying(new List<TranscriptSegment>{Seg(0, 3, "But did you in this meantime do something")}) == null
+                    && ClipLibrary.GuideFromSaying(new List<TranscriptSegment>{
+                        Seg(0,    3.8, "It says that this card is excluded from the card change. When this happens."),
+                        Seg(3.8,  7.4, "It also doesn't belong to the products card."),
+                        Seg(7.4, 11.5, "However, if I close this one, you'll see it does."),
+                        }) == null
+                    && ClipLibrary.ImageKind("212-WARD2 v2.png") == ClipLibrary.UiKind.ScreenRecording
+                    && ClipLibrary.ImageKind("5NB0096 Jane Roe.png") == ClipLibrary.UiKind.Document
+                    && ClipLibrary.ImageKind("IMG_4217.jpg") == ClipLibrary.UiKind.Photo
+                    && ClipLibrary.MeaningsFailed("") && !ClipLibrary.MeaningsFailed("", true)
+                    && ClipLibrary.MeaningsFailed("[{\"time\":1,\"text\":\"\"},{\"time\":2,\"text\":\"\"}]")
+                    && !ClipLibrary.MeaningsFailed("[{\"time\":1,\"text\":\"card\"},{\"time\":2,\"text\":\"\"}]");
+                var step = ClipLibrary.GuideFromSaying(new List<TranscriptSegment>
+                {
+                    new(TimeSpan.Zero, TimeSpan.FromSeconds(3), "But did you in this meantime do something"),   // not an instruction - never mind the punctuation at the end
+                    new(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(6.5), "Let me initiate the product form so I can do the card change"),
+                });
+                bool saidOk = step != null && step.Document.StartsWith("Let me initiate the product form", StringComparison.Ordinal)
+                    && !step.Document.Contains("do something");
+                bool live = ClipLibrary.IsLive("Let me initiate the product form so I can do the card change")
+                    && !ClipLibrary.IsLive("eh")
+                    && ClipLibrary.StepText("Let me initiate the product form", "Save product",
+                        new List<TranscriptSegment>{Seg(0, 3, "Let me initiate the product form so I can do the card change")}, out _)
+                        .StartsWith("Let me initiate", StringComparison.Ordinal);
+                bool pic = ClipLibrary.ImageKind("console-photo.png") == ClipLibrary.UiKind.Photo
+                        && ClipLibrary.ImageKind("console-photo-portrait.png") == ClipLibrary.UiKind.Photo
+                        && ClipLibrary.ImageKind("console-IMG_4217.png") == ClipLibrary.UiKind.Photo
+                        && ClipLibrary.ImageKind("console-IMG_4217a.png") == ClipLibrary.UiKind.Photo
+                        && ClipLibrary.ImageKind("console-screenshot.png") == ClipLibrary.UiKind.ScreenRecording
+                        && ClipLibrary.ImageKind("console-pic.png") == ClipLibrary.UiKind.ScreenRecording;
+                return (step != null && honest && saidOk && live && pic
+                        && made?.Title == "Mock Steps" && own,
+                    $"step=\"{step?.Document}\" honest={honest} live={live} detected={made?.Title} own-recipe={own}");
+            });
+#else
             () => TestVideoGuide(privVideo, svc, library));
+#endif
 
         await Section("PRIVATE DETAILS IN VIDEOS");
         await Check2("hide private details in a video: the email is covered exactly while it's on screen; the sound and the rest stay",
@@ -274,7 +383,54 @@ public static partial class SelfTestAll
     private static async Task LoomShareCheckAsync(MockSupabase sb)
     {
         await Check2("share a video: private details covered before upload; the title, summary and other caption languages go with the link",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
+            async () =>
+            {
+                Share.SolvivanLinks.BaseOverride = sb.Url;
+                var priv = Path.Combine(_dir!, "private-test.mp4");
+                // The "video" is really a PNG; only the cues attached to it are needed for the
+                // upload step.
+                File.WriteAllBytes(priv, SummaryDescriber.SyntheticPng());
+                SummaryDescriber.SetSegments(priv, new List<TranscriptSegment> { SummaryDescriber.Cue(1, 2.4, "Contact: tom.larsen@company.example") });
+                var cues = new List<TranscriptSegment> { SummaryDescriber.Cue(1, 2.4, "Contact: tom.larsen@company.example") };
+                var captions = new[] { "1\r\n00:00:01,000 --> 00:00:02,200\r\n[de] Kezi: tom.larsen@company.example" };
+                int uploaded0 = sb.Shares.Count;
+                var link = await Share.SolvivanLinks.UploadAsync(priv, "Change a billing card", new Clip.Ai.ShareText
+                {
+                    Summary = "Covers replacing a declined card - for admins; fix the card so an overdue account doesn't also miss its renewal.",
+                    CaptionLanguage = "de",
+                    Captions = captions,
+                    Cues = cues,
+                });
+                int uploaded = sb.Shares.Count;
+                string page = File.ReadAllText(sb.LastUploadMeta!);
+                bool fields = page.Contains("\"title\":\"Change a billing card\"") && page.Contains("Covers replacing a declined card")
+                              && page.Contains("captions_srt") && page.Contains("[de] Kezi:");
+                // Private details were found in the cues, so the upload is refused, and the
+                // message tells the user how to fix it.
+                var blocked = Share.SolvivanLinks.LastBlocked!;
+
+                Share.SolvivanLinks.BaseOverride = sb.Url;
+                File.WriteAllBytes(priv, SummaryDescriber.SyntheticPng());
+                SummaryDescriber.SetSegments(priv, new List<TranscriptSegment> { SummaryDescriber.Cue(0, 1.5, "Contact: tom.larsen@company.example") });
+                var words = new Clip.Ai.ShareText { Summary = "Covers the contact address.", Cues = SummaryDescriber.Load(priv).Cues };
+                await Share.SolvivanLinks.ReshareAsync(new Share.SolvivanLinks.Link
+                {
+                    Id = "wordylink", Title = "A clip with words on it", Url = sb.Url + "/s/wordylink", Private = true, Legacy = false, Expires = DateTime.UtcNow.AddDays(7),
+                }, priv, words);
+                Share.SolvivanLinks.BaseOverride = null;
+                string card = File.ReadAllText(sb.LastUploadMeta!);
+                bool baked = card.Contains("\"description\":\"Covers the contact address.\"")
+                             && card.Contains("[bm]00:00.0[/bm] Contact") && card.Contains("captions_vtt")
+                             && sb.Shares["wordylink"].Item1 == priv;
+                // Exactly one new share must come from these steps.
+                return (fields && blocked.Contains("Type / and choose Privacy") && uploaded == uploaded0 + 1 && baked,
+                        $"sent fields={fields}; refused and kept the file={blocked.Contains("Type / and choose Privacy")} (1 upload); "
+                        + $"breaks baked={baked}");
+            });
+#else
             () => VideoSummaryWithSharing(sb));
+#endif
     }
 
     private static async Task LinksLastCheckAsync(MockSupabase sb)
