@@ -65,9 +65,9 @@ private sealed partial class RunState
         var probes = new List<System.Windows.Media.Imaging.BitmapSource>();
         Video.AutoZoom.ReadFrames(file, (bm, sec) =>
         {
-            // Hashes only the first 32x18 pixels of each frame as a 64-bit fingerprint, so a frame
-            // counts as new only when that corner changes.
-            var px = new byte[4 * 32 * 18]; bm.CopyPixels(px, 4 * 32, 0); ulong h = 1469598103934665603UL; foreach (var b in px) h = (h ^ b) * 1099511628211UL;
+            // Hashes a 32x18 thumbnail of each frame as a 64-bit fingerprint, so a frame counts as
+            // new only when the picture changes.
+            var px = new byte[4 * 32 * 18]; new System.Windows.Media.Imaging.TransformedBitmap(bm, new System.Windows.Media.ScaleTransform(32.0 / bm.PixelWidth, 18.0 / bm.PixelHeight)).CopyPixels(px, 4 * 32, 0); ulong h = 1469598103934665603UL; foreach (var b in px) h = (h ^ b) * 1099511628211UL;
             if (first < 0) first = sec;
             // distinct counts changes from the previous frame, not unique frames overall, so an
             // A-B-A sequence counts three.
