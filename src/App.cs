@@ -173,7 +173,8 @@ public partial class App : System.Windows.Application
     void Opened(StartArgs start)
     {
         if (_service is not { } svc) return;
-        foreach (var link in start.Links) svc.HandleAppLink(link);
+        foreach (var link in start.Links)
+            if (!svc.HandleAppLink(link)) _ = AccountWindow.HandleLinkAsync(link);
         foreach (var file in start.Files)
             try { Open(svc, file); }
             catch (Exception ex) { Prompt.Error(null, "Couldn't open " + Path.GetFileName(file) + ": " + ex.Message); }
