@@ -153,7 +153,7 @@ public partial class App : System.Windows.Application
         // Sign-in is required: a start without it shows the sign-in window, and the bar after it.
         AccountWindow.Completed += () => _service.ShowCapture?.Invoke();
         if (!Account.Allowed && !start.Background) AccountWindow.Present(AccountWindow.Step.SignIn);
-        if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
+        if (start.Background && (start.ShowBar || Settings.CaptureAtStartup)) _service.ShowCapture();
         Tour.Begin(_service);
         // 12. The links and files of this launch.
         Opened(start);

@@ -29,7 +29,7 @@ public sealed class StartArgs
     public string Browser { get; private init; } = "";
     public bool Real { get; private init; }
     public bool Quiet { get; private init; }
-    /// <summary>--background or --verify-update: tray only; the bar only when CaptureAtStartup.</summary>
+    /// <summary>--background or --verify-update: tray only; the bar only with --show-bar or CaptureAtStartup.</summary>
     public bool Background { get; private init; }
     public bool ShowBar { get; private init; }
     /// <summary>Started by the update helper, which waits for the healthy signal.</summary>

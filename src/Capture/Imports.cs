@@ -111,6 +111,8 @@ public sealed partial class CaptureService
             {
                 await ImportPdfAsync(e.FullPath, "Printed");
                 PrintedJobs++;
+                // The printer writes every job to the same file: gone, the next job is created anew.
+                File.Delete(e.FullPath);
             }
             catch (Exception ex) { Toast.Show("The printed page could not be read: " + ex.Message, 4000); }
         });
