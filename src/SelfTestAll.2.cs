@@ -42,6 +42,7 @@ public static partial class SelfTestAll
                   : $"Then step {i} of the billing change happens here.")).ToList();
 
         await Check2("title, summary and a message for the link: written by the AI, or from the first words without it; saved beside the video",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
                 var made = await library.MakeTextAsync(segs, _ =>
@@ -53,8 +54,12 @@ public static partial class SelfTestAll
                         && desc.StartsWith("Covers replacing") && off,
                         $"title=\"{made.Title}\" summary=\"{Short(made.Summary ?? "")}\" saved=\"{Short(desc)}\" offline quiet={off}");
             });
+#else
+            () => TestSummary(segs, svc));
+#endif
 
         await Check2("captions in another language: every line translated (in batches), timings kept, ready for the link",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
                 var made = await library.MakeTextAsync(segs, _ =>
@@ -75,11 +80,15 @@ public static partial class SelfTestAll
                 return (all, $"{made.Text.Split('\n').Count(l => l.StartsWith('['))} translated lines, "
                     + $"{made.Text.Split('\n').Count(l => l.Length > 0)} non-empty lines, title example: {made.Title}");
             });
+#else
+            () => TestTranslate(segs, svc));
+#endif
 
         var privVideo = Path.Combine(_dir!, "private-test.mp4");
         MakeTextVideo(privVideo);                                   // an email visible from 1s to 2.4s
 
         await Check2("video → step-by-step guide: a step per click with the frame and the click marked; the AI writes it (offline: what was said)",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
                 string recipes = Path.Combine(_dir!, "recipes");
@@ -149,6 +158,9 @@ public static partial class SelfTestAll
                         && made?.Title == "Mock Steps" && own,
                     $"step=\"{step?.Document}\" honest={honest} live={live} detected={made?.Title} own-recipe={own}");
             });
+#else
+            () => TestVideoGuide(privVideo, svc, library));
+#endif
 
         await Section("PRIVATE DETAILS IN VIDEOS");
         await Check2("hide private details in a video: the email is covered exactly while it's on screen; the sound and the rest stay",
@@ -371,6 +383,7 @@ public static partial class SelfTestAll
     private static async Task LoomShareCheckAsync(MockSupabase sb)
     {
         await Check2("share a video: private details covered before upload; the title, summary and other caption languages go with the link",
+#if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
                 Share.SolvivanLinks.BaseOverride = sb.Url;
@@ -415,6 +428,9 @@ public static partial class SelfTestAll
                         $"sent fields={fields}; refused and kept the file={blocked.Contains("Type / and choose Privacy")} (1 upload); "
                         + $"breaks baked={baked}");
             });
+#else
+            () => VideoSummaryWithSharing(sb));
+#endif
     }
 
     private static async Task LinksLastCheckAsync(MockSupabase sb)
