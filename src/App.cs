@@ -153,7 +153,7 @@ public partial class App : System.Windows.Application
         // Sign-in is required: a start without it shows the sign-in window, and the bar after it.
         AccountWindow.Completed += () => _service.ShowCapture?.Invoke();
         if (!Account.Allowed && !start.Background) AccountWindow.Present(AccountWindow.Step.SignIn);
-        if (start.Background && Settings.CaptureAtStartup) _service.ShowCapture();
+        if (start.Background && (start.ShowBar || Settings.CaptureAtStartup)) _service.ShowCapture();
         Tour.Begin(_service);
         // 12. The links and files of this launch.
         Opened(start);
@@ -173,7 +173,8 @@ public partial class App : System.Windows.Application
     void Opened(StartArgs start)
     {
         if (_service is not { } svc) return;
-        foreach (var link in start.Links) svc.HandleAppLink(link);
+        foreach (var link in start.Links)
+            if (!svc.HandleAppLink(link)) _ = AccountWindow.HandleLinkAsync(link);
         foreach (var file in start.Files)
             try { Open(svc, file); }
             catch (Exception ex) { Prompt.Error(null, "Couldn't open " + Path.GetFileName(file) + ": " + ex.Message); }
