@@ -17,7 +17,9 @@ public partial class EditorWindow : Window
 {
     private readonly ClipDocument _doc;
     private readonly ClipLibrary _library;
-    private readonly IAiService _ai;
+    private readonly IAiService _givenAi;
+    /// <summary>The service's AI, which follows a Settings save (RunAi opens Settings), else the one handed in.</summary>
+    private IAiService _ai => _service?.Ai ?? _givenAi;
     private readonly CaptureService? _service;
     private bool _syncingProps, _loading, _dirty, _justCropped;
     private (int, int) _shownSize;
@@ -46,7 +48,7 @@ public partial class EditorWindow : Window
         Theme.Dress(this);
         _doc = doc;
         _library = library;
-        _ai = ai;
+        _givenAi = ai;
         _service = service;
         _shownSize = (doc.Original.PixelWidth, doc.Original.PixelHeight);
 
