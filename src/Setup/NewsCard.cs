@@ -85,7 +85,11 @@ public sealed class NewsCard : Window
         var card = BarKit.Card(stack, 14, new Thickness(18, 16, 18, 14));
         if (panel is not null) card.Background = panel;
         if (n.Pattern is not null)
-            card.Child = new Grid { Children = { new Border { Background = Dots(), Opacity = 0.12, CornerRadius = new CornerRadius(14) }, new Border { Child = card.Child } } };
+        {
+            // The content leaves the card before it goes into the grid (one parent at a time).
+            card.Child = null;
+            card.Child = new Grid { Children = { new Border { Background = Dots(), Opacity = 0.12, CornerRadius = new CornerRadius(14) }, new Border { Child = stack } } };
+        }
         var close = BarKit.CornerClose("Close");
         close.Click += (_, _) => Close();
         Content = new Grid { Margin = new Thickness(14), Children = { card, close } };
