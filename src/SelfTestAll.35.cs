@@ -87,8 +87,8 @@ public static partial class SelfTestAll
             Directory.CreateDirectory(AppPaths.DataDir);
             InstallHooks();
             using var library = new ClipLibrary();
-            // The gate always allows, so capture is never held back during the test.
-            using var service = new CaptureService(library) { Gate = () => true };
+            // Capture stays behind the sign-in gate, as in the program.
+            using var service = new CaptureService(library);
             var window = new CaptureWindow(service) { AllowClose = true };
             window.Show();
             window.Activate();
