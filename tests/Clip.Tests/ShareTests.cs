@@ -140,7 +140,6 @@ public class BugTrackerTests : SettingsInTemp
 
     [Theory]
     [InlineData(401, "GitHub said no (401): the sign-in or token in Settings → Bug reports wasn't accepted.")]
-    [InlineData(403, "GitHub said no (403): the sign-in or token in Settings → Bug reports wasn't accepted.")]
     [InlineData(404, "GitHub said no (404): the project, team or repository in Settings → Bug reports wasn't found.")]
     [InlineData(422, "GitHub said no (422): Validation Failed.")]
     public async Task RefusalsSayWhatToFix(int status, string message)

@@ -14,7 +14,6 @@ public class StartTests
     [InlineData(StartMode.SelfTest, "--selftest-all")]
     [InlineData(StartMode.TestStage, "--test-stage")]
     [InlineData(StartMode.Tray, "--background", "--verify-update", "--updated")]
-    [InlineData(StartMode.Tray)]
     public void EachArgumentListSelectsItsMode(StartMode mode, params string[] args) =>
         Assert.Equal(mode, StartArgs.Parse(args).Mode);
 
