@@ -56,6 +56,7 @@ public partial class App : System.Windows.Application
                 SignInNudge.Off = true;
                 Func<Task<int>>? test = start.Test switch
                 {
+                    "all" when start.Dir.Length == 0 => () => Task.FromResult(SelfTestAll.Run()),
                     "all" => () => SelfTestAll.RunAllAsync(start.Dir),
                     "film" => () => SelfTestAll.FilmAsync(start.Dir),
                     "" => () => SelfTestAll.ExitCode(SelfTest.RunAsync(start.Dir)),

@@ -308,6 +308,7 @@ namespace Clip
         private void Items_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             SelectionActions.Visibility = Items.SelectedItems.Count > 1 ? WpfVisibility.Visible : WpfVisibility.Hidden;
+            AddSelBtn.IsEnabled = SelectedItems.All(i => i.IsImage);   // only finished pictures go into a deck
             if (Items.SelectedItems.Count == 1 && Items.SelectedItem is CardVm one) ShowInfo(one);
             else InfoPanel.Visibility = WpfVisibility.Collapsed;
         }
@@ -634,6 +635,21 @@ namespace Clip
             else Share.OfficeWriter.Pptx(file, title, blocks);
             foreach (var d in docs) Share.ShareService.Log(Library, d, ext == ".docx" ? "Word" : ext == ".xlsx" ? "Excel" : "PowerPoint", file);
             Status.Text = $"Saved {docs.Count} capture(s) to {file}";
+        }
+
+        private string? _addedSet;   // the deck the last "Add to PowerPoint" wrote; the next add replaces it
+
+        /// <summary>The ticked pictures become a fresh PowerPoint deck, one slide each, opened in PowerPoint.</summary>
+        private void AddToPowerPoint_Click(object sender, RoutedEventArgs e)
+        {
+            var docs = SelectedDocs();
+            if (docs.Count == 0) return;
+            if (_addedSet != null) try { File.Delete(_addedSet); } catch (IOException) { }
+            var dir = Path.Combine(Path.GetTempPath(), "Solvivan");
+            Directory.CreateDirectory(dir);
+            _addedSet = Path.Combine(dir, $"Solvivan captures {DateTime.Now:yyyyMMdd-HHmmss-fff}.pptx");
+            Share.OfficeWriter.Pptx(_addedSet, "Solvivan captures", docs.Select(d => new Share.DocBlock(d.DisplayTitle, null, Renderer.Flatten(d))).ToList());
+            Prompt.Shell((Prompt.ShellHook is null ? "" : "office:") + _addedSet);
         }
 
         private void ExportSnagx()

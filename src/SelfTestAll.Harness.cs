@@ -191,3 +191,13 @@ public static partial class SelfTestAll
         }
     }
 }
+
+/// <summary>What PowerPoint shows after the library's "Add to PowerPoint": the pictures on the deck's slides.</summary>
+static class PowerPointApp
+{
+    public static int CountAddedPics(string path)
+    {
+        using var deck = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(path, false);
+        return deck.PresentationPart!.SlideParts.Sum(s => s.Slide.Descendants<DocumentFormat.OpenXml.Presentation.Picture>().Count());
+    }
+}
