@@ -231,10 +231,16 @@ public partial class App : System.Windows.Application
         if (Prompt.Ask(null, question) != MessageBoxResult.Yes) return;
         Restarts++;
         if (Prompt.Testing) return;
+        HandOver(Environment.ProcessPath!, "--show-bar");
+    }
+
+    /// <summary>Starts <paramref name="exe"/> as the running copy and ends this one.</summary>
+    public static void HandOver(string exe, string args)
+    {
         // The new copy must find the instance lock free, or it would only hand its arguments to us.
         _single?.ReleaseMutex();
         _single = null;
-        Process.Start(Environment.ProcessPath!, "--show-bar");
+        Process.Start(exe, args);
         Current.Shutdown();
     }
 

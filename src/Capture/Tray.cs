@@ -92,12 +92,7 @@ public sealed partial class CaptureService
         leaf("Check for updates", () => _ = CheckUpdatesAsync(true));
         leaf("Settings…", () => Dialogs.Settings(null, this));
         if (!Installer.RunningInstalled)
-            leaf("Install Solvivan…", () =>
-            {
-                var exe = Installer.Install();
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
-                Application.Current.Shutdown();
-            });
+            leaf("Install Solvivan…", () => App.HandOver(Installer.Install(), ""));
         leaf("Exit", () => Application.Current.Shutdown());
         return menu;
     }

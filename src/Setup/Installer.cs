@@ -134,6 +134,7 @@ public static class Installer
         // The Explorer "Edit with Solvivan" entries made in Solvivan's settings — every
         // registration we own goes, so nothing is left pointing at a deleted file.
         try { ShellIntegration.Unregister(); } catch { }
+        try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\solvivan", false); } catch { }   // LinkProtocol's solvivan: links
         try { Presence.UnregisterPictureVerbs(); } catch { }
         // And the PrintScreen takeover, if the user took it — put the standard
         // functions back before we go, while we can still remember we took them.
