@@ -224,7 +224,7 @@ namespace Clip
             AppFilters.Children.Clear();
             void Nav(StackPanel p, string text, string icon, string group, bool on, Action apply, string? heading = null)
             {
-                var rb = new RadioButton { Style = (Style)FindResource("Nav"), Content = Icons.WithText(icon, text), GroupName = group, IsChecked = on, ToolTip = text, Padding = new Thickness(8, 0, 8, 0), Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
+                var rb = new RadioButton { Style = (Style)FindResource("Nav"), Content = Icons.WithText(icon, text), Tag = text, GroupName = group, IsChecked = on, ToolTip = text, Padding = new Thickness(8, 0, 8, 0), Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
                 rb.Checked += (_, _) => { apply(); if (heading != null) _heading = heading; Refresh(); };
                 p.Children.Add(rb);
             }

@@ -60,7 +60,7 @@ public static partial class SelfTestAll
             await Until(() => pv.LastLink, 20000);
             // The newest share on the fake server is taken as the one this click made.
             var asset = sb.Shares.Values.LastOrDefault();
-            bool uploaded = (pv.LastLink?.StartsWith("https://links.example/s/") ?? false)
+            bool uploaded = (pv.LastLink?.StartsWith("https://solvivan.app/s/") ?? false)
                 && asset.Item1 == "image/png" && asset.Item2.Contains("Billing");
             string text = "";
             // With no bytes the OCR text stays empty, and publicOk is then false, so a blank

@@ -241,7 +241,7 @@ namespace Clip
                 async System.Threading.Tasks.Task<bool> Item(string header, Func<bool> check, int ms)
                 {
                     var it = (System.Windows.Controls.MenuItem)menu.Items.Cast<System.Windows.FrameworkElement>()
-                        .First(i => i is System.Windows.Controls.MenuItem m && (string)m.Header == header);
+                        .First(i => i is System.Windows.Controls.MenuItem m && m.Header is string h && h.StartsWith(header));
                     if (!it.IsEnabled) return false;
                     WS.Input.Mouse.Synchronize(); await Settle();
                     it.RaiseEvent(new WS.Input.MouseButtonEventArgs(
