@@ -771,7 +771,7 @@ namespace Clip
         private void Assistant_Click(object sender, RoutedEventArgs e)
         {
             var selected = SelectedItems.Select(i => i.Path).Where(File.Exists).ToList();
-            var win = new Ai.AssistantWindow(selected);
+            var win = new Ai.AssistantWindow(selected, _svc);
             win.Show();
         }
 

@@ -16,7 +16,7 @@ public sealed class CapturePreset
     public int Delay { get; set; }
     public bool Cursor { get; set; }
     public bool CaptureInfo { get; set; }
-    public bool Border { get; set; }
+    public bool Border { get; set; } = true;
     public bool Shadow { get; set; }
     public bool Rounded { get; set; }
     public bool TornEdge { get; set; }

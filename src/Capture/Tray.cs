@@ -75,7 +75,7 @@ public sealed partial class CaptureService
         menu.Items.Add(new Forms.ToolStripSeparator());
         leaf("Send from phone…", () => OpenPhoneDrop());
         leaf("Solvivan Text", () => OpenText("", "New text"));
-        leaf("Ask Solvivan…", () => new AssistantWindow([]).Show());
+        leaf("Ask Solvivan…", () => new AssistantWindow([], this).Show());
 
         if (s.Presets.Count > 0)
         {

@@ -285,9 +285,11 @@ public sealed class ClipLibrary : IDisposable
         if (kind is not null) cmd.Parameters.AddWithValue("$kind", kind);
         if (app is not null) cmd.Parameters.AddWithValue("$app", app);
         if (since is not null) cmd.Parameters.AddWithValue("$since", since.Value.ToString("o"));
-        // Match the whole host with or without a leading www.; the url gets a closing "/" so a bare host ends there too.
+        // Match the whole host with or without a leading www., ending at a port or a path; the url gets a closing "/" so a bare host ends there too.
         if (site is not null) cmd.Parameters.AddWithValue("$site", $"%://{Like(site)}/%");
         if (site is not null) cmd.Parameters.AddWithValue("$site2", $"%://www.{Like(site)}/%");
+        if (site is not null) cmd.Parameters.AddWithValue("$site3", $"%://{Like(site)}:%");
+        if (site is not null) cmd.Parameters.AddWithValue("$site4", $"%://www.{Like(site)}:%");
         // The tag must match a whole tag, case-insensitively. Stored "Bug, UAT" is compared as
         // ",bug,uat," against "%,uat,%", so "ua" does not match.
         if (tag is not null) cmd.Parameters.AddWithValue("$tag", $"%,{Like(tag.ToLowerInvariant())},%");
@@ -305,7 +307,7 @@ public sealed class ClipLibrary : IDisposable
             (kind is null ? "" : " AND c.kind=$kind")
             + (app is null ? "" : " AND c.app=$app")
             + (since is null ? "" : " AND c.captured_at>=$since")
-            + (site is null ? "" : " AND ((c.url || '/') LIKE $site ESCAPE '\\' OR (c.url || '/') LIKE $site2 ESCAPE '\\')")
+            + (site is null ? "" : " AND ((c.url || '/') LIKE $site ESCAPE '\\' OR (c.url || '/') LIKE $site2 ESCAPE '\\' OR c.url LIKE $site3 ESCAPE '\\' OR c.url LIKE $site4 ESCAPE '\\')")
             + (tag is null ? "" : " AND (',' || replace(lower(c.tags), ', ', ',') || ',') LIKE $tag ESCAPE '\\'");
 
         // The user's text matches itself only: LIKE's wildcards and the escape character are escaped.

@@ -61,7 +61,7 @@ public class CaptureTests
         Assert.Equal((true, 5, "BorderShadow"), (fixedSize.Delay, fixedSize.DelaySeconds, fixedSize.Effect));
         Assert.Equal(("Editor", "Cloud"), (fixedSize.OpenIn, fixedSize.Share));
 
-        var text = CaptureService.SetupOf(new CapturePreset { Mode = "Text", Area = "FullScreen", Output = "Clipboard", TornEdge = true });
+        var text = CaptureService.SetupOf(new CapturePreset { Mode = "Text", Area = "FullScreen", Output = "Clipboard", Border = false, TornEdge = true });
         Assert.Equal(("Text", "Clipboard", "Torn", false), (text.ImageSelection, text.OpenIn, text.Effect, text.Delay));
     }
 

@@ -34,7 +34,7 @@ public class ClipLibraryTests : IDisposable
     public void SearchesWithPrefixTermsFiltersAndSorts()
     {
         var jan = new DateTime(2024, 1, 5);
-        Add("a", jan, "Chrome", "https://www.acme.com/billing", "Bug, UAT", "error on signup page");
+        Add("a", jan, "Chrome", "https://www.acme.com:8443/billing", "Bug, UAT", "error on signup page");
         Add("b", jan.AddDays(1), "Chrome", "https://acme.com.other.net/x", "a_b", "signup form");
         Add("c", jan.AddDays(2), "Excel", "https://acme.com", "uat", "totals");
         Assert.Equal(["c", "b", "a"], Names(_lib.Search()));
