@@ -271,7 +271,7 @@ public partial class App : System.Windows.Application
                     var args = text.Length == 0 ? [] : text.Split('\n');
                     app.Dispatcher.InvokeAsync(() => app.Opened(StartArgs.Parse(args)));
                 }
-                catch (IOException) { }
+                catch (IOException) { Thread.Sleep(250); }   // the copy that handed over still holds the pipe
             }
         }) { IsBackground = true, Name = "Solvivan start pipe" };
         t.Start();

@@ -20,7 +20,7 @@ public static partial class SelfTestAll {
   pickerAnswer = null; await card.MicrosoftAsync();
   bool closedNotNow = Account.SignedIn==false && card.IsVisible && card.Status.Visibility!=Visibility.Visible;
   // a Microsoft answer signs in and closes the card
-  pickerAnswer = Jwt(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg", Name = "Lena Berg" });
+  pickerAnswer = Jwt(new { email = "lena.berg@example.com", given_name = "Lena", family_name = "Berg", name = "Lena Berg" });
   await card.MicrosoftAsync();
   await Settle();
   var account = Account.Current; var expires = AiSettings.Load().AccountExpires;
@@ -74,7 +74,7 @@ public static partial class SelfTestAll {
    var ed3 = MakeEditor(pic);
    await Settle(); await Task.Delay(300);
    var heldAgain = AccountWindow.Open;
-   pickerAnswer = Jwt(new { Email = "lena.berg@example.com", FirstName = "Lena", LastName = "Berg" });
+   pickerAnswer = Jwt(new { email = "lena.berg@example.com", given_name = "Lena", family_name = "Berg" });
    if(heldAgain!=null) await heldAgain.MicrosoftAsync();
    await Settle();
    bool signedInAnswer = heldAgain!=null && Account.SignedIn && AccountWindow.Open==null && ed3.IsEnabled;

@@ -41,15 +41,22 @@ public sealed class Mp4Writer : IDisposable
 
         File.Create(path).Dispose();
         // Run off the caller's thread, so a blocking Finish on the UI thread can't deadlock on it.
-        _done = Task.Run(async () =>
+        var (prepared, stream) = Task.Run(async () =>
         {
             var file = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
-            using var stream = await file.OpenAsync(FileAccessMode.ReadWrite);
+            var stream = await file.OpenAsync(FileAccessMode.ReadWrite);
             var prepared = await new MediaTranscoder { HardwareAccelerationEnabled = true }
                 .PrepareMediaStreamSourceTranscodeAsync(source, stream, profile);
-            if (!prepared.CanTranscode) throw new InvalidOperationException("Can't encode MP4: " + prepared.FailureReason);
-            await prepared.TranscodeAsync();
-            await stream.FlushAsync();
+            if (!prepared.CanTranscode) { stream.Dispose(); throw new InvalidOperationException("Can't encode MP4: " + prepared.FailureReason); }
+            return (prepared, stream);
+        }).GetAwaiter().GetResult();   // a size or codec the encoder refuses fails here, so the recording doesn't start
+        _done = Task.Run(async () =>
+        {
+            using (stream)
+            {
+                await prepared.TranscodeAsync();
+                await stream.FlushAsync();
+            }
         });
     }
 
@@ -64,7 +71,7 @@ public sealed class Mp4Writer : IDisposable
         var s = MediaStreamSample.CreateFromBuffer(CryptographicBuffer.CreateFromByteArray(frame), at);
         s.Duration = duration;
         s.KeyFrame = true;
-        _video.Add(s);
+        _video.Add(s, _audio);
     }
 
     /// <summary><paramref name="count"/> is the number of interleaved 16-bit samples.</summary>
@@ -75,7 +82,7 @@ public sealed class Mp4Writer : IDisposable
         Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
         var s = MediaStreamSample.CreateFromBuffer(CryptographicBuffer.CreateFromByteArray(bytes), at);
         s.Duration = TimeSpan.FromSeconds((double)count / _channels / _rate);
-        _audio.Add(s);
+        _audio.Add(s, _video);
     }
 
     /// <summary>Ends both streams and waits for the transcoder to close the file.</summary>
@@ -102,15 +109,17 @@ public sealed class Mp4Writer : IDisposable
         {
             lock (this)
             {
-                if (_queue.TryDequeue(out var s)) request.Sample = s;
+                if (_queue.TryDequeue(out var s)) { request.Sample = s; Monitor.PulseAll(this); }
                 else if (!_ended) { _waiting = request; _deferral = request.GetDeferral(); }
             }
         }
 
-        public void Add(MediaStreamSample s)
+        public void Add(MediaStreamSample s, Feed other)
         {
             lock (this)
             {
+                // A writer faster than the encoder waits, unless the encoder is waiting for the other stream.
+                while (_queue.Count >= 8 && other._waiting is null) Monitor.Wait(this, 50);
                 if (_waiting is null) { _queue.Enqueue(s); return; }
                 _waiting.Sample = s;
                 Release();
