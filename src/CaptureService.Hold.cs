@@ -66,7 +66,7 @@ public sealed partial class CaptureService
         _holding = true;
         Hold.Enabled = false;
         // Nothing new is kept meanwhile, so Rewind has the seconds before the press.
-        var pressed = DateTime.UtcNow;
+        var pressed = pressedFrame != null && pressedFrame == Hold.LastFrame ? Hold.LastPress : DateTime.UtcNow;
         ScreenMemory.Paused = true;
         try
         {
@@ -86,17 +86,19 @@ public sealed partial class CaptureService
         }
     }
 
-    /// <summary>The All-in-One bar on a chosen area: answered by <see cref="AllInOneHook"/> when set,
-    /// else the bar with the picture dropped under it at once. <paramref name="setup"/> is the
+    /// <summary>The All-in-One bar on a chosen area: answered by <see cref="AllInOneHook"/> when set, by its
+    /// asking face for the capture bar, else the bar with the picture dropped under it at once. <paramref name="setup"/> is the
     /// capture bar's (null for a hold); <paramref name="until"/> is where Rewind's seconds end.</summary>
     private async Task ChooseAsync(Frozen frozen, Selection sel, Int32Rect area, CaptureSource source,
         CaptureSetup? setup, System.Drawing.Point pointer, DateTime until)
     {
         var options = setup ?? AiSettings.Load().Capture.Copy();
         var image = Cut(frozen.Shot, sel);
-        if (AllInOneHook is { } hook)
+        if (AllInOneHook is not null || setup != null)
         {
-            switch (hook())
+            // From the capture bar the answer goes where its "Save to" and "Then" say.
+            var answer = AllInOneHook is { } hook ? hook() : AllInOneChooser.Ask(area, ScreenMemory.Running ? ScreenMemory.Seconds : 0, pointer, true);
+            switch (answer)
             {
                 case "Image":
                     var doc = Document(image, options, source, frozen, area);

@@ -7,6 +7,7 @@ using Clip.Model;
 using Clip.Recording;
 using Clip.Render;
 using Clip.Video;
+using Clip.Ui;
 
 namespace Clip;
 
@@ -74,7 +75,34 @@ public sealed partial class CaptureService
             string.IsNullOrWhiteSpace(title) ? AppPaths.FriendlyName(at, false) : title, app, kind, cameraOnly ? "camera" : ""));
         try { await VideoWindow.SaveThumb(id, result); } catch { }
         NotifyLibraryChanged();
-        OpenMedia(result);
+        // "Save to" and "Then", as the bar offers them for a video.
+        switch (setup.OpenIn)
+        {
+            case "Library": Toast.Show("Saved to the library.", 2500); break;
+            case "Clipboard": Toast.Show(SafeClipboard.SetFiles([result]) ? "Copied as a file: paste it anywhere." : "The clipboard is busy: try again.", 3000); break;
+            default: OpenMedia(result); break;
+        }
+        try
+        {
+            switch (setup.Share)
+            {
+                case "Link":
+                    var url = await Share.Collaboration.ShareVideoAsync(result, Path.GetFileNameWithoutExtension(result));
+                    Toast.Show(SafeClipboard.SetText(url) ? "Link copied: " + url : url, 4000);
+                    break;
+                case "Cloud":
+                    var cloud = Share.CloudFolders.Detect().FirstOrDefault();
+                    if (cloud == null) { Toast.Show("No cloud folder (OneDrive, Dropbox, Google Drive or iCloud) on this PC.", 4000); break; }
+                    var copy = Path.Combine(Directory.CreateDirectory(Path.Combine(cloud.Path, "Solvivan")).FullName, Path.GetFileName(result));
+                    File.Copy(result, copy);
+                    Toast.Show("Saved to " + copy, 3000);
+                    break;
+                case "CopyFile":
+                    Toast.Show(SafeClipboard.SetFiles([result]) ? "Copied as a file: paste it anywhere." : "The clipboard is busy: try again.", 3000);
+                    break;
+            }
+        }
+        catch (Exception ex) { Toast.Show("Sharing failed: " + ex.Message, 4000); }
     }
 
     /// <summary>The recorder bar's Area and Window: a new area from the overlay, or null to keep the old one.</summary>

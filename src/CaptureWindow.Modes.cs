@@ -206,7 +206,6 @@ public sealed partial class CaptureWindow
     internal void SelectKind(bool video)
     {
         if (VideoKind == video) return;
-        // Before any mode of that kind was picked, the remembered id is null and Find throws.
         SelectMode(video ? _lastVid : _lastPic);
     }
 

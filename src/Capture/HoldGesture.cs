@@ -56,6 +56,8 @@ public sealed class HoldGesture : IDisposable
 
     /// <summary>Whether the last hold that started a capture used the quick time.</summary>
     public bool LastQuick { get; private set; }
+    /// <summary>When the last press went down (UTC).</summary>
+    public DateTime LastPress { get; private set; }
 
     /// <summary>A full hold: the capture starts at this screen point (pixels).</summary>
     public event Action<System.Drawing.Point>? Triggered;
@@ -106,6 +108,9 @@ public sealed class HoldGesture : IDisposable
         _pressed = _fired = false;
     }
 
+    /// <summary>True for a press or release this gesture sends again after holding it back: other hooks saw it once already.</summary>
+    internal static bool IsReplay(IntPtr lParam) => Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam).dwExtraInfo == Replayed;
+
     private IntPtr OnMouse(int code, IntPtr wParam, IntPtr lParam)
     {
         if (code < 0) return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
@@ -118,6 +123,7 @@ public sealed class HoldGesture : IDisposable
                 if (!Enabled || _pressed || _fired || Excluded(pt)) break;
                 _pressed = true;
                 _at = pt;
+                LastPress = DateTime.UtcNow;
                 _clock.Restart();
                 // The picture is taken and the target read right after the hook returns: the press is
                 // held back, so the screen still shows the moment before it.

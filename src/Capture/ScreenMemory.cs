@@ -75,7 +75,7 @@ public static class ScreenMemory
             if (!pictures.TryGetValue(jpeg, out var img))
             {
                 var decoder = new JpegBitmapDecoder(new MemoryStream(jpeg), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                img = decoder.Frames[0];
+                img = new FormatConvertedBitmap(decoder.Frames[0], System.Windows.Media.PixelFormats.Bgra32, null, 0);   // JPEG decodes to 24-bit; the tape cuts 4 bytes a pixel
                 img.Freeze();
                 pictures[jpeg] = img;
             }
@@ -134,7 +134,7 @@ public static class ScreenMemory
 
     private static IntPtr OnMouse(int code, IntPtr wParam, IntPtr lParam)
     {
-        if (code >= 0 && (wParam == 0x0201 /* WM_LBUTTONDOWN */ || wParam == 0x0204 /* WM_RBUTTONDOWN */) && !Paused)
+        if (code >= 0 && (wParam == 0x0201 /* WM_LBUTTONDOWN */ || wParam == 0x0204 /* WM_RBUTTONDOWN */) && !Paused && !HoldGesture.IsReplay(lParam))
         {
             var pt = Marshal.PtrToStructure<POINT>(lParam);
             lock (Gate) KeptClicks.Add((DateTime.UtcNow, pt.X, pt.Y, wParam == 0x0204));

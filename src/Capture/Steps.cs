@@ -23,7 +23,7 @@ public sealed partial class CaptureService
         var shots = new List<StepShot>();
         HookProc proc = (code, wParam, lParam) =>
         {
-            if (code >= 0 && wParam == 0x0201 /* WM_LBUTTONDOWN */)
+            if (code >= 0 && wParam == 0x0201 /* WM_LBUTTONDOWN */ && !HoldGesture.IsReplay(lParam))
                 try { Step(Marshal.PtrToStructure<POINT>(lParam)); } catch { }
             return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
         };

@@ -25,8 +25,8 @@ internal static class UiElements
         return parts;
     }
 
-    /// <summary>The parts of the window under the point that hold it, smallest first, then the
-    /// window itself.</summary>
+    /// <summary>The window under the point, then the parts of it that hold the point, largest first
+    /// (the overlay's wheel drills down through them).</summary>
     public static IEnumerable<Int32Rect> At(IReadOnlyList<(IntPtr Window, Int32Rect Rect)>? elements,
         List<WindowInfo> windows, Point px)
     {
@@ -35,8 +35,8 @@ internal static class UiElements
         return (elements ?? [])
             .Where(e => e.Window == window.Handle && Holds(e.Rect, px))
             .Select(e => e.Rect)
-            .OrderBy(r => (long)r.Width * r.Height)
-            .Append(window.Bounds);
+            .OrderByDescending(r => (long)r.Width * r.Height)
+            .Prepend(window.Bounds);
     }
 
     private static bool Holds(Int32Rect r, Point p) =>

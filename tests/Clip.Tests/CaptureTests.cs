@@ -50,8 +50,8 @@ public class CaptureTests
         var gif = CaptureService.SetupOf(new CapturePreset { Mode = "Gif", Area = "FullScreen" });
         Assert.Equal(("Video", true, "FullScreen"), (gif.Tab, gif.Gif, gif.VideoSelection));
 
-        var camera = CaptureService.SetupOf(new CapturePreset { Mode = "Camera", Area = "Fixed" });
-        Assert.Equal(("Video", "CameraOnly"), (camera.Tab, camera.VideoSelection));
+        var camera = CaptureService.SetupOf(new CapturePreset { Mode = "Camera", Area = "Fixed", Output = "Library" });
+        Assert.Equal(("Video", "CameraOnly", "Library"), (camera.Tab, camera.VideoSelection, camera.OpenIn));
 
         var fixedSize = CaptureService.SetupOf(new CapturePreset
         {
