@@ -105,7 +105,7 @@ public sealed partial class CaptureService
                     if (setup != null) { await DeliverAsync(doc, setup); break; }
                     Keep(doc, options);
                     if (AiSettings.Load().HoldPreview) LastPreview = QuickPreview.Show(this, doc, doc.FilePath!);
-                    else OpenEditor(doc);
+                    else if (OpenEditor(doc) is var editor && AiSettings.Load().AutoDescribe) _ = editor.AutoDescribeAsync();
                     break;
                 case "Video":
                     await RecordChoiceAsync(false, area, source, options, false);

@@ -84,9 +84,9 @@ public partial class EditorWindow : Window
     internal void DupCmdExecute() => DupCmd.Execute(null, this);
     internal void SaveCmdExecute() => SaveCmd.Execute(null, this);
 
-    private void Undo_Exec(object s, ExecutedRoutedEventArgs e) => Surface.Undo();
+    private void Undo_Exec(object s, ExecutedRoutedEventArgs e) { Surface.Undo(); LoadEffects(); }   // the page's effects came back too
     private void Undo_Can(object s, CanExecuteRoutedEventArgs e) => e.CanExecute = Surface.CanUndo;
-    private void Redo_Exec(object s, ExecutedRoutedEventArgs e) => Surface.Redo();
+    private void Redo_Exec(object s, ExecutedRoutedEventArgs e) { Surface.Redo(); LoadEffects(); }
     private void Redo_Can(object s, CanExecuteRoutedEventArgs e) => e.CanExecute = Surface.CanRedo;
     private void Save_Exec(object s, ExecutedRoutedEventArgs e) => SaveAs();
     private void CopyCmd_Exec(object s, ExecutedRoutedEventArgs e) => CopyImage();

@@ -471,7 +471,7 @@ public partial class EditorWindow : Window
         FxCurl.IsChecked = ef.PageCurl;
         FxCaption.Text = ef.Caption ?? "";  FxWatermark.Text = ef.Watermark ?? "";
         // The expander opens by itself only when the page already has some effect.
-        FxExpander.IsExpanded = ef.Any;
+        if (ef.Any) FxExpander.IsExpanded = true;
         _loading = false;
     }
 }
