@@ -584,8 +584,8 @@ public sealed class SettingsWindow : Window
         IncludeCursor = Switch(L.T("Include the mouse pointer in pictures"), _s.IncludeCursor);
         GrabTextWindow = Switch(L.T("Grab text opens the text in a window"), _s.GrabTextOpensWindow);
         PrintScreenCheck = Switch(L.T("Print Screen opens Solvivan"), !Presence.SnippingHasPrintScreen);
-        HoldCheck = Switch(L.T("Hold Print Screen to capture at once"), _s.HoldToCapture);
-        HoldQuickCheck = Switch(L.T("Quick capture: copy the picture without opening the editor"), _s.HoldQuick);
+        HoldCheck = Switch(L.T("Hold the mouse button down to capture"), _s.HoldToCapture);
+        HoldQuickCheck = Switch(L.T("Quick hold: half the time over empty space"), _s.HoldQuick);
         PictureFormatCombo = Pick([("PNG (sharp)", "png"), ("JPG (smaller)", "jpg")], i => (string)i.Tag == _s.PictureFormat, PictureFormatChanged);
         var copies = new List<(string, object)> { ("Nowhere else", ""), ("Desktop", "Desktop"), ("Choose a folder…", "?") };
         if (_s.PictureCopyFolder is { } own && own != "Desktop") copies.Insert(2, (own, own));
