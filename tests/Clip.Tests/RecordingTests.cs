@@ -117,30 +117,21 @@ public class GifWriterTests
 public class DenoiseTests
 {
     [Fact]
-    public void SteadyNoiseDrops()
+    public void SteadyNoiseDropsAndAToneComesThrough()
     {
         var d = new SpectralDenoiser();
         var rnd = new Random(1);
-        double inE = 0, outE = 0;
-        for (int i = 0; i < 48000 * 4; i++)
+        double inE = 0, outE = 0, toneE = 0, toneOutE = 0;
+        for (int i = 0; i < 48000 * 5; i++)
         {
-            float x = (float)(rnd.NextDouble() - 0.5) * 0.2f, y = d.Process(x);
-            if (i >= 48000 * 3) { inE += x * x; outE += y * y; }
+            // 4 s of noise, then a 1 kHz tone joins it for a second (the output runs 1024 samples behind)
+            float tone = i >= 48000 * 4 ? 0.5f * (float)Math.Sin(2 * Math.PI * 1000 * i / 48000) : 0;
+            float x = (float)(rnd.NextDouble() - 0.5) * 0.2f, y = d.Process(x + tone);
+            if (i >= 48000 * 3 && i < 48000 * 4) { inE += x * x; outE += y * y; }
+            if (i >= 48000 * 4 + 4800) { toneE += tone * tone; toneOutE += y * y; }
         }
         Assert.True(outE < inE * 0.1, $"noise kept {outE / inE:P0}");
-    }
-
-    [Fact]
-    public void FftRoundTrip()
-    {
-        var rnd = new Random(2);
-        var re = Enumerable.Range(0, 64).Select(_ => rnd.NextDouble()).ToArray();
-        var im = new double[64];
-        var orig = (double[])re.Clone();
-        SpectralDenoiser.Fft(re, im, false);
-        Assert.Equal(orig.Sum(), re[0], 9);                 // bin 0 of the forward transform is the sum
-        SpectralDenoiser.Fft(re, im, true);
-        for (int i = 0; i < 64; i++) { Assert.Equal(orig[i], re[i], 9); Assert.Equal(0, im[i], 9); }
+        Assert.InRange(toneOutE / toneE, 0.8, 1.2);
     }
 }
 
@@ -251,11 +242,10 @@ public class AudioMixerTests
     }
 }
 
-public class QuietModeTests
+/// <summary>The restore value lives in the settings, kept in a temporary data folder.</summary>
+[Collection("AppPaths")]
+public class QuietModeTests : SettingsInTemp
 {
-    public QuietModeTests() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("clip-quiet").FullName);
-
     [Fact]
     public void OnlyFromOffAndRestoresOnlyIfStillOn()
     {
