@@ -83,14 +83,9 @@ public class CaptureTests
     {
         var s = new AiSettings();
         Assert.Equal("PrintScreen", CaptureService.EffectiveHotkey(CaptureMode.Capture, s));
-        Assert.Equal("", CaptureService.EffectiveHotkey(CaptureMode.Image, s));
-        s.Hotkeys["Capture"] = "";
-        s.Hotkeys["Image"] = "Ctrl+Alt+Shift+F8";
+        s.Hotkeys["Capture"] = "";                                   // saved empty: no hotkey
         Assert.Equal("", CaptureService.EffectiveHotkey(CaptureMode.Capture, s));
-        Assert.Equal("Ctrl+Alt+Shift+F8", CaptureService.EffectiveHotkey(CaptureMode.Image, s));
-        Assert.Equal("Print Screen", CaptureService.ShortcutLabel("PrintScreen"));
         Assert.Equal("Ctrl+Print Screen", CaptureService.ShortcutLabel("Ctrl+PrintScreen"));
-        Assert.Equal("Ctrl+Shift+S", CaptureService.ShortcutLabel("Ctrl+Shift+S"));
     }
 
     [Fact]

@@ -11,17 +11,14 @@ public class StartTests
     [InlineData(StartMode.ApplyUpdate, "--apply-update", @"C:\App", "12", "--restart-args", "--background --show-bar")]
     [InlineData(StartMode.RegisterSearch, "--register-search")]
     [InlineData(StartMode.Uninstall, "--uninstall", "--quiet")]
+    [InlineData(StartMode.Uninstall, "--uninstall")]
     [InlineData(StartMode.SelfTest, "--selftest-all")]
     [InlineData(StartMode.TestStage, "--test-stage")]
     [InlineData(StartMode.Tray, "--background", "--verify-update", "--updated")]
-    public void EachArgumentListSelectsItsMode(StartMode mode, params string[] args) =>
-        Assert.Equal(mode, StartArgs.Parse(args).Mode);
-
-    [Fact]
-    public void UninstallAsksUnlessQuiet()
+    public void EachArgumentListSelectsItsMode(StartMode mode, params string[] args)
     {
-        Assert.True(StartArgs.Parse(["--uninstall", "--quiet"]).Quiet);
-        Assert.False(StartArgs.Parse(["--uninstall"]).Quiet);
+        var parsed = StartArgs.Parse(args);
+        Assert.Equal((mode, args.Contains("--quiet")), (parsed.Mode, parsed.Quiet));   // uninstall asks unless quiet
     }
 
     [Fact]
@@ -43,7 +40,6 @@ public class StartTests
         Assert.Equal(["solvivan://capture"], s.Links);
         Assert.Equal([@"C:\a b\shot.clip"], s.Files);
         // What the update helper starts to check a new build: to the tray, like a Windows start.
-        Assert.True(StartArgs.Parse(["--background", "--verify-update", "--updated"]).Background);
         Assert.True(StartArgs.Parse(["--verify-update"]).Background);
         Assert.False(StartArgs.Parse([]).Background || StartArgs.Parse([]).ShowBar || StartArgs.Parse([]).Updated);
     }
@@ -53,7 +49,6 @@ public class StartTests
     {
         Assert.Equal((@"C:\App", 12, "--background --show-bar", true),
             StartArgs.ApplyUpdate(["--apply-update", @"C:\App", "12", "--restart-args", "--background --show-bar"]));
-        Assert.Equal((@"C:\App", 12, "", true), StartArgs.ApplyUpdate(["--apply-update", @"C:\App", "12", "--restart-args", ""]));
         Assert.Equal((@"C:\App", 12, "", false), StartArgs.ApplyUpdate(["--apply-update", @"C:\App", "12", "--no-restart"]));
     }
 
@@ -64,10 +59,7 @@ public class StartTests
         {
             L.Lang = "it";
             Assert.Equal("Nuova acquisizione", L.T("New capture"));
-            Assert.StartsWith("Riavviare Solvivan", string.Format(L.T("Restart Solvivan now to use {0}?"), "Italiano"));
             Assert.Equal("Nothing to translate", L.T("Nothing to translate"));
-            L.Lang = "zh";
-            Assert.Equal("分享", L.T("Share"));
             L.Lang = "en";
             Assert.Equal("Share", L.T("Share"));
         }

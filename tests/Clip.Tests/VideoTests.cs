@@ -18,7 +18,6 @@ public class AutoZoomTests
             AutoZoom.SaveClicks(video, [new(TimeSpan.FromSeconds(3.5), 400, 150, true), new(TimeSpan.FromSeconds(0.6), 120, 60, false)]);
             var clicks = AutoZoom.LoadClicks(video);
             Assert.Equal([(0.6, 120.0, 60.0), (3.5, 400.0, 150.0)], clicks);
-            Assert.Equal(0.6, clicks[0].t);
         }
         finally { dir.Delete(true); }
     }
