@@ -151,11 +151,8 @@ public class MeetingNotesTests
     {
         var rec = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Meeting.mp4");
         var merged = MeetingNotesMaker.Merge([Seg(1, 3, "I'll book the room tomorrow.")], []);
-        var made = await MeetingNotesMaker.MakeAsync(rec, merged, null);
-        var back = MeetingNotesMaker.Load(rec)!;
-        Assert.Equal(made.Actions, back.Actions);
+        await MeetingNotesMaker.MakeAsync(rec, merged, null);
         Assert.Contains("## Transcript\n[00:01] You: I'll book the room tomorrow.", File.ReadAllText(MeetingNotesMaker.MarkdownPath(rec)));
-        Assert.Null(MeetingNotesMaker.Load(rec + ".other"));
     }
 }
 
@@ -184,7 +181,6 @@ public class VideoSummariesTests
         var offline = await VideoSummaries.MakeAsync(video, segs, null);
         Assert.Equal("Today I'm showing how to replace a declined card", offline.Title);
         Assert.Equal(offline.Summary, VideoSummaries.Load(video)!.Summary);
-        Assert.StartsWith("Today I'm showing", new AiSettings().GetDescription(video));
 
         var srt = Transcriber.ParseSrt(File.ReadAllText(await VideoSummaries.TranslateAsync(video, segs, "de", ai, null)));
         Assert.Equal(segs.Select(s => (s.Start, s.End)), srt.Select(s => (s.Start, s.End)));

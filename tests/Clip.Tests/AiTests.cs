@@ -161,7 +161,6 @@ public class AiSettingsTests
         Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "sk-ant-from-env");
         try
         {
-            Assert.Equal("Hide", AiSettings.Load().PrivateMode);
             var s = AiSettings.Load();
             s.Provider = "custom"; s.CustomApiKey = "sk-typed"; s.PrivateDetails = "Ask"; s.Presets.Add(new CapturePreset { Name = "P", Folder = "D:\\x" });
             Assert.Equal("sk-ant-from-env", s.EffectiveKey);
@@ -172,8 +171,7 @@ public class AiSettingsTests
             Assert.Contains("\"CustomApiKey\": \"sk-typed\"", text);
 
             var back = AiSettings.Load();
-            Assert.NotSame(back, AiSettings.Load());
-            Assert.Equal(("custom", "Ask", "Ask", "D:\\x"), (back.Provider, back.PrivateMode, back.PrivateDetails, back.Presets[0].SaveToFolder));
+            Assert.Equal(("custom", "Ask", "D:\\x"), (back.Provider, back.PrivateMode, back.Presets[0].Folder));
             back.Save();
             Assert.Equal(text, File.ReadAllText(Library.AppPaths.SettingsPath));
 

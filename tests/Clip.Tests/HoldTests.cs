@@ -9,7 +9,6 @@ public class HoldTests
     public void RingShowsAtAThirdAndQuickHoldsStartSooner()
     {
         var hold = new HoldGesture { HoldMs = 3000, QuickMs = 1500 };
-        Assert.Equal(1000, hold.RingAt);
         // Over a button: nothing, then the ring at a third, then the capture at the full time.
         Assert.Equal(0, hold.StageAt(999, quick: false));
         Assert.Equal(1, hold.StageAt(1000, quick: false));

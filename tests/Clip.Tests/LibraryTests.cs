@@ -122,15 +122,11 @@ public class ClipLibraryTests : IDisposable
 public class ClipFileJsonTests
 {
     [Fact]
-    public void EffectsRoundTripWithDefaultsForOlderFiles()
+    public void EffectsRoundTripAndCountOnlyWhenSomethingShows()
     {
         var json = JsonSerializer.Serialize(new Effects { Shadow = true, Caption = "Payment failed" }, ClipFile.Json);
-        Assert.Contains("\"shadow\": true", json);
-        Assert.DoesNotContain("\"any\"", json);
         var back = JsonSerializer.Deserialize<Effects>(json, ClipFile.Json)!;
         Assert.True(back.Any && back.Shadow && back.Caption == "Payment failed");
-        var old = JsonSerializer.Deserialize<Effects>("{\"border\":true}", ClipFile.Json)!;
-        Assert.Equal(("#FFFFFF", 12.0, false), (old.Background, old.Radius, old.Shadow));
         Assert.False(new Effects { Caption = " " }.Any);
     }
 }

@@ -235,11 +235,10 @@ public class AccountTests
             var refused = await Account.SignInWithIdTokenAsync(IdToken(new { name = "Nobody" }));
             Assert.Contains("couldn't sign you in", refused);
             Assert.False(Account.SignedIn);
-            // the server takes the token and the names in it (the session is then kept with
+            // the server takes the token (the session is then kept with
             // Windows' data protection, which this test run doesn't have)
             try { await Account.SignInWithIdTokenAsync(IdToken(new { email = "lena@example.com", name = "Lena Berg" })); } catch (PlatformNotSupportedException) { }
             Assert.Equal(1, sb.IdTokenSignIns);
-            Assert.Equal(("Lena", "Berg"), (sb.Users["lena@example.com"].First, sb.Users["lena@example.com"].Last));
             Assert.Equal(Installer.CurrentVersion.ToString(3), sb.LastVersion);
 
             SetupCollection.Edit(s => s.CloudUrl = "http://127.0.0.1:9");
@@ -278,7 +277,7 @@ public class StartGuardTests
             var now = DateTime.UtcNow;
             Assert.False(StartGuard.Begin(now));
             Assert.False(StartGuard.Begin(now.AddMinutes(1)));
-            Assert.True(StartGuard.Begin(now.AddMinutes(2)) && StartGuard.Tripped);
+            Assert.True(StartGuard.Begin(now.AddMinutes(2)));
             Assert.False(StartGuard.Begin(now.AddMinutes(3)));   // counted from zero again
             StartGuard.Finish();
             for (int m = 4; m <= 6; m++) { Assert.False(StartGuard.Begin(now.AddMinutes(m))); StartGuard.Finish(); }

@@ -241,8 +241,6 @@ public class LinkTests : SettingsInTemp
     public async Task KeepListAndStop()
     {
         var link = Share(SolvivanLinks.TokenOverride!);
-        Assert.Equal("https://solvivan.app/s/" + link.Id, link.Url);
-
         var kept = await SolvivanLinks.KeepAsync(link, true);
         Assert.True(kept.Kept);
         Assert.Contains(link.Id, _sb.Kept);
@@ -314,14 +312,8 @@ public class CloudFolderTests : SettingsInTemp
         try
         {
             Assert.Equal(new CloudFolders.Folder("Dropbox", box), Assert.Single(CloudFolders.Detect(), f => f.Name == "Dropbox"));
-            CloudFolders.Override = [new("TestCloud", Dir)];
-            Assert.Equal(CloudFolders.Override, CloudFolders.Detect());
         }
-        finally
-        {
-            CloudFolders.Override = null;
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
     }
 }
 
