@@ -59,6 +59,19 @@ public class TranscriptTests
         said.Add("next slide"); said.Add("other");
         Assert.False(Transcriber.Keep("Next slide", .9f, .1f, said));
     }
+
+    [Fact]
+    public void SpeechIsFoundByEnergyThenJoinedAndCutIntoPieces()
+    {
+        // 16 kHz: silence, a tone over frames 40..69 (30 ms each), silence; 0.2 s padding each side
+        var samples = new float[48000];
+        for (int i = 480 * 40; i < 480 * 70; i++) samples[i] = 0.5f * MathF.Sin(i * 0.3f);
+        var span = Assert.Single(Transcriber.EnergySpeech(samples));
+        Assert.Equal((1.0, 2.3), (Math.Round(span.S, 6), Math.Round(span.E, 6)));
+        // spans under 1 s apart join; a 70 s block is cut into 28 s pieces
+        Assert.Equal([(0, 4), (10, 12), (100, 128), (128, 156), (156, 170)],
+            Transcriber.Windows([(2.5, 4), (0, 2), (10, 12), (100, 170)]));
+    }
 }
 
 [Collection("LocalModels")]
@@ -144,6 +157,20 @@ public class LocalModelsTests
         Assert.False(File.Exists(LocalModels.VadPath + ".part"));
     }
 
+    [Fact]
+    public void TheLargestFinishedInstallIsUsedAndUnknownIdsMeanBase()
+    {
+        using var m = new Mirror();
+        var small = LocalModels.Model("small");
+        var turbo = LocalModels.PathOf(LocalModels.Model("turbo"));
+        Directory.CreateDirectory(Path.GetDirectoryName(turbo)!);
+        File.WriteAllText(turbo, "");                                  // no .complete marker: not finished
+        File.WriteAllText(LocalModels.PathOf(small), "");
+        File.WriteAllText(LocalModels.PathOf(small) + ".complete", "");
+        Assert.Equal(small, LocalModels.Usable);
+        Assert.Equal("base", LocalModels.Model("large-v9").Id);
+    }
+
     sealed class SyncProgress(Action<LocalModels.Progress> report) : IProgress<LocalModels.Progress>
     {
         public void Report(LocalModels.Progress value) => report(value);
@@ -183,5 +210,19 @@ public class AiSettingsTests
             Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
             Library.AppPaths.DataDir = was;
         }
+    }
+}
+
+public class DocReaderTests
+{
+    [Fact]
+    public void WordParagraphsBecomeLinesAndEntitiesAreDecoded()
+    {
+        var docx = Path.Combine(Directory.CreateTempSubdirectory().FullName, "notes.docx");
+        using (var zip = System.IO.Compression.ZipFile.Open(docx, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            w.Write("<w:document><w:body><w:p><w:r><w:t>Tom &amp; Jerry</w:t></w:r></w:p>" +
+                    "<w:p><w:r><w:t>a</w:t><w:tab/><w:t>&lt;b&gt;</w:t></w:r></w:p></w:body></w:document>");
+        Assert.Equal("Tom & Jerry\na\t<b>", DocReader.Docx(docx));
     }
 }
