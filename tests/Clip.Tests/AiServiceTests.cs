@@ -132,6 +132,29 @@ public class MeetingNotesTests
 {
     static TranscriptSegment Seg(double a, double b, string t) => new(TimeSpan.FromSeconds(a), TimeSpan.FromSeconds(b), t);
 
+    /// <summary>An AI on 127.0.0.1 that always gives this answer.</summary>
+    internal static LocalServer Answering(string content, out OpenAiCompatService ai)
+    {
+        var server = new LocalServer(ctx => LocalServer.Reply(ctx,
+            System.Text.Json.JsonSerializer.Serialize(new { choices = new[] { new { message = new { content } } } })));
+        ai = new OpenAiCompatService(new AiSettings { CustomBaseUrl = server.Url + "/v1", CustomModel = "m" });
+        return server;
+    }
+
+    [Fact]
+    public async Task TheAisNotesKeepOnlyWholeActionsAndDecisions()
+    {
+        using var server = Answering("""
+            {"title":"Weekly","summary":"s","decisions":["Ship on Monday", 3],
+             "actions":[{"who":"You","what":"book the room","when":"tomorrow"},{"who":"Them","when":"later"}]}
+            """, out var ai);
+        var rec = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Meeting.mp4");
+        var notes = await MeetingNotesMaker.MakeAsync(rec, [Seg(1, 3, "You: I'll book the room tomorrow.")], ai);
+        Assert.True(notes.ByAi);
+        Assert.Equal(["Ship on Monday"], notes.Decisions);
+        Assert.Equal([new MeetingAction("You", "book the room", "tomorrow")], notes.Actions);
+    }
+
     [Fact]
     public void MergesBothSidesOnceAndFindsWhoDoesWhat()
     {
@@ -187,5 +210,16 @@ public class VideoSummariesTests
         Assert.Equal(["[de] 0", "[de] 19", "[de] 0"], new[] { srt[0].Text, srt[19].Text, srt[20].Text });
         Assert.Equal(["de"], VideoSummaries.CaptionLanguages(video));
         await Assert.ThrowsAsync<InvalidOperationException>(() => VideoSummaries.TranslateAsync(video, segs, "fr", new OpenAiCompatService(new AiSettings()), null));
+    }
+
+    [Fact]
+    public async Task ATranslationShortOfLinesIsRefusedAndNotSaved()
+    {
+        using var server = MeetingNotesTests.Answering("""{"translations":["Hallo"]}""", out var ai);
+        var video = Path.Combine(Directory.CreateTempSubdirectory().FullName, "talk.mp4");
+        TranscriptSegment[] segs = [new(TimeSpan.Zero, TimeSpan.FromSeconds(1), "Hello"), new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), "world")];
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => VideoSummaries.TranslateAsync(video, segs, "de", ai, null));
+        Assert.Equal("The AI returned 1 lines for 2. Try again.", x.Message);
+        Assert.Empty(VideoSummaries.CaptionLanguages(video));
     }
 }
