@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Clip.Ai;
 using Clip.Share;
+using Clip.Video;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using Xunit;
@@ -120,6 +121,22 @@ public class BugTrackerTests : SettingsInTemp
         Assert.Equal("/slack/files.completeUploadExternal", slack[^1].Path);
         Assert.Contains("\"channel_id\":\"C0123\"", slack[^1].Body);
         Assert.Equal("Bearer xoxb-test", slack[0].Auth);
+    }
+
+    [Fact]
+    public async Task SlackWithOnlyAWebhookSendsTheTextAlone()
+    {
+        string? body = null;
+        using var hook = new LocalServer(async c =>
+        {
+            body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
+            await LocalServer.Reply(c, "ok", type: "text/plain");
+        });
+        Set(s => { s.SlackBotToken = null; s.SlackChannel = null; s.SlackWebhook = hook.Url + "/hook"; });
+        var sent = await BugTrackers.SendAsync(Report(), "Slack");
+        Assert.StartsWith("Sent to Slack (text only", sent.Message);
+        Assert.StartsWith("{\"text\":\"*Problem in Shop: Checkout*\\n", body);
+        Assert.Empty(_mock.To("/slack"));
     }
 
     [Fact]
@@ -259,6 +276,29 @@ public class LinkTests : SettingsInTemp
     }
 
     [Fact]
+    public async Task ExtrasGoBesideTheLinkAndASettingsRefusalSaysWhy()
+    {
+        var video = Path.Combine(Dir, "talk.mp4");
+        File.WriteAllBytes(video, [0]);
+        var srt = "1\n00:00:01,500 --> 00:00:03,000\nHello, world\n";
+        File.WriteAllText(Path.ChangeExtension(video, ".srt"), srt);
+        File.WriteAllText(VideoSummaries.CaptionsPath(video, "de"), srt.Replace("Hello, world", "Hallo, Welt"));
+        List<TranscriptSegment> said = [new(TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(3), "Hello, world.")];
+        await VideoSummaries.MakeAsync(video, said);
+        await Collaboration.MakeChaptersAsync(video, said, null);
+
+        await LinkExtras.UploadAsync("abc", video);
+        string Asset(string name) => Encoding.UTF8.GetString(_sb.Assets[("abc", name)]);
+        Assert.Contains("00:00:01.500 --> 00:00:03.000\nHello, world", Asset("captions.vtt"));
+        Assert.Contains("Hallo, Welt", Asset("captions-de.vtt"));
+        Assert.Equal("Hello, world", JsonDocument.Parse(Asset("summary.json")).RootElement.GetProperty("title").GetString());
+        Assert.Equal("Hello, world", JsonDocument.Parse(Asset("chapters.json")).RootElement[0].GetProperty("title").GetString());
+
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => LinkExtras.SaveSettingsAsync("abc", new() { ["cta_url"] = "http://shop.example" }));
+        Assert.Equal("links must start with https://", x.Message);
+    }
+
+    [Fact]
     public async Task RefusalsCarryTheServersOwnWords()
     {
         var theirs = Share(SignIn("someone@example.com"));
@@ -335,6 +375,44 @@ public class CollaborationTests : SettingsInTemp
         Assert.Equal(new Collaboration.Chapter[] { new(0, "Welcome to the billing tour, everyone"), new(70, "Invoices and refunds") }, chapters);
         Assert.Equal(chapters, Collaboration.LoadChapters(video));
         Assert.Null(Collaboration.LoadChapters(Path.Combine(Dir, "other.mp4")));
+    }
+
+    [Fact]
+    public async Task TheAisChaptersAreSortedAndUntitledOnesDropped()
+    {
+        using var server = MeetingNotesTests.Answering("""{"chapters":[{"t":70,"title":"Refunds"},{"t":0,"title":"Intro"},{"t":30,"title":""}]}""", out var ai);
+        var chapters = await Collaboration.MakeChaptersAsync(Path.Combine(Dir, "talk.mp4"), [Seg(0, 5, "Hi.")], ai);
+        Assert.Equal(new Collaboration.Chapter[] { new(0, "Intro"), new(70, "Refunds") }, chapters);
+    }
+
+    [Fact]
+    public async Task SharingToTheTeamServerSendsCaptionsChaptersAndCollection()
+    {
+        var video = Path.Combine(Dir, "talk.mp4");
+        File.WriteAllBytes(video, [0, 0, 0, 24]);
+        File.WriteAllText(Path.ChangeExtension(video, ".srt"), "1\n00:00:01,000 --> 00:00:02,000\nHi\n");
+        File.WriteAllText(Collaboration.ChaptersPath(video), """[{"t":0,"title":"Intro"}]""");
+        string? auth = null, body = null;
+        var status = 200;
+        using var server = new LocalServer(async c =>
+        {
+            auth = c.Request.Headers["Authorization"];
+            body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
+            var reply = status == 200 ? """{"url":"https://team.example/s/1"}""" : "disk full";
+            await LocalServer.Reply(c, reply, c.Request.Url!.AbsolutePath == "/api/uploads" ? status : 404);
+        });
+        Set(s => { s.ServerUrl = server.Url + "/"; s.ServerToken = "team-token"; });
+        string Part(string name) => System.Text.RegularExpressions.Regex.Match(body!, $"name=\"?{name}\"?\r\n(?:[^\r\n]+\r\n)*\r\n(.*?)\r\n--",
+            System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+
+        Assert.Equal("https://team.example/s/1", await Collaboration.ShareVideoAsync(video, "Talk", "col-1"));
+        Assert.Equal("Bearer team-token", auth);
+        Assert.Equal(("Talk", "col-1", """[{"t":0,"title":"Intro"}]"""), (Part("title"), Part("collection"), Part("chapters")));
+        Assert.Contains("00:00:01,000 --> 00:00:02,000", Part("captions"));
+
+        status = 500;
+        var x = await Assert.ThrowsAsync<InvalidOperationException>(() => Collaboration.ShareVideoAsync(video, "Talk"));
+        Assert.Equal("Solvivan server: 500 disk full", x.Message);
     }
 
     [Fact]
