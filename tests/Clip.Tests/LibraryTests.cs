@@ -119,6 +119,16 @@ public class ClipLibraryTests : IDisposable
     }
 }
 
+public class SnagxTests
+{
+    [Fact]
+    public void SnagitRtfBecomesPlainText()
+    {
+        var rtf = @"{\rtf1\ansi{\fonttbl\f0\fswiss Helvetica;}{\colortbl;\red255\green0\blue0;}\f0\fs24 Hello\par W\'e9lt \u8364?}";
+        Assert.Equal("Hello\nWélt €", SnagxFormat.RtfToText(Convert.ToBase64String(System.Text.Encoding.Latin1.GetBytes(rtf))));
+    }
+}
+
 public class ClipFileJsonTests
 {
     [Fact]

@@ -91,6 +91,22 @@ public class UpdaterTests
     }
 
     [Fact]
+    public async Task CheckAsyncReadsTheFeedFromTheUpdatesSetting()
+    {
+        var feed = UpdateSigning.Sign(Manifest("99.0.0"), Key.Private);
+        using var server = new LocalServer(ctx => ctx.Request.Url!.AbsolutePath == "/updates/update.json"
+            ? LocalServer.Reply(ctx, feed) : LocalServer.Reply(ctx, "", 404));
+        SetupCollection.Edit(s => s.UpdatesUrl = server.Url + "/updates/");
+        try
+        {
+            Assert.Equal(server.Url + "/updates/Solvivan%2099.0.0.zip", (await Updater.CheckAsync())?.Url);
+            feed = UpdateSigning.Sign(Manifest("99.0.0", ",\"url\":\"https://cdn.example/s.zip\""), Key.Private);
+            Assert.Equal("https://cdn.example/s.zip", (await Updater.CheckAsync())?.Url);   // the manifest's own url wins
+        }
+        finally { SetupCollection.Edit(s => s.UpdatesUrl = null); }
+    }
+
+    [Fact]
     public async Task DownloadAsyncExtractsAVerifiedZipAndRefusesABadChecksum()
     {
         var zip = new MemoryStream();

@@ -1,4 +1,5 @@
 using Clip.Ai;
+using Clip.Guides;
 using Clip.Recording;
 using Clip.Video;
 using Xunit;
@@ -39,6 +40,26 @@ public class AutoZoomTests
         // Held 1.6 s after the last click, back out 0.6 s later.
         Assert.Equal(1.8, AutoZoom.Camera(clicks, 13.6, 800, 500).zoom, 6);
         Assert.Equal(1.0, AutoZoom.Camera(clicks, 14.3, 800, 500).zoom, 6);
+    }
+}
+
+public class VideoGuideTests
+{
+    [Fact]
+    public void StepsComeFromClicksElseChaptersElseSpeechAndAreThinned()
+    {
+        var video = Path.Combine(Directory.CreateTempSubdirectory().FullName, "rec.mp4");
+        List<TranscriptSegment> segs = [.. new[] { 0, 5, 21, 30, 45 }.Select(s => new TranscriptSegment(TimeSpan.FromSeconds(s), TimeSpan.FromSeconds(s + 1), "x"))];
+        double[] At(int max = 20) => VideoGuide.Moments(video, segs, 60, max).Select(m => m.T).ToArray();
+
+        Assert.Equal([0, 21, 45], At());                                   // speech, one step per 20 s
+        File.WriteAllText(Share.Collaboration.ChaptersPath(video), """[{"t":0,"title":"A"},{"t":33,"title":"B"}]""");
+        Assert.Equal([0, 33], At());                                       // chapters win over speech
+        // a click within 1.2 s and 40 px of the last step folds into it; one far off or later doesn't
+        AutoZoom.SaveClicks(video, [new(TimeSpan.FromSeconds(2), 100, 100, false), new(TimeSpan.FromSeconds(3), 120, 120, false),
+            new(TimeSpan.FromSeconds(3.1), 200, 100, false), new(TimeSpan.FromSeconds(4.5), 200, 100, false)]);
+        Assert.Equal([2, 3.1, 4.5], At());
+        Assert.Equal([2, 3.1], At(max: 2));
     }
 }
 
