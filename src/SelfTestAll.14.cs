@@ -36,7 +36,7 @@ private sealed partial class RunState
         // check requires, so a lower count points at the capture rather than the source.
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
         timer.Tick += (_, _) => counter.Text = "MARK " + tick++;
-        win.Loaded += (_, _) => { var glass = new MARGINS(-1, -1, -1, -1); DwmExtendFrameIntoClientArea(new System.Windows.Interop.WindowInteropHelper(win).Handle, ref glass); };
+        win.Loaded += (_, _) => { var glass = new AppWindow.MARGINS(-1, -1, -1, -1); DwmExtendFrameIntoClientArea(new System.Windows.Interop.WindowInteropHelper(win).Handle, ref glass); };
         win.Show();
         win.Activate();
         timer.Start();

@@ -57,9 +57,6 @@ public static partial class SelfTestAll
     static Func<MessageBoxResult>? Confirm;
     static Func<string, string[]?>? Open;
 
-    /// <summary>Row stride of a 320-px BGRA frame.</summary>
-    const int ClipW = 320 * 4;
-
     /// <summary>The async twin of Check: same filter, count, log line and rewrite of the log.</summary>
     static async Task Check2(string name, Func<Task<(bool ok, string detail)>> test)
     {
@@ -75,12 +72,6 @@ public static partial class SelfTestAll
         }
         catch (Exception e) { Log.AppendLine($"FAIL {name}: {e.GetType().Name}: {e.Message}"); }
         File.WriteAllText(Path.Combine(_dir, "all-selftest.txt"), Log.ToString());
-    }
-
-    /// <summary>Throws when false, so the Check around it logs FAIL with the reason.</summary>
-    static void Assert(bool ok, string why)
-    {
-        if (!ok) throw new InvalidOperationException(why);
     }
 
     /// <summary>Runs one case of <see cref="Run"/> now; an exception is a failure.</summary>

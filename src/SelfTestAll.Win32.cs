@@ -16,7 +16,7 @@ public static partial class SelfTestAll
     [DllImport("user32.dll")] static extern nint GetAncestor(nint h, uint flags);
     [DllImport("user32.dll")] static extern nint WindowFromPoint(System.Drawing.Point p);
     [DllImport("gdi32.dll")] static extern bool DeleteObject(nint h);
-    [DllImport("dwmapi.dll")] static extern int DwmExtendFrameIntoClientArea(nint h, ref MARGINS m);
+    [DllImport("dwmapi.dll")] static extern int DwmExtendFrameIntoClientArea(nint h, ref AppWindow.MARGINS m);
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = true)]
     static extern int SHCreateItemFromParsingName(string path, nint bc, ref Guid iid, out IShellItemImageFactory item);
 
@@ -32,13 +32,6 @@ public static partial class SelfTestAll
 
     [StructLayout(LayoutKind.Sequential)]
     struct NativeSize { public int cx, cy; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct MARGINS
-    {
-        public int Left, Right, Top, Bottom;
-        public MARGINS(int l, int r, int t, int b) { Left = l; Right = r; Top = t; Bottom = b; }
-    }
 
     [ComImport, Guid("bcc18b79-ba16-442f-80c4-8a59c30c463b"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IShellItemImageFactory

@@ -40,23 +40,6 @@ public sealed partial class CaptureService
         return window;
     }
 
-    /// <summary>A text file in Solvivan Text; null when it can't be read.</summary>
-    public TextWindow? LoadText(string path)
-    {
-        try { return OpenText(File.ReadAllText(path), Path.GetFileName(path), path); }
-        catch (IOException) { return null; }
-        catch (UnauthorizedAccessException) { return null; }
-    }
-
-    /// <summary>A file into Solvivan Text: a picture's text is read into it, other files as they are.</summary>
-    public TextWindow LoadEmail(string path)
-    {
-        if (Path.GetExtension(path).ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".bmp" or ".gif" or ".tif" or ".tiff"))
-            return OpenText(File.ReadAllText(path), Path.GetFileName(path));
-        var window = OpenText("", Path.GetFileName(path));
-        _ = window.GrabAsync([path]);
-        return window;
-    }
 
     /// <summary>Thumbnails for the videos and GIFs that have none yet.</summary>
     public async Task EnsureMediaThumbsAsync()

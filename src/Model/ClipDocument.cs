@@ -44,13 +44,6 @@ public sealed class ClipMeta
 	/// <summary>For step captures: the name and control role of the element under the click.</summary>
 	public string ClickLabel { get; set; } = "";
 	public string ClickRole { get; set; } = "";
-	/// <summary>How the text window was opened for this capture.</summary>
-	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-	public JsonElement OpenMade { get; set; }
-	/// <summary>Source-crop data kept with the capture.</summary>
-	public object? Background { get; set; }
-	/// <summary>Clipboard text kept with the capture.</summary>
-	public string? Copied { get; set; }
 }
 
 /// <summary>The AI's description of a capture.</summary>

@@ -21,8 +21,6 @@ public sealed class MeetingRecorder : IDisposable
     public string YouPath => System.IO.Path.ChangeExtension(Path, ".you.wav");
     public string ThemPath => System.IO.Path.ChangeExtension(Path, ".them.wav");
 
-    public TimeSpan Elapsed => _screen.Elapsed;
-
     public MeetingRecorder(string path)
     {
         Path = path;

@@ -121,16 +121,12 @@ public sealed unsafe class IMFSourceReader(nint pointer) : MFObject(pointer)
 
 public sealed record Variant(object? Value);
 
-public enum SourceReaderIndex { FirstVideoStream = unchecked((int)0xFFFFFFFC), FirstAudioStream = unchecked((int)0xFFFFFFFD), MediaSource = -1 }
+public enum SourceReaderIndex { }
 
-public enum SourceReaderControlFlag { None = 0, Drain = 1 }
+public enum SourceReaderControlFlag { None = 0 }
 
 [Flags]
-public enum SourceReaderFlag
-{
-    None = 0, Error = 1, Endofstream = 2, NewStream = 4, NativeMediaTypeChanged = 0x10,
-    CurrentMediaTypeChanged = 0x20, AllEffectsRemoved = 0x200, StreamTick = 0x100,
-}
+public enum SourceReaderFlag { None = 0, Endofstream = 2 }
 
 public static class SourceReaderAttributeKeys
 {
