@@ -292,7 +292,8 @@ public static partial class SelfTestAll
         /// <summary>Open the selected recording from the library and check the editor fits.</summary>
         internal async Task<(bool, string)> CheckEditorFromLibrary()
         {
-            SelectItems(1);
+            lib.Items.SelectedItems.Clear();   // the newest card may be a recording: the editor opens a picture
+            lib.Items.SelectedItems.Add(lib.Items.Items.Cast<CardVm>().First(c => c.Item.IsImage));
             Click(FindButton(lib, "Open"));
             await Settle();
             var editor = Application.Current.Windows.OfType<EditorWindow>().LastOrDefault(w => w.IsVisible);

@@ -28,6 +28,7 @@ namespace Clip
 
 		internal async Task<(bool, string)> Picker()
 		{
+			int before = library.Search("", 500, "video", null, null, null, null, "newest").Count;   // the run's earlier recordings
 			var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);
 			try
 			{
@@ -59,9 +60,8 @@ namespace Clip
 				var items = library.Search("", 500, "video", null, null, null, null, "newest");
 				videoPath = items.FirstOrDefault()?.Path;
 				var (fits, fact) = Fits(w);
-				// This requires exactly one video entry, so the library must hold no other videos
-				// before this check.
-				bool thumb = items.Count == 1 && File.Exists(AppPaths.ThumbPath(items[0].Id));
+				// This requires exactly one new video entry.
+				bool thumb = items.Count == before + 1 && File.Exists(AppPaths.ThumbPath(items[0].Id));
 				// A file over 10,000 bytes counts as a real recording, not just a header.
 				return ((w != null && videoPath != null && File.Exists(videoPath) && new FileInfo(videoPath).Length > 10_000
 					&& pausedShown && thumb && fits && onScreen),

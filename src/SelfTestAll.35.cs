@@ -33,7 +33,7 @@ public static partial class SelfTestAll
         string exe = browser == "chrome"
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Google\Chrome\Application\chrome.exe")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe");
-        if (!File.Exists(exe)) return $"no {browser} at {exe}";
+        if (!File.Exists(exe)) return $"FAIL no {browser} at {exe}";
         string profile = Path.Combine(dir, "browser-profile"); // fresh profile: no stored window state, so bounds below are deterministic
         string? url = Environment.GetEnvironmentVariable("SOLVIVAN_SCROLL_URL"); // overrides the generated long page (for example an x.com thread)
         // With a custom address and no title variable, titlePart is empty, so the first new window
@@ -55,7 +55,7 @@ public static partial class SelfTestAll
             await Task.Delay(250);
             hwnd = ScreenCapture.EnumerateWindows().FirstOrDefault(w => !existing.Contains(w.Handle) && w.Title.Contains(titlePart))?.Handle ?? 0;
         }
-        if (hwnd == 0) return "browser window not found";
+        if (hwnd == 0) return "FAIL browser window not found";
 
         if (url == null) MoveWindow(hwnd, 1240, 60, 670, 940, true); // small, in the screen's view at once
         else MoveWindow(hwnd, 60, 30, 1760, 980, true);              // long session: most of the height
@@ -73,7 +73,7 @@ public static partial class SelfTestAll
         if (!realFlow)
         {
             try { raw = await ScrollingCapture.RunAsync(region, new Progress<string>(_ => { })); }
-            catch (Exception e) { log.AppendLine("ERROR " + e); }
+            catch (Exception e) { log.AppendLine("FAIL ERROR " + e); }
         }
         else
         {
@@ -136,7 +136,7 @@ public static partial class SelfTestAll
             // scrolled.
             log.AppendLine($"RESULT {raw.PixelWidth}x{raw.PixelHeight} (the region was {region.Height} high; the page is ~{6150} px)");
         }
-        else log.AppendLine("RESULT none");
+        else log.AppendLine("FAIL RESULT none");
         PostMessageW(hwnd, 0x10, 0, 0); // close the test page
         File.WriteAllText(Path.Combine(dir, "scroll-log.txt"), log.ToString());
         return log.ToString();

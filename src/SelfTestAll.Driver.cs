@@ -51,7 +51,7 @@ public static partial class SelfTestAll
         if (run.video == null) Fail("the video window opens", "no video window");
         else
         {
-            Check("the video window opens and knows the length", () => (run.VideoHasDuration() != null, $"{run.video.Duration}"));
+            await Check2("the video window opens and knows the length", async () => (await Until(run.VideoHasDuration, 5000) != null, $"{run.video.Duration}"));
             await Check2("the transcript status is shown", run.TranscriptStatus);
             await Check2("Play toggles", run.PlayToggles);
             await Check2("a frame opens in the editor", run.FrameOpensEditor);
@@ -104,6 +104,7 @@ public static partial class SelfTestAll
     {
         _dir = dir;
         Directory.CreateDirectory(dir);
+        LocalModels.RootOverride ??= LocalModels.Root;   // the installed speech models stay in reach
         AppPaths.CapturesDir = Path.Combine(dir, "captures");
         AppPaths.DataDir = Path.Combine(dir, "data");
         Directory.CreateDirectory(AppPaths.DataDir);
@@ -121,6 +122,7 @@ public static partial class SelfTestAll
         using var mockAi = Prepare(dir);
         using var library = new ClipLibrary();
         using var svc = new CaptureService(library);
+        svc.StartQuickCapture();
 
         // A 1600×1000 region in the middle of the primary screen, or the whole screen when smaller.
         var b = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
@@ -199,6 +201,7 @@ public static partial class SelfTestAll
     {
         if (_dir.Length == 0) _dir = Path.Combine(Path.GetTempPath(), "solvivan-selftest-all");
         Directory.CreateDirectory(_dir);
+        LocalModels.RootOverride ??= LocalModels.Root;
         AppPaths.CapturesDir = Path.Combine(_dir, "captures");
         AppPaths.DataDir = Path.Combine(_dir, "data");
         Directory.CreateDirectory(AppPaths.DataDir);

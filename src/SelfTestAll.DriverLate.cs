@@ -40,7 +40,7 @@ public static partial class SelfTestAll
         var news = new NewsRun
         {
             promo = new { id = "pro-launch", title = "Meet Solvivan Pro", body = "Longer recordings and team links.", url = "https://vendor.example/pro" },
-            renew = new { id = "renew-3d", title = "Your plan renews in 3 days", important = true, url = "https://vendor.example/account" },
+            renew = new { id = "renew-3d", title = "Your plan renews in 3 days", kind = "important", url = "https://vendor.example/account" },
             nPriv = nPriv,
         };
         NewsSigning.TestKey = nPub;
@@ -123,6 +123,7 @@ public static partial class SelfTestAll
             try
             {
                 await Check2("sign in with Microsoft: the picker, the session and Settings", acct.AccountSignInAsync);
+                await Check2("a shared video takes its summary and captions and hides private details", () => VideoSummaryWithSharing(sb));
                 await Check2("an uploaded clip's watch page: captions, preview, poster and link options", acct.WatchPage);
                 await Check2("a picture shared as a link: uploaded without the email, listed and stopped in Settings", () => LinkSharing(sb, run.svc, run.shot));
                 await LinksLastCheckAsync(sb);
@@ -190,7 +191,7 @@ public static partial class SelfTestAll
         {
             await Section("HOLD TO CAPTURE");
             Edit(s => s.HoldToCapture = true);
-            run.svc.ReloadSettings();
+            run.svc.StartQuickCapture();   // the press-and-hold listener, as the start runs it
             var h = new HoldScene { svc = run.svc, library = run.library };
             // The button's face is red: a picture held over it shows red, whatever colour it turns to later.
             h.bg = new Border { Background = new SolidColorBrush(Color.FromRgb(220, 40, 50)) };

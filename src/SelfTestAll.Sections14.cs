@@ -76,8 +76,6 @@ public static partial class SelfTestAll
         await Check2("an email in a video is covered only while it shows", run.PrivacyCover);
         await Check2("the video window hides private details", run.PrivacyWindow);
         await Check2("meeting notes: who said what, action items, in the library", () => MeetingNotes(svc, run.library));
-        using (var sb = new MockSupabase())
-            await Check2("a shared video takes its summary and captions and hides private details", () => VideoSummaryWithSharing(sb));
 
         await Section("VIDEO: MARKS + GIF OPTIONS");
         var clip = run.library.Search("", 500, "video", null, null, null, null, "newest").FirstOrDefault(v => File.Exists(v.Path) && !v.Path.Contains("("));

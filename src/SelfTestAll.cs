@@ -438,7 +438,7 @@ public static partial class SelfTestAll
         {
             string n = AutomationProperties.GetName(b);
             // "✂ Crop", for example, is matched against the automation name "Crop".
-            return !string.IsNullOrEmpty(n) && n == new string(text.SkipWhile(ch => !char.IsLetter(ch)).ToArray()).Trim();
+            return !string.IsNullOrEmpty(n) && (n == text || n == new string(text.SkipWhile(ch => !char.IsLetter(ch)).ToArray()).Trim());
         });
 
     static Button? FindButtonByTooltip(DependencyObject root, string tip) =>
