@@ -144,9 +144,6 @@ public sealed class AiSettings
     public double TextSize { get; set; }
     public bool TextBold { get; set; }
 
-    /// <summary>The summary saved beside a recording (its .summary.json), or "" when there is none.</summary>
-    public string GetDescription(string mediaPath) => Video.VideoSummaries.Load(mediaPath)?.Summary ?? "";
-
     /// <summary>A new copy of the saved settings; defaults when the file is missing or unreadable.</summary>
     public static AiSettings Load()
     {
