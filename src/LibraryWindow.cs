@@ -203,7 +203,8 @@ namespace Clip
             foreach (var p in presets)
             {
                 var b = new Button { Style = (Style)FindResource("Btn"), HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 7, 10, 7), Content = Icons.WithText("capture", p.Name), ToolTip = $"{p.Mode} · {p.Area} → {p.Output}" + (string.IsNullOrEmpty(p.Hotkey) ? "" : "   " + p.Hotkey), Tag = p.Id };
-                b.Click += async (_, _) => await _svc.RunPreset(p);
+                // The preset as saved now: Settings may have changed it since this button was made.
+                b.Click += async (_, _) => await _svc.RunPreset(Ai.AiSettings.Load().Presets.FirstOrDefault(x => x.Id == p.Id) ?? p);
                 PresetButtons.Children.Add(b);
             }
         }
@@ -407,8 +408,12 @@ namespace Clip
                 string? hidden = null;
                 if (item.IsImage)
                 {
-                    var img = Renderer.Flatten(ClipFile.Load(item.Path));
-                    if (Ai.AiSettings.Load().PrivateMode == "Hide")
+                    var doc = ClipFile.Load(item.Path);
+                    var mode = Ai.AiSettings.Load().PrivateMode;
+                    // "Ask" hands over to the editor's share menu, which asks per link.
+                    if (mode == "Ask") { Status.Text = ""; _svc.OpenEditor(doc).ShowShareMenu(); return; }
+                    var img = Renderer.Flatten(doc);
+                    if (mode == "Hide")
                     {
                         var (masked, hits) = await Vision.Privacy.HideAsync(img);
                         if (hits.Count > 0) { img = masked; hidden = Vision.Privacy.Describe(hits); }
@@ -418,6 +423,7 @@ namespace Clip
                     Share.ShareService.Export(img, file, item.Title);
                 }
                 var link = await Share.SolvivanLinks.UploadAsync(file, item.Title);
+                if (item.IsImage) Share.ShareService.Log(Library, ClipFile.Load(item.Path), "link", link.Url);
                 var copied = SafeClipboard.SetText(link.Url);
                 Status.Text = (copied ? L.T("Link copied") + " " + link.Url : link.Url) + (hidden == null ? "" : " · 🔒 " + L.T("hid") + " " + hidden);
             }
@@ -766,7 +772,7 @@ namespace Clip
         }
 
         private void Capture_Click(object sender, RoutedEventArgs e) => _svc.ShowCapture?.Invoke();
-        private void Settings_Click(object sender, RoutedEventArgs e) => Dialogs.Settings(this, _svc);
+        private void Settings_Click(object sender, RoutedEventArgs e) { if (Dialogs.Settings(this, _svc)) RefreshPresets(); }
 
         private void Assistant_Click(object sender, RoutedEventArgs e)
         {

@@ -68,7 +68,7 @@ public sealed class SettingsWindow : Window
     internal bool IsDirty => _dirty;
 
     readonly CaptureService? _service;
-    readonly AiSettings _s;
+    AiSettings _s;
     bool _dirty, _loading;
     bool _modal;
 
@@ -372,7 +372,11 @@ public sealed class SettingsWindow : Window
         // The resolved language is taken before saving so a change is noticed even when the raw
         // setting changes only through resolution.
         var was = L.Resolve(_s.Language);
-        FromForm(_s).Save();
+        // The page goes onto the settings as they are now, so a sign-out or a stopped link since it opened stays.
+        var s = FromForm(AiSettings.Load());
+        s.CapturesFolder = _s.CapturesFolder;
+        s.Save();
+        _s = s;
         Dialogs.SetStartup(_s.StartWithWindows);
         _service?.ReloadSettings();
         Saved = true;

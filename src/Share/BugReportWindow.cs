@@ -148,7 +148,7 @@ public sealed class BugReportWindow : Window
                 _status.Inlines.Add(a);
             }
         }
-        catch (InvalidOperationException x) { _status.Text = x.Message; }
+        catch (Exception x) { _status.Text = x.Message; }   // a tracker not set up, a timeout, a refusal
         finally { _send.IsEnabled = true; }
     }
 }
