@@ -32,8 +32,12 @@ public sealed partial class AllInOneChooser : Window
     {
         var panel = new AllInOneChooser(area, lastSeconds, pointer, bug, true);
         panel.ShowDialog();                  // Escape or clicking away closes it with no choice
+        AskedDelay = panel.DelaySeconds;
         return panel._choice;
     }
+
+    /// <summary>The timer picked on the last asking panel: seconds to wait before the picture.</summary>
+    internal static int AskedDelay { get; private set; }
 
     /// <summary>Attach the panel to a selection, as the session does.</summary>
     public static AllInOneChooser Begin(Int32Rect area, int lastSeconds = 0, System.Drawing.Point? pointer = null,
@@ -151,8 +155,8 @@ public sealed partial class AllInOneChooser : Window
             // value.
             var seconds2 = seconds;
             var item = new MenuItem { Header = L.T($"In {seconds} seconds"), Tag = $"{seconds}" };
-            // Picking a delay captures at once. The asking panel returns "Image"; the session
-            // panel asks for "Retake" so the same selection is shot again.
+            // Picking a delay answers at once. The asking panel returns "Image" (the delay in
+            // AskedDelay); the session panel asks for "Retake" so the same selection is shot again.
             item.Click += (_, _) => { _timer = seconds2; Refresh(); Choose(_asking ? "Image" : "Retake"); };
             menu.Items.Add(item);
         }

@@ -98,9 +98,23 @@ public sealed partial class CaptureService
         {
             // From the capture bar the answer goes where its "Save to" and "Then" say.
             var answer = AllInOneHook is { } hook ? hook() : AllInOneChooser.Ask(area, ScreenMemory.Running ? ScreenMemory.Seconds : 0, pointer, true);
+            var delay = AllInOneHook is null ? AllInOneChooser.AskedDelay : 0;
+            PanelToggles(options);
             switch (answer)
             {
                 case "Image":
+                    // The timer: the same area again, live, once the seconds have passed.
+                    if (delay > 0)
+                    {
+                        var hidden = HideOwnWindows();
+                        try
+                        {
+                            await Toast.CountdownAsync(delay);
+                            await Task.Delay(200);
+                            image = ScreenCapture.CaptureRect(area);
+                        }
+                        finally { foreach (var w in hidden) w.Show(); }
+                    }
                     var doc = Document(image, options, source, frozen, area);
                     if (setup != null) { await DeliverAsync(doc, setup); break; }
                     Keep(doc, options);
@@ -130,6 +144,7 @@ public sealed partial class CaptureService
         // The picture card under the bar: saved at once, thrown away again if nothing is done with it.
         void ShowPicture(BitmapSource picture)
         {
+            PanelToggles(options);
             var doc = Document(picture, options, source, frozen, area);
             Keep(doc, options);
             preview = LastPreview = QuickPreview.Show(this, doc, doc.FilePath!, chooser);
@@ -211,6 +226,7 @@ public sealed partial class CaptureService
                         ShowPicture(shot);
                         break;
                     case "Video" or "Gif":
+                        PanelToggles(options);
                         await RecordChoiceAsync(choice == "Gif", area, source, options, true);
                         await chooser.FinishAsync();
                         return;
@@ -229,6 +245,14 @@ public sealed partial class CaptureService
             Hold.RightClick = null;
             card?.Close();
         }
+    }
+
+    /// <summary>The bar's toggles as the All-in-One panel saved them while it was open.</summary>
+    internal static void PanelToggles(CaptureSetup options)
+    {
+        var now = AiSettings.Load().Capture;
+        (options.Camera, options.Microphone, options.CopyToClipboard, options.SystemAudio, options.VideoCursor)
+            = (now.Camera, now.Microphone, now.CopyToClipboard, now.SystemAudio, now.VideoCursor);
     }
 
     /// <summary>A held capture's picture: saved into the library, and onto the clipboard too when

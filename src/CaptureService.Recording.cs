@@ -27,8 +27,8 @@ public sealed partial class CaptureService
 
     /// <summary>Shows the recorder bar on the area and waits until it closes; a kept recording goes
     /// into the library with its thumbnail and opens in the player. The runs that lead
-    /// here have asked the gate.</summary>
-    public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null)
+    /// here have asked the gate. <paramref name="folder"/>: a preset's folder for "Save to" Folder.</summary>
+    public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null, string? folder = null)
     {
         if (CurrentRecorder != null) { CurrentRecorder.Activate(); return; }
         var cameraOnly = setup.VideoSelection == "CameraOnly";
@@ -80,6 +80,17 @@ public sealed partial class CaptureService
         {
             case "Library": Toast.Show("Saved to the library.", 2500); break;
             case "Clipboard": Toast.Show(SafeClipboard.SetFiles([result]) ? "Copied as a file: paste it anywhere." : "The clipboard is busy: try again.", 3000); break;
+            case "File":
+                // A copy in the folder, as a picture's "Folder" does; the library keeps its own.
+                folder ??= AiSettings.Load().LastSaveFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+                Directory.CreateDirectory(folder);
+                var name = Path.GetFileNameWithoutExtension(result);
+                var saved = Path.Combine(folder, Path.GetFileName(result));
+                for (var i = 2; File.Exists(saved); i++)
+                    saved = Path.Combine(folder, name + $" ({i})" + Path.GetExtension(result));
+                File.Copy(result, saved);
+                Toast.Show("Saved to " + saved, 3000);
+                break;
             default: OpenMedia(result); break;
         }
         try
@@ -169,20 +180,24 @@ public sealed partial class CaptureService
             return;
         }
 
-        var you = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.YouPath) : [];
-        var them = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.ThemPath) : [];
-        var merged = MeetingNotesMaker.Merge(you, them);
-        File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(merged));
-        var notes = await MeetingNotesMaker.MakeAsync(path, merged, Ai);
-        foreach (var f in new[] { rec.YouPath, rec.ThemPath })
-            try { File.Delete(f); } catch { }
+        try
+        {
+            var you = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.YouPath) : [];
+            var them = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.ThemPath) : [];
+            var merged = MeetingNotesMaker.Merge(you, them);
+            File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(merged));
+            var notes = await MeetingNotesMaker.MakeAsync(path, merged, Ai);
+            foreach (var f in new[] { rec.YouPath, rec.ThemPath })
+                try { File.Delete(f); } catch { }
 
-        var id = Guid.NewGuid().ToString("N");
-        Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
-        try { await VideoWindow.SaveThumb(id, path); } catch { }
-        NotifyLibraryChanged();
-        LastMeeting = path;
-        var md = MeetingNotesMaker.MarkdownPath(path);
-        OpenText(File.ReadAllText(md), notes.Title, md);
+            var id = Guid.NewGuid().ToString("N");
+            Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
+            try { await VideoWindow.SaveThumb(id, path); } catch { }
+            NotifyLibraryChanged();
+            LastMeeting = path;
+            var md = MeetingNotesMaker.MarkdownPath(path);
+            OpenText(File.ReadAllText(md), notes.Title, md);
+        }
+        catch (Exception ex) { Toast.Show("Capture failed: " + ex.Message, 4000); }
     }
 }

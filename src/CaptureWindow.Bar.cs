@@ -298,6 +298,15 @@ public sealed partial class CaptureWindow : WindowM
         // Video modes start recording at once; picture modes do not.
         setup.StartAtOnce = Find(CurrentMode).Video;
         await _service.RunSetupAsync(setup);
+        TakeUpToggles();
+    }
+
+    /// <summary>The All-in-One panel saves its toggles itself: the bar takes them up, so its next
+    /// save keeps them.</summary>
+    private void TakeUpToggles()
+    {
+        CaptureService.PanelToggles(_setup);
+        Refresh();
     }
 
     private void CameraClick(object? s, RoutedEventArgs e)
@@ -417,7 +426,7 @@ public sealed partial class CaptureWindow : WindowM
     private void DependencyPropertyChanged(object? s, DependencyPropertyChangedEventArgs e)
     {
         // The tip is only rebuilt while the bar shows; Refresh rebuilds it anyway when the bar
-        // changes.
-        if (IsVisible) UpdateTip();
+        // changes. Shown again, the bar takes up what a held capture's panel changed meanwhile.
+        if (IsVisible) TakeUpToggles();
     }
 }

@@ -173,6 +173,8 @@ public sealed partial class CaptureWindow
         DressKind(VideoButton, mode.Video);
         Highlight(CameraTile, _setup.Camera);
         Highlight(TimerTile, _setup.Delay);
+        // A video waits for nothing: the timer is for pictures only.
+        TimerTile.Visibility = mode.Video ? Visibility.Collapsed : Visibility.Visible;
         ((TextBlock)((StackPanel)TimerTile.Content).Children[1]).Text =
             _setup.Delay ? $"{_setup.DelaySeconds} s" : L.T("Timer");
         Highlight(MicTile, _setup.Microphone);

@@ -15,16 +15,16 @@ public sealed partial class CaptureService
 
     /// <summary>A video of what the setup says: an area, a window, the screen, the last area or
     /// only the camera.</summary>
-    private async Task RecordAsync(CaptureSetup setup)
+    private async Task RecordAsync(CaptureSetup setup, string? folder)
     {
         // The bar steps aside while recording and comes back after.
         var bars = Application.Current.Windows.OfType<CaptureWindow>().Where(w => w.IsVisible).ToList();
         foreach (var b in bars) b.Hide();
-        try { await RecordWhatAsync(setup); }
+        try { await RecordWhatAsync(setup, folder); }
         finally { foreach (var b in bars) b.Show(); }
     }
 
-    private async Task RecordWhatAsync(CaptureSetup setup)
+    private async Task RecordWhatAsync(CaptureSetup setup, string? folder)
     {
         var vs = ScreenCapture.VirtualScreen;
         Int32Rect area;
@@ -68,7 +68,7 @@ public sealed partial class CaptureService
                 break;
         }
         await RecordRegionAsync(setup.Gif ? RecordFormat.Gif : RecordFormat.Mp4, area,
-            source.WindowTitle, source.App, setup, setup.StartAtOnce);
+            source.WindowTitle, source.App, setup, setup.StartAtOnce, folder: folder);
     }
 
     /// <summary>All-in-One: the area first, then the picture, a video, a GIF, Rewind or a bug report.</summary>

@@ -43,6 +43,7 @@ public sealed class RecordCard : Window
         RecordButton.Click += (_, _) =>
         {
             Hide();
+            CaptureService.PanelToggles(setup);
             _ = svc.RecordRegionAsync(under.IsGif ? RecordFormat.Gif : RecordFormat.Mp4, Area, title, app, setup, true);
         };
         var close = BarKit.Icon("close", "Close", "Close: nothing is recorded", 28);

@@ -29,6 +29,8 @@ public sealed partial class CameraBubble
             menu.Items.Add(item);
         }
         ContextMenu = menu;
+        // A locked camera (camera only) keeps the shape it fills the area with.
+        ContextMenuOpening += (_, e) => e.Handled = Locked;
 
         Open.Add(this);
         Loaded += (_, _) => _ = StartAsync();
