@@ -187,9 +187,9 @@ public partial class EditorWindow : Window
         _autosave.Stop();
         if (!_dirty) return;
 
-        // A capture that already has a file path is saved quietly on close, with no prompt. Only
-        // captures that have never been saved ask the user.
-        if (_doc.FilePath is not null) { Save(quiet: true); return; }
+        // A capture that already has a file path is saved on close, with no prompt. Only captures
+        // that have never been saved, or whose save just failed (Save says why), ask the user.
+        if (_doc.FilePath is not null && Save()) return;
 
         var r = Prompt.Ask(this, "Save changes to this capture?", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
         // Cancel keeps the window open. So does Yes when Save() returns false, so a failed or

@@ -396,7 +396,7 @@ public partial class EditorWindow
     {
         // SaveAs stops here when the library save fails, so no external file is written without
         // the library copy.
-        if (!Save(quiet: true)) return;   // the copy in the library has to exist no matter where the extra save goes
+        if (!Save()) return;   // the copy in the library has to exist no matter where the extra save goes
 
         // Default to Pictures (or the folder you last saved to), and suggest the last format you chose.
         var settings = AiSettings.Load();
@@ -460,8 +460,12 @@ public partial class EditorWindow
 
         void AddShare(string label, Func<Task> run)
         {
-            // The task is discarded so the menu can close without waiting for the share to finish.
-            menu.Items.Add(global::Clip.Ui.MenuIcons.Item(label, global::Clip.Ui.MenuIcons.For(label), _ => _ = run()));
+            // The menu closes without waiting for the share to finish; a failure shows in the status.
+            menu.Items.Add(global::Clip.Ui.MenuIcons.Item(label, global::Clip.Ui.MenuIcons.For(label), async _ =>
+            {
+                try { await run(); }
+                catch (Exception ex) { SetStatus(ex.Message); }
+            }));
         }
     }
 

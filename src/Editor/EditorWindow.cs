@@ -363,6 +363,9 @@ public partial class EditorWindow : Window
         ShapeCombo.Visibility = Surface.Tool == Tool.Shape ? Visibility.Visible : Visibility.Collapsed;
         SpotCombo.Visibility = Surface.Tool == Tool.Spotlight ? Visibility.Visible : Visibility.Collapsed;
         SeamCombo.Visibility = Surface.Tool == Tool.CutOut ? Visibility.Visible : Visibility.Collapsed;
+        // Spotlight and Redact share the redact style: it follows the combo that is showing.
+        Surface.Style.Redact = Surface.Tool != Tool.Spotlight ? RedactChoice
+            : (SpotCombo.SelectedItem as ComboBoxItem)?.Tag as string == "blur" ? RedactStyle.Blur : RedactStyle.Blackout;
         FillCheck.Visibility = Surface.Tool is Tool.Rect or Tool.Ellipse or Tool.Shape ? Visibility.Visible : Visibility.Collapsed;
         SyncToolUi();
         RebuildQuickStyles();

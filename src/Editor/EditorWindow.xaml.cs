@@ -186,7 +186,8 @@ public partial class EditorWindow : Window
         ShadowCheck.IsChecked = f.Shadow;
         // This index mapping has to stay the inverse of RedactChoice: 0 Pixelate, 1 Blackout, 2
         // Blur.
-        RedactCombo.SelectedIndex = f.Redact == RedactStyle.Blackout ? 1 : f.Redact == RedactStyle.Blur ? 2 : 0;
+        if (f.Tool == nameof(Tool.Spotlight)) SpotCombo.SelectedIndex = f.Redact == RedactStyle.Blur ? 1 : 0;   // its own combo
+        else RedactCombo.SelectedIndex = f.Redact == RedactStyle.Blackout ? 1 : f.Redact == RedactStyle.Blur ? 2 : 0;
         // Combo order is 1 for "A", 2 for "a" and 3 for "I". Any other format shows as index 0.
         StepCombo.SelectedIndex = f.StepFormat switch { "A" => 1, "a" => 2, "I" => 3, _ => 0 };
         _syncingProps = false;
@@ -218,7 +219,7 @@ public partial class EditorWindow : Window
         s.Opacity = OpacitySlider.Value;
         s.Bold = BoldCheck.IsChecked ?? false;
         s.Shadow = ShadowCheck.IsChecked ?? false;
-        s.Redact = RedactChoice;
+        if (Surface.Tool != Tool.Spotlight) s.Redact = RedactChoice;   // there it's SpotCombo's
 
         var sel = Surface.Selected;
         // The selection is restyled only when something actually differs, so moving a slider to

@@ -299,15 +299,19 @@ public sealed class TextWindow : Window
     void Print()
     {
         if (Prompt.ShellHook is not null) { Prompt.Shell("print:text " + _name); return; }
-        var dlg = new PrintDialog();
-        if (dlg.ShowDialog() != true) return;
-        var doc = new FlowDocument(new Paragraph(new Run(Editor.Text)))
+        try
         {
-            FontFamily = Editor.FontFamily, FontSize = _fontSize, FontWeight = Editor.FontWeight, FontStyle = Editor.FontStyle,
-            PageWidth = dlg.PrintableAreaWidth, PageHeight = dlg.PrintableAreaHeight, PagePadding = new Thickness(60),
-            ColumnWidth = double.PositiveInfinity,
-        };
-        dlg.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, _name);
+            var dlg = new PrintDialog();
+            if (dlg.ShowDialog() != true) return;
+            var doc = new FlowDocument(new Paragraph(new Run(Editor.Text)))
+            {
+                FontFamily = Editor.FontFamily, FontSize = _fontSize, FontWeight = Editor.FontWeight, FontStyle = Editor.FontStyle,
+                PageWidth = dlg.PrintableAreaWidth, PageHeight = dlg.PrintableAreaHeight, PagePadding = new Thickness(60),
+                ColumnWidth = double.PositiveInfinity,
+            };
+            dlg.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, _name);
+        }
+        catch (Exception ex) { Status.Text = ex.Message; }   // no printer, or the printer refused it
     }
 
     /// <summary>Reads the text in each picture and puts it where the caret is.</summary>

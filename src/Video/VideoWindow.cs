@@ -527,6 +527,9 @@ public sealed class VideoWindow : Window
         finally { IsEnabled = true; }
     }
 
+    // What is kept beside a video: its words, chapters, title and summary, clicks.
+    static readonly string[] Sidecars = [".srt", ".words.json", ".chapters.json", ".summary.json", ".clicks.json"];
+
     async Task HidePrivateAsync()
     {
         IsEnabled = false;
@@ -539,7 +542,7 @@ public sealed class VideoWindow : Window
             var outPath = Path.Combine(Path.GetDirectoryName(_path)!, Path.GetFileNameWithoutExtension(_path) + " (private details hidden).mp4");
             File.Copy(r.Path, outPath, overwrite: true);
             // Give the copy its words and chapters too, or the editor is blank when it opens.
-            foreach (var side in new[] { ".srt", ".words.json", ".chapters.json", ".summary.json", ".clicks.json" })
+            foreach (var side in Sidecars)
                 if (File.Exists(Path.ChangeExtension(_path, side))) File.Copy(Path.ChangeExtension(_path, side), Path.ChangeExtension(outPath, side), overwrite: true);
             foreach (var lang in VideoSummaries.CaptionLanguages(_path))
                 File.Copy(VideoSummaries.CaptionsPath(_path, lang), VideoSummaries.CaptionsPath(outPath, lang), overwrite: true);
@@ -989,14 +992,9 @@ public sealed class VideoWindow : Window
         try
         {
             var outPath = await RenderEditAsync(_path, _duration, _in, _out, keepSelection);
-            var id = Guid.NewGuid().ToString("N");
-            await SaveThumb(id, outPath);
-            _library.UpsertMedia(new MediaEntry(id, outPath, DateTime.Now,
-                Path.GetFileNameWithoutExtension(outPath), "Solvivan recorder", "video", "", ""));
-            LibraryChanged?.Invoke(this, EventArgs.Empty);
             _status.Text = "Saved " + Path.GetFileName(outPath);
             LeaveTrim();
-            new VideoWindow(outPath, _library, _openImage).Show();
+            await AddDerived(outPath, "");   // opens it with this window's AI and guide writer
         }
         catch (Exception ex) { _status.Text = ex.Message; }
         finally { IsEnabled = true; }
@@ -1035,6 +1033,9 @@ public sealed class VideoWindow : Window
         }
         var dir = Path.GetDirectoryName(path)!;
         var outPath = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + (keepSelection ? " (trimmed).mp4" : " (cut).mp4"));
+        // An earlier trim's words, title and chapters would show on this one: they go with it.
+        foreach (var side in Sidecars) File.Delete(Path.ChangeExtension(outPath, side));
+        foreach (var lang in VideoSummaries.CaptionLanguages(outPath)) File.Delete(VideoSummaries.CaptionsPath(outPath, lang));
         File.WriteAllBytes(outPath, []);   // the file the trim saves into must already exist
         var output = await StorageFile.GetFileFromPathAsync(outPath);
         var r = await comp.RenderToFileAsync(output, MediaTrimmingPreference.Precise);
