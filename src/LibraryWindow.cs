@@ -817,7 +817,9 @@ namespace Clip
             var folder = Prompt.Folder(this, "Your Snagit library folder (usually Documents\\Snagit)");
             if (folder == null) return;
             Status.Text = "Importing from Snagit…";
-            var (images, videos, failed) = await ImportSnagitFolderAsync(_svc, folder, p => Status.Text = "Importing from Snagit… " + p);
+            int images, videos, failed;
+            try { (images, videos, failed) = await ImportSnagitFolderAsync(_svc, folder, p => Status.Text = "Importing from Snagit… " + p); }
+            catch (Exception x) { Status.Text = x.Message; return; }   // a folder that can't be read
             Refresh();
             Status.Text = $"Imported {images} captures and {videos} recordings from Snagit" + (failed > 0 ? $" ({failed} couldn't be read)" : "") + ".";
         }
@@ -879,6 +881,7 @@ namespace Clip
             var files = Prompt.OpenFiles(this, "Images, PDFs and captures|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.webp;*.pdf;*.clip;*.snagx|Snagit captures|*.snagx|Solvivan captures|*.clip|PDF documents|*.pdf");
             if (files is null) return;
             foreach (var f in files)
+            try
             {
                 if (f.EndsWith(".clip", StringComparison.OrdinalIgnoreCase)) { _svc.OpenEditor(ClipFile.Load(f)); continue; }
                 if (f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -900,6 +903,7 @@ namespace Clip
                 src.Freeze();
                 _svc.SaveNewAndOpen(new ClipDocument { Original = src, Meta = { App = "Imported", WindowTitle = Path.GetFileName(f), Tags = new List<string> { "imported" } } });
             }
+            catch (Exception x) { Status.Text = "Couldn't import " + Path.GetFileName(f) + ": " + x.Message; }   // a damaged or unreadable file
         }
     }
 }

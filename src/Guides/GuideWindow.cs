@@ -95,7 +95,7 @@ public sealed class GuideWindow : Window
             {
                 B("Word", "Save as a Word document", async () => { await Task.Yield(); Saved(SaveWord()); }),
                 B("PDF", "Save as a PDF", async () => { await Task.Yield(); Saved(SavePdf()); }),
-                B("Markdown", "Save as Markdown with the pictures next to it", async () => { await Task.Yield(); Saved(SaveMarkdown()); }),
+                B("Markdown", "Save as Markdown with the pictures next to it", async () => { await Task.Yield(); Saved(Path.ChangeExtension(SaveMarkdown(), ".md")); }),   // guide.md beside the web page
                 B("Web page", "Save as a web page and open it", async () => { await Task.Yield(); var p = SaveMarkdown(); Prompt.Shell(p); Saved(p); }),
                 copy,
             },
