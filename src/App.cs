@@ -239,6 +239,7 @@ public partial class App : System.Windows.Application
     {
         // The new copy must find the instance lock free, or it would only hand its arguments to us.
         _single?.ReleaseMutex();
+        _single?.Dispose();   // the name goes with the last handle: the new copy is the first
         _single = null;
         Process.Start(exe, args);
         Current.Shutdown();

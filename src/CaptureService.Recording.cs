@@ -82,14 +82,18 @@ public sealed partial class CaptureService
             case "Clipboard": Toast.Show(SafeClipboard.SetFiles([result]) ? "Copied as a file: paste it anywhere." : "The clipboard is busy: try again.", 3000); break;
             case "File":
                 // A copy in the folder, as a picture's "Folder" does; the library keeps its own.
-                folder ??= AiSettings.Load().LastSaveFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-                Directory.CreateDirectory(folder);
-                var name = Path.GetFileNameWithoutExtension(result);
-                var saved = Path.Combine(folder, Path.GetFileName(result));
-                for (var i = 2; File.Exists(saved); i++)
-                    saved = Path.Combine(folder, name + $" ({i})" + Path.GetExtension(result));
-                File.Copy(result, saved);
-                Toast.Show("Saved to " + saved, 3000);
+                try
+                {
+                    folder ??= AiSettings.Load().LastSaveFolder is { Length: > 0 } last ? last : Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+                    Directory.CreateDirectory(folder);
+                    var name = Path.GetFileNameWithoutExtension(result);
+                    var saved = Path.Combine(folder, Path.GetFileName(result));
+                    for (var i = 2; File.Exists(saved); i++)
+                        saved = Path.Combine(folder, name + $" ({i})" + Path.GetExtension(result));
+                    File.Copy(result, saved);
+                    Toast.Show("Saved to " + saved, 3000);
+                }
+                catch (Exception ex) { Toast.Show("Capture failed: " + ex.Message, 4000); }
                 break;
             default: OpenMedia(result); break;
         }
@@ -180,6 +184,10 @@ public sealed partial class CaptureService
             return;
         }
 
+        // In the library first, so a failed transcript or notes step still leaves the meeting there.
+        var id = Guid.NewGuid().ToString("N");
+        Library.UpsertMedia(new MediaEntry(id, path, at, AppPaths.FriendlyName(at, true), "Meeting", "video", "meeting"));
+        NotifyLibraryChanged();
         try
         {
             var you = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.YouPath) : [];
@@ -190,7 +198,6 @@ public sealed partial class CaptureService
             foreach (var f in new[] { rec.YouPath, rec.ThemPath })
                 try { File.Delete(f); } catch { }
 
-            var id = Guid.NewGuid().ToString("N");
             Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
             try { await VideoWindow.SaveThumb(id, path); } catch { }
             NotifyLibraryChanged();

@@ -204,7 +204,7 @@ namespace Clip
             {
                 var b = new Button { Style = (Style)FindResource("Btn"), HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 7, 10, 7), Content = Icons.WithText("capture", p.Name), ToolTip = $"{p.Mode} · {p.Area} → {p.Output}" + (string.IsNullOrEmpty(p.Hotkey) ? "" : "   " + p.Hotkey), Tag = p.Id };
                 // The preset as saved now: Settings may have changed it since this button was made.
-                b.Click += async (_, _) => await _svc.RunPreset(Ai.AiSettings.Load().Presets.FirstOrDefault(x => x.Id == p.Id) ?? p);
+                b.Click += async (_, _) => { if (Ai.AiSettings.Load().Presets.FirstOrDefault(x => x.Id == p.Id) is { } now) await _svc.RunPreset(now); };
                 PresetButtons.Children.Add(b);
             }
         }
@@ -406,9 +406,10 @@ namespace Clip
                 Status.Text = L.T("Making a link…");
                 var file = item.Path;
                 string? hidden = null;
+                ClipDocument? doc = null;
                 if (item.IsImage)
                 {
-                    var doc = ClipFile.Load(item.Path);
+                    doc = ClipFile.Load(item.Path);
                     var mode = Ai.AiSettings.Load().PrivateMode;
                     // "Ask" hands over to the editor's share menu, which asks per link.
                     if (mode == "Ask") { Status.Text = ""; _svc.OpenEditor(doc).ShowShareMenu(); return; }
@@ -423,7 +424,7 @@ namespace Clip
                     Share.ShareService.Export(img, file, item.Title);
                 }
                 var link = await Share.SolvivanLinks.UploadAsync(file, item.Title);
-                if (item.IsImage) Share.ShareService.Log(Library, ClipFile.Load(item.Path), "link", link.Url);
+                if (doc != null) Share.ShareService.Log(Library, doc, "link", link.Url);
                 var copied = SafeClipboard.SetText(link.Url);
                 Status.Text = (copied ? L.T("Link copied") + " " + link.Url : link.Url) + (hidden == null ? "" : " · 🔒 " + L.T("hid") + " " + hidden);
             }
@@ -648,7 +649,8 @@ namespace Clip
         /// <summary>The ticked pictures become a fresh PowerPoint deck, one slide each, opened in PowerPoint.</summary>
         private void AddToPowerPoint_Click(object sender, RoutedEventArgs e)
         {
-            var docs = SelectedDocs();
+            List<ClipDocument> docs;
+            try { docs = SelectedDocs(); } catch (Exception x) { Status.Text = x.Message; return; }   // a damaged capture
             if (docs.Count == 0) return;
             if (_addedSet != null) try { File.Delete(_addedSet); } catch (IOException) { }
             var dir = Path.Combine(Path.GetTempPath(), "Solvivan");

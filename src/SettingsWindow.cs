@@ -605,7 +605,7 @@ public sealed class SettingsWindow : Window
         };
         var memory = new StackPanel { Orientation = Orientation.Horizontal, Children = { MemoryCombo, MemoryInfo } };
 
-        // Shortcuts and presets
+        // Shortcuts and presets (under Capture)
         HotkeyBoxes = CaptureService.Hotkeys.Select(h =>
         {
             var b = new HotkeyBox(CaptureService.EffectiveHotkey(h.Mode, _s)) { Tag = h.Mode };

@@ -127,8 +127,9 @@ public static class ScreenMemory
             jpeg ??= Kept.Count > 0 ? Kept[^1].Jpeg : null;
             if (jpeg == null) return;
             Kept.Add((now, jpeg, screen));
-            Kept.RemoveAll(f => f.At < now - TimeSpan.FromSeconds(Seconds + 1));
-            KeptClicks.RemoveAll(c => c.At < now - TimeSpan.FromSeconds(Seconds + 1));
+            // Kept longer by the longest hold (5 s), so a rewind after a hold still has its seconds before the press.
+            Kept.RemoveAll(f => f.At < now - TimeSpan.FromSeconds(Seconds + 6));
+            KeptClicks.RemoveAll(c => c.At < now - TimeSpan.FromSeconds(Seconds + 6));
         }
     }
 

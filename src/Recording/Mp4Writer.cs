@@ -40,16 +40,24 @@ public sealed class Mp4Writer : IDisposable
         else profile.Audio = null;
 
         File.Create(path).Dispose();
-        // Run off the caller's thread, so a blocking Finish on the UI thread can't deadlock on it.
-        var (prepared, stream) = Task.Run(async () =>
+        // Prepared before the constructor returns: a size or codec the encoder refuses fails here, so the
+        // recording doesn't start.
+        var preparing = Task.Run(async () =>
         {
             var file = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
             var stream = await file.OpenAsync(FileAccessMode.ReadWrite);
-            var prepared = await new MediaTranscoder { HardwareAccelerationEnabled = true }
-                .PrepareMediaStreamSourceTranscodeAsync(source, stream, profile);
-            if (!prepared.CanTranscode) { stream.Dispose(); throw new InvalidOperationException("Can't encode MP4: " + prepared.FailureReason); }
-            return (prepared, stream);
-        }).GetAwaiter().GetResult();   // a size or codec the encoder refuses fails here, so the recording doesn't start
+            try
+            {
+                var prepared = await new MediaTranscoder { HardwareAccelerationEnabled = true }
+                    .PrepareMediaStreamSourceTranscodeAsync(source, stream, profile);
+                if (!prepared.CanTranscode) throw new InvalidOperationException("Can't encode MP4: " + prepared.FailureReason);
+                return (prepared, stream);
+            }
+            catch { stream.Dispose(); throw; }
+        });
+        if (Task.WaitAny([preparing], TimeSpan.FromSeconds(15)) < 0) throw new TimeoutException("The MP4 encoder didn't get ready.");
+        var (prepared, stream) = preparing.GetAwaiter().GetResult();
+        // Run off the caller's thread, so a blocking Finish on the UI thread can't deadlock on it.
         _done = Task.Run(async () =>
         {
             using (stream)
@@ -58,6 +66,8 @@ public sealed class Mp4Writer : IDisposable
                 await stream.FlushAsync();
             }
         });
+        // A failed encoder takes no more samples: writers waiting for room stop waiting.
+        _done.ContinueWith(_ => { _video.Fail(); _audio.Fail(); }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>Writes the width×height block at (x, y) of a larger BGRA buffer, stamped at <paramref name="at"/>.</summary>
@@ -119,11 +129,16 @@ public sealed class Mp4Writer : IDisposable
             lock (this)
             {
                 // A writer faster than the encoder waits, unless the encoder is waiting for the other stream.
-                while (_queue.Count >= 8 && other._waiting is null) Monitor.Wait(this, 50);
+                while (_queue.Count >= 8 && other._waiting is null && !_ended) Monitor.Wait(this, 50);
                 if (_waiting is null) { _queue.Enqueue(s); return; }
                 _waiting.Sample = s;
                 Release();
             }
+        }
+
+        public void Fail()
+        {
+            lock (this) { _ended = true; Monitor.PulseAll(this); }
         }
 
         public void End()
