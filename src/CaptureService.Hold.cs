@@ -92,6 +92,14 @@ public sealed partial class CaptureService
     private async Task ChooseAsync(Frozen frozen, Selection sel, Int32Rect area, CaptureSource source,
         CaptureSetup? setup, System.Drawing.Point pointer, DateTime until)
     {
+        try { await ChooseWhatAsync(frozen, sel, area, source, setup, pointer, until); }
+        // A bar left open takes up what the panel changed, so its next save keeps it.
+        finally { foreach (var bar in Application.Current.Windows.OfType<CaptureWindow>()) bar.TakeUpToggles(); }
+    }
+
+    private async Task ChooseWhatAsync(Frozen frozen, Selection sel, Int32Rect area, CaptureSource source,
+        CaptureSetup? setup, System.Drawing.Point pointer, DateTime until)
+    {
         var options = setup ?? AiSettings.Load().Capture.Copy();
         var image = Cut(frozen.Shot, sel);
         if (AllInOneHook is not null || setup != null)

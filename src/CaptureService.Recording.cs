@@ -187,6 +187,7 @@ public sealed partial class CaptureService
         // In the library first, so a failed transcript or notes step still leaves the meeting there.
         var id = Guid.NewGuid().ToString("N");
         Library.UpsertMedia(new MediaEntry(id, path, at, AppPaths.FriendlyName(at, true), "Meeting", "video", "meeting"));
+        try { await VideoWindow.SaveThumb(id, path); } catch { }
         NotifyLibraryChanged();
         try
         {
@@ -199,7 +200,6 @@ public sealed partial class CaptureService
                 try { File.Delete(f); } catch { }
 
             Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
-            try { await VideoWindow.SaveThumb(id, path); } catch { }
             NotifyLibraryChanged();
             LastMeeting = path;
             var md = MeetingNotesMaker.MarkdownPath(path);

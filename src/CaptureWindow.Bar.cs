@@ -303,7 +303,7 @@ public sealed partial class CaptureWindow : WindowM
 
     /// <summary>The All-in-One panel saves its toggles itself: the bar takes them up, so its next
     /// save keeps them.</summary>
-    private void TakeUpToggles()
+    internal void TakeUpToggles()
     {
         CaptureService.PanelToggles(_setup);
         Refresh();

@@ -821,7 +821,7 @@ namespace Clip
             Status.Text = "Importing from Snagit…";
             int images, videos, failed;
             try { (images, videos, failed) = await ImportSnagitFolderAsync(_svc, folder, p => Status.Text = "Importing from Snagit… " + p); }
-            catch (Exception x) { Status.Text = x.Message; return; }   // a folder that can't be read
+            catch (Exception x) { Refresh(); Status.Text = x.Message; return; }   // a folder that can't be read; what came in so far shows
             Refresh();
             Status.Text = $"Imported {images} captures and {videos} recordings from Snagit" + (failed > 0 ? $" ({failed} couldn't be read)" : "") + ".";
         }

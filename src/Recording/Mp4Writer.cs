@@ -55,7 +55,11 @@ public sealed class Mp4Writer : IDisposable
             }
             catch { stream.Dispose(); throw; }
         });
-        if (Task.WaitAny([preparing], TimeSpan.FromSeconds(15)) < 0) throw new TimeoutException("The MP4 encoder didn't get ready.");
+        if (Task.WaitAny([preparing], TimeSpan.FromSeconds(15)) < 0)
+        {
+            preparing.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.stream.Dispose(); else _ = t.Exception; });   // the file is let go whenever it ends
+            throw new TimeoutException("The MP4 encoder didn't get ready.");
+        }
         var (prepared, stream) = preparing.GetAwaiter().GetResult();
         // Run off the caller's thread, so a blocking Finish on the UI thread can't deadlock on it.
         _done = Task.Run(async () =>
