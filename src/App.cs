@@ -101,10 +101,10 @@ public partial class App : System.Windows.Application
     /// <summary>Steps 5-12 of the start, once the dispatcher runs.</summary>
     void Begin(StartArgs start)
     {
-        // 5. A start loop stops here.
+        // 5. A start loop stops here; the data folder under its old name moves first, before the guard writes into the new one.
+        Library.AppPaths.MoveFromOldName();
         if (StartGuard.Begin(DateTime.UtcNow)) { Shutdown(0); return; }
         // 6. Data folder, first-run stamp.
-        Library.AppPaths.MoveFromOldName();
         if (Settings.CapturesFolder is { Length: > 0 } captures) Library.AppPaths.CapturesDir = captures;
         _ = Account.FirstRun;
         // Do Not Disturb that a recording cut short by a hard exit left on.

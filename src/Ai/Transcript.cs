@@ -52,14 +52,15 @@ public static class Transcriber
         var s = new MemoryStream();
         // ToWaveProvider16 writes 16-bit PCM. The position is rewound so the caller reads from the
         // start.
-        WaveFileWriter.WriteWavFileToStream(s, Source(path).ToWaveProvider16());
+        using var reader = new MediaFoundationReader(path);   // let go once read, so the file can be deleted
+        WaveFileWriter.WriteWavFileToStream(s, Source(reader).ToWaveProvider16());
         s.Position = 0;
         return s;
     }
 
-    private static ISampleProvider Source(string path)
+    private static ISampleProvider Source(MediaFoundationReader reader)
     {
-        var sp = ((IWaveProvider)new MediaFoundationReader(path)).ToSampleProvider();
+        var sp = ((IWaveProvider)reader).ToSampleProvider();
         if (sp.WaveFormat.Channels == 2)
         {
             // Stereo is averaged at half volume per side, so the mono sum cannot exceed the
@@ -77,7 +78,8 @@ public static class Transcriber
     /// The whole file as 16 kHz mono floats, once.
     public static float[] LoadSamples(string path)
     {
-        var sp = Source(path);
+        using var reader = new MediaFoundationReader(path);
+        var sp = Source(reader);
         var all = new List<float>(16000 * 60);
         var buf = new float[16000];
         int read;

@@ -36,8 +36,8 @@ public static class SolvivanLinks
     /// <summary>Whether this install may share a file as a link: the links server is available, or a server URL is set.</summary>
     public static bool CanShare => Available || !string.IsNullOrWhiteSpace(AiSettings.Load().ServerUrl);
 
-    /// <summary>The upload target: the test override, else the <c>SOLVIVAN_LINKS_URL</c> environment variable, else the default server.</summary>
-    public static string Base => (BaseOverride ?? Environment.GetEnvironmentVariable("SOLVIVAN_LINKS_URL") ?? "https://solvivan.example").TrimEnd('/');
+    /// <summary>The upload target: the test override, else the <c>SOLVIVAN_LINKS_URL</c> environment variable, else the account server (CloudUrl, by default https://solvivan.example).</summary>
+    public static string Base => (BaseOverride ?? Environment.GetEnvironmentVariable("SOLVIVAN_LINKS_URL") ?? Setup.Cloud.AccountsUrl).TrimEnd('/');
 
     /// <summary>The content type a file is shared as — pictures and MP4 videos; null for anything else.</summary>
     public static string TypeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch

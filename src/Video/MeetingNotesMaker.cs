@@ -72,7 +72,12 @@ public static class MeetingNotesMaker
             try
             {
                 using var j = AiJson.Extract(await ai.AskAsync(AskSystem + " Answer with one JSON object and nothing else.", Transcriber.ToTimestamped(merged), ct: ct));
-                if (j != null) notes = FromJson(j.RootElement, true);
+                if (j != null)
+                {
+                    var byAi = FromJson(j.RootElement, true);
+                    // The AI's notes, under the rules' title and summary when it gave none.
+                    notes = byAi with { Title = byAi.Title is { Length: > 0 } t ? t : notes.Title, Summary = byAi.Summary is { Length: > 0 } s ? s : notes.Summary };
+                }
             }
             catch (Exception) when (!ct.IsCancellationRequested) { }
         Save(recordingPath, notes, merged);

@@ -34,7 +34,8 @@ public static class VideoPrivacy
     public static async Task<Result> CoverAsync(string video, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         var info = new FileInfo(video);
-        string stamp = $"{info.Length}:{info.LastWriteTimeUtc.Ticks}";
+        // The transcript's time too: spoken details are found in it, so a later transcript reads again.
+        string stamp = $"{info.Length}:{info.LastWriteTimeUtc.Ticks}:{File.GetLastWriteTimeUtc(Transcriber.WordsPath(video)).Ticks}:{File.GetLastWriteTimeUtc(System.IO.Path.ChangeExtension(video, ".srt")).Ticks}";
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Solvivan covered");
         string key = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(video).ToLowerInvariant())))[..16];
         string output = System.IO.Path.Combine(dir, key + ".mp4"), saved = System.IO.Path.Combine(dir, key + ".json");

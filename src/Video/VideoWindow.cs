@@ -1033,13 +1033,13 @@ public sealed class VideoWindow : Window
         }
         var dir = Path.GetDirectoryName(path)!;
         var outPath = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + (keepSelection ? " (trimmed).mp4" : " (cut).mp4"));
-        // An earlier trim's words, title and chapters would show on this one: they go with it.
-        foreach (var side in Sidecars) File.Delete(Path.ChangeExtension(outPath, side));
-        foreach (var lang in VideoSummaries.CaptionLanguages(outPath)) File.Delete(VideoSummaries.CaptionsPath(outPath, lang));
         File.WriteAllBytes(outPath, []);   // the file the trim saves into must already exist
         var output = await StorageFile.GetFileFromPathAsync(outPath);
         var r = await comp.RenderToFileAsync(output, MediaTrimmingPreference.Precise);
         if (r != TranscodeFailureReason.None) throw new IOException("Render failed: " + r);
+        // An earlier trim's words, title and chapters would show on this one: they go with it.
+        foreach (var side in Sidecars) File.Delete(Path.ChangeExtension(outPath, side));
+        foreach (var lang in VideoSummaries.CaptionLanguages(outPath)) File.Delete(VideoSummaries.CaptionsPath(outPath, lang));
         return outPath;
     }
 
