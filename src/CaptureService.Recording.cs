@@ -172,11 +172,20 @@ public sealed partial class CaptureService
         }
         finally
         {
-            rec?.Stop();
-            if (bar.IsVisible) bar.Close();
-            MeetingRunning = IsRecording = false;
+            try { rec?.Stop(); }
+            finally
+            {
+                if (bar.IsVisible) bar.Close();
+                MeetingRunning = IsRecording = false;
+            }
         }
         if (rec == null) return;
+        // A video the encoder couldn't finish is thrown away with the sides.
+        if (keep && rec.Error is { } error)
+        {
+            Ui.Prompt.Error(null, "Couldn't record the meeting: " + error);
+            keep = false;
+        }
         if (!keep)
         {
             foreach (var f in new[] { path, rec.YouPath, rec.ThemPath })

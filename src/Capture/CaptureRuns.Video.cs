@@ -38,7 +38,9 @@ public sealed partial class CaptureService
                 source = new CaptureSource("Camera", "", area);
                 break;
             case "FullScreen":
-                area = vs;
+                // The recorder takes one monitor: the one under the pointer.
+                var screen = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).Bounds;
+                area = new Int32Rect(screen.X, screen.Y, screen.Width, screen.Height);
                 source = new CaptureSource("", "", area);
                 break;
             case "LastArea" when _lastArea is { } last:
@@ -72,6 +74,6 @@ public sealed partial class CaptureService
     }
 
     /// <summary>All-in-One: the area first, then the picture, a video, a GIF, Rewind or a bug report.</summary>
-    private Task AllInOneAsync(CaptureSetup setup, Frozen frozen, Selection sel, Int32Rect area, CaptureSource source) =>
-        ChooseAsync(frozen, sel, area, source, setup, System.Windows.Forms.Cursor.Position, DateTime.UtcNow);
+    private Task AllInOneAsync(CaptureSetup setup, Frozen frozen, Selection sel, Int32Rect area, CaptureSource source, DateTime until) =>
+        ChooseAsync(frozen, sel, area, source, setup, System.Windows.Forms.Cursor.Position, until);
 }

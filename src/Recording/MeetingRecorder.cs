@@ -20,6 +20,8 @@ public sealed class MeetingRecorder : IDisposable
     /// <summary>The microphone's side and the other side, beside the video.</summary>
     public string YouPath => System.IO.Path.ChangeExtension(Path, ".you.wav");
     public string ThemPath => System.IO.Path.ChangeExtension(Path, ".them.wav");
+    /// <summary>Why the video couldn't be finished; null when it is complete.</summary>
+    public string? Error => _screen.Error;
 
     public MeetingRecorder(string path)
     {
@@ -52,11 +54,15 @@ public sealed class MeetingRecorder : IDisposable
     /// <summary>Stops everything; the video and both sides are complete when it returns.</summary>
     public void Stop()
     {
-        _screen.Stop();
-        _you.Dispose();
-        _them.Dispose();
-        lock (_youWav) _youWav.Dispose();
-        lock (_themWav) _themWav.Dispose();
+        // The sides stop even when the video fails.
+        try { _screen.Stop(); }
+        finally
+        {
+            _you.Dispose();
+            _them.Dispose();
+            lock (_youWav) _youWav.Dispose();
+            lock (_themWav) _themWav.Dispose();
+        }
     }
 
     public void Dispose() => Stop();

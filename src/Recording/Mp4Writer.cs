@@ -57,9 +57,15 @@ public sealed class Mp4Writer : IDisposable
         });
         if (Task.WaitAny([preparing], TimeSpan.FromSeconds(15)) < 0)
         {
-            preparing.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.stream.Dispose(); else _ = t.Exception; });   // the file is let go whenever it ends
+            preparing.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion) t.Result.stream.Dispose(); else _ = t.Exception;
+                try { File.Delete(path); } catch { }
+            });   // the file is let go, and deleted, whenever it ends
             throw new TimeoutException("The MP4 encoder didn't get ready.");
         }
+        // A failed start leaves no empty file for the library to list.
+        if (!preparing.IsCompletedSuccessfully) try { File.Delete(path); } catch { }
         var (prepared, stream) = preparing.GetAwaiter().GetResult();
         // Run off the caller's thread, so a blocking Finish on the UI thread can't deadlock on it.
         _done = Task.Run(async () =>

@@ -1519,6 +1519,8 @@ public sealed class RecorderBar : WpfWindow
         _rec.Stop();
         // Do Not Disturb ends as soon as recording stops, not after saving. Closed ends it again.
         QuietMode.End();
+        // A file the encoder couldn't finish is thrown away, and said so.
+        if (_rec.Error is { } error) { keep = false; Ui.Prompt.Error(this, "Capture failed: " + error); }
         // A recording with no frames is treated like a discard, and its file is deleted.
         if (keep && _rec is { FramesWritten: > 0 })
         {

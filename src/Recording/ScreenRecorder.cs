@@ -45,6 +45,8 @@ public sealed class ScreenRecorder : IDisposable
     public bool Paused { get; private set; }
     public int FramesWritten { get; private set; }
     public float MicLevel => _mixer?.MicLevel ?? 0;
+    /// <summary>Why the file couldn't be finished (the encoder failed); null when it is complete.</summary>
+    public string? Error { get; private set; }
 
     /// <summary>Recorded time without pauses: the position on the file's timeline.</summary>
     public TimeSpan Elapsed
@@ -97,7 +99,8 @@ public sealed class ScreenRecorder : IDisposable
     }
 
     // Fills every frame slot up to the recorded time with the newest picture (the last one again
-    // when none came); slots missed while the writer was busy are covered by a longer frame.
+    // when none came); slots missed while the writer was busy are covered by a longer frame. Nothing
+    // is written before the first picture, which then covers the slots from 0.
     private void Pace()
     {
         var step = TimeSpan.FromSeconds(1.0 / _options.Fps);
@@ -105,7 +108,7 @@ public sealed class ScreenRecorder : IDisposable
         {
             var due = (int)(Elapsed.TotalSeconds * _options.Fps);
             if (Paused || FramesWritten > due) { Thread.Sleep(2); continue; }
-            _capture!.TakeLatest(Crop);
+            if (!_capture!.TakeLatest(Crop) && FramesWritten == 0) { Thread.Sleep(2); continue; }
             int slots = due + 1 - FramesWritten;
             lock (_write)
             {
@@ -143,8 +146,10 @@ public sealed class ScreenRecorder : IDisposable
         _mixer?.Dispose(); _mixer = null;
         lock (_write)
         {
-            _mp4?.Dispose(); _mp4 = null;
-            _gif?.Dispose(); _gif = null;
+            // A failed encoder is told by Error; the recorder closes all the same.
+            try { _mp4?.Dispose(); _gif?.Dispose(); }
+            catch (Exception ex) { Error = ex.Message; }
+            finally { _mp4 = null; _gif = null; }
         }
     }
 
