@@ -31,6 +31,7 @@ public sealed partial class CaptureService
     public async Task RecordRegionAsync(RecordFormat format, Int32Rect area, string title, string app, CaptureSetup setup, bool autoStart, Point? anchor = null, string? folder = null)
     {
         if (CurrentRecorder != null) { CurrentRecorder.Activate(); return; }
+        area = OneMonitor(area);
         var cameraOnly = setup.VideoSelection == "CameraOnly";
         var at = DateTime.Now;
         var bar = new RecorderBar(area, AppPaths.NewCapturePath(at, format == RecordFormat.Gif ? ".gif" : ".mp4"), format, cameraOnly, setup)
@@ -129,7 +130,15 @@ public sealed partial class CaptureService
         var sel = Select(frozen, vs, mode == "window"
             ? "Click the window to record  ·  Esc = cancel"
             : "Drag the area to record  ·  Click a window  ·  Esc = cancel", new SelectOptions());
-        return sel == null ? null : new Int32Rect(sel.Rect.X + vs.X, sel.Rect.Y + vs.Y, sel.Rect.Width, sel.Rect.Height);
+        return sel == null ? null : OneMonitor(new Int32Rect(sel.Rect.X + vs.X, sel.Rect.Y + vs.Y, sel.Rect.Width, sel.Rect.Height));
+    }
+
+    /// <summary>The recorder takes one monitor: a full-screen area (Enter in the picker, Full screen) becomes the one under the pointer.</summary>
+    private static Int32Rect OneMonitor(Int32Rect area)
+    {
+        if (!area.Equals(ScreenCapture.VirtualScreen)) return area;
+        var b = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).Bounds;
+        return new Int32Rect(b.X, b.Y, b.Width, b.Height);
     }
 
     /// <summary>The pictures as slides in a window of their own, recorded while you talk over them.</summary>

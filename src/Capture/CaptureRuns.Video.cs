@@ -38,9 +38,7 @@ public sealed partial class CaptureService
                 source = new CaptureSource("Camera", "", area);
                 break;
             case "FullScreen":
-                // The recorder takes one monitor: the one under the pointer.
-                var screen = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).Bounds;
-                area = new Int32Rect(screen.X, screen.Y, screen.Width, screen.Height);
+                area = OneMonitor(vs);
                 source = new CaptureSource("", "", area);
                 break;
             case "LastArea" when _lastArea is { } last:
@@ -65,12 +63,6 @@ public sealed partial class CaptureService
                 }
                 if (sel == null) return;
                 area = new Int32Rect(sel.Rect.X + vs.X, sel.Rect.Y + vs.Y, sel.Rect.Width, sel.Rect.Height);
-                if (area.Equals(vs))
-                {
-                    // Enter = full screen: as above, the monitor under the pointer.
-                    var pointed = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).Bounds;
-                    area = new Int32Rect(pointed.X, pointed.Y, pointed.Width, pointed.Height);
-                }
                 _lastArea = new System.Drawing.Rectangle(area.X, area.Y, area.Width, area.Height);
                 source = SourceOf(sel, frozen.Windows, area);
                 break;

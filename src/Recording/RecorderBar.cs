@@ -915,6 +915,7 @@ public sealed class RecorderBar : WpfWindow
             _card.BeginAnimation(OpacityProperty, null);
             _card.Opacity = 1;
             Ui.Prompt.Error(this, "Couldn't start recording: " + ex.Message);
+            try { File.Delete(_outputPath); } catch { }   // what the writer had begun
             Close();
             return;
         }
@@ -1520,7 +1521,7 @@ public sealed class RecorderBar : WpfWindow
         // Do Not Disturb ends as soon as recording stops, not after saving. Closed ends it again.
         QuietMode.End();
         // A file the encoder couldn't finish is thrown away, and said so.
-        if (_rec.Error is { } error) { keep = false; Ui.Prompt.Error(this, "Capture failed: " + error); }
+        if (keep && _rec.Error is { } error) { keep = false; Ui.Prompt.Error(this, "Capture failed: " + error); }
         // A recording with no frames is treated like a discard, and its file is deleted.
         if (keep && _rec is { FramesWritten: > 0 })
         {

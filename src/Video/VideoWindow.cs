@@ -1033,10 +1033,17 @@ public sealed class VideoWindow : Window
         }
         var dir = Path.GetDirectoryName(path)!;
         var outPath = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + (keepSelection ? " (trimmed).mp4" : " (cut).mp4"));
-        File.WriteAllBytes(outPath, []);   // the file the trim saves into must already exist
-        var output = await StorageFile.GetFileFromPathAsync(outPath);
-        var r = await comp.RenderToFileAsync(output, MediaTrimmingPreference.Precise);
-        if (r != TranscodeFailureReason.None) throw new IOException("Render failed: " + r);
+        // Rendered beside it first, so an earlier trim stays whole until this one is made.
+        var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");
+        File.WriteAllBytes(temp, []);   // the file the trim saves into must already exist
+        try
+        {
+            var output = await StorageFile.GetFileFromPathAsync(temp);
+            var r = await comp.RenderToFileAsync(output, MediaTrimmingPreference.Precise);
+            if (r != TranscodeFailureReason.None) throw new IOException("Render failed: " + r);
+            File.Move(temp, outPath, overwrite: true);
+        }
+        finally { File.Delete(temp); }
         // An earlier trim's words, title and chapters would show on this one: they go with it.
         foreach (var side in Sidecars) File.Delete(Path.ChangeExtension(outPath, side));
         foreach (var lang in VideoSummaries.CaptionLanguages(outPath)) File.Delete(VideoSummaries.CaptionsPath(outPath, lang));
