@@ -94,6 +94,7 @@ public sealed class AnnotationSurface : FrameworkElement
         if (!ReferenceEquals(_doc.Original, s.Original))
         {
             _doc.Original = s.Original;
+            _doc.Meta.OcrWords = new();
             Width = s.Original.PixelWidth;
             Height = s.Original.PixelHeight;
         }
@@ -111,6 +112,7 @@ public sealed class AnnotationSurface : FrameworkElement
         // and the old page.
         BeginChange();
         edit(_doc);
+        _doc.Meta.OcrWords = new();   // the words' boxes no longer fit the picture: read again when needed
         // A crop or cut-out changes the picture size, so the surface is resized to match.
         Width = _doc.Original.PixelWidth;
         Height = _doc.Original.PixelHeight;

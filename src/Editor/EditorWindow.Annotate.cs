@@ -186,9 +186,9 @@ public partial class EditorWindow
             // OCR runs only when no words are stored yet. Later runs reuse the words kept in the
             // metadata.
             if (_doc.Meta.OcrWords.Count == 0) await RunOcrAsync();
-            var adds = SmartRedactAnnotations(SmartRedact.Find(_doc.Meta.OcrWords), Surface.Style.Redact);
+            var adds = SmartRedactAnnotations(SmartRedact.Find(_doc.Meta.OcrWords), RedactChoice);
             foreach (var face in await LocalVision.FindFacesAsync(_doc.Original))
-                adds.Add(new Annotation { Kind = ShapeKind.Redact, X1 = face.Left, Y1 = face.Top, X2 = face.Right, Y2 = face.Bottom, Reason = "face", Redact = Surface.Style.Redact });
+                adds.Add(new Annotation { Kind = ShapeKind.Redact, X1 = face.Left, Y1 = face.Top, X2 = face.Right, Y2 = face.Bottom, Reason = "face", Redact = RedactChoice });
             // Faces go through the same overlap filter as text, so running Smart Redact twice
             // doesn't stack duplicates.
             adds = adds.Where(a => !AlreadyRedacted(a.Bounds)).ToList();
@@ -348,7 +348,7 @@ public partial class EditorWindow
             adds.AddRange(hits.Where(b => !AlreadyRedacted(b)).Select(b => new Annotation
             {
                 Kind = ShapeKind.Redact, X1 = b.Left, Y1 = b.Top, X2 = b.Right, Y2 = b.Bottom,
-                Reason = "ai:" + item.Category, Redact = Surface.Style.Redact
+                Reason = "ai:" + item.Category, Redact = RedactChoice
             }));
         }
         Surface.AddAnnotations(adds);

@@ -252,7 +252,7 @@ public partial class EditorWindow : Window
         OpacitySlider.Value = sel.Opacity;
         BoldCheck.IsChecked = sel.Bold;
         ShadowCheck.IsChecked = sel.Shadow;
-        RedactCombo.SelectedIndex = sel.Redact == RedactStyle.Blackout ? 1 : sel.Redact == RedactStyle.Blur ? 2 : 0;
+        if (sel.Kind == ShapeKind.Redact) RedactCombo.SelectedIndex = sel.Redact == RedactStyle.Blackout ? 1 : sel.Redact == RedactStyle.Blur ? 2 : 0;   // a spotlight's mode isn't a redaction style
         _syncingProps = false;
     }
 

@@ -51,14 +51,17 @@ public static class Renderer
 
         dc.DrawImage(src, new Rect(0, 0, src.PixelWidth, src.PixelHeight));
         // Masking passes draw first so their pixels come from the untouched original, and every
-        // later annotation sits above them rather than being erased or blurred by them.
-        foreach (var a in doc.Page.Objects.Where(o => o.Kind is ShapeKind.Redact or ShapeKind.Fill or ShapeKind.Simplify))
+        // later annotation sits above them rather than being erased or blurred by them. Moved pieces
+        // (with the fill they leave) go first: they show the original's pixels, so a redaction covers them too.
+        foreach (var a in doc.Page.Objects.Where(o => o.Kind is ShapeKind.Image or ShapeKind.Fill or ShapeKind.Simplify))
+            DrawAnnotation(dc, a, src);
+        foreach (var a in doc.Page.Objects.Where(o => o.Kind == ShapeKind.Redact))
             DrawAnnotation(dc, a, src);
         // Spotlight dims everything outside its hole, so it must come after the masking passes and
         // before the remaining annotations, which stay undimmed on top.
         foreach (var a in doc.Page.Objects.Where(o => o.Kind == ShapeKind.Spotlight))
             DrawAnnotation(dc, a, src);
-        foreach (var a in doc.Page.Objects.Where(o => o.Kind is not (ShapeKind.Redact or ShapeKind.Fill or ShapeKind.Simplify or ShapeKind.Spotlight)))
+        foreach (var a in doc.Page.Objects.Where(o => o.Kind is not (ShapeKind.Redact or ShapeKind.Image or ShapeKind.Fill or ShapeKind.Simplify or ShapeKind.Spotlight)))
             DrawAnnotation(dc, a, src);
 
         if (crop is not null)
@@ -603,8 +606,8 @@ public static class Renderer
         var vis = new DrawingVisual();
         RenderOptions.SetBitmapScalingMode(vis, style == RedactStyle.Pixelate
             ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality);
-        using (var dc = vis.RenderOpen())
-            dc.DrawImage(small, new Rect(0, 0, r.Width, r.Height));
+        using (var dc = vis.RenderOpen())   // a blur reaches past the box, so its edges stay covered
+            dc.DrawImage(small, style == RedactStyle.Blur ? new Rect(-10, -10, r.Width + 20, r.Height + 20) : new Rect(0, 0, r.Width, r.Height));
         if (style == RedactStyle.Blur)
             vis.Effect = new BlurEffect { Radius = 8 };
         var rtb = new RenderTargetBitmap(r.Width, r.Height, 96, 96, PixelFormats.Pbgra32);
