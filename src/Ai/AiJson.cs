@@ -14,9 +14,9 @@ public static class AiJson
         // parse.
         for (int start = text.IndexOf('{'); start >= 0; start = text.IndexOf('{', start + 1))
         {
-            int depth = 0;
+            int depth = 0, i;
             bool inStr = false, esc = false;
-            for (int i = start; i < text.Length; i++)
+            for (i = start; i < text.Length; i++)
             {
                 char c = text[i];
                 // Braces inside strings don't count. A backslash skips the next character, so \"
@@ -30,6 +30,8 @@ public static class AiJson
                     catch { break; }
                 }
             }
+            // Cut off before this object closed: an object nested in it is not the answer.
+            if (i == text.Length) return null;
         }
         // A reply cut off mid-object never returns to depth 0, so it yields null.
         return null;

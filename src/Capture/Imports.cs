@@ -82,23 +82,26 @@ public sealed partial class CaptureService
         _printer?.Dispose();
         _printer = new FileSystemWatcher(folder, "*.pdf") { EnableRaisingEvents = true };
         var dispatcher = System.Windows.Application.Current.Dispatcher;
-        _printer.Created += (_, e) => dispatcher.InvokeAsync(async () =>
+        async Task Take(string path)
         {
             // The printer may still be writing: wait until the file can be read whole.
             for (var i = 0; i < 50; i++)
             {
-                try { using (File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
+                try { using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None)) break; }
                 catch (IOException) { await Task.Delay(200); }
             }
             try
             {
-                await ImportPdfAsync(e.FullPath, "Printed");
+                await ImportPdfAsync(path, "Printed");
                 PrintedJobs++;
-                // The printer writes every job to the same file: gone, the next job is created anew.
-                File.Delete(e.FullPath);
             }
             catch (Exception ex) { Toast.Show("The printed page could not be read: " + ex.Message, 4000); }
-        });
+            // The printer writes every job to the same file: gone (read or not), the next job is created anew.
+            finally { try { File.Delete(path); } catch (IOException) { } }
+        }
+        _printer.Created += (_, e) => dispatcher.InvokeAsync(() => Take(e.FullPath));
+        // A job printed while Solvivan was closed.
+        foreach (var job in Directory.GetFiles(folder, "*.pdf")) dispatcher.InvokeAsync(() => Take(job));
     }
 
     /// <summary>Moves the captures folder; with <paramref name="moveFiles"/> the captures go along.</summary>

@@ -95,7 +95,7 @@ public static class ScrollingCapture
         int maxSteps = 80, int maxHeight = 30_000)
     {
         // The pixel offset of the region inside the captured (monitor-sized) frame.
-        var session = WgcSessionForRegion(region, out int ox, out int oy);
+        var session = WgcSessionForRegion(ref region, out int ox, out int oy);
         try
         {
             FrameData? latest = null; long seq = 0;
@@ -345,7 +345,7 @@ public static class ScrollingCapture
     /// The monitor under the region, as a WGC session, plus the region's pixel offset inside
     /// that monitor so frames can be cropped correctly.
     /// </summary>
-    private static WgcSession WgcSessionForRegion(Int32Rect r, out int ox, out int oy)
+    private static WgcSession WgcSessionForRegion(ref Int32Rect r, out int ox, out int oy)
     {
         IntPtr monitor = MonitorFromPoint(new POINT { X = r.X + r.Width / 2, Y = r.Y + r.Height / 2 },
             2 /* MONITOR_DEFAULTTONEAREST */);
@@ -354,9 +354,12 @@ public static class ScrollingCapture
         GetMonitorInfo(monitor, ref mi);
         // The offset is relative to the monitor's top-left corner, because WGC frames start at the
         // monitor origin and not at the virtual-screen origin.
-        // A region reaching onto another monitor is cut at this monitor's edge.
-        ox = Math.Max(0, r.X - mi.rcMonitor.Left);
-        oy = Math.Max(0, r.Y - mi.rcMonitor.Top);
+        // A region reaching onto another monitor is cut at this monitor's edges.
+        int left = Math.Max(r.X, mi.rcMonitor.Left), top = Math.Max(r.Y, mi.rcMonitor.Top);
+        r = new Int32Rect(left, top, Math.Max(1, Math.Min(r.X + r.Width, mi.rcMonitor.Right) - left),
+            Math.Max(1, Math.Min(r.Y + r.Height, mi.rcMonitor.Bottom) - top));
+        ox = left - mi.rcMonitor.Left;
+        oy = top - mi.rcMonitor.Top;
         return WgcSession.ForMonitor(monitor);
     }
 

@@ -64,18 +64,22 @@ public sealed partial class CaptureService
             var px = new byte[bounds.Width * bounds.Height * 4];
             shot.CopyPixels(px, bounds.Width * 4, 0);
             var frame = new FrameData { Width = bounds.Width, Height = bounds.Height, Pixels = px };
-            // The clicked control's name and kind, for the guide's wording ("Tick “X” in …").
-            string label = "", role = "";
-            try
+            // The rest after the hook has returned: Windows drops a hook that keeps a click waiting.
+            bar.Dispatcher.BeginInvoke(new Action(() =>
             {
-                var el = AutomationElement.FromPoint(new Point(at.X, at.Y)).Current;
-                label = el.Name ?? "";
-                role = RoleOf(el.ControlType);
-            }
-            catch (Exception) { }
-            shots.Add(new StepShot(shots.Count + 1, frame, bounds.X, bounds.Y, new Point(at.X, at.Y),
-                ScreenCapture.AppName(window), WindowTitle(window), bounds, label, role));
-            bar.Count = shots.Count;
+                // The clicked control's name and kind, for the guide's wording ("Tick “X” in …").
+                string label = "", role = "";
+                try
+                {
+                    var el = AutomationElement.FromPoint(new Point(at.X, at.Y)).Current;
+                    label = el.Name ?? "";
+                    role = RoleOf(el.ControlType);
+                }
+                catch (Exception) { }
+                shots.Add(new StepShot(shots.Count + 1, frame, bounds.X, bounds.Y, new Point(at.X, at.Y),
+                    ScreenCapture.AppName(window), WindowTitle(window), bounds, label, role));
+                bar.Count = shots.Count;
+            }));
         }
     }
 

@@ -14,8 +14,8 @@ public class AiJsonTests
         // a broken candidate is skipped for the next one
         using var next = AiJson.Extract("{not json} then {\"ok\":1}");
         Assert.Equal(1, next!.RootElement.GetProperty("ok").GetInt32());
-        // a reply cut off mid-object
-        Assert.Null(AiJson.Extract("{\"title\":\"half"));
+        // a reply cut off mid-object, even with a whole object nested inside it
+        Assert.Null(AiJson.Extract("{\"items\":[{\"category\":\"email\"},{\"category\":\"name\",\"text\":\"Jo"));
     }
 }
 
