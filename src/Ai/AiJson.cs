@@ -30,10 +30,18 @@ public static class AiJson
                     catch { break; }
                 }
             }
-            // Cut off before this object closed: an object nested in it is not the answer.
-            if (i == text.Length) return null;
+            // Cut off before this object closed: when what there is reads as JSON so far, it is the
+            // answer, cut short, and an object nested in it is not. A stray '{' in prose is passed over.
+            if (i == text.Length && ReadsAsJson(text[start..])) return null;
         }
         // A reply cut off mid-object never returns to depth 0, so it yields null.
         return null;
+    }
+
+    static bool ReadsAsJson(string part)
+    {
+        var reader = new Utf8JsonReader(System.Text.Encoding.UTF8.GetBytes(part), isFinalBlock: false, default);
+        try { while (reader.Read()) { } return true; }
+        catch (JsonException) { return false; }
     }
 }

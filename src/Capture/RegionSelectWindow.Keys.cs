@@ -22,8 +22,8 @@ public sealed partial class RegionSelectWindow
             case Key.Enter:
                 if (_typing is not null) ApplyTypedSize();
                 else if (_opt.Multiple) FinishMultiple();
-                // The fixed frame is taken where it stands; otherwise Enter is the whole screen, as the hint says.
-                else if (_fixed is not null && _current.Width >= 4 && _current.Height >= 4) Take();
+                // A drag or the fixed frame is taken where it stands; otherwise Enter is the whole screen, as the hint says.
+                else if ((_fixed is not null || _start is not null) && _current.Width >= 4 && _current.Height >= 4) Take();
                 else Finish(new Selection(_vs, null));
                 return;
             case Key.Back:

@@ -64,7 +64,8 @@ public sealed partial class CaptureService
             var px = new byte[bounds.Width * bounds.Height * 4];
             shot.CopyPixels(px, bounds.Width * 4, 0);
             var frame = new FrameData { Width = bounds.Width, Height = bounds.Height, Pixels = px };
-            // The rest after the hook has returned: Windows drops a hook that keeps a click waiting.
+            string app = ScreenCapture.AppName(window), title = WindowTitle(window);   // before the click can close the window
+            // The control's name after the hook has returned: Windows drops a hook that keeps a click waiting.
             bar.Dispatcher.BeginInvoke(new Action(() =>
             {
                 // The clicked control's name and kind, for the guide's wording ("Tick “X” in …").
@@ -77,7 +78,7 @@ public sealed partial class CaptureService
                 }
                 catch (Exception) { }
                 shots.Add(new StepShot(shots.Count + 1, frame, bounds.X, bounds.Y, new Point(at.X, at.Y),
-                    ScreenCapture.AppName(window), WindowTitle(window), bounds, label, role));
+                    app, title, bounds, label, role));
                 bar.Count = shots.Count;
             }));
         }

@@ -111,8 +111,11 @@ public sealed class AnnotationSurface : FrameworkElement
         // The snapshot is taken before the edit runs, so one undo brings back both the old picture
         // and the old page.
         BeginChange();
+        var words = _doc.Meta.OcrWords;
         edit(_doc);
-        _doc.Meta.OcrWords = new();   // the words' boxes no longer fit the picture: read again when needed
+        // A crop carries the words along in a new list; after any other edit their boxes no longer
+        // fit the picture, so they are read again when needed.
+        if (ReferenceEquals(words, _doc.Meta.OcrWords)) _doc.Meta.OcrWords = new();
         // A crop or cut-out changes the picture size, so the surface is resized to match.
         Width = _doc.Original.PixelWidth;
         Height = _doc.Original.PixelHeight;

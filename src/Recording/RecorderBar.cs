@@ -915,7 +915,7 @@ public sealed class RecorderBar : WpfWindow
             _card.BeginAnimation(OpacityProperty, null);
             _card.Opacity = 1;
             Ui.Prompt.Error(this, "Couldn't start recording: " + ex.Message);
-            try { File.Delete(_outputPath); } catch { }   // what the writer had begun
+            try { _rec?.Stop(); File.Delete(_outputPath); } catch { }   // what the writer had begun
             Close();
             return;
         }

@@ -52,8 +52,10 @@ public static class Renderer
         dc.DrawImage(src, new Rect(0, 0, src.PixelWidth, src.PixelHeight));
         // Masking passes draw first so their pixels come from the untouched original, and every
         // later annotation sits above them rather than being erased or blurred by them. Moved pieces
-        // (with the fill they leave) go first: they show the original's pixels, so a redaction covers them too.
-        foreach (var a in doc.Page.Objects.Where(o => o.Kind is ShapeKind.Image or ShapeKind.Fill or ShapeKind.Simplify))
+        // go above the fills they leave and below the redactions: they show the original's pixels.
+        foreach (var a in doc.Page.Objects.Where(o => o.Kind is ShapeKind.Fill or ShapeKind.Simplify))
+            DrawAnnotation(dc, a, src);
+        foreach (var a in doc.Page.Objects.Where(o => o.Kind == ShapeKind.Image))
             DrawAnnotation(dc, a, src);
         foreach (var a in doc.Page.Objects.Where(o => o.Kind == ShapeKind.Redact))
             DrawAnnotation(dc, a, src);

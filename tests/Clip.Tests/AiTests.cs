@@ -14,6 +14,9 @@ public class AiJsonTests
         // a broken candidate is skipped for the next one
         using var next = AiJson.Extract("{not json} then {\"ok\":1}");
         Assert.Equal(1, next!.RootElement.GetProperty("ok").GetInt32());
+        // a stray brace in the prose that never closes
+        using var stray = AiJson.Extract("Use the { format:\n{\"ok\":2}");
+        Assert.Equal(2, stray!.RootElement.GetProperty("ok").GetInt32());
         // a reply cut off mid-object, even with a whole object nested inside it
         Assert.Null(AiJson.Extract("{\"items\":[{\"category\":\"email\"},{\"category\":\"name\",\"text\":\"Jo"));
     }
