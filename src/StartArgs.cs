@@ -72,7 +72,8 @@ public sealed class StartArgs
             ShowBar = Has("--show-bar"),
             Updated = Has("--updated"),
             Links = opens.Where(Setup.LinkProtocol.IsLink).ToArray(),
-            Files = opens.Where(a => !Setup.LinkProtocol.IsLink(a)).ToArray(),
+            // Whole paths, so a copy this one hands them to finds them from its own folder.
+            Files = opens.Where(a => !Setup.LinkProtocol.IsLink(a)).Select(Path.GetFullPath).ToArray(),
         };
     }
 

@@ -166,7 +166,8 @@ public sealed class TextWindow : Window
         Editor.SelectionChanged += (_, _) => ShowInfo();
         PreviewKeyDown += (_, e) =>
         {
-            bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control), shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+            // AltGr arrives as Ctrl+Alt: the character it types is not a shortcut.
+            bool ctrl = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == ModifierKeys.Control, shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
             Action? run = (e.Key, ctrl) switch
             {
                 (Key.S, true) => shift ? () => Save(true) : () => Save(),
@@ -228,10 +229,10 @@ public sealed class TextWindow : Window
 
     void ShowInfo()
     {
-        // Before the first layout there are no lines yet (-1).
-        int line = Editor.GetLineIndexFromCharacterIndex(Editor.CaretIndex);
-        int col = Editor.CaretIndex - (line < 0 ? 0 : Editor.GetCharacterIndexFromLineIndex(line));
-        _info.Text = $"Ln {Math.Max(0, line) + 1}, Col {col + 1}    {Math.Round(Zoom * 100)}%";
+        // Lines of the text, not of the screen: a wrapped line counts once.
+        int caret = Editor.CaretIndex, line = Editor.Text.AsSpan(0, caret).Count('\n');
+        int col = caret - (caret == 0 ? 0 : Editor.Text.LastIndexOf('\n', caret - 1) + 1);
+        _info.Text = $"Ln {line + 1}, Col {col + 1}    {Math.Round(Zoom * 100)}%";
     }
 
     /// <summary>Loads, changes and saves the settings, as each window does on its own.</summary>
@@ -361,14 +362,16 @@ public sealed class TextWindow : Window
 
     void AskLine()
     {
-        int line = Math.Max(0, Editor.GetLineIndexFromCharacterIndex(Editor.CaretIndex)) + 1;
+        int line = Editor.Text.AsSpan(0, Editor.CaretIndex).Count('\n') + 1;
         if (int.TryParse(Dialogs.Prompt(this, "Go to line", "Line number", line.ToString()), out var n)) GoTo(n);
     }
 
     /// <summary>The caret to the start of that line (1 = the first).</summary>
     internal void GoTo(int line)
     {
-        int i = Editor.LineCount > 0 ? Editor.GetCharacterIndexFromLineIndex(Math.Clamp(line - 1, 0, Editor.LineCount - 1)) : 0;
+        // Lines of the text, not of the screen: the place just after the (line - 1)th break.
+        int i = 0;
+        for (int n = 1; n < line && Editor.Text.IndexOf('\n', i) is var next and >= 0; n++) i = next + 1;
         Editor.Select(i, 0);
         Reveal(i);
         Editor.Focus();
@@ -465,7 +468,13 @@ public sealed class TextWindow : Window
 
     /// <summary>The lines as one, a single space where each break was (the breaks OCR leaves in a paragraph).</summary>
     internal static string JoinLines(string text) => Regex.Replace(text, @"[ \t]*\r?\n\s*", " ");
-    internal static string SortLines(string text) => string.Join("\r\n", Lines(text).Order(StringComparer.CurrentCulture));
+    internal static string SortLines(string text)
+    {
+        var lines = Lines(text);
+        // A closing line break stays at the end rather than sorting up as an empty first line.
+        bool closing = lines.Length > 1 && lines[^1].Length == 0;
+        return string.Join("\r\n", (closing ? lines[..^1] : lines).Order(StringComparer.CurrentCulture)) + (closing ? "\r\n" : "");
+    }
     internal static string RemoveDuplicateLines(string text) => string.Join("\r\n", Lines(text).Distinct());
     internal static string RemoveEmptyLines(string text) => string.Join("\r\n", Lines(text).Where(l => l.Trim().Length > 0));
 
@@ -530,6 +539,7 @@ public sealed class TextWindow : Window
         try
         {
             var answer = (await ai.AskAsync(instruction, Editor.Text.Substring(start, length))).Trim();
+            if (answer.Length == 0) { Status.Text = L.T("The AI gave no answer."); return; }   // the text stays as it is
             Put(start, length, answer);
             Status.Text = "";
         }

@@ -588,6 +588,7 @@ public static class L
         ["Into which language?"] = new[] { "In welche Sprache?", "Vers quelle langue ?", "¿A qué idioma?", "In quale lingua?", "翻译成哪种语言？" },
         ["Translate"] = new[] { "Übersetzen", "Traduire", "Traducir", "Traduci", "翻译" },
         ["Set up AI first: Settings → AI."] = new[] { "Richte zuerst KI ein: Einstellungen → KI.", "Configurez d'abord l'IA : Paramètres → IA.", "Configura primero la IA: Configuración → IA.", "Configura prima l'IA: Impostazioni → IA.", "请先设置 AI：设置 → AI。" },
+        ["The AI gave no answer."] = new[] { "Die KI hat nicht geantwortet.", "L'IA n'a pas répondu.", "La IA no respondió.", "L'IA non ha risposto.", "AI 没有给出回答。" },
         ["Asking the AI…"] = new[] { "KI wird gefragt…", "Interrogation de l'IA…", "Preguntando a la IA…", "Chiedo all'IA…", "正在询问 AI…" },
         ["Bold"] = new[] { "Fett", "Gras", "Negrita", "Grassetto", "粗体" },
         ["Italic"] = new[] { "Kursiv", "Italique", "Cursiva", "Corsivo", "斜体" },

@@ -35,10 +35,11 @@ public class StartTests
     [Fact]
     public void TrayFlagsAndOpenedItemsAreRead()
     {
-        var s = StartArgs.Parse(["--background", "--show-bar", "--updated", "solvivan://capture", @"C:\a b\shot.clip"]);
+        var s = StartArgs.Parse(["--background", "--show-bar", "--updated", "solvivan://capture", "a b/shot.clip"]);
         Assert.True(s.Background && s.ShowBar && s.Updated);
         Assert.Equal(["solvivan://capture"], s.Links);
-        Assert.Equal([@"C:\a b\shot.clip"], s.Files);
+        // a file named from a console comes whole, for the copy it may be handed to
+        Assert.Equal([Path.Combine(Environment.CurrentDirectory, "a b", "shot.clip")], s.Files);
         // What the update helper starts to check a new build: to the tray, like a Windows start.
         Assert.True(StartArgs.Parse(["--verify-update"]).Background);
         Assert.False(StartArgs.Parse([]).Background || StartArgs.Parse([]).ShowBar || StartArgs.Parse([]).Updated);
