@@ -90,7 +90,7 @@ public partial class App : System.Windows.Application
 
         // 4. One tray program: a later start hands its arguments to the running one.
         _single = new Mutex(true, @"Local\" + InstanceName, out var first);
-        if (!first) return Forward(args);
+        if (!first) return Forward([.. args.Where(a => a.StartsWith("--")), .. start.Links, .. start.Files]);   // files as whole paths
         Listen(app);
 
         app.Startup += (_, _) => app.Begin(start);

@@ -148,10 +148,12 @@ public sealed partial class CaptureService
         var slides = docs.Select(Renderer.Flatten).ToList();
         var show = new PresentWindow(slides);
         show.Show();
+        var setup = AiSettings.Load().Capture.Copy();
+        setup.VideoSelection = "Region";   // the slides, whatever the bar last recorded
         try
         {
             await RecordRegionAsync(RecordFormat.Mp4, show.Region(), docs.Count == 1 ? docs[0].DisplayTitle : "Presentation",
-                "Solvivan", AiSettings.Load().Capture, false);
+                "Solvivan", setup, false);
         }
         finally { show.Close(); }
     }

@@ -73,8 +73,15 @@ public sealed class StartArgs
             Updated = Has("--updated"),
             Links = opens.Where(Setup.LinkProtocol.IsLink).ToArray(),
             // Whole paths, so a copy this one hands them to finds them from its own folder.
-            Files = opens.Where(a => !Setup.LinkProtocol.IsLink(a)).Select(Path.GetFullPath).ToArray(),
+            Files = opens.Where(a => !Setup.LinkProtocol.IsLink(a)).Select(Whole).ToArray(),
         };
+    }
+
+    // A name that is no path at all ("") stays as given, for the open to say it can't.
+    static string Whole(string file)
+    {
+        try { return Path.GetFullPath(file); }
+        catch (ArgumentException) { return file; }
     }
 
     /// <summary>The update helper's own arguments, after Updater.FixApplyArgs: target folder, old process id,

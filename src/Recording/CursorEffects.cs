@@ -49,6 +49,8 @@ public sealed class CursorEffects : Window
     /// </summary>
     public bool Highlight { get; set; }
     public bool Clicks { get; set; }
+    /// <summary>True while the recording is paused: clicks then are not part of the video.</summary>
+    public Func<bool>? Paused { get; init; }
     internal int Ripples { get; private set; }
     public List<ClickEvent> ClickLog { get; } = new();
 
@@ -103,6 +105,7 @@ public sealed class CursorEffects : Window
 
     internal void Click(int x, int y, bool right)
     {
+        if (Paused?.Invoke() == true) return;
         // Logged before the Clicks check. Coordinates are physical pixels relative to the region,
         // not DIPs.
         ClickLog.Add(new ClickEvent(_clock(), x - _region.X, y - _region.Y, right));

@@ -319,6 +319,8 @@ public sealed class RecorderBar : WpfWindow
         Closed += (_, _) =>
         {
             _closing = true;
+            // Closed while recording (Alt+F4): the recording stops and, never kept, goes.
+            if (_rec != null && !_finishing) try { _rec.Stop(); File.Delete(_outputPath); } catch { }
             _tick.Stop();
             _meter.Dispose();
             // The popups belong to this window, but are closed first so none outlives it.
@@ -904,6 +906,7 @@ public sealed class RecorderBar : WpfWindow
             {
                 Highlight = _highlight.IsChecked == true,
                 Clicks = _clicks.IsChecked == true,
+                Paused = () => rec.Paused,
             };
             _fx.Show();
             Ui.Sounds.Start();
@@ -915,7 +918,8 @@ public sealed class RecorderBar : WpfWindow
             _card.BeginAnimation(OpacityProperty, null);
             _card.Opacity = 1;
             Ui.Prompt.Error(this, "Couldn't start recording: " + ex.Message);
-            try { _rec?.Stop(); File.Delete(_outputPath); } catch { }   // what the writer had begun
+            try { _rec?.Stop(); } catch { }
+            try { File.Delete(_outputPath); } catch { }   // what the writer had begun
             Close();
             return;
         }
@@ -1511,11 +1515,15 @@ public sealed class RecorderBar : WpfWindow
     }
     private double _opacityTarget = 1;
 
+    private bool _finishing;   // a second Stop while saving does nothing
+
     private async Task FinishAsync(bool keep)
     {
         // Nothing was recorded, or the window is already closing: just close. The Closed handler
         // tidies up the helper windows.
         if (_rec is null || _closing) { Close(); return; }
+        if (_finishing) return;
+        _finishing = true;
         _tick.Stop();
         _rec.Stop();
         // Do Not Disturb ends as soon as recording stops, not after saving. Closed ends it again.
