@@ -40,6 +40,7 @@ public class StartTests
         Assert.Equal(["solvivan://capture"], s.Links);
         // a file named from a console comes whole, for the copy it may be handed to
         Assert.Equal([Path.Combine(Environment.CurrentDirectory, "a b", "shot.clip")], s.Files);
+        Assert.Equal([""], StartArgs.Parse([""]).Files);   // no path at all: left for the open to refuse
         // What the update helper starts to check a new build: to the tray, like a Windows start.
         Assert.True(StartArgs.Parse(["--verify-update"]).Background);
         Assert.False(StartArgs.Parse([]).Background || StartArgs.Parse([]).ShowBar || StartArgs.Parse([]).Updated);
