@@ -316,11 +316,17 @@ public sealed class RecorderBar : WpfWindow
             }
         };
 
+        Closing += (_, _) => _closedByHand = true;
         Closed += (_, _) =>
         {
             _closing = true;
-            // Closed while recording (Alt+F4): the recording stops and, never kept, goes.
-            if (_rec != null && !_finishing) try { _rec.Stop(); File.Delete(_outputPath); } catch { }
+            // Closed while recording: the recording stops; closed by hand (Alt+F4), never kept, it goes,
+            // while on the program's exit (no Closing then) it stays for the library to find.
+            if (_rec != null && !_finishing)
+            {
+                try { _rec.Stop(); } catch { }
+                if (_closedByHand) try { File.Delete(_outputPath); } catch { }
+            }
             _tick.Stop();
             _meter.Dispose();
             // The popups belong to this window, but are closed first so none outlives it.
@@ -869,6 +875,7 @@ public sealed class RecorderBar : WpfWindow
         // capture begins.
         _card.BeginAnimation(OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(160)));
         await Task.Delay(170);
+        if (_closing) return;   // closed meanwhile: nothing to record
 
         // A false result means the bar closed during the count.
         if (_countdown.IsChecked == true && !await CountdownOverlay.RunAsync(RegionDip(), () => _closing, 3))
@@ -1101,7 +1108,7 @@ public sealed class RecorderBar : WpfWindow
     // "Redo the last part": pause, pick how far back, then redo or keep going.
     private void AskRedo()
     {
-        if (_rec is null) return;
+        if (_rec is null || _finishing) return;
         // Remembered so that "Keep going" resumes only a recording this flyout paused itself.
         bool wasRunning = !_rec.Paused;
         if (wasRunning) { _rec.TogglePause(); ShowPaused(true); }
@@ -1252,7 +1259,7 @@ public sealed class RecorderBar : WpfWindow
 
     private void AskThrowAway()
     {
-        if (_rec is null) return;
+        if (_rec is null || _finishing) return;
         bool wasRunning = !_rec.Paused;
         if (wasRunning) { _rec.TogglePause(); ShowPaused(true); }
 
@@ -1516,6 +1523,7 @@ public sealed class RecorderBar : WpfWindow
     private double _opacityTarget = 1;
 
     private bool _finishing;   // a second Stop while saving does nothing
+    private bool _closedByHand;
 
     private async Task FinishAsync(bool keep)
     {
@@ -1527,7 +1535,7 @@ public sealed class RecorderBar : WpfWindow
         _tick.Stop();
         _rec.Stop();
         // Do Not Disturb ends as soon as recording stops, not after saving. Closed ends it again.
-        QuietMode.End();
+        try { QuietMode.End(); } catch (IOException) { }
         // A file the encoder couldn't finish is thrown away, and said so.
         if (keep && _rec.Error is { } error) { keep = false; Ui.Prompt.Error(this, "Capture failed: " + error); }
         // A recording with no frames is treated like a discard, and its file is deleted.
