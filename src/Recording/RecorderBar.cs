@@ -316,12 +316,11 @@ public sealed class RecorderBar : WpfWindow
             }
         };
 
-        Closing += (_, _) => _closedByHand = true;
         Closed += (_, _) =>
         {
             _closing = true;
             // Closed while recording: the recording stops; closed by hand (Alt+F4), never kept, it goes,
-            // while on the program's exit (no Closing then) it stays for the library to find.
+            // while on the program's exit it stays for the library to find.
             if (_rec != null && !_finishing)
             {
                 try { _rec.Stop(); } catch { }
@@ -359,6 +358,12 @@ public sealed class RecorderBar : WpfWindow
         SourceInitialized += (_, _) =>
         {
             SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, 17u);
+            // Closed by hand is the window menu's Close (Alt+F4), not the program closing every window.
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook((IntPtr h, int m, IntPtr w, IntPtr l, ref bool done) =>
+            {
+                if (m == 0x0112 /* WM_SYSCOMMAND */ && ((int)w & 0xFFF0) == 0xF060 /* SC_CLOSE */) _closedByHand = true;
+                return IntPtr.Zero;
+            });
             // Never narrower than 320 DIPs, even on a small work area; 16 DIPs are left for the
             // edges.
             MaxWidth = Math.Max(320, RegionWorkArea(VisualTreeHelper.GetDpi(this)).Width - 16);
@@ -1061,7 +1066,7 @@ public sealed class RecorderBar : WpfWindow
 
     private void TogglePause()
     {
-        if (_rec is null) return;
+        if (_rec is null || _finishing) return;
         _rec.TogglePause();
         Ui.Sounds.Pause();
         ShowPaused(_rec.Paused);
@@ -1164,7 +1169,7 @@ public sealed class RecorderBar : WpfWindow
     /// </summary>
     internal async Task RedoAsync(int seconds)
     {
-        if (_rec is null) return;
+        if (_rec is null || _finishing) return;
         // The chosen length is saved as the default for the next redo, and the next bar's start-up
         // clamps it to 5–30.
         var s = AiSettings.Load(); s.RedoSeconds = seconds; s.Save();
@@ -1535,7 +1540,7 @@ public sealed class RecorderBar : WpfWindow
         _tick.Stop();
         _rec.Stop();
         // Do Not Disturb ends as soon as recording stops, not after saving. Closed ends it again.
-        try { QuietMode.End(); } catch (IOException) { }
+        try { QuietMode.End(); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         // A file the encoder couldn't finish is thrown away, and said so.
         if (keep && _rec.Error is { } error) { keep = false; Ui.Prompt.Error(this, "Capture failed: " + error); }
         // A recording with no frames is treated like a discard, and its file is deleted.
