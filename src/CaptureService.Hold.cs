@@ -78,6 +78,7 @@ public sealed partial class CaptureService
             _lastArea = new System.Drawing.Rectangle(area.X, area.Y, area.Width, area.Height);
             await ChooseAsync(frozen, sel, area, SourceOf(sel, frozen.Windows, area), null, System.Windows.Forms.Cursor.Position, pressed);
         }
+        catch (Exception ex) { Toast.Show("Capture failed: " + ex.Message, 4000); }   // said, as for the bar's captures
         finally
         {
             _holding = false;
@@ -350,6 +351,7 @@ public sealed partial class CaptureService
             var app = (sel.Window ?? SourceWindow(ScreenCapture.EnumerateWindows(), area))?.App ?? "";
             await RewindAsync(area, new CaptureSource(app, "", area), until, null);
         }
+        catch (Exception ex) { Toast.Show("Capture failed: " + ex.Message, 4000); }
         finally { ScreenMemory.Paused = false; }
     }
 
