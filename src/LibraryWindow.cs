@@ -179,7 +179,7 @@ namespace Clip
             var tags = Library.Tags();
             void Nav(StackPanel p, string text, string icon, string group, bool on, Action apply, string? heading = null)
             {
-                var rb = new RadioButton { Style = (Style)FindResource("Nav"), Content = Icons.WithText(icon, text), GroupName = group, IsChecked = on, ToolTip = text, Padding = new Thickness(8, 0, 8, 0), Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
+                var rb = new RadioButton { Style = (Style)FindResource("Nav"), Content = Icons.WithText(icon, text), Tag = text, GroupName = group, IsChecked = on, ToolTip = text, Padding = new Thickness(8, 0, 8, 0), Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
                 rb.Checked += (_, _) => { apply(); if (heading != null) _heading = heading; Refresh(); };
                 p.Children.Add(rb);
             }
@@ -244,10 +244,11 @@ namespace Clip
             // “Type a few words” is a hint until there is something typed. Shown beside
             // the empty state it reads as the answer to a question nobody asked.
             SearchHint.Visibility = string.IsNullOrEmpty(SearchBox.Text) ? WpfVisibility.Visible : WpfVisibility.Collapsed;
-            if (AppFilters.Children.OfType<RadioButton>().Count() - 1 != Library.Apps().Count) RefreshApps();
+            // The lists are made again when what they name changed, not only how many there are.
+            static bool Differ(StackPanel list, List<string> now) => !list.Children.OfType<RadioButton>().Skip(1).Select(r => r.Tag as string).SequenceEqual(now);
+            if (Differ(AppFilters, Library.Apps())) RefreshApps();
             if (PresetButtons.Children.Count != Ai.AiSettings.Load().Presets.Count) RefreshPresets();
-            if (SiteFilters.Children.OfType<RadioButton>().Count() - 1 != Library.Sites().Count ||
-                TagFilters.Children.OfType<RadioButton>().Count() - 1 != Library.Tags().Count) RefreshSitesAndTags();
+            if (Differ(SiteFilters, Library.Sites()) || Differ(TagFilters, Library.Tags())) RefreshSitesAndTags();
         }
 
         private void Show(IEnumerable<LibraryItem> items)
@@ -300,7 +301,9 @@ namespace Clip
                 }
             }
             catch { bmp = null; }
-            return _thumbs[key] = bmp;
+            // A miss isn't kept: a recording's thumbnail is made later, under the same key.
+            if (bmp != null) _thumbs[key] = bmp;
+            return bmp;
         }
 
         private List<LibraryItem> SelectedItems
@@ -425,6 +428,7 @@ namespace Clip
                 }
                 var link = await Share.SolvivanLinks.UploadAsync(file, item.Title);
                 if (doc != null) Share.ShareService.Log(Library, doc, "link", link.Url);
+                hidden ??= Share.SolvivanLinks.LastHidden;   // what a video's upload covered
                 var copied = SafeClipboard.SetText(link.Url);
                 Status.Text = (copied ? L.T("Link copied") + " " + link.Url : link.Url) + (hidden == null ? "" : " · 🔒 " + L.T("hid") + " " + hidden);
             }
@@ -527,11 +531,12 @@ namespace Clip
             if (videos.Count >= 2 && videos.Count == SelectedItems.Count)
             {
                 Status.Text = $"Joining {videos.Count} videos…";
+                var at = DateTime.Now;
+                var dest = AppPaths.NewCapturePath(at, ".mp4");
                 try
                 {
-                    var at = DateTime.Now;
-                    var dest = AppPaths.NewCapturePath(at, ".mp4");
-                    await VideoWindow.CombineAsync(videos.Select(v => v.Path).ToList(), dest);
+                    try { await VideoWindow.CombineAsync(videos.Select(v => v.Path).ToList(), dest); }
+                    catch { try { File.Delete(dest); } catch { } throw; }   // no half-made video left for the library to find
                     var id = Guid.NewGuid().ToString("N");
                     try { await VideoWindow.SaveThumb(id, dest); } catch { }
                     Library.UpsertMedia(new MediaEntry(id, dest, at, $"{videos.Count} videos combined", "Solvivan recorder", "video", "combined", ""));
@@ -799,7 +804,7 @@ namespace Clip
                 if (!string.IsNullOrWhiteSpace(doc.Meta.OcrText)) parts.Add(doc.Meta.OcrText);
             }
             Status.Text = "";
-            _svc.OpenText(string.Join("\r\n\r\n", parts), (sel.Count == 1 ? "Text from " + sel[0].Title : $"Text from {sel.Count} captures")).Activate();
+            _svc.OpenText(string.Join("\r\n\r\n", parts), (sel.Count == 1 ? "Text from " + sel[0].Title : $"Text from {Math.Min(sel.Count, 20)} captures")).Activate();
         }
 
         private void History_Click(object sender, RoutedEventArgs e)
@@ -845,8 +850,8 @@ namespace Clip
                         if (done.Contains(Path.GetFileNameWithoutExtension(path))) continue;
                         var doc = SnagxFormat.Import(path);
                         try { doc.Meta.CapturedAt = doc.Meta.CapturedAt == default ? File.GetCreationTime(path) : doc.Meta.CapturedAt; } catch { }
-                        // OCR it now so its words are searchable too.
-                        (doc.Meta.OcrText, doc.Meta.OcrWords) = await Vision.LocalVision.OcrAsync(doc.Original);
+                        // OCR it now so its words are searchable too, where Windows can read text.
+                        if (Vision.LocalVision.OcrAvailable) (doc.Meta.OcrText, doc.Meta.OcrWords) = await Vision.LocalVision.OcrAsync(doc.Original);
                         ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt, ".clip"));
                         svc.Library.Upsert(doc);
                         images++;
@@ -859,6 +864,7 @@ namespace Clip
                         if (File.Exists(dest)) continue;
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                         File.Copy(path, dest);
+                        File.SetCreationTime(dest, File.GetCreationTime(path));   // dated as recorded, not as imported
                         svc.Library.SyncFile(dest);
                         videos++;
                     }
