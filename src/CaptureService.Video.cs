@@ -13,7 +13,7 @@ public sealed partial class CaptureService
     /// a video without a transcript is transcribed in the background while it shows (then summed up).</summary>
     public void OpenMedia(string path)
     {
-        var vw = new VideoWindow(path, Library, doc => OpenEditor(doc))
+        var vw = new VideoWindow(path, Library, doc => SaveNewAndOpen(doc))   // "Save frame": a capture of its own
         {
             AiService = Ai,
             GuideWriter = (docs, guide) =>

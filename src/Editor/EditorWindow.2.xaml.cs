@@ -194,6 +194,6 @@ public partial class EditorWindow : Window
         var r = Prompt.Ask(this, "Save changes to this capture?", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
         // Cancel keeps the window open. So does Yes when Save() returns false, so a failed or
         // abandoned save never throws away unsaved edits. No closes without saving.
-        if (r == MessageBoxResult.Cancel || (r == MessageBoxResult.Yes && !Save())) e.Cancel = true;
+        if (r == MessageBoxResult.Cancel || (r == MessageBoxResult.Yes && !Save())) { e.Cancel = true; _autosave.Start(); }   // still open: still autosaved
     }
 }

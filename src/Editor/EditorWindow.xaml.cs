@@ -68,7 +68,10 @@ public partial class EditorWindow : Window
     {
         // Without a service nothing opens, and this window stays as it is.
         if (_service == null) return;
-        var next = _service.OpenEditor(ClipFile.Load(path));
+        ClipDocument doc;
+        try { doc = ClipFile.Load(path); }
+        catch (Exception x) { SetStatus(x.Message); return; }   // deleted or damaged since the strip was made
+        var next = _service.OpenEditor(doc);
         // The bounds are copied before Close, while this window's values are still live.
         next.Left = Left; next.Top = Top; next.Width = Width; next.Height = Height;
         // Maximized is copied on its own. Left, Top, Width and Height then act as the bounds it
