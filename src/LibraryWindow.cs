@@ -531,12 +531,11 @@ namespace Clip
             if (videos.Count >= 2 && videos.Count == SelectedItems.Count)
             {
                 Status.Text = $"Joining {videos.Count} videos…";
-                var at = DateTime.Now;
-                var dest = AppPaths.NewCapturePath(at, ".mp4");
                 try
                 {
-                    try { await VideoWindow.CombineAsync(videos.Select(v => v.Path).ToList(), dest); }
-                    catch { try { File.Delete(dest); } catch { } throw; }   // no half-made video left for the library to find
+                    var at = DateTime.Now;
+                    var dest = AppPaths.NewCapturePath(at, ".mp4");
+                    await VideoWindow.CombineAsync(videos.Select(v => v.Path).ToList(), dest);
                     var id = Guid.NewGuid().ToString("N");
                     try { await VideoWindow.SaveThumb(id, dest); } catch { }
                     Library.UpsertMedia(new MediaEntry(id, dest, at, $"{videos.Count} videos combined", "Solvivan recorder", "video", "combined", ""));
@@ -851,7 +850,8 @@ namespace Clip
                         var doc = SnagxFormat.Import(path);
                         try { doc.Meta.CapturedAt = doc.Meta.CapturedAt == default ? File.GetCreationTime(path) : doc.Meta.CapturedAt; } catch { }
                         // OCR it now so its words are searchable too, where Windows can read text.
-                        if (Vision.LocalVision.OcrAvailable) (doc.Meta.OcrText, doc.Meta.OcrWords) = await Vision.LocalVision.OcrAsync(doc.Original);
+                        try { (doc.Meta.OcrText, doc.Meta.OcrWords) = await Vision.LocalVision.OcrAsync(doc.Original); }
+                        catch (InvalidOperationException) { }   // no OCR language here: imported without its words
                         ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt, ".clip"));
                         svc.Library.Upsert(doc);
                         images++;
@@ -864,7 +864,7 @@ namespace Clip
                         if (File.Exists(dest)) continue;
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                         File.Copy(path, dest);
-                        File.SetCreationTime(dest, File.GetCreationTime(path));   // dated as recorded, not as imported
+                        try { File.SetCreationTime(dest, File.GetCreationTime(path)); } catch (IOException) { }   // dated as recorded, not as imported
                         svc.Library.SyncFile(dest);
                         videos++;
                     }

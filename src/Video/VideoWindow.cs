@@ -1005,10 +1005,14 @@ public sealed class VideoWindow : Window
         var comp = new MediaComposition();
         foreach (var p in paths) comp.Clips.Add(await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(p)));
         File.WriteAllBytes(outPath, []);
-        var f = await StorageFile.GetFileFromPathAsync(outPath);
-        var r = await comp.RenderToFileAsync(f, MediaTrimmingPreference.Precise);
-        if (r != TranscodeFailureReason.None)
-            throw new IOException($"Combining failed: {r}");
+        try
+        {
+            var f = await StorageFile.GetFileFromPathAsync(outPath);
+            var r = await comp.RenderToFileAsync(f, MediaTrimmingPreference.Precise);
+            if (r != TranscodeFailureReason.None)
+                throw new IOException($"Combining failed: {r}");
+        }
+        catch { try { File.Delete(outPath); } catch { } throw; }   // no half-made video left for the library to find
     }
 
     async Task<MediaComposition> Composition()
