@@ -24,13 +24,8 @@ public static partial class SelfTestAll
 
         using var library = new ClipLibrary();
         using var svc = new CaptureService(library);
-
-        // The billing screenshot, saved as a capture with its source page.
-        var shot = new FormatConvertedBitmap(Demo.RenderElement(Demo.MockBilling(), 1400, 860), PixelFormats.Bgra32, null, 0);
-        shot.Freeze();
-        var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud", Url = "https://console.acme.example/billing" } };
-        ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt));
-        library.Upsert(doc);
+        var doc = Billing(library);
+        var shot = (FormatConvertedBitmap)doc.Original;
 
         using var runKey = Registry.CurrentUser.CreateSubKey(Dialogs.RunKeyPath, true);
         var run = new RunState { svc = svc, library = library, mockAi = mockAi, shot = shot, doc = doc, dir = dir, hints = [], runKey = runKey };
@@ -112,6 +107,17 @@ public static partial class SelfTestAll
         var mockAi = new SelfTestIntegration.MockAi();
         new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
         return mockAi;
+    }
+
+    /// <summary>The billing screenshot, saved as a capture with its source page.</summary>
+    static ClipDocument Billing(ClipLibrary library)
+    {
+        var shot = new FormatConvertedBitmap(Demo.RenderElement(Demo.MockBilling(), 1400, 860), PixelFormats.Bgra32, null, 0);
+        shot.Freeze();
+        var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud", Url = "https://console.acme.example/billing" } };
+        ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt));
+        library.Upsert(doc);
+        return doc;
     }
 
     static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
@@ -199,24 +205,11 @@ public static partial class SelfTestAll
     /// video open, the library window, and an editor over the billing shot; AI answers from the mock.</summary>
     static (ClipLibrary library, VideoWindow video, LibraryWindow lib, EditorWindow ed1, ClipDocument doc, AnnotationSurface s) Fast()
     {
-        if (_dir.Length == 0) _dir = Path.Combine(Path.GetTempPath(), "solvivan-selftest-all");
-        Directory.CreateDirectory(_dir);
-        LocalModels.RootOverride ??= LocalModels.Root;
-        AppPaths.CapturesDir = Path.Combine(_dir, "captures");
-        AppPaths.DataDir = Path.Combine(_dir, "data");
-        Directory.CreateDirectory(AppPaths.DataDir);
-        InstallHooks();
         // The mock and the service serve the whole run, so they are not disposed here.
-        var mockAi = new SelfTestIntegration.MockAi();
-        new AiSettings { Provider = "custom", CustomName = "Mock", CustomBaseUrl = mockAi.BaseUrl, CustomApiKey = "k", CustomModel = "mock", CustomVision = true }.Save();
+        Prepare(_dir.Length == 0 ? Path.Combine(Path.GetTempPath(), "solvivan-selftest-all") : _dir);
         var library = new ClipLibrary();
         var svc = new CaptureService(library);
-
-        var shot = new FormatConvertedBitmap(Demo.RenderElement(Demo.MockBilling(), 1400, 860), PixelFormats.Bgra32, null, 0);
-        shot.Freeze();
-        var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud", Url = "https://console.acme.example/billing" } };
-        ClipFile.Save(doc, AppPaths.NewCapturePath(doc.Meta.CapturedAt));
-        library.Upsert(doc);
+        var doc = Billing(library);
         var videoPath = Pumped(RecordStage(library));
         Pumped(RecordStage(library, gif: true));
 
