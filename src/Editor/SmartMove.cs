@@ -14,9 +14,13 @@ public static class SmartMove
     /// none (Lift then does nothing).</summary>
     public static Rect ElementAt(BitmapSource img, IReadOnlyList<OcrWord> words, Point p)
     {
-        var (px, w, h) = Pixels(img);
-        if (BlockAt(px, w, h, (int)p.X, (int)p.Y) is { } b)
-            return new Rect(b.X, b.Y, b.W, b.H);
+        // The smallest element the editor's own detection finds at the press, padded a little.
+        if (ImageOps.DetectElements(img, words).Where(r => r.Contains(p)).OrderBy(r => r.Width * r.Height).Select(r => (Rect?)r).FirstOrDefault() is { } b)
+        {
+            b.Inflate(2, 2);
+            b.Intersect(new Rect(0, 0, img.PixelWidth, img.PixelHeight));
+            return b;
+        }
         // On the page's own background: the line of text under the press, if any.
         if (TextLineAt(words, p) is { } line)
         {
@@ -77,59 +81,6 @@ public static class SmartMove
 
     private static int Diff(byte[] px, int i, (int B, int G, int R) c) =>
         Math.Abs(px[i] - c.B) + Math.Abs(px[i + 1] - c.G) + Math.Abs(px[i + 2] - c.R);
-
-    /// <summary>The connected block of non-background pixels at (x, y): the page background is the
-    /// most common colour, pixels within 2 px across and 1 px down of a different pixel join it, so
-    /// letters and their button or banner make one block. Null on the background or when the block
-    /// is over half the picture.</summary>
-    internal static (int X, int Y, int W, int H)? BlockAt(byte[] px, int w, int h, int x, int y)
-    {
-        if (x < 0 || y < 0 || x >= w || y >= h) return null;
-        var counts = new Dictionary<int, int>();
-        for (int i = 0; i < px.Length; i += 4 * 7) counts[Key(px, i)] = counts.GetValueOrDefault(Key(px, i)) + 1;
-        int best = counts.MaxBy(kv => kv.Value).Key;
-        var bg = ((best & 31) * 8 + 4, ((best >> 5) & 31) * 8 + 4, ((best >> 10) & 31) * 8 + 4);
-
-        var across = new bool[w * h];
-        for (int yy = 0; yy < h; yy++)
-            for (int xx = 0; xx < w; xx++)
-                if (Diff(px, (yy * w + xx) * 4, bg) > 36)
-                    for (int dx = Math.Max(0, xx - 2); dx <= Math.Min(w - 1, xx + 2); dx++) across[yy * w + dx] = true;
-        var mask = new bool[w * h];
-        for (int i = 0; i < across.Length; i++)
-            mask[i] = across[i] || (i >= w && across[i - w]) || (i + w < across.Length && across[i + w]);
-
-        // The press may fall just beside the element: the nearest block pixel within 6 px counts.
-        int start = -1;
-        for (int r = 0; r <= 6 && start < 0; r++)
-            for (int dy = -r; dy <= r && start < 0; dy++)
-                for (int dx = -r; dx <= r && start < 0; dx++)
-                {
-                    int nx = x + dx, ny = y + dy;
-                    if (nx >= 0 && ny >= 0 && nx < w && ny < h && mask[ny * w + nx]) start = ny * w + nx;
-                }
-        if (start < 0) return null;
-
-        var seen = new bool[w * h];
-        var stack = new Stack<int>();
-        stack.Push(start); seen[start] = true;
-        int minx = w, miny = h, maxx = 0, maxy = 0;
-        while (stack.Count > 0)
-        {
-            int i = stack.Pop(), cx = i % w, cy = i / w;
-            minx = Math.Min(minx, cx); maxx = Math.Max(maxx, cx); miny = Math.Min(miny, cy); maxy = Math.Max(maxy, cy);
-            void Visit(int n) { if (mask[n] && !seen[n]) { seen[n] = true; stack.Push(n); } }
-            if (cx > 0) Visit(i - 1);
-            if (cx < w - 1) Visit(i + 1);
-            if (cy > 0) Visit(i - w);
-            if (cy < h - 1) Visit(i + w);
-        }
-        int bw = maxx - minx + 1, bh = maxy - miny + 1;
-        if ((double)bw * bh > w * h * 0.5) return null;
-        // Padded by 2 px, clipped to the picture.
-        int l = Math.Max(0, minx - 2), t = Math.Max(0, miny - 2), ri = Math.Min(w, maxx + 3), b = Math.Min(h, maxy + 3);
-        return (l, t, ri - l, b - t);
-    }
 
     /// <summary>The most common colour in the area is the background; the most common colour
     /// clearly apart from it is the ink. With no ink, black on a light background, white on a dark one.</summary>

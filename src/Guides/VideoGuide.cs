@@ -89,9 +89,7 @@ public static class VideoGuide
 
             if (m.X is double x && m.Y is double y)
             {
-                double r = 28;   // surround the clicked spot
-                doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Rect, X1 = x - r, Y1 = y - 18, X2 = x + r, Y2 = y + 18, Color = "#E5484D", Stroke = 3, Reason = "click" });
-                doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Step, X1 = x + 30, Y1 = y - 26, Step = i + 1, Color = "#E5484D" });
+                MarkClick(doc, x, y, i + 1);
             }
             docs.Add(doc);
             // Speech runs from 6 s before this moment to the next one (at least 2 s after); the
@@ -104,6 +102,14 @@ public static class VideoGuide
 
     /// <summary>The guide: with an AI, it writes the title and a sentence per step; without one,
     /// the spoken words become the step captions.</summary>
+    /// <summary>A box round the clicked spot and the step's number beside it.</summary>
+    internal static void MarkClick(ClipDocument doc, double x, double y, int step)
+    {
+        double r = 28;   // surround the clicked spot
+        doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Rect, X1 = x - r, Y1 = y - 18, X2 = x + r, Y2 = y + 18, Color = "#E5484D", Stroke = 3, Reason = "click" });
+        doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Step, X1 = x + 30, Y1 = y - 26, Step = step, Color = "#E5484D" });
+    }
+
     public static async Task<Guide> WriteAsync(string video, IReadOnlyList<ClipDocument> steps, IReadOnlyList<string> said, IAiService ai)
     {
         var title = VideoSummaries.Load(video)?.Title ?? Path.GetFileNameWithoutExtension(video);

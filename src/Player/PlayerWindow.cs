@@ -8,8 +8,8 @@ namespace Clip.Player;
 /// <summary>How a player opens; only plain playing is used.</summary>
 public enum PlayerMode { Play }
 
-/// <summary>The copy a filter made and what it covered.</summary>
-public sealed record PlayerFilter(string Output, VideoPrivacy.Result Result);
+/// <summary>The copy a filter made.</summary>
+public sealed record PlayerFilter(string Output);
 
 /// <summary>
 /// A plain player over a screen area's recording, with the video window's
@@ -44,7 +44,7 @@ public sealed class PlayerWindow : Window
         DockPanel.SetDock(_status, Dock.Bottom);
         Content = new DockPanel { Children = { menu, _status, _player } };
 
-        Loaded += (_, _) => { Play(_path); if (mode != PlayerMode.Play) _player.Pause(); };
+        Loaded += (_, _) => Play(_path);
         Closed += (_, _) => _player.Close();
     }
 
@@ -57,13 +57,8 @@ public sealed class PlayerWindow : Window
         {
             var r = await VideoPrivacy.CoverAsync(_path, new Progress<double>(p => _status.Text = $"Checking the video for private details… {p:P0}"));
             if (!PrivateDetailsItem.IsChecked) return;
-            var output = r.Path;
-            if (r.Changed)
-            {
-                output = Path.Combine(Path.GetDirectoryName(_path)!, Path.GetFileNameWithoutExtension(_path) + " (private details hidden).mp4");
-                File.Copy(r.Path, output, overwrite: true);
-            }
-            FilterView = new PlayerFilter(output, r);
+            var output = r.Changed ? VideoWindow.CoveredCopy(_path, r) : r.Path;
+            FilterView = new PlayerFilter(output);
             Play(output);
             _status.Text = r.Changed ? $"Covered {VideoPrivacy.Describe(r.Finds)}: playing {Path.GetFileName(output)}."
                 : "No private details found (emails, card numbers, keys, passwords, phone numbers).";

@@ -32,9 +32,7 @@ public static class StepRecorder
         doc.Meta.CapturedAt = DateTime.Now;
         doc.Meta.Tags = [tag];
         // The click in the picture's own pixels, marked as the video guide marks its clicks.
-        double cx = shot.Click.X - shot.OffsetX - x, cy = shot.Click.Y - shot.OffsetY - y, r = 28;
-        doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Rect, X1 = cx - r, Y1 = cy - 18, X2 = cx + r, Y2 = cy + 18, Color = "#E5484D", Stroke = 3, Reason = "click" });
-        doc.Page.Objects.Add(new Annotation { Kind = ShapeKind.Step, X1 = cx + 30, Y1 = cy - 26, Step = shot.Number, Color = "#E5484D" });
+        Guides.VideoGuide.MarkClick(doc, shot.Click.X - shot.OffsetX - x, shot.Click.Y - shot.OffsetY - y, shot.Number);
         return doc;
     }
 }

@@ -530,6 +530,19 @@ public sealed class VideoWindow : Window
     // What is kept beside a video: its words, chapters, title and summary, clicks.
     static readonly string[] Sidecars = [".srt", ".words.json", ".chapters.json", ".summary.json", ".clicks.json"];
 
+    /// <summary>The covered video beside the original, as "… (private details hidden).mp4".</summary>
+    internal static string CoveredCopy(string path, VideoPrivacy.Result r)
+    {
+        var outPath = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + " (private details hidden).mp4");
+        File.Copy(r.Path, outPath, overwrite: true);
+        // Give the copy its words and chapters too, or the editor is blank when it opens.
+        foreach (var side in Sidecars)
+            if (File.Exists(Path.ChangeExtension(path, side))) File.Copy(Path.ChangeExtension(path, side), Path.ChangeExtension(outPath, side), overwrite: true);
+        foreach (var lang in VideoSummaries.CaptionLanguages(path))
+            File.Copy(VideoSummaries.CaptionsPath(path, lang), VideoSummaries.CaptionsPath(outPath, lang), overwrite: true);
+        return outPath;
+    }
+
     async Task HidePrivateAsync()
     {
         IsEnabled = false;
@@ -539,13 +552,7 @@ public sealed class VideoWindow : Window
             var r = await VideoPrivacy.CoverAsync(_path, new Progress<double>(p => _status.Text = $"Checking the video for private details… {p:P0}"));
             if (!r.Changed)
             { _status.Text = "No private details found (emails, card numbers, keys, passwords, phone numbers)."; return; }
-            var outPath = Path.Combine(Path.GetDirectoryName(_path)!, Path.GetFileNameWithoutExtension(_path) + " (private details hidden).mp4");
-            File.Copy(r.Path, outPath, overwrite: true);
-            // Give the copy its words and chapters too, or the editor is blank when it opens.
-            foreach (var side in Sidecars)
-                if (File.Exists(Path.ChangeExtension(_path, side))) File.Copy(Path.ChangeExtension(_path, side), Path.ChangeExtension(outPath, side), overwrite: true);
-            foreach (var lang in VideoSummaries.CaptionLanguages(_path))
-                File.Copy(VideoSummaries.CaptionsPath(_path, lang), VideoSummaries.CaptionsPath(outPath, lang), overwrite: true);
+            var outPath = CoveredCopy(_path, r);
             LastHidden = r;
             await AddDerived(outPath, "private details hidden");
             _status.Text = r.Finds.Count > 0 ? $"Covered {VideoPrivacy.Describe(r.Finds)}, made {Path.GetFileName(outPath)}."
