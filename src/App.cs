@@ -18,7 +18,7 @@ public partial class App : System.Windows.Application
 
     static AiSettings? _settings;
     /// <summary>The live settings the running program reads; a change shows without Save().</summary>
-    public static AiSettings Settings { get => _settings ??= AiSettings.Load(); set => _settings = value; }
+    public static AiSettings Settings => _settings ??= AiSettings.Load();
 
     // One tray program per signed-in user: the mutex says one runs, the pipe takes a later start's arguments.
     static readonly string InstanceName = "Solvivan-" + Environment.UserName;
@@ -198,12 +198,7 @@ public partial class App : System.Windows.Application
                 svc.OpenMedia(path);
                 break;
             default:
-                var picture = new System.Windows.Media.Imaging.FormatConvertedBitmap(
-                    new System.Windows.Media.Imaging.BitmapImage(new Uri(path)), System.Windows.Media.PixelFormats.Bgra32, null, 0);
-                picture.Freeze();
-                var doc = new Model.ClipDocument { Original = picture };
-                doc.Meta.WindowTitle = Path.GetFileNameWithoutExtension(path);
-                svc.SaveNewAndOpen(doc);
+                svc.SaveNewAndOpen(LibraryWindow.Imported(path));
                 break;
         }
     }
@@ -290,12 +285,8 @@ public partial class App : System.Windows.Application
             var reply = http.PostAsync(Cloud.AccountsUrl + "/api/crash", new StringContent(report)).Result;
             var id = System.Text.Json.JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("id").GetString();
             if (s.CrashScreen == "Never") return;
-            var area = System.Windows.Forms.SystemInformation.VirtualScreen;
-            using var bmp = new System.Drawing.Bitmap(area.Width, area.Height);
-            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(area.Location, System.Drawing.Point.Empty, area.Size);
-            var png = new MemoryStream();
-            bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-            http.PutAsync($"{Cloud.AccountsUrl}/api/crash/{id}/clip/screen.png", new ByteArrayContent(png.ToArray())).Wait();
+            var png = Model.ClipFile.EncodePng(Capture.ScreenCapture.CaptureVirtualScreen());
+            http.PutAsync($"{Cloud.AccountsUrl}/api/crash/{id}/clip/screen.png", new ByteArrayContent(png)).Wait();
         }
         catch { }
     }

@@ -898,20 +898,26 @@ namespace Clip
                 // come out, but the part that made it worth opening would not.
                 if (f.EndsWith(".snagx", StringComparison.OrdinalIgnoreCase))
                 { try { _svc.SaveNewAndOpen(SnagxFormat.Import(f)); } catch (Exception x) { Status.Text = "Couldn't import " + Path.GetFileName(f) + ": " + x.Message; } continue; }
-                var frame = new BitmapImage();
-                frame.BeginInit();
-                frame.CacheOption = BitmapCacheOption.OnLoad;
-                frame.UriSource = new Uri(f);
-                frame.EndInit();
-                var bmp = new FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
-                int stride = bmp.PixelWidth * 4;
-                var px = new byte[stride * bmp.PixelHeight];
-                bmp.CopyPixels(px, stride, 0);
-                var src = BitmapSource.Create(bmp.PixelWidth, bmp.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, px, stride);
-                src.Freeze();
-                _svc.SaveNewAndOpen(new ClipDocument { Original = src, Meta = { App = "Imported", WindowTitle = Path.GetFileName(f), Tags = new List<string> { "imported" } } });
+                _svc.SaveNewAndOpen(Imported(f));
             }
             catch (Exception x) { Status.Text = "Couldn't import " + Path.GetFileName(f) + ": " + x.Message; }   // a damaged or unreadable file
+        }
+
+        /// <summary>A picture file as a new capture (also for a picture opened from Explorer).</summary>
+        internal static ClipDocument Imported(string f)
+        {
+            var frame = new BitmapImage();
+            frame.BeginInit();
+            frame.CacheOption = BitmapCacheOption.OnLoad;
+            frame.UriSource = new Uri(f);
+            frame.EndInit();
+            var bmp = new FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            int stride = bmp.PixelWidth * 4;
+            var px = new byte[stride * bmp.PixelHeight];
+            bmp.CopyPixels(px, stride, 0);
+            var src = BitmapSource.Create(bmp.PixelWidth, bmp.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, px, stride);
+            src.Freeze();
+            return new ClipDocument { Original = src, Meta = { App = "Imported", WindowTitle = Path.GetFileName(f), Tags = new List<string> { "imported" } } };
         }
     }
 }

@@ -32,16 +32,7 @@ public sealed class Toast : Window
 
     private Toast(string text)
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        // With ShowActivated false the notice never steals focus from the window the user is
-        // working in.
-        ShowActivated = false;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
+        Card(this);
         Text = text;
         _text.SetResourceReference(TextBlock.ForegroundProperty, "Ink");
         var card = BarKit.Card(_text, 12, padding: new(14, 10, 14, 10));
@@ -114,12 +105,30 @@ public sealed class Toast : Window
 
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
 
-    private void Position()
+    private void Position() => InCorner(this);
+
+    /// <summary>A card without a frame, on top (the news and tour cards are made the same way).</summary>
+    internal static void Card(Window w)
+    {
+        w.WindowStyle = WindowStyle.None;
+        w.AllowsTransparency = true;
+        w.Background = Brushes.Transparent;
+        w.Topmost = true;
+        w.ShowInTaskbar = false;
+        // With ShowActivated false the notice never steals focus from the window the user is
+        // working in.
+        w.ShowActivated = false;
+        w.SizeToContent = SizeToContent.WidthAndHeight;
+        w.ResizeMode = ResizeMode.NoResize;
+    }
+
+    /// <summary>The card in the work area's bottom-right corner.</summary>
+    internal static void InCorner(Window w)
     {
         var wa = SystemParameters.WorkArea;
         // The 6-unit gap keeps the card just off the edges of the work area, so it stays clear of
         // the taskbar.
-        Left = wa.Right - ActualWidth - 6;
-        Top = wa.Bottom - ActualHeight - 6;
+        w.Left = wa.Right - w.ActualWidth - 6;
+        w.Top = wa.Bottom - w.ActualHeight - 6;
     }
 }

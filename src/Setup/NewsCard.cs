@@ -25,20 +25,13 @@ public sealed class NewsCard : Window
 
     static Brush? Hex(string? hex)
     {
-        try { return hex is null ? null : new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
+        try { return hex is null ? null : Render.Renderer.BrushOf(hex); }
         catch (FormatException) { return null; }
     }
 
     private NewsCard(NewsItem n)
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
+        Toast.Card(this);
         Title = n.Title;
         Theme.Dress(this);
 
@@ -104,10 +97,5 @@ public sealed class NewsCard : Window
         Viewbox = new Rect(0, 0, 8, 8), ViewboxUnits = BrushMappingMode.Absolute,
     };
 
-    private void Position()
-    {
-        var wa = Theme.WorkArea();
-        Left = wa.Right - ActualWidth - 6;
-        Top = wa.Bottom - ActualHeight - 6;
-    }
+    private void Position() => Toast.InCorner(this);
 }

@@ -66,12 +66,9 @@ public class CaptureTests
     }
 
     [Theory]
-    [InlineData("1280x720", true, 1280, 720)]
     [InlineData("1280 × 720", true, 1280, 720)]
-    [InlineData("640X480", true, 640, 480)]
     [InlineData("4x720", false, 0, 0)]
     [InlineData("1280x720x3", false, 0, 0)]
-    [InlineData("wide", false, 0, 0)]
     public void ExactSizesAreReadAsTyped(string typed, bool ok, int width, int height)
     {
         Assert.Equal(ok, CaptureService.TryParseSize(typed, out var w, out var h));

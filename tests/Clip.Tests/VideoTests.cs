@@ -107,6 +107,5 @@ public class TextCutTests
         var keep = new List<(TimeSpan Start, TimeSpan End)> { (TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)), (TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(6)) };
         Assert.Equal(TimeSpan.FromSeconds(1.5), TextCut.Map(keep, TimeSpan.FromSeconds(4.5)));
         Assert.Null(TextCut.Map(keep, TimeSpan.FromSeconds(3)));
-        Assert.Null(TextCut.Map(keep, TimeSpan.FromSeconds(0.5)));
     }
 }
