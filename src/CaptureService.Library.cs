@@ -13,7 +13,12 @@ public sealed partial class CaptureService
     /// into the captures' Guides folder, and opened for editing.</summary>
     public async Task WriteGuideAsync(IReadOnlyList<ClipDocument> docs)
     {
-        var guide = await GuideBuilder.BuildAsync(docs, Ai);
+        OpenGuide(await GuideBuilder.BuildAsync(docs, Ai), docs);
+    }
+
+    /// <summary>A written guide saved into the captures' Guides folder and opened for editing.</summary>
+    void OpenGuide(Guide guide, IReadOnlyList<ClipDocument> docs)
+    {
         var folder = Path.Combine(AppPaths.CapturesDir, "Guides", AppPaths.SafeFileName($"{guide.Title} {DateTime.Now:yyyy-MM-dd HH.mm.ss}", "Guide"));
         GuideBuilder.Write(guide, docs, folder);
         new GuideWindow(guide, docs, folder).Show();

@@ -16,13 +16,7 @@ public sealed partial class CaptureService
         var vw = new VideoWindow(path, Library, doc => SaveNewAndOpen(doc))   // "Save frame": a capture of its own
         {
             AiService = Ai,
-            GuideWriter = (docs, guide) =>
-            {
-                var folder = Path.Combine(AppPaths.CapturesDir, "Guides", AppPaths.SafeFileName($"{guide.Title} {DateTime.Now:yyyy-MM-dd HH.mm.ss}", "Guide"));
-                GuideBuilder.Write(guide, docs, folder);
-                new GuideWindow(guide, docs, folder).Show();
-                return Task.CompletedTask;
-            },
+            GuideWriter = (docs, guide) => { OpenGuide(guide, docs); return Task.CompletedTask; },
         };
         vw.LibraryChanged += (_, _) => NotifyLibraryChanged();
         vw.Show();

@@ -70,8 +70,4 @@ public sealed partial class CaptureService
         await RecordRegionAsync(setup.Gif ? RecordFormat.Gif : RecordFormat.Mp4, area,
             source.WindowTitle, source.App, setup, setup.StartAtOnce, folder: folder);
     }
-
-    /// <summary>All-in-One: the area first, then the picture, a video, a GIF, Rewind or a bug report.</summary>
-    private Task AllInOneAsync(CaptureSetup setup, Frozen frozen, Selection sel, Int32Rect area, CaptureSource source, DateTime until) =>
-        ChooseAsync(frozen, sel, area, source, setup, System.Windows.Forms.Cursor.Position, until);
 }

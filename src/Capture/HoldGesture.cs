@@ -161,8 +161,7 @@ public sealed class HoldGesture : IDisposable
         if (!_pressed) return;
         try { LastFrame = ScreenCapture.CaptureVirtualScreen(); }
         catch (Exception) { LastFrame = null; }
-        var hwnd = GetAncestor(WindowFromPoint(new POINT { X = _at.X, Y = _at.Y }), GA_ROOT);
-        LastTarget = ScreenCapture.AppName(hwnd) + " / " + WindowTitle(hwnd);
+        LastTarget = WindowUnder(new System.Windows.Int32Rect(_at.X, _at.Y, 1, 1));
         // UI Automation is asked off the UI thread: this app's own windows answer on it.
         var at = _at;
         _interactive = Task.Run(() => Interactive(at));
