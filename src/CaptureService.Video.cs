@@ -15,7 +15,7 @@ public sealed partial class CaptureService
     {
         var vw = new VideoWindow(path, Library, doc => SaveNewAndOpen(doc))   // "Save frame": a capture of its own
         {
-            AiService = Ai,
+            AiSource = () => Ai,
             GuideWriter = (docs, guide) => { OpenGuide(guide, docs); return Task.CompletedTask; },
         };
         vw.LibraryChanged += (_, _) => NotifyLibraryChanged();

@@ -134,7 +134,7 @@ public static partial class SelfTestAll
         int openedSteps = 0;
         var vw = new VideoWindow(privVideo, library, _ => { })
         {
-            AiService = null,
+            AiSource = null,
             GuideWriter = (d, g) =>
             {
                 opened = g;

@@ -146,7 +146,6 @@ public sealed class SettingsWindow : Window
         // Any index other than 1, including -1 with nothing picked, is treated as OpenAI.
         var openAi = AiProvider.SelectedIndex != 1;
         var key = AiKey.Password;
-        var current = AiModel.Text;
 
         // Shown until the server answers (and whenever it can't be reached).
         var models = openAi ? new List<string>() : new List<string>(ClaudeService.KnownModels);
@@ -182,6 +181,7 @@ public sealed class SettingsWindow : Window
         // refresh does not mark the form dirty, then put back as it was.
         var loading = _loading;
         _loading = true;
+        var current = AiModel.Text; // read after the answer, so a name typed while it loaded stays
         var list = models.ToList();
         // A typed name the server didn't list is kept at the top, so refreshing never throws away
         // what is in the field.
@@ -554,7 +554,7 @@ public sealed class SettingsWindow : Window
         _loading = true;
         _presets = new(_s.Presets);
         _openAiKey = _s.CustomApiKey; _openAiModel = _s.CustomModel; _claudeKey = _s.ApiKey; _claudeModel = _s.Model;
-        _shownProvider = _s.Provider == "cloud" ? 1 : 0;
+        _shownProvider = AiRouter.Create(_s) is ClaudeService ? 1 : 0;
 
         ComboBox Pick(IEnumerable<(string Text, object Tag)> items, Func<ComboBoxItem, bool> isIt, SelectionChangedEventHandler changed)
         {
@@ -570,6 +570,7 @@ public sealed class SettingsWindow : Window
         AiProvider = new ComboBox { ItemsSource = new[] { "OpenAI", "Claude" }, SelectedIndex = _shownProvider };
         AiProvider.SelectionChanged += OnProvider;
         AiKey = Secret(_shownProvider == 0 ? _openAiKey : _claudeKey);
+        AiKey.PasswordChanged += OnReloadModels;
         AiModel = new ComboBox { IsEditable = true, Text = (_shownProvider == 0 ? _openAiModel : _claudeModel) ?? "" };
         AiModel.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Dirty()));
         RefreshModelsButton = Act("Refresh the list", OnRefresh);
@@ -682,7 +683,7 @@ public sealed class SettingsWindow : Window
                 SubHeading("Shortcuts"), .. HotkeyBoxes.SelectMany(b => new UIElement[] { Field_(L.T(CaptureService.Hotkeys.First(h => h.Mode == (CaptureMode)b.Tag).Label)), b }),
                 SubHeading("Presets"), PresetList, AddPresetButton]),
             ("Recording", [AutoTranscribe, AutoSummary, RecordQuiet]),
-            ("Speech-to-text", [Field_(L.T("Speech model")), SpeechModelCombo, WhisperButton, WhisperStatus,
+            ("Speech-to-text", [Field_(L.T("Speech model")), SpeechModelCombo, WhisperStatus, WhisperButton,
                 Field_(L.T("Spoken language")), SpeechLanguageCombo]),
             ("Privacy and shared links", [Field_(L.T("Private details in what you share")), PrivateCombo, CrashCheck, CrashCombo,
                 .. SolvivanLinks.CanShare ? new UIElement[] { Field_(L.T("Shared links")), KeepLinksCombo, SharedLinksPanel } : []]),

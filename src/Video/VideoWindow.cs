@@ -402,7 +402,9 @@ public sealed class VideoWindow : Window
         return t;
     }
 
-    public Clip.Ai.IAiService? AiService { get; set; }
+    /// <summary>Where the AI comes from, asked each time so one set up while the window is open is used.</summary>
+    public Func<Clip.Ai.IAiService?>? AiSource { get; set; }
+    Clip.Ai.IAiService? AiService => AiSource?.Invoke();
     public Func<IReadOnlyList<Clip.Model.ClipDocument>, Clip.Guides.Guide, Task>? GuideWriter { get; set; }
 
     // The generated title and summary, so sharing the link can include them
@@ -648,7 +650,8 @@ public sealed class VideoWindow : Window
         LastOutput = outPath;
         // It opens here to be worked on next.
         LastDerived = new VideoWindow(outPath, _library, _openImage)
-        { AiService = AiService, GuideWriter = GuideWriter };
+        { AiSource = AiSource, GuideWriter = GuideWriter };
+        LastDerived.LibraryChanged += (s, e) => LibraryChanged?.Invoke(s, e);
         LastDerived.Show();
     }
 
