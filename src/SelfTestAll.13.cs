@@ -134,7 +134,7 @@ public static partial class SelfTestAll
         int openedSteps = 0;
         var vw = new VideoWindow(privVideo, library, _ => { })
         {
-            AiSource = null,
+            AiService = null,
             GuideWriter = (d, g) =>
             {
                 opened = g;

@@ -402,9 +402,10 @@ public sealed class VideoWindow : Window
         return t;
     }
 
-    /// <summary>Where the AI comes from, asked each time so one set up while the window is open is used.</summary>
+    /// <summary>Where the AI comes from, asked each time so one set up while the window is open is used; else the one handed in.</summary>
     public Func<Clip.Ai.IAiService?>? AiSource { get; set; }
-    Clip.Ai.IAiService? AiService => AiSource?.Invoke();
+    public Clip.Ai.IAiService? AiService { get => AiSource?.Invoke() ?? _givenAi; set => _givenAi = value; }
+    Clip.Ai.IAiService? _givenAi;
     public Func<IReadOnlyList<Clip.Model.ClipDocument>, Clip.Guides.Guide, Task>? GuideWriter { get; set; }
 
     // The generated title and summary, so sharing the link can include them
@@ -650,7 +651,7 @@ public sealed class VideoWindow : Window
         LastOutput = outPath;
         // It opens here to be worked on next.
         LastDerived = new VideoWindow(outPath, _library, _openImage)
-        { AiSource = AiSource, GuideWriter = GuideWriter };
+        { AiSource = AiSource, AiService = _givenAi, GuideWriter = GuideWriter };
         LastDerived.LibraryChanged += (s, e) => LibraryChanged?.Invoke(s, e);
         LastDerived.Show();
     }
