@@ -107,7 +107,18 @@ public sealed partial class CaptureService
     /// <summary>Moves the captures folder; with <paramref name="moveFiles"/> the captures go along.</summary>
     public void MoveLibrary(string folder, bool moveFiles)
     {
+        var left = MoveLibrary(Library, folder, moveFiles);
+        NotifyLibraryChanged();
+        if (left.Count > 0)
+            Toast.Show(left.Count + " file(s) stayed where they were, since the new folder already holds one of the same name: " + left[0], 4000);
+    }
+
+    /// <summary>The move itself: each file goes over and its row follows it (same id, so its details,
+    /// shares and thumbnail stay). Returns the files left behind because the target already held one.</summary>
+    internal static List<string> MoveLibrary(ClipLibrary library, string folder, bool moveFiles)
+    {
         var old = AppPaths.CapturesDir;
+        var left = new List<string>();
         Directory.CreateDirectory(folder);
         if (moveFiles && Directory.Exists(old)
             && !string.Equals(Path.GetFullPath(old).TrimEnd('\\'), Path.GetFullPath(folder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
@@ -115,13 +126,15 @@ public sealed partial class CaptureService
             {
                 var to = Path.Combine(folder, Path.GetRelativePath(old, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-                if (!File.Exists(to)) File.Move(file, to);
+                if (File.Exists(to)) { left.Add(file); continue; }
+                File.Move(file, to);
+                library.MovePath(file, to);
             }
         AppPaths.CapturesDir = folder;
         var s = AiSettings.Load();
         s.CapturesFolder = folder;
         s.Save();
-        Library.Reindex();
-        NotifyLibraryChanged();
+        library.Reindex();
+        return left;
     }
 }

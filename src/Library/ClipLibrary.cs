@@ -104,6 +104,16 @@ public sealed class ClipLibrary : IDisposable
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>Point a capture's row at the place its file moved to; id, details and shares stay.</summary>
+    public void MovePath(string from, string to)
+    {
+        using var cmd = _db.CreateCommand();
+        cmd.CommandText = "UPDATE captures SET path=$to WHERE path=$p";
+        cmd.Parameters.AddWithValue("$to", to);
+        cmd.Parameters.AddWithValue("$p", from);
+        cmd.ExecuteNonQuery();
+    }
+
     public void LogShare(string captureId, string destination, string target)
     {
         using var cmd = _db.CreateCommand();

@@ -95,6 +95,33 @@ public class ClipLibraryTests : IDisposable
     }
 
     [Fact]
+    public void MovingTheLibraryKeepsRecordingsAndSaysWhatStayed()
+    {
+        var (captures, data) = (AppPaths.CapturesDir, AppPaths.DataDir);
+        (AppPaths.CapturesDir, AppPaths.DataDir) = (Path.Combine(_dir, "old"), _dir);
+        var moved = Directory.CreateDirectory(Path.Combine(_dir, "new")).FullName;
+        try
+        {
+            var month = Directory.CreateDirectory(Path.Combine(AppPaths.CapturesDir, "2024-03")).FullName;
+            foreach (var (name, words) in new[] { ("talk.mp4", "quarterly roadmap"), ("loop.gif", "signup error") })
+            {
+                File.WriteAllText(Path.Combine(month, name), "");
+                _lib.SyncFile(Path.Combine(month, name));
+                _lib.SetMediaText(Path.Combine(month, name), words);
+            }
+            File.WriteAllText(Path.Combine(AppPaths.CapturesDir, "notes.txt"), "");
+            File.WriteAllText(Path.Combine(moved, "notes.txt"), "");
+            string[] Ids() => new[] { "roadmap", "signup" }.Select(w => Assert.Single(_lib.Search(w)).Id).ToArray();
+            var ids = Ids();
+
+            Assert.Equal([Path.Combine(_dir, "old", "notes.txt")], CaptureService.MoveLibrary(_lib, moved, true));
+            Assert.Equal(ids, Ids());
+            Assert.All(_lib.Search(), i => Assert.StartsWith(moved, i.Path));
+        }
+        finally { (AppPaths.CapturesDir, AppPaths.DataDir) = (captures, data); }
+    }
+
+    [Fact]
     public async Task SemanticSearchRanksByMeaningAndCutsOff()
     {
         Add("invoice", DateTime.Now, "Mail", null, "", "invoice total due");
