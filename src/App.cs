@@ -43,9 +43,8 @@ public partial class App : System.Windows.Application
         Theme.Apply();
         L.Lang = L.Resolve(AiSettings.Load().Language);
         A11y.Install();
-        app.DispatcherUnhandledException += (_, e) => Crashed(e.Exception);
+        app.DispatcherUnhandledException += (_, e) => { Crashed(e.Exception); e.Handled = true; };
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Crashed(e.ExceptionObject as Exception);
-        TaskScheduler.UnobservedTaskException += (_, e) => Crashed(e.Exception);
 
         // 3. Modes that need the application and nothing below.
         switch (start.Mode)
@@ -137,7 +136,7 @@ public partial class App : System.Windows.Application
         new NewsService(_service).Start(TimeSpan.FromMinutes(3));
         _ = Account.RefreshAsync();
         var refresh = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
-        refresh.Tick += async (_, _) => await Account.RefreshAsync();
+        refresh.Tick += async (_, _) => { try { await Account.RefreshAsync(); } catch (Exception) { } };
         refresh.Start();
         // New comments on shared clips, looked for now and then (the team server may be away).
         var feedback = new DispatcherTimer { Interval = TimeSpan.FromMinutes(15) };

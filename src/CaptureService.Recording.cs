@@ -214,12 +214,14 @@ public sealed partial class CaptureService
             var you = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.YouPath) : [];
             var them = Transcriber.Available ? await Transcriber.TranscribeAsync(rec.ThemPath) : [];
             var merged = MeetingNotesMaker.Merge(you, them);
-            File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(merged));
+            // No transcript file without a speech model, so opening the meeting still transcribes it.
+            if (Transcriber.Available) File.WriteAllText(Path.ChangeExtension(path, ".srt"), Transcriber.ToSrt(merged));
             var notes = await MeetingNotesMaker.MakeAsync(path, merged, Ai);
             foreach (var f in new[] { rec.YouPath, rec.ThemPath })
                 try { File.Delete(f); } catch { }
 
             Library.UpsertMedia(new MediaEntry(id, path, at, notes.Title, "Meeting", "video", "meeting"));
+            Library.SetMediaText(path, Transcriber.ToText(merged));
             NotifyLibraryChanged();
             LastMeeting = path;
             var md = MeetingNotesMaker.MarkdownPath(path);

@@ -35,7 +35,6 @@ public sealed class MeetingBar : Window
         void Show() { var t = DateTime.UtcNow - started; _time.Text = L.T("Recording the meeting") + $"  {(int)t.TotalMinutes}:{t.Seconds:00}"; }
         Show();
         _tick.Tick += (_, _) => Show();
-        _tick.Start();
 
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(dot);
@@ -53,6 +52,7 @@ public sealed class MeetingBar : Window
             var wa = SystemParameters.WorkArea;
             Left = wa.Left + (wa.Width - ActualWidth) / 2;
             Top = wa.Top + 12;
+            _tick.Start();   // only a bar that shows counts the time
         };
         // Closing it without a choice keeps what was recorded, like Stop.
         Closed += (_, _) => { _tick.Stop(); Done.TrySetResult(true); };

@@ -26,9 +26,10 @@ public sealed class MeetingRecorder : IDisposable
     public MeetingRecorder(string path)
     {
         Path = path;
+        var s = Ai.AiSettings.Load();   // the microphone picked in the bar, as the area recorder takes it
         var (mix, you, them) = MixersHook?.Invoke() ?? (
-            new AudioMixer(true, true, Ai.AiSettings.Load().RecordDenoise),
-            new AudioMixer(false, true),
+            new AudioMixer(true, true, s.RecordDenoise, s.Capture.MicDevice),
+            new AudioMixer(false, true, micId: s.Capture.MicDevice),
             new AudioMixer(true, false));
         _you = you; _them = them;
         var format = new WaveFormat(AudioMixer.Rate, 16, AudioMixer.Channels);

@@ -140,13 +140,13 @@ public static class Installer
         // functions back before we go, while we can still remember we took them.
         try { if (Ai.AiSettings.Load().PrintScreenTaken) Presence.PrintScreenForSolvivan(false); } catch { }
 
-        // The cmd child waits two seconds so this process can exit and release its folder before
+        // The cmd child waits until this process has exited and released its folder before
         // rmdir runs.
         if (RunningInstalled)
         {
             // Can't delete our own folder while we're the thing running in it.
             Process.Start(new ProcessStartInfo("cmd.exe",
-                $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{InstallDir}\"")
+                $"/c powershell -NoProfile -Command Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue & rmdir /s /q \"{InstallDir}\"")
             { CreateNoWindow = true, UseShellExecute = false });
         }
         else if (Directory.Exists(InstallDir))
