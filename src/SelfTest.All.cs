@@ -34,7 +34,10 @@ public static partial class SelfTestAll
         await Check2("full screen covers every monitor", () => run.FullScreen(vs));
 
         await Section("LIBRARY AND FILES");
-        var app = new om { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)) };
+        // The samples are the .snagx files the Snagit import finds in the folder it names (Documents\Snagit, with its subfolders).
+        var snagit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Snagit");
+        var app = new om { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
+                           samples = Directory.Exists(snagit) ? Directory.GetFiles(snagit, "*.snagx", SearchOption.AllDirectories) : [] };
         await Settle();
         await Check2("annotation themes recolour the palette; a brand font reaches the renderer", app.Colors);
         await Check2("recent captures switch the editor", app.Recent);
@@ -55,16 +58,8 @@ public static partial class SelfTestAll
             await Check2($"combine three pictures: {layout}", () => TestMergeStack(layout));
         Close(app.ed);
 
-        await Section("VIDEO: SUMMARY, CAPTIONS, GUIDE");
-        var segs = Enumerable.Range(0, 45).Select(i => new TranscriptSegment(
-            TimeSpan.FromSeconds(i * 2.0), TimeSpan.FromSeconds(i * 2.0 + 1.5),
-            i == 0 ? "Today I'm showing how to replace a declined card in billing. It only takes a minute."
-                  : $"Then step {i} of the billing change happens here.")).ToList();
-        await Check2("title, summary and message: by the AI, offline from the first words, saved", () => TestSummary(segs, svc));
-        await Check2("captions translated line by line, timings kept, WebVTT", () => TestTranslate(segs, svc));
-        var privVideo = Path.Combine(_dir, "guide-test.mp4");
-        MakeTextVideo(privVideo);
-        await Check2("video → step guide: a step per click, with what was said", () => TestVideoGuide(privVideo, svc, library));
+        // The summary, captions and step guide checks run once, in PhaseLoomAsync (SelfTestAll.2).
+        await Section("VIDEO: KEEP ONLY, CUT OUT");
         if (run.video != null)
         {
             await Check2("Keep only this saves a trimmed video", () => TestVideoTask(run.video, library, "Keep only this", "(trimmed)"));

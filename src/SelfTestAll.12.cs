@@ -90,6 +90,7 @@ namespace Clip
 
 		internal async Task<(bool, string)> SelectionMode(SelfTestIntegration.Stage stage, Int32Rect vs)
 		{
+			int before = library.Search("", 500, null, null, null, null, null, "newest").Count;   // the run's earlier items
 			next = new Selection(new Int32Rect(At(stage.Region, vs).X + 20, At(stage.Region, vs).Y + 20, 300, 180), null);
 			await svc.Run(CaptureMode.Image);
 			var win = await NewestEditor(5000);
@@ -97,9 +98,8 @@ namespace Clip
 			var size = win != null
 				? (win.Document.Original.PixelWidth, win.Document.Original.PixelHeight)
 				: default((int, int));
-			// This counts every library item, so it passes only if the library was empty before
-			// this capture.
-			bool saved = library.Search("", 500, null, null, null, null, null, "newest").Count == 1;
+			// This requires exactly one new library item.
+			bool saved = library.Search("", 500, null, null, null, null, null, "newest").Count == before + 1;
 			Close(win);
 			bool sizeOk = win != null && size.Item1 == 300 && size.Item2 == 180;
 			return (sizeOk && fits && saved, $"image {size}, in library={saved}, window {fact}");

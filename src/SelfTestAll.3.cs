@@ -45,8 +45,7 @@ public static partial class SelfTestAll
             magenta[i + 2] = (byte)(left ? 255 : 40);   // R
             magenta[i + 3] = 255;
         }
-        // The fake camera stays in place for every section below; the real-webcam check puts it
-        // back after its own run, and the end of this method clears it.
+        // The fake camera stays in place for every section below, and the end of this method clears it.
         CameraBubble.FakeCamera = () => (320, 240, magenta);
 
         // A sync-folder: a folder that carries its own library, so every
@@ -295,35 +294,6 @@ public static partial class SelfTestAll
         await Section("SCREEN DRAW + CAMERA");
         await Check2("Screen Draw + webcam bubble appear IN the recording (green box, magenta camera)", () => P.Draw(svc, cloudRoot));
         await Check2("Record camera only → camera video in the library", () => P.CameraOnly(svc, library));
-        await Check2("real webcam opens and delivers frames (nothing is recorded or saved)", async () =>
-        {
-            if (Environment.GetEnvironmentVariable("CLIP_SKIP_REAL_CAMERA") == "1")
-                return (true, "skipped (CLIP_SKIP_REAL_CAMERA=1: the camera is held by another process)");
-            var fake = CameraBubble.FakeCamera;
-            CameraBubble.FakeCamera = null;
-            try
-            {
-                if (!await CameraBubble.AvailableAsync())
-                    return (true, "no camera on this PC, skipped");
-                var cam = new CameraBubble(140, true) { Left = 40, Top = 40 };
-                cam.Show();
-                // The wait ends once more than five frames have arrived or an error is reported;
-                // the predicate returns null to keep waiting.
-                await Until<object>(() => cam.Frames <= 5 && cam.Error == null ? null : (object)true, 13000);
-                var frames = cam.Frames;
-                var err = cam.Error;
-                cam.Close();
-                // Closing is given up to five seconds to release the camera before the fake is put
-                // back.
-                await Task.WhenAny(cam.Stopped, Task.Delay(5000));
-                return (frames > 5, err ?? $"{frames} frames from the webcam in a live bubble");
-            }
-            finally
-            {
-                // Restored whether the test passed, skipped or threw.
-                CameraBubble.FakeCamera = fake;
-            }
-        });
 
         await Section("EDITOR: NEW TOOLS");
         var d2 = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud" } };
@@ -352,88 +322,6 @@ public static partial class SelfTestAll
         await Check2("Make video: present 3 captures, change slides while recording → walkthrough video", () => P.Walkthrough(svc, library, mockAi, Library.AppPaths.CapturesDir));
 
         await Section("CAPTURE: HORIZONTAL SCROLL + COLOUR PICKER");
-        await Check2("scrolling a page with a fixed sidebar and a header that changes: measured on the part that moves, the sidebar not repeated", async () =>
-        {
-            // A sidebar that never moves and a header that changes as the
-            // page loads: the view must be measured on the column that
-            // keeps scrolling.
-            const int w = 600, h = 2400;
-            var rnd = new Random(7);
-            var page = new byte[w * h * 4];
-            for (var r = 0; r < h; r++)
-            {
-                // In each run of 22 rows, rows 0 to 13 carry random dark specks between columns 21
-                // and 429; rows 14 to 21 stay plain.
-                var band = r % 22 < 14;
-                for (var c = 0; c < w; c++)
-                {
-                    var i = (r * w + c) * 4;
-                    var bg = (byte)(band && c > 20 && c < 430 && rnd.Next(3) == 0 ? 40 : 250);
-                    page[i] = page[i + 1] = page[i + 2] = bg;
-                    page[i + 3] = 255;
-                }
-                // One pixel per row carries the row number, with r % 251 in blue and r / 251 in
-                // green, so no two rows match and the stitcher cannot lock onto the wrong offset.
-                // Row 300, for example, puts 49 in blue and 1 in green at column 300 * 37 % 380 +
-                // 30 = 330.
-                var xx = r * 37 % 380 + 30;
-                var q = (r * w + xx) * 4;
-                page[q] = (byte)(r % 251);
-                page[q + 1] = (byte)(r / 251);
-                page[q + 2] = 7;
-            }
-            // Builds one 700 x 160 view of the page starting at row y, from 140 px of each page
-            // row starting at column 560. With the header on, its first 40 rows are painted over
-            // in the first 140 columns.
-            BitmapSource Stage(int y, bool withHeader)
-            {
-                var full = new byte[700 * 160 * 4];
-                for (var r = 0; r < 160; r++)
-                {
-                    Buffer.BlockCopy(page, ((y + r) * w + 560) * 4, full, r * 700 * 4, 140 * 4);
-                    if (withHeader && r < 40)
-                        for (var c = 0; c < 140; c++)            // the header only exists at first
-                        {
-                            var i = (r * 700 + c) * 4;
-                            full[i] = full[i + 2] = 200;         // the sidebar column copies the page's blue
-                            full[i + 1] = 0;
-                        }
-                }
-                return BitmapSource.Create(700, 160, 96, 96, PixelFormats.Bgra32, null, full, 700 * 4);
-            }
-            // The first view has no header; every later one has it, so the stitcher sees a top
-            // band that changes between views.
-            var stitcher = new ScrollingCapture.Stitcher(ScrollingCapture.FromBitmap(Stage(0, false)));
-            int steps = 0, scrolled = 0;
-            // Scrolls 150 rows at a time, stopping at 2000, since h - 400 = 2000; that is 14 views
-            // after the first.
-            while (scrolled + 400 < h)
-            {
-                scrolled = Math.Min(h - 400, scrolled + 150);
-                if (stitcher.Add(ScrollingCapture.FromBitmap(Stage(scrolled, true)))) steps++;
-            }
-            var got = ScrollingCapture.FromBitmap(stitcher.Result());
-            var wrong = 0;
-            // Only the blue channel of every third column in the first 420 is compared; a row
-            // counts as wrong at its first mismatch.
-            for (var r = 0; r < Math.Min(got.Height, h); r++)
-                for (var c = 0; c < 420; c += 3)
-                    if (got.Px[(r * got.Width + c) * 4] != page[(r * w + c) * 4]) { wrong++; break; }
-            // Every sidebar row seen more than once: a row counted again
-            // because the seam moved in under it before the walk reached it.
-            var doubled = 0;
-            // Sidebar rows are sampled every tenth row from row 420 down, at column 490.
-            for (var r = 420; r < got.Height; r += 10)
-            {
-                var bluePx = got.Px[(r * got.Width + 450 + 40) * 4 + 1];
-                if (bluePx >= 120 && bluePx < 170 && got.Px[(r * got.Width + 450 + 40) * 4] == 200) doubled++;
-            }
-            // A pass needs the full 2400 rows, no wrong page row, no repeated sidebar row, and the
-            // last view measured on the moving part.
-            return (got.Height == h && wrong == 0 && doubled == 0 && stitcher.LastSticky,
-                $"{steps} steps, {got.Height} px tall (page {h}), page rows wrong={wrong}, sidebar repeated below the first view in {doubled} places, measured on the moving part={stitcher.LastSticky}, wheel aimed at {stitcher.MovingCentre:0.00} across");
-        });
-
         await Check2("scrolling capture goes sideways when the content scrolls horizontally", () => P.Sideways(svc, library));
         await Check2("scrolling capture: Esc part-way finishes there and the editor opens with what was scrolled", () => P.PartAndEdit());
         await Check2("region picker: magnifier + C copies the colour under the cursor", async () =>

@@ -43,8 +43,10 @@ public static partial class SelfTestAll
         LeftButton(false);
         LibraryItem? video = await Until(() => videos == 0
             ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
-            : Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"), gbr.library.Search("", 500)
-               .Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()), 15000);
+            : Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"),
+               gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
+                ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
+                : null), 15000);
         TimeSpan length = video == null ? TimeSpan.Zero
             : (await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(video.Path))).OriginalDuration;
         // Accepts 3.5 to 6.5 seconds around the expected 5, to allow for capture and encoding

@@ -64,19 +64,8 @@ public static partial class SelfTestAll
         foreach (var (name, open) in new (string, Func<Window?>)[]
                  { ("library", run.OpenLibrary), ("editor", run.OpenEditor), ("settings", run.OpenSettings),
                    ("capture bar", run.OpenCaptureBar), ("Solvivan Text", run.OpenText), ("guide", run.OpenGuide),
-                   ("bug report", run.OpenReport), ("video", run.OpenVideo) })
-        {
-            // No bug report or video yet: nothing to look at.
-            if (open() is not { } w) continue;
-            await Settle();
-            CheckFit(w, name);
-            Check(name + ": every control has a name and can be reached with Tab", () => Listed(Accessibility(w)));
-            Check(name + ": text is readable against its background", () => Listed(Contrast(w)));
-            // The library window is the service's own and is shown again later.
-            if (w == run.libWin) w.Hide();
-            else if (w is EditorWindow ed) Close(ed);
-            else w.Close();
-        }
+                   ("video", run.OpenVideo) })
+            await WindowChecks(run, name, open());
         run.lib = run.ShowLibrary();
         await Settle();
         await Check2("a recording opens from the library in an editor that fits", run.CheckEditorFromLibrary);
@@ -122,6 +111,21 @@ public static partial class SelfTestAll
 
     static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
 
+    /// <summary>A window's fit, Tab order and contrast, then it is closed; a window that did not open is a FAIL.
+    /// The bug report's window is looked at once a bug report exists (Sections14).</summary>
+    static async Task WindowChecks(RunState run, string name, Window? w)
+    {
+        if (w == null) { Fail(name + " opens", "no window"); return; }
+        await Settle();
+        CheckFit(w, name);
+        Check(name + ": every control has a name and can be reached with Tab", () => Listed(Accessibility(w)));
+        Check(name + ": text is readable against its background", () => Listed(Contrast(w)));
+        // The library window is the service's own and is shown again later.
+        if (w == run.libWin) w.Hide();
+        else if (w is EditorWindow ed) Close(ed);
+        else w.Close();
+    }
+
     /// <summary>--selftest-film dir: films the flows (a video and posters per take) and the stills.</summary>
     public static async Task<int> FilmAsync(string dir)
     {
@@ -142,12 +146,14 @@ public static partial class SelfTestAll
                    ("take-video", FilmTakeVideo), ("rewind", FilmRewind), ("markup", FilmMarkup) })
         {
             var take = new FilmTake { region = region, path = Path.Combine(dir, name + ".mp4"), outDir = dir };
+            string? failed = null;
             try { using var set = await film(region, svc, take.Shoot); }
-            catch (Exception e) { log.Add($"FAIL {name}: {e.GetType().Name}: {e.Message}"); }
+            catch (Exception e) { failed = $"{e.GetType().Name}: {e.Message}"; }
             finally { take.rec?.Stop(); }
-            bool filmed = File.Exists(take.path);
+            // A flow that threw failed, even when the recorder had already written its mp4.
+            bool filmed = failed == null && File.Exists(take.path);
             ok &= filmed;
-            log.Add($"{(filmed ? "PASS" : "FAIL")} {name}: {take.path}");
+            log.Add($"{(filmed ? "PASS" : "FAIL")} {name}: {failed ?? take.path}");
         }
         File.WriteAllLines(Path.Combine(dir, "film-log.txt"), log);
         log.ForEach(Println);
