@@ -134,7 +134,7 @@ public static partial class SelfTestAll
             var handler = Activator.CreateInstance(asm.GetType("Clip.Shell.ClipPropertyHandler")!)!;
             // The handler is given the bytes of the copied file through a stream, not the path.
             handler.GetType().GetMethod("Initialize")!.Invoke(handler, new object[] { new ReadStream(File.ReadAllBytes(file)), 0u });
-            var keyType = asm.GetType("Clip.Shell.ClipPropertyHandler")!;
+            var keyType = asm.GetType("Clip.Shell.ClipPropertyHandler+Key")!;
 
             // A fresh store is requested on each call, and the property name is parsed as a member
             // of keyType.
