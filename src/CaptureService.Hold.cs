@@ -65,9 +65,9 @@ public sealed partial class CaptureService
         if (_holding || !Gate()) return;
         _holding = true;
         Hold.Enabled = false;
-        // Nothing new is kept meanwhile, so Rewind has the seconds before the press.
+        // Nothing new is kept meanwhile, so Rewind and the bug report have the seconds before the press.
         var pressed = pressedFrame != null && pressedFrame == Hold.LastFrame ? Hold.LastPress : DateTime.UtcNow;
-        ScreenMemory.Paused = true;
+        ScreenMemory.PausedAt = pressed;
         try
         {
             var vs = ScreenCapture.VirtualScreen;
@@ -289,10 +289,11 @@ public sealed partial class CaptureService
         windows.FirstOrDefault(w => area.X + area.Width / 2 >= w.Bounds.X && area.X + area.Width / 2 < w.Bounds.X + w.Bounds.Width
             && area.Y + area.Height / 2 >= w.Bounds.Y && area.Y + area.Height / 2 < w.Bounds.Y + w.Bounds.Height);
 
-    private Task RecordChoiceAsync(bool gif, Int32Rect area, CaptureSource source, CaptureSetup options, bool autoStart)
+    /// <summary>All-in-One's video or GIF: the chosen area, whatever video mode the bar last recorded in.</summary>
+    internal Task RecordChoiceAsync(bool gif, Int32Rect area, CaptureSource source, CaptureSetup options, bool autoStart)
     {
         var video = options.Copy();
-        video.Gif = gif;
+        (video.Gif, video.VideoSelection) = (gif, "Region");
         return RecordRegionAsync(gif ? RecordFormat.Gif : RecordFormat.Mp4, area, source.WindowTitle, source.App, video, autoStart);
     }
 

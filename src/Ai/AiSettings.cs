@@ -67,7 +67,7 @@ public sealed class AiSettings
     public bool HoldPreview { get; set; }
     public string HoldExcludedApps { get; set; } = "";
     public int ScreenMemorySeconds { get; set; } = 5;
-    public bool GrabTextOpensWindow { get; set; }
+    public bool GrabTextOpensWindow { get; set; } = true;
     public bool PrintScreenTaken { get; set; }
     public bool PrintScreenAsked { get; set; }
     public bool CaptureOnTop { get; set; }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Clip.Ai;
-using Clip.Recording;
 using Clip.Ui;
 
 namespace Clip.Capture;
@@ -44,7 +43,7 @@ public sealed class RecordCard : Window
         {
             Hide();
             CaptureService.PanelToggles(setup);
-            _ = svc.RecordRegionAsync(under.IsGif ? RecordFormat.Gif : RecordFormat.Mp4, Area, title, app, setup, true);
+            _ = svc.RecordChoiceAsync(under.IsGif, Area, new CaptureSource(app, title, Area), setup, true);
         };
         var close = BarKit.Icon("close", "Close", "Close: nothing is recorded", 28);
         close.Focusable = false;

@@ -26,8 +26,11 @@ public static class ScreenMemory
 
     public static bool Running => _timer != null;
 
-    /// <summary>While true nothing new is kept.</summary>
-    public static bool Paused { get; set; }
+    /// <summary>While true nothing new is kept, and the last seconds count back from <see cref="PausedAt"/>.</summary>
+    public static bool Paused { get => PausedAt != null; set => PausedAt = value ? PausedAt ?? DateTime.UtcNow : null; }
+
+    /// <summary>When it was paused (UTC; a hold's is its press), null while it keeps.</summary>
+    public static DateTime? PausedAt { get; set; }
 
     /// <summary>The pictures come from <see cref="ScreenTape"/>'s grabbing.</summary>
     public static bool OnTape { get; private set; }
@@ -58,14 +61,13 @@ public static class ScreenMemory
         lock (Gate) { Kept.Clear(); KeptClicks.Clear(); }
     }
 
-    /// <summary>The pictures of the window before <paramref name="until"/> (UTC, default now), oldest
+    /// <summary>The pictures of the window before <paramref name="until"/> (UTC; default the moment it was paused while it is, else now), oldest
     /// first; an unchanged screen is the same picture. <paramref name="area"/> keeps only the
     /// pictures that cover it.</summary>
     public static List<(DateTime At, BitmapSource Img, Int32Rect Screen)> Frames(TimeSpan window, DateTime? until = null, Int32Rect? area = null)
     {
-        var end = until ?? DateTime.UtcNow;
         List<(DateTime At, byte[] Jpeg, Int32Rect Screen)> kept;
-        lock (Gate) kept = Kept.Where(f => f.At >= end - window && f.At <= end).ToList();
+        lock (Gate) kept = Kept.Where(f => InWindow(f.At, window, until, PausedAt)).ToList();
         var pictures = new Dictionary<byte[], BitmapSource>(ReferenceEqualityComparer.Instance);
         var frames = new List<(DateTime, BitmapSource, Int32Rect)>();
         foreach (var (at, jpeg, screen) in kept)
@@ -85,11 +87,18 @@ public static class ScreenMemory
         return frames;
     }
 
-    /// <summary>The clicks of the window before now (screen pixels).</summary>
+    /// <summary>The clicks of the window before the moment it was paused while it is, else before now (screen pixels).</summary>
     public static List<(DateTime At, int X, int Y, bool Right)> Clicks(TimeSpan window)
     {
-        var from = DateTime.UtcNow - window;
-        lock (Gate) return KeptClicks.Where(c => c.At >= from).ToList();
+        lock (Gate) return KeptClicks.Where(c => InWindow(c.At, window, null, PausedAt)).ToList();
+    }
+
+    /// <summary>Whether what was kept at <paramref name="at"/> is in the <paramref name="window"/> before
+    /// <paramref name="until"/>; without one, before <paramref name="pausedAt"/> while paused, else before now.</summary>
+    internal static bool InWindow(DateTime at, TimeSpan window, DateTime? until, DateTime? pausedAt)
+    {
+        var end = until ?? pausedAt ?? DateTime.UtcNow;
+        return at >= end - window && at <= end;
     }
 
     private static void Keep()

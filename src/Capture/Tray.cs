@@ -64,14 +64,14 @@ public sealed partial class CaptureService
         capture("Grab text", CaptureMode.Text);
         capture("Multiple areas", CaptureMode.MultiArea);
         capture("Capture exact size…", CaptureMode.FixedSize);
-        capture($"Timed ({TimedDelaySeconds} s)", CaptureMode.Timed);
+        capture(string.Format(L.T("Timed ({0} s)"), TimedDelaySeconds), CaptureMode.Timed);
         capture("Time-lapse…", CaptureMode.TimeLapse);
         leaf("Step capture", () => _ = RunSetupAsync(new CaptureSetup { ImageSelection = "Steps" }));
         menu.Items.Add(new Forms.ToolStripSeparator());
         capture("Record video", CaptureMode.Video);
         capture("Record camera", CaptureMode.Camera);
         leaf("Record a meeting…", () => _ = RecordMeetingAsync());
-        leaf($"Rewind the last {ScreenMemory.Seconds} seconds…", () => _ = RewindFromTrayAsync(DateTime.UtcNow));
+        leaf(string.Format(L.T("Rewind the last {0} seconds…"), ScreenMemory.Seconds), () => _ = RewindFromTrayAsync(DateTime.UtcNow));
         menu.Items.Add(new Forms.ToolStripSeparator());
         leaf("Send from phone…", () => OpenPhoneDrop());
         leaf("Solvivan Text", () => OpenText("", "New text"));
@@ -79,7 +79,7 @@ public sealed partial class CaptureService
 
         if (s.Presets.Count > 0)
         {
-            var presets = new Forms.ToolStripMenuItem("Presets");
+            var presets = new Forms.ToolStripMenuItem(L.T("Presets"));
             foreach (var p in s.Presets)
             {
                 var item = new Forms.ToolStripMenuItem(p.Name + (string.IsNullOrEmpty(p.Hotkey) ? "" : "\t" + p.Hotkey));

@@ -180,9 +180,9 @@ public sealed class BugReport
         {
             progress?.Report("Making the replay…");
             var start = frames[0].At;
-            // The replay runs up to the moment of gathering, not up to the last frame. This lets
-            // the last screen stay visible until then.
-            var end = DateTime.UtcNow;
+            // The replay runs up to the moment of gathering (while screen memory is paused, the
+            // moment it was paused), not up to the last frame. This lets the last screen stay visible until then.
+            var end = ScreenMemory.PausedAt ?? DateTime.UtcNow;
             seconds = (end - start).TotalSeconds;
             // A click from just before the first frame is clamped to 0 s, so the steps list never
             // shows a negative time. Coordinates are made relative to the area, to match the

@@ -93,4 +93,19 @@ public class CaptureTests
         Hdr.ToneMapRow(row, bgra, 2f);
         Assert.Equal(new byte[] { 0, 188, 255, 255, 137, 0, 255, 255 }, bgra);
     }
+
+    [Fact]
+    public void PausedScreenMemoryCountsItsLastSecondsBackFromThePause()
+    {
+        var paused = DateTime.UtcNow.AddSeconds(-20);
+        var five = TimeSpan.FromSeconds(5);
+        // Paused 20 s ago (a hold's press): pictures and clicks of the 5 s before it, none after it or older.
+        Assert.True(ScreenMemory.InWindow(paused.AddSeconds(-4), five, null, paused));
+        Assert.False(ScreenMemory.InWindow(paused.AddSeconds(-6), five, null, paused));
+        Assert.False(ScreenMemory.InWindow(paused.AddSeconds(1), five, null, paused));
+        // Running, the 5 s before now; Rewind's own end comes first.
+        Assert.False(ScreenMemory.InWindow(paused.AddSeconds(-4), five, null, null));
+        Assert.True(ScreenMemory.InWindow(DateTime.UtcNow.AddSeconds(-1), five, null, null));
+        Assert.True(ScreenMemory.InWindow(paused.AddSeconds(-14), five, paused.AddSeconds(-10), paused));
+    }
 }
