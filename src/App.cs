@@ -43,7 +43,7 @@ public partial class App : System.Windows.Application
         Theme.Apply();
         L.Lang = L.Resolve(AiSettings.Load().Language);
         A11y.Install();
-        app.DispatcherUnhandledException += (_, e) => { Crashed(e.Exception); e.Handled = true; app.Shutdown(1); };   // reported once, then it ends as a crash does
+        app.DispatcherUnhandledException += (_, e) => { Crashed(e.Exception); e.Handled = true; Environment.Exit(1); };   // reported once, then it ends as a crash does
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Crashed(e.ExceptionObject as Exception);
 
         // 3. Modes that need the application and nothing below.

@@ -13,7 +13,7 @@ using Clip.Vision;
 
 namespace Clip;
 
-/// <summary>The sections of the checks in SelfTestAll.14 to .24, run by the driver with its shared state.</summary>
+/// <summary>The sections of the checks in SelfTestAll.14 to .24 (and the two moved from .3), run by the driver with its shared state.</summary>
 public static partial class SelfTestAll
 {
     static async Task Sections14(RunState run)

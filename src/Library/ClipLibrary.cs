@@ -108,7 +108,7 @@ public sealed class ClipLibrary : IDisposable
     public void MovePath(string from, string to)
     {
         using var cmd = _db.CreateCommand();
-        cmd.CommandText = "UPDATE captures SET path=$to WHERE path=$p";
+        cmd.CommandText = "DELETE FROM captures WHERE path=$to; UPDATE captures SET path=$to WHERE path=$p";   // a row left at the target has no file
         cmd.Parameters.AddWithValue("$to", to);
         cmd.Parameters.AddWithValue("$p", from);
         cmd.ExecuteNonQuery();

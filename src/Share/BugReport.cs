@@ -199,11 +199,11 @@ public sealed class BugReport
                     if (!hidden.Any(x => x.Category == f.Category && x.Text == f.Text)) hidden.Add(f);
                 crops[img] = hide;
             }
-            // The instants to draw: each frame, each click and the end of its ring, now.
+            // The instants to draw: each frame, each click and the end of its ring, the end.
             var times = new SortedSet<DateTime>(frames.Select(f => f.At));
             foreach (var c in clicks) { times.Add(c.At); times.Add(c.At + Ring); }
             times.Add(end);
-            // Clicks from before the first kept frame, or ring ends after "now", fall outside the
+            // Clicks from before the first kept frame, or ring ends after the end, fall outside the
             // replay, so they are dropped here.
             var spots = times.Where(t => t >= start && t <= end).ToList();
 

@@ -111,6 +111,9 @@ public class ClipLibraryTests : IDisposable
             }
             File.WriteAllText(Path.Combine(AppPaths.CapturesDir, "notes.txt"), "");
             File.WriteAllText(Path.Combine(moved, "notes.txt"), "");
+            // A row left at a target whose file is gone gives way to the moved one.
+            var stale = Path.Combine(Directory.CreateDirectory(Path.Combine(moved, "2024-03")).FullName, "talk.mp4");
+            File.WriteAllText(stale, ""); _lib.SyncFile(stale); File.Delete(stale);
             string[] Ids() => new[] { "roadmap", "signup" }.Select(w => Assert.Single(_lib.Search(w)).Id).ToArray();
             var ids = Ids();
 
