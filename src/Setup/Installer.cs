@@ -147,7 +147,7 @@ public static class Installer
             // Can't delete our own folder while we're the thing running in it.
             Process.Start(new ProcessStartInfo("cmd.exe",
                 $"/c powershell -NoProfile -Command Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue & rmdir /s /q \"{InstallDir}\"")
-            { CreateNoWindow = true, UseShellExecute = false });
+            { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });   // not in the folder it removes
         }
         else if (Directory.Exists(InstallDir))
         {
