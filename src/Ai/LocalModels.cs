@@ -135,8 +135,16 @@ public static class LocalModels
         // thread for handlers to run there.
         var progress = new Progress<Progress>(p => InstallProgress?.Invoke(p));
         // Uses CancellationToken.None, so this install can't be cancelled. A request for a
-        // different model replaces Installing while the earlier task keeps running.
-        return Installing = InstallAsync(wanted, progress, CancellationToken.None);
+        // different model replaces Installing and waits for the earlier task before it downloads.
+        return Installing = InstallAfterAsync(Installing, wanted, progress);
+    }
+
+    // Runs one install after the previous one ends, so no two write the same .part files.
+    static async Task InstallAfterAsync(Task? previous, SpeechModel m, IProgress<Progress> progress)
+    {
+        if (previous != null)
+            try { await previous; } catch { }
+        await InstallAsync(m, progress, CancellationToken.None);
     }
 
     // True until the selected model AND the VAD are both installed.
