@@ -187,7 +187,8 @@ public static class ScrollingCapture
                 int notches = 3;
                 int stalls = 0;
                 int delta = 120;
-                ulong prevHash = Hash(first);
+                // WaitForStable hashes frames as captured; orienting `first` again turns it back.
+                ulong prevHash = Hash(Orient(first));
 
                 // Both limits are checked before each step, so the final height can go past
                 // maxHeight by up to one step's worth of rows.
@@ -234,7 +235,7 @@ public static class ScrollingCapture
                         {
                             moved = true;
                             stalls = 0;
-                            prevHash = Hash(cur);
+                            prevHash = Hash(raw);
                             // Size the next run of notches so the page moves a little under half
                             // of the free band, keeping an overlap with the next frame.
                             int freeBand = cur.Height - stitcher.LastTop - stitcher.LastBottom;
