@@ -112,7 +112,7 @@ public static class GuideBuilder
         // Any AI failure, including a missing result, drops to the offline guide built from the
         // same hints.
         if (ai is { Configured: true })
-            try { return await ai.GuideAsync(steps, hints); }
+            try { if (await ai.GuideAsync(steps, hints) is { } g) return g; }
             catch { /* fall through to the offline guide */ }
 
         string app = steps.Select(s => s.Meta.App).FirstOrDefault(a => a.Length > 0) ?? "the app";

@@ -122,7 +122,7 @@ public static class VideoGuide
                 var input = said.Select((s, i) => (steps[i].Page.Objects.Any(o => o.Reason == "click") ? "The highlighted spot is where they clicked. " : "") +
                                                   (s.Length > 0 ? "While doing this they said: “" + s + "”" : "Nothing was said here."))
                                 .ToList();
-                return await ai.GuideAsync(steps, input);
+                if (await ai.GuideAsync(steps, input) is { } g) return g;
             }
             catch { /* fall back to the spoken captions */ }
         }
