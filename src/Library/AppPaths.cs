@@ -36,6 +36,8 @@ namespace Clip.Library
         static bool MergeMissing(string from, string to)
         {
             bool moved = false;
+            // Asked once, so a database moved below still brings its -wal and -shm files along.
+            bool hasDb = File.Exists(Path.Combine(to, "library.db"));
             try
             {
                 foreach (var dir in Directory.GetDirectories(from))
@@ -56,7 +58,7 @@ namespace Clip.Library
                 foreach (var file in Directory.GetFiles(from))
                 {
                     // The database already in place must not be replaced.
-                    if (Path.GetFileName(file).StartsWith("library.db", StringComparison.OrdinalIgnoreCase))
+                    if (hasDb && Path.GetFileName(file).StartsWith("library.db", StringComparison.OrdinalIgnoreCase))
                         continue;
                     var dest = Path.Combine(to, Path.GetFileName(file));
                     if (!File.Exists(dest))
