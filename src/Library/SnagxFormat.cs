@@ -341,7 +341,8 @@ public static class SnagxFormat
                 o["FontFamily"] = "Segoe UI"; o["FontSize"] = Math.Round(a.FontSize / 0.75);
                 // The box is widened so the measured text plus 20 × 12 px of padding fits, but it
                 // never shrinks below the stored corner.
-                o["EndPoint"] = P(Math.Max(a.X2, a.X1 + tb.Width + 20), Math.Max(a.Y2, a.Y1 + tb.Height + 12));
+                var end = P(Math.Max(a.X2, a.X1 + tb.Width + 20), Math.Max(a.Y2, a.Y1 + tb.Height + 12));
+                o["EndPoint"] = end; o["PointsArray"] = new JsonArray(P(a.X1, a.Y1), end);
                 o["RTFEncodedText"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(TextToRtf(a.Text ?? "", a.FontSize / 0.75, a.Bold)));
                 break;
             }
