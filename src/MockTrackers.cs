@@ -45,7 +45,7 @@ sealed class MockTrackers : IDisposable
         var bytes = ms.ToArray();
         // Binary uploads keep an empty Body and are checked through Bytes, since decoding them as
         // UTF-8 would produce garbage text.
-        string body = req.ContentType?.StartsWith("multipart") == true || req.ContentType?.StartsWith("image") == true || req.ContentType == "application/octet-stream"
+        string body = req.ContentType?.StartsWith("image") == true || req.ContentType == "application/octet-stream"
             ? "" : Encoding.UTF8.GetString(bytes);
         // Header lookups ignore case, matching HTTP, so tests can assert "x-atlassian-token" in
         // any casing.

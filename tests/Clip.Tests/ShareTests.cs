@@ -82,6 +82,7 @@ public class BugTrackerTests : SettingsInTemp
             Assert.Equal("/jira/rest/api/3/issue/APP-42/attachments", h.Path);
             Assert.Equal("no-check", h.Headers["x-atlassian-token"]);
             Assert.StartsWith("multipart/form-data", h.ContentType);
+            Assert.Contains("name=file", h.Body);
         });
     }
 
