@@ -176,7 +176,7 @@ public static partial class SelfTestAll
                 bool hidden = n >= 30 && GreyVariance(after, 320, 100, 440, 44) < 200 && GreyVariance(before, 320, 100, 440, 44) > GreyVariance(after, 320, 100, 440, 44) * 5;
                 // This band sits outside the covered box and crosses the drawn text, so high
                 // variance there shows the rest of the frame was left alone.
-                bool keptElsewhere = GreyVariance(after, 0, 150, 400, 40) > 2000;
+                bool keptElsewhere = GreyVariance(after, 0, 70, 320, 40) > 2000;
                 // The clip is only 4 s long, so a span from 5 s to 6 s must cover no frames at
                 // all.
                 var (_, outside) = await VideoFilters.ApplyAsync(privVideo, Path.Combine(_dir!, "private-test-private6.mp4"),
