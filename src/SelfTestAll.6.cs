@@ -103,6 +103,8 @@ public static partial class SelfTestAll
                 {
                     if (port > 49900)
                         throw;
+                    // A failed start closes the listener, so the next port needs a new one.
+                    _http = new HttpListener();
                 }
             }
 
