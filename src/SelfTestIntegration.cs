@@ -559,7 +559,7 @@ public static class SelfTestIntegration
                     if (!up) await Task.Delay(200);
                 }
                 // The captured error and output are cut to 300 characters for the report.
-                if (!up) return (false, $"server didn't start (exited={srv.HasExited}): {Short(await srv.StandardError.ReadToEndAsync() + await srv.StandardOutput.ReadToEndAsync())}");
+                if (!up) { bool exited = srv.HasExited; try { srv.Kill(); } catch { } return (false, $"server didn't start (exited={exited}): {Short(await srv.StandardError.ReadToEndAsync() + await srv.StandardOutput.ReadToEndAsync())}"); }
 
                 var s = AiSettings.Load(); s.ServerUrl = $"http://127.0.0.1:{port}"; s.ServerToken = "it-token"; s.SlackWebhook = slack.Url; s.Save();
                 string link = await ShareService.SlackAsync(billing!);
