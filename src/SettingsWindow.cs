@@ -1251,8 +1251,8 @@ public sealed class SettingsWindow : Window
 
     private void OnClosing(object? a, CancelEventArgs e)
     {
-        // Nothing is asked after a save or when nothing changed.
-        if (Saved || !_dirty) return;
+        // Nothing is asked when nothing changed since the last save.
+        if (!_dirty) return;
         var choice = Ask("Save your changes to Solvivan settings?");
         if (choice == MessageBoxResult.Cancel) { e.Cancel = true; return; }
         if (choice == MessageBoxResult.Yes) Save();
