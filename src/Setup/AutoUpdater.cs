@@ -85,7 +85,7 @@ public sealed class AutoUpdater : IDisposable
 
             // the publisher retired Solvivan: there's no build to install any more.
             // Remove this copy instead of telling people a version exists that can't be reached.
-            if (info.IsRemove) { Remove(info); return "removed"; }
+            if (info.IsRemove) { Staged = null; Remove(info); return "removed"; }
 
             var s = AiSettings.Load();
             if (!s.AutoUpdate)
