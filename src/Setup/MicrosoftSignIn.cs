@@ -29,6 +29,8 @@ public static class MicrosoftSignIn
 
     static IPublicClientApplication? _app;
     static IntPtr _window;
+    // Set by ForgetAsync so the next sign-in skips the Windows account and shows a picker.
+    static bool _signedOut;
 
     /// <summary>
     /// When set, these hooks replace MSAL entirely for IdTokenAsync and QuietTokenAsync.
@@ -90,7 +92,8 @@ public static class MicrosoftSignIn
         {
             // The first attempt uses the account signed in to Windows, through the broker, with no
             // UI.
-            return (await app.AcquireTokenSilent(Scopes, PI.OperatingSystemAccount).ExecuteAsync()).IdToken;
+            if (!_signedOut)
+                return (await app.AcquireTokenSilent(Scopes, PI.OperatingSystemAccount).ExecuteAsync()).IdToken;
         }
         catch (MsalException)
         {
@@ -161,6 +164,7 @@ public static class MicrosoftSignIn
     public static async Task ForgetAsync()
     {
         LastName = default;
+        _signedOut = true;
         // If no MSAL app has been built in this process, no accounts are removed.
         if (_app is null) return;
         try
@@ -293,6 +297,7 @@ public static class MicrosoftSignIn
             return "Microsoft sign-in didn't work. Please try again.";
         }
         if (id is null) return "";
+        _signedOut = false;
         // Names are stored before the exchange, so prefill works even if the server call fails.
         LastName = NameIn(id);
         return await Account.SignInWithIdTokenAsync(id);
