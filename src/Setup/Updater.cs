@@ -80,6 +80,7 @@ public static class Updater
         { LastProblem = $"not in this {u.Rollout}% rollout yet"; return null; }
         // A Url in the signed manifest wins. Otherwise the file name is escaped, so "Solvivan
         // 2.zip" is fetched as "Solvivan%202.zip".
+        if (u.IsRemove && u.File is null) return u;
         return u with { Url = u.Url ?? $"{files}/{Uri.EscapeDataString(u.File)}" };
     }
 
@@ -268,7 +269,11 @@ public static class Updater
 
         // copy the new version over the install folder, whatever it already holds
         if (!Retry(() => { CopyTree(source, target); if (backedUp) RemoveStale(source, target, backup); }))
+        {
+            // put the old version back rather than leaving a half-copied install
+            if (backedUp) Retry(() => { CopyTree(backup, target); RemoveStale(backup, target, backup); });
             return 1;
+        }
 
         var exe = Path.Combine(target, "Solvivan.exe");
         // With restart true, "--background --show-bar" becomes "--background --show-bar

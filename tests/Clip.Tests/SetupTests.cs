@@ -83,6 +83,8 @@ public class UpdaterTests
         feed = Sign(Manifest("0.1.0", ",\"action\":\"Remove\",\"message\":\"retired\""));
         var remove = await Updater.CheckAsync(server.Url);
         Assert.True(remove?.IsRemove);
+        feed = Sign("{\"version\":\"0.1.0\",\"action\":\"remove\"}");   // a notice names no file
+        Assert.True((await Updater.CheckAsync(server.Url))?.IsRemove);
 
         feed = "";
         using var gone = new LocalServer(ctx => LocalServer.Reply(ctx, "", 404));
