@@ -268,7 +268,7 @@ public static class AutoZoom
                     out _, out var flags, out long stampTicks);
                 if (flags.HasFlag(SourceReaderFlag.Endofstream) || sample == null)
                 {
-                    if (stream == FirstVideo) videoDone = true; else audioDone = true;
+                    if (flags.HasFlag(SourceReaderFlag.Endofstream)) { if (stream == FirstVideo) videoDone = true; else audioDone = true; }
                     // A final sample can arrive together with the end-of-stream flag; that sample
                     // is still written, and only a null sample is skipped.
                     if (sample == null) continue;
@@ -290,7 +290,7 @@ public static class AutoZoom
                                 out _, out var aFlags, out long aTicks);
                             if (aFlags.HasFlag(SourceReaderFlag.Endofstream) || aSample == null)
                             {
-                                audioDone = true;
+                                if (aFlags.HasFlag(SourceReaderFlag.Endofstream)) audioDone = true;
                                 if (aSample == null) break;
                             }
                             using var aBuf = aSample!.ConvertToContiguousBuffer();
