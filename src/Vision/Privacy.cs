@@ -25,18 +25,20 @@ public static class Privacy
         // Two OCR passes, at the adaptive scale and at a fixed 1.5x, so a
         // match missed at one scale can still be found at the other.
         var hits = new List<RedactHit>();
+        var boxes = new List<Rect>();
         foreach (double? scale in new double?[] { null, 1.5 })
         {
             var (_, words) = await LocalVision.OcrAsync(image, scale);
             foreach (var hit in SmartRedact.Find(words))
             {
+                boxes.Add(hit.Box);
                 // A second pass must not duplicate a span the first one found.
                 if (hits.Any(existing => existing.Box.IntersectsWith(hit.Box))) continue;
                 hits.Add(hit);
             }
         }
         // With no hits the input instance itself is returned, not a copy.
-        return hits.Count == 0 ? (image, hits) : (Cover(image, hits.Select(h => h.Box)), hits);
+        return hits.Count == 0 ? (image, hits) : (Cover(image, boxes), hits);
     }
 
     public static BitmapSource Cover(BitmapSource image, IEnumerable<Rect> boxes)
