@@ -36,7 +36,7 @@ public static partial class SelfTestAll
         await Section("LIBRARY AND FILES");
         // The samples are the .snagx files the Snagit import finds in the folder it names (Documents\Snagit, with its subfolders).
         var snagit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Snagit");
-        var app = new om { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
+        var app = new LibraryRun { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
                            samples = Directory.Exists(snagit) ? Directory.GetFiles(snagit, "*.snagx", SearchOption.AllDirectories) : [] };
         await Settle();
         await Check2("annotation themes recolour the palette; a brand font reaches the renderer", app.Colors);
@@ -78,7 +78,7 @@ public static partial class SelfTestAll
         await Check2("the chooser closes when another window is clicked", ChooserClosesWhenClickingElsewhere);
     }
 
-    private sealed partial class om
+    private sealed partial class LibraryRun
     {
         internal async Task<(bool, string)> Colors()
         {
@@ -366,7 +366,7 @@ public static partial class SelfTestAll
             return (defaultOn && off && backOn, $"default on={defaultOn}, off saved={off}, on saved={backOn}");
         }
 
-        internal EditorWindow NudgeWindow(ref pi nudge)
+        internal EditorWindow NudgeWindow(ref NudgePicture nudge)
             => svc.OpenEditor(new ClipDocument { Original = nudge.pic, Meta = { App = "Nudge test", WindowTitle = "before editing" } });
 
         internal async Task<(bool, string)> NudgeTest()

@@ -83,7 +83,7 @@ public static partial class SelfTestAll
         public string url;
         public string strangerPriv;
         public string priv;
-        public om app;
+        public LibraryRun app;
         /// <summary>
         /// The four feeds are published in order and each check reads the file left by the step
         /// before it. The signed feed is published last, so later tests start from a valid
@@ -244,12 +244,12 @@ public static partial class SelfTestAll
     private sealed class LibraryWait
     {
         public int before;
-        public oo run;
+        public LibraryWaitRun run;
         internal object? EnoughShots()
         {
             // This returns null until at least three more images than before appear, to match the
             // null-or-value polling pattern.
-            if (run.fyo.library.Search("time-lapse", 500).Count(i => i.IsImage) < before + 3)
+            if (run.ctx.library.Search("time-lapse", 500).Count(i => i.IsImage) < before + 3)
                 return null;
             return true;
         }
@@ -280,7 +280,7 @@ public static partial class SelfTestAll
         public string pickerAnswer;
         public MockSupabase sb;
         public DateTime? keepFirstRun;
-        public om app;
+        public LibraryRun app;
         public Func<string> check;
         internal Task<string?> Picker()
         {
@@ -321,17 +321,17 @@ public static partial class SelfTestAll
         /// <summary>An uploaded clip gets its captions, preview GIF and poster, and the link options window shows the numbers, viewers and comments and saves only an https call-to-action.</summary>
         internal async Task<(bool Ok, string Detail)> WatchPage()
         {
-            var b = new pn();
-            b.gay = this;
+            var keep = new KeptServer();
+            keep.account = this;
             SolvivanLinks.BaseOverride = sb.Url;
             // The user's server URL is kept and cleared during the test, then restored in finally
-            // through b.gaz.
-            b.keepServer = AiSettings.Load().ServerUrl;
+            // through keep.PutServerBack.
+            keep.keepServer = AiSettings.Load().ServerUrl;
             Edit(st => st.ServerUrl = null);
             try
             {
-                var a = new po();
-                a.gba = b;
+                var watched = new WatchedLink();
+                watched.kept = keep;
                 var name = "Watch page test";
                 string path = Path.Combine(_dir, "watch-page-test.mp4");
                 // Two seconds of frames, no audio.
@@ -364,62 +364,62 @@ public static partial class SelfTestAll
                 File.WriteAllText(Path.ChangeExtension(path, ".srt"),
                     "1\n00:00:00,000 --> 00:00:01,500\nHello from the watch page.\n\n");
                 var u = await SolvivanLinks.UploadAsync(path, name);
-                a.link = u;
-                await Until<string>(a.gbc, 20000);
+                watched.link = u;
+                await Until<string>(watched.AssetsUploaded, 20000);
 
-                var vtt = a.gbe("captions.vtt");
+                var vtt = watched.Asset("captions.vtt");
                 string cues = vtt != null ? System.Text.Encoding.UTF8.GetString(vtt) : "";
-                var gif = a.gbe("preview.gif");
-                var poster = a.gbe("poster.jpg");
+                var gif = watched.Asset("preview.gif");
+                var poster = watched.Asset("poster.jpg");
                 // A GIF must start with the six bytes "GIF89a". The poster only needs to be larger
                 // than 100 bytes to count as a real image.
                 bool extras = cues.StartsWith("WEBVTT") && cues.Contains("00:00:00.000 --> 00:00:01.500")
                               && gif != null && gif.Length > 6 && System.Text.Encoding.ASCII.GetString(gif, 0, 6) == "GIF89a"
                               && poster != null && poster.Length > 100;
 
-                LinkExtras.CallHook = a.gbf;
-                a.w = new LinkOptionsWindow(a.link, null);
-                a.w.Show();
+                LinkExtras.CallHook = watched.OwnerCallHook;
+                watched.w = new LinkOptionsWindow(watched.link, null);
+                watched.w.Show();
 
-                await Until<string>(a.gbg, 5000);
+                await Until<string>(watched.ViewersShown, 5000);
                 await Settle();
-                Shot(a.w, "link-options.png");
-                bool numbers = a.w.Summary.Text.Contains("3 views") && a.w.Summary.Text.Contains("2 people")
-                               && a.w.Summary.Text.Contains("75% watched") && a.w.Summary.Text.Contains("1 comment");
-                bool viewers = Descendants<TextBlock>(a.w.Viewers).Any(t => t.Text == "ana@example.com")
-                               && Descendants<TextBlock>(a.w.Viewers).Any(t => t.Text == "Someone");
-                bool comments = Descendants<TextBlock>(a.w.CommentList).Any(t => t.Text == "Clear, thanks!");
+                Shot(watched.w, "link-options.png");
+                bool numbers = watched.w.Summary.Text.Contains("3 views") && watched.w.Summary.Text.Contains("2 people")
+                               && watched.w.Summary.Text.Contains("75% watched") && watched.w.Summary.Text.Contains("1 comment");
+                bool viewers = Descendants<TextBlock>(watched.w.Viewers).Any(t => t.Text == "ana@example.com")
+                               && Descendants<TextBlock>(watched.w.Viewers).Any(t => t.Text == "Someone");
+                bool comments = Descendants<TextBlock>(watched.w.CommentList).Any(t => t.Text == "Clear, thanks!");
 
                 // The call-to-action must be an https address.
-                a.w.CtaLabel.Text = "Book a demo";
-                a.w.CtaUrl.Text = "http://not-safe.example";
-                await a.w.SaveAsync();
+                watched.w.CtaLabel.Text = "Book a demo";
+                watched.w.CtaUrl.Text = "http://not-safe.example";
+                await watched.w.SaveAsync();
                 // The http address must be refused with a hint mentioning https, and nothing may
                 // reach the server for this link.
-                bool refused = a.w.Status.Text.Contains("https://") && !sb.LinkSettings.ContainsKey(a.link.Id);
+                bool refused = watched.w.Status.Text.Contains("https://") && !sb.LinkSettings.ContainsKey(watched.link.Id);
 
-                a.w.CtaUrl.Text = "https://solvivan.app/demo";
-                a.w.Password.Password = "open sesame";
-                a.w.AskEmail.IsChecked = true;
-                await a.w.SaveAsync();
+                watched.w.CtaUrl.Text = "https://solvivan.app/demo";
+                watched.w.Password.Password = "open sesame";
+                watched.w.AskEmail.IsChecked = true;
+                await watched.w.SaveAsync();
                 string saved;
                 // The server records settings on another thread, so it is read under the same
                 // lock.
                 lock (sb.LinkSettings)
-                    saved = sb.LinkSettings.GetValueOrDefault(a.link.Id) ?? "";
+                    saved = sb.LinkSettings.GetValueOrDefault(watched.link.Id) ?? "";
                 bool reachedServer = saved.Contains("\"cta_url\":\"https://solvivan.app/demo\"")
                                      && saved.Contains("\"password\":\"open sesame\"")
                                      && saved.Contains("\"ask_email\":true");
-                a.w.Close();
+                watched.w.Close();
 
                 return (extras && numbers && viewers && comments && refused && reachedServer,
-                    $"captions+poster+GIF uploaded={extras}, numbers \"{a.w.Summary.Text}\"={numbers}, viewers={viewers}, comments={comments}, http button refused={refused}, settings saved={reachedServer}");
+                    $"captions+poster+GIF uploaded={extras}, numbers \"{watched.w.Summary.Text}\"={numbers}, viewers={viewers}, comments={comments}, http button refused={refused}, settings saved={reachedServer}");
             }
             finally
             {
                 SolvivanLinks.BaseOverride = null;
                 LinkExtras.CallHook = null;
-                Edit(b.gaz);
+                Edit(keep.PutServerBack);
             }
         }
 
@@ -456,28 +456,28 @@ public static partial class SelfTestAll
     }
 
     /// <summary>The run whose library a <see cref="LibraryWait"/> counts in.</summary>
-    private sealed class oo
+    private sealed class LibraryWaitRun
     {
-        public Ctx fyo;
+        public Ctx ctx;
     }
 
     /// <summary>What <see cref="AccountRun.WatchPage"/> keeps to put back: the user's server.</summary>
-    private sealed class pn
+    private sealed class KeptServer
     {
-        public AccountRun gay;
+        public AccountRun account;
         public string? keepServer;
-        internal void gaz(AiSettings st) => st.ServerUrl = keepServer;
+        internal void PutServerBack(AiSettings st) => st.ServerUrl = keepServer;
     }
 
     /// <summary>The link under test in <see cref="AccountRun.WatchPage"/> and its options window.</summary>
-    private sealed class po
+    private sealed class WatchedLink
     {
-        public pn gba;
+        public KeptServer kept;
         public SolvivanLinks.Link link;
         public LinkOptionsWindow w;
-        internal string? gbc() => AssetsUp(gba.gay.sb, link);
-        internal byte[]? gbe(string name) => AssetOf(gba.gay.sb, link, name);
-        internal Task<JsonElement?> gbf(string fn, object? args) => OwnerCall(link, fn, args);
-        internal string? gbg() => ViewersLoaded(w);
+        internal string? AssetsUploaded() => AssetsUp(kept.account.sb, link);
+        internal byte[]? Asset(string name) => AssetOf(kept.account.sb, link, name);
+        internal Task<JsonElement?> OwnerCallHook(string fn, object? args) => OwnerCall(link, fn, args);
+        internal string? ViewersShown() => ViewersLoaded(w);
     }
 }

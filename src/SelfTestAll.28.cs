@@ -90,7 +90,7 @@ public static partial class SelfTestAll {
   } finally { SignInNudge.Off=true; AccountWindow.WaitSeconds=pause; AccountWindow.Open?.Close(); }
  }
  /// <summary>An editor over the picture, opened the way the nudge test opens one.</summary>
- EditorWindow MakeEditor(BitmapSource pic) { var p = new pi { pic = pic }; return app.NudgeWindow(ref p); }
+ EditorWindow MakeEditor(BitmapSource pic) { var p = new NudgePicture { pic = pic }; return app.NudgeWindow(ref p); }
  }
 }
 }

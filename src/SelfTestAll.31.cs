@@ -19,7 +19,7 @@ public static partial class SelfTestAll
     /// .mp4 of about 5 seconds titled "Rewind 5 s" appears and that screen memory resumes. Returns
     /// a pass flag and a summary.
     /// </summary>
-    static async Task<(bool ok, string why)> SaveAndKeepRecordingAsync(RunState gbr, System.Windows.Controls.Border bg, int cx, int cy)
+    static async Task<(bool ok, string why)> SaveAndKeepRecordingAsync(RunState run, System.Windows.Controls.Border bg, int cx, int cy)
     {
         // Waits 5 seconds so screen memory holds at least the 5 seconds the rewind clip should
         // cover.
@@ -27,10 +27,10 @@ public static partial class SelfTestAll
         // Changes the background colour so the frames before and after this point look different.
         bg.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(40, 90, 220));
         await Task.Delay(700);
-        gbr.svc.AllInOneHook = () => "Last";
+        run.svc.AllInOneHook = () => "Last";
         // Counts the videos before the drag. This count decides whether the wait below looks for
         // the first clip or for one more than before.
-        int videos = gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count;
+        int videos = run.library.Search("", 500, "video", null, null, null, null, "newest").Count;
         MouseTo(cx - 100, cy - 60);
         await Task.Delay(120);
         LeftButton(true);
@@ -42,10 +42,10 @@ public static partial class SelfTestAll
         await Task.Delay(150);
         LeftButton(false);
         LibraryItem? video = await Until(() => videos == 0
-            ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
-            : Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"),
-               gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
-                ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
+            ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
+            : Compare(run.library.Search("", 500, "video", null, null, null, null, "newest"),
+               run.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
+                ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
                 : null), 15000);
         TimeSpan length = video == null ? TimeSpan.Zero
             : (await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(video.Path))).OriginalDuration;
@@ -59,9 +59,9 @@ public static partial class SelfTestAll
         return (ok, $"video \"{video?.Title}\" {length.TotalSeconds:0.0} s (expected about 5), memory running again={running}");
     }
 
-    static async Task<(bool ok, string why)> TrayOptionTest(RunState gbr, int cx, int cy)
+    static async Task<(bool ok, string why)> TrayOptionTest(RunState run, int cx, int cy)
     {
-        gbr.svc.ReloadSettings();
+        run.svc.ReloadSettings();
         // Waits 5.5 seconds so the 10-second memory window holds at least 5 seconds of frames.
         await Task.Delay(5500);
         DateTime before = DateTime.UtcNow;
@@ -69,27 +69,27 @@ public static partial class SelfTestAll
         // Gaps are the spacing between frames that follow each other. With zero or one frame the
         // range is empty and the largest gap shows as 0.
         string memNote = mem.Count == 0 ? "empty" : $"{mem.Count} pictures, oldest {(before - mem[0].Item1).TotalSeconds:0.0} s ago, gaps up to {Enumerable.Range(1, Math.Max(0, mem.Count - 1)).Select(i => (mem[i].Item1 - mem[i - 1].Item1).TotalSeconds).DefaultIfEmpty(0).Max():0.00} s";
-        var items = (gbr.svc.TrayMenu ?? gbr.svc.BuildTrayMenu()).Items.OfType<ToolStripMenuItem>();
+        var items = (run.svc.TrayMenu ?? run.svc.BuildTrayMenu()).Items.OfType<ToolStripMenuItem>();
         var item = items.FirstOrDefault(i => i.Text.StartsWith("Rewind"));
-        int videos = gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count;
+        int videos = run.library.Search("", 500, "video", null, null, null, null, "newest").Count;
         var screen = ScreenCapture.VirtualScreen;
         // Moves the rectangle by the virtual screen origin so it lines up when monitors sit at
         // negative coordinates.
         var area = new Selection(new Int32Rect(cx - 150 - screen.X, cy - 100 - screen.Y, 300, 200), null, null);
-        gbr.svc.SelectHook = (_, _, _) => area;
+        run.svc.SelectHook = (_, _, _) => area;
         try
         {
-            await gbr.svc.RewindFromTrayAsync(DateTime.UtcNow);
+            await run.svc.RewindFromTrayAsync(DateTime.UtcNow);
         }
         finally
         {
             // Clears the hook even when the rewind throws, so later selections are not forced to
             // this area.
-            gbr.svc.SelectHook = null;
+            run.svc.SelectHook = null;
         }
-        LibraryItem? video = await Until(() => Compare(gbr.library.Search("", 500, "video", null, null, null, null, "newest"),
-            gbr.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
-                ? gbr.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
+        LibraryItem? video = await Until(() => Compare(run.library.Search("", 500, "video", null, null, null, null, "newest"),
+            run.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
+                ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
                 : null), 15000);
         TimeSpan length = video == null ? TimeSpan.Zero
             : (await MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(video.Path))).OriginalDuration;

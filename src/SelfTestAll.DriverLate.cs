@@ -29,7 +29,7 @@ public static partial class SelfTestAll
         await HoldScene.RunSection(run);
     }
 
-    static om App(RunState run) => new() { svc = run.svc, library = run.library, d3 = run.doc, shot = run.shot };
+    static LibraryRun App(RunState run) => new() { svc = run.svc, library = run.library, d3 = run.doc, shot = run.shot };
 
     /// <summary>Signed news: which notice is chosen, and which keys may sign it.</summary>
     static async Task NewsSection()

@@ -155,11 +155,11 @@ public static partial class SelfTestAll
         foreach (var c in lib.Items.Items.Cast<object>().Take(n)) lib.Items.SelectedItems.Add(c);
     }
 
-    /// <summary>The accumulator of Check(what, pass, ref mc): notes and the running verdict.</summary>
-    struct mc { public List<string> notes; public bool ok; }
+    /// <summary>The accumulator of Check(what, pass, ref CheckTally): notes and the running verdict.</summary>
+    struct CheckTally { public List<string> notes; public bool ok; }
 
-    /// <summary>The picture handed to om.NudgeWindow.</summary>
-    struct pi { public BitmapSource pic; }
+    /// <summary>The picture handed to LibraryRun.NudgeWindow.</summary>
+    struct NudgePicture { public BitmapSource pic; }
 
     /// <summary>Asks the all-in-one chooser on the dispatcher and keeps its answer ("not yet" until it comes).</summary>
     class ChooserAnswer
@@ -176,7 +176,7 @@ public static partial class SelfTestAll
         public bool ok = true;
         public void Check(string what, bool pass)
         {
-            var a = new mc { notes = notes, ok = ok };
+            var a = new CheckTally { notes = notes, ok = ok };
             SelfTestAll.Check(what, pass, ref a);
             ok = a.ok;
         }

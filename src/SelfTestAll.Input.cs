@@ -129,5 +129,5 @@ public static partial class SelfTestAll
             NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(48000, 1), 0, _ => 0f), true) },
         false);
 
-    private static void Check(string what, bool pass, ref mc a) { a.notes.Add($"{what}={pass}"); a.ok &= pass; }
+    private static void Check(string what, bool pass, ref CheckTally a) { a.notes.Add($"{what}={pass}"); a.ok &= pass; }
 }

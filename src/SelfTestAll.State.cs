@@ -43,7 +43,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>The state of the library/file runs: the saved billing capture d3 and the main editor.</summary>
-    sealed partial class om
+    sealed partial class LibraryRun
     {
         public CaptureService svc;
         public ClipDocument d3;

@@ -357,17 +357,17 @@ public sealed class OpenAiCompatService : IAiService
             "passwords, internal hostnames, IP addresses, bank or card numbers, private message content. Copy each value exactly. " +
             "Ignore UI labels and public company/product names.\nReturn {\"items\": [{\"category\": \"...\", \"text\": \"...\", \"reason\": \"...\"}]}", null, 800, ct);
         if (!j.RootElement.TryGetProperty("items", out var arr) || arr.ValueKind != JsonValueKind.Array) return new();
-        var hay = cic(doc.Meta.OcrText);
+        var hay = LettersAndDigits(doc.Meta.OcrText);
         return arr.EnumerateArray()
             .Select(e => new SensitiveItem(Str(e, "category"), Str(e, "text"), Str(e, "reason")))
-            .Where(i => i.Text.Length >= 3 && hay.Contains(cic(i.Text)))   // ignore anything the screenshot doesn't literally contain
+            .Where(i => i.Text.Length >= 3 && hay.Contains(LettersAndDigits(i.Text)))   // ignore anything the screenshot doesn't literally contain
             .GroupBy(i => i.Text).Select(g => g.First()).ToList();
     }
 
     /// <summary>
     /// Example: "AB-12 c" becomes "ab12c".
     /// </summary>
-    internal static string cic(string s) => new(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+    internal static string LettersAndDigits(string s) => new(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
     public Task<string> BugReportAsync(ClipDocument doc, System.Threading.CancellationToken ct = default)
         => WithImage(doc, imgs => CompleteAsync(
