@@ -36,7 +36,7 @@ public static partial class SelfTestAll
         await Section("LIBRARY AND FILES");
         // The samples are the .snagx files the Snagit import finds in the folder it names (Documents\Snagit, with its subfolders).
         var snagit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Snagit");
-        var app = new LibraryRun { svc = svc, d3 = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
+        var app = new LibraryRun { svc = svc, billing = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
                            samples = Directory.Exists(snagit) ? Directory.GetFiles(snagit, "*.snagx", SearchOption.AllDirectories) : [] };
         await Settle();
         await Check2("annotation themes recolour the palette; a brand font reaches the renderer", app.Colors);
@@ -86,7 +86,7 @@ public static partial class SelfTestAll
             var ocean0 = AiSettings.Load();
             ocean0.AnnotationTheme = "Ocean";
             ocean0.Save();
-            var ed = svc.OpenEditor(ClipFile.Load(d3.FilePath));
+            var ed = svc.OpenEditor(ClipFile.Load(billing.FilePath));
             await Settle();
             var ocean = (string)((System.Windows.Controls.Button)ed.Swatches.Children[0]).Tag == "#0B5FFF";
             // Marking clean lets the editor close without a save prompt.
@@ -99,7 +99,7 @@ public static partial class SelfTestAll
             brand0.BrandColors = "#123456, #ABCDEF";
             brand0.BrandFont = "Georgia";
             brand0.Save();
-            ed = svc.OpenEditor(ClipFile.Load(d3.FilePath));
+            ed = svc.OpenEditor(ClipFile.Load(billing.FilePath));
             await Settle();
             var brand = (string)((System.Windows.Controls.Button)ed.Swatches.Children[0]).Tag == "#123456"
                         && Renderer.TextFont == "Georgia";
@@ -156,7 +156,7 @@ public static partial class SelfTestAll
         internal (bool, string) RoundTrip()
         {
             string path = Path.Combine(_dir, "roundtrip.snagx");
-            SnagxFormat.Export(d3, path);
+            SnagxFormat.Export(billing, path);
             var back = SnagxFormat.Import(path);
             var vectorKinds = new[]
             {
@@ -165,21 +165,21 @@ public static partial class SelfTestAll
             };
             // Only vector kinds and lines are counted, so the re-imported count is compared with
             // what the export can carry, not with every object in the document.
-            int savedKinds = d3.Page.Objects.Count(o => vectorKinds.Contains(o.Kind) || o.Kind == ShapeKind.Line);
+            int savedKinds = billing.Page.Objects.Count(o => vectorKinds.Contains(o.Kind) || o.Kind == ShapeKind.Line);
             using var zip = System.IO.Compression.ZipFile.OpenRead(path);
             // All three entries must be present in the zip as well as the re-imported objects
             // matching.
             bool parts = zip.GetEntry("index.json") != null && zip.GetEntry("metadata.json") != null
                          && zip.GetEntry("thumbnail.png") != null;
             bool ok = parts && back.Page.Objects.Count == savedKinds
-                      && back.Original.PixelWidth == d3.Original.PixelWidth;
+                      && back.Original.PixelWidth == billing.Original.PixelWidth;
             return (ok, $"{savedKinds} vector objects → {back.Page.Objects.Count} after re-import, " +
                         $"Snagit parts present={parts}");
         }
 
         internal async Task<(bool, string)> OtherFormats()
         {
-            var flat = Renderer.Flatten(d3)!;
+            var flat = Renderer.Flatten(billing)!;
             string webp = Path.Combine(_dir, "x.webp");
             Clip.Share.ShareService.Export(flat, webp, null);
             var wb = File.ReadAllBytes(webp);
@@ -204,7 +204,7 @@ public static partial class SelfTestAll
             string xlsx = Path.Combine(_dir, "x.xlsx");
             Clip.Share.ShareService.Export(flat, xlsx, "Billing");
             var (xok, xwhy) = ValidateOoxml(xlsx);
-            var eml = File.ReadAllText(Clip.Share.ShareService.EmailDraft(d3));
+            var eml = File.ReadAllText(Clip.Share.ShareService.EmailDraft(billing));
             // The draft has to start with the unsent marker and carry the PNG inline under a
             // content ID.
             bool emlOk = eml.StartsWith("X-Unsent: 1") && eml.Contains("Content-ID: <capture>") && eml.Contains("image/png");
@@ -255,14 +255,14 @@ public static partial class SelfTestAll
         internal (bool, string) Sortings()
         {
             // Tag the test capture, then check sort, filters and the sidebar lists.
-            library.Search("", limit: 500, kind: "image").First(i => i.Path == d3.FilePath);
+            library.Search("", limit: 500, kind: "image").First(i => i.Path == billing.FilePath);
             // The tag is unusual on purpose, so the tag filter below can expect exactly one match.
-            d3.Meta.Tags = ["zz-sorttest", "billing"];
-            ClipFile.Save(d3, d3.FilePath);
-            library.Upsert(d3);
+            billing.Meta.Tags = ["zz-sorttest", "billing"];
+            ClipFile.Save(billing, billing.FilePath);
+            library.Upsert(billing);
 
             var bySite = library.Search("", limit: 500, site: "console.acme.example");
-            bool siteFilter = bySite.Any(i => i.Path == d3.FilePath);
+            bool siteFilter = bySite.Any(i => i.Path == billing.FilePath);
             bool tagFilter = library.Search("", limit: 500, tag: "zz-sorttest").Count == 1;
 
             var titles = library.Search("", limit: 500, sort: "title").Select(i => i.Title).ToList();
@@ -285,7 +285,7 @@ public static partial class SelfTestAll
             // Build a small two-page PDF and import it the way the Import button does.
             string pdf = Path.Combine(_dir, "two-pages.pdf");
             using (System.IO.FileStream? fs = File.Create(pdf))
-                fs.Write(Clip.Share.PdfWriter.Images([shot!, Clip.Render.Renderer.Flatten(d3)!]));
+                fs.Write(Clip.Share.PdfWriter.Images([shot!, Clip.Render.Renderer.Flatten(billing)!]));
             int added = await svc.ImportPdfAsync(pdf, "PDF");
             // Import opens editors; every one except the main editor is closed so later steps find
             // only ed.
@@ -372,7 +372,7 @@ public static partial class SelfTestAll
         internal async Task<(bool, string)> NudgeTest()
         {
             var doc = ClipFile.Load(library.Search("", limit: 500, kind: "image")
-                                           .First(i => i.Path == d3.FilePath).Path);
+                                           .First(i => i.Path == billing.FilePath).Path);
             // Existing redactions are removed so any new one counts as hidden by the nudge.
             doc.Page.Objects.RemoveAll(o => o.Kind == ShapeKind.Redact);
             var ed = svc.OpenEditor(doc);

@@ -260,24 +260,24 @@ public static partial class SelfTestAll
 
         internal (bool, string) MoveFlow()
         {
-            var word = d2.Meta.OcrWords.First(w => w.Text.StartsWith("Payment"));
+            var word = billing.Meta.OcrWords.First(w => w.Text.StartsWith("Payment"));
             // The press point is 6 px left of the word at mid height. The background is sampled
             // there from the unedited shot.
             var at = new Point(word.X - 6, word.Y + word.H / 2);
             var background = Pixel(shot, (int)at.X, (int)at.Y);
             Radio(ed, "Move").IsChecked = true;
-            int count = d2.Page.Objects.Count;
+            int count = billing.Page.Objects.Count;
             Drag(s, at, at);
-            var lifted = d2.Page.Objects.LastOrDefault();
+            var lifted = billing.Page.Objects.LastOrDefault();
             // A lift is expected to add two objects, the last being an image more than three times
             // the word's width.
-            bool liftedOk = d2.Page.Objects.Count == count + 2 && lifted?.Kind == ShapeKind.Image
+            bool liftedOk = billing.Page.Objects.Count == count + 2 && lifted?.Kind == ShapeKind.Image
                 && lifted.Bounds.Width > word.W * 3;
             Rect from = lifted.Bounds;
             var centre = new Point(from.X + from.Width / 2, from.Y + from.Height / 2);
             Drag(s, centre, new Point(centre.X, centre.Y + 420));
             bool dragged = Math.Abs(lifted.Bounds.Y - from.Y - 420) < 2;
-            var flat = Renderer.Flatten(d2);
+            var flat = Renderer.Flatten(billing);
             var oldSpot = Pixel(flat, (int)(from.X + 4), (int)(from.Y + from.Height / 2));
             var newSpot = Pixel(flat, (int)(from.X + 4), (int)(from.Y + from.Height / 2 + 420));
             // A summed channel difference over 20 means the old spot no longer shows the original
@@ -292,7 +292,7 @@ public static partial class SelfTestAll
 
         internal async Task<(bool, string)> ReplaceEditFlow()
         {
-            var word = d2.Meta.OcrWords.First(w => w.Text == "Maria");
+            var word = billing.Meta.OcrWords.First(w => w.Text == "Maria");
             Radio(ed, "Replace").IsChecked = true;
             _textAnswers.Enqueue("Jane Doe");
             s.PointerDown(new Point(word.X + word.W / 2, word.Y + word.H / 2));
@@ -303,7 +303,7 @@ public static partial class SelfTestAll
             if (label == null)
                 return (false, "nothing replaced");
 
-            string read = (await LocalVision.OcrAsync(Renderer.Flatten(d2), null)).Item1;
+            string read = (await LocalVision.OcrAsync(Renderer.Flatten(billing), null)).Item1;
             var colour = (Color)ColorConverter.ConvertFromString(label.Color);
             // A channel sum under 200 counts as dark, matching the dark text that was replaced.
             bool dark = colour.R + colour.G + colour.B < 200;
@@ -331,14 +331,14 @@ public static partial class SelfTestAll
                 if (s.Selected?.Glyph == (string)stamp.Tag)
                     placed++;
             }
-            Renderer.Flatten(d2);
+            Renderer.Flatten(billing);
             Radio(ed, "Step").IsChecked = true;
             bool menuShown = ed.StepCombo.Visibility == Visibility.Visible;
             Drag(s, new Point(1300, 100), new Point(1300, 100));
             Drag(s, new Point(1300, 160), new Point(1300, 160));
             // Changing the style after placing re-labels the existing steps, so they read A and B.
             ed.StepCombo.SelectedIndex = 1;
-            var labels = d2.Page.Objects.Where(o => o.Kind == ShapeKind.Step)
+            var labels = billing.Page.Objects.Where(o => o.Kind == ShapeKind.Step)
                 .Select(o => Annotation.StepLabel(o.Step, o.StepFormat))
                 .ToList();
             bool lettered = labels.SequenceEqual(new[] { "A", "B" });
@@ -347,7 +347,7 @@ public static partial class SelfTestAll
                 && Annotation.StepLabel(3, "a") == "c" && Annotation.StepLabel(12, "1") == "12";
             // Undo must revert the style change, leaving every step in format "1".
             ed.UndoCmdExecute();
-            bool undone = d2.Page.Objects.Where(o => o.Kind == ShapeKind.Step).All(o => o.StepFormat == "1");
+            bool undone = billing.Page.Objects.Where(o => o.Kind == ShapeKind.Step).All(o => o.StepFormat == "1");
             // Index 0 is restored so later steps are numbered again.
             ed.StepCombo.SelectedIndex = 0;
             return (placed == 8 & menuShown & lettered & formats & undone,

@@ -29,7 +29,7 @@ namespace Clip;
 
 public static partial class SelfTestAll
 {
-    /// <summary>The run's service, library and saved billing capture (LibraryRun's svc, library and d3) that the checks below use.</summary>
+    /// <summary>The run's service, library and saved billing capture (LibraryRun's svc, library and billing) that the checks below use.</summary>
     static CaptureService _svc;
     static ClipLibrary _lib;
     static ClipDocument _d;

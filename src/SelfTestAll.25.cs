@@ -21,14 +21,14 @@ public static partial class SelfTestAll
     sealed partial class EditorSession
     {
     /// <summary>The saved billing capture and the library it is in.</summary>
-    public ClipDocument d3;
+    public ClipDocument billing;
     public ClipLibrary library;
 
     /// <summary>Every visible icon-only button with a tooltip in the editor exposes an accessible name, and the shared
     /// button style carries a focus ring.</summary>
     async Task<(bool, string)> CheckNames()
     {
-        EditorWindow editor = svc.OpenEditor(ClipFile.Load(d3.FilePath));
+        EditorWindow editor = svc.OpenEditor(ClipFile.Load(billing.FilePath));
         await Settle();
         List<ButtonBase> unnamed = Descendants<ButtonBase>(editor)
             .Where(b => b.IsVisible && b.Content is not string && string.IsNullOrEmpty(AutomationProperties.GetName(b)) && b.ToolTip is not null)

@@ -29,7 +29,7 @@ public static partial class SelfTestAll
         await HoldScene.RunSection(run);
     }
 
-    static LibraryRun App(RunState run) => new() { svc = run.svc, library = run.library, d3 = run.doc, shot = run.shot };
+    static LibraryRun App(RunState run) => new() { svc = run.svc, library = run.library, billing = run.doc, shot = run.shot };
 
     /// <summary>Signed news: which notice is chosen, and which keys may sign it.</summary>
     static async Task NewsSection()
@@ -175,7 +175,7 @@ public static partial class SelfTestAll
             big.Page.Objects.Add(new Annotation { Kind = ShapeKind.Arrow, X1 = 300, Y1 = 300, X2 = 1200, Y2 = 800 });
             ClipFile.Save(big, AppPaths.NewCapturePath(big.Meta.CapturedAt));
             run.library.Upsert(big);
-            var es = new EditorSession { svc = run.svc, library = run.library, d3 = run.doc, cw = run.ShowCapture(), le = run.svc.OpenEditor(big) };
+            var es = new EditorSession { svc = run.svc, library = run.library, billing = run.doc, cw = run.ShowCapture(), le = run.svc.OpenEditor(big) };
             await Settle();
             await Check2("every icon button in the editor has a name, and buttons show a focus ring", es.CheckNames);
             await Check2("a preset fires from its hotkey and shows in the library", es.PresetRoundTrip);

@@ -139,11 +139,11 @@ public static partial class SelfTestAll
             });
 
             await Section("EDITOR: NEW TOOLS");
-            ctx.d2 = new ClipDocument { Original = run.shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud" } };
-            (ctx.d2.Meta.OcrText, ctx.d2.Meta.OcrWords) = await LocalVision.OcrAsync(run.shot);
-            ClipFile.Save(ctx.d2, AppPaths.NewCapturePath(ctx.d2.Meta.CapturedAt));
-            run.library.Upsert(ctx.d2);
-            ctx.ed = svc.OpenEditor(ctx.d2);
+            ctx.billing = new ClipDocument { Original = run.shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud" } };
+            (ctx.billing.Meta.OcrText, ctx.billing.Meta.OcrWords) = await LocalVision.OcrAsync(run.shot);
+            ClipFile.Save(ctx.billing, AppPaths.NewCapturePath(ctx.billing.Meta.CapturedAt));
+            run.library.Upsert(ctx.billing);
+            ctx.ed = svc.OpenEditor(ctx.billing);
             ctx.s = ctx.ed.Surface;
             await Settle();
             Check("Smart Move: click the red banner → it's lifted, the gap is filled, it can be dragged elsewhere", ctx.MoveFlow);

@@ -22,7 +22,7 @@ public static partial class SelfTestAll
         public ClipLibrary library;
         public CaptureService svc;
         /// <summary>A saved capture of the billing shot with its OCR words.</summary>
-        public ClipDocument d2;
+        public ClipDocument billing;
         public EditorWindow ed;
         public AnnotationSurface s;
         public string cloudRoot;
@@ -42,11 +42,11 @@ public static partial class SelfTestAll
         Task DragAsync(Point from, Point to) => Drag(from, to);
     }
 
-    /// <summary>The state of the library/file runs: the saved billing capture d3 and the main editor.</summary>
+    /// <summary>The state of the library/file runs: the saved billing capture billing and the main editor.</summary>
     sealed partial class LibraryRun
     {
         public CaptureService svc;
-        public ClipDocument d3;
+        public ClipDocument billing;
         public EditorWindow ed;
         /// <summary>Paths of sample .snagx files (may be empty).</summary>
         public string[] samples = [];
