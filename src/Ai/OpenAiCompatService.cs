@@ -399,7 +399,7 @@ public sealed class OpenAiCompatService : IAiService
             // The output always has exactly steps.Count entries whatever the model returns.
             // Missing or empty instructions fall back to the matching hint, so hints must have at
             // least steps.Count items.
-            var out2 = Enumerable.Range(0, steps.Count).Select(i =>
+            var guideSteps = Enumerable.Range(0, steps.Count).Select(i =>
             {
                 if (i >= arr.Count) return new Guides.GuideStep(hints[i], null);
                 var e = arr[i];
@@ -409,7 +409,7 @@ public sealed class OpenAiCompatService : IAiService
                 return new Guides.GuideStep(instr.Length > 0 ? instr : hints[i], note.Length > 0 ? note : null);
             }).ToList();
             var title = Str(r, "title");
-            return new Guides.Guide(title.Length > 0 ? title : "How-to guide", Str(r, "intro"), out2);
+            return new Guides.Guide(title.Length > 0 ? title : "How-to guide", Str(r, "intro"), guideSteps);
         }
         finally { foreach (var p in temp) try { File.Delete(p); } catch { } }
     }
@@ -432,7 +432,7 @@ public sealed class OpenAiCompatService : IAiService
 
     public static readonly ProviderPreset[] Presets =
     {
-        new("OpenAI", "https://api.openai.com/v1",
+        new("OpenAI", OpenAiUrl,
             "e.g. a current GPT model with vision", NeedsKey: true),
         new("OpenRouter (hundreds of models)", "https://openrouter.ai/api/v1",
             "e.g. vendor/model-name", NeedsKey: true),

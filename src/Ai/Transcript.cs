@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Whisper.net;
-using props = System.IO.File;
 
 namespace Clip.Ai;
 
@@ -60,7 +59,7 @@ public static class Transcriber
 
     private static ISampleProvider Source(MediaFoundationReader reader)
     {
-        var sp = ((IWaveProvider)reader).ToSampleProvider();
+        var sp = reader.ToSampleProvider();
         if (sp.WaveFormat.Channels == 2)
         {
             // Stereo is averaged at half volume per side, so the mono sum cannot exceed the
@@ -94,7 +93,7 @@ public static class Transcriber
     /// floor below. LastDetector records which actually ran.
     public static List<(double S, double E)> DetectSpeech(float[] samples)
     {
-        var dense = new List<(double S, double E)>();
+        var spans = new List<(double S, double E)>();
         if (LocalModels.VadInstalled)
         {
             try
@@ -107,16 +106,16 @@ public static class Transcriber
                     .Build();
                 foreach (var s in v.DetectSpeech(samples))
                 {
-                    dense.Add((s.Start.TotalSeconds, s.End.TotalSeconds));
+                    spans.Add((s.Start.TotalSeconds, s.End.TotalSeconds));
                 }
                 LastDetector = "silero";
-                return dense;
+                return spans;
             }
             catch
             {
                 // Any failure while loading or running Silero falls through to the energy
                 // detector.
-                dense.Clear(); // a corrupt or truncated VAD file must never be worse than the fallback
+                spans.Clear(); // a corrupt or truncated VAD file must never be worse than the fallback
             }
         }
         LastDetector = "energy";
@@ -130,10 +129,10 @@ public static class Transcriber
         // 480 samples at 16 kHz is one 30 ms frame. A trailing partial frame is ignored.
         const int f = 480;
         var n = samples.Length / f;
-        var dense = new List<(double S, double E)>();
+        var spans = new List<(double S, double E)>();
         if (n == 0)
         {
-            return dense;
+            return spans;
         }
         var rms = new double[n];
         for (var i = 0; i < n; i++)
@@ -147,10 +146,10 @@ public static class Transcriber
         }
         // The frame at index n/10 of the sorted RMS values is the 10th percentile. With fewer than
         // 10 frames it is the quietest frame.
-        var ceiling = rms.OrderBy(x => x).ToArray()[n / 10]; // 10th percentile: the room-tone floor
+        var roomTone = rms.OrderBy(x => x).ToArray()[n / 10]; // 10th percentile: the room-tone floor
         // The 0.020 floor keeps a near-silent file from turning faint hiss into speech when four
         // times its room tone is tiny.
-        var thr = Math.Max(0.020, ceiling * 4); // room tone sits below this
+        var thr = Math.Max(0.020, roomTone * 4); // room tone sits below this
         int start = -1, quiet = 0;
         // The loop runs one step past the last frame so that a span still open at the end of the
         // recording is closed and kept.
@@ -169,42 +168,42 @@ public static class Transcriber
                 {
                     // Each span gets 0.2 s of padding on both sides, clamped to the recording.
                     // Example: frames 10 to 30 become 0.10 s to 1.10 s.
-                    dense.Add((Math.Max(0, start * .03 - .20), Math.Min(n * .03, end * .03 + .20)));
+                    spans.Add((Math.Max(0, start * .03 - .20), Math.Min(n * .03, end * .03 + .20)));
                 }
                 start = -1; quiet = 0;
             }
         }
-        return dense;
+        return spans;
     }
 
     /// Joins speech spans across gaps of up to maxGap seconds into blocks of at most maxLen seconds.
     internal static List<(double S, double E)> Windows(List<(double S, double E)> spans, double maxGap = 1, double maxLen = 28)
     {
-        var caps = new List<(double S, double E)>();
+        var merged = new List<(double S, double E)>();
         foreach (var s in spans.OrderBy(x => x.S))
         {
             // Spans are merged only if both the gap and the resulting block length stay within
             // limits. Input order does not matter because of the sort.
-            if (caps.Count > 0 && s.S - caps[^1].E <= maxGap && s.E - caps[^1].S <= maxLen)
+            if (merged.Count > 0 && s.S - merged[^1].E <= maxGap && s.E - merged[^1].S <= maxLen)
             {
-                caps[^1] = (caps[^1].S, Math.Max(caps[^1].E, s.E));
+                merged[^1] = (merged[^1].S, Math.Max(merged[^1].E, s.E));
             }
             else
             {
-                caps.Add(s);
+                merged.Add(s);
             }
         }
-        var fit = new List<(double S, double E)>();
-        foreach (var c in caps)
+        var pieces = new List<(double S, double E)>();
+        foreach (var c in merged)
         {
             // A merged block, or a single long detector span, is cut into maxLen pieces. Example:
             // 0 to 70 s becomes 0–28, 28–56 and 56–70.
             for (var t = c.S; t < c.E; t += maxLen)
             {
-                fit.Add((t, Math.Min(c.E, t + maxLen)));
+                pieces.Add((t, Math.Min(c.E, t + maxLen)));
             }
         }
-        return fit;
+        return pieces;
     }
 
     /// Drops empty lines, non-speech tags, low-confidence decodes, the usual phantom phrases and repeats.
@@ -400,16 +399,16 @@ public static class Transcriber
         // so the file always covers every segment.
         var words = segs.SelectMany(s => s.Words.Count > 0 ? s.Words : new List<TranscriptWord> { new(s.Start, s.End, s.Text) })
             .Select(w => new { s = Math.Round(w.Start.TotalSeconds, 3), e = Math.Round(w.End.TotalSeconds, 3), t = w.Text });
-        props.WriteAllText(WordsPath(media), JsonSerializer.Serialize(words));
+        File.WriteAllText(WordsPath(media), JsonSerializer.Serialize(words));
     }
 
     public static List<TranscriptWord> LoadWords(string media)
     {
         try
         {
-            if (props.Exists(WordsPath(media)))
+            if (File.Exists(WordsPath(media)))
             {
-                return JsonSerializer.Deserialize<List<JsonElement>>(props.ReadAllText(WordsPath(media)))!
+                return JsonSerializer.Deserialize<List<JsonElement>>(File.ReadAllText(WordsPath(media)))!
                     .Select(e => new TranscriptWord(TimeSpan.FromSeconds(e.GetProperty("s").GetDouble()), TimeSpan.FromSeconds(e.GetProperty("e").GetDouble()), e.GetProperty("t").GetString() ?? ""))
                     .ToList();
             }
@@ -420,7 +419,7 @@ public static class Transcriber
             // the segment-level .srt file instead of bailing out entirely.
         }
         var srt = Path.ChangeExtension(media, ".srt"); // older saves: one block per segment becomes a single-word cue
-        return props.Exists(srt) ? ParseSrt(props.ReadAllText(srt)).Select(s => new TranscriptWord(s.Start, s.End, s.Text)).ToList() : [];
+        return File.Exists(srt) ? ParseSrt(File.ReadAllText(srt)).Select(s => new TranscriptWord(s.Start, s.End, s.Text)).ToList() : [];
     }
 
     // ---------------------------------------------------------------- .srt

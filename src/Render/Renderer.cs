@@ -157,9 +157,9 @@ public static class Renderer
                 // Labels longer than two characters are drawn at 75% size so they still fit the
                 // circle; StepDiameter repeats this rule and both must change together.
                 var num = Text(label, label.Length > 2 ? a.FontSize * 0.75 : a.FontSize, Brushes.White);
-                var r = StepDiameter(a);
+                var diameter = StepDiameter(a);
                 var c = new Point(a.X1, a.Y1);
-                dc.DrawEllipse(brush, new Pen(Brushes.White, 2.5), c, r / 2, r / 2);
+                dc.DrawEllipse(brush, new Pen(Brushes.White, 2.5), c, diameter / 2, diameter / 2);
                 dc.DrawText(num, new Point(c.X - num.Width / 2, c.Y - num.Height / 2));
                 break;
             case ShapeKind.Stamp:
@@ -391,11 +391,11 @@ public static class Renderer
         var p1 = new Point(ar.X1, ar.Y1);
         var p2 = new Point(ar.X2, ar.Y2);
 
-        bool double_ = ar.ArrowStyle is "both" or "curvedBoth";
+        bool twoHeaded = ar.ArrowStyle is "both" or "curvedBoth";
         // ArrowStyle is dereferenced here, so it must be non-null.
         if (!ar.ArrowStyle.StartsWith("curved"))
         {
-            if (double_)
+            if (twoHeaded)
             {
                 // Draw two single arrows back to back: reuse each by mirroring.
                 var mid = p1 + (p2 - p1) / 2;
@@ -440,7 +440,7 @@ public static class Renderer
         // The shaft runs to the point where it meets the directly opposite side of the head; for a
         // two-headed arrow both the far end and the tip pull the source back, so they agree.
         var endA = Head(p2, c);
-        var endB = double_ ? Head(p1, c) : p1;
+        var endB = twoHeaded ? Head(p1, c) : p1;
         var sh = new StreamGeometry();
         using (var ctx = sh.Open())
         {

@@ -33,7 +33,7 @@ public static class LocalVision
             ?? throw new InvalidOperationException("No Windows OCR language installed (Settings > Time & language > Language).");
         // Keeps the image inside the engine's size limit and returns the scale so boxes can be
         // mapped back.
-        var (bmp, scale) = await ToSoftwareBitmapAsync(image, (uint)OcrEngine.MaxImageDimension, atScale);
+        var (bmp, scale) = await ToSoftwareBitmapAsync(image, OcrEngine.MaxImageDimension, atScale);
         var result = await engine.RecognizeAsync(bmp);
         var words = new List<OcrWord>();
         // Line counts recognized OCR lines, so words on the same line share an index.
@@ -62,13 +62,10 @@ public static class LocalVision
         // An unsupported detector gives an empty list rather than an error.
         if (!FaceDetector.IsSupported) return new List<Rect>();
         var det = await FaceDetector.CreateAsync();
-        double scale;
-        SoftwareBitmap converted;
         // Faces use a fixed 2560px cap instead of the OCR limit.
-        var (bmp, s) = await ToSoftwareBitmapAsync(image, 2560);
-        scale = s;
+        var (bmp, scale) = await ToSoftwareBitmapAsync(image, 2560);
         // The detector is fed a Gray8 bitmap converted from the Bgra8 decode.
-        converted = SoftwareBitmap.Convert(bmp, BitmapPixelFormat.Gray8);
+        var converted = SoftwareBitmap.Convert(bmp, BitmapPixelFormat.Gray8);
         using (converted)
         {
             var faces = await det.DetectFacesAsync(converted);
