@@ -58,7 +58,7 @@ public static partial class SelfTestAll
             await Check2($"combine three pictures: {layout}", () => TestMergeStack(layout));
         Close(app.ed);
 
-        // The summary, captions and step guide checks run once, in PhaseLoomAsync (SelfTestAll.2).
+        // The summary, captions and step guide checks run once, in PhaseLoomAsync (SelfTestAll.LoomFeatures.cs).
         await Section("VIDEO: KEEP ONLY, CUT OUT");
         if (run.video != null)
         {

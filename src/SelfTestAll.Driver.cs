@@ -72,7 +72,7 @@ public static partial class SelfTestAll
 
         await LibraryAndFilesAsync(run);
 
-        await Sections14(run);
+        await FeatureSections(run);
         await LaterSections(run);
         await PhaseLoomAsync(run.svc, run.library);
 
@@ -112,7 +112,7 @@ public static partial class SelfTestAll
     static (bool, string) Listed(List<string> hits) => (hits.Count == 0, hits.Count == 0 ? "none" : string.Join("; ", hits));
 
     /// <summary>A window's fit, Tab order and contrast, then it is closed; a window that did not open is a FAIL.
-    /// The bug report's window is looked at once a bug report exists (Sections14).</summary>
+    /// The bug report's window is looked at once a bug report exists (FeatureSections).</summary>
     static async Task WindowChecks(RunState run, string name, Window? w)
     {
         if (w == null) { Fail(name + " opens", "no window"); return; }

@@ -13,7 +13,7 @@ using Clip.Text;
 
 namespace Clip;
 
-/// <summary>Helpers of SelfTestAll.2.cs and SelfTestAll.3.cs that other pieces use too, kept in the build
+/// <summary>Helpers of SelfTestAll.LoomFeatures.cs and SelfTestAll.NewFeatures.cs that other pieces use too, kept in the build
 /// while those two files wait for their product members.</summary>
 public static partial class SelfTestAll
 {

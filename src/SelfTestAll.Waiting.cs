@@ -3,7 +3,7 @@ using Clip.Ai;
 
 namespace Clip;
 
-// Members of SelfTestAll (moved from SelfTestAll.5.cs) that wait for product classes nobody has written yet:
+// Members of SelfTestAll (moved from SelfTestAll.HelpersAndFakes.cs) that wait for product classes nobody has written yet:
 // AskAi.PresentAsync and CrashReports.OfferAsync. Nothing calls them; this file stays out of the build until
 // those classes exist.
 public static partial class SelfTestAll

@@ -13,10 +13,10 @@ using Clip.Vision;
 
 namespace Clip;
 
-/// <summary>The sections of the checks in SelfTestAll.14 to .24 (and the two moved from .3), run by the driver with its shared state.</summary>
+/// <summary>The sections of the feature checks, from the capture bar to the team server (and the two moved from SelfTestAll.NewFeatures.cs), run by the driver with its shared state.</summary>
 public static partial class SelfTestAll
 {
-    static async Task Sections14(RunState run)
+    static async Task FeatureSections(RunState run)
     {
         var svc = run.svc;
         var cw = run.ShowCapture();

@@ -14,7 +14,7 @@ using Clip.Setup;
 
 namespace Clip;
 
-/// <summary>The driver's sections for the pieces SelfTestAll.25-.35: news and updates, the account and links,
+/// <summary>The driver's later sections: news and updates, the account and links,
 /// capture modes, the editor's names/presets/save-as/zoom and the hold gesture. Each builds the state its
 /// bodies read.</summary>
 public static partial class SelfTestAll
