@@ -242,10 +242,10 @@ public sealed class QuickPreview : Window {
             var img = flat;
             string hidden = null;
             if (mode == "Hide") {
-                var (red, hits) = await Privacy.HideAsync(flat);
+                var (masked, hits) = await Privacy.HideAsync(flat);
                 // With no hits the untouched picture is uploaded and the toast mentions nothing
                 // hidden.
-                if (hits.Count > 0) { img = red; hidden = Privacy.Describe(hits); }
+                if (hits.Count > 0) { img = masked; hidden = Privacy.Describe(hits); }
             }
             // Exported the same way Save does.
             var tmp = Path.Combine(Path.GetTempPath(), "Solvivan links", $"{Guid.NewGuid():N}.png");

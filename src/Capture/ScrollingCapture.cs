@@ -297,10 +297,10 @@ public static class ScrollingCapture
             // Which part to aim the pointer at: across the scroll axis, where the strips that
             // moved sit; aiming at a still header or footer scrolls nothing at all.
 
-            (int X, int Y) AimAt(Stitcher s, bool h)
+            (int X, int Y) AimAt(Stitcher s, bool horizontal)
             {
                 double f = s.MovingCentre ?? 0.5;   // 0..1 across the axis being scrolled
-                return h
+                return horizontal
                     ? (region.X + region.Width / 2, region.Y + (int)(region.Height * f))
                     : (region.X + (int)(region.Width * f), region.Y + region.Height / 2);
             }
@@ -537,14 +537,14 @@ public static class ScrollingCapture
             {
                 // No usable whole-row overlap: let each vertical strip vote on the shift, and
                 // mask the strips that did not follow the winning shift.
-                (int sw, double ss, bool[]? fixedMask, uint background)? strips = StripShift(cur, header, free);
+                (int shift, double score, bool[]? still, uint background)? strips = StripShift(cur, header, free);
                 if (strips is null) return false;
-                int rowShift = strips.Value.sw;
+                int rowShift = strips.Value.shift;
                 LastShift = rowShift;
-                LastScore = strips.Value.ss;
+                LastScore = strips.Value.score;
                 LastSticky = true;
 
-                bool[]? mask = strips.Value.fixedMask;
+                bool[]? mask = strips.Value.still;
                 // Only the bottom `rowShift` rows of the free band are new, and each is masked
                 // strip by strip.
                 for (int y = header + free - rowShift; y < header + free; y++)

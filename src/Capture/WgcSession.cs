@@ -229,24 +229,24 @@ public sealed partial class WgcSession : IDisposable
 
     /// <summary>GPU path: copy `frame` into the caller's device texture without staging back to the CPU.
     /// It copies only overlapping source pixels, leaving any margin as the caller pre-filled it.</summary>
-    public void CopyFrameTo(Direct3D11CaptureFrame latest, ID3D11Texture2D dst, int x, int y, int dstW, int dstH)
+    public void CopyFrameTo(Direct3D11CaptureFrame frame, ID3D11Texture2D dst, int x, int y, int dstW, int dstH)
     {
-        using var tex = TextureOf(latest.Surface);
+        using var tex = TextureOf(frame.Surface);
         var dd = tex.Description;
         // A negative x or y means the destination starts left of or above the texture, so the
         // source is skipped by that much. For example, x = -10 gives sx = 10.
         var sx = Math.Max(0, -x);
         var sy = Math.Max(0, -y);
         // The width is the smaller of what remains in the source and what fits in the destination.
-        // For example, with a 50-wide source, x = -10 and dstW = 100, r = min(40, 100) = 40.
-        var r = Math.Min((int)dd.Width - sx, dstW - Math.Max(0, x));
-        var b = Math.Min((int)dd.Height - sy, dstH - Math.Max(0, y));
+        // For example, with a 50-wide source, x = -10 and dstW = 100, copyW = min(40, 100) = 40.
+        var copyW = Math.Min((int)dd.Width - sx, dstW - Math.Max(0, x));
+        var copyH = Math.Min((int)dd.Height - sy, dstH - Math.Max(0, y));
         // There is no overlap, so nothing is copied and the destination is left as it was.
-        if (r <= 0 || b <= 0) { return; }
+        if (copyW <= 0 || copyH <= 0) { return; }
         // dst must belong to the same device as this session, which holds only for the ForMonitor
         // overload that is given a shared device.
         _context.CopySubresourceRegion(dst, 0, (uint)Math.Max(0, x), (uint)Math.Max(0, y), 0,
-            tex, 0, new Box(sx, sy, 0, sx + r, sy + b, 1));
+            tex, 0, new Box(sx, sy, 0, sx + copyW, sy + copyH, 1));
     }
 
     /// <summary>Pass a locked view of the latest frame to `use` — a synchronous

@@ -44,9 +44,9 @@ public sealed partial class CameraBubble
         MouseWheel += (_, e) =>
         {
             if (Locked) return;
-            double before = Width, beforeH = Height;
+            double beforeW = Width, beforeH = Height;
             SetShape(_shape, Math.Clamp(Size + Math.Sign(e.Delta) * 16, 100, 480));
-            Left -= (Width - before) / 2; Top -= (Height - beforeH) / 2;
+            Left -= (Width - beforeW) / 2; Top -= (Height - beforeH) / 2;
         };
     }
 }

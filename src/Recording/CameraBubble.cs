@@ -241,7 +241,7 @@ public sealed partial class CameraBubble : Window
                 : new List<MediaFrameFormat>();
             // Holds the access mode on its own, so each attempt's Mode names just one subtype and
             // size, for example "exclusive NV12 1280x720".
-            var racing = Mode ?? "";
+            var access = Mode ?? "";
             var ok = MediaFrameReaderStartStatus.UnknownFailure;
             // Runs at least once, even with no ranked formats (shared mode), so the reader is
             // still tried with the camera's current format.
@@ -255,7 +255,7 @@ public sealed partial class CameraBubble : Window
                         // A rejected format is skipped silently, and the reader is still tried
                         // with whatever format is then active.
                         await source.SetFormatAsync(pick);
-                        Mode = $"{racing} {pick.Subtype} {pick.VideoFormat.Width}x{pick.VideoFormat.Height}";
+                        Mode = $"{access} {pick.Subtype} {pick.VideoFormat.Width}x{pick.VideoFormat.Height}";
                     }
                     catch { }
                 }

@@ -195,12 +195,12 @@ public sealed class RecorderBar : WpfWindow
     public ScreenRecorder Recorder => _rec;
 
     // Theme brushes.
-    private static Brush R(string key) => (Brush)Application.Current.FindResource(key);
-    private static Brush Ink => R("Ink");
-    private static Brush Dim => R("Muted");
-    private static Brush Blue => R("Accent");
-    private static Brush Lit => R("AccentSoft");
-    private static Brush OnTint => R("AccentSoft");
+    private static Brush ThemeBrush(string key) => (Brush)Application.Current.FindResource(key);
+    private static Brush Ink => ThemeBrush("Ink");
+    private static Brush Dim => ThemeBrush("Muted");
+    private static Brush Accent => ThemeBrush("Accent");
+    private static Brush Lit => ThemeBrush("AccentSoft");
+    private static Brush OnTint => ThemeBrush("AccentSoft");
     private static readonly Brush Red = new SolidColorBrush(Color.FromRgb(0xE5, 0x48, 0x4D));
     private static readonly Brush Yellow = new SolidColorBrush(Color.FromRgb(0xFF, 0xCC, 0x00));
 
@@ -1103,7 +1103,7 @@ public sealed class RecorderBar : WpfWindow
             Foreground = bg == Red | strong ? Brushes.White : Ink,
         };
         // Without a colour, strong buttons use the accent and the others the line colour.
-        var b = Plain(label, name, null, double.NaN, 32, 16, bg ?? (strong ? Blue : R("Line")), click);
+        var b = Plain(label, name, null, double.NaN, 32, 16, bg ?? (strong ? Accent : ThemeBrush("Line")), click);
         b.Padding = new WpfThickness(14, 0, 14, 0);
         b.MinWidth = 64;
         label.Margin = new WpfThickness(14, 0, 14, 0);
@@ -1601,15 +1601,15 @@ public sealed class RecorderBar : WpfWindow
 
         // Clicks are timed in recording time, which the cut rewrote: drop the ones
         // inside cuts and move the rest.
-        var fx = _fx?.ClickLog;
-        if (fx is not null)
+        var clicks = _fx?.ClickLog;
+        if (clicks is not null)
         {
             // Clicks inside a cut are dropped and the rest are mapped to kept time. With a cut at
             // 5–25 s, a click at 30 s moves to 10 s.
-            var moved = fx.Where(c => !_cuts.Any(x => c.At >= x.At && c.At < x.Until))
+            var moved = clicks.Where(c => !_cuts.Any(x => c.At >= x.At && c.At < x.Until))
                 .Select(c => c with { At = Kept(c.At) }).ToList();
-            fx.Clear();
-            fx.AddRange(moved);
+            clicks.Clear();
+            clicks.AddRange(moved);
         }
     }
 

@@ -115,9 +115,9 @@ public sealed class ScreenDraw : Window
     {
         var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         if (h == IntPtr.Zero) return;
-        const int gwlExStyleConst = -20, wsExTransparent = 0x20;
-        int ex = GetWindowLong(h, gwlExStyleConst);
-        SetWindowLong(h, gwlExStyleConst, through ? ex | wsExTransparent : ex & ~wsExTransparent);
+        const int gwlExStyle = -20, wsExTransparent = 0x20;
+        int ex = GetWindowLong(h, gwlExStyle);
+        SetWindowLong(h, gwlExStyle, through ? ex | wsExTransparent : ex & ~wsExTransparent);
     }
 
     public void Clear()
