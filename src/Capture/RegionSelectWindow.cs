@@ -493,11 +493,10 @@ public sealed partial class RegionSelectWindow : Window
     internal void Take()
     {
         if (_current.Width < 4 || _current.Height < 4) return;
-        var rect = _current;
         // The window is attached only when the selection is exactly its bounds. A drilled-down
         // part or a drag yields a plain rectangle.
         var win = _hover is not null && _hover.Bounds.Equals(_current) ? _hover : null;
-        Finish(new Selection(rect, win, null));
+        Finish(new Selection(_current, win, null));
     }
 
     private void Finish(Selection s)

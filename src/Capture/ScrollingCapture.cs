@@ -305,7 +305,7 @@ public static class ScrollingCapture
                     : (region.X + (int)(region.Width * f), region.Y + region.Height / 2);
             }
         }
-        finally { if (session != null) ((IDisposable)session).Dispose(); }
+        finally { if (session != null) session.Dispose(); }
     }
 
     /// <summary>

@@ -425,10 +425,9 @@ public sealed class RecorderBar : WpfWindow
 
     private static CheckBox Check(string text, bool on)
     {
-        var c = new CheckBox { Content = text, IsChecked = on, Foreground = Ink,
+        return new CheckBox { Content = text, IsChecked = on, Foreground = Ink,
             VerticalAlignment = WpfVerticalAlignment.Center,
             Margin = new WpfThickness(10, 7, 10, 7) };
-        return c;
     }
 
     private static Border Glass(UIElement child, double radius)
