@@ -164,7 +164,7 @@ public static class ScreenTape
         {
             await Task.Run(() =>
             {
-                using var mp4 = new Mp4Writer(path, w, h, (int)fps, false, 48000, 2);
+                using var mp4 = new Mp4Writer(path, w, h, (int)fps, false, AudioMixer.Rate, AudioMixer.Channels);
                 var step = TimeSpan.FromSeconds(1 / fps);
                 for (var i = 0; i < shown.Count; i++)
                     mp4.WriteVideo(cuts[frames[shown[i]].Img], w * 4, 0, 0, step * i, step);

@@ -318,7 +318,7 @@ public static class ScrollingCapture
         if (child == IntPtr.Zero) return;
         // GA_ROOT walks from the child control up to its top-level window, which is the one that
         // can be brought to the foreground.
-        var top = GetAncestor(child, 2 /* GA_ROOT */);     // the overlapped window itself
+        var top = GetAncestor(child, Native.GA_ROOT);      // the overlapped window itself
         GetWindowThreadProcessId(top, out uint pid);
         if (top != IntPtr.Zero && pid != (uint)Environment.ProcessId)
             SetForegroundWindow(top);                      // our own = nothing to activate
@@ -581,15 +581,15 @@ public static class ScrollingCapture
             // are compared.
             int Skip(int dp) => Math.Min(band / 5, dp / 3);
             int width = Math.Max(12, _w - 24);
-            int strip = width / 12;
+            int strip = width / Strips;
             if (strip < 8) return null;                    // too narrow to be meaningful
-            var still = new bool[12];
+            var still = new bool[Strips];
             var moving = new List<(int index, ulong[] aHashes, ulong[] bHashes)>();
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < Strips; s++)
             {
                 // The last strip takes the remainder of the usable width, so none of the usable
                 // columns are left out.
-                int x0 = s * strip, x1 = s == 11 ? width : x0 + strip;
+                int x0 = s * strip, x1 = s == Strips - 1 ? width : x0 + strip;
                 var ha = new ulong[band]; var hb = new ulong[band];
                 bool uniform = true;
                 for (int dy = 0; dy < band; dy++)
@@ -634,7 +634,7 @@ public static class ScrollingCapture
             if (votesN < 2 || votesN * strip < _w * 0.25) return null; // no usable consensus
 
             // The strips that follow the winning shift; the rest are masked.
-            var voted = new bool[12];
+            var voted = new bool[Strips];
             foreach (var (s, ha, hb) in moving)
             {
                 // Voting is recomputed for the winning shift only, so strips that voted for
@@ -644,10 +644,10 @@ public static class ScrollingCapture
                 for (int y = o; y < band - shift; y++) if (hb[y] == ha[shift + y]) eq++;
                 voted[s] = (double)eq / (band - shift - o) >= 0.85;
             }
-            for (int s = 0; s < 12; s++) still[s] = !voted[s];
+            for (int s = 0; s < Strips; s++) still[s] = !voted[s];
             {
                 double sumI = 0; int n = 0;
-                for (int s = 0; s < 12; s++) if (voted[s]) { sumI += (s + 0.5) / 12; n++; }
+                for (int s = 0; s < Strips; s++) if (voted[s]) { sumI += (s + 0.5) / Strips; n++; }
                 // The average is over strip centres within the usable width, scaled to a fraction
                 // of the full frame width, the unit AimAt expects.
                 MovingCentre = n > 0 ? sumI / n * width / _w : null;
@@ -674,7 +674,7 @@ public static class ScrollingCapture
         {
             var counts = new Dictionary<uint, int>();
             for (int dy = 0; dy < band; dy += 4)
-                for (int s = 0; s < 12; s++)
+                for (int s = 0; s < Strips; s++)
                     if (page[s])
                         for (int x = s * strip; x < Math.Min(usable, (s + 1) * strip); x += 6)
                         {
@@ -689,17 +689,17 @@ public static class ScrollingCapture
         private byte[] Masked(Frame prev, Frame f, int y, bool[]? mask, uint fill)
         {
             var b = Row(f, y);
-            int sw = Math.Max(12, _w - 24) / 12;
+            int sw = Math.Max(12, _w - 24) / Strips;
             var fillBytes = BitConverter.GetBytes(fill);
-            for (int s = 0; s < 12 && mask != null; s++)
+            for (int s = 0; s < Strips && mask != null; s++)
                 // A masked strip is filled with the background where the row is the same in
                 // both frames; the last strip (up to the right edge) is always filled.
                 if (mask[s])
                 {
-                    int x0 = s * sw, x1 = s == 11 ? _w : (s + 1) * sw;
+                    int x0 = s * sw, x1 = s == Strips - 1 ? _w : (s + 1) * sw;
                     // Masked strips keep their pixels where the row changed between frames. Only
                     // rows that stayed the same, likely pinned content, are painted over.
-                    if (s < 11 && SpanHash(prev, y, x0, x1) != SpanHash(f, y, x0, x1)) continue;
+                    if (s < Strips - 1 && SpanHash(prev, y, x0, x1) != SpanHash(f, y, x0, x1)) continue;
                     for (int x = x0; x < x1; x++)
                         Buffer.BlockCopy(fillBytes, 0, b, x * 4, 4);
                 }

@@ -99,7 +99,7 @@ public sealed class AudioMixer : IDisposable
         // Every input must match the mixer's stereo 48 kHz float format before AddMixerInput, or
         // the mixer rejects it.
         if (s.WaveFormat.Channels == 1) s = new MonoToStereoSampleProvider(s);
-        else if (s.WaveFormat.Channels > 2) s = new MultiplexingSampleProvider(new[] { s }, 2);
+        else if (s.WaveFormat.Channels > 2) s = new MultiplexingSampleProvider(new[] { s }, Channels);
         if (s.WaveFormat.SampleRate != Rate) s = new WdlResamplingSampleProvider(s, Rate);
         // Denoise runs after resampling, so it always sees 48 kHz stereo.
         if (isMic && _denoise) s = new DenoiseSampleProvider(s);
@@ -143,8 +143,8 @@ public sealed class AudioMixer : IDisposable
         var mixWall = TimeSpan.Zero;
         var lastElapsed = clock.Elapsed;
         // sized to a worst-case tick (chunkMax frames × 2 channels) once, not reallocated inside the loop
-        var floats = new float[chunkMax * 2];
-        var shorts = new short[chunkMax * 2];
+        var floats = new float[chunkMax * Channels];
+        var shorts = new short[chunkMax * Channels];
         while (_running)
         {
             Thread.Sleep(20);
