@@ -67,10 +67,10 @@ namespace Clip
             Loaded += (_, _) => Refresh();
             DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock)).AddValueChanged(Status, (_, _) =>
             {
-                var fixedText = L.T(Status.Text);
-                if (fixedText != Status.Text)
+                var translated = L.T(Status.Text);
+                if (translated != Status.Text)
                 {
-                    Status.Text = fixedText;
+                    Status.Text = translated;
                     return;
                 }
                 // Fade the message away instead of leaving it to clutter the bar forever.
@@ -358,9 +358,9 @@ namespace Clip
             Fact("Size", size);
             Fact("Kind", i.Kind switch { "video" => "Video", "gif" => "GIF", _ => "Picture" });
             Fact("Tags", i.Tags);
-            var text = !string.IsNullOrWhiteSpace(ocr);
-            InfoText.Text = text ? ocr!.Trim() : "";
-            InfoTextLabel.Visibility = InfoTextBox.Visibility = text ? WpfVisibility.Visible : WpfVisibility.Collapsed;
+            var hasText = !string.IsNullOrWhiteSpace(ocr);
+            InfoText.Text = hasText ? ocr!.Trim() : "";
+            InfoTextLabel.Visibility = InfoTextBox.Visibility = hasText ? WpfVisibility.Visible : WpfVisibility.Collapsed;
             InfoPanel.Visibility = WpfVisibility.Visible;
         }
 
@@ -648,7 +648,7 @@ namespace Clip
             Status.Text = $"Saved {docs.Count} capture(s) to {file}";
         }
 
-        private string? _addedSet;   // the deck the last "Add to PowerPoint" wrote; the next add replaces it
+        private string? _lastDeckPath;   // the deck the last "Add to PowerPoint" wrote; the next add replaces it
 
         /// <summary>The ticked pictures become a fresh PowerPoint deck, one slide each, opened in PowerPoint.</summary>
         private void AddToPowerPoint_Click(object sender, RoutedEventArgs e)
@@ -656,12 +656,12 @@ namespace Clip
             List<ClipDocument> docs;
             try { docs = SelectedDocs(); } catch (Exception x) { Status.Text = x.Message; return; }   // a damaged capture
             if (docs.Count == 0) return;
-            if (_addedSet != null) try { File.Delete(_addedSet); } catch (IOException) { }
+            if (_lastDeckPath != null) try { File.Delete(_lastDeckPath); } catch (IOException) { }
             var dir = Path.Combine(Path.GetTempPath(), "Solvivan");
             Directory.CreateDirectory(dir);
-            _addedSet = Path.Combine(dir, $"Solvivan captures {DateTime.Now:yyyyMMdd-HHmmss-fff}.pptx");
-            Share.OfficeWriter.Pptx(_addedSet, "Solvivan captures", docs.Select(d => new Share.DocBlock(d.DisplayTitle, null, Renderer.Flatten(d))).ToList());
-            Prompt.Shell((Prompt.ShellHook is null ? "" : "office:") + _addedSet);
+            _lastDeckPath = Path.Combine(dir, $"Solvivan captures {DateTime.Now:yyyyMMdd-HHmmss-fff}.pptx");
+            Share.OfficeWriter.Pptx(_lastDeckPath, "Solvivan captures", docs.Select(d => new Share.DocBlock(d.DisplayTitle, null, Renderer.Flatten(d))).ToList());
+            Prompt.Shell((Prompt.ShellHook is null ? "" : "office:") + _lastDeckPath);
         }
 
         private void ExportSnagx()
@@ -730,15 +730,15 @@ namespace Clip
         private void SaveToCloud(Share.CloudFolders.Folder c)
         {
             var docs = SelectedDocs();
-            string? first = null;
+            string? lastSaved = null;
             foreach (var doc in docs)
             {
-                first = Share.ShareService.SaveToCloud(Renderer.Flatten(doc), doc.DisplayTitle, c);
-                Share.ShareService.Log(Library, doc, c.Name, first);
+                lastSaved = Share.ShareService.SaveToCloud(Renderer.Flatten(doc), doc.DisplayTitle, c);
+                Share.ShareService.Log(Library, doc, c.Name, lastSaved);
             }
-            if (first == null) return;
+            if (lastSaved == null) return;
             Status.Text = $"Saved {docs.Count} capture(s) to {c.Name}. They sync and can be shared from there.";
-            Prompt.Shell("explorer.exe", "/select,\"" + first + "\"");
+            Prompt.Shell("explorer.exe", "/select,\"" + lastSaved + "\"");
         }
 
         private void Pdf_Click(object sender, RoutedEventArgs e)

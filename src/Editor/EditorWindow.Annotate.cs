@@ -288,12 +288,12 @@ public partial class EditorWindow
             foreach (var w in line.OrderBy(w => w.X))
             {
                 // A wide gap (a different column / cell) starts a new bar rather than stretching one across the page.
-                if (!run.IsEmpty && w.X - previousRight > typicalHeight * 1.6) { bars.Add(bar(run)); run = Rect.Empty; }
+                if (!run.IsEmpty && w.X - previousRight > typicalHeight * 1.6) { bars.Add(SimplifyBar(run)); run = Rect.Empty; }
                 run.Union(w.Rect);
                 previousRight = w.X + w.W;
             }
             // The last run of each line has no gap after it, so it is flushed here.
-            if (!run.IsEmpty) bars.Add(bar(run));
+            if (!run.IsEmpty) bars.Add(SimplifyBar(run));
         }
         return bars;
     }

@@ -33,11 +33,11 @@ public partial class EditorWindow : Window
 		{
 			return;
 		}
-		string share = ShareService.SaveToCloud(Renderer.Flatten(_doc), _doc.DisplayTitle, cloud);
+		string savedPath = ShareService.SaveToCloud(Renderer.Flatten(_doc), _doc.DisplayTitle, cloud);
 		// The log records the path that SaveToCloud returned, so it has to run after the save.
-		ShareService.Log(_library, _doc, cloud.Name, share);
-		SetStatus($"Saved to {cloud.Name}: {share}, it syncs and can be shared from there.");
-		Prompt.Shell("explorer.exe", string.Concat("/select,\"", share, "\""));
+		ShareService.Log(_library, _doc, cloud.Name, savedPath);
+		SetStatus($"Saved to {cloud.Name}: {savedPath}, it syncs and can be shared from there.");
+		Prompt.Shell("explorer.exe", string.Concat("/select,\"", savedPath, "\""));
 	}
 
 	private static bool IsCollectionNamed(CollectionInfo c, string? pick)

@@ -16,7 +16,7 @@ public partial class EditorWindow : System.Windows.Window
     /// Returns a new Annotation each call; the caller's rect is passed by value, so Inflate never
     /// changes it.
     /// </summary>
-    internal static Clip.Model.Annotation bar(System.Windows.Rect r)
+    internal static Clip.Model.Annotation SimplifyBar(System.Windows.Rect r)
     {
         // Grows width by 4 and height by 6: a 100x20 rect at (10,10) becomes 104x26 at (8,7).
         r.Inflate(2, 3);

@@ -280,9 +280,9 @@ public partial class EditorWindow : Window
                 Key.Subtract or Key.OemMinus => Math.Round(cur * 0.8, 2),
                 _ => null,
             };
-            if (z is { } load)
+            if (z is { } level)
             {
-                SetZoom(load);
+                SetZoom(level);
                 e.Handled = true;
                 return;
             }

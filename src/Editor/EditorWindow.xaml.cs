@@ -37,10 +37,10 @@ public partial class EditorWindow : Window
             .Where(i => i.Path != _doc.FilePath && File.Exists(i.Path)).Take(12).ToList();
         // The setting only decides whether the strip shows. The bottom bar below depends on the
         // count alone, so it stays up while the strip is switched off.
-        bool wantSide = AiSettings.Load().EditorShowRecent;
-        RecentToggle.IsChecked = wantSide;
+        bool showRecent = AiSettings.Load().EditorShowRecent;
+        RecentToggle.IsChecked = showRecent;
 
-        RecentBar.Visibility = recent.Count == 0 || !wantSide ? Visibility.Collapsed : Visibility.Visible;
+        RecentBar.Visibility = recent.Count == 0 || !showRecent ? Visibility.Collapsed : Visibility.Visible;
         BottomBar.Visibility = recent.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         // With no other clips, both bars are collapsed and no buttons are built.
         if (recent.Count == 0) return;
@@ -389,9 +389,9 @@ public partial class EditorWindow : Window
 
         // Things to use (the swatches, the More menu) belong with an action on
         // the page; cropping is not one.
-        var tools = t == Tool.Crop ? Visibility.Collapsed : Visibility.Visible;
-        Swatches.Visibility = SwatchSep.Visibility = tools;
-        MoreSep.Visibility = MoreBtn.Visibility = tools;
+        var actionsVisibility = t == Tool.Crop ? Visibility.Collapsed : Visibility.Visible;
+        Swatches.Visibility = SwatchSep.Visibility = actionsVisibility;
+        MoreSep.Visibility = MoreBtn.Visibility = actionsVisibility;
 
         SyncCropUi();
     }

@@ -373,8 +373,8 @@ public static class ImageOps
         {
             // A blob over a quarter of the image is treated as a container, and only the OCR lines
             // fully inside it are returned.
-            bool contains = r.Width * r.Height > w * h * 0.25;
-            if (contains)
+            bool isContainer = r.Width * r.Height > w * h * 0.25;
+            if (isContainer)
             {
                 // oversized blob: replace with its OCR-line groups inside
                 foreach (var g in words.GroupBy(x => x.Line)

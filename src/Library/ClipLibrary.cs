@@ -407,9 +407,9 @@ public sealed class ClipLibrary : IDisposable
     {
         // A picture's project sits in a ".solvivan" folder next to it: "a/shot.png" maps to
         // "a/.solvivan/shot.clip".
-        var solvivan = Path.Combine(Path.GetDirectoryName(picture)!, ".solvivan",
+        var projectPath = Path.Combine(Path.GetDirectoryName(picture)!, ".solvivan",
             Path.GetFileNameWithoutExtension(picture) + ".clip");
-        return File.Exists(solvivan) ? solvivan : null;
+        return File.Exists(projectPath) ? projectPath : null;
     }
 
     /// <summary>

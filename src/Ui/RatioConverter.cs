@@ -55,9 +55,9 @@ public static class SafeClipboard
     public static bool SetFiles(params string[] paths) => Try(() =>
     {
         var d = new System.Windows.DataObject();
-        var paths2 = new System.Collections.Specialized.StringCollection();
-        paths2.AddRange(paths);
-        d.SetFileDropList(paths2);
+        var fileList = new System.Collections.Specialized.StringCollection();
+        fileList.AddRange(paths);
+        d.SetFileDropList(fileList);
         return d;
     });
 }
