@@ -113,9 +113,8 @@ namespace Clip
             var menu = new ContextMenu { PlacementTarget = ViewBtn, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
             void Header(string t)
             {
-                var h = new MenuItem { Header = L.T(t).ToUpperInvariant(), IsEnabled = false, FontSize = 11, FontWeight = FontWeights.SemiBold };
                 // Headings don't ask to be clicked.
-                menu.Items.Add(h);
+                menu.Items.Add(new MenuItem { Header = L.T(t).ToUpperInvariant(), IsEnabled = false, FontSize = 11, FontWeight = FontWeights.SemiBold });
             }
             void Check(string t, bool on, Action a)
             {
@@ -783,8 +782,7 @@ namespace Clip
         private void Assistant_Click(object sender, RoutedEventArgs e)
         {
             var selected = SelectedItems.Select(i => i.Path).Where(File.Exists).ToList();
-            var win = new Ai.AssistantWindow(selected, _svc);
-            win.Show();
+            new Ai.AssistantWindow(selected, _svc).Show();
         }
 
         private void Phone_Click(object sender, RoutedEventArgs e) => _svc.OpenPhoneDrop();

@@ -283,11 +283,6 @@ public sealed class AnnotationSurface : FrameworkElement
     /// transform to the window root.</summary>
     private double HandleSize()
     {
-        var src = PresentationSource.FromVisual(this);
-        // This device scale is computed but does not feed into the result; only the transform to
-        // the window root does.
-        var zoom = src?.CompositionTarget is not null
-            ? src.CompositionTarget.TransformToDevice.M11 : 1.0;
         var root = Window.GetWindow(this) is { } w ? (Visual)w : this;
         var t = TransformToAncestor(root);
         // When no ancestor transform can be read, m is 0 and the handle falls back to 9 units.
@@ -678,9 +673,8 @@ public sealed class AnnotationSurface : FrameworkElement
         if (SmartMove.TextLineAt(_doc.Meta.OcrWords, p) is not { } line) return null;
         var (box, text) = line;
 
-        var current = text;
         // A cancelled prompt or unchanged text adds nothing and records no undo step.
-        if (EditText?.Invoke(current) is not { } updated || updated == current) return null;
+        if (EditText?.Invoke(text) is not { } updated || updated == text) return null;
 
         var area = box;
         // The fill is padded 3px by 2px so the edges of the old glyphs are covered too.
@@ -696,7 +690,7 @@ public sealed class AnnotationSurface : FrameworkElement
             Bold = false,
             Font = "Segoe UI",
             X1 = box.X, Y1 = area.Y, X2 = Math.Max(area.Right, box.X + 10), Y2 = area.Bottom,
-            Reason = "was: " + current,
+            Reason = "was: " + text,
         };
         AddAnnotations([fill, label], select: true);
         return label;

@@ -230,7 +230,7 @@ public partial class EditorWindow : Window
 		}
 		// The shape name changes only when the shape combo raised the event, so other style
 		// controls never replace a selected shape.
-		if (x.Kind == ShapeKind.Shape && sender == (object)ShapeCombo)
+		if (x.Kind == ShapeKind.Shape && sender == ShapeCombo)
 		{
 			x.ShapeName = st.ShapeName;
 		}

@@ -171,8 +171,7 @@ public partial class EditorWindow : Window
             // Only one "custom" entry is kept: the old one is removed before a new one is added
             // for a level that matches no preset.
             ZoomCombo.Items.Cast<ComboBoxItem>().Where(i => i.Name == "custom").ToList().ForEach(i => ZoomCombo.Items.Remove(i));
-            var item = new ComboBoxItem { Content = $"{ZoomLevel * 100:0}%", Tag = ZoomLevel.ToString(System.Globalization.CultureInfo.InvariantCulture), Name = "custom" };
-            match = item;
+            match = new ComboBoxItem { Content = $"{ZoomLevel * 100:0}%", Tag = ZoomLevel.ToString(System.Globalization.CultureInfo.InvariantCulture), Name = "custom" };
             ZoomCombo.Items.Add(match);
         }
         ZoomCombo.SelectedItem = match;

@@ -146,9 +146,8 @@ public partial class EditorWindow : Window
             string icon = f.Tool.ToLowerInvariant() switch { "fill" => "erase", "replace" => "replace",
                                                               "move" => "move",
                                                               var t => Icons.Paths.ContainsKey(t) ? t : "star" };
-            var glyph = Icons.Make(icon, 16, 1.6);
             var b = new Button { Style = (Style)FindResource("IconBtn"), Width = 30, Height = 30,
-                                 Content = glyph,
+                                 Content = Icons.Make(icon, 16, 1.6),
                                  // The colour the favorite was made in - so the bar shows what each does.
                                  Foreground = global::Clip.Render.Renderer.BrushOf(f.Color == "#FFFFFF" ? "#8E8E93" : f.Color),
                                  ToolTip = $"{f.Tool} · {f.Color} · stroke {f.Stroke:0} · size {f.FontSize:0}",

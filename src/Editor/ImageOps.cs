@@ -281,8 +281,7 @@ public static class ImageOps
                 px[i + 3] = (byte)Math.Clamp(d * 255 / (tolerance * 6), 60, 255);
             }
 
-        var bmp = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, px, stride);
-        doc.Original = Freeze(bmp);
+        doc.Original = Freeze(BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, px, stride));
         // Returns the fraction of pixels erased, from 0 to 1.
         return (double)erased / (w * h);
     }
