@@ -385,7 +385,7 @@ namespace Clip
             try
             {
                 if (i.IsImage)
-                    Status.Text = SafeClipboard.SetImage(Renderer.Flatten(ClipFile.Load(i.Path))) ? L.T("Copied: paste with Ctrl+V.") : "Couldn't reach the clipboard (another app is using it). Try again in a moment.";
+                    Status.Text = SafeClipboard.SetImage(Renderer.Flatten(ClipFile.Load(i.Path))) ? L.T("Copied: paste with Ctrl+V.") : SafeClipboard.Busy;
                 else
                 {
                     Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { i.Path });

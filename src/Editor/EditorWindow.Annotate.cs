@@ -438,7 +438,7 @@ public partial class EditorWindow
     void CopyImage() =>
         SetStatus(global::Clip.Ui.SafeClipboard.SetImage(Renderer.Flatten(_doc))
             ? "Image copied to clipboard (redactions and effects applied)."
-            : "Couldn't reach the clipboard (another app is using it). Try again in a moment.");
+            : global::Clip.Ui.SafeClipboard.Busy);
 
     void Share_Click(object sender, RoutedEventArgs e)
     {
@@ -483,6 +483,6 @@ public partial class EditorWindow
         if (!string.IsNullOrEmpty(_doc.Meta.OcrText))
             SetStatus(global::Clip.Ui.SafeClipboard.SetText(_doc.Meta.OcrText)
                 ? "Text copied."
-                : "Couldn't reach the clipboard (another app is using it). Try again in a moment.");
+                : global::Clip.Ui.SafeClipboard.Busy);
     }
 }

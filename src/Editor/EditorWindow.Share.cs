@@ -17,7 +17,7 @@ public partial class EditorWindow
     {
         SetStatus(ShareService.CopyAsFile(_doc)
             ? "Copied as a file. Paste it into a chat, a mail or a folder."
-            : "Couldn't reach the clipboard (another app is using it). Try again in a moment.");
+            : SafeClipboard.Busy);
         return Task.CompletedTask;
     }
 
