@@ -18,11 +18,10 @@ using Clip.Recording;
 using Clip.Ui;
 using Path = System.Windows.Shapes.Path;
 using WpfControls = System.Windows.Controls;
-using WindowM = System.Windows.Window;
 
 namespace Clip;
 
-public sealed partial class CaptureWindow : WindowM
+public sealed partial class CaptureWindow : Window
 {
     private readonly CaptureService _service;
     private CaptureSetup _setup;

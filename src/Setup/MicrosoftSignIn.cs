@@ -1,6 +1,5 @@
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Broker;
-using PI = Microsoft.Identity.Client.PublicClientApplication;
 
 namespace Clip.Setup;
 
@@ -93,7 +92,7 @@ public static class MicrosoftSignIn
             // The first attempt uses the account signed in to Windows, through the broker, with no
             // UI.
             if (!_signedOut)
-                return (await app.AcquireTokenSilent(Scopes, PI.OperatingSystemAccount).ExecuteAsync()).IdToken;
+                return (await app.AcquireTokenSilent(Scopes, PublicClientApplication.OperatingSystemAccount).ExecuteAsync()).IdToken;
         }
         catch (MsalException)
         {
@@ -148,7 +147,7 @@ public static class MicrosoftSignIn
             var app = App(IntPtr.Zero);
             var account = (await app.GetAccountsAsync()).FirstOrDefault();
             // With no cached account, it tries the Windows account through the broker.
-            return (await app.AcquireTokenSilent(Scopes, account ?? PI.OperatingSystemAccount)
+            return (await app.AcquireTokenSilent(Scopes, account ?? PublicClientApplication.OperatingSystemAccount)
                 .ExecuteAsync()).IdToken;
         }
         catch (Exception e) when (e is MsalException or InvalidOperationException)

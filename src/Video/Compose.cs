@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using Windows.Media.Editing;
-using Wmp = Windows.Media.Editing;
 using Windows.Media.MediaProperties;
 using Windows.Media.Transcoding;
 using Windows.Storage;
@@ -22,7 +21,7 @@ public static class Compose
         var dir = Path.GetDirectoryName(Path.GetFullPath(specPath))!;
         var work = Path.Combine(Path.GetTempPath(), "solvivan-compose-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(work);
-        var comp = new Wmp.MediaComposition();
+        var comp = new MediaComposition();
         var info = new List<string>();
         int cards = 0;
         foreach (var item in root.GetProperty("items").EnumerateArray())
@@ -37,7 +36,7 @@ public static class Compose
                 // Cards last 2 seconds when "seconds" is absent; the still image is held for that
                 // span.
                 double secs = item.TryGetProperty("seconds", out var dur) ? dur.GetDouble() : 2;
-                var clip = await Wmp.MediaClip.CreateFromImageFileAsync(
+                var clip = await MediaClip.CreateFromImageFileAsync(
                     await StorageFile.GetFileFromPathAsync(png), TimeSpan.FromSeconds(secs));
                 comp.Clips.Add(clip);
                 info.Add($"card {secs:0.0} s: {t.GetString()}");
@@ -45,7 +44,7 @@ public static class Compose
             }
             // Clip paths resolve against the spec file's folder, not the working directory.
             string file = Path.Combine(dir, item.GetProperty("clip").GetString()!);
-            var mc = await Wmp.MediaClip.CreateFromFileAsync(
+            var mc = await MediaClip.CreateFromFileAsync(
                 await StorageFile.GetFileFromPathAsync(file));
             var full = mc.OriginalDuration;
             // "from" is cut from the start of the source, so from 3 with to 8 keeps 5 s.
