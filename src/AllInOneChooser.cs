@@ -151,13 +151,10 @@ public sealed partial class AllInOneChooser : Window
         var menu = new ContextMenu { PlacementTarget = _buttons["Timer"], Placement = PlacementMode.Bottom, VerticalOffset = 6 };
         foreach (var seconds in new[] { 3, 5, 10 })
         {
-            // The loop variable is copied into a local so each menu item keeps its own seconds
-            // value.
-            var seconds2 = seconds;
             var item = new MenuItem { Header = L.T($"In {seconds} seconds"), Tag = $"{seconds}" };
             // Picking a delay answers at once. The asking panel returns "Image" (the delay in
             // AskedDelay); the session panel asks for "Retake" so the same selection is shot again.
-            item.Click += (_, _) => { _timer = seconds2; Refresh(); Choose(_asking ? "Image" : "Retake"); };
+            item.Click += (_, _) => { _timer = seconds; Refresh(); Choose(_asking ? "Image" : "Retake"); };
             menu.Items.Add(item);
         }
         TimerMenu = menu;

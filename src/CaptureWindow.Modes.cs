@@ -270,8 +270,7 @@ public sealed partial class CaptureWindow
                 Header = L.T(x.Label) + (x.Id == "Fixed" ? $"  ({_setup.Width}×{_setup.Height})" : ""),
                 IsCheckable = true, IsChecked = CurrentMode == x.Id, ToolTip = L.T(x.Tip), Tag = x.Id
             };
-            var id = x.Id;
-            item.Click += (_, _) => SelectMode(id);
+            item.Click += (_, _) => SelectMode(x.Id);
             menu.Items.Add(item);
         }
         menu.IsOpen = true;
@@ -342,8 +341,7 @@ public sealed partial class CaptureWindow
                 Header = L.T(x.Label) + (x.Id == "Fixed" ? $"  ({_setup.Width}×{_setup.Height})" : ""),
                 IsCheckable = true, IsChecked = m.Id == x.Id, ToolTip = L.T(x.Tip), Tag = x.Id
             };
-            var id = x.Id;
-            modeItem.Click += (_, _) => SelectMode(id);
+            modeItem.Click += (_, _) => SelectMode(x.Id);
             ways.Items.Add(modeItem);
         }
         menu.Items.Add(ways);

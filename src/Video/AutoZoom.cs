@@ -443,8 +443,7 @@ public static class AutoZoom
         // Pre-create the empty output file the render target API expects.
         File.WriteAllBytes(output, []);
         var outFile = await StorageFile.GetFileFromPathAsync(output);
-        var renderToFileOp = clips.RenderToFileAsync(outFile, MediaTrimmingPreference.Precise).AsTask();
-        var failure = await renderToFileOp;
+        var failure = await clips.RenderToFileAsync(outFile, MediaTrimmingPreference.Precise).AsTask();
         if (failure != TranscodeFailureReason.None)
             throw new IOException($"Render failed: {failure}");
 
