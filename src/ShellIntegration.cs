@@ -32,7 +32,7 @@ public static class ShellIntegration
         using var server = Registry.CurrentUser.OpenSubKey(
             $@"Software\Classes\CLSID\{ThumbClsid}\InprocServer32");
         using var open = Registry.CurrentUser.OpenSubKey(
-            @"Software\Classes\Clip.Capture\shell\open\command");
+            $@"Software\Classes\{ProgId}\shell\open\command");
         // Registered only when the in-proc server points at this build's comhost and the open verb
         // launches this executable; a missing key yields false, not an exception.
         return string.Equals(server?.GetValue("") as string, ComHost, StringComparison.OrdinalIgnoreCase)
@@ -66,7 +66,7 @@ public static class ShellIntegration
         set(".clip", null, ProgId);
         set(".clip", "Content Type", "application/x-clip-capture");
         set(".clip", "PerceivedType", "image");
-        set($@".clip\ShellEx\{{e357fccd-a995-4576-b01f-234630154e96}}", null, ThumbClsid);
+        set($@".clip\ShellEx\{ThumbHandlerIid}", null, ThumbClsid);
 
         set(ProgId, null, "Solvivan capture");
         set($@"{ProgId}\DefaultIcon", null, "\"" + Exe + "\",0");

@@ -242,9 +242,9 @@ public static class LinkProtocol
         RegWrite.Set(Key, null, "URL:Solvivan");
         // An empty "URL Protocol" value is what marks this key as a URL scheme for Windows.
         RegWrite.Set(Key, "URL Protocol", "");
-        RegWrite.Set(@"Software\Classes\solvivan\DefaultIcon", null, $"\"{exe}\",0");
+        RegWrite.Set(Key + @"\DefaultIcon", null, $"\"{exe}\",0");
         // %1 is quoted so the whole URL reaches Solvivan as one argument.
-        RegWrite.Set(@"Software\Classes\solvivan\shell\open\command", null,
+        RegWrite.Set(Key + @"\shell\open\command", null,
             $"\"{exe}\" \"%1\"");
     }
 

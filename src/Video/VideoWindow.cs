@@ -445,7 +445,7 @@ public sealed class VideoWindow : Window
         var text = MessageText();
         _status.Text = SafeClipboard.SetText(text)
             ? (text.Contains("://") ? "Message and link copied. Paste it into chat or email." : "Message copied. Share a link to include it.")
-            : "Couldn't reach the clipboard (another app is using it). Try again in a moment.";
+            : SafeClipboard.Busy;
     }
 
     async Task SummaryAsync()
@@ -792,7 +792,7 @@ public sealed class VideoWindow : Window
     {
         _status.Text = SafeClipboard.SetFiles(new[] { _path })
             ? "Copied: paste it into chat, mail or Explorer."
-            : "Couldn't reach the clipboard (another app is using it). Try again in a moment.";
+            : SafeClipboard.Busy;
     }
 
     async Task SaveAsAsync()
@@ -848,7 +848,7 @@ public sealed class VideoWindow : Window
         var code = await SolvivanLinks.EmbedCodeAsync(link);
         _status.Text = SafeClipboard.SetText(code)
             ? "Embed code copied: paste it into Notion, Confluence, Jira or a web page."
-            : "Couldn't reach the clipboard (another app is using it). Try again in a moment.";
+            : SafeClipboard.Busy;
     }
 
     internal Task SummaryForTest() => SummaryAsync();
