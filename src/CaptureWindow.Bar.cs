@@ -383,7 +383,7 @@ public sealed partial class CaptureWindow : Window
         if (!AllowClose) { e.Cancel = true; Hide(); }
     }
 
-    private async void Key(object? s, KeyEventArgs e)
+    private async void BarKeyDown(object? s, KeyEventArgs e)
     {
         if (e.Key == (System.Windows.Input.Key.Escape))
         {
@@ -422,7 +422,7 @@ public sealed partial class CaptureWindow : Window
         }
     }
 
-    private void DependencyPropertyChanged(object? s, DependencyPropertyChangedEventArgs e)
+    private void VisibleChanged(object? s, DependencyPropertyChangedEventArgs e)
     {
         // The tip is only rebuilt while the bar shows; Refresh rebuilds it anyway when the bar
         // changes. Shown again, the bar takes up what a held capture's panel changed meanwhile.

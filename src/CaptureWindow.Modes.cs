@@ -80,7 +80,7 @@ public sealed partial class CaptureWindow
             s => { s.Tab = "Video"; s.VideoSelection = "CameraOnly"; })
     };
 
-    public static readonly (string, string)[] OpenInChoices =
+    public static readonly (string Id, string Label)[] OpenInChoices =
     {
         ("Editor", "Solvivan Editor"),
         ("Library", "Library only"),
@@ -88,7 +88,7 @@ public sealed partial class CaptureWindow
         ("File", "Folder")
     };
 
-    public static readonly (string, string)[] ShareChoices =
+    public static readonly (string Id, string Label)[] ShareChoices =
     {
         ("None", "Don't share"),
         ("Link", "Share link"),
@@ -98,7 +98,7 @@ public sealed partial class CaptureWindow
         ("CopyFile", "Copy as file")
     };
 
-    public static readonly (string, string)[] EffectChoices =
+    public static readonly (string Id, string Label)[] EffectChoices =
     {
         ("None", "None"),
         ("Border", "Border"),
@@ -354,13 +354,13 @@ public sealed partial class CaptureWindow
 
         // A video has no picture of its own to mail off: it takes a link worth a message, or a
         // folder.
-        var shares = video ? ShareChoices.Where(c => c.Item1 is "None" or "Link" or "Cloud" or "CopyFile")
+        var shares = video ? ShareChoices.Where(c => c.Id is "None" or "Link" or "Cloud" or "CopyFile")
             : ShareChoices;
         // A share link is only offered where links can be shared.
-        var ready = shares.Where(c => c.Item1 != "Link" || SolvivanLinks.CanShare).ToArray();
-        // Reading Item2 from a missing match gives null, so a share not on offer shows as "Don't
+        var ready = shares.Where(c => c.Id != "Link" || SolvivanLinks.CanShare).ToArray();
+        // Reading Label from a missing match gives null, so a share not on offer shows as "Don't
         // share".
-        var shareThen = Sub("Then", ready.FirstOrDefault(c => c.Item1 == s.Share).Item2
+        var shareThen = Sub("Then", ready.FirstOrDefault(c => c.Id == s.Share).Label
             ?? "Don't share");
         foreach (var (id, label) in ready)
                 shareThen.Items.Add(Choice(label, s.Share == id, () => s.Share = id));
@@ -383,7 +383,7 @@ public sealed partial class CaptureWindow
             menu.Items.Add(Choice("Add capture info", s.CaptureInfo, () => s.CaptureInfo = !s.CaptureInfo));
             menu.Items.Add(Choice("Also copy to clipboard", s.CopyToClipboard, () => s.CopyToClipboard = !s.CopyToClipboard));
 
-            var effect = Sub("Effect", EffectChoices.FirstOrDefault(c => c.Item1 == s.Effect).Item2
+            var effect = Sub("Effect", EffectChoices.FirstOrDefault(c => c.Id == s.Effect).Label
                 ?? "None");
             foreach (var (id, label) in EffectChoices)
                 effect.Items.Add(Choice(label, s.Effect == id, () => s.Effect = id));
@@ -530,7 +530,7 @@ public sealed partial class CaptureWindow
     {
         var suggested = Find(CurrentMode).Label + (_setup.OpenIn == "Editor"
             ? ""
-            : " → " + OpenInChoices.First(c => c.Item1 == _setup.OpenIn).Item2.ToLowerInvariant());
+            : " → " + OpenInChoices.First(c => c.Id == _setup.OpenIn).Label.ToLowerInvariant());
         var name = Prompt.TextHook != null
             ? Prompt.TextHook("Preset name")
             : Dialogs.Prompt(this, "New preset", "Name:", suggested);

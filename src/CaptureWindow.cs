@@ -119,8 +119,8 @@ public sealed partial class CaptureWindow
         PreviewMouseLeftButtonDown += TilePress;
         PreviewMouseMove += TileDrag;
         Closing += WindowClosing;
-        PreviewKeyDown += Key;
-        IsVisibleChanged += DependencyPropertyChanged;
+        PreviewKeyDown += BarKeyDown;
+        IsVisibleChanged += VisibleChanged;
         Loaded += (_, _) =>
         {
             Place(AiSettings.Load().CaptureBounds);

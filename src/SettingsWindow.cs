@@ -60,7 +60,7 @@ public sealed class SettingsWindow : Window
         Tag = "note", Text = t, Foreground = Theme.Brush("Muted"), FontSize = 11, TextWrapping = TextWrapping.Wrap,
         Margin = new Thickness(0, 3, 0, 0),
     };
-    internal static TextBlock Field_(string t) => new()
+    internal static TextBlock FieldLabel(string t) => new()
     { Tag = "field", Text = t, Margin = new Thickness(0, 8, 0, 0) };
 
     void Dirty() { if (!_loading) _dirty = true; }
@@ -201,32 +201,32 @@ public sealed class SettingsWindow : Window
         s.AutoDescribe = AutoDescribe.IsChecked == true;
         // The form sets up OpenAI; a connection set elsewhere (a local server, another provider) is
         // kept until its key or model is changed here.
-        var openAi = TestBaseUrl != null || _s.CustomBaseUrl == null || N(_openAiKey) != _s.CustomApiKey || N(_openAiModel) != _s.CustomModel;
+        var openAi = TestBaseUrl != null || _s.CustomBaseUrl == null || NullIfBlank(_openAiKey) != _s.CustomApiKey || NullIfBlank(_openAiModel) != _s.CustomModel;
         s.CustomName = openAi ? "OpenAI" : _s.CustomName;
         s.CustomBaseUrl = openAi ? TestBaseUrl ?? OpenAiCompatService.OpenAiUrl : _s.CustomBaseUrl;
-        s.CustomApiKey = N(_openAiKey);
-        s.CustomModel = N(_openAiModel);
+        s.CustomApiKey = NullIfBlank(_openAiKey);
+        s.CustomModel = NullIfBlank(_openAiModel);
         s.CustomVision = openAi || _s.CustomVision;
-        s.ApiKey = N(_claudeKey);
+        s.ApiKey = NullIfBlank(_claudeKey);
         // An empty Claude model falls back to the first known model, so the saved value is never
         // null.
-        s.Model = N(_claudeModel) ?? ClaudeService.KnownModels[0];
-        s.ServerUrl = N(ServerUrl.Text)?.TrimEnd('/');
-        s.ServerToken = N(ServerToken.Password);
+        s.Model = NullIfBlank(_claudeModel) ?? ClaudeService.KnownModels[0];
+        s.ServerUrl = NullIfBlank(ServerUrl.Text)?.TrimEnd('/');
+        s.ServerToken = NullIfBlank(ServerToken.Password);
         s.BaseUrl = UseProxy.IsChecked == true && s.ServerUrl != null ? s.ServerUrl + "/ai" : null;
-        s.SlackWebhook = N(Slack.Text);
-        s.JiraUrl = N(JiraUrl.Text);
-        s.JiraEmail = N(JiraEmail.Text);
-        s.JiraProject = N(JiraProject.Text);
+        s.SlackWebhook = NullIfBlank(Slack.Text);
+        s.JiraUrl = NullIfBlank(JiraUrl.Text);
+        s.JiraEmail = NullIfBlank(JiraEmail.Text);
+        s.JiraProject = NullIfBlank(JiraProject.Text);
         // These tokens are handed to Secrets.Protect, unlike the plain text fields around them,
-        // which go through N.
+        // which go through NullIfBlank.
         s.JiraToken = Secrets.Protect(JiraToken.Password);
         s.LinearKey = Secrets.Protect(LinearKey.Password);
-        s.LinearTeam = N(LinearTeam.Text);
+        s.LinearTeam = NullIfBlank(LinearTeam.Text);
         s.GitHubToken = Secrets.Protect(GitHubToken.Password);
-        s.GitHubRepo = N(GitHubRepo.Text);
+        s.GitHubRepo = NullIfBlank(GitHubRepo.Text);
         s.SlackBotToken = Secrets.Protect(SlackBotToken.Password);
-        s.SlackChannel = N(SlackChannel.Text);
+        s.SlackChannel = NullIfBlank(SlackChannel.Text);
         s.AutoTranscribe = AutoTranscribe.IsChecked == true;
         s.AutoSummary = AutoSummary.IsChecked == true;
         s.RecordQuiet = RecordQuiet.IsChecked == true;
@@ -263,18 +263,18 @@ public sealed class SettingsWindow : Window
         // With nothing picked the index is -1, and Math.Max makes that the first language.
         s.Language = L.Languages[Math.Max(0, LanguageCombo.SelectedIndex)].Code;
         s.Appearance = (AppearanceCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "System";
-        s.BrandColors = N(BrandColors.Text);
-        s.BrandFont = N(BrandFont.Text);
+        s.BrandColors = NullIfBlank(BrandColors.Text);
+        s.BrandFont = NullIfBlank(BrandFont.Text);
         // What's saved per mode: only the hotkeys changed from the seeded default.
         s.Hotkeys = HotkeyBoxes.Where(b => b.Text != CaptureService.Hotkeys.First(h => h.Mode == (CaptureMode)b.Tag).Default)
                                .ToDictionary(b => ((CaptureMode)b.Tag).ToString(), b => b.Text);
         s.Presets = _presets;
         s.GrabTextOpensWindow = GrabTextWindow.IsChecked == true;
         s.SemanticSearch = Semantic.IsChecked == true;
-        var privative = (PrivateCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Hide";
-        s.PrivateDetails = privative;
+        var privateDetails = (PrivateCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Hide";
+        s.PrivateDetails = privateDetails;
         // Checking before sharing follows the private-details choice: on unless it is "Off".
-        s.CheckBeforeSharing = privative != "Off";
+        s.CheckBeforeSharing = privateDetails != "Off";
         // The tick stores only "Always" or "Never".
         s.CrashReports = CrashCheck.IsChecked == true ? "Always" : "Never";
         s.CrashScreen = (CrashCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Always";
@@ -455,12 +455,12 @@ public sealed class SettingsWindow : Window
             var days = Math.Max(1, (int)Math.Ceiling((l.Expires - DateTime.UtcNow).TotalDays));
             var info = (l.Kept ? L.T("kept") : $"{days} {L.T(days == 1 ? "day left" : "days left")}");
 
-            var montior = new Button
+            var optionsButton = new Button
             {
                 Content = L.T("Options…"), Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 3, 10, 3),
             };
-            System.Windows.Automation.AutomationProperties.SetName(montior, "Options for " + l.Title);
-            montior.Click += (_, _) => new LinkOptionsWindow(l, this).Show();
+            System.Windows.Automation.AutomationProperties.SetName(optionsButton, "Options for " + l.Title);
+            optionsButton.Click += (_, _) => new LinkOptionsWindow(l, this).Show();
             var copy = new Button
             {
                 Content = L.T("Copy"), Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 3, 10, 3),
@@ -497,7 +497,7 @@ public sealed class SettingsWindow : Window
             stats[l.Id] = (TextBlock)text.Children[1]; // showed again with the counts once the server answers
 
             var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            buttons.Children.Add(montior);
+            buttons.Children.Add(optionsButton);
             buttons.Children.Add(copy);
             buttons.Children.Add(stop);
             var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
@@ -594,11 +594,11 @@ public sealed class SettingsWindow : Window
         PictureFormatCombo = Pick([("PNG (sharp)", "png"), ("JPG (smaller)", "jpg")], i => (string)i.Tag == _s.PictureFormat, PictureFormatChanged);
         var copies = new List<(string, object)> { ("Nowhere else", ""), ("Desktop", "Desktop"), ("Choose a folder…", "?") };
         if (_s.PictureCopyFolder is { } own && own != "Desktop") copies.Insert(2, (own, own));
-        PictureCopyCombo = Pick(copies, OnIsPictureCopy, (_, _) => { Dirty(); OnPictureCopy(); });
+        PictureCopyCombo = Pick(copies, IsPictureCopy, (_, _) => { Dirty(); OnPictureCopy(); });
         PictureCopyNote = Note(L.T("A copy of each picture is also saved there."));
-        HoldSecondsCombo = Pick(new[] { 1, 2, 3, 4, 5 }.Select(n => ($"{n} s", (object)n)), OnIsHoldSeconds, HoldSecondsChanged);
+        HoldSecondsCombo = Pick(new[] { 1, 2, 3, 4, 5 }.Select(n => ($"{n} s", (object)n)), IsHoldSeconds, HoldSecondsChanged);
         HoldExclude = Field(_s.HoldExcludedApps);
-        MemoryCombo = Pick(new[] { 5, 10, 15, 30, 60 }.Select(n => ($"{n} s", (object)n)), OnIsRemember, MemoryChanged);
+        MemoryCombo = Pick(new[] { 5, 10, 15, 30, 60 }.Select(n => ($"{n} s", (object)n)), IsMemorySeconds, MemoryChanged);
         MemoryInfo = new TextBlock
         {
             Text = "ⓘ", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
@@ -665,36 +665,36 @@ public sealed class SettingsWindow : Window
         // Look and language
         ThemeCombo = new ComboBox { ItemsSource = Editor.EditorWindow.Themes.Keys.Append("Brand").ToList(), SelectedItem = _s.AnnotationTheme };
         ThemeCombo.SelectionChanged += ThemeChanged;
-        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, l => OnIsLanguage(l) || l.Code == L.Resolve(_s.Language)) };
+        LanguageCombo = new ComboBox { ItemsSource = L.Languages.Select(l => l.Name).ToList(), SelectedIndex = Array.FindIndex(L.Languages, l => IsLanguage(l) || l.Code == L.Resolve(_s.Language)) };
         LanguageCombo.SelectionChanged += LanguageChanged;
-        AppearanceCombo = Pick([("Like Windows", "System"), ("Light", "Light"), ("Dark", "Dark")], OnIsAppearance, OnAppearance);
+        AppearanceCombo = Pick([("Like Windows", "System"), ("Light", "Light"), ("Dark", "Dark")], IsAppearance, OnAppearance);
         BrandColors = Field(_s.BrandColors);
         BrandFont = Field(_s.BrandFont);
 
         var groups = new (string Title, UIElement[] Rows)[]
         {
-            ("AI", [Field_(L.T("Provider")), AiProvider, Field_(L.T("API key")), AiKey, Field_(L.T("Model")), AiModel, ModelNote,
+            ("AI", [FieldLabel(L.T("Provider")), AiProvider, FieldLabel(L.T("API key")), AiKey, FieldLabel(L.T("Model")), AiModel, ModelNote,
                 RefreshModelsButton, TestButton, TestResult, AutoDescribe, Semantic,
-                SubHeading("Solvivan server"), Field_(L.T("Server address")), ServerUrl, Field_(L.T("Server token")), ServerToken, UseProxy]),
-            ("Capture", [Field_(L.T("Timed capture delay (seconds)")), TimedDelay, IncludeCursor, GrabTextWindow, PrintScreenCheck,
-                Field_(L.T("Save pictures as")), PictureFormatCombo, Field_(L.T("Also save a copy to")), PictureCopyCombo, PictureCopyNote,
-                SubHeading("Hold to capture"), HoldCheck, HoldQuickCheck, Field_(L.T("Hold for")), HoldSecondsCombo,
-                Field_(L.T("Not in these apps (comma-separated)")), HoldExclude, Field_(L.T("Screen memory")), memory,
-                SubHeading("Shortcuts"), .. HotkeyBoxes.SelectMany(b => new UIElement[] { Field_(L.T(CaptureService.Hotkeys.First(h => h.Mode == (CaptureMode)b.Tag).Label)), b }),
+                SubHeading("Solvivan server"), FieldLabel(L.T("Server address")), ServerUrl, FieldLabel(L.T("Server token")), ServerToken, UseProxy]),
+            ("Capture", [FieldLabel(L.T("Timed capture delay (seconds)")), TimedDelay, IncludeCursor, GrabTextWindow, PrintScreenCheck,
+                FieldLabel(L.T("Save pictures as")), PictureFormatCombo, FieldLabel(L.T("Also save a copy to")), PictureCopyCombo, PictureCopyNote,
+                SubHeading("Hold to capture"), HoldCheck, HoldQuickCheck, FieldLabel(L.T("Hold for")), HoldSecondsCombo,
+                FieldLabel(L.T("Not in these apps (comma-separated)")), HoldExclude, FieldLabel(L.T("Screen memory")), memory,
+                SubHeading("Shortcuts"), .. HotkeyBoxes.SelectMany(b => new UIElement[] { FieldLabel(L.T(CaptureService.Hotkeys.First(h => h.Mode == (CaptureMode)b.Tag).Label)), b }),
                 SubHeading("Presets"), PresetList, AddPresetButton]),
             ("Recording", [AutoTranscribe, AutoSummary, RecordQuiet]),
-            ("Speech-to-text", [Field_(L.T("Speech model")), SpeechModelCombo, WhisperStatus, WhisperButton,
-                Field_(L.T("Spoken language")), SpeechLanguageCombo]),
-            ("Privacy and shared links", [Field_(L.T("Private details in what you share")), PrivateCombo, CrashCheck, CrashCombo,
-                .. SolvivanLinks.CanShare ? new UIElement[] { Field_(L.T("Shared links")), KeepLinksCombo, SharedLinksPanel } : []]),
-            ("Bug reports", [Field_(L.T("Slack webhook")), Slack, Field_(L.T("Slack bot token")), SlackBotToken, Field_(L.T("Slack channel")), SlackChannel,
-                SubHeading("Jira"), Field_(L.T("Site")), JiraUrl, Field_(L.T("Email")), JiraEmail, Field_(L.T("API token")), JiraToken, Field_(L.T("Project key")), JiraProject,
-                SubHeading("Linear"), Field_(L.T("API key")), LinearKey, Field_(L.T("Team")), LinearTeam,
-                SubHeading("GitHub"), Field_(L.T("Token")), GitHubToken, Field_(L.T("Repository (owner/repo)")), GitHubRepo]),
-            ("Library and system", [AccountPanel, Field_(L.T("Captures folder")), LibraryFolderText, ChangeFolderButton, CloudButtons,
+            ("Speech-to-text", [FieldLabel(L.T("Speech model")), SpeechModelCombo, WhisperStatus, WhisperButton,
+                FieldLabel(L.T("Spoken language")), SpeechLanguageCombo]),
+            ("Privacy and shared links", [FieldLabel(L.T("Private details in what you share")), PrivateCombo, CrashCheck, CrashCombo,
+                .. SolvivanLinks.CanShare ? new UIElement[] { FieldLabel(L.T("Shared links")), KeepLinksCombo, SharedLinksPanel } : []]),
+            ("Bug reports", [FieldLabel(L.T("Slack webhook")), Slack, FieldLabel(L.T("Slack bot token")), SlackBotToken, FieldLabel(L.T("Slack channel")), SlackChannel,
+                SubHeading("Jira"), FieldLabel(L.T("Site")), JiraUrl, FieldLabel(L.T("Email")), JiraEmail, FieldLabel(L.T("API token")), JiraToken, FieldLabel(L.T("Project key")), JiraProject,
+                SubHeading("Linear"), FieldLabel(L.T("API key")), LinearKey, FieldLabel(L.T("Team")), LinearTeam,
+                SubHeading("GitHub"), FieldLabel(L.T("Token")), GitHubToken, FieldLabel(L.T("Repository (owner/repo)")), GitHubRepo]),
+            ("Library and system", [AccountPanel, FieldLabel(L.T("Captures folder")), LibraryFolderText, ChangeFolderButton, CloudButtons,
                 StartWithWindows, AutoUpdate, NewsTips, SoundsCheck, PrinterButton, SearchButton]),
-            ("Look and language", [Field_(L.T("Appearance")), AppearanceCombo, Field_(L.T("Language")), LanguageCombo,
-                Field_(L.T("Annotation theme")), ThemeCombo, Field_(L.T("Brand colours")), BrandColors, Field_(L.T("Brand font")), BrandFont]),
+            ("Look and language", [FieldLabel(L.T("Appearance")), AppearanceCombo, FieldLabel(L.T("Language")), LanguageCombo,
+                FieldLabel(L.T("Annotation theme")), ThemeCombo, FieldLabel(L.T("Brand colours")), BrandColors, FieldLabel(L.T("Brand font")), BrandFont]),
         };
         Groups = new();
         var list = new StackPanel { Margin = new Thickness(16, 8, 16, 16) };
@@ -780,7 +780,7 @@ public sealed class SettingsWindow : Window
     {
         if ((PictureCopyCombo.SelectedItem as ComboBoxItem)?.Tag as string != "?" || _loading) return;
         var chosen = Prompt.Folder(this, "Save a copy of each picture to");
-        if (chosen == null) { PictureCopyCombo.SelectedItem = PictureCopyCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(OnIsPictureCopy); return; }
+        if (chosen == null) { PictureCopyCombo.SelectedItem = PictureCopyCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(IsPictureCopy); return; }
         var item = new ComboBoxItem { Content = chosen, Tag = chosen };
         PictureCopyCombo.Items.Insert(PictureCopyCombo.Items.Count - 1, item);
         PictureCopyCombo.SelectedItem = item;
@@ -1012,7 +1012,7 @@ public sealed class SettingsWindow : Window
         catch { SearchButton.Content = "Not changed (administrator approval needed)"; }
     }
 
-    private bool OnIsLanguage((string Code, string Name) l)
+    private bool IsLanguage((string Code, string Name) l)
     {
         return l.Code == _s.Language;
     }
@@ -1022,7 +1022,7 @@ public sealed class SettingsWindow : Window
         Dirty();
     }
 
-    private bool OnIsAppearance(ComboBoxItem i)
+    private bool IsAppearance(ComboBoxItem i)
     {
         return (string?)i.Tag == _s.Appearance;
     }
@@ -1047,12 +1047,12 @@ public sealed class SettingsWindow : Window
         Dirty();
     }
 
-    private bool OnIsPictureCopy(ComboBoxItem i)
+    private bool IsPictureCopy(ComboBoxItem i)
     {
         return (string?)i.Tag == (_s.PictureCopyFolder ?? "");
     }
 
-    private bool OnIsHoldSeconds(ComboBoxItem i)
+    private bool IsHoldSeconds(ComboBoxItem i)
     {
         return (int)i.Tag == _s.HoldSeconds;
     }
@@ -1062,7 +1062,7 @@ public sealed class SettingsWindow : Window
         Dirty();
     }
 
-    private bool OnIsRemember(ComboBoxItem i)
+    private bool IsMemorySeconds(ComboBoxItem i)
     {
         return (int)i.Tag == _s.ScreenMemorySeconds;
     }
@@ -1271,7 +1271,7 @@ public sealed class SettingsWindow : Window
     }
 
     /// <summary>The trimmed text, or null when it is blank.</summary>
-    internal static string? N(string? v)
+    internal static string? NullIfBlank(string? v)
     {
         return string.IsNullOrWhiteSpace(v) ? null : v.Trim();
     }
