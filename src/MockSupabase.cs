@@ -10,7 +10,7 @@ using System.Text.Json;
 internal sealed class MockSupabase : IDisposable
 {
     public string Url { get; }
-    private readonly HttpListener _l = new();
+    private readonly HttpListener _listener = new();
     /// <summary>
     /// Emails are matched without regard to case.
     /// </summary>
@@ -49,8 +49,8 @@ internal sealed class MockSupabase : IDisposable
         // less likely that two instances in one test run collide.
         var port = 17600 + Random.Shared.Next(300);
         Url = $"http://127.0.0.1:{port}";
-        _l.Prefixes.Add(Url + "/");
-        _l.Start();
+        _listener.Prefixes.Add(Url + "/");
+        _listener.Start();
         _ = Task.Run(Loop);
     }
 
@@ -95,12 +95,12 @@ internal sealed class MockSupabase : IDisposable
 
     private async Task Loop()
     {
-        while (_l.IsListening)
+        while (_listener.IsListening)
         {
             HttpListenerContext ctx;
             // GetContextAsync throws once Dispose stops the listener; breaking here ends the loop
             // instead of spinning.
-            try { ctx = await _l.GetContextAsync(); } catch { break; }
+            try { ctx = await _listener.GetContextAsync(); } catch { break; }
             // Any exception from a handler becomes a 500 whose message is the exception text, so a
             // test sees the failure rather than a hung request.
             try { Handle(ctx); }
@@ -123,7 +123,7 @@ internal sealed class MockSupabase : IDisposable
     public void Dispose()
     {
         // Dispose may run after the listener has already failed or closed, so errors are ignored.
-        try { _l.Stop(); _l.Close(); } catch { }
+        try { _listener.Stop(); _listener.Close(); } catch { }
     }
 
     // The server's memory of a session is what makes "sign out everywhere" mean something: one

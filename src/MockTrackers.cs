@@ -9,7 +9,7 @@ namespace Clip;
 /// fileUpload+PUT+header-replay order, GitHub is markdown-only, Slack 3-step, multipart field names).</summary>
 sealed class MockTrackers : IDisposable
 {
-    readonly HttpListener _l = new();
+    readonly HttpListener _listener = new();
     public string Url { get; }
     public sealed record Hit(string Method, string Path, string Auth, string ContentType, string Body, int Bytes, Dictionary<string, string> Headers);
     public readonly List<Hit> Hits = [];
@@ -20,17 +20,17 @@ sealed class MockTrackers : IDisposable
         // is no retry, so Start throws if the port is already taken.
         int port = 17900 + Random.Shared.Next(300);
         Url = $"http://127.0.0.1:{port}";
-        _l.Prefixes.Add(Url + "/");
-        _l.Start();
+        _listener.Prefixes.Add(Url + "/");
+        _listener.Start();
         _ = Task.Run(Loop);
     }
     async Task Loop()
     {
-        while (_l.IsListening)
+        while (_listener.IsListening)
         {
             HttpListenerContext ctx;
             // Stop or Close makes GetContextAsync throw, which is the only way the loop ends.
-            try { ctx = await _l.GetContextAsync(); } catch { break; }
+            try { ctx = await _listener.GetContextAsync(); } catch { break; }
             // Handle runs inline, so requests are served one at a time in arrival order, which
             // keeps Hits in call order; a handler exception becomes a 500 carrying the message
             // instead of killing the loop.
@@ -102,5 +102,5 @@ sealed class MockTrackers : IDisposable
         if (json != null) { var b = JsonSerializer.SerializeToUtf8Bytes(json); ctx.Response.ContentType = "application/json"; ctx.Response.OutputStream.Write(b); }
         ctx.Response.Close();
     }
-    public void Dispose() { try { _l.Stop(); _l.Close(); } catch { } }
+    public void Dispose() { try { _listener.Stop(); _listener.Close(); } catch { } }
 }

@@ -14,7 +14,7 @@ public static partial class SelfTestAll {
   bool picker = card.MicrosoftButton.IsVisible && !Descendants<TextBox>(card).Any()
    && !buttons.Any(b => TextOf(b).Contains("Google") || TextOf(b).Contains("Email"))
    && TextOf(card.NotNowButton) == "Not now"
-   && card.Title2.Text == "Solvivan, never miss the moment" && card != null && !card.Topmost;
+   && card.Heading.Text == "Solvivan, never miss the moment" && card != null && !card.Topmost;
   Shot(card, "account-signin.png");
   // a Microsoft account picker closed without an answer leaves the card as it was
   pickerAnswer = null; await card.MicrosoftAsync();

@@ -26,7 +26,7 @@ public sealed class AccountWindow : Window
     internal Button MicrosoftButton { get; private set; } = null!;
     internal Button NotNowButton { get; private set; } = null!;
     internal TextBlock Status { get; private set; } = null!;
-    internal TextBlock Title2 { get; private set; } = null!;
+    internal TextBlock Heading { get; private set; } = null!;
     internal bool Done { get; private set; }
     private readonly ContentControl _body = new();
 
@@ -295,12 +295,12 @@ public sealed class AccountWindow : Window
     private void Build(Step step)
     {
         var beforeEdit = step == Step.BeforeEdit;
-        Title2 = new TextBlock { Text = beforeEdit ? "Solvivan is free. Sign in once." : "Solvivan, never miss the moment", FontFamily = new FontFamily(Display), FontSize = 24, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
+        Heading = new TextBlock { Text = beforeEdit ? "Solvivan is free. Sign in once." : "Solvivan, never miss the moment", FontFamily = new FontFamily(Display), FontSize = 24, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
         var brand = new System.Windows.Controls.Image { Source = AppIcons.Window, Width = 56, Height = 56, VerticalAlignment = VerticalAlignment.Center };
         var logoRow = new DockPanel { Margin = new Thickness(0, 0, 0, 24) };
         DockPanel.SetDock(brand, Dock.Left);
         logoRow.Children.Add(brand);
-        logoRow.Children.Add(Title2);
+        logoRow.Children.Add(Heading);
         var cards = new StackPanel { Margin = new Thickness(2, 0, 0, 10) };
         if (beforeEdit)
         {

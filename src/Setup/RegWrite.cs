@@ -15,8 +15,8 @@ public static class RegWrite
     {
         using var k = Registry.CurrentUser.CreateSubKey(keyPath, true);
         var kind = value is int ? RegistryValueKind.DWord : RegistryValueKind.String;
-        var now = k.GetValue(name);
-        if (now is not null && k.GetValueKind(name) == kind && Equals(now, kind == RegistryValueKind.String ? value.ToString() : value))
+        var current = k.GetValue(name);
+        if (current is not null && k.GetValueKind(name) == kind && Equals(current, kind == RegistryValueKind.String ? value.ToString() : value))
             return false;
         k.SetValue(name, kind == RegistryValueKind.String ? value.ToString()! : value, kind);
         Writes++;

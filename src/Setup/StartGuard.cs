@@ -10,7 +10,7 @@ public static class StartGuard
     public static string? PathOverride;
     static string LogPath => PathOverride ?? Path.Combine(AppPaths.DataDir, "starts.log");
     static readonly TimeSpan Window = TimeSpan.FromMinutes(10);
-    static DateTime? _mine;
+    static DateTime? _thisStart;
 
     /// <summary>Set by the start that tripped the guard.</summary>
     public static bool Tripped { get; private set; }
@@ -22,11 +22,11 @@ public static class StartGuard
         try
         {
             var starts = Read().Where(t => utcNow - t < Window).Append(utcNow).ToList();
-            _mine = utcNow;
+            _thisStart = utcNow;
             if (starts.Count >= 3)
             {
                 Tripped = true;
-                _mine = null;
+                _thisStart = null;
                 File.Delete(LogPath);
                 return true;
             }
@@ -39,8 +39,8 @@ public static class StartGuard
     /// <summary>A normal close: this start no longer counts.</summary>
     public static void Finish()
     {
-        if (_mine is not { } mine) return;
-        _mine = null;
+        if (_thisStart is not { } mine) return;
+        _thisStart = null;
         try
         {
             var starts = Read();

@@ -119,7 +119,7 @@ public sealed class BugReport
         if (IncludeClicks && Clicks.Count > 0)
             s.Add(("Steps (clicks in the replay)",
                 string.Join("\n", Clicks.Select((c, i) =>
-                    $"{i + 1}. {c.Item1:0.0} s: {(c.Item4 ? "right-click" : "click")} at {c.Item2}, {c.Item3}"))));
+                    $"{i + 1}. {c.T:0.0} s: {(c.Right ? "right-click" : "click")} at {c.X}, {c.Y}"))));
         var where = new List<string>
         {
             "- App: " + App + (string.IsNullOrWhiteSpace(WindowTitle) ? "" : " \"" + WindowTitle + "\""),

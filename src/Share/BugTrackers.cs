@@ -45,16 +45,16 @@ public static class BugTrackers
 
     public static async Task<Sent> SendAsync(BugReport r, string destination)
     {
-        var ai = AiSettings.Load();
+        var s = AiSettings.Load();
         try
         {
             // Any name not listed, "Folder" included, saves to the folder.
             return destination switch
             {
-                "Jira" => await JiraAsync(r, ai),
-                "Linear" => await LinearAsync(r, ai),
-                "GitHub" => await GitHubAsync(r, ai),
-                "Slack" => await SlackAsync(r, ai),
+                "Jira" => await JiraAsync(r, s),
+                "Linear" => await LinearAsync(r, s),
+                "GitHub" => await GitHubAsync(r, s),
+                "Slack" => await SlackAsync(r, s),
                 "Copy" => Copy(r),
                 _ => SaveFolder(r),
             };
@@ -207,7 +207,7 @@ public static class BugTrackers
                          $"Linear has no team with the key \"{s.LinearTeam}\" (Settings → Bug reports).");
 
         // Each file is uploaded to Linear's storage and its asset URL goes into the description.
-        var imagePart = new Dictionary<string, string>();
+        var assetUrls = new Dictionary<string, string>();
         foreach (var f in r.Files())
         {
             var bytes = await File.ReadAllBytesAsync(f);
@@ -230,12 +230,12 @@ public static class BugTrackers
 
             // Keyed by file name without extension, e.g. "screenshot.png" gives "screenshot",
             // which is the key Markdown uses to place the asset URL.
-            imagePart[Path.GetFileNameWithoutExtension(f)] = up["assetUrl"]!.GetValue<string>();
+            assetUrls[Path.GetFileNameWithoutExtension(f)] = up["assetUrl"]!.GetValue<string>();
         }
 
         var issue = await LinearQuery(key,
             "mutation($i:IssueCreateInput!){issueCreate(input:$i){success issue{identifier url}}}",
-            new { i = new { teamId, title = r.Title, description = r.Markdown(imagePart) } });
+            new { i = new { teamId, title = r.Title, description = r.Markdown(assetUrls) } });
         var made = issue["issueCreate"]!["issue"]!;
         return new("Linear", made["url"]?.GetValue<string>(), $"Sent to Linear as {made["identifier"]}");
     }

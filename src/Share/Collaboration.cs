@@ -165,8 +165,8 @@ public static class Collaboration
                 // A segment opens a new group when it is the first or starts more than 0.8 s after
                 // the previous one ends; overlapping segments give a negative gap and never
                 // qualify.
-                var g = i == 0 || (segs[i].Start - segs[i - 1].End).TotalSeconds > 0.8;
-                if (segs[i].Start.TotalSeconds >= last && g)
+                var afterPause = i == 0 || (segs[i].Start - segs[i - 1].End).TotalSeconds > 0.8;
+                if (segs[i].Start.TotalSeconds >= last && afterPause)
                 {
                     var words = segs[i].Text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(6);
                     // The first chapter is pinned to 0 even if speech starts later, and its title

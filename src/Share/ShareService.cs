@@ -296,9 +296,9 @@ public static class ShareService
         string body = await resp.Content.ReadAsStringAsync(ct);
         // The response body is included so the user sees the server's own error text.
         if (!resp.IsSuccessStatusCode) throw new InvalidOperationException($"Upload failed ({(int)resp.StatusCode}): {body}");
-        using var doc_ = System.Text.Json.JsonDocument.Parse(body);
-        string url = doc_.RootElement.GetProperty("url").GetString()!;
-        return new UploadResult(url, doc_.RootElement.GetProperty("id").GetString()!, url + "/raw");
+        using var doc = System.Text.Json.JsonDocument.Parse(body);
+        string url = doc.RootElement.GetProperty("url").GetString()!;
+        return new UploadResult(url, doc.RootElement.GetProperty("id").GetString()!, url + "/raw");
     }
 
     /// <summary>Post to a Slack channel via an incoming-webhook URL configured in settings.</summary>

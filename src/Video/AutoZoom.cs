@@ -43,7 +43,7 @@ public static class AutoZoom
             result.Add((e.GetProperty("t").GetDouble(),
                         e.GetProperty("X").GetDouble(), e.GetProperty("Y").GetDouble()));
         }
-        return result.OrderBy(c => c.Item1).ToList();
+        return result.OrderBy(c => c.t).ToList();
     }
 
     // ——— the camera: zoom(t) and panned center(t), from the click log ———
@@ -55,7 +55,7 @@ public static class AutoZoom
         IReadOnlyList<(double t, double x, double y)> clicks, double t, int w, int h,
         double maxZoom = 1.8)
     {
-        const double innit = 0.45, hold = 1.6, outit = 0.6;
+        const double easeIn = 0.45, hold = 1.6, easeOut = 0.6;
 
         double zoom = 1, cx = w / 2.0, cy = h / 2.0;
         // group bursts of clicks (< holdGap apart) into one piece of activity
@@ -72,15 +72,15 @@ public static class AutoZoom
         }
         foreach (var b in bursts)
         {
-            // The zoom starts easing in innit seconds before the first click, so the camera is
+            // The zoom starts easing in easeIn seconds before the first click, so the camera is
             // already at full zoom when the click lands. Example: first click at 10.0s, last at
             // 12.0s gives start 9.55, full zoom 10.0–13.6, and back to 1× at 14.2.
-            double start = b[0].t - innit, end = b[^1].t + hold;
+            double start = b[0].t - easeIn, end = b[^1].t + hold;
             if (t < start) continue;                             // not reached yet
-            if (t > end + outit) continue;                       // long past this one
-            double amt = t < b[0].t ? Smooth((t - start) / innit)
+            if (t > end + easeOut) continue;                       // long past this one
+            double amt = t < b[0].t ? Smooth((t - start) / easeIn)
                        : t <= end   ? 1
-                                    : 1 - Smooth((t - end) / outit);
+                                    : 1 - Smooth((t - end) / easeOut);
             // zoom focus: between clicks inside the burst, glide to the newest click
             double fx = b[0].x, fy = b[0].y;
             for (int i = 0; i < b.Count; i++)

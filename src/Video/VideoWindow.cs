@@ -450,12 +450,12 @@ public sealed class VideoWindow : Window
 
     async Task SummaryAsync()
     {
-        var facts = await SegmentsAsync();
-        if (facts == null) return;                 // nothing spoken, message already set
+        var segs = await SegmentsAsync();
+        if (segs == null) return;                 // nothing spoken, message already set
         IsEnabled = false; _status.Text = (AiService is { Configured: true } ? AiService.Name + " is writing" : "Writing") + " a title and summary…";
         try
         {
-            var s = await VideoSummaries.MakeAsync(_path, facts, AiService);
+            var s = await VideoSummaries.MakeAsync(_path, segs, AiService);
             ShowSummary(s);
             _status.Text = s.ByAi ? "Title and summary added. They show under the video when you share a link."
                 : "Title and summary added from the first words (set up AI in Settings for better ones).";
@@ -470,9 +470,9 @@ public sealed class VideoWindow : Window
         var srt = Path.ChangeExtension(_path, ".srt");
         if (!File.Exists(srt)) await TranscribeAsync();
         if (!File.Exists(srt)) return null;
-        var facts = ParseSrt(File.ReadAllText(srt));
-        if (facts.Count == 0) { _status.Text = "No speech in this video."; return null; }
-        return facts;
+        var segs = ParseSrt(File.ReadAllText(srt));
+        if (segs.Count == 0) { _status.Text = "No speech in this video."; return null; }
+        return segs;
     }
 
     // Turn the video's speech into a guide: one step per screenshot, chosen from the transcript.
@@ -509,11 +509,11 @@ public sealed class VideoWindow : Window
         if (lang == null)
         {
             var pick = Prompt.Choose(this, "Captions in another language", "Translate the captions into:",
-                VideoSummaries.Languages.Select(l => l.Item2).ToArray());
+                VideoSummaries.Languages.Select(l => l.Name).ToArray());
             if (pick == null) return;
-            lang = VideoSummaries.Languages.First(l => l.Item2 == pick).Item1;
+            lang = VideoSummaries.Languages.First(l => l.Name == pick).Code;
         }
-        var name = VideoSummaries.Languages.FirstOrDefault(l => l.Item1 == lang).Item2 ?? lang;
+        var name = VideoSummaries.Languages.FirstOrDefault(l => l.Code == lang).Name ?? lang;
         IsEnabled = false;
         try
         {
@@ -521,7 +521,7 @@ public sealed class VideoWindow : Window
                 new Progress<double>(p => _status.Text = $"Translating the captions into {name}… {p:P0}"));
             var have = VideoSummaries.CaptionLanguages(_path);
             _status.Text = name + " captions saved. Viewers of a link can pick: "
-                + string.Join(", ", have.Select(c => VideoSummaries.Languages.First(l => l.Item1 == c).Item2)) + ".";
+                + string.Join(", ", have.Select(c => VideoSummaries.Languages.First(l => l.Code == c).Name)) + ".";
             // A shared video picks them up the next time it's uploaded
             if (SolvivanLinks.For(_path) is { Id: var id })
                 await LinkExtras.UploadAsync(id, _path);
@@ -579,9 +579,9 @@ public sealed class VideoWindow : Window
         _status.Text = (AiService is { Configured: true } ? AiService.Name + " is finding" : "Finding") + " chapters…";
         try
         {
-            var facts = ParseSrt(File.ReadAllText(srt));
-            ChapterList = await global::Clip.Share.Collaboration.MakeChaptersAsync(_path, facts, AiService);
-            ShowTranscript(facts);
+            var segs = ParseSrt(File.ReadAllText(srt));
+            ChapterList = await global::Clip.Share.Collaboration.MakeChaptersAsync(_path, segs, AiService);
+            ShowTranscript(segs);
             _status.Text = ChapterList.Count == 0 ? "No speech to make chapters from." : $"{ChapterList.Count} chapters: click one to jump there. They're included when you share a link.";
         }
         catch (Exception ex) { _status.Text = ex.Message; }
@@ -637,7 +637,7 @@ public sealed class VideoWindow : Window
     {
         if (!File.Exists(Path.ChangeExtension(_path, ".srt"))) await TranscribeAsync();
         if (!File.Exists(Path.ChangeExtension(_path, ".srt"))) return;
-        LastTextEditor = new TextEditWindow(_path, out_ => AddDerived(out_, "edited")) { Owner = this };
+        LastTextEditor = new TextEditWindow(_path, edited => AddDerived(edited, "edited")) { Owner = this };
         LastTextEditor.Show();
     }
 
