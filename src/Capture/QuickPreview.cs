@@ -104,7 +104,7 @@ public sealed class QuickPreview : Window {
         var close = BarKit.Icon("close", "Close", "Close: the picture stays in your library (right-click anywhere to put it all away)", 28);
         close.Focusable = false;
         EditButton.Click += (_, _) => { LastAction = "edit"; Dismiss(); _svc.OpenEditor(_doc); };
-        CopyButton.Click += (_, _) => { LastAction = "copy"; Toast.Show(SafeClipboard.SetImage(flat) ? "Copied: paste with Ctrl+V." : "Couldn't reach the clipboard (another app is using it). Try again in a moment.", 3000); Dismiss(); };
+        CopyButton.Click += (_, _) => { LastAction = "copy"; Toast.Show(SafeClipboard.SetImage(flat) ? "Copied: paste with Ctrl+V." : SafeClipboard.Busy, 3000); Dismiss(); };
         SaveButton.Click += (_, _) => { LastAction = "save"; _hide.Stop(); SaveAs(flat); Dismiss(); };
         ShareButton.Click += (_, _) => { LastAction = "share"; Dismiss(); _svc.OpenEditor(_doc).ShowShareMenu(); };
         LinkButton.Click += async (_, _) => { LastAction = "link"; await MakeLinkAsync(flat); };

@@ -236,12 +236,12 @@ public static class ImageOps
         int best = counts.MaxBy(kv => kv.Value).Key;
         // Unpacks the 5-bit bins back to 0..255 at each bin's centre: bin 31 gives 31*8+4 = 252,
         // bin 0 gives 4.
-        int br = (best & 31) * 8 + 4, bgc = ((best >> 5) & 31) * 8 + 4, bb = ((best >> 10) & 31) * 8 + 4;
+        int bgB = (best & 31) * 8 + 4, bgG = ((best >> 5) & 31) * 8 + 4, bgR = ((best >> 10) & 31) * 8 + 4;
 
         // Sum of the three channel differences against a limit of 1.5×tolerance (39 at the default
         // 26). Pixels that are already transparent never count as background, so the flood stops
         // at them.
-        bool IsBg(int i) => Math.Abs(px[i] - br) + Math.Abs(px[i + 1] - bgc) + Math.Abs(px[i + 2] - bb) <= tolerance * 3 / 2 && px[i + 3] > 0;
+        bool IsBg(int i) => Math.Abs(px[i] - bgB) + Math.Abs(px[i + 1] - bgG) + Math.Abs(px[i + 2] - bgR) <= tolerance * 3 / 2 && px[i + 3] > 0;
 
         var seen = new bool[w * h];
         var stack = new Stack<int>();
@@ -277,7 +277,7 @@ public static class ImageOps
                 // stays fully opaque.
                 if (!(seen[ai - 1] || seen[ai + 1] || seen[ai - w] || seen[ai + w])) continue;
                 int i = y * stride + x * 4;
-                int d = Math.Abs(px[i] - br) + Math.Abs(px[i + 1] - bgc) + Math.Abs(px[i + 2] - bb);
+                int d = Math.Abs(px[i] - bgB) + Math.Abs(px[i + 1] - bgG) + Math.Abs(px[i + 2] - bgR);
                 px[i + 3] = (byte)Math.Clamp(d * 255 / (tolerance * 6), 60, 255);
             }
 
@@ -304,7 +304,7 @@ public static class ImageOps
             counts[k] = counts.GetValueOrDefault(k) + 1;
         }
         int best = counts.MaxBy(kv => kv.Value).Key;
-        int br2 = (best & 31) * 8 + 4, bgc = ((best >> 5) & 31) * 8 + 4, bb = ((best >> 10) & 31) * 8 + 4;
+        int bgB = (best & 31) * 8 + 4, bgG = ((best >> 5) & 31) * 8 + 4, bgR = ((best >> 10) & 31) * 8 + 4;
 
         // diff mask at half resolution
         int mw = (w + 1) / 2, mh = (h + 1) / 2;
@@ -315,7 +315,7 @@ public static class ImageOps
                 int i = y * stride + x * 4;
                 // Sets a mask cell when the channel-difference sum from the background is over 36.
                 // The mask is at half resolution, so cell (cx,cy) covers pixel (2cx,2cy).
-                if (Math.Abs(px[i] - br2) + Math.Abs(px[i + 1] - bgc) + Math.Abs(px[i + 2] - bb) > 36)
+                if (Math.Abs(px[i] - bgB) + Math.Abs(px[i + 1] - bgG) + Math.Abs(px[i + 2] - bgR) > 36)
                     mask[(y / 2) * mw + x / 2] = true;
             }
 
