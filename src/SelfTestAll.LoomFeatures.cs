@@ -30,7 +30,7 @@ public static partial class SelfTestAll
 
     private static IntPtr WindowAt(SelfTestIntegration.Stage s)
         => GetAncestor(WindowFromPoint(new System.Drawing.Point(s.Region.X + s.Region.Width / 2,
-                                            s.Region.Y + s.Region.Height / 2)), 2 /* GA_ROOT */);
+                                            s.Region.Y + s.Region.Height / 2)), Capture.Native.GA_ROOT);
 
     private static async Task PhaseLoomAsync(CaptureService svc, ClipLibrary library)
     {

@@ -42,7 +42,7 @@ public static partial class SelfTestAll
         Task DragAsync(Point from, Point to) => Drag(from, to);
     }
 
-    /// <summary>The state of the library/file runs: the saved billing capture billing and the main editor.</summary>
+    /// <summary>The state of the library/file runs: the saved billing capture (billing) and the main editor.</summary>
     sealed partial class LibraryRun
     {
         public CaptureService svc;
