@@ -162,11 +162,9 @@ public partial class EditorWindow
 
     // ---------------------------------------------------------------- OCR / redaction
 
-    bool _ocrFailed;
-
-    async Task RunOcrAsync()
+    /// <summary>False when the text couldn't be read.</summary>
+    async Task<bool> RunOcrAsync()
     {
-        _ocrFailed = false;
         try
         {
             SetStatus("Reading text on-device…");
@@ -177,8 +175,9 @@ public partial class EditorWindow
             _dirty = true;
             // The word count is taken from the words returned by this OCR run.
             SetStatus($"Found {words.Count} words on-device.");
+            return true;
         }
-        catch (Exception ex) { _ocrFailed = true; SetStatus("OCR unavailable: " + ex.Message); }
+        catch (Exception ex) { SetStatus("OCR unavailable: " + ex.Message); return false; }
     }
 
     async void SmartRedact_Click(object sender, RoutedEventArgs e)
@@ -214,13 +213,9 @@ public partial class EditorWindow
         // Any mode other than "Off" and "Hide" falls through to asking the user.
         if (mode == "Off") return true;
 
-        if (_doc.Meta.OcrWords.Count == 0)
-        {
-            await RunOcrAsync();
-            if (_ocrFailed)
-                return Prompt.Ask(this, $"Text couldn't be read on-device, so this capture wasn't checked for sensitive content before sending to {where}.\n\nSend it anyway?",
-                    MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
-        }
+        if (_doc.Meta.OcrWords.Count == 0 && !await RunOcrAsync())
+            return Prompt.Ask(this, $"Text couldn't be read on-device, so this capture wasn't checked for sensitive content before sending to {where}.\n\nSend it anyway?",
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
         var hits = SmartRedact.Find(_doc.Meta.OcrWords);
         // Sharing always uses blackout, whatever redaction style the editor currently has.
         var adds = SmartRedactAnnotations(hits, RedactStyle.Blackout).Where(a => !AlreadyRedacted(a.Bounds)).ToList();
