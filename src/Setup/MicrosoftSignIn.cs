@@ -28,7 +28,7 @@ public static class MicrosoftSignIn
 
     static IPublicClientApplication? _app;
     static IntPtr _window;
-    // Set by ForgetAsync so the next sign-in skips the Windows account and shows a picker.
+    // Set by ForgetAsync so the next sign-in skips both quiet attempts and shows a picker.
     static bool _signedOut;
 
     /// <summary>
@@ -102,7 +102,7 @@ public static class MicrosoftSignIn
             // The second attempt uses the first account in MSAL's cache, also silently. With no
             // cached account it falls through.
             var account = (await app.GetAccountsAsync()).FirstOrDefault();
-            if (account is not null)
+            if (account is not null && !_signedOut)
                 return (await app.AcquireTokenSilent(Scopes, account).ExecuteAsync()).IdToken;
         }
         catch (MsalException)
