@@ -270,8 +270,14 @@ public static class Updater
         // copy the new version over the install folder, whatever it already holds
         if (!Retry(() => { CopyTree(source, target); if (backedUp) RemoveStale(source, target, backup); }))
         {
-            // put the old version back rather than leaving a half-copied install
-            if (backedUp) Retry(() => { CopyTree(backup, target); RemoveStale(backup, target, backup); });
+            // put the old version back rather than leaving a half-copied install; a file that
+            // won't copy is the locked one, which was never overwritten
+            if (backedUp)
+            {
+                foreach (var f in Directory.EnumerateFiles(backup, "*", SearchOption.AllDirectories))
+                    try { File.Copy(f, Path.Combine(target, Path.GetRelativePath(backup, f)), true); } catch { }
+                RemoveStale(backup, target, backup);
+            }
             return 1;
         }
 
