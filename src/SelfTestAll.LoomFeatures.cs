@@ -166,22 +166,22 @@ public static partial class SelfTestAll
         await Check2("hide private details in a video: the email is covered exactly while it's on screen; the sound and the rest stay",
             async () =>
             {
-                var spans = new List<VideoFilters.Blocked> { new(1.0, 2.4, new[] { new VideoFilters.Cover(320, 100, 440, 44) }) };
+                var spans = new List<VideoFilters.Blocked> { new(1.0, 2.4, new[] { new VideoFilters.Cover(130, 66, 510, 48) }) };
                 string covered = Path.Combine(_dir!, "private-test-private5.mp4");
                 var (n, frames) = await VideoFilters.ApplyAsync(privVideo, covered, spans);
                 var before = FrameAt(privVideo, 1.6);
                 var after = FrameAt(covered, 1.6);
                 // The cover must flatten the box (grey variance under 200) and be at least five
                 // times flatter than the same box before covering.
-                bool hidden = n >= 30 && GreyVariance(after, 320, 100, 440, 44) < 200 && GreyVariance(before, 320, 100, 440, 44) > GreyVariance(after, 320, 100, 440, 44) * 5;
+                bool hidden = n >= 30 && GreyVariance(after, 130, 66, 510, 48) < 200 && GreyVariance(before, 130, 66, 510, 48) > GreyVariance(after, 130, 66, 510, 48) * 5;
                 // This band sits outside the covered box and crosses the drawn text, so high
                 // variance there shows the rest of the frame was left alone.
-                bool keptElsewhere = GreyVariance(after, 0, 70, 320, 40) > 2000;
+                bool keptElsewhere = GreyVariance(after, 0, 70, 125, 40) > 2000;
                 // The clip is only 4 s long, so a span from 5 s to 6 s must cover no frames at
                 // all.
                 var (_, outside) = await VideoFilters.ApplyAsync(privVideo, Path.Combine(_dir!, "private-test-private6.mp4"),
-                    new List<VideoFilters.Blocked> { new(5.0, 6.0, new[] { new VideoFilters.Cover(320, 100, 440, 44) }) });   // nothing shows there
-                return (hidden && keptElsewhere && outside == 0, $"covered {n} frame(s) over the range exactly; range variance before {GreyVariance(before, 320, 100, 440, 44):0} after {GreyVariance(after, 320, 100, 440, 44):0}; empty range hid {outside}");
+                    new List<VideoFilters.Blocked> { new(5.0, 6.0, new[] { new VideoFilters.Cover(130, 66, 510, 48) }) });   // nothing shows there
+                return (hidden && keptElsewhere && outside == 0, $"covered {n} frame(s) over the range exactly; range variance before {GreyVariance(before, 130, 66, 510, 48):0} after {GreyVariance(after, 130, 66, 510, 48):0}; empty range hid {outside}");
             });
         await Check2("from the player: Enhance › Hide private details makes a new video beside it",
             async () =>
