@@ -158,6 +158,27 @@ public class UpdaterTests
         }
         finally { Updater.LaunchHook = null; Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void ApplyPutsTheOldVersionBackWhenALockedFileStopsTheCopy()
+    {
+        var root = Directory.CreateTempSubdirectory("apply-").FullName;
+        string target = Path.Combine(root, "app"), source = Path.Combine(root, "new"), locked = Path.Combine(target, "shell", "x.dll");
+        foreach (var (dir, text) in new[] { (target, "old"), (source, "new") })
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "shell"));
+            File.WriteAllText(Path.Combine(dir, "Solvivan.exe"), text);
+            File.WriteAllText(Path.Combine(dir, "shell", "x.dll"), text);
+        }
+        try
+        {
+            // read by another program: copied to the backup, but never overwritten
+            using (File.Open(locked, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(1, Updater.Apply(target, 0, "", restart: false, Path.Combine(root, "old"), source));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(target, "Solvivan.exe")));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
 
 [Collection("setup")]
