@@ -24,58 +24,58 @@ public static partial class SelfTestAll
         var (svc, library) = (run.svc, run.library);
         var vs = ScreenCapture.VirtualScreen;
         await Section("CAPTURE MODES");
-        await Check2("video: record, pause, resume and stop make a video with its thumbnail", run.Picker);
-        await Check2("another app's window is captured at its own size", () => run.OtherAppWindow(vs));
+        await CheckAsync("video: record, pause, resume and stop make a video with its thumbnail", run.RecordPauseResume);
+        await CheckAsync("another app's window is captured at its own size", () => run.OtherAppWindow(vs));
         using (var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300))
         {
-            await Check2("a dragged area becomes an image of that size", () => run.SelectionMode(stage, vs));
-            await Check2("a timed capture counts down on every screen, then shoots a clean screen", () => run.Timed(stage, vs));
+            await CheckAsync("a dragged area becomes an image of that size", () => run.SelectionMode(stage, vs));
+            await CheckAsync("a timed capture counts down on every screen, then shoots a clean screen", () => run.Timed(stage, vs));
         }
-        await Check2("full screen covers every monitor", () => run.FullScreen(vs));
+        await CheckAsync("full screen covers every monitor", () => run.FullScreen(vs));
 
         await Section("LIBRARY AND FILES");
         // The samples are the .snagx files the Snagit import finds in the folder it names (Documents\Snagit, with its subfolders).
         var snagit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Snagit");
-        var app = new LibraryRun { svc = svc, billing = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
+        var libraryRun = new LibraryRun { svc = svc, billing = run.doc, library = library, shot = run.shot, ed = svc.OpenEditor(ClipFile.Load(run.doc.FilePath)),
                            samples = Directory.Exists(snagit) ? Directory.GetFiles(snagit, "*.snagx", SearchOption.AllDirectories) : [] };
         await Settle();
-        await Check2("annotation themes recolour the palette; a brand font reaches the renderer", app.Colors);
-        await Check2("recent captures switch the editor", app.Recent);
-        Check("Snagit samples import", app.Samples);
-        Check("a .snagx export reads back", app.RoundTrip);
-        await Check2("WebP, HEIF, Excel, email draft and OneNote", app.OtherFormats);
-        await Check2("a two-page PDF imports as two searchable captures", app.PdfImportTest);
-        await Check2("a printed job becomes a capture", app.PrintTest);
-        await Check2("send from phone", app.PhoneDrop);
-        Check("batch resize and watermark", app.BatchTest);
-        await Check2("two recordings combine into one", app.MergeVideos);
-        Check("sort, website and tag filters, sidebar lists", app.Sortings);
-        await Check2("sharing hides private details first, without asking", app.NudgeTest);
-        await Check2("automatic updates: on by default, saved off and on", app.UpdateCheck);
+        await CheckAsync("annotation themes recolour the palette; a brand font reaches the renderer", libraryRun.Colors);
+        await CheckAsync("recent captures switch the editor", libraryRun.Recent);
+        Check("Snagit samples import", libraryRun.Samples);
+        Check("a .snagx export reads back", libraryRun.RoundTrip);
+        await CheckAsync("WebP, HEIF, Excel, email draft and OneNote", libraryRun.OtherFormats);
+        await CheckAsync("a two-page PDF imports as two searchable captures", libraryRun.PdfImportTest);
+        await CheckAsync("a printed job becomes a capture", libraryRun.PrintTest);
+        await CheckAsync("send from phone", libraryRun.PhoneDrop);
+        Check("batch resize and watermark", libraryRun.BatchTest);
+        await CheckAsync("two recordings combine into one", libraryRun.MergeVideos);
+        Check("sort, website and tag filters, sidebar lists", libraryRun.Sortings);
+        await CheckAsync("sharing hides private details first, without asking", libraryRun.NudgeTest);
+        await CheckAsync("automatic updates: on by default, saved off and on", libraryRun.UpdateCheck);
         _library = run.ShowLibrary();
-        await Check2("library window: search, view menu, sorting, info panel, new capture", () => Run(_library));
+        await CheckAsync("library window: search, view menu, sorting, info panel, new capture", () => CheckLibraryWindow(_library));
         foreach (var layout in new[] { "Horizontal", "Vertical", "Grid" })
-            await Check2($"combine three pictures: {layout}", () => TestMergeStack(layout));
-        Close(app.ed);
+            await CheckAsync($"combine three pictures: {layout}", () => TestMergeStack(layout));
+        Close(libraryRun.ed);
 
         // The summary, captions and step guide checks run once, in PhaseLoomAsync (SelfTestAll.LoomFeatures.cs).
         await Section("VIDEO: KEEP ONLY, CUT OUT");
         if (run.video != null)
         {
-            await Check2("Keep only this saves a trimmed video", () => TestVideoTask(run.video, library, "Keep only this", "(trimmed)"));
-            await Check2("Cut this part out saves a cut video", () => TestVideoTask(run.video, library, "Cut this part out", "(cut)"));
+            await CheckAsync("Keep only this saves a trimmed video", () => TestVideoTask(run.video, library, "Keep only this", "(trimmed)"));
+            await CheckAsync("Cut this part out saves a cut video", () => TestVideoTask(run.video, library, "Cut this part out", "(cut)"));
         }
 
         await Section("SETTINGS");
-        await Check2("the AI key test saves a working endpoint and explains a failing one", () => RunSettings(svc, run.mockAi));
-        await Check2("settings in eight groups, one open at a time, themes apply at once", () => TestSettingsGroups(svc));
+        await CheckAsync("the AI key test saves a working endpoint and explains a failing one", () => RunSettings(svc, run.mockAi));
+        await CheckAsync("settings in eight groups, one open at a time, themes apply at once", () => TestSettingsGroups(svc));
 
         await Section("NAMES, HOLD RING, TRANSCRIPT FILTER");
         Check("the old Clip folders move to the new name once", RenameOld);
         Check("dated names and safe file names", ProvesTheDatedNameShape);
         Check("the transcript filter drops tags, repeats and phantom lines", ProvesTheTranscriptFilter);
-        await Check2("the hold ring fills and shows the app icon", ProvesTheRingFills);
-        await Check2("the chooser closes when another window is clicked", ChooserClosesWhenClickingElsewhere);
+        await CheckAsync("the hold ring fills and shows the app icon", ProvesTheRingFills);
+        await CheckAsync("the chooser closes when another window is clicked", ChooserClosesWhenClickingElsewhere);
     }
 
     private sealed partial class LibraryRun

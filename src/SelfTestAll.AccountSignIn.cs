@@ -33,7 +33,7 @@ public static partial class SelfTestAll {
   bool versionSent = sb.LastVersion == Installer.CurrentVersion.ToString(3);
   // the settings page shows the one signed-in row, with Sign out under it
   Dialogs.WakeTaskHook = _ => {};
-  var sett = new SettingsWindow(null, app.svc); sett.Show(); await Settle();
+  var sett = new SettingsWindow(null, libraryRun.svc); sett.Show(); await Settle();
   bool settings = sett.AccountPanel.Visibility==Visibility.Visible && sett.AccountText.Text.Contains("lena.berg@example.com") && sett.AccountSignOut.IsVisible;
   sett.Close();
   return (picker && closedNotNow && signedIn && session && versionSent && settings,
@@ -90,7 +90,7 @@ public static partial class SelfTestAll {
   } finally { SignInNudge.Off=true; AccountWindow.WaitSeconds=pause; AccountWindow.Open?.Close(); }
  }
  /// <summary>An editor over the picture, opened the way the nudge test opens one.</summary>
- EditorWindow MakeEditor(BitmapSource pic) { var p = new NudgePicture { pic = pic }; return app.NudgeWindow(ref p); }
+ EditorWindow MakeEditor(BitmapSource pic) { var p = new NudgePicture { pic = pic }; return libraryRun.NudgeWindow(ref p); }
  }
 }
 }

@@ -79,10 +79,10 @@ public static partial class SelfTestAll
     private static EditorWindow? NewEditor(List<EditorWindow> before)
         => Application.Current.Windows.OfType<EditorWindow>().FirstOrDefault(e => e.IsVisible && !before.Contains(e));
 
-    private static LibraryItem? NewestVideo(Ctx all, int videos)
-        => all.library.Search("", 500, "video", null, null, null, null, "newest").Count <= videos
+    private static LibraryItem? NewestVideo(Ctx ctx, int videos)
+        => ctx.library.Search("", 500, "video", null, null, null, null, "newest").Count <= videos
             ? null
-            : all.library.Search("", 500, "video", null, null, null, null, "newest").OrderByDescending(g => g.CapturedAt).First();
+            : ctx.library.Search("", 500, "video", null, null, null, null, "newest").OrderByDescending(g => g.CapturedAt).First();
 
     private static bool ToFolder(CapturePreset p, string folder)
     {
@@ -161,51 +161,51 @@ public static partial class SelfTestAll
         return c.X >= scr.Left && c.X <= scr.Right && c.Y >= scr.Top && c.Y <= scr.Bottom;
     }
 
-    private static Int32Rect OnStage(Ctx all, SelfTestIntegration.Stage stage, int dx, int dy, int w, int h)
-        => new(stage.Region.X - all.vs.X + dx, stage.Region.Y - all.vs.Y + dy, w, h);
+    private static Int32Rect OnStage(Ctx ctx, SelfTestIntegration.Stage stage, int dx, int dy, int w, int h)
+        => new(stage.Region.X - ctx.vs.X + dx, stage.Region.Y - ctx.vs.Y + dy, w, h);
 
     /// <summary>A capture with the shadow effect on, then Reset: setup back to defaults, mode kept.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> ShadowThenReset(Ctx all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> ShadowThenReset(Ctx ctx, SelfTestIntegration.Stage stage)
     {
-        all.ToggleBox("Shadow", "Effect");
-        all.next = new Selection(OnStage(all, stage, 0, 0, 200, 120), null, null);
-        await all.cw.CaptureAsync();
-        bool shadow = all.svc.LastQuickCapture?.Page.Effects.Shadow ?? false;
-        all.ToggleBox("Reset", null);
+        ctx.ToggleBox("Shadow", "Effect");
+        ctx.next = new Selection(OnStage(ctx, stage, 0, 0, 200, 120), null, null);
+        await ctx.cw.CaptureAsync();
+        bool shadow = ctx.svc.LastQuickCapture?.Page.Effects.Shadow ?? false;
+        ctx.ToggleBox("Reset", null);
         CaptureSetup setup = AiSettings.Load().Capture;
         // Passes only when the shadow reached the capture and Reset restored effect, open-in and
         // share while leaving the Area mode selected.
-        return (shadow && setup.Effect == "None" && setup.OpenIn == "Editor" && setup.Share == "None" && all.cw.CurrentMode == "Area",
-            $"shadow on capture={shadow}, after reset: effect={setup.Effect}, save to={setup.OpenIn}, share={setup.Share}, mode kept={all.cw.CurrentMode}");
+        return (shadow && setup.Effect == "None" && setup.OpenIn == "Editor" && setup.Share == "None" && ctx.cw.CurrentMode == "Area",
+            $"shadow on capture={shadow}, after reset: effect={setup.Effect}, save to={setup.OpenIn}, share={setup.Share}, mode kept={ctx.cw.CurrentMode}");
     }
 
     /// <summary>All-in-One answered with Image opens the area in the editor.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneImage(Ctx all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneImage(Ctx ctx, SelfTestIntegration.Stage stage)
     {
-        all.cw.SelectMode("AllInOne");
-        all.svc.AllInOneHook = () => "Image";
-        all.next = new Selection(OnStage(all, stage, 20, 20, 260, 180), null, null);
-        await all.cw.CaptureAsync();
+        ctx.cw.SelectMode("AllInOne");
+        ctx.svc.AllInOneHook = () => "Image";
+        ctx.next = new Selection(OnStage(ctx, stage, 20, 20, 260, 180), null, null);
+        await ctx.cw.CaptureAsync();
         EditorWindow? editor = await NewestEditor(5000);
         var size = (editor?.Document.Original.PixelWidth, editor?.Document.Original.PixelHeight);
-        bool hinted = all.lastHint.StartsWith("All-in-One");
+        bool hinted = ctx.lastHint.StartsWith("All-in-One");
         Close(editor);
-        return (size == (260, 180) && hinted, $"editor image {size}, overlay hint \"{all.lastHint}\"");
+        return (size == (260, 180) && hinted, $"editor image {size}, overlay hint \"{ctx.lastHint}\"");
     }
 
     /// <summary>All-in-One answered with GIF records one GIF into the library.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneGif(Ctx all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> AllInOneGif(Ctx ctx, SelfTestIntegration.Stage stage)
     {
-        all.svc.AllInOneHook = () => "Gif";
-        all.next = new Selection(OnStage(all, stage, 0, 0, 320, 200), null, null);
-        int gifs = all.library.Search("", 500, "gif", null, null, null, null, "newest").Count;
-        System.Threading.Tasks.Task run = all.cw.CaptureAsync();
+        ctx.svc.AllInOneHook = () => "Gif";
+        ctx.next = new Selection(OnStage(ctx, stage, 0, 0, 320, 200), null, null);
+        int gifs = ctx.library.Search("", 500, "gif", null, null, null, null, "newest").Count;
+        System.Threading.Tasks.Task run = ctx.cw.CaptureAsync();
         RecorderBar? bar = await Until(() => Application.Current.Windows.OfType<RecorderBar>().FirstOrDefault(b => b.IsVisible), 6000);
         if (bar == null)
         {
             // The hook is cleared on this early return too, so later captures are not answered
             // with GIF.
-            all.svc.AllInOneHook = null;
+            ctx.svc.AllInOneHook = null;
             return (false, "recorder bar never appeared");
         }
         bool isGif = Descendants<TextBlock>(bar).Any(t => t.Text.Contains("GIF"));
@@ -216,34 +216,34 @@ public static partial class SelfTestAll
         Click(stop);
         // Waits for the capture task to finish so the library count below includes the new GIF.
         await run;
-        all.svc.AllInOneHook = null;
+        ctx.svc.AllInOneHook = null;
         foreach (VideoWindow player in Application.Current.Windows.OfType<VideoWindow>().ToList())
             player.Close();
-        int after = all.library.Search("", 500, "gif", null, null, null, null, "newest").Count;
+        int after = ctx.library.Search("", 500, "gif", null, null, null, null, "newest").Count;
         return (isGif && after == gifs + 1, $"bar says GIF={isGif}, GIFs {gifs} → {after}");
     }
 
     /// <summary>Record Area straight to the library with audio and pointer off and Screen Draw on.</summary>
-    private static async System.Threading.Tasks.Task<(bool, string)> RecordArea(Ctx all, SelfTestIntegration.Stage stage)
+    private static async System.Threading.Tasks.Task<(bool, string)> RecordArea(Ctx ctx, SelfTestIntegration.Stage stage)
     {
-        all.cw.SelectMode("RecordArea");
-        all.ToggleBox("Library only", null);
-        all.ToggleBox("Off", "Microphone");
-        all.SetBox("System audio", false, null);
-        all.SetBox("Show mouse pointer ", false, null);
-        all.SetBox("Start with Screen Draw on", true, null);
-        all.SetBox("Record as GIF (no sound)", false, null);
-        all.next = new Selection(OnStage(all, stage, 0, 0, 400, 240), null, null);
-        int videos = all.library.Search("", 500, "video", null, null, null, null, "newest").Count;
-        System.Threading.Tasks.Task run = all.cw.CaptureAsync();
+        ctx.cw.SelectMode("RecordArea");
+        ctx.ToggleBox("Library only", null);
+        ctx.ToggleBox("Off", "Microphone");
+        ctx.SetBox("System audio", false, null);
+        ctx.SetBox("Show mouse pointer ", false, null);
+        ctx.SetBox("Start with Screen Draw on", true, null);
+        ctx.SetBox("Record as GIF (no sound)", false, null);
+        ctx.next = new Selection(OnStage(ctx, stage, 0, 0, 400, 240), null, null);
+        int videos = ctx.library.Search("", 500, "video", null, null, null, null, "newest").Count;
+        System.Threading.Tasks.Task run = ctx.cw.CaptureAsync();
         RecorderBar? bar = await Until(() => Application.Current.Windows.OfType<RecorderBar>().FirstOrDefault(b => b.IsVisible), 6000);
         if (bar == null)
             return (false, "recorder bar never appeared");
         bool atOnce = bar.AutoStart;
-        bool aside = !all.cw.IsVisible;
+        bool aside = !ctx.cw.IsVisible;
         bool notModal = !System.Windows.Interop.ComponentDispatcher.IsThreadModal;
         await Settle();
-        bool trayRed = all.svc.TrayShowsRecording;
+        bool trayRed = ctx.svc.TrayShowsRecording;
         bool opts = bar.SystemAudioCheck.IsChecked == false && bar.MicCheck.IsChecked == false && bar.CursorCheck.IsChecked == false;
         // With AutoStart the recording begins by itself; pressing Record then could toggle it.
         if (!atOnce)
@@ -251,25 +251,25 @@ public static partial class SelfTestAll
         Button? stop = await Until(() => FindButton(bar, "■ Stop"), 6000);
         await System.Threading.Tasks.Task.Delay(400);
         // Read again after recording starts, since the bar may only step aside once it is running.
-        aside = !all.cw.IsVisible;
+        aside = !ctx.cw.IsVisible;
         bool drawing = bar.Draw?.Drawing ?? false;
         await System.Threading.Tasks.Task.Delay(1200);
         Click(stop);
         await run;
         await Settle();
-        bool back = all.cw.IsVisible;
+        bool back = ctx.cw.IsVisible;
         await Settle();
-        bool idle = !all.svc.TrayShowsRecording;
+        bool idle = !ctx.svc.TrayShowsRecording;
         bool player = Application.Current.Windows.OfType<VideoWindow>().Any(v => v.IsVisible);
-        int after = all.library.Search("", 500, "video", null, null, null, null, "newest").Count;
+        int after = ctx.library.Search("", 500, "video", null, null, null, null, "newest").Count;
         // Puts the shared settings back, so later tests start from the usual microphone, audio,
         // pointer, save target and mode.
-        all.ToggleBox("Windows default", "Microphone");
-        all.SetBox("System audio", true, null);
-        all.SetBox("Show mouse pointer ", true, null);
-        all.SetBox("Start with Screen Draw on", false, null);
-        all.ToggleBox("Solvivan Editor", null);
-        all.cw.SelectMode("Area");
+        ctx.ToggleBox("Windows default", "Microphone");
+        ctx.SetBox("System audio", true, null);
+        ctx.SetBox("Show mouse pointer ", true, null);
+        ctx.SetBox("Start with Screen Draw on", false, null);
+        ctx.ToggleBox("Solvivan Editor", null);
+        ctx.cw.SelectMode("Area");
         // The clip must go to the library only, so an opened player counts as a fail.
         return (aside && notModal && back && opts && drawing && !player && after == videos + 1 && trayRed && idle,
             $"tray red dot while recording={trayRed}, back to idle after={idle}, bar hidden while recording={aside}, other windows usable (not modal)={notModal}, bar back after={back}, audio/pointer off in recorder={opts}, Screen Draw on={drawing}, player opened={player}, videos {videos} → {after}");

@@ -194,7 +194,7 @@ public static partial class SelfTestAll
 		public string videoPath;
 		public Clip.Video.VideoWindow video;
 		public GuideWindow guideWin;
-		public EditorWindow ed1;
+		public EditorWindow editor;
 		public ClipDocument doc;
 		public AnnotationSurface surface;
 		public LibraryWindow lib;

@@ -83,12 +83,12 @@ public static partial class SelfTestAll
             && AiSettings.Load().Capture.ImageSelection == "Window");
 
         // The timer goes 3/5/10 s and back to off, and off leaves no delay set.
-        var seen = new List<string> { The() };
+        var seen = new List<string> { TimerCaption() };
         for (var i = 0; i < 4; i++)
         {
             Click(cw.TimerTile);
             await Settle();
-            seen.Add(The());
+            seen.Add(TimerCaption());
         }
         // Five labels are expected: the starting "Timer", three delays and "Timer" again after the
         // fourth click. Ending on off must also clear the delay flag.
@@ -109,7 +109,7 @@ public static partial class SelfTestAll
 
         // Reads the timer tile's caption, which is the second child of the tile's StackPanel; a
         // different tile layout makes these casts throw.
-        string The() => ((TextBlock)((StackPanel)cw.TimerTile.Content).Children[1]).Text;
+        string TimerCaption() => ((TextBlock)((StackPanel)cw.TimerTile.Content).Children[1]).Text;
 
         double RightOf(string id) => cw.ModeButtons[id]
             .TranslatePoint(new(cw.ModeButtons[id].ActualWidth, 0), cw).X;
@@ -439,38 +439,38 @@ public static partial class SelfTestAll
 
     /// <summary>The quick style tiles: twelve of them, a tile restyles the selected arrow, a theme changes
     /// the swatches and the tiles, and Crop shows a hint instead.</summary>
-    public static (bool ok, string detail) AnnotationPalette(EditorWindow le)
+    public static (bool ok, string detail) AnnotationPalette(EditorWindow editor)
     {
-        var tiles = le.QuickStyles.Children.OfType<Button>().Count();
+        var tiles = editor.QuickStyles.Children.OfType<Button>().Count();
 
         // A tile clicked with the arrow selected gives the arrow that tile's style.
-        le.Surface.SelectObject(le.Document.Page.Objects.First(o => o.Kind == ShapeKind.Arrow));
+        editor.Surface.SelectObject(editor.Document.Page.Objects.First(o => o.Kind == ShapeKind.Arrow));
         // The sixth tile is the one used for the arrow; its Tag holds the style it applies.
-        var arrowTile = le.QuickStyles.Children.OfType<Button>().ElementAt(5);
+        var arrowTile = editor.QuickStyles.Children.OfType<Button>().ElementAt(5);
         var tile = (FavoriteStyle)arrowTile.Tag;
         Click(arrowTile);
-        var kept = le.Document.Page.Objects.First(o => o.Kind == ShapeKind.Arrow);
+        var kept = editor.Document.Page.Objects.First(o => o.Kind == ShapeKind.Arrow);
         // The arrow must take the tile's colour and a stroke of 8, and must no longer be the
         // default red.
         var keptShape = kept.Color == tile.Color && kept.Stroke == 8 && kept.Color != "#E5484D";
 
         // A theme brings its own swatches and tiles.
-        le.SetTheme("Ocean");
-        var oceanFirst = (string)((Button)le.Swatches.Children[0]).Tag;
-        var oceanTile = ((FavoriteStyle)le.QuickStyles.Children.OfType<Button>().First().Tag).Color;
-        var themesListed = le.ThemeCombo.Items.Count >= 5;
-        le.SetTheme("Solvivan");
+        editor.SetTheme("Ocean");
+        var oceanFirst = (string)((Button)editor.Swatches.Children[0]).Tag;
+        var oceanTile = ((FavoriteStyle)editor.QuickStyles.Children.OfType<Button>().First().Tag).Color;
+        var themesListed = editor.ThemeCombo.Items.Count >= 5;
+        editor.SetTheme("Solvivan");
         // Switching back to Solvivan is expected to restore the red first swatch.
-        var solvivanFirst = (string)((Button)le.Swatches.Children[0]).Tag == "#E5484D";
+        var solvivanFirst = (string)((Button)editor.Swatches.Children[0]).Tag == "#E5484D";
 
         // Crop exposes no styles, so the hint goes in the tile's place instead of a row of empty fields.
-        le.Surface.Tool = Tool.Crop;
+        editor.Surface.Tool = Tool.Crop;
         // The tiles are rebuilt by hand after each tool change so that the row reflects the
         // current tool.
-        le.RebuildQuickStyles();
-        var hintShown = le.QuickStyles.Children.OfType<TextBlock>().Any();
-        le.Surface.Tool = Tool.Arrow;
-        le.RebuildQuickStyles();
+        editor.RebuildQuickStyles();
+        var hintShown = editor.QuickStyles.Children.OfType<TextBlock>().Any();
+        editor.Surface.Tool = Tool.Arrow;
+        editor.RebuildQuickStyles();
 
         return (tiles == 12 && keptShape && oceanFirst == "#0B5FFF" && oceanTile == "#0B5FFF"
             && themesListed && solvivanFirst && hintShown,

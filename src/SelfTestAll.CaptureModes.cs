@@ -26,7 +26,7 @@ namespace Clip
 		/// </summary>
 		static Int32Rect At(Int32Rect r, Int32Rect vs) => new(r.X - vs.X, r.Y - vs.Y, r.Width, r.Height);
 
-		internal async Task<(bool, string)> Picker()
+		internal async Task<(bool, string)> RecordPauseResume()
 		{
 			int before = library.Search("", 500, "video", null, null, null, null, "newest").Count;   // the run's earlier recordings
 			var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);

@@ -34,10 +34,10 @@ public static partial class SelfTestAll
         svc.SelectHook = run.PickSelection;
 
         await Section("CAPTURE");
-        await Check2("a cancelled capture adds nothing and brings the library back", run.CancelledCapture);
-        await Check2("scrolling capture stitches a long page", run.ScrollingShot);
-        await Check2("text capture puts the words on the clipboard", run.TextShot);
-        await Check2("the hold bar offers screenshot and video kinds", HoldBarKinds);
+        await CheckAsync("a cancelled capture adds nothing and brings the library back", run.CancelledCapture);
+        await CheckAsync("scrolling capture stitches a long page", run.ScrollingShot);
+        await CheckAsync("text capture puts the words on the clipboard", run.TextShot);
+        await CheckAsync("the hold bar offers screenshot and video kinds", HoldBarKinds);
 
         await Section("VIDEO");
         run.videoPath = await RecordStage(library);
@@ -46,19 +46,19 @@ public static partial class SelfTestAll
         if (run.video == null) Fail("the video window opens", "no video window");
         else
         {
-            await Check2("the video window opens and knows the length", async () => (await Until(run.VideoHasDuration, 5000) != null, $"{run.video.Duration}"));
-            await Check2("the transcript status is shown", run.TranscriptStatus);
-            await Check2("Play toggles", run.PlayToggles);
-            await Check2("a frame opens in the editor", run.FrameOpensEditor);
+            await CheckAsync("the video window opens and knows the length", async () => (await Until(run.VideoHasDuration, 5000) != null, $"{run.video.Duration}"));
+            await CheckAsync("the transcript status is shown", run.TranscriptStatus);
+            await CheckAsync("Play toggles", run.PlayToggles);
+            await CheckAsync("a frame opens in the editor", run.FrameOpensEditor);
         }
-        await Check2("no speech is heard in noise and tones", NoSpeechIsSilent);
-        if (run.video != null) await Check2("Transcribe runs, or asks for the speech model", run.CheckTranscribe);
+        await CheckAsync("no speech is heard in noise and tones", NoSpeechIsSilent);
+        if (run.video != null) await CheckAsync("Transcribe runs, or asks for the speech model", run.CheckTranscribe);
 
         await Section("TRAY, START-UP, SETTINGS");
-        await Check2("every tray menu entry does what it says", run.CheckTrayMenu);
-        await Check2("start-up entries are written once and put right", run.VerifyStartGuard);
-        await Check2("a start loop stops at the third start", run.VerifyStartGuardCounting);
-        await Check2("Cancel in Settings keeps the saved settings", run.VerifySettingsCancel);
+        await CheckAsync("every tray menu entry does what it says", run.CheckTrayMenu);
+        await CheckAsync("start-up entries are written once and put right", run.VerifyStartGuard);
+        await CheckAsync("a start loop stops at the third start", run.VerifyStartGuardCounting);
+        await CheckAsync("Cancel in Settings keeps the saved settings", run.VerifySettingsCancel);
 
         await Section("WINDOWS: FIT, KEYBOARD, CONTRAST");
         foreach (var (name, open) in new (string, Func<Window?>)[]
@@ -68,7 +68,7 @@ public static partial class SelfTestAll
             await WindowChecks(run, name, open());
         run.lib = run.ShowLibrary();
         await Settle();
-        await Check2("a recording opens from the library in an editor that fits", run.CheckEditorFromLibrary);
+        await CheckAsync("a recording opens from the library in an editor that fits", run.CheckEditorFromLibrary);
 
         await LibraryAndFilesAsync(run);
 

@@ -106,7 +106,7 @@ public static partial class SelfTestAll
         Prompt.SaveFileHook = (_, name) => { suggested = name; return target; };
         try
         {
-            le.SaveCmdExecute();
+            editor.SaveCmdExecute();
         }
         finally
         {
@@ -115,12 +115,12 @@ public static partial class SelfTestAll
         await Settle();
         // More than 1000 bytes rules out an empty or truncated file.
         bool written = File.Exists(target) && new FileInfo(target).Length > 1000;
-        bool closed = !le.IsVisible;
+        bool closed = !editor.IsVisible;
         AiSettings ai = AiSettings.Load();
         bool remembered = ai.LastSaveFolder == folder && ai.LastSaveExt == ".jpg";
         // re-opening suggests the remembered extension
-        bool stillThere = File.Exists(le.Document.FilePath);
-        var reopened = svc.OpenEditor(ClipFile.Load(le.Document.FilePath));
+        bool stillThere = File.Exists(editor.Document.FilePath);
+        var reopened = svc.OpenEditor(ClipFile.Load(editor.Document.FilePath));
         string? suggested2 = null;
         // Returning null plays the part of the user cancelling the dialog.
         Prompt.SaveFileHook = (_, name) => { suggested2 = name; return null; };   // cancel
@@ -173,8 +173,8 @@ public static partial class SelfTestAll
         var outFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(outPath);
         Windows.Storage.FileProperties.VideoProperties props = await outFile.Properties.GetVideoPropertiesAsync();
         Windows.Media.Editing.MediaClip outClip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(outFile);
-        var inProps = await Windows.Storage.StorageFile.GetFileFromPathAsync(item.Path);
-        Windows.Media.Editing.MediaClip inClip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(inProps);
+        var inFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(item.Path);
+        Windows.Media.Editing.MediaClip inClip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(inFile);
         // The durations are compared within 0.6 s to allow for re-encoding.
         double outSec = outClip.OriginalDuration.TotalSeconds, inSec = inClip.OriginalDuration.TotalSeconds;
         return (z0 < 1.01 && zIn > 1.5 && diff > 300 && Math.Abs(outSec - inSec) < 0.6 && props.Width != 0,

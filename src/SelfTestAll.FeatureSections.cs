@@ -24,35 +24,35 @@ public static partial class SelfTestAll
         await Settle();
 
         await Section("CAPTURE BAR");
-        await Check2("the capture bar: modes, timer and place", () => CaptureBar(cw));
-        await Check2("the capture bar can be dragged by its grip", () => ToolbarDrag(cw));
-        await Check2("closing the capture bar", () => ToolbarClose(cw));
-        await Check2("without a link server sharing still works", () => NoLinkServer(svc, cw));
-        await Check2("more ways to capture", () => CaptureMoreWays(cw));
-        await Check2("the options menu shows the sections of the mode", () => CaptureOptionsMenu(cw));
-        await Check2("a preset keeps the setting and is listed", () => CaptureExtras(svc, cw));
-        await Check2("the bar's place, keep on top and the shortcut", () => CaptureOnScreen(svc, cw));
+        await CheckAsync("the capture bar: modes, timer and place", () => CaptureBar(cw));
+        await CheckAsync("the capture bar can be dragged by its grip", () => ToolbarDrag(cw));
+        await CheckAsync("closing the capture bar", () => ToolbarClose(cw));
+        await CheckAsync("without a link server sharing still works", () => NoLinkServer(svc, cw));
+        await CheckAsync("more ways to capture", () => CaptureMoreWays(cw));
+        await CheckAsync("the options menu shows the sections of the mode", () => CaptureOptionsMenu(cw));
+        await CheckAsync("a preset keeps the setting and is listed", () => CaptureExtras(svc, cw));
+        await CheckAsync("the bar's place, keep on top and the shortcut", () => CaptureOnScreen(svc, cw));
 
         await Section("RECORD BAR, PICTURE COPIES, MEETING SETTINGS, TRAY");
-        await Check2("the record bar: buttons, options, redo, stop and throw away", ctx.RecordScreenOptions);
-        await Check2("a copy of each picture goes to the copies folder", ctx.PictureCopies);
-        await Check2("settings offer the offline speech model and language", ctx.MeetingSettings);
-        await Check2("the tray hides and shows the capture bar", ctx.TrayHideShow);
+        await CheckAsync("the record bar: buttons, options, redo, stop and throw away", ctx.RecordScreenOptions);
+        await CheckAsync("a copy of each picture goes to the copies folder", ctx.PictureCopies);
+        await CheckAsync("settings offer the offline speech model and language", ctx.MeetingSettings);
+        await CheckAsync("the tray hides and shows the capture bar", ctx.TrayHideShow);
 
         await Section("EDITOR: CROP, ZOOM, TOOL GROUPS");
         // A 2400×1500 picture holding an arrow inside the area the crop keeps.
         var big = new ClipDocument { Original = Solid(2400, 1500, Colors.White) };
         big.Page.Objects.Add(new Annotation { Kind = ShapeKind.Arrow, X1 = 600, Y1 = 400, X2 = 1100, Y2 = 700, Color = "#E5484D", Stroke = 6 });
-        var es = new EditorSession { le = svc.OpenEditor(big), cw = cw, svc = svc };
+        var es = new EditorSession { editor = svc.OpenEditor(big), cw = cw, svc = svc };
         await Settle();
-        await Check2("crop keeps the dragged part and can be undone", es.CropAsync);
-        await Check2("zoom to fit, 100% and 200%", es.ZoomAsync);
-        await Check2("the tool groups", es.GroupsAsync);
-        Check("the quick style tiles and themes", () => AnnotationPalette(es.le));
-        await Check2("chapters by AI and offline", es.ChaptersAsync);
-        await Check2("library, capture, copy all, recent and size from the editor", es.NavAsync);
-        es.le.MarkClean();
-        es.le.Close();
+        await CheckAsync("crop keeps the dragged part and can be undone", es.CropAsync);
+        await CheckAsync("zoom to fit, 100% and 200%", es.ZoomAsync);
+        await CheckAsync("the tool groups", es.GroupsAsync);
+        Check("the quick style tiles and themes", () => AnnotationPalette(es.editor));
+        await CheckAsync("chapters by AI and offline", es.ChaptersAsync);
+        await CheckAsync("library, capture, copy all, recent and size from the editor", es.NavAsync);
+        es.editor.MarkClean();
+        es.editor.Close();
 
         await Section("SOLVIVAN TEXT: FIND, REPLACE, MENUS, AI");
         // "beta" three times and a line broken in two, as the find and join checks expect.
@@ -60,23 +60,23 @@ public static partial class SelfTestAll
         await Settle();
         Check("find, wrap round, match case, replace one and all, undo", () => TextEditorOperations(text));
         Check("join lines and uppercase", () => TextEditorCaseAndJoin(text));
-        await Check2("every menu button opens a menu with items", () => Menus(text));
-        await Check2("AI › Summarize replaces the text and Undo brings it back", () => TranscriptAi(text));
+        await CheckAsync("every menu button opens a menu with items", () => Menus(text));
+        await CheckAsync("AI › Summarize replaces the text and Undo brings it back", () => TranscriptAi(text));
         ctx.text = text;
         Check("go to line, date, zoom, word wrap, font and status bar", ctx.Texts);
-        await Check2("text read from a picture is added", ctx.GrabText);
+        await CheckAsync("text read from a picture is added", ctx.GrabText);
         Check("save, new, open, copy all and print", ctx.NewSaveOpen);
         text.Close();
-        await Check2("grabbed text opens in Solvivan Text and goes on the clipboard", () => FitsInTheText(svc, ScreenCapture.VirtualScreen));
+        await CheckAsync("grabbed text opens in Solvivan Text and goes on the clipboard", () => FitsInTheText(svc, ScreenCapture.VirtualScreen));
         svc.SelectHook = run.PickSelection;  // the check above answers the selection itself
 
         await Section("REWIND QUALITY, PRIVATE DETAILS IN VIDEOS, MEETINGS");
-        await Check2("the screen tape saves the last seconds smoothly and readably", run.RewindMovie);
+        await CheckAsync("the screen tape saves the last seconds smoothly and readably", run.RewindMovie);
         run.privVideo = Path.Combine(_dir, "private-test.mp4");
         MakeTextVideo(run.privVideo);
-        await Check2("an email in a video is covered only while it shows", run.PrivacyCover);
-        await Check2("the video window hides private details", run.PrivacyWindow);
-        await Check2("meeting notes: who said what, action items, in the library", () => MeetingNotes(svc, run.library));
+        await CheckAsync("an email in a video is covered only while it shows", run.PrivacyCover);
+        await CheckAsync("the video window hides private details", run.PrivacyWindow);
+        await CheckAsync("meeting notes: who said what, action items, in the library", () => MeetingNotes(svc, run.library));
 
         await Section("VIDEO: MARKS + GIF OPTIONS");
         var clip = run.library.Search("", 500, "video", null, null, null, null, "newest").FirstOrDefault(v => File.Exists(v.Path) && !v.Path.Contains("("));
@@ -86,9 +86,9 @@ public static partial class SelfTestAll
             var vw = await Until(() => Application.Current.Windows.OfType<VideoWindow>().LastOrDefault(w => w.IsVisible), 4000);
             await Until(() => VideoLoaded(vw), 5000);
             var errorsBefore = Errors.Count;
-            await Check2("trim like on an iPhone: Trim shows the film strip with yellow edges; dragging them chooses the part; Keep/Cut only once a part is chosen; Cancel leaves", () => Trim(vw, errorsBefore));
-            await Check2("video player like the editor: Play · Trim · ✦ Enhance in the middle, the timeline and name under the video, Summary / Transcript / Chapters on the side, Copy · Share ▾ · Save as in the editor", () => PlayerLayout(vw));
-            await Check2("Make GIF options: small size, 5 fps, play once", () => Gif(vw));
+            await CheckAsync("trim like on an iPhone: Trim shows the film strip with yellow edges; dragging them chooses the part; Keep/Cut only once a part is chosen; Cancel leaves", () => Trim(vw, errorsBefore));
+            await CheckAsync("video player like the editor: Play · Trim · ✦ Enhance in the middle, the timeline and name under the video, Summary / Transcript / Chapters on the side, Copy · Share ▾ · Save as in the editor", () => PlayerLayout(vw));
+            await CheckAsync("Make GIF options: small size, 5 fps, play once", () => Gif(vw));
             vw?.Close();
         }
         else Fail("video marks", "no video in the library");
@@ -106,9 +106,9 @@ public static partial class SelfTestAll
         svc.SelectHook = (_, _, hint) => { ctx.lastHint = hint; return ctx.next; };
         try
         {
-            await Check2("Screen Draw + webcam bubble appear IN the recording (green box, magenta camera)", ctx.RecordAndDraw);
-            await Check2("Record camera only → camera video in the library", ctx.Camera);
-            await Check2("real webcam opens and delivers frames (nothing is recorded or saved)", async () =>
+            await CheckAsync("Screen Draw + webcam bubble appear IN the recording (green box, magenta camera)", ctx.RecordAndDraw);
+            await CheckAsync("Record camera only → camera video in the library", ctx.Camera);
+            await CheckAsync("real webcam opens and delivers frames (nothing is recorded or saved)", async () =>
             {
                 if (Environment.GetEnvironmentVariable("CLIP_SKIP_REAL_CAMERA") == "1")
                     return (true, "skipped (CLIP_SKIP_REAL_CAMERA=1: the camera is held by another process)");
@@ -144,13 +144,13 @@ public static partial class SelfTestAll
             ClipFile.Save(ctx.billing, AppPaths.NewCapturePath(ctx.billing.Meta.CapturedAt));
             run.library.Upsert(ctx.billing);
             ctx.ed = svc.OpenEditor(ctx.billing);
-            ctx.s = ctx.ed.Surface;
+            ctx.surface = ctx.ed.Surface;
             await Settle();
             Check("Smart Move: click the red banner → it's lifted, the gap is filled, it can be dragged elsewhere", ctx.MoveFlow);
-            await Check2("Text Replace: click \"Maria Kovacs\" → retyped as \"Jane Doe\" in the same colour; OCR of the export agrees", ctx.ReplaceEditFlow);
+            await CheckAsync("Text Replace: click \"Maria Kovacs\" → retyped as \"Jane Doe\" in the same colour; OCR of the export agrees", ctx.ReplaceEditFlow);
             Check("stickers (badges, cursors) and step styles 1-2-3 / A-B-C / a-b-c / I-II-III", ctx.StampsFlow);
             Check("favorites: save the current tool + style, re-apply it in one click, remove it", ctx.FavouritesFlow);
-            await Check2("Share: pin to screen, save to a cloud folder, export Word + PowerPoint (valid Office files)", ctx.PinAndExportFlow);
+            await CheckAsync("Share: pin to screen, save to a cloud folder, export Word + PowerPoint (valid Office files)", ctx.PinAndExportFlow);
             ctx.ed.MarkClean();
             ctx.ed.Close();
         }
@@ -164,8 +164,8 @@ public static partial class SelfTestAll
         await Section("LIBRARY: TEMPLATES");
         var lib = svc.ShowLibrary();
         foreach (var template in TemplateBuilder.Names)
-            await Check2("template: " + template, () => Template(lib, SelectItems, template));
-        await Check2("scrolling a page with a fixed sidebar and a header that changes: measured on the part that moves, the sidebar not repeated", async () =>
+            await CheckAsync("template: " + template, () => Template(lib, SelectItems, template));
+        await CheckAsync("scrolling a page with a fixed sidebar and a header that changes: measured on the part that moves, the sidebar not repeated", async () =>
         {
             // A sidebar that never moves and a header that changes as the
             // page loads: the view must be measured on the column that
@@ -238,38 +238,38 @@ public static partial class SelfTestAll
             // Sidebar rows are sampled every tenth row from row 420 down, at column 490.
             for (var r = 420; r < got.Height; r += 10)
             {
-                var bluePx = got.Px[(r * got.Width + 450 + 40) * 4 + 1];
-                if (bluePx >= 120 && bluePx < 170 && got.Px[(r * got.Width + 450 + 40) * 4] == 200) doubled++;
+                var greenPx = got.Px[(r * got.Width + 450 + 40) * 4 + 1];
+                if (greenPx >= 120 && greenPx < 170 && got.Px[(r * got.Width + 450 + 40) * 4] == 200) doubled++;
             }
             // A pass needs the full 2400 rows, no wrong page row, no repeated sidebar row, and the
             // last view measured on the moving part.
             return (got.Height == h && wrong == 0 && doubled == 0 && stitcher.LastSticky,
                 $"{steps} steps, {got.Height} px tall (page {h}), page rows wrong={wrong}, sidebar repeated below the first view in {doubled} places, measured on the moving part={stitcher.LastSticky}, wheel aimed at {stitcher.MovingCentre:0.00} across");
         });
-        await Check2("scrolling capture: Esc part-way finishes there and the editor opens with what was scrolled", () => Scroll(svc, ScreenCapture.VirtualScreen, sel => run.next = sel));
+        await CheckAsync("scrolling capture: Esc part-way finishes there and the editor opens with what was scrolled", () => Scroll(svc, ScreenCapture.VirtualScreen, sel => run.next = sel));
 
         await Section("SHARING, EXPLORER, LANGUAGES, PICTURES, ICONS, THE GUIDE");
-        (_svc, _lib, _d) = (svc, run.library, run.doc);
-        await Check2("sharing a link asks about private details first: Cancel stops, Yes redacts and uploads", ShareAppliesTheOwnersRedactions);
-        await Check2("Explorer makes a thumbnail of a .clip and reads its properties", ExplorerShowsAPicture);
-        await Check2("the editor, library, capture bar and settings speak German, French, Spanish, Italian and Chinese", SharingSaysItCameFromSolvivan);
-        await Check2("Italian and Chinese are offered and the restart is asked in that language", LanguageOffersMoreThanEnglish);
-        await Check2("captures are saved as pictures beside a hidden project folder", CapturesAreSavedAsPictures);
+        (_svc, _lib, _billing) = (svc, run.library, run.doc);
+        await CheckAsync("sharing a link asks about private details first: Cancel stops, Yes redacts and uploads", ShareAppliesTheOwnersRedactions);
+        await CheckAsync("Explorer makes a thumbnail of a .clip and reads its properties", ExplorerShowsAPicture);
+        await CheckAsync("the editor, library, capture bar and settings speak German, French, Spanish, Italian and Chinese", SharingSaysItCameFromSolvivan);
+        await CheckAsync("Italian and Chinese are offered and the restart is asked in that language", LanguageOffersMoreThanEnglish);
+        await CheckAsync("captures are saved as pictures beside a hidden project folder", CapturesAreSavedAsPictures);
         Check("Solvivan has an icon of its own, the tray icon suits the taskbar", SolvivanHasAnIconOfItsOwn);
-        await Check2("the hold lasts three seconds by default", PrintScreenHoldDefaultsToThree);
-        await Check2("picture verbs, the jump list, app links and the guide's tips one at a time", TheGuideSettlesInTurnWithOnlySay);
+        await CheckAsync("the hold lasts three seconds by default", PrintScreenHoldDefaultsToThree);
+        await CheckAsync("picture verbs, the jump list, app links and the guide's tips one at a time", GuideTipsComeOneAtATime);
 
         await Section("SETTINGS, BUG REPORTS");
-        await Check2("screen memory settings apply at once", run.MemorySettings);
-        await Check2("a bug report hides private details and marks the clicks", run.BugReport);
+        await CheckAsync("screen memory settings apply at once", run.MemorySettings);
+        await CheckAsync("a bug report hides private details and marks the clicks", run.BugReport);
         // The bug report check clears the selection hook it set and leaves its answer to the all-in-one menu.
         svc.SelectHook = run.PickSelection;
         svc.AllInOneHook = null;
-        await Check2("a bug report goes to Jira, Linear, GitHub, Slack and the clipboard", run.SendToTrackers);
+        await CheckAsync("a bug report goes to Jira, Linear, GitHub, Slack and the clipboard", run.SendToTrackers);
         await WindowChecks(run, "bug report", run.OpenReport());
 
         await Section("EDIT A VIDEO BY ITS TEXT");
-        await Check2("removing words from the transcript cuts them from the video", () => RunTextEdit(svc));
+        await CheckAsync("removing words from the transcript cuts them from the video", () => RunTextEdit(svc));
 
         await Section("TEAM SERVER, SEMANTIC SEARCH");
         foreach (var (name, ok, detail) in await RunAsync(svc, new Progress<string>()))

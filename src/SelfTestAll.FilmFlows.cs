@@ -30,7 +30,7 @@ namespace Clip;
 /// cursor-driven flows.</summary>
 public static partial class SelfTestAll
 {
-    private static System.Drawing.Point Corner(FrameworkElement el, double fx, double fy, double dx = 0, double dy = 0)
+    private static System.Drawing.Point PointAt(FrameworkElement el, double fx, double fy, double dx = 0, double dy = 0)
     {
         var p = el.PointToScreen(new WpfPoint(el.ActualWidth * fx, el.ActualHeight * fy));
         return new System.Drawing.Point((int)(p.X + dx), (int)(p.Y + dy));
@@ -82,7 +82,7 @@ public static partial class SelfTestAll
 
         // The drag starts 6 pixels above and left of the card and ends at 78% of its height, so
         // the selection takes in the card's edge but not its lower part.
-        System.Drawing.Point from = Corner(cardBox, 0, 0, -6, -6);
+        System.Drawing.Point from = PointAt(cardBox, 0, 0, -6, -6);
         await Glide(from.X, from.Y, 800);
         await Task.Delay(300);
         LeftButton(true);
@@ -97,7 +97,7 @@ public static partial class SelfTestAll
             6000);
         await Task.Delay(250);
 
-        var to = Corner(cardBox, 1, 0.78, 6);
+        var to = PointAt(cardBox, 1, 0.78, 6);
         await Glide(to.X, to.Y, 900);
         await Task.Delay(200);
         LeftButton(false);
@@ -134,7 +134,7 @@ public static partial class SelfTestAll
         await camera("start");
         await Task.Delay(500);
 
-        await HoldAndDrag(Corner(cardBox, 0, 0, -6, -6), Corner(cardBox, 1, 0.78, 6));
+        await HoldAndDrag(PointAt(cardBox, 0, 0, -6, -6), PointAt(cardBox, 1, 0.78, 6));
 
         await Task.Delay(900);
         await camera("capture-chooser");
@@ -166,10 +166,10 @@ public static partial class SelfTestAll
         FrameworkElement? box = title == null ? null : (FrameworkElement)VisualTreeHelper.GetParent(title);
         // Without the banner title the drag falls back to a fixed area of the app, from 5%,12% to
         // 60%,50% of its size.
-        if (box is null) return (Corner(set.App, 0.05, 0.12), Corner(set.App, 0.6, 0.5));
+        if (box is null) return (PointAt(set.App, 0.05, 0.12), PointAt(set.App, 0.6, 0.5));
         // The box is padded by 10 to 14 pixels at the sides and 150 below, so the selection
         // reaches past the banner.
-        return (Corner(box, 0, 0, -10, -12), Corner(box, 1, 1, 14, 150));
+        return (PointAt(box, 0, 0, -10, -12), PointAt(box, 1, 1, 14, 150));
     }
 
     /// <summary>Capture a persistent app card through the normal region-selection flow.</summary>
@@ -294,7 +294,7 @@ public static partial class SelfTestAll
         toast.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250)));
         await Task.Delay(1200);
 
-        await HoldAndDrag(Corner(set.App, 0.06, 0.09), Corner(set.App, 0.97, 0.66));
+        await HoldAndDrag(PointAt(set.App, 0.06, 0.09), PointAt(set.App, 0.97, 0.66));
         WpfButton? rewind = await ChooserButton("Rewind");
         await Task.Delay(900);
         await camera("rewind-chooser");
@@ -375,11 +375,11 @@ public static partial class SelfTestAll
         try
         {
             FrameworkElement cardBox = (FrameworkElement)((FrameworkElement)Find<TextBlock>(set.App, t => t.Text == "Deploy failed")!.Parent).Parent;
-            var (from, to) = (Corner(cardBox, 0, 0), Corner(cardBox, 1, 1));
+            var (from, to) = (PointAt(cardBox, 0, 0), PointAt(cardBox, 1, 1));
             Int32Rect vs = ScreenCapture.VirtualScreen;
 
             // The rectangle is shifted by the virtual-screen origin because the hook's selection
-            // is relative to the virtual screen, while Corner returns screen coordinates; with a
+            // is relative to the virtual screen, while PointAt returns screen coordinates; with a
             // monitor left of the primary, vs.X is negative and an unshifted rectangle would land
             // off target.
             svc.SelectHook = (_, _, _) => new Selection(new Int32Rect(from.X - vs.X, from.Y - vs.Y, to.X - from.X, to.Y - from.Y), null, null);
@@ -469,12 +469,12 @@ public static partial class SelfTestAll
         Clip.Capture.Native.RECT r = Clip.Capture.Native.FrameBounds(new WindowInteropHelper(w).Handle);
         // Forty-eight pixels of desktop around the frame keep the drop shadow in the picture.
         const int pad = 48;
-        System.Drawing.Rectangle vs = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
+        System.Drawing.Rectangle primary = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
         // The padded frame is clamped to the primary screen, so a window pushed partly off it
         // still gives a positive width and height; ScreenCapture is assumed to take the same
         // screen coordinates.
-        int l = Math.Max(vs.Left, r.Left - pad), t = Math.Max(vs.Top, r.Top - pad);
-        int ri = Math.Min(vs.Right, r.Right + pad), b = Math.Min(vs.Bottom, r.Bottom + pad);
+        int l = Math.Max(primary.Left, r.Left - pad), t = Math.Max(primary.Top, r.Top - pad);
+        int ri = Math.Min(primary.Right, r.Right + pad), b = Math.Min(primary.Bottom, r.Bottom + pad);
         Int32Rect box = new(l, t, ri - l, b - t);
         var src = ScreenCapture.CaptureRect(box);
         var enc = new JpegBitmapEncoder { QualityLevel = 90 };

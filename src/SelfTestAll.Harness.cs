@@ -14,7 +14,7 @@ using static Clip.Dialogs;
 
 namespace Clip;
 
-/// <summary>The harness the self-test pieces share: counters, dialog answers, Check2/Case/Assert and small
+/// <summary>The harness the self-test pieces share: counters, dialog answers, CheckAsync/Case/Assert and small
 /// helpers that have no other copy in the pieces.</summary>
 public static partial class SelfTestAll
 {
@@ -58,7 +58,7 @@ public static partial class SelfTestAll
     static Func<string, string[]?>? Open;
 
     /// <summary>The async twin of Check: same filter, count, log line and rewrite of the log.</summary>
-    static async Task Check2(string name, Func<Task<(bool ok, string detail)>> test)
+    static async Task CheckAsync(string name, Func<Task<(bool ok, string detail)>> test)
     {
         string filter = Environment.GetEnvironmentVariable("CLIP_TEST_FILTER") ?? "";
         if (filter.Length > 0 && !filter.Split('|').Any(o => name.Contains(o, StringComparison.OrdinalIgnoreCase)))

@@ -39,7 +39,7 @@ public static partial class SelfTestAll
     /// the same 600-pixel width starting at row offset. The page must hold at least offset + 400
     /// rows, or the block copy throws.
     /// </summary>
-    static ScrollingCapture.Frame Fr(int offset, bool header, byte[] page)
+    static ScrollingCapture.Frame ScrollFrame(int offset, bool header, byte[] page)
     {
         var raw = new byte[600 * 400 * 4];
         // Each row is 600 * 4 = 2400 bytes, so an offset of 100 starts the copy at byte 240000 of
@@ -96,7 +96,7 @@ public static partial class SelfTestAll
 
     /// <summary>Loads the saved AI settings, lets <paramref name="change"/> adjust them,
     /// and saves them back.</summary>
-    static void Point(Action<AiSettings> change)
+    static void EditSettings(Action<AiSettings> change)
     {
         var settings = AiSettings.Load();
         change(settings);
@@ -136,7 +136,7 @@ public static partial class SelfTestAll
     }
 
     /// <summary>True when the bytes carry an 'ftyp' box type at offset 4, as an MP4 or MOV does.</summary>
-    static bool Fourcc(byte[] b) => b.Length > 12 && Encoding.ASCII.GetString(b, 4, 4) == "ftyp";
+    static bool HasFtypBox(byte[] b) => b.Length > 12 && Encoding.ASCII.GetString(b, 4, 4) == "ftyp";
 
     /// <summary>The BGRA bytes of one decoded pixel of an image file.</summary>
     static byte[] PixelAt(string file, int x, int y)
@@ -370,7 +370,7 @@ public static partial class SelfTestAll
     /// records every request, and refuses everything else.</summary>
     sealed class FakeServer : IDisposable
     {
-        readonly HttpListener _l = new();
+        readonly HttpListener _listener = new();
         public string Url { get; }
         public List<(string path, string body)> Requests { get; } = [];
         public IEnumerable<string> Paths => Requests.Select(r => r.path);
@@ -381,17 +381,17 @@ public static partial class SelfTestAll
             // to collide.
             int port = 19600 + Random.Shared.Next(300);
             Url = $"http://127.0.0.1:{port}";
-            _l.Prefixes.Add(Url + "/");
-            _l.Start();
+            _listener.Prefixes.Add(Url + "/");
+            _listener.Start();
             // The accept loop runs on a pool thread. Requests is appended under its own lock, so
             // readers on other threads should take the same lock.
             _ = Task.Run(async () =>
             {
-                while (_l.IsListening)
+                while (_listener.IsListening)
                 {
                     HttpListenerContext ctx;
                     // GetContextAsync throws once Stop is called, which ends the loop.
-                    try { ctx = await _l.GetContextAsync(); } catch { break; }
+                    try { ctx = await _listener.GetContextAsync(); } catch { break; }
                     // Latin1 maps every byte to one character, so binary request bodies are kept
                     // byte for byte.
                     var body = await new StreamReader(ctx.Request.InputStream, Encoding.Latin1).ReadToEndAsync();
@@ -409,7 +409,7 @@ public static partial class SelfTestAll
             });
         }
 
-        public void Dispose() => _l.Stop();
+        public void Dispose() => _listener.Stop();
     }
 
     sealed partial class Set : IDisposable

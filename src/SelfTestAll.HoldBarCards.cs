@@ -71,7 +71,7 @@ public static partial class SelfTestAll
                 // This runs inside the save hook, so it sees the card as it is while the location
                 // is being asked for; more than 5000 counted card pixels means the picture is
                 // still drawn, not just loaded.
-                try { previewDuringDialog = pv.IsLoaded && pv.IsVisible && new PreviewOracle(pv.Thumb.Source as BitmapSource).CountCard() > 5000; }
+                try { previewDuringDialog = pv.IsLoaded && pv.IsVisible && new PreviewOracle(pv.Thumb.Source as BitmapSource).CountOpaquePixels() > 5000; }
                 catch (Exception ex) { Errors.Add("selftest pv seen: " + ex.Message); }
                 return target;
             };
@@ -122,7 +122,7 @@ public static partial class SelfTestAll
             if (pv == null) return (false, "no picture (2)");
             await Task.Delay(300);
             var before = svc.LastQuickCapture?.FilePath;
-            var oldB = new Size(pv.ActualWidth, pv.ActualHeight);
+            var oldSize = new Size(pv.ActualWidth, pv.ActualHeight);
             double oldW = ch.ActualWidth;
             Press(ch.VideoKind);
             // Waits for a visible card with a real width, since a card that exists but is not laid
@@ -140,24 +140,24 @@ public static partial class SelfTestAll
             if (rc == null) return (false, string.Join(", ", notes));
             // Sizes may differ by up to 1.5 px, allowing for layout rounding between the two
             // cards.
-            Check($"same size as the picture card ({oldB.Width:0}×{oldB.Height:0} / {rc.ActualWidth:0}×{rc.ActualHeight:0})",
-                Math.Abs(rc.ActualWidth - oldB.Width) < 1.5 && Math.Abs(rc.ActualHeight - oldB.Height) < 1.5);
+            Check($"same size as the picture card ({oldSize.Width:0}×{oldSize.Height:0} / {rc.ActualWidth:0}×{rc.ActualHeight:0})",
+                Math.Abs(rc.ActualWidth - oldSize.Width) < 1.5 && Math.Abs(rc.ActualHeight - oldSize.Height) < 1.5);
             Check($"bar keeps its width ({oldW:0} / {ch.ActualWidth:0})", Math.Abs(ch.ActualWidth - oldW) < 1);
             Check("Record is red", rc.RecordButton.Foreground is SolidColorBrush cf
                 && cf.Color == System.Windows.Media.Color.FromRgb(229, 72, 77));
             Snap(rc, "hold-video-card-" + (Theme.IsDark ? "dark" : "light") + ".png");
 
             //3b. Screen/Area: an existing card CHANGES size in place
-            var oldRec = rc.Area;
+            var oldArea = rc.Area;
             // Screen then Area must change the same card in place: the whole screen is larger in
             // both directions, and Area must give back exactly the first rectangle.
             Press(ch.Way("Screen"));
             await Settle();
-            var nowRec = rc.Area;
+            var screenArea = rc.Area;
             Press(ch.Way("Area"));
             await Settle();
-            Check($"Screen → whole screen ({nowRec.Width}×{nowRec.Height}), Area → back",
-                nowRec.Width > oldRec.Width && nowRec.Height > oldRec.Height && rc.Area == oldRec);
+            Check($"Screen → whole screen ({screenArea.Width}×{screenArea.Height}), Area → back",
+                screenArea.Width > oldArea.Width && screenArea.Height > oldArea.Height && rc.Area == oldArea);
 
             //4. Esc → back to the picture
             ch.Activate(); await Task.Delay(100); PressEscape(ch);
@@ -347,7 +347,7 @@ public static partial class SelfTestAll
     sealed class PreviewOracle(BitmapSource pic)
     {
         /// <summary>Opaque pixels of the picture; a picture that is not drawn has none.</summary>
-        public int CountCard()
+        public int CountOpaquePixels()
         {
             var bgra = new FormatConvertedBitmap(pic, PixelFormats.Bgra32, null, 0);
             var px = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];

@@ -273,7 +273,7 @@ public static partial class SelfTestAll
     {
         svc!.AllInOneHook = () => "Image";
         var editorsBefore = Application.Current.Windows.OfType<EditorWindow>().ToList();
-        int hotkeyBefore = svc.Hold.Triggers;
+        int triggersBefore = svc.Hold.Triggers;
         int errorsBefore = Errors.Count;
         MouseTo(cx, cy);
         await Task.Delay(120);
@@ -288,18 +288,18 @@ public static partial class SelfTestAll
         bg.Background = new SolidColorBrush(Color.FromRgb(30, 170, 80));
         await Until(() => svc.Hold.RingVisible ? "ring" : null, 3000);
         bool ring = svc.Hold.RingVisible;
-        var rect = await Until(() =>
+        var overlay = await Until(() =>
             Application.Current.Windows.OfType<RegionSelectWindow>().FirstOrDefault(w => w.IsVisible), 3000);
         // Time from the press until the selection appeared, in seconds, given in the report only.
         double selectAt = sw.ElapsedMilliseconds / 1000.0;
-        if (rect == null)
+        if (overlay == null)
         {
             LeftButton(false);
             return (false, $"no selection after {selectAt:0.0}s (ring at 2.3s={ring})");
         }
         // HeldStart tells whether the selection began with the button still down, rather than
         // after a separate click.
-        bool heldStart = rect.HeldStart;
+        bool heldStart = overlay.HeldStart;
 
         for (int i = 1; i <= 10; i++) { MouseTo(cx + 20 * i, cy + 12 * i); await Task.Delay(30); }
         await Task.Delay(150);
@@ -308,15 +308,15 @@ public static partial class SelfTestAll
         var ed = await Until(() => Application.Current.Windows.OfType<EditorWindow>().FirstOrDefault(), 6000);
         // An overlay still open after the release means the drag did not finish the pick; it is
         // closed so later checks start with a clean screen.
-        bool pickPlease = Application.Current.Windows.OfType<RegionSelectWindow>().Any(w => w.IsVisible);
+        bool overlayStillOpen = Application.Current.Windows.OfType<RegionSelectWindow>().Any(w => w.IsVisible);
         string extra = "";
         if (ed == null)
         {
-            extra = $" | no editor: overlay still open={pickPlease}, " +
+            extra = $" | no editor: overlay still open={overlayStillOpen}, " +
                     $"errors={string.Join(";", Errors.Skip(errorsBefore))}, " +
                     $"last={svc.LastQuickCapture?.Original.PixelWidth}";
         }
-        if (pickPlease)
+        if (overlayStillOpen)
         {
             foreach (var w in Application.Current.Windows.OfType<RegionSelectWindow>().ToList()) w.Close();
         }
@@ -344,17 +344,17 @@ public static partial class SelfTestAll
         Close(ed);
         await Settle();
 
-        bool clicked = clicks == 0;
+        bool notClicked = clicks == 0;
         // The 200×120 drag may come out up to 6 px off in each direction, and exactly one hold
         // must have fired.
         bool ok = ring && heldStart && src != null &&
                   Math.Abs(src.PixelWidth - 200) <= 6 && Math.Abs(src.PixelHeight - 120) <= 6 &&
-                  red && clicked && svc.Hold.Triggers == hotkeyBefore + 1;
+                  red && notClicked && svc.Hold.Triggers == triggersBefore + 1;
         return (ok, $"ring visible at 0.75 s={ring}, selection after {selectAt:0.0} s, " +
                     $"button still held into the selection={heldStart}, " +
                     $"picture {src?.PixelWidth}x{src?.PixelHeight} (dragged 200x120), " +
                     $"colour then=rgb({px[2]},{px[1]},{px[0]}) (red = when pressed), " +
-                    $"pressed button clicked={!clicked}{extra}, under the press: {under}, " +
+                    $"pressed button clicked={!notClicked}{extra}, under the press: {under}, " +
                     $"test window {win.ActualWidth:0}x{win.ActualHeight:0} at {win.Left:0},{win.Top:0} " +
                     $"topmost={win.Topmost}, press at {cx},{cy}" +
                     (strays.Length > 0 ? $" (hid on-top windows left by earlier checks: {strays})" : "") +

@@ -29,28 +29,28 @@ public static partial class SelfTestAll
         await HoldScene.RunSection(run);
     }
 
-    static LibraryRun App(RunState run) => new() { svc = run.svc, library = run.library, billing = run.doc, shot = run.shot };
+    static LibraryRun NewLibraryRun(RunState run) => new() { svc = run.svc, library = run.library, billing = run.doc, shot = run.shot };
 
     /// <summary>Signed news: which notice is chosen, and which keys may sign it.</summary>
     static async Task NewsSection()
     {
         await Section("NEWS");
-        var (nPriv, nPub) = UpdateSigning.NewKey();
+        var (newsPrivateKey, newsPublicKey) = UpdateSigning.NewKey();
         var (strangerPriv, _) = UpdateSigning.NewKey();
         var news = new NewsRun
         {
             promo = new { id = "pro-launch", title = "Meet Solvivan Pro", body = "Longer recordings and team links.", url = "https://vendor.example/pro" },
             renew = new { id = "renew-3d", title = "Your plan renews in 3 days", kind = "important", url = "https://vendor.example/account" },
-            nPriv = nPriv,
+            newsPrivateKey = newsPrivateKey,
         };
-        NewsSigning.TestKey = nPub;
+        NewsSigning.TestKey = newsPublicKey;
         try
         {
-            await Check2("news: important first, offers once a week and only while tips are on", news.NewsChoice);
-            await Check2("news is only taken when signed with the news key", () => Ctx.NewsNeedsSignatureAsync(news.promo, nPriv, strangerPriv));
+            await CheckAsync("news: important first, offers once a week and only while tips are on", news.NewsChoice);
+            await CheckAsync("news is only taken when signed with the news key", () => Ctx.NewsNeedsSignatureAsync(news.promo, newsPrivateKey, strangerPriv));
         }
         finally { NewsSigning.TestKey = null; }
-        await Check2("the news key signs news only, not updates", () => Ctx.StudioKeySignsNewsOnlyAsync(news.promo));
+        await CheckAsync("the news key signs news only, not updates", () => Ctx.StudioKeySignsNewsOnlyAsync(news.promo));
     }
 
     /// <summary>Signed updates from the team server (server-dist/Clip.Server.dll): signatures, rollout,
@@ -73,8 +73,8 @@ public static partial class SelfTestAll
         var port = 19500 + Random.Shared.Next(400);
         var feed = new UpdateFeed
         {
-            sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant(),
-            data = data, url = $"http://127.0.0.1:{port}", priv = priv, strangerPriv = strangerPriv, app = App(run),
+            zipSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant(),
+            dataDir = data, url = $"http://127.0.0.1:{port}", signingKey = priv, strangerKey = strangerPriv, libraryRun = NewLibraryRun(run),
         };
         var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"") { UseShellExecute = false, CreateNoWindow = true };
         psi.Environment["CLIP_TOKENS"] = "team-token:tester";
@@ -86,18 +86,18 @@ public static partial class SelfTestAll
         try
         {
             using var http = new HttpClient();
-            for (var i = 0; i < 150 && !feed.up && !server.HasExited; i++)
+            for (var i = 0; i < 150 && !feed.serverUp && !server.HasExited; i++)
             {
-                try { feed.up = (await http.GetAsync(feed.url + "/healthz")).IsSuccessStatusCode; } catch { }
-                if (!feed.up) await Task.Delay(200);
+                try { feed.serverUp = (await http.GetAsync(feed.url + "/healthz")).IsSuccessStatusCode; } catch { }
+                if (!feed.serverUp) await Task.Delay(200);
             }
-            await Check2("only a signed update is offered", feed.SignatureCheck);
-            await Check2("a staged rollout offers the update by this PC's place", feed.RolloutCheck);
+            await CheckAsync("only a signed update is offered", feed.SignatureCheck);
+            await CheckAsync("a staged rollout offers the update by this PC's place", feed.RolloutCheck);
             using var updater = new AutoUpdater(run.svc);
             var auto = new AutoUpdateRun { updater = updater, feed = feed };
-            await Check2("auto-update downloads quietly and installs when the PC is idle", auto.AutoInstall);
-            await Check2("a new version is announced once, then again a week later", auto.Reminder);
-            await Check2("only a signed remove order is followed", auto.RemoteRemove);
+            await CheckAsync("auto-update downloads quietly and installs when the PC is idle", auto.AutoInstall);
+            await CheckAsync("a new version is announced once, then again a week later", auto.Reminder);
+            await CheckAsync("only a signed remove order is followed", auto.RemoteRemove);
         }
         finally
         {
@@ -117,19 +117,19 @@ public static partial class SelfTestAll
         {
             await Section("ACCOUNT AND LINKS");
             using var sb = new MockSupabase();
-            var acct = new AccountRun { sb = sb, keepFirstRun = AiSettings.Load().FirstRunAt, app = App(run) };
+            var acct = new AccountRun { sb = sb, keepFirstRun = AiSettings.Load().FirstRunAt, libraryRun = NewLibraryRun(run) };
             MicrosoftSignIn.TokenHook = async () => (await acct.Picker())!;
             Edit(acct.PointAtMock);
             try
             {
-                await Check2("sign in with Microsoft: the picker, the session and Settings", acct.AccountSignInAsync);
-                await Check2("a shared video takes its summary and captions and hides private details", () => VideoSummaryWithSharing(sb));
-                await Check2("an uploaded clip's watch page: captions, preview, poster and link options", acct.WatchPage);
-                await Check2("a picture shared as a link: uploaded without the email, listed and stopped in Settings", () => LinkSharing(sb, run.svc, run.shot));
+                await CheckAsync("sign in with Microsoft: the picker, the session and Settings", acct.AccountSignInAsync);
+                await CheckAsync("a shared video takes its summary and captions and hides private details", () => VideoSummaryWithSharing(sb));
+                await CheckAsync("an uploaded clip's watch page: captions, preview, poster and link options", acct.WatchPage);
+                await CheckAsync("a picture shared as a link: uploaded without the email, listed and stopped in Settings", () => LinkSharing(sb, run.svc, run.shot));
                 await LinksLastCheckAsync(sb);
-                await Check2("an unreachable account server leaves the user signed in", acct.ServerDown);
-                await Check2("a rename reaches the app, and ending the sessions signs out here", acct.RenameAndSignOut);
-                await Check2("once a week the sign-in card holds a new editor", acct.AccountWaitAndNudgeAsync);
+                await CheckAsync("an unreachable account server leaves the user signed in", acct.ServerDown);
+                await CheckAsync("a rename reaches the app, and ending the sessions signs out here", acct.RenameAndSignOut);
+                await CheckAsync("once a week the sign-in card holds a new editor", acct.AccountWaitAndNudgeAsync);
             }
             finally
             {
@@ -146,20 +146,20 @@ public static partial class SelfTestAll
         {
             await Section("CAPTURE MODES: AREAS, CURSOR, TIME-LAPSE, ALL-IN-ONE");
             using var stage = await SelfTestIntegration.Stage.ShowAsync(640, 400);
-            var all = new Ctx { svc = run.svc, library = run.library, vs = ScreenCapture.VirtualScreen, cw = run.ShowCapture() };
+            var ctx = new Ctx { svc = run.svc, library = run.library, vs = ScreenCapture.VirtualScreen, cw = run.ShowCapture() };
             var keep = run.svc.SelectHook;
-            run.svc.SelectHook = (_, _, hint) => { all.lastHint = hint; return all.next; };
+            run.svc.SelectHook = (_, _, hint) => { ctx.lastHint = hint; return ctx.next; };
             try
             {
-                await Check2("AI tightening shortens the silences of a recording", all.TighteningAsync);
-                await Check2("multi-area: one picture, transparent between the areas", () => all.MultiAreaAsync(stage));
-                await Check2("fixed size: the overlay asks for the frame and the picture has that size", () => all.FixedSizeStillWorksAsync(stage));
-                await Check2("the mouse cursor is in the picture as an object of its own", () => all.CursorOverlayAsync(stage));
-                await Check2("a time-lapse adds its frames and a GIF to the library", () => all.TimeLapseToGifAsync(stage));
-                await Check2("a shadow reaches the capture, and Reset brings the setup back", () => ShadowThenReset(all, stage));
-                await Check2("All-in-One answered with Image opens the area in the editor", () => AllInOneImage(all, stage));
-                await Check2("All-in-One answered with GIF records one GIF", () => AllInOneGif(all, stage));
-                await Check2("Record Area goes to the library with audio off and Screen Draw on", () => RecordArea(all, stage));
+                await CheckAsync("AI tightening shortens the silences of a recording", ctx.TighteningAsync);
+                await CheckAsync("multi-area: one picture, transparent between the areas", () => ctx.MultiAreaAsync(stage));
+                await CheckAsync("fixed size: the overlay asks for the frame and the picture has that size", () => ctx.FixedSizeStillWorksAsync(stage));
+                await CheckAsync("the mouse cursor is in the picture as an object of its own", () => ctx.CursorOverlayAsync(stage));
+                await CheckAsync("a time-lapse adds its frames and a GIF to the library", () => ctx.TimeLapseToGifAsync(stage));
+                await CheckAsync("a shadow reaches the capture, and Reset brings the setup back", () => ShadowThenReset(ctx, stage));
+                await CheckAsync("All-in-One answered with Image opens the area in the editor", () => AllInOneImage(ctx, stage));
+                await CheckAsync("All-in-One answered with GIF records one GIF", () => AllInOneGif(ctx, stage));
+                await CheckAsync("Record Area goes to the library with audio off and Screen Draw on", () => RecordArea(ctx, stage));
             }
             finally { run.svc.SelectHook = keep; }
         }
@@ -175,12 +175,12 @@ public static partial class SelfTestAll
             big.Page.Objects.Add(new Annotation { Kind = ShapeKind.Arrow, X1 = 300, Y1 = 300, X2 = 1200, Y2 = 800 });
             ClipFile.Save(big, AppPaths.NewCapturePath(big.Meta.CapturedAt));
             run.library.Upsert(big);
-            var es = new EditorSession { svc = run.svc, library = run.library, billing = run.doc, cw = run.ShowCapture(), le = run.svc.OpenEditor(big) };
+            var es = new EditorSession { svc = run.svc, library = run.library, billing = run.doc, cw = run.ShowCapture(), editor = run.svc.OpenEditor(big) };
             await Settle();
-            await Check2("every icon button in the editor has a name, and buttons show a focus ring", es.CheckNames);
-            await Check2("a preset fires from its hotkey and shows in the library", es.PresetRoundTrip);
-            await Check2("Save as writes the file, remembers the place and type; cancel keeps the editor", es.SaveAsRoundTrip);
-            await Check2("auto zoom follows the clicks in the exported video", es.ZoomEffect);
+            await CheckAsync("every icon button in the editor has a name, and buttons show a focus ring", es.CheckNames);
+            await CheckAsync("a preset fires from its hotkey and shows in the library", es.PresetRoundTrip);
+            await CheckAsync("Save as writes the file, remembers the place and type; cancel keeps the editor", es.SaveAsRoundTrip);
+            await CheckAsync("auto zoom follows the clicks in the exported video", es.ZoomEffect);
         }
     }
 
@@ -211,19 +211,19 @@ public static partial class SelfTestAll
             try
             {
                 // First, while no press has reached the button yet.
-                await Check2("a held picture shows at once and the button is not clicked", () => h.HoldPreview(h.win));
-                await Check2("a click, a short hold and a moved press start nothing", h.MovedPress);
-                await Check2("editors open one after another", h.OpenEditors);
-                await Check2("over an excluded app a hold starts nothing", h.ExcludedApp);
-                await Check2("empty space takes the quick hold, buttons and title bars the full one", h.TitleBarAndTiming);
-                await Check2("the chooser puts the picture up at once; Rewind closes with its video", () => h.Smooth(h.win));
-                await Check2("a right-click cancels the chooser and the Record bar", () => h.RightClickCancels(h.win));
-                await Check2("the tour: Try it now, then Got it after a hold", h.OverlayTour);
-                await Check2("the chooser opens by the pointer and stays on screen", h.ChooserPlacement);
-                await Check2("the hold preview sits in the corner", h.HoldPreviewCorner);
-                await Check2("the hold bar and its cards driven like a user", h.RunCore);
-                await Check2("Last: the last seconds are saved and the memory keeps running", () => SaveAndKeepRecordingAsync(run, h.bg, h.cx, h.cy));
-                await Check2("the tray's Rewind saves the last seconds", () => TrayOptionTest(run, h.cx, h.cy));
+                await CheckAsync("a held picture shows at once and the button is not clicked", () => h.HoldPreview(h.win));
+                await CheckAsync("a click, a short hold and a moved press start nothing", h.MovedPress);
+                await CheckAsync("editors open one after another", h.OpenEditors);
+                await CheckAsync("over an excluded app a hold starts nothing", h.ExcludedApp);
+                await CheckAsync("empty space takes the quick hold, buttons and title bars the full one", h.TitleBarAndTiming);
+                await CheckAsync("the chooser puts the picture up at once; Rewind closes with its video", () => h.Smooth(h.win));
+                await CheckAsync("a right-click cancels the chooser and the Record bar", () => h.RightClickCancels(h.win));
+                await CheckAsync("the tour: Try it now, then Got it after a hold", h.OverlayTour);
+                await CheckAsync("the chooser opens by the pointer and stays on screen", h.ChooserPlacement);
+                await CheckAsync("the hold preview sits in the corner", h.HoldPreviewCorner);
+                await CheckAsync("the hold bar and its cards driven like a user", h.RunCore);
+                await CheckAsync("Last: the last seconds are saved and the memory keeps running", () => SaveAndKeepRecordingAsync(run, h.bg, h.cx, h.cy));
+                await CheckAsync("the tray's Rewind saves the last seconds", () => TrayOptionTest(run, h.cx, h.cy));
             }
             finally
             {

@@ -13,7 +13,7 @@ namespace Clip;
 /// </summary>
 public static partial class SelfTestAll
 {
-    public async static System.Threading.Tasks.Task<(bool ok, string what)> Run(
+    public async static System.Threading.Tasks.Task<(bool ok, string what)> CheckLibraryWindow(
         LibraryWindow lib)
     {
         var notes = new List<string>();
@@ -33,16 +33,16 @@ public static partial class SelfTestAll
         Snap(lib, "library-search-ready.png");
         var newBtn = FindButton(lib, "New capture");
         var viewBtn = FindButton(lib, "View");
-        var searchBox = (FrameworkElement)lib.SearchBox.Parent;
+        var searchBoxParent = (FrameworkElement)lib.SearchBox.Parent;
         Line("one centre line",
             Math.Abs(newBtn.Top() - viewBtn.Top()) < 1 &&
-            Math.Abs(viewBtn.Top() - ((FrameworkElement)searchBox.Parent).Top()) < 1.5);
-        Line($"search box {((FrameworkElement)searchBox.Parent).ActualWidth:0} px wide",
-            ((FrameworkElement)searchBox.Parent).ActualWidth >= Math.Min(640, viewBtn.Left() - ((FrameworkElement)searchBox.Parent).Left() - 12) - 1);
+            Math.Abs(viewBtn.Top() - ((FrameworkElement)searchBoxParent.Parent).Top()) < 1.5);
+        Line($"search box {((FrameworkElement)searchBoxParent.Parent).ActualWidth:0} px wide",
+            ((FrameworkElement)searchBoxParent.Parent).ActualWidth >= Math.Min(640, viewBtn.Left() - ((FrameworkElement)searchBoxParent.Parent).Left() - 12) - 1);
         Line("30 px",
             Math.Abs(newBtn.ActualHeight - 30) < 0.5 &&
             Math.Abs(viewBtn.ActualHeight - 30) < 0.5 &&
-            Math.Abs(((FrameworkElement)searchBox.Parent).ActualHeight - 30) < 0.5);
+            Math.Abs(((FrameworkElement)searchBoxParent.Parent).ActualHeight - 30) < 0.5);
         // Gives the grid time to lay out its rows before their edges are measured.
         await System.Threading.Tasks.Task.Delay(300);
         var rows = Descendants<ListBoxItem>(lib.Items).Where(t => t.IsVisible).ToList();
@@ -55,11 +55,11 @@ public static partial class SelfTestAll
                 if (p is FrameworkElement f2) edges.Add($"{f2.GetType().Name}@{f2.Left():0}");
         // Adds the layout chain of the first row to the notes only when the grid starts more than
         // 2 px right of the search box, to show which layer adds the offset.
-        if (left - ((FrameworkElement)searchBox.Parent).Left() > 2)
+        if (left - ((FrameworkElement)searchBoxParent.Parent).Left() > 2)
             notes.Add("layers: " + string.Join(" < ", edges)
-                + $" | list@{lib.Items.Left():0} search@{((FrameworkElement)searchBox.Parent).Left():0}");
-        Line($"grid edges match the top row (left {left - ((FrameworkElement)searchBox.Parent).Left():0}, right {right - newBtn.Right():0})",
-            rows.Count > 3 && Math.Abs(left - ((FrameworkElement)searchBox.Parent).Left()) < 2 && Math.Abs(right - newBtn.Right()) < 2);
+                + $" | list@{lib.Items.Left():0} search@{((FrameworkElement)searchBoxParent.Parent).Left():0}");
+        Line($"grid edges match the top row (left {left - ((FrameworkElement)searchBoxParent.Parent).Left():0}, right {right - newBtn.Right():0})",
+            rows.Count > 3 && Math.Abs(left - ((FrameworkElement)searchBoxParent.Parent).Left()) < 2 && Math.Abs(right - newBtn.Right()) < 2);
 
         // ---------- 2/3: view menu, sort ----------
         Click(viewBtn);

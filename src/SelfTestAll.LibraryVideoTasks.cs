@@ -33,8 +33,8 @@ public static partial class SelfTestAll
         SelectItems(3);
         // Output sizes are read from the saved files before combining, so the expected totals
         // don't depend on the editor.
-        var thrice = Cards().Take(3).Select(c => ClipFile.Load(c.Item.Path)).ToList();
-        var sizes = thrice.Select(d => Renderer.OutputSize(d)).ToList();
+        var firstThree = Cards().Take(3).Select(c => ClipFile.Load(c.Item.Path)).ToList();
+        var sizes = firstThree.Select(d => Renderer.OutputSize(d)).ToList();
         // Set before the click so the layout choice the Combine button asks for is answered with
         // this layout.
         _nextChoice = layout;

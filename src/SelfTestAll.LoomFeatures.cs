@@ -41,7 +41,7 @@ public static partial class SelfTestAll
             i == 0 ? "Today I'm showing how to replace a declined card in billing. It only takes a minute."
                   : $"Then step {i} of the billing change happens here.")).ToList();
 
-        await Check2("title, summary and a message for the link: written by the AI, or from the first words without it; saved beside the video",
+        await CheckAsync("title, summary and a message for the link: written by the AI, or from the first words without it; saved beside the video",
 #if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
@@ -58,7 +58,7 @@ public static partial class SelfTestAll
             () => TestSummary(segs, svc));
 #endif
 
-        await Check2("captions in another language: every line translated (in batches), timings kept, ready for the link",
+        await CheckAsync("captions in another language: every line translated (in batches), timings kept, ready for the link",
 #if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
@@ -87,7 +87,7 @@ public static partial class SelfTestAll
         var privVideo = Path.Combine(_dir!, "private-test.mp4");
         MakeTextVideo(privVideo);                                   // an email visible from 1s to 2.4s
 
-        await Check2("video → step-by-step guide: a step per click with the frame and the click marked; the AI writes it (offline: what was said)",
+        await CheckAsync("video → step-by-step guide: a step per click with the frame and the click marked; the AI writes it (offline: what was said)",
 #if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
@@ -163,7 +163,7 @@ public static partial class SelfTestAll
 #endif
 
         await Section("PRIVATE DETAILS IN VIDEOS");
-        await Check2("hide private details in a video: the email is covered exactly while it's on screen; the sound and the rest stay",
+        await CheckAsync("hide private details in a video: the email is covered exactly while it's on screen; the sound and the rest stay",
             async () =>
             {
                 var spans = new List<VideoFilters.Blocked> { new(1.0, 2.4, new[] { new VideoFilters.Cover(130, 66, 510, 48) }) };
@@ -183,7 +183,7 @@ public static partial class SelfTestAll
                     new List<VideoFilters.Blocked> { new(5.0, 6.0, new[] { new VideoFilters.Cover(130, 66, 510, 48) }) });   // nothing shows there
                 return (hidden && keptElsewhere && outside == 0, $"covered {n} frame(s) over the range exactly; range variance before {GreyVariance(before, 130, 66, 510, 48):0} after {GreyVariance(after, 130, 66, 510, 48):0}; empty range hid {outside}");
             });
-        await Check2("from the player: Enhance › Hide private details makes a new video beside it",
+        await CheckAsync("from the player: Enhance › Hide private details makes a new video beside it",
             async () =>
             {
                 // Stage gives the player a fixed screen area; the using block removes it once the
@@ -209,7 +209,7 @@ public static partial class SelfTestAll
             });
 
         await Section("RECORDING COMFORT");
-        await Check2("recording: speaker notes roll (and never show in the video), Do Not Disturb on while recording and back off after",
+        await CheckAsync("recording: speaker notes roll (and never show in the video), Do Not Disturb on while recording and back off after",
             async () =>
             {
                 using var stage = await SelfTestIntegration.Stage.ShowAsync(480, 300);
@@ -296,7 +296,7 @@ public static partial class SelfTestAll
                     + $"Do Not Disturb while recording={during} after={after}, notes rolled {moved:0} px and paused with the recording={pausedToo}, closed after={closed}, "
                     + $"someone's own DND kept={ownKept}, undone after a crash={undone}");
             });
-        await Check2("camera shapes: circle, square, wide and tall; picked in the recorder bar and remembered",
+        await CheckAsync("camera shapes: circle, square, wide and tall; picked in the recorder bar and remembered",
             async () =>
             {
                 // A flat grey 64×48 BGRA frame stands in for the camera; the finally block removes
@@ -382,7 +382,7 @@ public static partial class SelfTestAll
 
     private static async Task LoomShareCheckAsync(MockSupabase sb)
     {
-        await Check2("share a video: private details covered before upload; the title, summary and other caption languages go with the link",
+        await CheckAsync("share a video: private details covered before upload; the title, summary and other caption languages go with the link",
 #if FIRST_FORM // the first form of this check, written against members the program does not have; the check it repeats runs instead
             async () =>
             {
@@ -435,7 +435,7 @@ public static partial class SelfTestAll
 
     private static async Task LinksLastCheckAsync(MockSupabase sb)
     {
-        await Check2("links that last: kept until stopped (or 30 days), big files go up in parts, embed code plays it anywhere",
+        await CheckAsync("links that last: kept until stopped (or 30 days), big files go up in parts, embed code plays it anywhere",
             async () =>
             {
                 string keepServer = AiSettings.Load().ServerUrl!;

@@ -71,7 +71,7 @@ public static partial class SelfTestAll
         var srt = File.Exists(Path.ChangeExtension(path, ".srt")) ? File.ReadAllText(Path.ChangeExtension(path, ".srt")) : "";
         // Each pattern must match within a single line, proving the speaker label and the spoken
         // words landed in the same caption.
-        bool speakers = Regex(srt, @"You:[^\n]*report") && Regex(srt, @"Them:[^\n]*budget");
+        bool speakers = MatchesIgnoreCase(srt, @"You:[^\n]*report") && MatchesIgnoreCase(srt, @"Them:[^\n]*budget");
 
         var notes = Video.MeetingNotesMaker.Load(path);
         bool actions = notes != null && notes.Actions.Count >= 1;
@@ -84,8 +84,8 @@ public static partial class SelfTestAll
             .Any(v => v.Path == path && v.Tags.Contains("meeting"));
         bool notesOpen = Application.Current.Windows.OfType<Text.TextWindow>().Count() > editorsBefore;
 
-        var props = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
-        var clip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(props);
+        var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+        var clip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(file);
         double length = clip.OriginalDuration.TotalSeconds;
         foreach (var w in Application.Current.Windows.OfType<Video.VideoWindow>().ToList()) w.Close();
         foreach (var w in Application.Current.Windows.OfType<Text.TextWindow>().ToList()) w.Close();

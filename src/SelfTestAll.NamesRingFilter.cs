@@ -24,29 +24,29 @@ public static partial class SelfTestAll
 	static (bool, string) RenameOld()
 	{
 		string local = Path.Combine(_dir, "rename", "local");
-		string roam = Path.Combine(_dir, "rename", "docs");
+		string capturesRoot = Path.Combine(_dir, "rename", "docs");
 		Directory.CreateDirectory(Path.Combine(local, "Clip", "models"));
-		Directory.CreateDirectory(Path.Combine(roam, "Clip", "2026-10"));
+		Directory.CreateDirectory(Path.Combine(capturesRoot, "Clip", "2026-10"));
 		File.WriteAllText(Path.Combine(local, "Clip", "settings.json"), "{}");
-		File.WriteAllText(Path.Combine(roam, "Clip", "2026-10", "a.clip"), "x");
+		File.WriteAllText(Path.Combine(capturesRoot, "Clip", "2026-10", "a.clip"), "x");
 
 		// The test points the shared static paths at its own temporary folders, so the real ones
 		// are kept here and put back at the end.
 		string data = AppPaths.DataDir, captures = AppPaths.CapturesDir;
 		AppPaths.DataDir = Path.Combine(local, "Solvivan");
-		AppPaths.CapturesDir = Path.Combine(roam, "Solvivan");
+		AppPaths.CapturesDir = Path.Combine(capturesRoot, "Solvivan");
 		// The two arguments are the roots that hold the old "Clip" folders, here the local data
 		// root and the captures root.
-		AppPaths.MoveFromOldName(local, roam);
+		AppPaths.MoveFromOldName(local, capturesRoot);
 
 		bool moved = File.Exists(Path.Combine(local, "Solvivan", "settings.json"))
-			&& File.Exists(Path.Combine(roam, "Solvivan", "2026-10", "a.clip"))
+			&& File.Exists(Path.Combine(capturesRoot, "Solvivan", "2026-10", "a.clip"))
 			&& !Directory.Exists(Path.Combine(local, "Clip"))
 			&& AppPaths.MovedCaptures && AppPaths.DataDir.EndsWith("Solvivan");
 
 		// The old folders are gone after the first move, so this call finds nothing, MovedCaptures
 		// is false and the paths stay on the new name.
-		AppPaths.MoveFromOldName(local, roam); // the second start does nothing
+		AppPaths.MoveFromOldName(local, capturesRoot); // the second start does nothing
 		bool second = !AppPaths.MovedCaptures && AppPaths.CapturesDir.EndsWith("Solvivan");
 
 		// A held-open file is not moved: the old folder is kept in use.
@@ -58,7 +58,7 @@ public static partial class SelfTestAll
 		using (FileStream hold = File.Open(Path.Combine(old2, "library.db"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
 		{
 			AppPaths.DataDir = Path.Combine(_dir, "rename", "local2", "Solvivan");
-			AppPaths.MoveFromOldName(Path.Combine(_dir, "rename", "local2"), roam);
+			AppPaths.MoveFromOldName(Path.Combine(_dir, "rename", "local2"), capturesRoot);
 			// This is checked inside the using block, while the file is still held. DataDir is
 			// expected to point back at the old "Clip" folder instead of the new one.
 			kept = AppPaths.DataDir.EndsWith(Path.Combine("local2", "Clip"));
@@ -85,7 +85,7 @@ public static partial class SelfTestAll
 
 		var watch = Stopwatch.StartNew();
 		var levels = new List<double>();
-		int naming = 0;
+		int shotIndex = 0;
 		// Each stop is a time in milliseconds from the start of a 600 ms hold. The first stop is
 		// about a tenth of the way in, so its level must be below half. The last stop must already
 		// read as full.
@@ -102,7 +102,7 @@ public static partial class SelfTestAll
 
 			levels.Add(ring.Level);
 
-			var renderOf = (FrameworkElement)ring.Content;
+			var content = (FrameworkElement)ring.Content;
 
 			// The ring is drawn at 288 dpi, three times 96, so the bitmap gets three times the
 			// size in pixels to match.
@@ -112,12 +112,12 @@ public static partial class SelfTestAll
 				288, 288,
 				System.Windows.Media.PixelFormats.Pbgra32);
 
-			picture.Render(renderOf);
+			picture.Render(content);
 
 			var encoder = new PngBitmapEncoder();
 			encoder.Frames.Add(BitmapFrame.Create(picture));
 
-			using FileStream file = File.Create(Path.Combine(_dir, $"hold-indicator-{naming++}-{stop}ms.png"));
+			using FileStream file = File.Create(Path.Combine(_dir, $"hold-indicator-{shotIndex++}-{stop}ms.png"));
 			encoder.Save(file);
 		}
 
@@ -130,10 +130,10 @@ public static partial class SelfTestAll
 
 		// These casts rely on the ring's layout. Content must be a Grid whose second child is a
 		// Grid holding the images, and any other shape throws here.
-		var rings = ((Grid)((Grid)ring.Content).Children[1]).Children.OfType<Image>();
+		var images = ((Grid)((Grid)ring.Content).Children[1]).Children.OfType<Image>();
 
 		// The app's own icon sits on the ring.
-		bool logo = rings.Any(i => i.Source == AppIcons.Window);
+		bool logo = images.Any(i => i.Source == AppIcons.Window);
 
 		return (grows && logo, $"levels={string.Join(" → ", levels.Select(l => l.ToString("0.00")))}, app icon={logo}");
 	}

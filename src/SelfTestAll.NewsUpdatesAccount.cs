@@ -28,7 +28,7 @@ public static partial class SelfTestAll
         internal async Task<(bool Ok, string Detail)> NewsChoice()
         {
             var now = DateTime.UtcNow;
-            var items = NewsService.Parse(UpdateSigning.Sign(NewsJson(new object[] { promo, renew }), nPriv));
+            var items = NewsService.Parse(UpdateSigning.Sign(NewsJson(new object[] { promo, renew }), newsPrivateKey));
             var st = new AiSettings { FirstRunAt = now.AddDays(-40) };
             bool importantFirst = NewsService.Choose(items, st, now)?.Id == "renew-3d";
             // Marking the important item as seen must let the offer through, since the feed holds
@@ -71,19 +71,19 @@ public static partial class SelfTestAll
 
         internal Task<string> SignedPromo()
         {
-            return Task.FromResult(UpdateSigning.Sign(NewsJson(new object[] { promo }), nPriv));
+            return Task.FromResult(UpdateSigning.Sign(NewsJson(new object[] { promo }), newsPrivateKey));
         }
     }
 
     private sealed class UpdateFeed
     {
-        public string sha;
-        public string data;
-        public bool up;
+        public string zipSha256;
+        public string dataDir;
+        public bool serverUp;
         public string url;
-        public string strangerPriv;
-        public string priv;
-        public LibraryRun app;
+        public string strangerKey;
+        public string signingKey;
+        public LibraryRun libraryRun;
         /// <summary>
         /// The four feeds are published in order and each check reads the file left by the step
         /// before it. The signed feed is published last, so later tests start from a valid
@@ -91,44 +91,44 @@ public static partial class SelfTestAll
         /// </summary>
         internal async Task<(bool Ok, string Detail)> SignatureCheck()
         {
-            if (!up) return (false, "server didn't start");
+            if (!serverUp) return (false, "server didn't start");
             // A bare unsigned manifest must be rejected, and LastProblem is captured for the
             // report.
             Publish(Manifest());
-            var offeredReleases = await Updater.CheckAsync(url);
+            var unsignedOffer = await Updater.CheckAsync(url);
             var reason1 = Updater.LastProblem;
             // A signature from a key that isn't built in must be rejected like no signature at
             // all.
-            Publish(UpdateSigning.Sign(Manifest(""), strangerPriv));
+            Publish(UpdateSigning.Sign(Manifest(""), strangerKey));
             var unknownSigner = await Updater.CheckAsync(url);
             var reason2 = Updater.LastProblem;
-            var signed = UpdateSigning.Sign(Manifest(""), priv);
+            var signed = UpdateSigning.Sign(Manifest(""), signingKey);
             // This keeps the real signature but swaps the base64 payload for one whose sha256 is
             // 64 'A's. The check fails unless the signature covers the payload bytes.
             Publish(signed.Replace(
                 Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Manifest(""))),
-                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Manifest("").Replace(sha, new string('A', 64))))));
+                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Manifest("").Replace(zipSha256, new string('A', 64))))));
             var tamperedOut = await Updater.CheckAsync(url);
             Publish(signed);
             var realOne = await Updater.CheckAsync(url);
             // Accepting the signed feed also means something only while at least one trusted key
             // is built in.
             bool withKey = UpdateSigning.TrustedKeys.Length > 0;
-            bool ok = offeredReleases == null && unknownSigner == null && tamperedOut == null
+            bool ok = unsignedOffer == null && unknownSigner == null && tamperedOut == null
                       && realOne?.Version == "99.1.0" && withKey;
-            return (ok, $"unsigned ignored={offeredReleases == null} ({reason1}), other key ignored={unknownSigner == null} ({reason2}), edited ignored={tamperedOut == null}, signed found={realOne?.Version}, publisher key built in={withKey}");
+            return (ok, $"unsigned ignored={unsignedOffer == null} ({reason1}), other key ignored={unknownSigner == null} ({reason2}), edited ignored={tamperedOut == null}, signed found={realOne?.Version}, publisher key built in={withKey}");
         }
 
         internal string Manifest(string extra = "")
         {
             // extra is placed just before the closing brace, so callers pass it with a leading
             // comma, e.g. ",\"rollout\":0".
-            return $"{{\"version\":\"99.1.0\",\"file\":\"Solvivan-99.1.0.zip\",\"sha256\":\"{sha}\",\"notes\":\"Faster\"{extra}}}";
+            return $"{{\"version\":\"99.1.0\",\"file\":\"Solvivan-99.1.0.zip\",\"sha256\":\"{zipSha256}\",\"notes\":\"Faster\"{extra}}}";
         }
 
         internal void Publish(string body)
         {
-            File.WriteAllText(Path.Combine(data, "updates", "update.json"), body);
+            File.WriteAllText(Path.Combine(dataDir, "updates", "update.json"), body);
         }
 
         /// <summary>
@@ -141,12 +141,12 @@ public static partial class SelfTestAll
             // Each bucket is stable for one device.
             int bucket = Updater.Bucket;
             int again = Updater.Bucket;
-            Publish(UpdateSigning.Sign(Manifest(",\"rollout\":0"), priv));
+            Publish(UpdateSigning.Sign(Manifest(",\"rollout\":0"), signingKey));
             var none = await Updater.CheckAsync(url);
-            Publish(UpdateSigning.Sign(Manifest($",\"rollout\":{bucket + 1}"), priv));
+            Publish(UpdateSigning.Sign(Manifest($",\"rollout\":{bucket + 1}"), signingKey));
             var bucket1 = await Updater.CheckAsync(url);
             // This restores an unrestricted signed feed for the tests that follow.
-            Publish(UpdateSigning.Sign(Manifest(""), priv));
+            Publish(UpdateSigning.Sign(Manifest(""), signingKey));
             bool ok = none == null && bucket1 != null && bucket == again;
             return (ok, $"place {bucket}/100 (same twice={bucket == again}), 0% offered={none != null}, {bucket + 1}% offered={bucket1 != null}");
         }
@@ -165,7 +165,7 @@ public static partial class SelfTestAll
             var cfg = AiSettings.Load();
             cfg.AutoUpdate = true;
             cfg.Save();
-            int notices = feed.app.svc.Notices;
+            int notices = feed.libraryRun.svc.Notices;
             string stagedOnCheck = await updater.CheckAsync(feed.url);
             bool staged = updater.Staged != null
                           && File.ReadAllText(Path.Combine(updater.Staged, "Solvivan.exe")) == "new build";
@@ -193,10 +193,10 @@ public static partial class SelfTestAll
             bool installed = updater.ApplyIfIdle();
             foreach (var w in shown)
                 w.Show();
-            bool ok = stagedOnCheck == "downloaded" && staged && feed.app.svc.Notices == notices
+            bool ok = stagedOnCheck == "downloaded" && staged && feed.libraryRun.svc.Notices == notices
                       && barred && !quiet && installed
                       && applied.Count == 1 && applied[0].Contains("--background");
-            return (ok, $"{stagedOnCheck}, unpacked+verified={staged}, notices={feed.app.svc.Notices - notices}, waited while the PC was in use={barred}, waited while a window was open={!quiet} ({whatBlocks}), installed when idle={installed} → restart \"{applied.FirstOrDefault()}\"");
+            return (ok, $"{stagedOnCheck}, unpacked+verified={staged}, notices={feed.libraryRun.svc.Notices - notices}, waited while the PC was in use={barred}, waited while a window was open={!quiet} ({whatBlocks}), installed when idle={installed} → restart \"{applied.FirstOrDefault()}\"");
         }
 
         /// <summary>A new version is announced once, not again right away, and again a week later.</summary>
@@ -209,7 +209,7 @@ public static partial class SelfTestAll
             cfg.UpdateRemindedAt = null;
             cfg.UpdateRemindedVersion = null;
             cfg.Save();
-            int notices = feed.app.svc.Notices;
+            int notices = feed.libraryRun.svc.Notices;
             string first = await updater.CheckAsync(feed.url);
             string second = await updater.CheckAsync(feed.url);
             var cfg2 = AiSettings.Load();
@@ -219,8 +219,8 @@ public static partial class SelfTestAll
             cfg2.Save();
             string third = await updater.CheckAsync(feed.url);
             bool ok = first == "reminded" && second == "reminded recently" && third == "reminded"
-                      && feed.app.svc.Notices == notices + 2;
-            return (ok, $"first={first}, again right away={second}, a week later={third}, notices shown={feed.app.svc.Notices - notices}");
+                      && feed.libraryRun.svc.Notices == notices + 2;
+            return (ok, $"first={first}, again right away={second}, a week later={third}, notices shown={feed.libraryRun.svc.Notices - notices}");
         }
 
         internal async Task<(bool Ok, string Detail)> RemoteRemove()
@@ -229,12 +229,12 @@ public static partial class SelfTestAll
             AutoUpdater.RemoveHook = u => applied.Add(u.Message ?? "");
             // A remove order signed with a stranger's key must be ignored, and RemoveHook must not
             // run for it.
-            feed.Publish(UpdateSigning.Sign(feed.Manifest(",\"action\":\"remove\",\"message\":\"Retired\""), feed.strangerPriv));
+            feed.Publish(UpdateSigning.Sign(feed.Manifest(",\"action\":\"remove\",\"message\":\"Retired\""), feed.strangerKey));
             string fake = await updater.CheckAsync(feed.url);
-            feed.Publish(UpdateSigning.Sign(feed.Manifest(",\"action\":\"remove\",\"message\":\"Retired\""), feed.priv));
+            feed.Publish(UpdateSigning.Sign(feed.Manifest(",\"action\":\"remove\",\"message\":\"Retired\""), feed.signingKey));
             string real = await updater.CheckAsync(feed.url);
             // A normal signed feed is put back so the app doesn't stay under a remove order.
-            feed.Publish(UpdateSigning.Sign(feed.Manifest(""), feed.priv));
+            feed.Publish(UpdateSigning.Sign(feed.Manifest(""), feed.signingKey));
             bool ok = fake != "removed" && real == "removed"
                       && applied.SequenceEqual(new[] { "Retired" });
             return (ok, $"wrong key → {fake}; signed → {real}");
@@ -280,7 +280,7 @@ public static partial class SelfTestAll
         public string pickerAnswer;
         public MockSupabase sb;
         public DateTime? keepFirstRun;
-        public LibraryRun app;
+        public LibraryRun libraryRun;
         public Func<string> check;
         internal Task<string?> Picker()
         {
@@ -326,7 +326,7 @@ public static partial class SelfTestAll
             SolvivanLinks.BaseOverride = sb.Url;
             // The user's server URL is kept and cleared during the test, then restored in finally
             // through keep.PutServerBack.
-            keep.keepServer = AiSettings.Load().ServerUrl;
+            keep.serverUrl = AiSettings.Load().ServerUrl;
             Edit(st => st.ServerUrl = null);
             try
             {
@@ -378,30 +378,30 @@ public static partial class SelfTestAll
                               && poster != null && poster.Length > 100;
 
                 LinkExtras.CallHook = watched.OwnerCallHook;
-                watched.w = new LinkOptionsWindow(watched.link, null);
-                watched.w.Show();
+                watched.window = new LinkOptionsWindow(watched.link, null);
+                watched.window.Show();
 
                 await Until<string>(watched.ViewersShown, 5000);
                 await Settle();
-                Shot(watched.w, "link-options.png");
-                bool numbers = watched.w.Summary.Text.Contains("3 views") && watched.w.Summary.Text.Contains("2 people")
-                               && watched.w.Summary.Text.Contains("75% watched") && watched.w.Summary.Text.Contains("1 comment");
-                bool viewers = Descendants<TextBlock>(watched.w.Viewers).Any(t => t.Text == "ana@example.com")
-                               && Descendants<TextBlock>(watched.w.Viewers).Any(t => t.Text == "Someone");
-                bool comments = Descendants<TextBlock>(watched.w.CommentList).Any(t => t.Text == "Clear, thanks!");
+                Shot(watched.window, "link-options.png");
+                bool numbers = watched.window.Summary.Text.Contains("3 views") && watched.window.Summary.Text.Contains("2 people")
+                               && watched.window.Summary.Text.Contains("75% watched") && watched.window.Summary.Text.Contains("1 comment");
+                bool viewers = Descendants<TextBlock>(watched.window.Viewers).Any(t => t.Text == "ana@example.com")
+                               && Descendants<TextBlock>(watched.window.Viewers).Any(t => t.Text == "Someone");
+                bool comments = Descendants<TextBlock>(watched.window.CommentList).Any(t => t.Text == "Clear, thanks!");
 
                 // The call-to-action must be an https address.
-                watched.w.CtaLabel.Text = "Book a demo";
-                watched.w.CtaUrl.Text = "http://not-safe.example";
-                await watched.w.SaveAsync();
+                watched.window.CtaLabel.Text = "Book a demo";
+                watched.window.CtaUrl.Text = "http://not-safe.example";
+                await watched.window.SaveAsync();
                 // The http address must be refused with a hint mentioning https, and nothing may
                 // reach the server for this link.
-                bool refused = watched.w.Status.Text.Contains("https://") && !sb.LinkSettings.ContainsKey(watched.link.Id);
+                bool refused = watched.window.Status.Text.Contains("https://") && !sb.LinkSettings.ContainsKey(watched.link.Id);
 
-                watched.w.CtaUrl.Text = "https://solvivan.app/demo";
-                watched.w.Password.Password = "open sesame";
-                watched.w.AskEmail.IsChecked = true;
-                await watched.w.SaveAsync();
+                watched.window.CtaUrl.Text = "https://solvivan.app/demo";
+                watched.window.Password.Password = "open sesame";
+                watched.window.AskEmail.IsChecked = true;
+                await watched.window.SaveAsync();
                 string saved;
                 // The server records settings on another thread, so it is read under the same
                 // lock.
@@ -410,10 +410,10 @@ public static partial class SelfTestAll
                 bool reachedServer = saved.Contains("\"cta_url\":\"https://solvivan.app/demo\"")
                                      && saved.Contains("\"password\":\"open sesame\"")
                                      && saved.Contains("\"ask_email\":true");
-                watched.w.Close();
+                watched.window.Close();
 
                 return (extras && numbers && viewers && comments && refused && reachedServer,
-                    $"captions+poster+GIF uploaded={extras}, numbers \"{watched.w.Summary.Text}\"={numbers}, viewers={viewers}, comments={comments}, http button refused={refused}, settings saved={reachedServer}");
+                    $"captions+poster+GIF uploaded={extras}, numbers \"{watched.window.Summary.Text}\"={numbers}, viewers={viewers}, comments={comments}, http button refused={refused}, settings saved={reachedServer}");
             }
             finally
             {
@@ -465,8 +465,8 @@ public static partial class SelfTestAll
     private sealed class KeptServer
     {
         public AccountRun account;
-        public string? keepServer;
-        internal void PutServerBack(AiSettings st) => st.ServerUrl = keepServer;
+        public string? serverUrl;
+        internal void PutServerBack(AiSettings st) => st.ServerUrl = serverUrl;
     }
 
     /// <summary>The link under test in <see cref="AccountRun.WatchPage"/> and its options window.</summary>
@@ -474,10 +474,10 @@ public static partial class SelfTestAll
     {
         public KeptServer kept;
         public SolvivanLinks.Link link;
-        public LinkOptionsWindow w;
+        public LinkOptionsWindow window;
         internal string? AssetsUploaded() => AssetsUp(kept.account.sb, link);
         internal byte[]? Asset(string name) => AssetOf(kept.account.sb, link, name);
         internal Task<JsonElement?> OwnerCallHook(string fn, object? args) => OwnerCall(link, fn, args);
-        internal string? ViewersShown() => ViewersLoaded(w);
+        internal string? ViewersShown() => ViewersLoaded(window);
     }
 }

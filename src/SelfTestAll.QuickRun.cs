@@ -107,15 +107,15 @@ namespace Clip
                 Click(front);
                 // Front must move the shape to the end of the object list, and Back must move it
                 // to the start.
-                var f1 = doc.Page.Objects.Last() == o;
+                var toFront = doc.Page.Objects.Last() == o;
                 Click(back);
-                var l1 = doc.Page.Objects.First() == o;
+                var toBack = doc.Page.Objects.First() == o;
                 int n = doc.Page.Objects.Count;
                 Click(del);
-                var d1 = doc.Page.Objects.Count == n - 1 && !doc.Page.Objects.Contains(o);
+                var deleted = doc.Page.Objects.Count == n - 1 && !doc.Page.Objects.Contains(o);
                 // Undo restores the deleted shape so later cases still see the full page.
                 ed1.UndoCmdExecute(); ed1.MorePopup.IsOpen = false;
-                return (f1 && l1 && d1, $"front={f1}, back={l1}, delete={d1}");
+                return (toFront && toBack && deleted, $"front={toFront}, back={toBack}, delete={deleted}");
             }),
             Case("Output section shows when expanded, flags toggle, output grows", () =>
             {

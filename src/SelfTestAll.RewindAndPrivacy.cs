@@ -61,7 +61,7 @@ private sealed partial class RunState
         win.Close();
         if (file == null) return (false, "nothing saved; tape: " + Capture.ScreenTape.Status);
         int frames = 0, distinct = 0; ulong prev = 0; double first = -1, last = 0;
-        System.Windows.Media.Imaging.BitmapSource? mid = null;
+        System.Windows.Media.Imaging.BitmapSource? readableFrame = null;
         var probes = new List<System.Windows.Media.Imaging.BitmapSource>();
         Video.AutoZoom.ReadFrames(file, (bm, sec) =>
         {
@@ -87,9 +87,9 @@ private sealed partial class RunState
             if (!Clip.Vision.LocalVision.OcrAvailable) break;
             (read, _) = await Clip.Vision.LocalVision.OcrAsync(probe);
             // Also accepts a space in place of the hyphen, since recognition may read it that way.
-            if (read.Contains("INV-48213") || read.Contains("INV 48213")) { found = true; mid = probe; break; }
+            if (read.Contains("INV-48213") || read.Contains("INV 48213")) { found = true; readableFrame = probe; break; }
         }
-        if (mid != null) File.WriteAllBytes(Path.Combine(_dir, "rewind-frame.png"), ClipFile.EncodePng(mid));
+        if (readableFrame != null) File.WriteAllBytes(Path.Combine(_dir, "rewind-frame.png"), ClipFile.EncodePng(readableFrame));
         bool good = tapeOn && framesPerSecond >= 10 && found && durationSec > 3.5;
         return (good, $"from the tape={tapeOn} ({Capture.ScreenTape.Fps} fps grabbing, Solvivan used {cpuPercentOfOneCore:0}% of one processor core meanwhile), {distinct} different pictures in {durationSec:0.0} s = {framesPerSecond:0.0} a second, small text read “{read.Replace('\n', ' ').Trim()}”={found}; tape: {Capture.ScreenTape.Status}");
     }

@@ -43,7 +43,7 @@ public static partial class SelfTestAll
         LeftButton(false);
         LibraryItem? video = await Until(() => videos == 0
             ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
-            : Compare(run.library.Search("", 500, "video", null, null, null, null, "newest"),
+            : NewestIfListed(run.library.Search("", 500, "video", null, null, null, null, "newest"),
                run.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
                 ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
                 : null), 15000);
@@ -87,7 +87,7 @@ public static partial class SelfTestAll
             // this area.
             run.svc.SelectHook = null;
         }
-        LibraryItem? video = await Until(() => Compare(run.library.Search("", 500, "video", null, null, null, null, "newest"),
+        LibraryItem? video = await Until(() => NewestIfListed(run.library.Search("", 500, "video", null, null, null, null, "newest"),
             run.library.Search("", 500, "video", null, null, null, null, "newest").Count > videos
                 ? run.library.Search("", 500).Where(v => v.Path.EndsWith(".mp4")).OrderByDescending(v => v.CapturedAt).FirstOrDefault()
                 : null), 15000);
@@ -99,6 +99,6 @@ public static partial class SelfTestAll
     }
 
     /// <summary>The newest item when the list holds it, else null.</summary>
-    static LibraryItem? Compare(List<LibraryItem> list, LibraryItem? newest) =>
+    static LibraryItem? NewestIfListed(List<LibraryItem> list, LibraryItem? newest) =>
         newest != null && list.Any(i => i.Path == newest.Path) ? newest : null;
 }

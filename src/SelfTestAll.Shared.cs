@@ -174,7 +174,7 @@ public static partial class SelfTestAll
         s = s.Replace("\r", "").Replace("\n", " ").Trim();
         return s.Length <= max ? s : s[..max];
     }
-    private static bool Regex(string s, string pattern)
+    private static bool MatchesIgnoreCase(string s, string pattern)
         => System.Text.RegularExpressions.Regex.IsMatch(s, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     /// <summary>

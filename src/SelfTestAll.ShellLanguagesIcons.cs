@@ -32,16 +32,16 @@ public static partial class SelfTestAll
     /// <summary>The run's service, library and saved billing capture (LibraryRun's svc, library and billing) that the checks below use.</summary>
     static CaptureService _svc;
     static ClipLibrary _lib;
-    static ClipDocument _d;
+    static ClipDocument _billing;
 
     /// <summary>Sharing a link asks about private details first: Cancel stops the upload, Yes redacts them and uploads.</summary>
     private static async Task<(bool ok, string detail)> ShareAppliesTheOwnersRedactions()
     {
         // Reloads the capture from disk and strips its redactions, so any blackout counted later
         // can only have come from the share prompt.
-        var d2 = ClipFile.Load(_lib.Search("", 500, "image").First(i => i.Path == _d.FilePath).Path);
-        d2.Page.Objects.RemoveAll(x => x.Kind == ShapeKind.Redact);
-        var e4 = _svc.OpenEditor(d2);
+        var doc = ClipFile.Load(_lib.Search("", 500, "image").First(i => i.Path == _billing.FilePath).Path);
+        doc.Page.Objects.RemoveAll(x => x.Kind == ShapeKind.Redact);
+        var editor = _svc.OpenEditor(doc);
         await Settle();
 
         using var server = new FakeServer();
@@ -54,32 +54,32 @@ public static partial class SelfTestAll
         // The prompt hook answers with _answer; Cancel comes first so that a later upload cannot
         // hide a failed cancel.
         _answer = WpfMessageBoxResult.Cancel; // back out first
-        Click(e4.ShareBtn);
+        Click(editor.ShareBtn);
         await Settle();
-        MenuClick(e4.ShareMenu, "Copy a share link (works for 30 days)");
+        MenuClick(editor.ShareMenu, "Copy a share link (works for 30 days)");
         // There is nothing to wait on after a cancel, so a fixed delay gives a wrongly started
         // upload time to reach the fake server before the check.
         await Task.Delay(800);
         var cancelled = !server.Paths.Any(p => p.StartsWith("/api/upload"));
 
         _answer = WpfMessageBoxResult.Yes;
-        var before = d2.Page.Objects.Count(o => o.Kind == ShapeKind.Redact);
-        Click(e4.ShareBtn);
+        var before = doc.Page.Objects.Count(o => o.Kind == ShapeKind.Redact);
+        Click(editor.ShareBtn);
         await Settle();
-        MenuClick(e4.ShareMenu, "Copy a share link (works for 30 days)");
+        MenuClick(editor.ShareMenu, "Copy a share link (works for 30 days)");
         // Waits up to 8000 ms for the upload path; the check on the next lines runs once it
         // arrives or the wait ends.
         await Until<object>(() => server.Paths.Any(p => p.StartsWith("/api/upload")) ? true : null, 8000);
         // Counted against the number before the second click, so redactions that were already on
         // the page are not credited to Yes.
-        var redacted = d2.Page.Objects.Count(o => o.Kind == ShapeKind.Redact) - before;
+        var redacted = doc.Page.Objects.Count(o => o.Kind == ShapeKind.Redact) - before;
         var askedAboutPrivacy = Asked.Last().Contains("Before sending to a share link");
 
         // OK is put back so later tests that raise a prompt are not answered Yes or Cancel.
         _answer = WpfMessageBoxResult.OK;
         // Marked clean so closing does not ask to save the redactions added by the share.
-        e4.MarkClean();
-        e4.Close();
+        editor.MarkClean();
+        editor.Close();
         // Reloaded rather than reusing s, so anything the share flow saved to the settings
         // meanwhile is kept, and only the server and privacy choice are reset.
         var back = AiSettings.Load();
@@ -106,7 +106,7 @@ public static partial class SelfTestAll
             var reg = ShellIntegration.Register() && ShellIntegration.IsRegistered();
 
             var file = Path.Combine(_dir, $"explorer-{Guid.NewGuid():N}.clip");
-            File.Copy(_d.FilePath, file);
+            File.Copy(_billing.FilePath, file);
             var hbmp = IntPtr.Zero;
             var hr = -1;
             // Run off the UI thread, so the thumbnail request does not hold the dispatcher while
@@ -184,9 +184,9 @@ public static partial class SelfTestAll
             // the new strings.
             L.Lang = lang;
 
-            var editor = _svc.OpenEditor(ClipFile.Load(_d.FilePath));
+            var editor = _svc.OpenEditor(ClipFile.Load(_billing.FilePath));
             await Settle();
-            var shareTr = TextOf(editor.ShareBtn).Contains(share);
+            var shareTranslated = TextOf(editor.ShareBtn).Contains(share);
             Snap(editor, $"lang-{lang}-editor.png");
             // Marked clean so Close does not stop to ask about saving.
             editor.MarkClean();
@@ -195,7 +195,7 @@ public static partial class SelfTestAll
             var lib = new LibraryWindow(_svc) { ShowActivated = false };
             lib.Show();
             await Settle();
-            var libTr = Descendants<WpfButton>(lib).Any(b => TextOf(b).Contains(newCapture));
+            var libraryTranslated = Descendants<WpfButton>(lib).Any(b => TextOf(b).Contains(newCapture));
             Snap(lib, $"lang-{lang}-library.png");
             // Without AllowClose set, Close on the library window may not close it.
             lib.AllowClose = true;
@@ -204,7 +204,7 @@ public static partial class SelfTestAll
             var cw = new CaptureWindow(_svc) { AllowClose = true, ShowActivated = false };
             cw.Show();
             await Settle();
-            var barTr = TextOf(cw.ScreenshotButton).Contains(screenshot);
+            var barTranslated = TextOf(cw.ScreenshotButton).Contains(screenshot);
             Snap(cw, $"lang-{lang}-capture-bar.png");
             cw.Close();
 
@@ -217,8 +217,8 @@ public static partial class SelfTestAll
             Snap(sw, $"lang-{lang}-settings.png");
             sw.Close();
 
-            res.Add(lang + ": " + (shareTr && libTr && barTr ? "ok" : $"MISSING editor={shareTr} library={libTr} bar={barTr}"));
-            all &= shareTr && libTr && barTr;
+            res.Add(lang + ": " + (shareTranslated && libraryTranslated && barTranslated ? "ok" : $"MISSING editor={shareTranslated} library={libraryTranslated} bar={barTranslated}"));
+            all &= shareTranslated && libraryTranslated && barTranslated;
         }
         // English is set back after the loop; a throw inside the loop skips this line.
         L.Lang = "en";
@@ -365,8 +365,8 @@ public static partial class SelfTestAll
     /// </summary>
     private static (bool ok, string detail) SolvivanHasAnIconOfItsOwn()
     {
-        using var an = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
-        using var p = an.ToBitmap();
+        using var exeIcon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
+        using var p = exeIcon.ToBitmap();
         var center = p.GetPixel(p.Width / 2, p.Height / 2);
         // The centre of the exe's icon must be strongly red with little green.
         var copper = center.R > 180 && center.G < 90;
@@ -464,7 +464,7 @@ public static partial class SelfTestAll
     /// Picture verbs, the jump list and app links are in place, and the guide's tips come
     /// one at a time: Print screen is asked about on the second capture, the icon tip on the fourth.
     /// </summary>
-    private static async Task<(bool ok, string detail)> TheGuideSettlesInTurnWithOnlySay()
+    private static async Task<(bool ok, string detail)> GuideTipsComeOneAtATime()
     {
         var b = AiSettings.Load();
         // Only these five fields are saved and put back in the finally block; the rest of the
@@ -499,8 +499,8 @@ public static partial class SelfTestAll
             using (var k = Registry.CurrentUser.CreateSubKey(Clip.Setup.Presence.KeyboardPath))
                 k.SetValue("PrintScreenKeyForSnippingEnabled", 1, RegistryValueKind.DWord);
             // Resets the count and flags so the capture count starts from zero with no tips used.
-            void Settle9(AiSettings st) { st.TourDone = true; st.CapturesMade = 0; st.PrintScreenAsked = false; st.PrintScreenTaken = false; st.TrayTipShown = false; }
-            Edit(Settle9);
+            void ResetGuideState(AiSettings st) { st.TourDone = true; st.CapturesMade = 0; st.PrintScreenAsked = false; st.PrintScreenTaken = false; st.TrayTipShown = false; }
+            Edit(ResetGuideState);
             // The hooks route the Print screen choice through Presence and report that the tray
             // icon is not shown, so the tray tip applies.
             Tour.PrintScreenHook = on => Presence.PrintScreenForSolvivan(on);
@@ -511,12 +511,12 @@ public static partial class SelfTestAll
 
             Tour.Delivered(); // the second: Print screen is asked about, once
             await Settle();
-            var d = Tour.Current;
-            var asks = d != null && d.Showing == Tour.Step.PrintScreen && d.LaterButton != null
-                && d.Headline.Text == "Use Print Screen for Solvivan?";
+            var printScreenTip = Tour.Current;
+            var asks = printScreenTip != null && printScreenTip.Showing == Tour.Step.PrintScreen && printScreenTip.LaterButton != null
+                && printScreenTip.Headline.Text == "Use Print Screen for Solvivan?";
             // MainButton accepts, so Windows' snipping should lose the key and PrintScreenTaken
             // should be saved.
-            if (d != null) { Snap(d, "tip-print-screen.png"); Click(d.MainButton); }
+            if (printScreenTip != null) { Snap(printScreenTip, "tip-print-screen.png"); Click(printScreenTip.MainButton); }
             await Settle();
             var flipped = !Presence.SnippingHasPrintScreen && AiSettings.Load().PrintScreenTaken;
             var sw = new SettingsWindow(null, _svc);

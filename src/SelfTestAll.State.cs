@@ -24,7 +24,7 @@ public static partial class SelfTestAll
         /// <summary>A saved capture of the billing shot with its OCR words.</summary>
         public ClipDocument billing;
         public EditorWindow ed;
-        public AnnotationSurface s;
+        public AnnotationSurface surface;
         public string cloudRoot;
         public CaptureWindow cw;
         /// <summary>The last hint the selection hook was given.</summary>
@@ -34,7 +34,7 @@ public static partial class SelfTestAll
     /// <summary>An editor over a 2400×1500 document holding an arrow, with the capture bar beside it.</summary>
     sealed partial class EditorSession
     {
-        public EditorWindow le;
+        public EditorWindow editor;
         public CaptureWindow cw;
         public CaptureService svc;
 
@@ -60,6 +60,6 @@ public static partial class SelfTestAll
         /// <summary>News items ("pro-launch" offer, "renew-3d" important notice) as the manifest holds them.</summary>
         public object promo, renew;
         /// <summary>The news signing private key.</summary>
-        public string nPriv;
+        public string newsPrivateKey;
     }
 }

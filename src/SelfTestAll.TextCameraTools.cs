@@ -267,7 +267,7 @@ public static partial class SelfTestAll
             var background = Pixel(shot, (int)at.X, (int)at.Y);
             Radio(ed, "Move").IsChecked = true;
             int count = billing.Page.Objects.Count;
-            Drag(s, at, at);
+            Drag(surface, at, at);
             var lifted = billing.Page.Objects.LastOrDefault();
             // A lift is expected to add two objects, the last being an image more than three times
             // the word's width.
@@ -275,7 +275,7 @@ public static partial class SelfTestAll
                 && lifted.Bounds.Width > word.W * 3;
             Rect from = lifted.Bounds;
             var centre = new Point(from.X + from.Width / 2, from.Y + from.Height / 2);
-            Drag(s, centre, new Point(centre.X, centre.Y + 420));
+            Drag(surface, centre, new Point(centre.X, centre.Y + 420));
             bool dragged = Math.Abs(lifted.Bounds.Y - from.Y - 420) < 2;
             var flat = Renderer.Flatten(billing);
             var oldSpot = Pixel(flat, (int)(from.X + 4), (int)(from.Y + from.Height / 2));
@@ -295,11 +295,11 @@ public static partial class SelfTestAll
             var word = billing.Meta.OcrWords.First(w => w.Text == "Maria");
             Radio(ed, "Replace").IsChecked = true;
             _textAnswers.Enqueue("Jane Doe");
-            s.PointerDown(new Point(word.X + word.W / 2, word.Y + word.H / 2));
-            s.PointerUp();
+            surface.PointerDown(new Point(word.X + word.W / 2, word.Y + word.H / 2));
+            surface.PointerUp();
             // LastReplace is a task that yields the new label. When it is null, no replace
             // started.
-            Annotation? label = s.LastReplace == null ? null : await s.LastReplace;
+            Annotation? label = surface.LastReplace == null ? null : await surface.LastReplace;
             if (label == null)
                 return (false, "nothing replaced");
 
@@ -311,7 +311,7 @@ public static partial class SelfTestAll
             bool oldGone = !read.Contains("Maria Kovacs");
             // This answer is consumed by the edit prompt that EditAt opens.
             _textAnswers.Enqueue("Jane Q. Doe");
-            bool edited = s.EditAt(new Point(label.X1 + 5, label.Y1 + (label.Y2 - label.Y1) / 2))
+            bool edited = surface.EditAt(new Point(label.X1 + 5, label.Y1 + (label.Y2 - label.Y1) / 2))
                 && label.Text == "Jane Q. Doe";
             return (readsNew & oldGone & dark & edited,
                 $"OCR reads new text={readsNew}, old text gone={oldGone}, colour {label.Color} matches dark text={dark}, size {label.FontSize}, double-click edit={edited}");
@@ -327,15 +327,15 @@ public static partial class SelfTestAll
                 Click(stamp);
                 // Stamps are spaced 90 px apart so they do not overlap. A stamp counts only if the
                 // selection carries its glyph afterwards.
-                Drag(s, new Point(120 + placed * 90, 780), new Point(120 + placed * 90, 780));
-                if (s.Selected?.Glyph == (string)stamp.Tag)
+                Drag(surface, new Point(120 + placed * 90, 780), new Point(120 + placed * 90, 780));
+                if (surface.Selected?.Glyph == (string)stamp.Tag)
                     placed++;
             }
             Renderer.Flatten(billing);
             Radio(ed, "Step").IsChecked = true;
             bool menuShown = ed.StepCombo.Visibility == Visibility.Visible;
-            Drag(s, new Point(1300, 100), new Point(1300, 100));
-            Drag(s, new Point(1300, 160), new Point(1300, 160));
+            Drag(surface, new Point(1300, 100), new Point(1300, 100));
+            Drag(surface, new Point(1300, 160), new Point(1300, 160));
             // Changing the style after placing re-labels the existing steps, so they read A and B.
             ed.StepCombo.SelectedIndex = 1;
             var labels = billing.Page.Objects.Where(o => o.Kind == ShapeKind.Step)
@@ -369,7 +369,7 @@ public static partial class SelfTestAll
             Click(ed.Swatches.Children.OfType<Button>().First(b => (string)b.Tag == "#E5484D"));
             ed.StrokeSlider.Value = 2;
             Click((Button)ed.FavBar.Children[0]);
-            bool restored = s.Tool == Tool.Highlight && s.Style.Color == "#30A46C" && s.Style.Stroke == 9;
+            bool restored = surface.Tool == Tool.Highlight && surface.Style.Color == "#30A46C" && surface.Style.Stroke == 9;
             ((Button)ed.FavBar.Children[0]).ContextMenu.Items.OfType<MenuItem>().First()
                 .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             bool removed = AiSettings.Load().Favorites.Count == 0 && ed.FavBar.Children.Count == 0;

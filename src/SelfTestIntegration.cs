@@ -42,7 +42,7 @@ public static class SelfTestIntegration
     {
         readonly Func<float, float>? _gen = gen;
         readonly float[]? _samples;
-        Thread? _t;
+        Thread? _thread;
         volatile bool _run;
         readonly int _delay = startDelayMs;
         public WaveFormat WaveFormat { get; set; } = f;
@@ -74,7 +74,7 @@ public static class SelfTestIntegration
         public void StartRecording()
         {
             _run = true;
-            _t = new Thread(() =>
+            _thread = new Thread(() =>
             {
                 // The start delay runs before the stopwatch starts, so the device's first data
                 // arrives late, as a real device's would. Sample 0 still lines up with the moment
@@ -112,13 +112,13 @@ public static class SelfTestIntegration
                     DataAvailable?.Invoke(this, new WaveInEventArgs(buf, buf.Length));
                 }
             }) { IsBackground = true };
-            _t.Start();
+            _thread.Start();
         }
         /// <summary>
         /// Waits at most 500 ms for the delivery thread before raising RecordingStopped, so a slow
         /// tick can't hang the stop.
         /// </summary>
-        public void StopRecording() { _run = false; _t?.Join(500); RecordingStopped?.Invoke(this, new StoppedEventArgs()); }
+        public void StopRecording() { _run = false; _thread?.Join(500); RecordingStopped?.Invoke(this, new StoppedEventArgs()); }
         public void Dispose() => _run = false;
     }
 
@@ -213,7 +213,7 @@ public static class SelfTestIntegration
     /// against it unchanged.</summary>
     public sealed class MockAi : IDisposable
     {
-        readonly HttpListener _l = new();
+        readonly HttpListener _listener = new();
         public string BaseUrl { get; }
         /// <summary>When set, every chat completion answers this text.</summary>
         public string? Reply { get; set; }
@@ -223,16 +223,16 @@ public static class SelfTestIntegration
             // on a fixed port.
             int port = 18500 + Random.Shared.Next(400);
             BaseUrl = $"http://localhost:{port}/v1";
-            _l.Prefixes.Add(BaseUrl + "/");
-            _l.Start();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Start();
             _ = Task.Run(async () =>
             {
-                while (_l.IsListening)
+                while (_listener.IsListening)
                 {
                     HttpListenerContext ctx;
                     // GetContextAsync throws once the listener is stopped, and that is what ends
                     // this loop.
-                    try { ctx = await _l.GetContextAsync(); } catch { break; }
+                    try { ctx = await _listener.GetContextAsync(); } catch { break; }
                     string body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
                     if (ctx.Request.HttpMethod == "GET" && ctx.Request.Url!.AbsolutePath.EndsWith("/models"))
                     {
@@ -286,14 +286,14 @@ public static class SelfTestIntegration
                 }
             });
         }
-        public void Dispose() => _l.Stop();
+        public void Dispose() => _listener.Stop();
     }
 
     /// <summary>A fake Slack: records whatever webhook POST it receives and answers 200 — enough to see
     /// what payload the app posted.</summary>
     internal sealed class MockSlack : IDisposable
     {
-        readonly HttpListener _l = new();
+        readonly HttpListener _listener = new();
         public string Url { get; }
         public string Payload { get; private set; } = "";
         public MockSlack()
@@ -301,21 +301,21 @@ public static class SelfTestIntegration
             // This range (18950–18989) doesn't overlap the mock AI's ports.
             int port = 18950 + Random.Shared.Next(40);
             Url = $"http://localhost:{port}/hook/";
-            _l.Prefixes.Add(Url);
-            _l.Start();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
             _ = Task.Run(async () =>
             {
-                while (_l.IsListening)
+                while (_listener.IsListening)
                 {
                     HttpListenerContext ctx;
-                    try { ctx = await _l.GetContextAsync(); } catch { break; }
+                    try { ctx = await _listener.GetContextAsync(); } catch { break; }
                     // Only the last POST received is kept.
                     Payload = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
                     ctx.Response.StatusCode = 200; ctx.Response.Close();
                 }
             });
         }
-        public void Dispose() => _l.Stop();
+        public void Dispose() => _listener.Stop();
     }
 
     /// <summary>Point at a real folder and drive the product the way a human does: windows on screen,
@@ -653,21 +653,21 @@ public static class SelfTestIntegration
         while ((n = sp.Read(buf, 0, buf.Length)) > 0) for (int i = 0; i < n; i += ch) all.Add(buf[i]); // mono
 
         // One second from the middle stays clear of the start delays and the tail end.
-        var tail = all.Skip(all.Count / 2).Take(rate).ToArray(); // one second from the middle
+        var middleSecond = all.Skip(all.Count / 2).Take(rate).ToArray(); // one second from the middle
         double Goertzel(double f)
         {
             double w = 2 * Math.PI * f / rate, coef = 2 * Math.Cos(w), s0 = 0, s1 = 0;
-            foreach (var x in tail) { double s = x + coef * s0 - s1; s1 = s0; s0 = s; }
+            foreach (var x in middleSecond) { double s = x + coef * s0 - s1; s1 = s0; s0 = s; }
             // The magnitude is divided by the sample count. A sine of amplitude A gives about A/2,
             // which is why the reference values below are half the tone amplitudes.
-            return Math.Sqrt(s0 * s0 + s1 * s1 - coef * s0 * s1) / Math.Max(1, tail.Length);
+            return Math.Sqrt(s0 * s0 + s1 * s1 - coef * s0 * s1) / Math.Max(1, middleSecond.Length);
         }
         // 700 Hz is neither tone, so its value serves as a noise floor in the log.
-        var g440 = Goertzel(440); var g1000 = Goertzel(1000); var gA = Goertzel(700);
-        var rms = Math.Sqrt(tail.Select(x => (double)x * x).DefaultIfEmpty(0).Average());
+        var g440 = Goertzel(440); var g1000 = Goertzel(1000); var gNoise = Goertzel(700);
+        var rms = Math.Sqrt(middleSecond.Select(x => (double)x * x).DefaultIfEmpty(0).Average());
         // Continuity per tone: the fraction of its 100 ms windows, from the tone's start on, that carry
         // the tone. A late-starting device leaves a hole that a single "tone present" check would miss.
-        double contFraction(double at, double from, double full)
+        double contFraction(double freq, double from, double expected)
         {
             int win = rate / 10, good = 0, total = 0;
             // Windows are 100 ms long and stop 200 ms before the end, so the file's tail doesn't
@@ -675,13 +675,13 @@ public static class SelfTestIntegration
             for (int start = (int)(from * rate); start + win <= all.Count - rate / 5; start += win)
             {
                 var w = all.Skip(start).Take(win).ToArray();
-                double om = 2 * Math.PI * at / rate, co = 2 * Math.Cos(om), s0 = 0, s1 = 0;
+                double om = 2 * Math.PI * freq / rate, co = 2 * Math.Cos(om), s0 = 0, s1 = 0;
                 foreach (var x in w) { double s = x + co * s0 - s1; s1 = s0; s0 = s; }
                 double mag = Math.Sqrt(s0 * s0 + s1 * s1 - co * s0 * s1) / w.Length;
                 total++;
                 // A window counts if it carries at least half the expected magnitude. For the mic,
                 // that is 0.35 / 2 × 0.5, about 0.0875.
-                if (mag >= full * 0.5) good++;
+                if (mag >= expected * 0.5) good++;
             }
             return total == 0 ? 0 : (double)good / total;
         }
@@ -689,7 +689,7 @@ public static class SelfTestIntegration
         // 1.6 s, after its 1200 ms delay.
         var mic = contFraction(440, 0.8, 0.350 / 2);
         var sys = contFraction(1000, 1.6, 0.250 / 2);
-        _tones = $"mic continuity {mic:P0}, system continuity {sys:P0}; g440={g440:0.000} g1000={g1000:0.000} noise={gA:0.0000}";
+        _tones = $"mic continuity {mic:P0}, system continuity {sys:P0}; g440={g440:0.000} g1000={g1000:0.000} noise={gNoise:0.0000}";
         // At least 95% of windows must carry the tone. For example, one gap in 30 windows still
         // passes, and two gaps fail.
         return (reader.TotalTime.TotalSeconds, mic >= 0.95, sys >= 0.95, rms);

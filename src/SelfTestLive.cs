@@ -105,22 +105,22 @@ public static class SelfTestLive
             var all = (d.Title + " " + d.Caption + " " + string.Join(" ", d.Tags));
             // This passes if any one of these words shows up anywhere in the title, caption or
             // tags.
-            var okk = Any(all, "billing", "payment", "declined", "card");
-            return (okk, $"title \"{d.Title}\", tags [{string.Join(", ", d.Tags)}], entities [{string.Join(", ", d.Entities)}]");
+            var mentionsBilling = Any(all, "billing", "payment", "declined", "card");
+            return (mentionsBilling, $"title \"{d.Title}\", tags [{string.Join(", ", d.Tags)}], entities [{string.Join(", ", d.Entities)}]");
         });
 
         // The decisive one: with NO ocrText / ocrWords, the model must read the pixels.
         await Step("vision only (no OCR help)", async () =>
         {
             // 640x400: word and number at full size.
-            var tiny = new Border { Background = Brushes.White, Width = 640, Height = 400, Child =
+            var picture = new Border { Background = Brushes.White, Width = 640, Height = 400, Child =
                 new Border { Background = Brushes.Green, Width = 420, Height = 220, Child =
                     new TextBlock { Text = "ZEBRA 73", FontSize = 72, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White,
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center } } };
             // Writes a real PNG file so the image goes through the same file-attachment path that
             // users take.
             var png = Path.Combine(dir, "vision.png");
-            File.WriteAllBytes(png, ClipFile.EncodePng(ShareService.Opaque(Demo.RenderElement(tiny, 640, 400))));
+            File.WriteAllBytes(png, ClipFile.EncodePng(ShareService.Opaque(Demo.RenderElement(picture, 640, 400))));
             var a = await ai.AskAsync("Answer briefly.", "What word and number are written in the image, and what colour is the box?", new[] { png });
             // All three checks must pass: the word, the number and the colour. This proves the
             // model read the image itself, since no OCR text was given.

@@ -69,10 +69,10 @@ public static class SelfTestUi
             Press(ed, Key.R);
             var r = surface.Tool == Tool.Rect && Radio(ed, "Rect").IsChecked == true;
             Press(ed, Key.V);
-            var s = surface.Tool == Tool.Select;
+            var toSelect = surface.Tool == Tool.Select;
             Press(ed, Key.A);
-            var a2 = surface.Tool == Tool.Arrow;
-            return (r && s && a2, $"R→{r}, V→{s}, A→{a2}");
+            var toArrow = surface.Tool == Tool.Arrow;
+            return (r && toSelect && toArrow, $"R→{r}, V→{toSelect}, A→{toArrow}");
         });
 
         Annotation? box = null;
@@ -175,12 +175,12 @@ public static class SelfTestUi
             ed.RedactCombo.SelectedIndex = 1; // Blackout
             Radio(ed, "Redact").IsChecked = true;
             Drag(surface, new Point(600, 250), new Point(900, 300));
-            var red = doc.Page.Objects.Last();
+            var redaction = doc.Page.Objects.Last();
             // The point (750,275) is the centre of the 600..900 x 250..300 redaction, so it must
             // render black.
             var px = Pixel(Renderer.Flatten(doc), 750, 275);
-            return (red.Kind == ShapeKind.Redact && red.Redact == RedactStyle.Blackout && px.r < 10 && px.g < 10,
-                    $"style={red.Redact}, pixel=({px.r},{px.g},{px.b})");
+            return (redaction.Kind == ShapeKind.Redact && redaction.Redact == RedactStyle.Blackout && px.r < 10 && px.g < 10,
+                    $"style={redaction.Redact}, pixel=({px.r},{px.g},{px.b})");
         });
 
         Check("crop sets output size; undo restores", () =>
@@ -235,7 +235,7 @@ public static class SelfTestUi
             return (ok, $"title=\"{back.Meta.Ai.Title}\", tags=[{string.Join(",", back.Meta.Tags)}], objects {back.Page.Objects.Count}, effects kept, cropped picture {back.Original.PixelWidth}x{back.Original.PixelHeight}, indexed={hit}");
         });
 
-        await Check2("closing with unsaved edits saves silently (no dialog, nothing lost)", async () =>
+        await CheckAsync("closing with unsaved edits saves silently (no dialog, nothing lost)", async () =>
         {
             Radio(ed, "Arrow").IsChecked = true;
             Drag(surface, new Point(1000, 100), new Point(1100, 200));
@@ -284,7 +284,7 @@ public static class SelfTestUi
             return (single && none, $"info shown={single}, hidden after deselect={none}");
         });
 
-        await Check2("closing the library hides it to the tray (app keeps running)", async () =>
+        await CheckAsync("closing the library hides it to the tray (app keeps running)", async () =>
         {
             lib.Close();
             await Settle();
@@ -299,7 +299,7 @@ public static class SelfTestUi
             return (hidden && back, $"hidden={hidden}, reopened={back}");
         });
 
-        await Check2("settings: Save writes the file; reopening shows the values", async () =>
+        await CheckAsync("settings: Save writes the file; reopening shows the values", async () =>
         {
             var win = new SettingsWindow(null, svc) { Left = -20000, Top = 0, ShowActivated = false, WindowStartupLocation = WindowStartupLocation.Manual };
             win.Show();
@@ -336,7 +336,7 @@ public static class SelfTestUi
                     $"Save button visible without scrolling={saveVisible}, file={fileOk}, reopened shows values={fieldsOk}, app switched provider={liveOk}");
         });
 
-        await Check2("settings: closing with unsaved changes asks (Yes saves / No discards / Cancel stays)", async () =>
+        await CheckAsync("settings: closing with unsaved changes asks (Yes saves / No discards / Cancel stays)", async () =>
         {
             var results = new List<string>();
             (MessageBoxResult answer, string value)[] cases =
@@ -411,7 +411,7 @@ public static class SelfTestUi
     /// <summary>
     /// This is the async counterpart of Check, for checks that must await Settle between steps.
     /// </summary>
-    private static async Task Check2(string name, Func<Task<(bool ok, string detail)>> test)
+    private static async Task CheckAsync(string name, Func<Task<(bool ok, string detail)>> test)
     {
         _total++;
         try
