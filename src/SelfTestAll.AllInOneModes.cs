@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
-using D3 = Vortice.Direct3D11;
 using Clip.Ai;
 using Clip.Capture;
 using static Clip.Capture.Native;

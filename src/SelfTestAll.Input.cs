@@ -18,32 +18,32 @@ public static partial class SelfTestAll
         // screen 1920 px wide starting at X = 0, x = 1919 maps to 65535.
         const uint moveAbsoluteVirtualDesk = 0xC001;
         var vs = ScreenCapture.VirtualScreen;
-        var input = new MInput
+        var input = new INPUT
         {
             type = 0,
-            mi = new MouseIn
+            mi = new MOUSEINPUT
             {
                 dx = (int)((x - vs.X) * 65535.0 / (vs.Width - 1)),
                 dy = (int)((y - vs.Y) * 65535.0 / (vs.Height - 1)),
                 flags = moveAbsoluteVirtualDesk,
             },
         };
-        SendInput(1, new[] { input }, Marshal.SizeOf<MInput>());
+        SendInput(1, new[] { input }, Marshal.SizeOf<INPUT>());
     }
 
     private static void RightClick()
     {
         const uint rightDown = 0x08, rightUp = 0x10;
         // Press and release are sent as two separate inputs at the current pointer position.
-        SendInput(1, new[] { new MInput { type = 0, mi = new MouseIn { flags = rightDown } } }, Marshal.SizeOf<MInput>());
-        SendInput(1, new[] { new MInput { type = 0, mi = new MouseIn { flags = rightUp } } }, Marshal.SizeOf<MInput>());
+        SendInput(1, new[] { new INPUT { type = 0, mi = new MOUSEINPUT { flags = rightDown } } }, Marshal.SizeOf<INPUT>());
+        SendInput(1, new[] { new INPUT { type = 0, mi = new MOUSEINPUT { flags = rightUp } } }, Marshal.SizeOf<INPUT>());
     }
 
     private static void LeftButton(bool down)
     {
         const uint leftDown = 0x02, leftUp = 0x04;
-        var input = new MInput { type = 0, mi = new MouseIn { flags = down ? leftDown : leftUp } };
-        SendInput(1, new[] { input }, Marshal.SizeOf<MInput>());
+        var input = new INPUT { type = 0, mi = new MOUSEINPUT { flags = down ? leftDown : leftUp } };
+        SendInput(1, new[] { input }, Marshal.SizeOf<INPUT>());
     }
 
     private static void Poster(Int32Rect region, string file)

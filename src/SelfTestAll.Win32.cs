@@ -7,7 +7,7 @@ namespace Clip;
 public static partial class SelfTestAll
 {
     [DllImport("user32.dll")] static extern void keybd_event(byte vk, byte scan, uint flags, UIntPtr extra);
-    [DllImport("user32.dll")] static extern uint SendInput(uint n, MInput[] inputs, int size);
+    [DllImport("user32.dll")] static extern uint SendInput(uint n, INPUT[] inputs, int size);
     [DllImport("user32.dll")] static extern bool SetCursorPos(int x, int y);
     [DllImport("user32.dll")] static extern int GetWindowLong(nint h, int index);
     [DllImport("user32.dll")] static extern bool MoveWindow(nint h, int x, int y, int w, int height, bool repaint);
@@ -25,10 +25,10 @@ public static partial class SelfTestAll
 
     /// <summary>INPUT with its MOUSEINPUT (64-bit layout: the union starts at offset 8).</summary>
     [StructLayout(LayoutKind.Sequential)]
-    struct MInput { public uint type; public MouseIn mi; }
+    struct INPUT { public uint type; public MOUSEINPUT mi; }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct MouseIn { public int dx, dy; public uint mouseData, flags, time; public nint extra; }
+    struct MOUSEINPUT { public int dx, dy; public uint mouseData, flags, time; public nint extra; }
 
     [StructLayout(LayoutKind.Sequential)]
     struct NativeSize { public int cx, cy; }
