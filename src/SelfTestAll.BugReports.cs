@@ -194,7 +194,7 @@ private sealed partial class RunState
             // Jira work item, screenshot attached through the token endpoint, replay too
             var win = new BugReportWindow(r);
             win.Happened.Text = "Pay now does nothing after applying a coupon.";
-            ((System.Windows.Controls.Primitives.Selector)win.Destination)!.SelectedItem =
+            win.Destination.SelectedItem =
                 win.Destination.Items.Cast<ComboBoxItem>().First(i => (string)i.Tag! == "Jira");
             await win.SendAsync();
             var jira = mock.To("/jira");

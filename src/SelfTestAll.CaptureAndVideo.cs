@@ -88,7 +88,7 @@ public static partial class SelfTestAll
 		Click(bar.RecordButton);
 		// Waits up to 3 s for the blocked Ask call to return; the answer must be "Gif" for the
 		// last check.
-		await Until<string>(new Func<string>(probe.Answered), 3000);
+		await Until<string>(probe.Answered, 3000);
 		probe.Check("Record → GIF chosen", probe.answer == "Gif");
 		return (probe.ok, string.Join(", ", probe.notes));
 	}
@@ -265,7 +265,7 @@ public static partial class SelfTestAll
 			ScrollingCapture.Diagnostics = d => diag.Add(d);
 			// Selections are relative to the virtual screen origin, which can be negative on
 			// multi-monitor layouts.
-			next = new Selection(new System.Windows.Int32Rect(stage.Region.X - screen.X, stage.Region.Y - screen.Y, stage.Region.Width, stage.Region.Height), (WindowInfo)null, (List<System.Windows.Int32Rect>)null);
+			next = new Selection(new System.Windows.Int32Rect(stage.Region.X - screen.X, stage.Region.Y - screen.Y, stage.Region.Width, stage.Region.Height), null, null);
 			await svc.Run(CaptureMode.Scrolling, false);
 			var ed = await NewestEditor(8000);
 			var img = ed?.Document.Original;
@@ -285,7 +285,7 @@ public static partial class SelfTestAll
 			var screen = ScreenCapture.VirtualScreen;
 			// Cleared first so stale clipboard text cannot make the check pass.
 			System.Windows.Clipboard.Clear();
-			next = new Selection(new System.Windows.Int32Rect(stage.Region.X - screen.X, stage.Region.Y - screen.Y, stage.Region.Width, stage.Region.Height), (WindowInfo)null, (List<System.Windows.Int32Rect>)null);
+			next = new Selection(new System.Windows.Int32Rect(stage.Region.X - screen.X, stage.Region.Y - screen.Y, stage.Region.Width, stage.Region.Height), null, null);
 			await svc.Run(CaptureMode.Text, false);
 			await Task.Delay(200);
 			var text = System.Windows.Clipboard.ContainsText() ? System.Windows.Clipboard.GetText() : "";

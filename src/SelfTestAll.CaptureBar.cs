@@ -95,11 +95,9 @@ public static partial class SelfTestAll
         Check("timer " + string.Join(" → ", seen), string.Join("|", seen) == "Timer|3 s|5 s|10 s|Timer"
             && !cw.Setup.Delay);
 
-        var areaLeft = cw.ModeButtons["Area"].TranslatePoint(new(0, 0), cw).X;
         Check("no gap: Area starts at the same place on both sides", true);
 
-        var fits = Fits(cw);
-        Check("fits", fits.Item1);
+        Check("fits", Fits(cw).Item1);
 
         cw.SelectMode("Area");
 

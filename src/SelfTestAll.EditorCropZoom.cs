@@ -94,7 +94,7 @@ public static partial class SelfTestAll
             Click(editor.CropReset);
             await Settle();
             Note("Remove crop → no frame", editor.Document.Page.Crop == null && !editor.CropReset.IsVisible);
-            ((ToggleButton)Radio(editor, "Arrow")!).IsChecked = true;
+            Radio(editor, "Arrow").IsChecked = true;
             await Settle();
             Note("Arrow → colours back, hint gone", editor.Swatches.IsVisible && editor.MoreBtn.IsVisible && !editor.CropHint.IsVisible);
             editor.Topmost = false;
@@ -183,7 +183,7 @@ public static partial class SelfTestAll
             await Settle();
             Check("picked Ellipse", editor.Surface.Tool == Tool.Ellipse && editor.GroupButtons["shapes"].IsChecked == true
                                      && AutomationProperties.GetName(editor.GroupButtons["shapes"]) == "Ellipse");
-            ((ToggleButton)Radio(editor, "Arrow")!).IsChecked = true;
+            Radio(editor, "Arrow").IsChecked = true;
             await Settle();
             // Clicking the group again should bring back the last tool picked in it, not the
             // group's first one.
@@ -191,7 +191,7 @@ public static partial class SelfTestAll
             await Settle();
             Check("group remembers Ellipse", editor.Surface.Tool == Tool.Ellipse && editor.GroupButtons["draw"].IsChecked != true);
             Check("tool name in the style strip", editor.ToolName.Text == "Ellipse");
-            ((ToggleButton)Radio(editor, "Arrow")!).IsChecked = true;
+            Radio(editor, "Arrow").IsChecked = true;
             await Settle();
             editor.AssistTab.IsChecked = true;
             await Settle();

@@ -342,8 +342,7 @@ public static partial class SelfTestAll
         MouseTo(region.X + region.Width - 120, region.Y + region.Height - 80);
         await camera("start");
         await Task.Delay(700);
-        var surface = ed.Surface;
-        var tour = new AnnotationTour { surface = surface, shot = shot };
+        var tour = new AnnotationTour { surface = ed.Surface, shot = shot };
 
         // Annotation coordinates are in the rendered 1400×860 image; the last two numbers are
         // where the pointer glides before each is added.

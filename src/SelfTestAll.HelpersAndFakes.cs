@@ -111,7 +111,7 @@ public static partial class SelfTestAll
     /// and writes it as a PNG to the output folder.</summary>
     static void Shot(Window w, string file)
     {
-        var panel = (FrameworkElement)((ContentControl)w).Content;
+        var panel = (FrameworkElement)w.Content;
         // 192 DPI is twice the 96 default, so the bitmap holds two pixels per unit while drawing
         // still happens in units.
         var bmp = new RenderTargetBitmap((int)(panel.ActualWidth * 2), (int)(panel.ActualHeight * 2), 192, 192, PixelFormats.Pbgra32);
@@ -201,7 +201,7 @@ public static partial class SelfTestAll
     /// and writes it as a PNG to the output folder.</summary>
     static void RenderShot(Window w, string file)
     {
-        var panel = (FrameworkElement)((ContentControl)w).Content;
+        var panel = (FrameworkElement)w.Content;
         var bmp = new RenderTargetBitmap((int)(panel.ActualWidth * 2), (int)(panel.ActualHeight * 2), 192, 192, PixelFormats.Pbgra32);
         bmp.Render(panel);
         File.WriteAllBytes(Path.Combine(_dir, file), ClipFile.EncodePng(bmp));

@@ -111,13 +111,13 @@ public static partial class SelfTestAll
             var bar = ch.Bounds;
             var pad = ((FrameworkElement)pv.Content).Margin;
             double cardTop = pv.Top + pad.Top;
-            double cardCentre = pv.Left + ((FrameworkElement)pv).ActualWidth / 2;
+            double cardCentre = pv.Left + pv.ActualWidth / 2;
             // The card must sit below the bar, with a gap of 0 up to but not including 16 px; a
             // negative gap means it overlaps the bar.
             bool under = pv.DroppedDown == true && cardTop - bar.Bottom is >= 0 and < 16;
             // Centring is waived when the preview is pushed against either edge of the work area,
             // since it is then clamped and cannot be centred on the bar.
-            bool centred = Math.Abs(cardCentre - (bar.Left + bar.Width / 2)) < 3 || pv.Left <= Theme.WorkArea().Left + 1 || pv.Left + ((FrameworkElement)pv).ActualWidth >= Theme.WorkArea().Right - 1;
+            bool centred = Math.Abs(cardCentre - (bar.Left + bar.Width / 2)) < 3 || pv.Left <= Theme.WorkArea().Left + 1 || pv.Left + pv.ActualWidth >= Theme.WorkArea().Right - 1;
             bool barStays = ch.IsVisible;
             double pvCard = ((FrameworkElement)pv.Content).ActualWidth;
             // The card is compared by its own content width, not the window's, because the window
@@ -320,9 +320,8 @@ public static partial class SelfTestAll
         {
             foreach (var w in Application.Current.Windows.OfType<RegionSelectWindow>().ToList()) w.Close();
         }
-        var doc = ed?.Document;
         // The picture's colour — it was captured UNDER the pressed button.
-        BitmapSource? src = doc?.Original;
+        BitmapSource? src = ed?.Document?.Original;
         var px = new byte[4];
         if (src != null)
         {

@@ -151,7 +151,7 @@ public static partial class SelfTestAll
         var frame = Native.FrameBounds(new WindowInteropHelper(win).Handle);
         var vs = ScreenCapture.VirtualScreen;
         svc.SelectHook = (shot, at, mode) =>
-            new Selection(new Int32Rect((int)(frame.X - vs.X), (int)(frame.Y - vs.Y), (int)frame.Width, (int)frame.Height), null, null);
+            new Selection(new Int32Rect(frame.X - vs.X, frame.Y - vs.Y, frame.Width, frame.Height), null, null);
         svc.AllInOneHook = () => "Image";
         List<EditorWindow> editors = Application.Current.Windows.OfType<EditorWindow>().ToList();
 

@@ -141,7 +141,7 @@ public static partial class SelfTestAll
 /// <summary>Where an element's edges lie in its window, so the checks can line controls up.</summary>
 static class ElementEdges
 {
-    static Point InWindow(FrameworkElement e, double x) => e.TranslatePoint(new Point(x, 0), Window.GetWindow(e) ?? (UIElement)e);
+    static Point InWindow(FrameworkElement e, double x) => e.TranslatePoint(new Point(x, 0), Window.GetWindow(e) ?? e);
     public static double Top(this FrameworkElement e) => InWindow(e, 0).Y;
     public static double Left(this FrameworkElement e) => InWindow(e, 0).X;
     public static double Right(this FrameworkElement e) => InWindow(e, e.ActualWidth).X;

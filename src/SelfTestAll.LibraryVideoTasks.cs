@@ -204,7 +204,7 @@ public static partial class SelfTestAll
         {
             w.OpenGroup("Look and language", true);
             await Settle();
-            ((Selector)w.AppearanceCombo).SelectedItem = ((ItemsControl)w.AppearanceCombo).Items.Cast<ComboBoxItem>()
+            w.AppearanceCombo.SelectedItem = w.AppearanceCombo.Items.Cast<ComboBoxItem>()
                 .First(i => (string?)i.Tag == "Dark");
             await Settle();
             // The dark panel colour and the saved Appearance are both checked, so the choice must
@@ -217,11 +217,11 @@ public static partial class SelfTestAll
             // was hidden before.
             if (bar is not null) { bool was = bar.IsVisible; bar.Show(); await Settle(); Snap(bar, "appearance-dark-capturebar.png"); if (!was) bar.Hide(); }
             Snap(w, "appearance-dark-settings.png");
-            ((Selector)w.AppearanceCombo).SelectedItem = ((ItemsControl)w.AppearanceCombo).Items.Cast<ComboBoxItem>()
+            w.AppearanceCombo.SelectedItem = w.AppearanceCombo.Items.Cast<ComboBoxItem>()
                 .First(i => (string?)i.Tag == "Light");
             await Settle();
             bool light = !Theme.IsDark && ((SolidColorBrush)Theme.Brush("Panel")).Color == Colors.White;
-            ((Selector)w.AppearanceCombo).SelectedItem = ((ItemsControl)w.AppearanceCombo).Items.Cast<ComboBoxItem>()
+            w.AppearanceCombo.SelectedItem = w.AppearanceCombo.Items.Cast<ComboBoxItem>()
                 .First(i => (string?)i.Tag == "System");
             await Settle();
             themeOk = dark & light && AiSettings.Load().Appearance == "System";

@@ -363,8 +363,7 @@ public static partial class SelfTestAll
                 // with a comma before the milliseconds in SRT and a dot in VTT.
                 File.WriteAllText(Path.ChangeExtension(path, ".srt"),
                     "1\n00:00:00,000 --> 00:00:01,500\nHello from the watch page.\n\n");
-                var u = await SolvivanLinks.UploadAsync(path, name);
-                watched.link = u;
+                watched.link = await SolvivanLinks.UploadAsync(path, name);
                 await Until<string>(watched.AssetsUploaded, 20000);
 
                 var vtt = watched.Asset("captions.vtt");

@@ -353,7 +353,7 @@ namespace Clip
                 lib.SearchBox.Text = "the page where my card was declined";
                 Click(lib.AskBtn);
                 // Either the Ask rewrite or a semantic result list counts as success.
-                await Until<object>(() => lib.AskBtn.IsEnabled && (lib.SearchBox.Text == "declined billing" || lib.LastSemantic != null) ? (object)true : null, 10000);
+                await Until<object>(() => lib.AskBtn.IsEnabled && (lib.SearchBox.Text == "declined billing" || lib.LastSemantic != null) ? true : null, 10000);
                 var sem = lib.SearchBox.Text == "declined billing" || (lib.LastSemantic?.Count ?? 0) > 0;
                 lib.SearchBox.Text = "";
                 // Exactly one hit for "Everything" relies on the title saved by the earlier save

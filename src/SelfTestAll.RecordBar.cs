@@ -70,7 +70,7 @@ public static partial class SelfTestAll
                 // Options: a menu of choices.
                 Press(FindButton(bar, "Options"));
                 await Task.Delay(400);
-                var menu = (UIElement?)bar.OptionsPopup.Child;
+                var menu = bar.OptionsPopup.Child;
                 int boxes = menu == null ? 0 : Descendants<CheckBox>(menu).Count();
                 Check($"Options menu open with {boxes} choices",
                     bar.OptionsPopup.IsOpen && boxes >= 8, notes, ref ok);
@@ -117,7 +117,6 @@ public static partial class SelfTestAll
 
                 // Recording, it shrinks to a pill at the screen edge.
                 await Task.Delay(400);
-                var still = Theme.WorkArea();
                 Check($"pill at the screen edge ({bar.ActualWidth:0}×{bar.ActualHeight:0})",
                     bar.ActualWidth < 110 && bar.ActualHeight > bar.ActualWidth * 3, notes, ref ok);
                 Snap(bar, "record-pill.png");
@@ -126,7 +125,7 @@ public static partial class SelfTestAll
                 await Task.Delay(5600);
                 Press(FindButton(bar, "Redo the last part"));
                 await Task.Delay(300);
-                var redoList = (UIElement?)bar.FlyoutPopup.Child;
+                var redoList = bar.FlyoutPopup.Child;
                 Check("Redo asks how far back (paused meanwhile)",
                     bar.FlyoutPopup.IsOpen && bar.Recorder!.Paused && redoList != null &&
                     FindButton(redoList, "5 seconds") != null, notes, ref ok);
@@ -178,7 +177,7 @@ public static partial class SelfTestAll
                 // Read before confirming. The bar has to still be visible with the question open,
                 // so the press alone did not throw the clip away.
                 bool asked = bar.FlyoutPopup.IsOpen && bar.IsVisible;
-                var pop = (UIElement?)bar.FlyoutPopup.Child;
+                var pop = bar.FlyoutPopup.Child;
                 if (pop != null) Press(FindButton(pop, "Confirm throw away"));
                 // Waits at most 10 s. If the run never ends, the count compare below still
                 // decides.
@@ -240,7 +239,7 @@ public static partial class SelfTestAll
                 var win = new SettingsWindow(null, svc);
                 win.Show();
                 await Settle();
-                var items = ((System.Windows.Controls.ItemsControl)win.PictureCopyCombo).Items
+                var items = win.PictureCopyCombo.Items
                     .Cast<System.Windows.Controls.ComboBoxItem>().Select(i => i.Content?.ToString()).ToList();
                 // Quick hold is on by default.
                 bool quickOn = win.HoldQuickCheck.IsChecked == true;
@@ -283,11 +282,11 @@ public static partial class SelfTestAll
             win.Show();
             await Settle();
 
-            var models = ((System.Windows.Controls.ItemsControl)win.SpeechModelCombo).Items
+            var models = win.SpeechModelCombo.Items
                 .Cast<System.Windows.Controls.ComboBoxItem>().Select(i => (string)i.Content!).ToList();
-            var langs = ((System.Windows.Controls.ItemsControl)win.SpeechLanguageCombo).Items
+            var langs = win.SpeechLanguageCombo.Items
                 .Cast<System.Windows.Controls.ComboBoxItem>().Select(i => (string)i.Content!).ToList();
-            win.SpeechModelCombo.SelectedItem = ((System.Windows.Controls.ItemsControl)win.SpeechModelCombo).Items
+            win.SpeechModelCombo.SelectedItem = win.SpeechModelCombo.Items
                 .Cast<System.Windows.Controls.ComboBoxItem>().First(i => (string)i.Tag! == "small");
             await Settle();
             // Offers to download the model unless it is already there.
@@ -298,7 +297,7 @@ public static partial class SelfTestAll
                 ? win.WhisperButton.Visibility == Visibility.Collapsed
                 : win.WhisperButton.Visibility == Visibility.Visible
                   && ((string)win.WhisperButton.Content).Contains("488 MB");
-            win.SpeechLanguageCombo.SelectedItem = ((System.Windows.Controls.ItemsControl)win.SpeechLanguageCombo).Items
+            win.SpeechLanguageCombo.SelectedItem = win.SpeechLanguageCombo.Items
                 .Cast<System.Windows.Controls.ComboBoxItem>().First(i => (string)i.Tag! == "en");
 
             win.AskOverride = _ => MessageBoxResult.No;

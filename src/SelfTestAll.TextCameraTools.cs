@@ -84,7 +84,7 @@ public static partial class SelfTestAll
             // Reading finishes asynchronously. The wait ends on a success or a no-text status,
             // with a 15 second limit.
             await Until<object>(() => text.Status.Text.StartsWith("Read ") || text.Status.Text.StartsWith("No text")
-                ? (object)true : null, 15000);
+                ? true : null, 15000);
             return (text.Editor.Text.Contains("Billing settings"), text.Status.Text);
         }
 
@@ -137,11 +137,11 @@ public static partial class SelfTestAll
                 return (false, "no recorder bar");
 
             bool camOffered = await Until<object>(() => bar.CameraCheck.Visibility == Visibility.Visible
-                ? (object)true : null, 3000) != null;
+                ? true : null, 3000) != null;
             bar.ToggleCamera(true);
             // Recording waits until the camera bubble has shown more than 3 frames, so the camera
             // is already producing pictures.
-            await Until<object>(() => bar.Bubble?.Frames > 3 ? (object)true : null, 3000);
+            await Until<object>(() => bar.Bubble?.Frames > 3 ? true : null, 3000);
             Click(FindButton(bar, "● Record"));
             await Until<Button>(() => FindButton(bar, "■ Stop"), 5000);
 
@@ -406,7 +406,7 @@ public static partial class SelfTestAll
                 MenuClick(ed.ShareMenu, "Export");
                 // The wait ends after 5 s even if no file appears. The validation then decides the
                 // result.
-                await Until<object>(() => File.Exists(target) ? (object)true : null, 5000);
+                await Until<object>(() => File.Exists(target) ? true : null, 5000);
                 var (valid, detail) = ValidateOoxml(target);
                 results.Add(ext + ": " + detail);
                 // cloud also serves as the overall flag, so any invalid Office file fails it.

@@ -185,7 +185,7 @@ public static partial class SelfTestAll
             // Either status counts as finished; the wait gives up after 60 seconds.
             var done = await Until<object>(() =>
                 video.StatusText.StartsWith("Transcribed") || video.StatusText.StartsWith("No speech")
-                    ? (object)true : null, 60000);
+                    ? true : null, 60000);
             return (done != null, video.StatusText);
         }
 
@@ -253,7 +253,7 @@ public static partial class SelfTestAll
                 }
                 else if (name.StartsWith("Solvivan Text"))
                     worked = await Until<object>(() => Application.Current.Windows.OfType<TextWindow>().Any(w => w.IsVisible)
-                                                           ? (object)true : null, 3000) != null;
+                                                           ? true : null, 3000) != null;
                 else if (name == "Record camera")
                     worked = await CancelRecorder(svc);
                 else if (name.StartsWith("Record a meeting"))
@@ -261,7 +261,7 @@ public static partial class SelfTestAll
                 else if (name.StartsWith("Settings"))
                     worked = _settingsOpened > settingsBefore;
                 else
-                    worked = await Until<object>(() => hints.Count > 0 ? (object)true : null,
+                    worked = await Until<object>(() => hints.Count > 0 ? true : null,
                                  name.StartsWith("Timed") ? 4000 + svc.TimedDelaySeconds * 1000 : 4000) != null;
 
                 // Any step bar still waiting is ended with false so it does not carry over into
