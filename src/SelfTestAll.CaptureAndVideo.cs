@@ -124,7 +124,7 @@ public static partial class SelfTestAll
 				// From 7 s to 11 s two steady sine tones are mixed in on top of the noise floor.
 				if (seconds > 7d && seconds < 11d)
 				{
-					sample += (float)(0.15 * Math.Sin(2764.601535159018 * seconds) + 0.08 * Math.Sin(4146.9023027385265 * seconds));
+					sample += (float)(0.15 * Math.Sin(2 * Math.PI * 440 * seconds) + 0.08 * Math.Sin(2 * Math.PI * 660 * seconds));
 				}
 
 				writer.WriteSample(sample);

@@ -71,7 +71,7 @@ public static partial class SelfTestAll
     private static async Task<Set> FilmCaptureAndSave(Int32Rect region, CaptureService svc,
         Func<string, Task> camera)
     {
-        Set set = await Set.ShowAsync(region, Demo.MockError(), true, 860);
+        Set set = await Set.ShowAsync(region, Demo.MockError(), true, _filmPage);
         TextBlock b = Find<TextBlock>(set.App, t => t.Text == "Deploy failed")!;
         // The card box is the title's grandparent in the error mock; the null-forgiving lookup
         // throws if the title text changes.
@@ -127,7 +127,7 @@ public static partial class SelfTestAll
     /// <summary>Captures the error card with a held drag and links it from Quick Preview.</summary>
     private static async Task<Set> FilmCaptureAndLink(Int32Rect region, CaptureService svc, Func<string, Task> camera)
     {
-        Set set = await Set.ShowAsync(region, Demo.MockError(), true, 860);
+        Set set = await Set.ShowAsync(region, Demo.MockError(), true, _filmPage);
         TextBlock b = Find<TextBlock>(set.App, t => t.Text == "Deploy failed")!;
         FrameworkElement cardBox = (FrameworkElement)((FrameworkElement)b.Parent).Parent;
         MouseTo(region.X + 260, region.Y + region.Height - 90);
@@ -326,7 +326,7 @@ public static partial class SelfTestAll
 
     private static async Task<Set> FilmMarkup(Int32Rect region, CaptureService svc, Func<string, Task> camera)
     {
-        Set set = await Set.ShowAsync(region, new Border { Background = Brushes.White }, true, 860);
+        Set set = await Set.ShowAsync(region, new Border { Background = Brushes.White }, true, _filmPage);
         var shot = Demo.RenderElement(Demo.MockBilling(), 1400, 860);
         var doc = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud" } };
         Clip.Editor.EditorWindow ed = svc.OpenEditor(doc);
@@ -370,7 +370,7 @@ public static partial class SelfTestAll
         var log = new StringBuilder();
 
         // 1) The bug report window, opened from a capture of the error card.
-        Set set = await Set.ShowAsync(region, Demo.MockError(), true, 860);
+        Set set = await Set.ShowAsync(region, Demo.MockError(), true, _filmPage);
         try
         {
             FrameworkElement cardBox = (FrameworkElement)((FrameworkElement)Find<TextBlock>(set.App, t => t.Text == "Deploy failed")!.Parent).Parent;
@@ -423,7 +423,7 @@ public static partial class SelfTestAll
         }
 
         // 2) The guide window.
-        set = await Set.ShowAsync(region, new Border { Background = Brushes.White }, false, 860);
+        set = await Set.ShowAsync(region, new Border { Background = Brushes.White }, false, _filmPage);
         try
         {
             List<ClipDocument> docs = new[] { Demo.MockChat(), Demo.MockError(), Demo.MockBilling() }

@@ -336,7 +336,7 @@ public static partial class SelfTestAll
                 string path = Path.Combine(_dir, "watch-page-test.mp4");
                 // Two seconds of frames, no audio.
                 const int w = 320, h = 180;
-                using (var m = new Mp4Writer(path, w, h, 10, false, 48000, 2))
+                using (var m = new Mp4Writer(path, w, h, 10, false, AudioMixer.Rate, AudioMixer.Channels))
                 {
                     // Each frame is 320 × 180 pixels at 4 bytes each, which is 230,400 bytes. The
                     // colour changes every frame so the preview and poster aren't a flat image.

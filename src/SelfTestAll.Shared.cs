@@ -29,7 +29,6 @@ public static partial class SelfTestAll
         // The modifiers are pressed for real through keybd_event, with flag 2 as key-up, so code that
         // reads the live keyboard state sees them while the key event is raised.
         const byte vkControl = 0x11, vkShift = 0x10;
-        const uint keyUp = 2;
         if (mods.HasFlag(ModifierKeys.Control)) keybd_event(vkControl, 0, 0, UIntPtr.Zero);
         if (mods.HasFlag(ModifierKeys.Shift)) keybd_event(vkShift, 0, 0, UIntPtr.Zero);
         try
@@ -44,8 +43,8 @@ public static partial class SelfTestAll
         finally
         {
             // Released in the reverse order of pressing, even if raising the event throws.
-            if (mods.HasFlag(ModifierKeys.Shift)) keybd_event(vkShift, 0, keyUp, UIntPtr.Zero);
-            if (mods.HasFlag(ModifierKeys.Control)) keybd_event(vkControl, 0, keyUp, UIntPtr.Zero);
+            if (mods.HasFlag(ModifierKeys.Shift)) keybd_event(vkShift, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            if (mods.HasFlag(ModifierKeys.Control)) keybd_event(vkControl, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
         // Handlers queued at lower priority run before the caller goes on.
         Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.Background);
@@ -212,7 +211,7 @@ public static partial class SelfTestAll
         byte[] plain = Px(Frame(withEmail ? "Contact:" : "Contact: our support team"));
         byte[] email = Px(Frame("Contact: tom.larsen@company.example"));
         // 640×200 at 10 frames per second; the 40 frames written below make a 4-second clip.
-        using var mp4 = new Mp4Writer(path, 640, 200, 10, withAudio, 48000, 2);
+        using var mp4 = new Mp4Writer(path, 640, 200, 10, withAudio, AudioMixer.Rate, AudioMixer.Channels);
         for (int i = 0; i < 40; i++)
         {
             double t = i / 10.0;

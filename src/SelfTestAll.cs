@@ -398,7 +398,7 @@ public static partial class SelfTestAll
         {
             // The key is released in finally, so a throwing handler cannot leave Ctrl held down
             // for later checks.
-            if (mods.HasFlag(ModifierKeys.Control)) keybd_event(17, 0, 2, 0);   // key up
+            if (mods.HasFlag(ModifierKeys.Control)) keybd_event(17, 0, KEYEVENTF_KEYUP, 0);
         }
         Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.Background);
     }
