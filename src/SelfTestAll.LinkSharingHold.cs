@@ -29,7 +29,7 @@ public static partial class SelfTestAll
         // Points link uploads at the local fake share server; the outer finally clears it so later
         // tests reach the normal base again.
         SolvivanLinks.BaseOverride = sb.Url;
-        // Kept before EditSettings clears ServerUrl, so the finally can put the user's server
+        // Kept before the edit below clears ServerUrl, so the finally can put the user's server
         // back.
         var keepServer = AiSettings.Load().ServerUrl;
         Edit(st =>

@@ -60,7 +60,7 @@ public static partial class SelfTestAll
         Selection? next = null;
         svc.SelectHook = (_, _, _) => next;
         await Section("GRAB TEXT + CLIP TEXT");
-        await Check2("Grab text: the text is copied AND shown in Solvivan Text (setting on); only copied (setting off)", async () =>
+        await CheckAsync("Grab text: the text is copied AND shown in Solvivan Text (setting on); only copied (setting off)", async () =>
         {
             var img = ClipImageDrag.TestImage();
             var recognized = (await LocalVision.OcrAsync(img)).text;
@@ -98,7 +98,7 @@ public static partial class SelfTestAll
         // Every menu of Solvivan Text opens, carries its entries, and closes
         // cleanly; a command left disabled marks wrong on the chart instead
         // of every item being missing.
-        await Check2("Solvivan Text: every menu opens with its items", async () =>
+        await CheckAsync("Solvivan Text: every menu opens with its items", async () =>
         {
             foreach (var (name, count) in new[] { ("File", 12), ("Edit", 16), ("Tools", 9) })
             {
@@ -204,7 +204,7 @@ public static partial class SelfTestAll
             Assert(AiSettings.Load().TextSize != 0 && !AiSettings.Load().TextWrap && !AiSettings.Load().TextStatusBar, "setting");
             return (true, "");
         });
-        await Check2("Solvivan Text: AI actions (mock) replace the text and Ctrl+Z restores it", async () =>
+        await CheckAsync("Solvivan Text: AI actions (mock) replace the text and Ctrl+Z restores it", async () =>
         {
             mockAi.Reply = "pasted by AI";
             text.Editor.Text = five;
@@ -216,7 +216,7 @@ public static partial class SelfTestAll
                 return (false, $"{text.Editor.Text.Length} characters back, was {five.Length}");
             return (true, "");
         });
-        await Check2("Solvivan Text: grab text from an image file", async () =>
+        await CheckAsync("Solvivan Text: grab text from an image file", async () =>
         {
             var png = Path.Combine(_dir, "text.png");
             EncodePng(ClipImageDrag.TestImage(), png);
@@ -284,16 +284,16 @@ public static partial class SelfTestAll
             var vw = await Until(() => Application.Current.Windows.OfType<VideoWindow>().LastOrDefault(w => w.IsVisible), 4000);
             await Until<object>(() => vw.Editor.Document.PageCount > 0 ? (object)true : null, 5000);
             var errorsBefore = Errors.Count;
-            await Check2("trim like on an iPhone: Trim shows the film strip with yellow edges; dragging them chooses the part; Keep/Cut only once a part is chosen; Cancel leaves", () => P.Trim(vw));
-            await Check2("video player like the editor: Play · Trim · ✦ Enhance in the middle, the timeline and name under the video, Summary / Transcript / Chapters on the side, Copy · Share ▾ · Save as in the editor", () => P.Player(vw));
-            await Check2("Make GIF options: small size, 5 fps, play once", () => P.Gif(vw));
+            await CheckAsync("trim like on an iPhone: Trim shows the film strip with yellow edges; dragging them chooses the part; Keep/Cut only once a part is chosen; Cancel leaves", () => P.Trim(vw));
+            await CheckAsync("video player like the editor: Play · Trim · ✦ Enhance in the middle, the timeline and name under the video, Summary / Transcript / Chapters on the side, Copy · Share ▾ · Save as in the editor", () => P.Player(vw));
+            await CheckAsync("Make GIF options: small size, 5 fps, play once", () => P.Gif(vw));
             vw?.Close();
         }
         else Fail("video marks", "no video in the library");
 
         await Section("SCREEN DRAW + CAMERA");
-        await Check2("Screen Draw + webcam bubble appear IN the recording (green box, magenta camera)", () => P.Draw(svc, cloudRoot));
-        await Check2("Record camera only → camera video in the library", () => P.CameraOnly(svc, library));
+        await CheckAsync("Screen Draw + webcam bubble appear IN the recording (green box, magenta camera)", () => P.Draw(svc, cloudRoot));
+        await CheckAsync("Record camera only → camera video in the library", () => P.CameraOnly(svc, library));
 
         await Section("EDITOR: NEW TOOLS");
         var d2 = new ClipDocument { Original = shot, Meta = { App = "Acme Cloud Console", WindowTitle = "Billing settings: Acme Cloud" } };
@@ -304,10 +304,10 @@ public static partial class SelfTestAll
         await Settle();
         var s = ed.Surface;
         Check("Smart Move: click the red banner → it's lifted, the gap is filled, it can be dragged elsewhere", () => P.Scrub(ed, s, shot));
-        await Check2("Text Replace: click \"Maria Kovacs\" → retyped as \"Jane Doe\" in the same colour; OCR of the export agrees", () => P.Retype(ed, s));
+        await CheckAsync("Text Replace: click \"Maria Kovacs\" → retyped as \"Jane Doe\" in the same colour; OCR of the export agrees", () => P.Retype(ed, s));
         Check("stickers (badges, cursors) and step styles 1-2-3 / A-B-C / a-b-c / I-II-III", () => P.Stickers(ed, s));
         Check("favorites: save the current tool + style, re-apply it in one click, remove it", () => P.Favorites(ed, s));
-        await Check2("Share: pin to screen, save to a cloud folder, export Word + PowerPoint (valid Office files)", () => P.Share(ed, s, mockAi));
+        await CheckAsync("Share: pin to screen, save to a cloud folder, export Word + PowerPoint (valid Office files)", () => P.Share(ed, s, mockAi));
         ed.MarkClean();
         ed.Close();
 
@@ -316,15 +316,15 @@ public static partial class SelfTestAll
         lib.Refresh();
         await Settle();
         foreach (var template in TemplateBuilder.Names)
-            await Check2("template: " + template, () => P.Template(lib, template));
-        await Check2("Export selected captures to Word and PowerPoint", () => P.Export(lib, library));
-        await Check2("Solvivan Text from selected captures (their text, ready to edit)", () => P.Email(lib));
-        await Check2("Make video: present 3 captures, change slides while recording → walkthrough video", () => P.Walkthrough(svc, library, mockAi, Library.AppPaths.CapturesDir));
+            await CheckAsync("template: " + template, () => P.Template(lib, template));
+        await CheckAsync("Export selected captures to Word and PowerPoint", () => P.Export(lib, library));
+        await CheckAsync("Solvivan Text from selected captures (their text, ready to edit)", () => P.Email(lib));
+        await CheckAsync("Make video: present 3 captures, change slides while recording → walkthrough video", () => P.Walkthrough(svc, library, mockAi, Library.AppPaths.CapturesDir));
 
         await Section("CAPTURE: HORIZONTAL SCROLL + COLOUR PICKER");
-        await Check2("scrolling capture goes sideways when the content scrolls horizontally", () => P.Sideways(svc, library));
-        await Check2("scrolling capture: Esc part-way finishes there and the editor opens with what was scrolled", () => P.PartAndEdit());
-        await Check2("region picker: magnifier + C copies the colour under the cursor", async () =>
+        await CheckAsync("scrolling capture goes sideways when the content scrolls horizontally", () => P.Sideways(svc, library));
+        await CheckAsync("scrolling capture: Esc part-way finishes there and the editor opens with what was scrolled", () => P.PartAndEdit());
+        await CheckAsync("region picker: magnifier + C copies the colour under the cursor", async () =>
         {
             BlueRect();
             var region = svc.StartRegion(savePath: Path.Combine(_dir, "region.png"));
@@ -366,7 +366,7 @@ public static partial class SelfTestAll
 
         await Section("CLOUD LIBRARY");
         var original = AppPaths.CapturesDir;
-        await Check2("library folder → cloud folder: captures move, search still finds them, files from another PC appear by themselves", async () =>
+        await CheckAsync("library folder → cloud folder: captures move, search still finds them, files from another PC appear by themselves", async () =>
         {
             // A picture the search is most sure of, so everything that follows can
             // tell MOVED from LOST by name.
