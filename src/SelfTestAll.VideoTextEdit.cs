@@ -29,7 +29,7 @@ var noneLeft=!clean.Any(r=>r.Start.TotalSeconds<1.15&&r.End.TotalSeconds>1.15)&&
 // must fall under 5 s.
 var gapsShortened=!clean.Any(r=>r.Start.TotalSeconds<=3&&r.End.TotalSeconds>=4.5)&&Sum(clean)<5;
 // Takes the largest .mp4 in the library and works on a copy beside it, so the export has real
-// media to timedWords.
+// media to cut.
 var src=s.Library.Search("",500,"video").Select(v=>v.Path).Where(v=>File.Exists(v)&&v.EndsWith(".mp4")).OrderByDescending(v=>new FileInfo(v).Length).FirstOrDefault();
 if(src==null)return(false,"no test video");
 
