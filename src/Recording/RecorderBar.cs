@@ -1231,15 +1231,16 @@ public sealed class RecorderBar : WpfWindow
     private static void Merge(List<(TimeSpan At, TimeSpan Until)> cuts)
     {
         cuts.Sort((a, b) => a.At.CompareTo(b.At));
-        // Going from the end keeps the indices still to be visited valid after RemoveAt.
-        for (var i = cuts.Count - 1; i > 0; i--)
+        // Going from the start folds each cut into the merged one before it, so a long cut swallows
+        // every later cut it reaches; after RemoveAt the same index is looked at again.
+        for (var i = 1; i < cuts.Count; i++)
         {
             if (cuts[i].At <= cuts[i - 1].Until)
             {
                 // Keeps the later end, so a cut that lies wholly inside the previous one doesn't
                 // shorten it.
                 cuts[i - 1] = (cuts[i - 1].At, cuts[i].Until > cuts[i - 1].Until ? cuts[i].Until : cuts[i - 1].Until);
-                cuts.RemoveAt(i);
+                cuts.RemoveAt(i--);
             }
         }
     }
