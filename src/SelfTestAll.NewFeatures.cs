@@ -377,7 +377,7 @@ public static partial class SelfTestAll
             var marker = "Solvivan-FindMe " + DateTime.Now.Ticks;
             Clipboard.SetText(marker);
             var m = ClipboardCopy.Text;
-            await Until(() => m != null, 6000);
+            await Until(() => (m = ClipboardCopy.Text) != null, 6000);
             Assert(m == marker, "the search marker was refused as though it were a password");
             var mdoc = new ClipDocument { Original = EncodePng(ClipImageDrag.TestImage()), Meta = { Copied = m } };
             ClipFile.Save(mdoc, AppPaths.NewCapturePath(mdoc.Meta.CapturedAt));
@@ -400,9 +400,9 @@ public static partial class SelfTestAll
                 File.WriteAllText(Path.ChangeExtension(carry, ".status.txt"), "In Progress" + Environment.NewLine);
 
                 Func<string, int> countPaths = p => library.Search(marker, 15).Count(i => i.Path.Contains(p));
-                Assert(!File.Exists(mdoc.FilePath) && File.Exists(Path.Combine(cloudRoot, Path.GetFileName(mdoc.FilePath))),
+                Assert(!File.Exists(mdoc.FilePath) && File.Exists(Path.Combine(cloudRoot, Path.GetFileName(original), Path.GetFileName(mdoc.FilePath))),
                     "the capture is not in the new folder");
-                Assert(countPaths("captures") == 0 && countPaths(Path.Combine("TestCloud", "captures")) == 1,
+                Assert(countPaths(original) == 0 && countPaths(Path.Combine(cloudRoot, Path.GetFileName(original))) == 1,
                     "after the move the search still counts the capture's old library folder");
 
                 var to = Path.Combine(AppPaths.CapturesDir, Path.GetRandomFileName() + ".clip");
@@ -438,7 +438,7 @@ public static partial class SelfTestAll
                 var now = Path.Combine(cloudRoot, Path.GetFileName(original), Path.GetFileName(path));
                 Assert(File.ReadAllBytes(now).SequenceEqual(old), now);
             }
-            Assert(Wait(30000, () => library.Search(marker, 10).Any(i => i.Path.Contains("TestCloud"))),
+            Assert(Wait(30000, () => library.Search(marker, 10).Any(i => i.Path.Contains(cloudRoot))),
                 "a capture that was in the library before the folder existed could not be found");
             // The year is read from the clock; a hard-coded one would pass
             // now and break silently later.
