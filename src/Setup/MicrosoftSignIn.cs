@@ -144,6 +144,11 @@ public static class MicrosoftSignIn
         if (ClientId.Length == 0) return null;
         try
         {
+            // A sign-in through the embedded view or the system browser is cached by that app alone,
+            // so it renews there.
+            foreach (var other in new[] { _inApp, _browser })
+                if (other is not null && (await other.GetAccountsAsync()).FirstOrDefault() is { } signedIn)
+                    return (await other.AcquireTokenSilent(Scopes, signedIn).ExecuteAsync()).IdToken;
             var app = App(IntPtr.Zero);
             var account = (await app.GetAccountsAsync()).FirstOrDefault();
             // With no cached account, it tries the Windows account through the broker.
@@ -164,14 +169,17 @@ public static class MicrosoftSignIn
     {
         LastName = default;
         _signedOut = true;
-        // If no MSAL app has been built in this process, no accounts are removed.
-        if (_app is null) return;
-        try
+        // Each app built in this process forgets its accounts; one not built here removes none.
+        foreach (var app in new[] { _app, _inApp, _browser })
         {
-            foreach (var a in await _app.GetAccountsAsync())
-                await _app.RemoveAsync(a);
+            if (app is null) continue;
+            try
+            {
+                foreach (var a in await app.GetAccountsAsync())
+                    await app.RemoveAsync(a);
+            }
+            catch (MsalException) { }
         }
-        catch (MsalException) { }
     }
 
     static System.Text.Json.JsonDocument Claims(string idToken)
